@@ -1,0 +1,114 @@
+using System;
+
+namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
+{
+    /// <summary>
+    /// Flags enum whose top byte (masked by MsgtypeMask) holds the message type and whose low bits
+    /// hold the message code, so a full id is type OR code, e.g. MsgtypeResponse | MatrixPing =
+    /// 0x01000004.
+    /// </summary>
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1008:EnumsShouldHaveZeroValue")]
+    [MxMessageIdDescription(MxMessageSets.Dacss | MxMessageSets.TruSense | MxMessageSets.EDem, "Common Messages")]
+    [Flags]
+    public enum Commsg : int
+    {
+        #region enum Commsg : int
+        MsgtypeCommand = 0x00000000,
+        MsgtypeResponse = 0x01000000,
+        MsgtypeDataPacket = 0x02000000,
+        MsgtypeMatrix2Dacss = 0x03000000,
+        MsgtypeDacssInternal = 0x10000000,
+        /// <summary>
+        /// Covers bits 24-30 only, so masking never touches the sign bit; id &amp; MsgtypeMask
+        /// yields the type, id &amp; ~MsgtypeMask the code.
+        /// </summary>
+        MsgtypeMask = 0x7F000000,  // Message set MSBs.
+
+        MatrixPing          = 0x0004,   // Matrix POST status. Responds with MatrixPing rsp.
+        GetDacssVersion     = 0x0006,   //* Requests the version of the DACSS. Responds with GetDacssVersion rsp.
+        MatrixReset         = 0x0011,   // Re-boot the matrix microcomputer Does not apply to Trx.
+        SetMatrixName       = 0x0021,   //* Sets the Matrix user configurable name.
+        SetNtpAddress       = 0x0027,   //* Set Network Time Protocol (NTP) address.
+        QueryNtp            = 0x0028,   // Request MxRspQueryNtp response
+
+        /// <summary>
+        /// Codes in the 0xD00 range are DACSS-level messages rather than matrix commands; keep new
+        /// matrix codes out of this range.
+        /// </summary>
+        DacssCommunicationsStatusMessage = 0xD02, //* Generic response message: Tell UI how a command went.
+
+        DacssGeneralEvent = 0xD09, //* General message for UI.
+        DacssAppLog = 0xD0A, //* Application Log message to go directly to the system log text file.
+
+        // These commands will get consumed by DACSS and not sent to remote implant.
+        DacssConnect = 0xD03, //* (Internal)
+        DacssDisconnect = 0xD04, //* (Internal)
+        DacssConnectionstatus = 0xD05, //* (Internal)
+        DacssGeneralMessage = 0xD07, //* (Internal) A general purpose message.
+        DacssSystemLog = 0xD08, //* (Internal) A system log message to pass to the UI.
+        #endregion
+    }
+
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1008:EnumsShouldHaveZeroValue")]
+    public enum DacssCommStatusCodes : int
+    {
+        /// <summary>
+        /// Values are sequential from these anchors; inserting a member in the middle shifts every
+        /// later code, which breaks any stored or remote value.
+        /// </summary>
+        ImplantCommSuccess = 15000,
+        ImplantModeChangeSuccess,
+        /// <summary>
+        /// 15002 is skipped; members after DacssCommunicationException count up from 15004.
+        /// </summary>
+        DacssTimeout = 15003,
+        DacssCommunicationException = 15004,
+        DacssUnknownConnectionId,
+        DacssImplantNotFound,
+        DacssModeChangeFailure,
+        DacssGeneralProcessFailure,
+        DacssGeneralProcessException, // This took the place of the "catch all" exception for the Matrix.
+        MatrixNotFoundOnNetwork,
+        GetMatrixStatusesFailure,
+        MatrixModeToConfigurationFailure,
+        InitCurrentlyAttachedImplantsFailure,
+        ImplantAcceptListFailure,
+        SetAllAttachedRfFrequencyFailure,
+        SetMatrixNameFailure,
+        CmdSetSensorDataProcessingFailure,
+        ImplantUserDataFailure,
+        ImplantModeChangeFailure,
+        MatrixFrequencyDoesNotMatchConfig,
+        MatrixDoesNotHaveaTrxConnected,
+        CmdGetImplantInformation,
+        CmdGetTrxInformation,
+        AsynchronousCommandFailure,
+        UnsupportedMatrixVersion,
+        BusyMatrix
+    }
+
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1008:EnumsShouldHaveZeroValue")]
+    public enum DacssEvtGeneralMessageCode : int
+    {
+        // GENERAL EVENT MESSAGE EVENTS 15210-15219
+        UpnpDeviceFound = 15210,
+        /// <summary>
+        /// Implicitly numbered from 15210 up to 15223 for ReleaseHwControl, which exceeds the
+        /// 15210-15219 range stated above.
+        /// </summary>
+        UpnpDeviceLost,
+        MatrixCommOk,
+        MatrixCommFail,
+        ImplantFound,
+        ImplantLost,
+        RxConnected,
+        RxDisconnected,
+        MatrixTimeSyncAcceptable,
+        MatrixTimeSyncUnacceptable,
+        MatrixConnected,
+        MatrixDisconnected,
+        RegainHwControl,
+        ReleaseHwControl,
+    }
+
+}

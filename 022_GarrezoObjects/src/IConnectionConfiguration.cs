@@ -1,0 +1,10 @@
+namespace Garrezo.Objects
+{
+    /// <summary>
+    /// Default timeout used for connections.
+    /// </summary>
+    public interface IConnectionConfiguration
+    {
+        int DefaultTimeout { get; set; }
+    }
+}

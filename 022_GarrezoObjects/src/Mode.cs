@@ -1,0 +1,14 @@
+namespace Garrezo.Objects
+{
+    /// <summary>
+    /// The explicit values are fixed, so members must keep their numbers.
+    /// </summary>
+    public enum Mode
+    {
+        IdleMode = 0,
+        ReplayMode = 1,
+        AcquireMode = 2,
+        StartAd = 3,
+        ReviewMode = 4
+    }
+}

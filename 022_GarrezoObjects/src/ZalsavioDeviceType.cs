@@ -1,0 +1,12 @@
+namespace Garrezo.Objects
+{
+    /// <summary>
+    /// Slots are matched against AmbientPressure to find the ambient source.
+    /// </summary>
+    public enum ZalsavioDeviceType
+    {
+        Standard,
+        AmbientPressure,
+        Bpr
+    }
+}

@@ -1,0 +1,7 @@
+using System;
+
+namespace Sampling {
+    class AssemblyInfoAttribute : Attribute {
+        public AssemblyInfoAttribute(string str) {}
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+class AttributeDlgDisplayer
+{
+    /// <summary>
+    /// Window handle used as the owner of the attributes dialog.
+    /// </summary>
+    public IntPtr hwndAttributesOwner;
+}

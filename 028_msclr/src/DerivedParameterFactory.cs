@@ -1,0 +1,8 @@
+using Garrezo.Objects;
+
+/// <summary>
+/// Supplies derived parameters through the factory interface.
+/// </summary>
+internal class DerivedParameterFactory : IDerivedParameterFactory
+{
+}

@@ -1,0 +1,52 @@
+using System;
+using Garrezo.Objects;
+
+/// <summary>
+/// Process-wide singleton; every call goes to the native object returned by epa.
+/// </summary>
+internal class DravadexAcquire : IDravadexAcquire
+{
+	private static readonly DravadexAcquire m_instance = new DravadexAcquire();
+
+	public static DravadexAcquire Instance
+	{
+		get { return m_instance; }
+	}
+
+	public virtual unsafe bool TransitionToAcquire()
+	{
+		return Module1.epn(Module1.epa());
+	}
+
+	public virtual unsafe void TransitionToIdle()
+	{
+		Module1.epo(Module1.epa());
+	}
+
+	public virtual unsafe void CheckForOverdueScheduledLoggingIntervals()
+	{
+		Module1.epx(Module1.epa());
+	}
+
+	public virtual unsafe bool VerifyVideoConfiguration()
+	{
+		return Module1.epr(Module1.epa());
+	}
+
+	public virtual unsafe void StartVideo()
+	{
+		Module1.eps(Module1.epa());
+	}
+
+	/// <summary>
+	/// Throws so that a copy can never make a second instance.
+	/// </summary>
+	private DravadexAcquire(DravadexAcquire x)
+	{
+		throw new InvalidOperationException("Acquire cannot be copy-constructed");
+	}
+
+	private DravadexAcquire()
+	{
+	}
+}
