@@ -319,9 +319,8 @@ namespace App.Internal {     class WaveformFileReader2
              return new TimeSpan(PayloadToInt64());
          }         public string PayloadToString()         {
              if (Payload == null) return null;
-             // Encoding.Default is the machine's ANSI code page on .NET Framework, so the decoded
-             // text depends on system locale.
-             return Encoding.Default.GetString(Payload);
+             // The writer stores text as UTF-8.
+             return Encoding.UTF8.GetString(Payload);
          }         public byte[] GetPayloadBytes()         {
              // This returns the same array, not a copy, so changes made by a caller show up in the
              // record.

@@ -16,7 +16,7 @@ namespace Garrezo.WaveformFile
         {
             get
             {
-                return Garrezo.WaveformFile.DAHLITE.FileExt;
+                return WaveformFileFixer.FileSearchExtension;
             }
         }
 

@@ -61,7 +61,7 @@ namespace Garrezo.WaveformFile
         /// </summary>
         private TimeSpan _fileTimeLimit = new TimeSpan(1, 0, 0, 0);
 
-        public string WaveformFileExtension => "." + WaveformFileGlobals.WaveformFileExt;
+        public string WaveformFileExtension => "." + WaveformFileFixer.FileSearchExtension;
 
         /// <summary>
         /// Only checks that the directory exists and stores the settings; no file is created here.

@@ -13,7 +13,7 @@ namespace Garrezo.WaveformFile
     /// </summary>
     public class WaveformFileFixer : IDisposable
     {
-        const string FileSearchExtension = "DravadexWav";
+        internal const string FileSearchExtension = "DravadexWav";
         private IList<Tuple<DateTime, DateTime>> _nonAvailableTimesList;
         private IList<Tuple<DateTime, DateTime>> _availableTimesList;
         private IList<DateTime> _zeroTimeSecondsList;
@@ -120,9 +120,9 @@ namespace Garrezo.WaveformFile
         }
         public string GetBrokenFileNames()
         {
-            // Joins the bare file names, text after the last backslash, with single spaces; the
+            // Joins the bare file names with single spaces; the
             // trailing space is then dropped, and an empty list gives "".
-            var result = _brokenFileNames.Aggregate("", (c, e) => c + e.Substring(e.LastIndexOf("\\", StringComparison.Ordinal) + 1) + " ");
+            var result = _brokenFileNames.Aggregate("", (c, e) => c + Path.GetFileName(e) + " ");
             return result.Length > 0 ? result.Substring(0, result.Length - 1) : "";
         }
         public bool Fix()

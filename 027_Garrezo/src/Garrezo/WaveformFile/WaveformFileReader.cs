@@ -286,11 +286,11 @@ namespace Garrezo.WaveformFile
         {
             // The first superblock whose range holds the time wins. If none does, MinValue is
             // returned instead of an exception.
-            foreach (SuperBlockEntry info in _superBlockList)
+            foreach (TimeSegmentIndex info in _superBlockList)
             {
-                if (info.IsContainedWithinTimespan(chan, time))
+                if (info.HasSegmentAt(chan, time))
                 {
-                    return new TimeSpan(info.GetTicksPerSampleForChannel(chan));
+                    return new TimeSpan(info.GetLatestTicksPerSample(chan));
                 }
             }
 
@@ -559,7 +559,7 @@ namespace Garrezo.WaveformFile
                         // The scaled value of the lowest short is the smallest value storage can
                         // yield. It stays float.MaxValue if the channel has no scaled short
                         // definition.
-                        minPossibleValue = Math.Min(minPossibleValue, storageInfo.GetValueOf(Int16.MinValue));
+                        minPossibleValue = Math.Min(minPossibleValue, storageInfo.ScaleSample(Int16.MinValue));
                     }
                 }
             }
@@ -583,7 +583,7 @@ namespace Garrezo.WaveformFile
                     {
                         // Stays float.MinValue if no definition for the channel uses scaled
                         // shorts.
-                        maxPossibleValue = Math.Max(maxPossibleValue, storageInfo.GetValueOf(Int16.MaxValue));
+                        maxPossibleValue = Math.Max(maxPossibleValue, storageInfo.ScaleSample(Int16.MaxValue));
                     }
                 }
             }
@@ -647,8 +647,8 @@ namespace Garrezo.WaveformFile
                 {
                     foreach(var superBlockEntry in _superBlockList)
                     {
-                        DateTime eft = superBlockEntry.GetEarliestTimeForChannel(channelId);
-                        DateTime lft = superBlockEntry.GetLatestTimeForChannel(channelId);
+                        DateTime eft = superBlockEntry.GetEarliestStart(channelId);
+                        DateTime lft = superBlockEntry.GetLatestEnd(channelId);
                         if (LatestFileTime < lft)
                         {
                             LatestFileTime = lft;
@@ -724,7 +724,7 @@ namespace Garrezo.WaveformFile
 
                 // Segments are built against the definitions stored under the largest key, i.e.
                 // the channel list at the highest file position.
-                TimeSegmentsForCollectionOfWaveforms tsegs = new TimeSegmentsForCollectionOfWaveforms(_channelDefs[_channelDefs.Keys.Max()]);
+                WaveformIndex tsegs = new WaveformIndex(_channelDefs[_channelDefs.Keys.Max()]);
 
                 _completeBlockList.Clear();
                 // Read the block list
@@ -770,7 +770,7 @@ namespace Garrezo.WaveformFile
                     LatestFileTime = tsegs.LatestTime;
                 }
 
-                // The unindexed blocks are added as one more SuperBlockEntry, so lookups and
+                // The unindexed blocks are added as one more TimeSegmentIndex, so lookups and
                 // segment queries treat them like indexed data.
                 _superBlockList.Add(tsegs.SuperEntry);
                 return true;
@@ -789,7 +789,7 @@ namespace Garrezo.WaveformFile
         /// <returns>List of segments</returns>
         public IEnumerable<TimeSegment> GetChannelTimeSegments(long channelID)
         {
-            var times = from sup in _superBlockList from sbe in sup.GetTimesForChannel(channelID) select sbe;
+            var times = from sup in _superBlockList from sbe in sup.EnumerateLatestSegments(channelID) select sbe;
             return TimeSegment.SortAndJoinSegments(times.Select(segment => new TimeSegment(segment.Start, segment.End)));
         }
 
@@ -803,7 +803,7 @@ namespace Garrezo.WaveformFile
         /// <param name="startOfBlockList">Position in the filestream we should start looking in the block list (the location the position pointer tag for the block list)</param>
         /// <param name="descriptor"></param>
         /// <returns>The block list pointer tag to look at next</returns>
-        internal long ReadBlockListChain(long startOfBlockList, TimeSegmentsForCollectionOfWaveforms descriptor = null)
+        internal long ReadBlockListChain(long startOfBlockList, WaveformIndex descriptor = null)
         {
             long rtnVal = 0;
             long chanList = 0;
@@ -872,7 +872,7 @@ namespace Garrezo.WaveformFile
 
                             if (descriptor != null)
                             {
-                                descriptor.AddBlock(blockEntry);
+                                descriptor.AddBlockEntry(blockEntry);
                             }
                             blockEntry = null;
                             endTag = 0;
@@ -883,7 +883,7 @@ namespace Garrezo.WaveformFile
             
             if (descriptor != null)
             {
-                descriptor.EndGroup();
+                descriptor.Reset();
             }
 
             return rtnVal;
@@ -897,7 +897,7 @@ namespace Garrezo.WaveformFile
         /// <param name="startFileLocationAtDataBlockBegin">The file position to start at, this location should be the DATA_BLOCK_BEGIN tag position</param>
         /// <param name="descriptor"></param>
         /// <returns>The file position reached after the last data block that was read</returns>
-        internal long ReadDataBlockChain(long startFileLocationAtDataBlockBegin, TimeSegmentsForCollectionOfWaveforms descriptor = null)
+        internal long ReadDataBlockChain(long startFileLocationAtDataBlockBegin, WaveformIndex descriptor = null)
         {
             _waveFile.Position = startFileLocationAtDataBlockBegin;
             // If we're at the end of the file, nothing is left to do
@@ -947,7 +947,7 @@ namespace Garrezo.WaveformFile
                     
                 if (descriptor != null)
                 {
-                    descriptor.AddBlock(block);
+                    descriptor.AddBlockEntry(block);
                     // Scanned blocks are kept for the last-resort lookup in
                     // GetChannelBlockFromFile, but only when a descriptor is passed.
                     _completeBlockList.Add(block);
@@ -962,7 +962,7 @@ namespace Garrezo.WaveformFile
             }
             if (descriptor != null)
             {
-                descriptor.EndGroup();
+                descriptor.Reset();
             }
 
             // Returns the start of the last block boundary reached, i.e. where the next block
@@ -979,7 +979,7 @@ namespace Garrezo.WaveformFile
         {
             long superIdiLoc = 0;
             long superSegEndTag = 0, superEntryEndTag = 0;
-            SuperBlockEntry indexInfo = new SuperBlockEntry();
+            TimeSegmentIndex indexInfo = new TimeSegmentIndex();
             ChannelTimeSegment superSeg = null;
             SuperEntry superEntry = null;
 
@@ -1067,7 +1067,7 @@ namespace Garrezo.WaveformFile
                         if (wfe.DataLocation <= superEntryEndTag)
                         {
                             //*****  Save the entry
-                            indexInfo.AddEntry(superEntry);
+                            indexInfo.AddBlockEntry(superEntry);
                             superEntry = null;
                             superEntryEndTag = 0;
                         }
@@ -1088,12 +1088,12 @@ namespace Garrezo.WaveformFile
         internal List<ChannelTimeSegment> GetLastSuperBlockSegments()
         {
             // Only the last superindex read is used; the list is appended in chain order.
-            return _superBlockList.Count() == 0 ? null : _superBlockList[_superBlockList.Count - 1].GetSegments().ToList();
+            return _superBlockList.Count() == 0 ? null : _superBlockList[_superBlockList.Count - 1].GetAllLatestSegments().ToList();
         }
 
         internal List<SuperEntry> GetLastSuperBlockEntries()
         {
-            return _superBlockList.Count() == 0 ? null : _superBlockList[_superBlockList.Count - 1].GetEntries().ToList();
+            return _superBlockList.Count() == 0 ? null : _superBlockList[_superBlockList.Count - 1].GetAllBlockEntries().ToList();
         }
 
         /// <summary>
@@ -1127,11 +1127,11 @@ namespace Garrezo.WaveformFile
             }
 
             //There is no block entry info that we have saved for this channel/time, so try find a superindex for it now
-            foreach(SuperBlockEntry info in _superBlockList)
+            foreach(TimeSegmentIndex info in _superBlockList)
             {
                 // Loading the block list on demand fills the per-channel descriptors that the
                 // earlier lookup reads.
-                long address = info.GetBlockListAddress(channelID, sampleStartTimeStamp);
+                long address = info.GetBlockAddress(channelID, sampleStartTimeStamp);
                 if(address > 0)
                 {
                     ReadBlockListChain(address);
@@ -1215,7 +1215,7 @@ namespace Garrezo.WaveformFile
                 }
                 lastSamplespan = samplespan;
                 // Load the data for this buffer at the requested time
-                WaveformSnapshot thedata = _completeChannelDataChunks.GetChunk(chan, tnow);
+                WaveformSnapshot thedata = _completeChannelDataChunks.FindBlock(chan, tnow);
                 if (thedata == null)
                 {
                     thedata = LoadChannelDataChunk(theBlock);
@@ -1342,7 +1342,7 @@ namespace Garrezo.WaveformFile
 
             // The converted block is cached, so later GetSamples calls for the same channel and
             // time skip the file read.
-            return _completeChannelDataChunks.AddChunk(chan, cstart, cend, marshalled);
+            return _completeChannelDataChunks.AddBlock(chan, cstart, cend, marshalled);
         }
 
         private IBlockCopier GetDataConverter(ChannelDefinition chanDef)
@@ -1358,7 +1358,7 @@ namespace Garrezo.WaveformFile
             {
                 throw new Exception("EVRALIX_WaveformFileError_NotSupportedDataType");
             }
-            return new ConvertScaledShortsToFloats(conv);
+            return new ScaledShortConverter(conv);
            
         }
 
@@ -1368,7 +1368,7 @@ namespace Garrezo.WaveformFile
 
         public void ClearCache()
         {
-            _completeChannelDataChunks.ClearCache();
+            _completeChannelDataChunks.Clear();
         }
 
         #endregion
@@ -1432,8 +1432,8 @@ namespace Garrezo.WaveformFile
         //Internal vars
         private Stream _waveFile;
         private List<long> m_uniquechannelids;
-        private readonly List<SuperBlockEntry> _superBlockList = new List<SuperBlockEntry>();
-        private readonly ChannelWaveDataChunks _completeChannelDataChunks = new ChannelWaveDataChunks();
+        private readonly List<TimeSegmentIndex> _superBlockList = new List<TimeSegmentIndex>();
+        private readonly BlockIndex _completeChannelDataChunks = new BlockIndex();
         private readonly List<BlockEntryInfo> _completeBlockList = new List<BlockEntryInfo>();
 
         #endregion

@@ -488,7 +488,7 @@ namespace Garrezo.WaveformFile
 
         void DoWriteShortBlock(byte[] bData, int byteCount)
         {
-            mStream.Write((Int16)WaveformFileTag.BufferData);
+            mStream.Write((Int16)WaveformFileTag.DataChunk);
             mStream.Write((Int32)byteCount);
             mStream.Write(bData, 0, byteCount);
         }
@@ -773,7 +773,7 @@ namespace Garrezo.WaveformFile
                 // The first record at the last super index holds the previous super index pointer,
                 // which is used as the position to resume from.
                 mStream.BaseStream.Position = mSuperIndexStartAddressPtr;
-                mStream.BaseStream.Position = WaveformFileReader2.ReadRecord(mStream.BaseStream).GetInt64Value();
+                mStream.BaseStream.Position = WaveformFileReader2.ReadRecord(mStream.BaseStream).PayloadToInt64();
             }
             else
             {
@@ -1009,8 +1009,8 @@ namespace Garrezo.WaveformFile
             DoWriteTag(WaveformFileTag.SubjectId, SubjectId);
             DoWriteTag(WaveformFileTag.SubjectName, SubjectName);
         }
-        void DoSignalHeaderEarliestBlockTime(long value) { DoWriteTag(WaveformFileTag.HeaderEarliestBlockTime, (Int64)value); }
-        void DoSignalHeaderLatestBlockTime(long value) { DoWriteTag(WaveformFileTag.HeaderLatestBlockTime, (Int64)value); }
+        void DoSignalHeaderEarliestBlockTime(long value) { DoWriteTag(WaveformFileTag.EarliestFileTime, (Int64)value); }
+        void DoSignalHeaderLatestBlockTime(long value) { DoWriteTag(WaveformFileTag.LatestFileTime, (Int64)value); }
         void DoSignalHeaderAcqSuccessfullyCompleted(int value) { DoWriteTag(WaveformFileTag.AcqSuccessfullyCompleted, (Int32)value); }
         void DoSignalLocalTimeZoneID() { DoWriteTag(WaveformFileTag.LocalTimeZoneID); }
         void DoSignalLocalTimeZoneID(string value) { DoWriteTag(WaveformFileTag.LocalTimeZoneID, (string)value); }
@@ -1079,13 +1079,12 @@ namespace Garrezo.WaveformFile
         }
 
         /// <summary>
-        /// The length is the char count. BinaryWriter writes chars as UTF-8, so for non-ASCII text
-        /// the byte count differs from this length.
+        /// The length is the byte count of the text as BinaryWriter writes it, in UTF-8.
         /// </summary>
         void DoWriteTag(WaveformFileTag tag, string value)
         {
             mStream.Write((Int16)tag);
-            mStream.Write((Int32)value.Length);
+            mStream.Write((Int32)System.Text.Encoding.UTF8.GetByteCount(value));
             mStream.Write(value.ToCharArray());
         }
 

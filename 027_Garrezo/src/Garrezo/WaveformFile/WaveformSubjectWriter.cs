@@ -29,7 +29,7 @@ namespace Garrezo.WaveformFile
         /// </summary>
         public string WaveformFileExtension
         {
-            get { return Util.Waveform_File_File_Extension; }
+            get { return "." + WaveformFileFixer.FileSearchExtension; }
         }
 
         /// <summary>
