@@ -713,7 +713,7 @@ namespace Garrezo.WaveformFile
                     }
                     _waveFile.Position = aWfi.PayloadToInt64();
                 }
-                if (_waveFile.Position >= _waveFile.Length || aWfi.Tag != WaveformFileTag.DataBlockBegin)
+                if (aWfi.Tag != WaveformFileTag.DataBlockBegin)
                 {
                     // We haven't gone through the superindex, but we still want any segments read in from the blocks that we don't have in the SI
                     return true;
