@@ -127,8 +127,8 @@ internal partial class Module1
     internal static unsafe int SaveLastExperiment(CDataxferApp* p, int iExperiment, sbyte* szFile)
     {
         // Each experiment number gets its own key, so saving again replaces only that experiment's
-        // last file.
-        string key = "Experiment_Last" + iExperiment;
+        // last file; SettingsHelper.GetExperimentLast reads the same key.
+        string key = "GarrezoLast" + iExperiment;
         SettingsHelper.AddSetting(key, new string(szFile));
         return 1;
     }

@@ -14,6 +14,12 @@ unsafe class SubjectIdFilter : IDisposable
 {
 	private unsafe SubjectIdHandle* m_func;
 
+	public unsafe SubjectIdFilter(long subjectId)
+	{
+		this.m_func = (SubjectIdHandle*)global::Module1.@new(8UL);
+		*(long*)this.m_func = subjectId;
+	}
+
 	private unsafe void ReleaseHandle()
 	{
 		// Frees 8 bytes, which is the declared size of SubjectIdHandle.
@@ -62,6 +68,12 @@ unsafe class SubjectIdFilter : IDisposable
 unsafe class SubjectIdFilterAlt : IDisposable
 {
 	private unsafe SubjectMatchHandle* m_func;
+
+	public unsafe SubjectIdFilterAlt(long subjectId)
+	{
+		this.m_func = (SubjectMatchHandle*)global::Module1.@new(8UL);
+		*(long*)this.m_func = subjectId;
+	}
 
 	private unsafe void ReleaseHandle()
 	{

@@ -18,18 +18,18 @@ namespace Garrezo.Dataxfer
 		/// </summary>
 		public unsafe void AddIntVar(sbyte* szName, int iVal)
 		{
-			global::Module1.ud(this.objSettings, szName, iVal);
+			global::Module1.SetIntSetting(this.objSettings, szName, iVal);
 		}
 
 		public unsafe void AddStringVar(sbyte* szName, sbyte* szVal)
 		{
-			global::Module1.ue(this.objSettings, szName, szVal);
+			global::Module1.SetStringSetting(this.objSettings, szName, szVal);
 		}
 
 		public unsafe int GetIntVar(sbyte* szName, int iDefault)
 		{
 			// The caller's default is passed through to the native lookup.
-			return global::Module1.uf(this.objSettings, szName, iDefault);
+			return global::Module1.GetIntSetting(this.objSettings, szName, iDefault);
 		}
 
 		public unsafe string ConvertToString(sbyte* source)
