@@ -8,7 +8,7 @@ using Garrezo.Objects;
 
 internal partial class Module1
 {
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("NativeCore", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe sbyte* GetString(CSimpleStringA* str);
@@ -100,9 +100,9 @@ internal partial class Module1
 	{
 		// Any previous enumerator is disposed before it is replaced, so a reused native iterator
 		// does not leave an open read behind.
-		if (oz((MarksEnumeratorRoot*)self) != null)
+		if (ToMarksEnumerator((MarksEnumeratorRoot*)self) != null)
 		{
-			IDisposable disposable = oz((MarksEnumeratorRoot*)self);
+			IDisposable disposable = ToMarksEnumerator((MarksEnumeratorRoot*)self);
 			if (disposable != null)
 			{
 				disposable.Dispose();
@@ -110,13 +110,13 @@ internal partial class Module1
 		}
 
 		// When this is called, marks must not be null, or GetEnumerator throws.
-		pa((MarksEnumeratorRoot*)self, marks.GetEnumerator());
+		SetMarksEnumerator((MarksEnumeratorRoot*)self, marks.GetEnumerator());
 	}
 
 	internal unsafe static int MarksIteratorMoveNext(CMarksIterator* self)
 	{
 		// MoveNext is mapped to 1 or 0 because native callers take an int, not a managed bool.
-		return (!oy((MarksEnumeratorRoot*)self).MoveNext()) ? 0 : 1;
+		return (!GetMarksEnumerator((MarksEnumeratorRoot*)self).MoveNext()) ? 0 : 1;
 	}
 
 	internal unsafe static void EventsIteratorSetEvents(CEventsIterator* self, IEnumerable<MarksEvent> events)
