@@ -13,14 +13,14 @@ internal partial class Module1
 	/// <summary>
 	/// The value is fixed and ignores the allocator argument.
 	/// </summary>
-	internal static unsafe ulong GetMaxAllocationSize(mg* allocator)
+	internal static unsafe ulong GetMaxAllocationSize(IntElementAllocator* allocator)
 	{
 		return 0x3FFFFFFFFFFFFFFFul;
 	}
 
-	internal static unsafe bcl* CastToBclPointer(bcm* value)
+	internal static unsafe IteratorBaseAllocator* CastToBclPointer(IteratorBasePair* value)
 	{
-		return (bcl*)value;
+		return (IteratorBaseAllocator*)value;
 	}
 
 	internal static unsafe AnalysesList* StorePointerValue(AnalysesList* list, CRvwAnalyses* pointer)
@@ -39,7 +39,7 @@ internal partial class Module1
 		return pointer;
 	}
 
-	internal static unsafe void AssignIfNotNull(kk* allocator, int* target, int* value)
+	internal static unsafe void AssignIfNotNull(IntAllocator* allocator, int* target, int* value)
 	{
 		if (target != null)
 		{
@@ -47,7 +47,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void AssignIfNotNullAlternate(kk* allocator, int* target, int* value)
+	internal static unsafe void AssignIfNotNullAlternate(IntAllocator* allocator, int* target, int* value)
 	{
 		if (target != null)
 		{
@@ -60,16 +60,16 @@ internal partial class Module1
 		return value;
 	}
 
-	internal static unsafe void NoOpDeallocateRange(int* first, int* last, kk* allocator)
+	internal static unsafe void NoOpDeallocateRange(int* first, int* last, IntAllocator* allocator)
 	{
 	}
 
-	internal static unsafe kk* PassThroughKkPointer(kk* value)
+	internal static unsafe IntAllocator* PassThroughKkPointer(IntAllocator* value)
 	{
 		return value;
 	}
 
-	internal static unsafe mg* PassThroughMgPointer(mg* value)
+	internal static unsafe IntElementAllocator* PassThroughMgPointer(IntElementAllocator* value)
 	{
 		return value;
 	}
@@ -85,7 +85,7 @@ internal partial class Module1
 		return iterator;
 	}
 
-	internal static unsafe void AssignIfNotNullMg(mg* allocator, int* target, int* value)
+	internal static unsafe void AssignIfNotNullMg(IntElementAllocator* allocator, int* target, int* value)
 	{
 		if (target != null)
 		{
@@ -93,7 +93,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void AssignIfNotNullMgAlternate(mg* allocator, int* target, int* value)
+	internal static unsafe void AssignIfNotNullMgAlternate(IntElementAllocator* allocator, int* target, int* value)
 	{
 		if (target != null)
 		{
@@ -101,7 +101,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void NoOpDeallocate(int* first, int* last, kk* allocator, CopyPolicy policy)
+	internal static unsafe void NoOpDeallocate(int* first, int* last, IntAllocator* allocator, CopyPolicy policy)
 	{
 	}
 
@@ -110,7 +110,7 @@ internal partial class Module1
 		return argument;
 	}
 
-	internal static unsafe void AssignIfNotNullMgThird(mg* allocator, int* target, int* value)
+	internal static unsafe void AssignIfNotNullMgThird(IntElementAllocator* allocator, int* target, int* value)
 	{
 		if (target != null)
 		{
@@ -118,7 +118,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void AssignIfNotNullMgFourth(mg* allocator, int* target, int* value)
+	internal static unsafe void AssignIfNotNullMgFourth(IntElementAllocator* allocator, int* target, int* value)
 	{
 		if (target != null)
 		{
@@ -137,12 +137,12 @@ internal partial class Module1
 		return destination;
 	}
 
-	internal static unsafe ahp* PassThroughAhpPointer(ahp* pointer)
+	internal static unsafe NativeStringEntry* PassThroughAhpPointer(NativeStringEntry* pointer)
 	{
 		return pointer;
 	}
 
-	internal static unsafe void ReleaseBcjHandle(bcj* allocator, ahp* pointer)
+	internal static unsafe void ReleaseBcjHandle(EntryAllocator* allocator, NativeStringEntry* pointer)
 	{
 		hgt((NativeHandleValue*)pointer);
 	}
@@ -152,17 +152,17 @@ internal partial class Module1
 		return tag;
 	}
 
-	internal static unsafe void ReleaseBcnHandle(bcn* allocator, ahp* pointer)
+	internal static unsafe void ReleaseBcnHandle(EntryArrayAllocator* allocator, NativeStringEntry* pointer)
 	{
 		hgt((NativeHandleValue*)pointer);
 	}
 
-	internal static unsafe void ReleaseBcnHandleAlternate(bcn* allocator, ahp* pointer)
+	internal static unsafe void ReleaseBcnHandleAlternate(EntryArrayAllocator* allocator, NativeStringEntry* pointer)
 	{
 		hgt((NativeHandleValue*)pointer);
 	}
 
-	internal static unsafe void* ReleaseAndFree(ahp* pointer, uint flags)
+	internal static unsafe void* ReleaseAndFree(NativeStringEntry* pointer, uint flags)
 	{
 		hgt((NativeHandleValue*)pointer);
 		if ((flags & 1u) != 0u)

@@ -1,4 +1,3 @@
-using Garrezo.Object.Wrapper;
 using Garrezo.SamplingManager.Wrapper;
 using NativeInterop;
 
