@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 using Garrezo.WaveformFile;
 
 internal class CCustomFileAccess : ICustomFileAccess, IDisposable
@@ -61,6 +63,46 @@ internal class CCustomFileAccess : ICustomFileAccess, IDisposable
 			break;
 		}
 		return shareMode;
+	}
+
+	private const uint CREATE_ALWAYS = 2u;
+	private const uint OPEN_EXISTING = 3u;
+	private const uint FILE_ATTRIBUTE_NORMAL = 0x80u;
+
+	[DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+	private static extern SafeFileHandle CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
+
+	/// 
+	/// Opens the file through CreateFile with the translated access and share values
+	/// 
+	private Stream OpenStream(string path, FileAccess fileAccess, FileShare fileShare, uint creationDisposition)
+	{
+		SafeFileHandle handle = CreateFile(path, GetFileAccess(fileAccess), GetFileShare(fileShare), IntPtr.Zero, creationDisposition, FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
+		if (handle.IsInvalid)
+		{
+			throw new IOException("Cannot open " + path, Marshal.GetHRForLastWin32Error());
+		}
+		return new FileStream(handle, fileAccess);
+	}
+
+	public Stream CustomCreateFile(string path)
+	{
+		return OpenStream(path, FileAccess.ReadWrite, FileShare.None, CREATE_ALWAYS);
+	}
+
+	public Stream CustomCreateFile(string path, FileAccess fileAccess, FileShare fileShare)
+	{
+		return OpenStream(path, fileAccess, fileShare, CREATE_ALWAYS);
+	}
+
+	public Stream CustomOpenFile(string path, FileAccess access)
+	{
+		return OpenStream(path, access, FileShare.None, OPEN_EXISTING);
+	}
+
+	public Stream CustomOpenFile(string path, FileAccess fileAccess, FileShare fileShare)
+	{
+		return OpenStream(path, fileAccess, fileShare, OPEN_EXISTING);
 	}
 
 	protected virtual void Dispose(bool disposing)

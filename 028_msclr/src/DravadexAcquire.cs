@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Garrezo.Objects;
 
 /// <summary>
@@ -15,27 +16,45 @@ internal class DravadexAcquire : IDravadexAcquire
 
 	public virtual unsafe bool TransitionToAcquire()
 	{
-		return Module1.epn(Module1.epa());
+		return Module1.epn(Module1.GetAcquireInstance());
 	}
 
 	public virtual unsafe void TransitionToIdle()
 	{
-		Module1.epo(Module1.epa());
+		Module1.epo(Module1.GetAcquireInstance());
 	}
 
 	public virtual unsafe void CheckForOverdueScheduledLoggingIntervals()
 	{
-		Module1.epx(Module1.epa());
+		Module1.epx(Module1.GetAcquireInstance());
 	}
 
 	public virtual unsafe bool VerifyVideoConfiguration()
 	{
-		return Module1.epr(Module1.epa());
+		return Module1.epr(Module1.GetAcquireInstance());
 	}
 
 	public virtual unsafe void StartVideo()
 	{
-		Module1.eps(Module1.epa());
+		Module1.eps(Module1.GetAcquireInstance());
+	}
+
+	public virtual unsafe void StopVideo()
+	{
+		Module1.ept(Module1.GetAcquireInstance());
+	}
+
+	/// <summary>
+	/// Hands the subjects whose groups start or stop sampling to the native acquire object.
+	/// </summary>
+	public virtual unsafe void UpdateGroupData(IList<long> subjectIds, bool isStart)
+	{
+		long[] ids = new long[subjectIds.Count];
+		subjectIds.CopyTo(ids, 0);
+		fixed (long* pIds = ids)
+		{
+			Module1.epy(Module1.GetAcquireInstance(), pIds, ids.Length, isStart ? 1 : 0);
+		}
 	}
 
 	/// <summary>

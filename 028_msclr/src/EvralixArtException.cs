@@ -11,6 +11,7 @@ class EvralixArtException : Exception
     /// Stores the result code, subject, signal and extra info for the failure being reported.
     /// </summary>
     public EvralixArtException(uint arCode, string subject, string signal, string info)
+        : base(string.Format("ART error {0}: subject {1}, signal {2}: {3}", arCode, subject, signal, info))
     {
         m_arCode = arCode;
         m_Subject = subject;

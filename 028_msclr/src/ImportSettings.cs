@@ -41,4 +41,25 @@ internal class ImportSettings : IExperimentImportSettingsMapper
     /// Starts empty; channels are added as they are enabled.
     /// </summary>
     public List<int> EnabledChannels { get; set; }
+
+    /// <summary>
+    /// The imported channel numbers are the positions in the experiment's channel map; each enabled
+    /// channel takes the experiment channel at its position and the subject that owns it.
+    /// </summary>
+    public void MapImportSettingsToExperiment(List<SubjectChannel> chanMap)
+    {
+        foreach (int channel in EnabledChannels)
+        {
+            if (channel < 0 || channel >= chanMap.Count || channel >= ChannelToChannelMap.Length)
+            {
+                continue;
+            }
+            ChannelToChannelMap[channel] = chanMap[channel];
+            long subjectId;
+            if (CurrentExperiment != null && CurrentExperiment.SubjectChannelToSubjectMap.TryGetValue(chanMap[channel].SubjectChannelId, out subjectId))
+            {
+                ChannelToSubjectMap[channel] = CurrentExperiment.Subjects.Find(s => s.SubjectId == subjectId);
+            }
+        }
+    }
 }

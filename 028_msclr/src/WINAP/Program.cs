@@ -7,11 +7,11 @@ using Garrezo.UI.SamplingControl;
 
 namespace WINAP
 {
-    public class WPFStateInterop : IMainUIState
+    public partial class WPFStateInterop : IMainUIState
     {
     }
 
-    public class ExperimentNativeInterop : IExperimentNativeInterop
+    public partial class ExperimentNativeInterop : IExperimentNativeInterop
     {
         /// <summary>
         /// A channel counts as sampling only if it maps to a subject; scheduled sampling takes
@@ -73,6 +73,6 @@ internal class SamplingControlManagedGlobals
     public static WpfWin32Host mdiHost = null;
 }
 
-internal class SubjectSetupLauncher : ISubjectSetupLauncher
+internal partial class SubjectSetupLauncher : ISubjectSetupLauncher
 {
 }
