@@ -79,12 +79,12 @@ internal partial class Module1
 
     internal static unsafe void DestroyBlock(NativeInterop.ContainerAllocator* _Al, ATL.NativeHandleValue* _Ptr)
     {
-        hgt(_Ptr);
+        DestroyNativeString(_Ptr);
     }
 
     internal static unsafe void DestroyBlockChecked(NativeInterop.ContainerAllocator* self, ATL.NativeHandleValue* _Ptr)
     {
-        hgt(_Ptr);
+        DestroyNativeString(_Ptr);
     }
 
     /// <summary>
@@ -93,7 +93,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void* DeallocateBlock(ATL.NativeHandleValue* self, uint flags)
     {
-        hgt(self);
+        DestroyNativeString(self);
         if ((flags & 1U) != 0)
         {
             delete(self, (void*)8UL);
@@ -105,7 +105,7 @@ internal partial class Module1
     internal static unsafe void FreeNodeHandle(NativeInterop.StringHolder* self, NativeInterop.NodeHandle* _Pnode)
     {
         // Releases one 32-byte node.
-        eob(_Pnode, 1UL, 32UL);
+        DeallocateElements(_Pnode, 1UL, 32UL);
     }
 
     internal static unsafe void AssignWideChar(NativeInterop.CharAllocator* self, ushort* _Ptr, ushort* value)
@@ -139,25 +139,25 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void RegisterFirstShutdown()
     {
-        _atexit_m(fde);
+        _atexit_m(&RunFirstShutdown);
     }
 
     internal static unsafe void RunFirstShutdown()
     {
         // Calls emw and then sets bjo. Every Run shutdown method has this same body.
-        emw();
-        bjo = true;
+        ReleaseModuleStatics();
+        moduleStaticsReleased = true;
     }
 
     internal static unsafe void RegisterSecondShutdown()
     {
-        _atexit_m(fer);
+        _atexit_m(&RunSecondShutdown);
     }
 
     internal static unsafe void RunSecondShutdown()
     {
-        emw();
-        bjo = true;
+        ReleaseModuleStatics();
+        moduleStaticsReleased = true;
     }
 
     internal static unsafe string PointerToAnsiString(sbyte* source)
@@ -168,13 +168,13 @@ internal partial class Module1
 
     internal static unsafe void RegisterThirdShutdown()
     {
-        _atexit_m(fgj);
+        _atexit_m(&RunThirdShutdown);
     }
 
     internal static unsafe void RunThirdShutdown()
     {
-        emw();
-        bjo = true;
+        ReleaseModuleStatics();
+        moduleStaticsReleased = true;
     }
 
     internal static unsafe NativeInterop.PointerVector* SelectPointerVector(NativeInterop.PointerVector* self, NativeInterop.PointerVector* other, NativeInterop._Nil nil)
@@ -217,13 +217,13 @@ internal partial class Module1
     internal static unsafe void FreeGuidArray(NativeInterop.PointerVector* self, _GUID* _Ptr, ulong _Count)
     {
         // Releases _Count 16-byte elements; the count must match the one used to allocate.
-        eob(_Ptr, _Count, 16UL);
+        DeallocateElements(_Ptr, _Count, 16UL);
     }
 
     internal static unsafe _GUID* AllocateGuidArray(NativeInterop.PointerVector* self, ulong _Count)
     {
         // Allocates _Count 16-byte elements.
-        return (_GUID*)eoa(_Count, 16UL, true);
+        return (_GUID*)AllocateElements(_Count, 16UL, true);
     }
 
     internal static unsafe _GUID** VectorBaseGuidPointersView(NativeInterop.VectorBase* self)
@@ -282,12 +282,12 @@ internal partial class Module1
 
     internal static unsafe _GUID* AllocatePointerArray(NativeInterop.PointerVectorAllocator* self, ulong _Count)
     {
-        return (_GUID*)eoa(_Count, 16UL, true);
+        return (_GUID*)AllocateElements(_Count, 16UL, true);
     }
 
     internal static unsafe void FreePointerArray(NativeInterop.PointerVectorAllocator* self, _GUID* _Ptr, ulong _Count)
     {
-        eob(_Ptr, _Count, 16UL);
+        DeallocateElements(_Ptr, _Count, 16UL);
     }
 
     [SpecialName]
@@ -362,13 +362,13 @@ internal partial class Module1
 
     internal static unsafe void RegisterFourthShutdown()
     {
-        _atexit_m(fjt);
+        _atexit_m(&RunFourthShutdown);
     }
 
     internal static unsafe void RunFourthShutdown()
     {
-        emw();
-        bjo = true;
+        ReleaseModuleStatics();
+        moduleStaticsReleased = true;
     }
 
     internal static unsafe long GetUnixTime64(long* _Time)
@@ -385,24 +385,24 @@ internal partial class Module1
 
     internal static unsafe void RegisterFifthShutdown()
     {
-        _atexit_m(fli);
+        _atexit_m(&RunFifthShutdown);
     }
 
     internal static unsafe void RunFifthShutdown()
     {
-        emw();
-        bjo = true;
+        ReleaseModuleStatics();
+        moduleStaticsReleased = true;
     }
 
     internal static unsafe void RegisterSixthShutdown()
     {
-        _atexit_m(fmv);
+        _atexit_m(&RunSixthShutdown);
     }
 
     internal static unsafe void RunSixthShutdown()
     {
-        emw();
-        bjo = true;
+        ReleaseModuleStatics();
+        moduleStaticsReleased = true;
     }
 
     internal static unsafe sbyte* CopySysString(sbyte* dest, string source, int length)
@@ -419,13 +419,13 @@ internal partial class Module1
 
     internal static unsafe void RegisterSeventhShutdown()
     {
-        _atexit_m(foj);
+        _atexit_m(&RunSeventhShutdown);
     }
 
     internal static unsafe void RunSeventhShutdown()
     {
-        emw();
-        bjo = true;
+        ReleaseModuleStatics();
+        moduleStaticsReleased = true;
     }
 
     internal static unsafe ulong AnsiToWideLength(sbyte* _str, ulong _count)
@@ -735,7 +735,7 @@ internal partial class Module1
 
     internal static unsafe void ReleaseMarshalHandle(msclr.interop.details.MarshalHolder* self)
     {
-        hid(*(char**)self);
+        FreeMemory(*(char**)self);
     }
 
     internal static unsafe msclr.interop.details.MarshalHolder* AllocateMarshalBuffer(msclr.interop.details.MarshalHolder* self, ulong _size)
@@ -744,7 +744,7 @@ internal partial class Module1
         // ulong.MaxValue so that doubling cannot wrap to a small size, e.g. 10 chars give 20
         // bytes.
         ulong byteCount = ((_size > long.MaxValue) ? ulong.MaxValue : (_size * 2));
-        *(char**)self = hhj(byteCount);
+        *(char**)self = (char*)AllocateMemory(byteCount);
         return self;
     }
 
@@ -804,13 +804,13 @@ internal partial class Module1
 
     internal static unsafe void RegisterEighthShutdown()
     {
-        _atexit_m(fqz);
+        _atexit_m(&RunEighthShutdown);
     }
 
     internal static unsafe void RunEighthShutdown()
     {
-        emw();
-        bjo = true;
+        ReleaseModuleStatics();
+        moduleStaticsReleased = true;
     }
 
     internal static unsafe void CloseExperimentLogHandle(ExperimentLogImpl* log)
@@ -982,17 +982,18 @@ internal partial class Module1
 
     internal static unsafe void delete(void* pointer, void* size)
     {
+        delete(pointer, (ulong)size);
     }
 
     internal static unsafe void RegisterNinthShutdown()
     {
-        _atexit_m(fta);
+        _atexit_m(&RunNinthShutdown);
     }
 
     internal static unsafe void RunNinthShutdown()
     {
-        emw();
-        bjo = true;
+        ReleaseModuleStatics();
+        moduleStaticsReleased = true;
     }
 
     internal static double QuietNaNDouble()
@@ -1088,7 +1089,7 @@ internal partial class Module1
     internal static unsafe void FreeListNodes(NativeInterop.ListNodeBase* self)
     {
         // Releases the single 48-byte node that self points to.
-        eob(*(void**)self, 1UL, 48UL);
+        DeallocateElements(*(void**)self, 1UL, 48UL);
     }
 
     internal static unsafe NativeInterop.ListNodePointer* IdentityListNodePointer(NativeInterop.ListNodePointer* _Val)
@@ -1123,7 +1124,7 @@ internal partial class Module1
 
     internal static unsafe void FreeListNode(NativeInterop.ListNodeBase* self, NativeInterop.ListNode* _Pnode)
     {
-        eob(_Pnode, 1UL, 48UL);
+        DeallocateElements(_Pnode, 1UL, 48UL);
     }
 
     internal static unsafe NativeInterop.ListIterator* CopyListIterator(NativeInterop.ListConstIterator* self, NativeInterop.ListIterator* result)
@@ -1159,7 +1160,7 @@ internal partial class Module1
     internal static unsafe void FreeListNodeArray(NativeInterop.ListAllocator* self, NativeInterop.ListNode* _Ptr, ulong _Count)
     {
         // _Count must match the number of 48-byte nodes allocated.
-        eob(_Ptr, _Count, 48UL);
+        DeallocateElements(_Ptr, _Count, 48UL);
     }
 
     [SpecialName]
@@ -1232,7 +1233,7 @@ internal partial class Module1
 
     internal static unsafe void FreeListNodeSentinelArray(NativeInterop.ListSentinel* self, NativeInterop.ListNode* _Ptr, ulong _Count)
     {
-        eob(_Ptr, _Count, 48UL);
+        DeallocateElements(_Ptr, _Count, 48UL);
     }
 
     internal static unsafe NativeInterop.ListNode** ListNodeSlots(NativeInterop.ListNodeBase* self)
@@ -1261,7 +1262,7 @@ internal partial class Module1
     internal static unsafe NativeInterop.ListNode* AllocateListNodes(NativeInterop.ListAllocator* self, ulong _Count)
     {
         // Allocates _Count nodes of 48 bytes each.
-        return (NativeInterop.ListNode*)eoa(_Count, 48UL, true);
+        return (NativeInterop.ListNode*)AllocateElements(_Count, 48UL, true);
     }
 
     internal static unsafe NativeInterop.ListHead* ListNodeAsHeadView(NativeInterop.ListNodeBase* self)
@@ -1276,7 +1277,7 @@ internal partial class Module1
 
     internal static unsafe NativeInterop.ListNode* AllocateListSentinels(NativeInterop.ListSentinel* self, ulong _Count)
     {
-        return (NativeInterop.ListNode*)eoa(_Count, 48UL, true);
+        return (NativeInterop.ListNode*)AllocateElements(_Count, 48UL, true);
     }
 
     internal static unsafe NativeInterop.TreeEntry* InsertTreeEntry(NativeInterop.TreeMap* self, NativeInterop.TreeEntry* result, int* _Keyval)

@@ -210,7 +210,7 @@ internal partial class Module1
     {
         // Frees exactly one 48-byte node; the count and size must match the allocation or the
         // deallocator receives the wrong block size.
-        DeallocateBlock(
+        DeallocateElements(
             _Pnode, 
             1ul, 
             48ul);
@@ -219,7 +219,7 @@ internal partial class Module1
     internal static unsafe void FreeNewNodeStorage(NativeInterop.ListConstIterator* e, 
         NativeInterop.ListNode* _Newnode)
     {
-        DeallocateBlock(
+        DeallocateElements(
             _Newnode, 
             1ul, 
             48ul);
@@ -321,7 +321,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupA()
     {
-        _atexit_m(&CleanupStaticsA);
+        _atexit_m(&MarkCleanupDoneA);
     }
 
     internal static unsafe void MarkCleanupDoneA()
@@ -436,7 +436,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupB()
     {
-        _atexit_m(&CleanupStaticsB);
+        _atexit_m(&MarkCleanupDoneB);
     }
 
     internal static unsafe void MarkCleanupDoneB()
@@ -449,7 +449,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupC()
     {
-        _atexit_m(&CleanupStaticsC);
+        _atexit_m(&MarkCleanupDoneC);
     }
 
     internal static unsafe void MarkCleanupDoneC()
@@ -512,7 +512,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupD()
     {
-        _atexit_m(&CleanupStaticsD);
+        _atexit_m(&MarkCleanupDoneD);
     }
 
     internal static unsafe void MarkCleanupDoneD()
@@ -540,7 +540,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupE()
     {
-        _atexit_m(&CleanupStaticsE);
+        _atexit_m(&MarkCleanupDoneE);
     }
 
     internal static unsafe void MarkCleanupDoneE()
@@ -589,7 +589,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupF()
     {
-        _atexit_m(&CleanupStaticsF);
+        _atexit_m(&MarkCleanupDoneF);
     }
 
     internal static unsafe void MarkCleanupDoneF()
@@ -620,7 +620,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupG()
     {
-        _atexit_m(&CleanupStaticsG);
+        _atexit_m(&MarkCleanupDoneG);
     }
 
     internal static unsafe void MarkCleanupDoneG()
@@ -668,7 +668,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupH()
     {
-        _atexit_m(&CleanupStaticsH);
+        _atexit_m(&MarkCleanupDoneH);
     }
 
     internal static unsafe void MarkCleanupDoneH()
@@ -722,7 +722,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupI()
     {
-        _atexit_m(&CleanupStaticsI);
+        _atexit_m(&MarkCleanupDoneI);
     }
 
     internal static unsafe void MarkCleanupDoneI()
@@ -733,7 +733,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupJ()
     {
-        _atexit_m(&CleanupStaticsJ);
+        _atexit_m(&MarkCleanupDoneJ);
     }
 
     internal static unsafe void MarkCleanupDoneJ()
@@ -911,7 +911,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupK()
     {
-        _atexit_m(&CleanupStaticsK);
+        _atexit_m(&MarkCleanupDoneK);
     }
 
     internal static unsafe void MarkCleanupDoneK()
@@ -922,7 +922,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupL()
     {
-        _atexit_m(&CleanupStaticsL);
+        _atexit_m(&MarkCleanupDoneL);
     }
 
     internal static unsafe void MarkCleanupDoneL()
@@ -976,7 +976,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupM()
     {
-        _atexit_m(&CleanupStaticsM);
+        _atexit_m(&MarkCleanupDoneM);
     }
 
     internal static unsafe void MarkCleanupDoneM()
@@ -1002,7 +1002,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupN()
     {
-        _atexit_m(&CleanupStaticsN);
+        _atexit_m(&MarkCleanupDoneN);
     }
 
     internal static unsafe void MarkCleanupDoneN()
@@ -1019,7 +1019,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterCleanupO()
     {
-        _atexit_m(&CleanupStaticsO);
+        _atexit_m(&MarkCleanupDoneO);
     }
 
     internal static unsafe void MarkCleanupDoneO()
@@ -1216,13 +1216,13 @@ internal partial class Module1
 
     internal static unsafe void DeallocateIntArray(NativeInterop.IntAllocator* e, int* _Ptr, ulong _Count)
     {
-        DeallocateBlock(_Ptr, _Count, 4);
+        DeallocateElements(_Ptr, _Count, 4);
     }
 
     internal static unsafe int* AllocateIntArray(NativeInterop.IntAllocator* e, ulong _Count)
     {
         // Element size 4 matches int; DeallocateIntArray must be passed the same count.
-        return (int*)AllocateBlock(_Count, 4, true);
+        return (int*)AllocateElements(_Count, 4, true);
     }
 
     internal static unsafe NativeInterop.IntProxyAllocator* CastToLhPointer(NativeInterop.IntVectorProxy* e)
@@ -1252,7 +1252,7 @@ internal partial class Module1
     {
         // Entries are 16 bytes each, so the count passed here must equal the one used when
         // allocating.
-        DeallocateBlock(_Ptr, _Count, 16ul);
+        DeallocateElements(_Ptr, _Count, 16ul);
     }
 
     internal static unsafe NativeInterop.NativeStringEntry** CastToAhpPointersAlt(NativeInterop.EntryVectorPair* e)
@@ -1296,12 +1296,12 @@ internal partial class Module1
 
     internal static unsafe int* AllocateMgArray(NativeInterop.IntElementAllocator* e, ulong _Count)
     {
-        return (int*)AllocateBlock(_Count, 4, true);
+        return (int*)AllocateElements(_Count, 4, true);
     }
 
     internal static unsafe void DeallocateMgArray(NativeInterop.IntElementAllocator* e, int* _Ptr, ulong _Count)
     {
-        DeallocateBlock(_Ptr, _Count, 4);
+        DeallocateElements(_Ptr, _Count, 4);
     }
 
     internal static unsafe NativeInterop.IteratorBaseAllocator* CastToBclFromBcm(
@@ -1322,6 +1322,6 @@ internal partial class Module1
 
     internal static unsafe void DeallocateBcnArray(NativeInterop.EntryArrayAllocator* e, NativeInterop.NativeStringEntry* _Ptr, ulong _Count)
     {
-        DeallocateBlock(_Ptr, _Count, 16ul);
+        DeallocateElements(_Ptr, _Count, 16ul);
     }
 }

@@ -144,7 +144,7 @@ internal partial class Module1
 
 	internal static unsafe void ReleaseBcjHandle(EntryAllocator* allocator, NativeStringEntry* pointer)
 	{
-		hgt((NativeHandleValue*)pointer);
+		DestroyNativeString((NativeHandleValue*)pointer);
 	}
 
 	internal static unsafe _Really_trivial_ptr_iterator_tag* PassThroughIteratorTag(_Really_trivial_ptr_iterator_tag* tag, int** first, int** last)
@@ -154,17 +154,17 @@ internal partial class Module1
 
 	internal static unsafe void ReleaseBcnHandle(EntryArrayAllocator* allocator, NativeStringEntry* pointer)
 	{
-		hgt((NativeHandleValue*)pointer);
+		DestroyNativeString((NativeHandleValue*)pointer);
 	}
 
 	internal static unsafe void ReleaseBcnHandleAlternate(EntryArrayAllocator* allocator, NativeStringEntry* pointer)
 	{
-		hgt((NativeHandleValue*)pointer);
+		DestroyNativeString((NativeHandleValue*)pointer);
 	}
 
 	internal static unsafe void* ReleaseAndFree(NativeStringEntry* pointer, uint flags)
 	{
-		hgt((NativeHandleValue*)pointer);
+		DestroyNativeString((NativeHandleValue*)pointer);
 		if ((flags & 1u) != 0u)
 		{
 			// The storage is released only when bit 0 of flags is set. The handle itself is
@@ -178,13 +178,13 @@ internal partial class Module1
 
 	internal static unsafe void RegisterExitHandler()
 	{
-		_atexit_m((delegate*<void>)&heh);
+		_atexit_m(&FinalizeRuntime);
 	}
 
 	internal static void FinalizeRuntime()
 	{
-		emw();
-		bjo = true;
+		ReleaseModuleStatics();
+		moduleStaticsReleased = true;
 	}
 
 	internal static void ThrowNestedLoadFailure(Exception innerException, Exception nestedException)

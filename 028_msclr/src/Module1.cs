@@ -180,7 +180,7 @@ partial class Module1
     }
     unsafe internal static void DeleteRawMemory(void *p)
     {
-        delete(p);
+        delete(p, 0ul);
     }
     unsafe internal static void DestructObject(CObject* src)
     {
@@ -1234,7 +1234,7 @@ partial class Module1
 
     unsafe internal static void FreeBq(StdLaAllocator* _This, ATL.NativeHandleValue *_Ptr)
     {
-    ReleaseNativeHandleValue(_Ptr);
+    DestroyNativeString(_Ptr);
     }
 
     unsafe internal static void NoopMnDestroy(StdMnAllocator* _This, _Container_proxy *_Ptr)

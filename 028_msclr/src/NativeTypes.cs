@@ -643,3 +643,13 @@ namespace b
         }
     }
 }
+
+/// <summary>The native experiment-log holder that the ODBC layer is handed.</summary>
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+internal struct CExpLogs { }
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct HINSTANCE__
+{
+    public int unused;
+}

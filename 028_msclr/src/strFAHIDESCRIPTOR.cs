@@ -12,6 +12,6 @@ internal struct strFAHIDESCRIPTOR
 	{
 		// The descriptor is released as a native handle, so its first 8 bytes must hold that
 		// handle.
-		Module1.hgt((ATL.NativeHandleValue*)descriptor);
+		Module1.DestroyNativeString((ATL.NativeHandleValue*)descriptor);
 	}
 }

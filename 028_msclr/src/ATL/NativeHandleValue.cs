@@ -19,7 +19,7 @@ namespace ATL
 
 		public static unsafe void ReleaseHandle(NativeHandleValue* handle)
 		{
-			Module1.hgt(handle);
+			Module1.DestroyNativeString(handle);
 		}
 	}
 }

@@ -20,11 +20,11 @@ namespace msclr.interop
 
 		private void do_dispose()
 		{
-			// A zero pointer is skipped. Dispose does not reset _ip, so a second Dispose would
-			// free the same buffer again.
+			// A zero pointer is skipped; _ip is reset so a second Dispose frees nothing.
 			if (_ip != IntPtr.Zero)
 			{
 				Marshal.FreeHGlobal(_ip);
+				_ip = IntPtr.Zero;
 			}
 		}
 
@@ -45,9 +45,14 @@ namespace msclr.interop
 	{
 		private unsafe sbyte* _ptr;
 
+		public unsafe UnmanagedBufferHandle(sbyte* ptr)
+		{
+			_ptr = ptr;
+		}
+
 		private unsafe void do_dispose()
 		{
-			Module1.hid((void*)_ptr);
+			Module1.FreeMemory((void*)_ptr);
 		}
 
 		[HandleProcessCorruptedStateExceptions]
@@ -56,7 +61,7 @@ namespace msclr.interop
 			// Both branches call hid with the same pointer.
 			if (disposing)
 			{
-				Module1.hid((void*)_ptr);
+				Module1.FreeMemory((void*)_ptr);
 			}
 			else
 			{
