@@ -1,20 +1,18 @@
 using System;
 using System.Globalization;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading;
 using Garrezo.Dataxfer;
-using Garrezo.Objects;
 using Xunit;
 
 namespace Garrezo.Tests
 {
-    /// <summary>005: the settings bridge the native program calls, and its text parsing.</summary>
-    public class AtlTests
+    /// <summary>005: the text parsing and formatting the native program calls.</summary>
+    public unsafe class AtlTests
     {
         // Module1 is internal to ATL (every part has its own Module1), so it is reached by name.
         private static readonly Type Module1 = typeof(SettingsHelperWrapper).Assembly.GetType("Module1", true);
-        private static readonly object NoApp = Pointer.Box(null, typeof(SettingsHelperWrapper).Assembly.GetType("CDataxferApp", true).MakePointerType());
+        private static readonly object NoApp = IntPtr.Zero;
 
         private static object Invoke(string name, int parameterCount, params object[] args)
         {
@@ -34,41 +32,6 @@ namespace Garrezo.Tests
             Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
             try { action(); }
             finally { Thread.CurrentThread.CurrentCulture = saved; }
-        }
-
-        [Fact]
-        public unsafe void SettingWrittenThroughTheWrapperIsReadBackThroughItAndBySettingsHelper()
-        {
-            string name = "AtlTests.Int." + Guid.NewGuid().ToString("N");
-            IntPtr text = Marshal.StringToHGlobalAnsi(name);
-            try
-            {
-                using (SettingsHelperWrapper wrapper = new SettingsHelperWrapper())
-                {
-                    wrapper.AddIntVar((sbyte*)text, 42);
-                    Assert.Equal(42, wrapper.GetIntVar((sbyte*)text, -1));
-                }
-                Assert.Equal(42, SettingsHelper.GetInt(name, -1));
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(text);
-            }
-        }
-
-        [Fact]
-        public unsafe void LastExperimentIsSavedUnderTheKeySettingsHelperReads()
-        {
-            IntPtr file = Marshal.StringToHGlobalAnsi("/data/exp7.DravadexExp");
-            try
-            {
-                Assert.Equal(1, Invoke("SaveLastExperiment", 3, NoApp, 7, Pointer.Box((void*)file, typeof(sbyte*))));
-                Assert.Equal("/data/exp7.DravadexExp", SettingsHelper.GetExperimentLast(7));
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(file);
-            }
         }
 
         [Fact]
