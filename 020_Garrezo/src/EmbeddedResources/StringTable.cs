@@ -11,8 +11,8 @@ namespace EmbeddedResources
 	internal class StringTable
 	{
 		/// <summary>
-		/// Filled once by the static constructor; ReadString indexes it directly, so a missing or
-		/// short resource fails on first use.
+		/// Filled once by the static constructor; null when the resource is missing, and ReadString
+		/// then returns the offset as text. A short resource fails on first use.
 		/// </summary>
 		internal static readonly byte[] StringData;
 
@@ -26,7 +26,10 @@ namespace EmbeddedResources
 				string resourceName = Encoding.UTF8.GetString(nameBytes, 0, nameBytes.Length);
 
 				Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
-				StringData = ResourceDecoder.ReadResourceSafely(97L, resource);
+				if (resource != null)
+				{
+					StringData = ResourceDecoder.ReadResourceSafely(97L, resource);
+				}
 			}
 		}
 
@@ -38,6 +41,11 @@ namespace EmbeddedResources
 		internal static string ReadString(int offset)
 		{
 			byte[] data = StringData;
+			if (data == null)
+			{
+				// The table is not shipped: the offset itself stands in for the hidden text.
+				return offset.ToString();
+			}
 			byte lead = data[offset];
 			int length;
 
