@@ -10,7 +10,7 @@ namespace NetFwTypeLib
     /// A minimal embedded interop type: only the members this library uses are declared, matched by
     /// GUID and DispId.
     /// </summary>
-    [ComImport, CompilerGenerated, TypeIdentifier, Guid("B5E64FFA-C2C5-444E-A301-FB5E00018050")]
+    [ComImport, CompilerGenerated, TypeIdentifier, Guid("B5E64FFA-C2C5-444E-A301-FB5E00018050"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface INetFwAuthorizedApplication
     {
         [DispId(1)]
@@ -23,7 +23,7 @@ namespace NetFwTypeLib
         bool Enabled { [DispId(6), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)] get; [param: In] [DispId(6), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)] set; }
     }
 
-    [ComImport, Guid("644EFD52-CCF9-486C-97A2-39F352570B30"), TypeIdentifier, CompilerGenerated]
+    [ComImport, Guid("644EFD52-CCF9-486C-97A2-39F352570B30"), TypeIdentifier, CompilerGenerated, InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface INetFwAuthorizedApplications : IEnumerable
     {
         /// <summary>
@@ -34,7 +34,7 @@ namespace NetFwTypeLib
         void Add([In, MarshalAs(UnmanagedType.Interface)] INetFwAuthorizedApplication app);
     }
 
-    [ComImport, Guid("F7898AF5-CAC4-4632-A2EC-DA06E5111AF2"), TypeIdentifier, CompilerGenerated]
+    [ComImport, Guid("F7898AF5-CAC4-4632-A2EC-DA06E5111AF2"), TypeIdentifier, CompilerGenerated, InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface INetFwMgr
     {
         [DispId(1)]
