@@ -1,7 +1,6 @@
 using System;
 using welreNex.ViewModel;
 using System.Windows;
-using welreNex.Resources;
 namespace welreNex
 {
   /// <summary>

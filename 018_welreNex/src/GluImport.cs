@@ -16,7 +16,7 @@ namespace welreNex
     {
         // These string constants define the column fieldnames
         private const string IDS_START_DATE = "Start Date";                 // Date in UTC Ticks
-        private const string IDS_CALIB_TYPE = "Calibration Entry Type";     // 0 - mg/dL, 1 - mmol/L
+        private const string IDS_CALIB_TYPE = "Calibration Entry Type";     // 1 - mg/dL, 0 - mmol/L
         private const string IDS_CALIB_ENABLED = "Calibration Status";      // 0 - Disabled, 1 - Enabled
         private const string IDS_CALIB_REFERENCE = "Calibration Reference"; // Floating point reference value
         private const string IDS_SLOPE = "Calibration Slope";               // Floating point slope
@@ -446,7 +446,7 @@ namespace welreNex
 
         /// <summary>
         /// Each line holds date and value, plus optional type and enabled fields. The type defaults
-        /// to 0 and enabled defaults to 1. The date is parsed in the current culture. AnimalID
+        /// to 1 (mg/dL, as in .glu files) and enabled defaults to 1. The date is parsed in the current culture. AnimalID
         /// stays empty on this path.
         /// </summary>
         private void ImportCsv(string filename)
@@ -515,7 +515,7 @@ namespace welreNex
                 continue;
               }
 
-              int type = 0;              // calibration type
+              int type = 1;              // calibration type
               if( cols.Length >= 3)
               {
                 TryParseDoubleToInt(cols[2], ref type);

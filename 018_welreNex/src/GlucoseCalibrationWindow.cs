@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using welreNex.Controls;
+using welreNex.EventHandlers;
 using welreNex.ViewModel;
 using Xceed.Wpf.DataGrid;
 using Xceed.Wpf.Toolkit;

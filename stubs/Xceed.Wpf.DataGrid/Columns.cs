@@ -48,6 +48,19 @@ namespace Xceed.Wpf.DataGrid
         }
     }
 
+    /// <summary>The cell and item a CellValidationRule checks.</summary>
+    public class CellValidationContext
+    {
+        public CellValidationContext(object dataItem, Cell cell)
+        {
+            DataItem = dataItem;
+            Cell = cell;
+        }
+
+        public object DataItem { get; private set; }
+        public Cell Cell { get; private set; }
+    }
+
     public class DataGridItemEventArgs : EventArgs
     {
         public DataGridItemEventArgs(object item)
@@ -113,18 +126,6 @@ namespace Xceed.Wpf.DataGrid.ValidationRules
 {
     using System.Globalization;
     using System.Windows.Controls;
-
-    public class CellValidationContext
-    {
-        public CellValidationContext(object dataItem, Cell cell)
-        {
-            DataItem = dataItem;
-            Cell = cell;
-        }
-
-        public object DataItem { get; private set; }
-        public Cell Cell { get; private set; }
-    }
 
     public abstract class CellValidationRule
     {

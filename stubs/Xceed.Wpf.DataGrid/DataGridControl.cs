@@ -27,12 +27,11 @@ namespace Xceed.Wpf.DataGrid
 
         public DataGridControl()
         {
-            Columns = new ColumnCollection();
             Columns.CollectionChanged += (s, e) => BuildHeaders();
             AutoCreateColumns = true;
         }
 
-        public ColumnCollection Columns { get; private set; }
+        public ColumnCollection Columns { get; } = new ColumnCollection();
 
         public bool AutoCreateColumns { get; set; }
 

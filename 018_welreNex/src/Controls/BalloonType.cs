@@ -1,0 +1,10 @@
+namespace welreNex.Controls
+{
+    public enum BalloonType
+    {
+        Help,
+        Information,
+        Warning,
+        Error
+    }
+}
