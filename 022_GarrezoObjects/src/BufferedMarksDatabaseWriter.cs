@@ -30,7 +30,7 @@ namespace Garrezo.Objects
             if (bufferSettings == null)
             {
                 // A null settings object falls back to the defaults rather than failing.
-                bufferSettings = new BufferSettingsDefaults();
+                bufferSettings = new BufferSettings();
             }
 
             // Queues exist only for shards present at construction; a subject added later throws

@@ -1,8 +1,3 @@
-using Hemo.Core.Logger;
-using Hemo.Core.Waveforms;
-using Modules.Garrezo.General;
-using Modules.Garrezo.ViewModel;
-using GarrezoModels.Commands.IO;
 using Garrezo.Objects;
 using System.Collections.Generic;
 using System.Linq;

@@ -15,7 +15,7 @@ using System.Runtime.CompilerServices;
 
 namespace Garrezo.Objects
 {
-    public class ResultsDatabaseShard : IDisposable
+    public class ResultsDatabaseShard : IDisposable, IWriteBatch
     {
         private const string OrderedReductionDataQuery = "SELECT ar.ROWID,cci.SubjectChannelId,rs.Name StatName,di.StartTime,di.EndTime,ar.Value,di.Label, rs.StatisticId, ar.ReductionIntervalId, cci.SubjectChannelId, pr.ParameterId FROM ReductionResult ar    JOIN ChannelParameter pr ON ar.ChannelParameterId = pr.ChannelParameterId   JOIN ReductionDataInterval di ON di.ReductionIntervalId = ar.ReductionIntervalId   JOIN ChannelContextInfo cci ON pr.ChannelContextId = cci.ChannelContextId   JOIN ReductionStatistic rs ON ar.StatisticId = rs.StatisticId WHERE cci.ChannelContextId IN ( {0} ) ORDER BY ar.ReductionIntervalId, ar.StatisticId, {1} , pr.ChannelParameterId,StartTime,EndTime";
         private const string ReductionDataExistsQuery = "SELECT ar.ROWID,cci.SubjectChannelId,rs.Name StatName,di.StartTime,di.EndTime,ar.Value,di.Label, rs.StatisticId, ar.ReductionIntervalId, cci.SubjectChannelId, pr.ParameterId FROM ReductionResult ar    JOIN ChannelParameter pr ON ar.ChannelParameterId = pr.ChannelParameterId   JOIN ReductionDataInterval di ON di.ReductionIntervalId = ar.ReductionIntervalId   JOIN ChannelContextInfo cci ON pr.ChannelContextId = cci.ChannelContextId   JOIN ReductionStatistic rs ON ar.StatisticId = rs.StatisticId WHERE cci.ChannelContextId IN ( {0} ) LIMIT 1";

@@ -12,7 +12,6 @@ using ConnectionState = System.Data.ConnectionState;
 
 namespace Garrezo.Objects
 {
-	using DesktopPoLib;
 
 	/// <summary>
 	/// Provides support for exporting the results file to an .xlsx file.

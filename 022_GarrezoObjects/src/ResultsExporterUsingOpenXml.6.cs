@@ -8,7 +8,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Xml;
 using DocumentFormat.OpenXml.Spreadsheet;
-using SQLiteExtensions = Garrezo.WaveformFile.SQLiteExtensions;
+using SQLiteExtensions = Garrezo.Objects.SQLiteExtensions;
 
 namespace Garrezo.Objects
 {

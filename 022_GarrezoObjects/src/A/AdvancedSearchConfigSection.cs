@@ -1,6 +1,7 @@
 using Garrezo.Objects;
+using A;
 
-namespace A
+namespace Garrezo.Objects
 {
     /// <summary>
     /// Experiment config section that carries the advanced search setting as one opaque string.

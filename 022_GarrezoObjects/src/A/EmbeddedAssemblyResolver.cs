@@ -37,7 +37,7 @@ namespace A
             if (args.Name.StartsWith(text))
             {
                 Stream manifestResourceStream = executingAssembly.GetManifestResourceStream(text);
-                byte[] result = cfd80ec12507037815eba549bd791c232.c4ac6a9edd07d2b6d972de383aa658806(97L, manifestResourceStream);
+                byte[] result = Obfuscation.ResourceDecryptor.DecodeSafe(97L, manifestResourceStream);
                 return Assembly.Load(result);
             }
             return null;

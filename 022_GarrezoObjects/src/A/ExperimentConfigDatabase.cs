@@ -169,7 +169,7 @@ namespace A
         /// <summary>
         /// Returns only the first matching row, or null when there is none.
         /// </summary>
-        public cd9c68476a72151d402575bc397728ff2 GetConfigSection(string sectionName)
+        public ExperimentConfigSectionData GetConfigSection(string sectionName)
         {
             using (SQLiteCommand command = new SQLiteCommand(c602a2f547e7f1128d43dfa8045bffb19.c3cd3e3fe5c40cc577233490f2d76ac76(58122),
                 this.connection))
@@ -181,7 +181,7 @@ namespace A
                 {
                     if (reader.Read())
                     {
-                        return new cd9c68476a72151d402575bc397728ff2
+                        return new ExperimentConfigSectionData
                         {
                             SectionName = reader.GetString(0),
                             Metadata = (reader.IsDBNull(1) ? null : reader.GetString(1)),
@@ -219,7 +219,7 @@ namespace A
         /// reader stay open until enumeration finishes or the enumerator is disposed. Callers in
         /// this class finish each loop before writing.
         /// </summary>
-        public IEnumerable<cd9c68476a72151d402575bc397728ff2> GetAllConfigSections()
+        public IEnumerable<ExperimentConfigSectionData> GetAllConfigSections()
         {
             string text = c602a2f547e7f1128d43dfa8045bffb19.c3cd3e3fe5c40cc577233490f2d76ac76(68946);
             using (SQLiteCommand command = new SQLiteCommand(text, this.connection))
@@ -228,7 +228,7 @@ namespace A
                 {
                     while (reader.Read())
                     {
-                        yield return new cd9c68476a72151d402575bc397728ff2
+                        yield return new ExperimentConfigSectionData
                         {
                             SectionName = reader.GetString(0),
                             Metadata = (reader.IsDBNull(1) ? null : reader.GetString(1)),
@@ -252,7 +252,7 @@ namespace A
                 // main sections keep these values while the file's text goes to the review copies.
                 // Sections missing from the database leave string.Empty, which CreateParameter
                 // stores as NULL.
-                foreach (cd9c68476a72151d402575bc397728ff2 current in this.GetAllConfigSections())
+                foreach (ExperimentConfigSectionData current in this.GetAllConfigSections())
                 {
                     string sectionName = current.SectionName;
                     if (sectionName == c602a2f547e7f1128d43dfa8045bffb19.c3cd3e3fe5c40cc577233490f2d76ac76(58469))
@@ -419,7 +419,7 @@ namespace A
                 // strings stay empty and every main section is exported with its own payload.
                 if (review)
                 {
-                    foreach (cd9c68476a72151d402575bc397728ff2 current in
+                    foreach (ExperimentConfigSectionData current in
                         this.GetAllConfigSections())
                     {
                         string sectionName = current.SectionName;
@@ -443,7 +443,7 @@ namespace A
                 }
                 // Review sections are never written to the file, even when review is true. Their
                 // content can only appear in place of the matching main section.
-                foreach (cd9c68476a72151d402575bc397728ff2 current2 in
+                foreach (ExperimentConfigSectionData current2 in
                     this.GetAllConfigSections())
                 {
                     if (!current2.SectionName.Equals(c602a2f547e7f1128d43dfa8045bffb19.c3cd3e3fe5c40cc577233490f2d76ac76(58789)))
