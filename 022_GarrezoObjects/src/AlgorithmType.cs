@@ -29,6 +29,13 @@ namespace Garrezo.Objects
         BatteryDaysOn,
         Pressure,
         Ambient,
-        Soft
+        Soft,
+        EKG,
+        WaveForm,
+        EventCount,
+        None = Other,
+        BatterVoltage = BatteryVoltage,
+        BatteryOntime = BatteryDaysOn,
+        BloodPress = Pressure
     }
 }

@@ -415,7 +415,7 @@ namespace Garrezo.Objects
         /// </summary>
         public static string ExperimentDatabaseExtension
         {
-            get { return ".pmh"; }
+            get { return ".DravadexExp"; }
         }
 
         public string ExperimentFilePath                    //Fullpath of the experiment
@@ -841,8 +841,8 @@ namespace Garrezo.Objects
                 var di = new DirectoryInfo(experimentPath);
                 var fileName = di.Name;
                 // This builds the same path that CreateExperimentInternal builds:
-                // folder\name\.pmh. For "C:\X\Exp1" that is "C:\X\Exp1\Exp1\.pmh".
-                var tempFullPath = Path.Combine(experimentPath, fileName + "\\" + ExperimentDatabaseExtension);
+                // folder\name.DravadexExp. For "C:\X\Exp1" that is "C:\X\Exp1\Exp1.DravadexExp".
+                var tempFullPath = Path.Combine(experimentPath, fileName + ExperimentDatabaseExtension);
                 if (tempFullPath.Length >= ExperimentPathLimit)
                 {
                     return tempFullPath.Length;
@@ -887,9 +887,9 @@ namespace Garrezo.Objects
             //The experiment FOLDER is always the same as the experiment NAME 
             var di = new DirectoryInfo(experimentPath);
             var name = di.Name;
-            // The database sits inside a subfolder named after the experiment, and the file itself
-            // is named only by the extension, e.g. "C:\X\Exp1\Exp1\.pmh".
-            ExperimentFilePath = System.IO.Path.Combine(experimentPath, name + "\\" + ExperimentDatabaseExtension);
+            // The database sits in the experiment folder and is named after it, e.g.
+            // "C:\X\Exp1\Exp1.DravadexExp".
+            ExperimentFilePath = System.IO.Path.Combine(experimentPath, name + ExperimentDatabaseExtension);
 
             if (System.IO.Directory.Exists(ExperimentFolder)) //The folder already exists - probably cancelled an experiment out, try again...
             {
@@ -972,7 +972,7 @@ namespace Garrezo.Objects
             // CloseExperimentLockFile deletes the lock file from the old folder and not from the
             // new one.
             UnloadExperiment();
-            ExperimentFilePath = Path.Combine(saveAsPath, di.Name + "\\" + ExperimentDatabaseExtension);
+            ExperimentFilePath = Path.Combine(saveAsPath, di.Name + ExperimentDatabaseExtension);
 
             #region TFS 3379 - remove experiment timezone
             if (!reviewMode)

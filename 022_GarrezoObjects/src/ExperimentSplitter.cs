@@ -161,7 +161,7 @@ namespace Garrezo.Objects
                     // a renamed file gives FileInfo.Length a FileNotFoundException and the split
                     // fails.
                     currentOriginalPath =
-                        $"{Experiment.CurrExperiment.ExperimentFolder}\\{Experiment.CurrExperiment.ExperimentName}_{sm.SubjectId}_{sm.Name}_WaveformType_250_64.wdt";
+                        Path.Combine(Experiment.CurrExperiment.ExperimentFolder, $"{Experiment.CurrExperiment.ExperimentName}_{sm.SubjectId}_{sm.Name}_WaveformType_250_64.wdt");
 
                     var fileInfo = new FileInfo(currentOriginalPath);
                     ntIFOFileSize += fileInfo.Length;

@@ -433,6 +433,12 @@ namespace Garrezo.Objects
             AddSetting(CED7CB5A2194.C4EDFA687, 1);
         }
 
+        private static bool IsTableInDatabase(string tableName)
+        {
+            var tableNameParam = SqliteDatabase.CreateParameter("tableName", tableName);
+            return Convert.ToInt64(SqliteDatabase.ExecuteScalar(CommandType.Text, "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = @tableName", tableNameParam)) > 0;
+        }
+
         /// <summary>
         /// The rat set is flagged as the default and the mouse set is not. Each set has three
         /// adjacent bands, where each upper limit equals the next lower limit (rat 0.05-0.25-1-3,

@@ -531,7 +531,7 @@ namespace Garrezo.Objects
         {
             // The base is the experiment folder joined to the experiment name, with no extension.
             // Both the old single file and the per-subject files add to this base.
-            return string.Format(@"{0}\{1}", experiment.ExperimentFolder, experiment.ExperimentName);
+            return Path.Combine(experiment.ExperimentFolder, experiment.ExperimentName);
         }
 
         /// <summary>

@@ -17,6 +17,11 @@ namespace Garrezo.Objects
         public const string ResultsDatabaseSuffix = "DravadexResults";
 
         /// <summary>
+        /// The extension of each subject's shard file.
+        /// </summary>
+        public const string ShardFileExtension = ResultsDatabaseSuffix;
+
+        /// <summary>
         /// The experiment corresponding to this database.
         /// </summary>
         private readonly Experiment experiment;
@@ -82,7 +87,7 @@ namespace Garrezo.Objects
         {
             // Each shard derives its own file path from this base and its subject, so all shard
             // files share the experiment folder and name.
-            return $@"{experiment.ExperimentFolder}\{experiment.ExperimentName}";
+            return Path.Combine(experiment.ExperimentFolder, experiment.ExperimentName);
         }
 
         /// <summary>
@@ -273,7 +278,7 @@ namespace Garrezo.Objects
         public void InsertParameter(long subjectChannelId, int parameterIndex, string paramName, string paramUnit)
         {
             var shard = GetSubjectShardForSubjectChannelId(subjectChannelId);
-            shard.InsertParameter(subjectChannelId, parameterIndex, paramName, paramUnit);
+            shard.AddToDatabaseCaches(subjectChannelId, parameterIndex, paramName, paramUnit);
         }
 
         /// <summary>
@@ -286,7 +291,7 @@ namespace Garrezo.Objects
         public void InsertParameter(SubjectChannel subjectChannel, int parameterIndex, string paramName, string paramUnit)
         {
             var shard = GetSubjectShardForSubjectChannelId(subjectChannel.SubjectChannelId);
-            shard.InsertParameter(subjectChannel.SubjectChannelId, parameterIndex, paramName, paramUnit);
+            shard.AddToDatabaseCaches(subjectChannel.SubjectChannelId, parameterIndex, paramName, paramUnit);
         }
 
         /// <summary>
@@ -298,7 +303,7 @@ namespace Garrezo.Objects
         public IDictionary<int, string> GetParameterUnits(long subjectChannelId, int algorithmId)
         {
             var shard = GetSubjectShardForSubjectChannelId(subjectChannelId);
-            return shard.GetParameterUnits(subjectChannelId, algorithmId);
+            return shard.GetStatisticNames(subjectChannelId, algorithmId);
         }
 
         /// <summary>
@@ -497,7 +502,7 @@ namespace Garrezo.Objects
             var shard = GetSubjectShardForSubjectChannelId(subjectChannelId);
             // The stat is stored in the shard of the channel's subject only; the channel ID itself
             // is used just to pick that shard.
-            shard.InsertReductionStatistic(statIndex, statName);
+            shard.UpdateSortedStatisticName(statIndex, statName);
         }
 
         /// <summary>
@@ -511,7 +516,7 @@ namespace Garrezo.Objects
         public void InsertReductionStatistic(Subject subject, int statIndex, string statName)
         {
             var shard = GetSubjectShard(subject);
-            shard.InsertReductionStatistic(statIndex, statName);
+            shard.UpdateSortedStatisticName(statIndex, statName);
         }
 
         /// <summary>
@@ -678,7 +683,7 @@ namespace Garrezo.Objects
             {
                 // Tasks only ever set the flag to true, never back to false, so the result is true
                 // when at least one shard reports data; an empty ID list gives false.
-                if (shards[subjectId].AlgorithmSpecificDataExists(idSets[subjectId]))
+                if (shards[subjectId].AnyResultsExist(idSets[subjectId]))
                 {
                     exists = true;
                 }
@@ -695,7 +700,7 @@ namespace Garrezo.Objects
         {
             var idSets = groupBySubjectId(subjectChannelIds);
             // Each shard receives only the channel IDs that belong to its subject.
-            Parallel.ForEach(idSets.Keys, subjectId => shards[subjectId].ClearAlgorithmSpecificTables(idSets[subjectId]));
+            Parallel.ForEach(idSets.Keys, subjectId => shards[subjectId].DeleteSortedStatistics(idSets[subjectId]));
         }
 
         /// <summary>

@@ -528,10 +528,8 @@ namespace Garrezo.Objects
         }
 
         public static string DatabaseFilePath(string resultsBaseString, long subjectId, string subjectName) {
-            // ShardFileExtension is passed as an extra format argument but is never used, because
-            // the format string has its own fixed ".pmo2.sqlite" suffix. For example, subject 7
-            // named "A" gives base + "7_A.pmo2.sqlite".
-            return string.Format(@"{0}{1}_{2}.pmo2.sqlite", resultsBaseString, subjectId, subjectName, ResultsDatabase.ShardFileExtension);
+            // For example, subject 7 named "A" gives base + ".7.A.DravadexResults".
+            return string.Format(@"{0}.{1}.{2}.{3}", resultsBaseString, subjectId, subjectName, ResultsDatabase.ShardFileExtension);
         }
 
         /// <summary>
@@ -625,7 +623,7 @@ namespace Garrezo.Objects
         /// missing file is created fresh, while an existing one is opened, checked and repaired if
         /// needed.
         /// </summary>
-        public void OpenShard(string resultsBaseString, Subject subject, bool bIsFix, string experimentTimeZone, Action insertUnitsAction)
+        public void OpenShard(string resultsBaseString, Subject subject, bool bIsFix, string experimentTimeZone = "", Action insertUnitsAction = null)
         {
             m_resultsBaseString = resultsBaseString;
             m_subject = subject;
@@ -1206,7 +1204,7 @@ namespace Garrezo.Objects
         /// Reuses one prepared command, so its parameters are cleared and rebound on each call.
         /// This is not safe for concurrent callers. A null value is stored as NULL.
         /// </summary>
-        internal void InsertAnAverageResult(long subjectChannelId, int statId, DateTime start, DateTime end, float? value)
+        internal void InsertAveragedResult(long subjectChannelId, int statId, DateTime start, DateTime end, float? value)
         {
             var databaseStatisticId = AddStatIdToDatabaseCache(subjectChannelId, statId);
             var averageResultsDataId = AddAveragingIntervalIdToDatabaseCache(start, end);
@@ -1226,7 +1224,7 @@ namespace Garrezo.Objects
         /// Statistic, interval and sorted statistic are all resolved before the insert. Any one of
         /// them can throw and stop the insert.
         /// </summary>
-        internal void InsertAReductionResult(long subjectChannelId, int statId, int sortedStatId, DateTime start, DateTime end, string label, double? value)
+        internal void InsertReductionResult(long subjectChannelId, int statId, int sortedStatId, DateTime start, DateTime end, string label, double? value)
         {
             var databaseStatisticId = AddStatIdToDatabaseCache(subjectChannelId, statId);
             var reductionIntervalId = AddReductionIntervalIdToDatabaseCache(start, end, label);
@@ -1249,7 +1247,7 @@ namespace Garrezo.Objects
         /// are deleted before their intervals, so no result row is left pointing at a removed
         /// interval, and both deletes are done in one transaction.
         /// </summary>
-        internal void DeleteAverageResults(DateTime? start = null, DateTime? end = null)
+        internal void DeleteAveragedResults(DateTime? start = null, DateTime? end = null)
         {
             DateTime startTime = start ?? DateTime.MinValue;
             DateTime endTime = end ?? DateTime.MaxValue;
@@ -1283,7 +1281,7 @@ namespace Garrezo.Objects
             EndWriting();
         }
 
-        internal void DeleteAverageResults(long subjectChannelId, int statId)
+        internal void DeleteAveragedResults(long subjectChannelId, int statId)
         {
             var databaseStatisticId = AddStatIdToDatabaseCache(subjectChannelId, statId);
 
@@ -1363,7 +1361,7 @@ namespace Garrezo.Objects
         /// </summary>
         internal void DeleteSortedStatistics(IList<long> subjectChannelIds)
         {
-            DeleteAverageResults();
+            DeleteAveragedResults();
             DeleteReductionResults();
 
             using (SQLiteCommand command = m_db.CreateCommand())

@@ -14,6 +14,7 @@ namespace Garrezo.Objects
         SamplingError,
         [Display(Name = "Waiting...")]
         Waiting,
-        Error
+        Error,
+        Enabled
     }
 }

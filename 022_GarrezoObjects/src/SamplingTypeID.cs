@@ -12,5 +12,9 @@ namespace Garrezo.Objects
         Schedule1 = 1,
         [Display(Name = "Schedule 2")]
         Schedule2 = 2,
+        SAMPLING_SCHEDULE_ANYTIME = Continuous,
+        SAMPLING_SCHEDULE_SCHEDULE1 = Schedule1,
+        SAMPLING_SCHEDULE_SCHEDULE2 = Schedule2,
+        Unspecified = -1,
     }
 }

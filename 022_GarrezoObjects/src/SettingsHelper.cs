@@ -12,6 +12,22 @@ namespace Garrezo.Objects
     public static class SettingsHelper
     {
         /// <summary>
+        /// Names of the settings read by the e-mail alerts.
+        /// </summary>
+        public static class Key
+        {
+            public const string SMTPMailHost = "Email.SMTPMailHost";
+            public const string SMTPMailPort = "Email.SMTPMailPort";
+            public const string SMTPUsername = "Email.SMTPUsername";
+            public const string SMTPPassword = "Email.SMTPPassword";
+            public const string SMTPUseSSL = "Email.SMTPUseSSL";
+            public const string EmailFromAddress = "Email.EmailFromAddress";
+            public const string EmailRecipientsFault = "Email.EmailRecipientsFault";
+            public const string EmailRecipientsAlarm = "Email.EmailRecipientsAlarm";
+            public const string SendEmailAlarm = "Email.SendEmailAlarm";
+            public const string SendEmailFault = "Email.SendEmailFault";
+        }
+        /// <summary>
         /// Returns an empty string on failure.
         /// </summary>
         public static string GetString(string settingName)

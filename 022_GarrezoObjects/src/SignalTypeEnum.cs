@@ -109,5 +109,8 @@ namespace Garrezo.Objects
 
         [SignalTypeInfo("A2D8463B-6440-4906-AB0D-7F8E7364C4BE", (int)AlgorithmType.Raw)]
         Raw,
+
+        [SignalTypeInfo("C52B9413-759C-48DF-98B0-696E40B4BC73", (int)AlgorithmType.Emg)]
+        EMG = Emg,
     }
 }

@@ -7,6 +7,9 @@ namespace Garrezo.Objects
     {
         Standard,
         AmbientPressure,
-        Bpr
+        Bpr,
+        ConditionedHardwareInput,
+        VirtualAcquisitionDevice,
+        Unknown = -1
     }
 }

@@ -1,0 +1,2 @@
+DELETE FROM ReductionResult WHERE ROWID NOT IN (SELECT MAX(ROWID) FROM ReductionResult GROUP BY ChannelParameterId, IFNULL(StatisticId, -1), ReductionIntervalId);
+DELETE FROM ReductionDataInterval WHERE ReductionIntervalId NOT IN (SELECT MIN(ReductionIntervalId) FROM ReductionDataInterval GROUP BY StartTime, EndTime, IFNULL(Label, ''), IsAverage) AND ReductionIntervalId NOT IN (SELECT ReductionIntervalId FROM ReductionResult);
