@@ -419,7 +419,7 @@ namespace Garrezo.Log
             string fileName = Path.GetFileName(destinationFilePath);
             if (fileName == null)
                 return;
-            string tmpSpreadSheetExportFile = Path.Combine(fileName, "");
+            string tmpSpreadSheetExportFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + fileName);
 
             if (File.Exists(tmpSpreadSheetExportFile))
                 File.Delete(tmpSpreadSheetExportFile);
