@@ -38,23 +38,21 @@ namespace Garrezo.Objects
 						SqliteDatabase.CreateParameter("cUid", Environment.UserName)
 					};
 				
-				// The _info row is written before any CREATE TABLE in this method, so _info must
-				// already exist when this runs or the insert fails and the whole create is
-				// aborted.
+				number = SqliteDatabase.ExecuteNonQuery("CREATE TABLE _info (cTime datetime NOT NULL, cTz text NOT NULL, cUid text NOT NULL)");
 				number = SqliteDatabase.ExecuteNonQuery(CommandType.Text, "insert into _info (cTime, cTz, cUid) VALUES(@cTime, @cTz, @cUid)", parameters);
 				number = SqliteDatabase.ExecuteNonQuery("CREATE TABLE _detail (    cRedId integer  NOT NULL,    cKey text  NOT NULL,    cValue text  NOT NULL ); ");
 				number = SqliteDatabase.ExecuteNonQuery($"CREATE TABLE _setting (    cRedId integer  NOT NULL primary key autoincrement,    cKey text  NOT NULL,    cValue text  NULL)");
 				
-				// %1 to %4 are left as literal text inside the column types. Only {0} is replaced
-				// by string.Format, so adding a literal brace here would break the format call.
-				string sql = string.Format("CREATE TABLE Settings (cRedId integer  NOT NULL primary key autoincrement,    cName text(%2) NOT NULL,    cValueText text(%4) NULL,    cValueInteger int NULL,    cValueFloat decimal(11; 3) NULL,    cValueBoolean int NULL DEFAULT 0,    cValueBinary image  NULL,    cValueBinaryFormat text(%1) NULL); insert into Settings (cRedId, cName, cValueText) values (NULL, 'Version', '{0}'); ", CURRENT_DB_VERSION);
-				sql = sql + "CREATE TABLE Devices (cRedId integer  NOT NULL primary key autoincrement,  cDomainName text(%4) NOT NULL, cPart text(%3) NOT NULL, cStNum text(%1) ,  cRev text(%1) NULL, cSn text(%1) NOT NULL)";
+				// Only {0} is replaced by string.Format, so adding a literal brace here would break
+				// the format call.
+				string sql = string.Format("CREATE TABLE Settings (cRedId integer  NOT NULL primary key autoincrement,    cName text NOT NULL,    cValueText text NULL,    cValueInteger int NULL,    cValueFloat decimal(11, 3) NULL,    cValueBoolean int NULL DEFAULT 0,    cValueBinary image  NULL,    cValueBinaryFormat text NULL); insert into Settings (cRedId, cName, cValueText) values (NULL, 'Version', '{0}'); ", CURRENT_DB_VERSION);
+				sql = sql + "CREATE TABLE Devices (cRedId integer  NOT NULL primary key autoincrement,  cDomainName text NOT NULL, cPart text NOT NULL, cStNum text ,  cRev text NULL, cSn text NOT NULL)";
 				SqliteDatabase.ExecuteNonQuery(sql);
 				
-				SqliteDatabase.ExecuteNonQuery($"CREATE TABLE _tmpColumns (    cRedId integer  NOT NULL primary key autoincrement,    cTable text(%4) NOT NULL,    cColumn text(%3),    cOnlyCopyIf text(%2))");
+				SqliteDatabase.ExecuteNonQuery($"CREATE TABLE _tmpColumns (    cRedId integer  NOT NULL primary key autoincrement,    cTable text NOT NULL,    cColumn text,    cOnlyCopyIf text)");
 				// The user name becomes a SQL literal default for cUid, so single quotes are
 				// doubled. For example, O'Neil is stored as the default 'O''Neil'.
-				number = SqliteDatabase.ExecuteNonQuery(string.Format("CREATE TABLE Studies (cRedId integer  NOT NULL primary key autoincrement,  cDescription text NOT NULL,  cStudyRevId integer  NULL,  cVersionNum text(%1) NULL,cDt datetime DEFAULT CURRENT_TIMESTAMP NOT NULL, cUid  nvarchar(20) DEFAULT '{0}' NOT NULL )", Environment.UserName.Replace("'", "''")));
+				number = SqliteDatabase.ExecuteNonQuery(string.Format("CREATE TABLE Studies (cRedId integer  NOT NULL primary key autoincrement,  cDescription text NOT NULL,  cStudyRevId integer  NULL,  cVersionNum text NULL,cDt datetime DEFAULT CURRENT_TIMESTAMP NOT NULL, cUid  nvarchar(20) DEFAULT '{0}' NOT NULL )", Environment.UserName.Replace("'", "''")));
 				// Each _tmpColumns row names a table and column. An empty cOnlyCopyIf marks these
 				// rows apart from the layout rows added below, which carry order;width there.
 				number = SqliteDatabase.ExecuteNonQuery($"insert into _tmpColumns (cTable, cColumn, cOnlyCopyIf) values ('Studies', 'cUid', '')");
@@ -82,7 +80,7 @@ namespace Garrezo.Objects
 				// ScaleSets, which is not created in this method.
 				number = SqliteDatabase.ExecuteNonQuery($"CREATE TABLE _API (		cRedId integer NOT NULL primary key autoincrement,		cExperimentId integer   REFERENCES Experiments (cRedId)				ON DELETE CASCADE		ON UPDATE CASCADE,		cFlashCardFirmwareType text,		cFlashCardFirmwareVersion decimal(11, 3),		cFlashCardHardwareVersion decimal(11, 3),		cControllerFirmwareVersion decimal(11, 3),		cApiVersion decimal(11, 3) DEFAULT 0		NOT NULL )");
 				number = SqliteDatabase.ExecuteNonQuery($"insert into _tmpColumns (cTable, cColumn, cOnlyCopyIf) values ('_API', 'cRedId', '')");
-				SqliteDatabase.ExecuteNonQuery($"CREATE TABLE Containers (    cRedId integer  NOT NULL primary key autoincrement,    cKey text(%2)  NOT NULL,    cRev integer  NOT NULL,    cTypDisplayName text(%4)  NOT NULL,    cRevDisplayName text(%4)  NOT NULL,    cTp1 text(%1) ,    cTp2 text(%1) ,    cTp3 text(%1) ,    cTp4 text(%1) ,    cDesg text(%1)  NOT NULL,    cExcl text(%1)  NOT NULL,    cMethodConfig text(%1) ,    cDriver text(%1) ,    cValidationMeth text(%1) )");
+				SqliteDatabase.ExecuteNonQuery($"CREATE TABLE Containers (    cRedId integer  NOT NULL primary key autoincrement,    cKey text  NOT NULL,    cRev integer  NOT NULL,    cTypDisplayName text  NOT NULL,    cRevDisplayName text  NOT NULL,    cTp1 text ,    cTp2 text ,    cTp3 text ,    cTp4 text ,    cDesg text  NOT NULL,    cExcl text  NOT NULL,    cMethodConfig text ,    cDriver text ,    cValidationMeth text )");
 				number = SqliteDatabase.ExecuteNonQuery($"insert into _tmpColumns (cTable, cColumn, cOnlyCopyIf) values ('Containers', 'cRedId', '')");
 				SqliteDatabase.ExecuteNonQuery($"CREATE TABLE Experiments ( cRedId integer NOT NULL primary key autoincrement,  cDescription text NOT NULL,  cTyp int NOT NULL,  cStudyId integer NOT NULL  REFERENCES Studies (cRedId) 	ON DELETE CASCADE 	ON UPDATE CASCADE,  cContainerRevId integer  NOT NULL 	REFERENCES Containers (cRedId) 		ON DELETE RESTRICT 		ON UPDATE CASCADE,  cChannelStart int DEFAULT 1 NOT NULL,  cChannelEnd int DEFAULT 99999 NOT NULL,  cStartDt datetime DEFAULT CURRENT_TIMESTAMP NOT NULL,  cStopDt datetime,  cScaleSetId integer 	REFERENCES ScaleSets (cRedId) 		ON DELETE SET NULL 		ON UPDATE CASCADE,  cGroupIntervalCountCompleted int,  cUid nvarchar(20) NOT NULL,  cProcessedState int DEFAULT 0 null,  cCohortSeqNo int NOT NULL )");
 				number = SqliteDatabase.ExecuteNonQuery($"insert into _tmpColumns (cTable, cColumn, cOnlyCopyIf) values ('Experiments', 'cRedId', '')");
