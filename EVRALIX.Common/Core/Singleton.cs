@@ -1,0 +1,40 @@
+namespace EVRALIX.Common
+{
+    /// <summary>
+    /// One lazily created instance per type; InitInstance runs once when it is created.
+    /// </summary>
+    public abstract class Singleton<T> where T : Singleton<T>, new()
+    {
+        private static readonly object InstanceLock = new object();
+        private static T _instance;
+
+        public static T Instance
+        {
+            get
+            {
+                if (_instance == null)
+                {
+                    lock (InstanceLock)
+                    {
+                        if (_instance == null)
+                        {
+                            var instance = new T();
+                            instance.InitInstance();
+                            _instance = instance;
+                        }
+                    }
+                }
+                return _instance;
+            }
+        }
+
+        public static T Resource
+        {
+            get { return Instance; }
+        }
+
+        protected virtual void InitInstance()
+        {
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace EVRALIX.Common.SafeCollections
+{
+    /// <summary>
+    /// An observable collection whose changes lock SyncRoot when made thread safe.
+    /// </summary>
+    public class SafeObservableCollection<T> : ObservableCollection<T>
+    {
+        private readonly object _syncRoot = new object();
+        private readonly bool _isThreadSafe;
+
+        public SafeObservableCollection()
+            : this(true)
+        {
+        }
+
+        public SafeObservableCollection(bool isThreadSafe)
+        {
+            _isThreadSafe = isThreadSafe;
+        }
+
+        public SafeObservableCollection(bool requireThreadSafety, string name = null)
+            : this(name, requireThreadSafety)
+        {
+        }
+
+        public SafeObservableCollection(string name, bool isThreadSafe)
+        {
+            Name = name;
+            _isThreadSafe = isThreadSafe;
+        }
+
+        public SafeObservableCollection(IEnumerable<T> items, bool isThreadSafe)
+            : base(items)
+        {
+            _isThreadSafe = isThreadSafe;
+        }
+
+        public string Name { get; set; }
+
+        public object SyncRoot
+        {
+            get { return _syncRoot; }
+        }
+
+        public bool IsThreadSafe
+        {
+            get { return _isThreadSafe; }
+        }
+
+        protected override void InsertItem(int index, T item)
+        {
+            if (!_isThreadSafe) { base.InsertItem(index, item); return; }
+            lock (_syncRoot) { base.InsertItem(index, item); }
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            if (!_isThreadSafe) { base.RemoveItem(index); return; }
+            lock (_syncRoot) { base.RemoveItem(index); }
+        }
+
+        protected override void SetItem(int index, T item)
+        {
+            if (!_isThreadSafe) { base.SetItem(index, item); return; }
+            lock (_syncRoot) { base.SetItem(index, item); }
+        }
+
+        protected override void MoveItem(int oldIndex, int newIndex)
+        {
+            if (!_isThreadSafe) { base.MoveItem(oldIndex, newIndex); return; }
+            lock (_syncRoot) { base.MoveItem(oldIndex, newIndex); }
+        }
+
+        protected override void ClearItems()
+        {
+            if (!_isThreadSafe) { base.ClearItems(); return; }
+            lock (_syncRoot) { base.ClearItems(); }
+        }
+
+        public void AddRange(IEnumerable<T> items)
+        {
+            foreach (T item in items)
+            {
+                Add(item);
+            }
+        }
+    }
+}
