@@ -9,7 +9,7 @@ using System.Reflection;
 using System.Text;
 
 using EVRALIX.Common;
-using EVRALIX.Common.Threadable;
+using static EVRALIX.Common.Threadable;
 using EVRALIX.Common.Logging;
 using EVRALIX.Common.SafeCollections;
 using EVRALIX.ZALSAVIO.Common.Framework.Interfaces;

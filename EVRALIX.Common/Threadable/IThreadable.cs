@@ -1,9 +1,8 @@
 using System.Threading;
-using EVRALIX.Common.Threadable;
 
 namespace EVRALIX.Common
 {
-    public delegate void ThreadStateChangeEvent(IThreadable threadable, ThreadStates state, object context);
+    public delegate void ThreadStateChangeEvent(IThreadable threadable, Threadable.ThreadStates state, object context);
 
     /// <summary>
     /// A worker that owns one thread.
@@ -12,7 +11,7 @@ namespace EVRALIX.Common
     {
         string ThreadName { get; }
 
-        ThreadStates ThreadState { get; }
+        Threadable.ThreadStates ThreadState { get; }
 
         bool Done { get; set; }
 

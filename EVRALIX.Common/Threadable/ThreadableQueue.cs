@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using EVRALIX.Common.SafeCollections;
-using EVRALIX.Common.Threadable;
 
 namespace EVRALIX.Common
 {

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Xml.Serialization;
 using EVRALIX.Common;
 using EVRALIX.Common.Circ;
+using EVRALIX.Common.Utilities;
 using EVRALIX.Common.Logging;
 using System.IO;
 
