@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using log4net;
 using EVRALIX.ZalsavioEngine;
-using EVRALIX.ZalsavioEngine.Enums;
+using static EVRALIX.ZalsavioEngine.Enums;
 
 namespace Acquisition
 {
@@ -87,7 +87,7 @@ namespace Acquisition
             // The message carries both the packet's own timestamp and the batch timestamp, because
             // they differ when a timestamp is passed in.
             var message = string.Format(Messages.NoActiveDataSource, firstPacket.DataSourceIndex, firstPacket.ZalsavioDataPacket.Timestamp, firstPacketTimestamp);
-            ZalsavioSampler.rejections.Reject(PacketRejectionType.NoActiveDataSource, firstPacket.ZalsavioId, firstPacket.DataSourceIndex, firstPacketTimestamp, message);
+            ZalsavioSampler.rejections.LogRejection(PacketRejectionType.NoActiveDataSource, firstPacket.ZalsavioId, firstPacket.DataSourceIndex, firstPacketTimestamp, message);
             return null;
             
         }
@@ -118,14 +118,14 @@ namespace Acquisition
             // when its source is inactive.
             if (_packets.Any(p => p.DataSourceIndex == packet.DataSourceIndex && p.ZalsavioId == packet.ZalsavioId))
             {
-                ZalsavioSampler.rejections.Reject(PacketRejectionType.PacketNotUnique, packet.ZalsavioId, packet.DataSourceIndex, packet.ZalsavioDataPacket.Timestamp, null);
+                ZalsavioSampler.rejections.LogRejection(PacketRejectionType.PacketNotUnique, packet.ZalsavioId, packet.DataSourceIndex, packet.ZalsavioDataPacket.Timestamp, null);
                 return;
             }
             // Membership is tested with the packet's DataSourceId, whereas the duplicate check and
             // AddNaNPackets match on DataSourceIndex.
             if (!_activeDataSources.ContainsKey(packet.ZalsavioId) || !_activeDataSources[packet.ZalsavioId].Contains(packet.ZalsavioDataPacket.DataSourceId))
             {
-                ZalsavioSampler.rejections.Reject(
+                ZalsavioSampler.rejections.LogRejection(
                     PacketRejectionType.NoActiveDataSource, packet.ZalsavioId, packet.DataSourceIndex, packet.ZalsavioDataPacket != null ? packet.ZalsavioDataPacket.Timestamp : DateTime.UtcNow, null);
                 return;
             }

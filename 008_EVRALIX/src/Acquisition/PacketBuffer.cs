@@ -7,7 +7,7 @@ using log4net;
 using EVRALIX.Common;
 using EVRALIX.Common.Zalsavio;
 using EVRALIX.ZalsavioEngine;
-using EVRALIX.ZalsavioEngine.Enums;
+using static EVRALIX.ZalsavioEngine.Enums;
 
 namespace Acquisition
 {
@@ -180,7 +180,7 @@ namespace Acquisition
                         zalsavioSourcePacket.DataSourceIndex,
                         zalsavioSourcePacket.ZalsavioDataPacket.Timestamp,
                         zalsavioSourcePacket.ZalsavioDataPacket.Timestamp);
-                ZalsavioSampler.Rejections.Reject(PacketRejectionType.PacketInFuture, zalsavioSourcePacket.ZalsavioId, zalsavioSourcePacket.DataSourceIndex, zalsavioSourcePacket.ZalsavioDataPacket.Timestamp, message);
+                ZalsavioSampler.rejections.LogRejection(PacketRejectionType.PacketInFuture, zalsavioSourcePacket.ZalsavioId, zalsavioSourcePacket.DataSourceIndex, zalsavioSourcePacket.ZalsavioDataPacket.Timestamp, message);
                 // Readings more than 1 s ahead of UTC are rejected, which allows small clock skew
                 // between source and host.
                 return;
@@ -198,7 +198,7 @@ namespace Acquisition
                         zalsavioSourcePacket.DataSourceIndex,
                         zalsavioSourcePacket.ZalsavioDataPacket.Timestamp,
                         latestKnownTimestampForPackets);
-                ZalsavioSampler.Rejections.Reject(PacketRejectionType.PacketTooOld, zalsavioSourcePacket.ZalsavioId, zalsavioSourcePacket.DataSourceIndex, zalsavioSourcePacket.ZalsavioDataPacket.Timestamp, message);
+                ZalsavioSampler.rejections.LogRejection(PacketRejectionType.PacketTooOld, zalsavioSourcePacket.ZalsavioId, zalsavioSourcePacket.DataSourceIndex, zalsavioSourcePacket.ZalsavioDataPacket.Timestamp, message);
                 // Rejects a reading earlier than the newest held slot already holding this same
                 // source, or older than the configured delay. With a 10 s delay, a reading stamped
                 // 10.5 s ago is dropped.
@@ -214,7 +214,7 @@ namespace Acquisition
                         zalsavioSourcePacket.DataSourceIndex,
                         zalsavioSourcePacket.ZalsavioDataPacket.Timestamp,
                         LastSentTimestamp);
-                ZalsavioSampler.Rejections.Reject(PacketRejectionType.PacketTooOld, zalsavioSourcePacket.ZalsavioId, zalsavioSourcePacket.DataSourceIndex, zalsavioSourcePacket.ZalsavioDataPacket.Timestamp, message);
+                ZalsavioSampler.rejections.LogRejection(PacketRejectionType.PacketTooOld, zalsavioSourcePacket.ZalsavioId, zalsavioSourcePacket.DataSourceIndex, zalsavioSourcePacket.ZalsavioDataPacket.Timestamp, message);
                 // Equal to LastSentTimestamp also counts as too old, because that slot has already
                 // been released and must never be re-emitted.
                 return;
@@ -467,14 +467,14 @@ namespace Acquisition
                 {
                     foreach (ZalsavioSourcePacket fsp in sac.Packets)
                     {
-                        ZalsavioSampler.Rejections.Reject(PacketRejectionType.TooManyTimeSacs, fsp.ZalsavioId, fsp.DataSourceIndex,
+                        ZalsavioSampler.rejections.LogRejection(PacketRejectionType.TooManyTimeSacs, fsp.ZalsavioId, fsp.DataSourceIndex,
                                                     fsp.ZalsavioDataPacket.Timestamp, null);
                     }
                 }
                 else
                 {
                     //generate a generic entry because we have no packets
-                    ZalsavioSampler.Rejections.Reject(PacketRejectionType.TooManyTimeSacs, Guid.Empty, 99999L,
+                    ZalsavioSampler.rejections.LogRejection(PacketRejectionType.TooManyTimeSacs, Guid.Empty, 99999L,
                                                 sac.Timestamp, null);
                 }
 

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using EVRALIX.Common;
-using EVRALIX.ZalsavioEngine.Enums;
+using EVRALIX.ZalsavioEngine;
+using static EVRALIX.ZalsavioEngine.Enums;
 using log4net;
 
 namespace Acquisition

@@ -80,7 +80,7 @@ namespace EVRALIX.ZalsavioEngine
             CreateSamplingEngine();
 
             // Start sampling
-            var zalsavioUnit = ZalsavioUnitRegistry.UnitRegistry.GetUnit(zalsavioId);
+            var zalsavioUnit = ZalsavioUnitRegistry.Instance.FindById(zalsavioId);
             // An unknown unit throws only after the sampling engine may already have been created.
             if (zalsavioUnit == null)
                 throw new NoNullAllowedException("Unknown zalsavioId");
@@ -139,7 +139,7 @@ namespace EVRALIX.ZalsavioEngine
             if (samplingEngine == null || !samplingEngine.IsSampling)
                 return;
 
-            var zalsavioUnit = ZalsavioUnitRegistry.UnitRegistry.GetUnit(zalsavioId);
+            var zalsavioUnit = ZalsavioUnitRegistry.Instance.FindById(zalsavioId);
             if (zalsavioUnit == null)
                 throw new NoNullAllowedException("Unknown zalsavioId");
 
@@ -173,7 +173,7 @@ namespace EVRALIX.ZalsavioEngine
             }
 
             // If there are no "active" sources, don't start sampling.
-            var anyConfiguredSources = ZalsavioUnitRegistry.UnitRegistry.GetUnits().Any(tZalsavioUnit => tZalsavioUnit.ConfiguredDataSources.Count > 0);
+            var anyConfiguredSources = ZalsavioUnitRegistry.Instance.GetUnits().Any(tZalsavioUnit => tZalsavioUnit.ConfiguredDataSources.Count > 0);
             if (!anyConfiguredSources)
             {
                 log.ErrorFormat("StartAll: No active sources; wait until a source is assigned to the ZALSAVIOEngine.");
@@ -185,7 +185,7 @@ namespace EVRALIX.ZalsavioEngine
 
              // Calculate the sampling start time -- make sure that it eliminates microseconds.
              int switchingDelay = 0;
-             foreach (ZalsavioUnit zalsavioUnit in ZalsavioUnitRegistry.UnitRegistry.GetUnits())
+             foreach (ZalsavioUnit zalsavioUnit in ZalsavioUnitRegistry.Instance.GetUnits())
              {
                  foreach (KeyValuePair<long, ZalsavioUnitSource> keyValuePair in zalsavioUnit.ConfiguredDataSources)
                  {
@@ -206,7 +206,7 @@ namespace EVRALIX.ZalsavioEngine
              fourPointStartTime = new DateTime(fourPointStartTime.Ticks - (fourPointStartTime.Ticks % 10000000), fourPointStartTime.Kind);
              log.DebugFormat("StartAll: Calculated shared startTime={0}", fourPointStartTime.ToString("HH:mm:ss.FFFFFFF"));
 
-            foreach (var zalsavioInfo in ZalsavioUnitRegistry.UnitRegistry.GetUnits())
+            foreach (var zalsavioInfo in ZalsavioUnitRegistry.Instance.GetUnits())
             {
                 zalsavioInfo.StartSampling(null, fourPointStartTime, null);
             }
@@ -233,7 +233,7 @@ namespace EVRALIX.ZalsavioEngine
                 // reported in the next run.
                 hardwareEventHistory.ClearEvents();
 
-                foreach (var zalsavioInfo in ZalsavioUnitRegistry.UnitRegistry.GetUnits())
+                foreach (var zalsavioInfo in ZalsavioUnitRegistry.Instance.GetUnits())
                 {
                     // Each unit is stopped before the engine is stopped and disposed. The disposed
                     // engine stays referenced and is replaced on the next start.
@@ -256,14 +256,14 @@ namespace EVRALIX.ZalsavioEngine
         {
             // Returns null rather than an empty list when no engine exists or it is not sampling;
             // the caller must check for null.
-            return samplingEngine != null && samplingEngine.IsSampling ? samplingEngine.Dispatcher.Dequeue() : null;
+            return samplingEngine != null && samplingEngine.IsSampling ? samplingEngine.Dispatcher.TakeBatch() : null;
         }
 
         // Return true if any ZalsavioUnit has a populated ConfigurationErrors property; the
         // first such unit's errors are logged and published to the client.
         private bool HaveConfigurationErrors()
         {
-            foreach (var zalsavioUnit in ZalsavioUnitRegistry.UnitRegistry.GetUnits())
+            foreach (var zalsavioUnit in ZalsavioUnitRegistry.Instance.GetUnits())
             {
                 // Stops at the first unit with errors, so errors on later units are neither logged
                 // nor published in this call.
@@ -342,7 +342,7 @@ namespace EVRALIX.ZalsavioEngine
                 // If there are no sources, it's a problem. (This can happen when one
                 // device goes away, but there's a history hanging around from a previous
                 // run.)
-                if (!ZalsavioUnitRegistry.UnitRegistry.GetUnits().Any(tZalsavioUnit => tZalsavioUnit.ConfiguredDataSources.Count > 0))
+                if (!ZalsavioUnitRegistry.Instance.GetUnits().Any(tZalsavioUnit => tZalsavioUnit.ConfiguredDataSources.Count > 0))
                 {
                     ZalsavioEngineException ex = new ZalsavioEngineException(new List<ZalsavioEngineEventArgs>()
                     {
@@ -355,7 +355,7 @@ namespace EVRALIX.ZalsavioEngine
                 // Clears the history from the previous run and reclaims the hardware before the
                 // new sampler is created.
                 hardwareEventHistory.ClearEvents();
-                ZalsavioUnitRegistry.UnitRegistry.RegainAllHardware();
+                ZalsavioUnitRegistry.Instance.RegainAllHardware();
                 samplingEngine = new ZalsavioSampler();
             }
         }
@@ -387,7 +387,7 @@ namespace EVRALIX.ZalsavioEngine
                 return true;
 
             // Get the ZalsavioUnit; there should always be one. If not, it's a problem, so throw.
-            var zalsavioUnit = ZalsavioUnitRegistry.UnitRegistry.GetUnit(args.ZalsavioId.Value);
+            var zalsavioUnit = ZalsavioUnitRegistry.Instance.FindById(args.ZalsavioId.Value);
             if (zalsavioUnit == null)
             {
                 var message = string.Format("Event {0} indicates unknown zalsavioId {1}", args, args.ZalsavioId);
