@@ -123,7 +123,7 @@ namespace Discovery
                                     var aEvent = new DeviceEvent(DateTime.UtcNow, _myDevice,
                                                                  AmbientEventType.AseventReconnectSuccessful,
                                                                  AserrType.AserrNoError);
-                                    Services.Events.NewEventHappened(aEvent);
+                                    Services.Events.TryEnqueue(aEvent);
                                 }
 
 
@@ -157,7 +157,7 @@ namespace Discovery
                                 var aEvent = new DeviceEvent(DateTime.UtcNow, _myDevice,
                                                              AmbientEventType.AseventReconnectFailed,
                                                              aReturnCode);
-                                Services.Events.NewEventHappened(aEvent);
+                                Services.Events.TryEnqueue(aEvent);
                                 DeviceRegistry.BeginSearch();
                             }
                             else
@@ -317,7 +317,7 @@ namespace Discovery
         private void FindReading(float readValue)
         {
             var aEvent = new DeviceReading(DateTime.UtcNow, _myDevice, readValue);
-            AserrType eReturnCode = Services.Readings.NewEventHappened(aEvent);
+            AserrType eReturnCode = Services.Readings.Enqueue(aEvent);
             if (eReturnCode != AserrType.AserrNoError)
             {
                 SystemLogger.Instance.LogInfo("Device:Connection Lost, Couldn't Process Reading");
@@ -366,7 +366,7 @@ namespace Discovery
         {
             var aEvent = new DeviceEvent(DateTime.UtcNow, _myDevice, AmbientEventType.AseventConnectionLost,
                                          aError);
-            Services.Events.NewEventHappened(aEvent);
+            Services.Events.TryEnqueue(aEvent);
             _aLastCommTime = DateTime.MinValue;
 
             _bConnectionLost = true;
@@ -489,7 +489,7 @@ namespace Discovery
 
             var aEvent = new DeviceEvent(DateTime.UtcNow, _myDevice, AmbientEventType.AseventFailedToGetEeprom,
                                          aError);
-            Services.Events.NewEventHappened(aEvent);
+            Services.Events.TryEnqueue(aEvent);
         }
 
         private void ThreadFunctionExchangeInfo(string pszSend)
@@ -624,7 +624,7 @@ namespace Discovery
 
             var aEvent = new DeviceEvent(DateTime.UtcNow, _myDevice, AmbientEventType.AseventEepromReady,
                                          AserrType.AserrNoError);
-            Services.Events.NewEventHappened(aEvent);
+            Services.Events.TryEnqueue(aEvent);
         }
 
         public AmbientDevice GetDevice()

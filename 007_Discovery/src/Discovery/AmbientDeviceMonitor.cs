@@ -86,7 +86,7 @@ namespace Discovery
                 {
                     DeviceEvent evt;
                     // Wait for an event from Ambient.
-                    if (Services.Events.GetEvent(out evt, DiscoveryConfig.ShortInterval))
+                    if (Services.Events.TryDequeue(out evt, DiscoveryConfig.ShortInterval))
                     {
                         // HandleEvent catches its own exceptions, so a bad event never ends the
                         // loop.
@@ -201,7 +201,7 @@ namespace Discovery
         {
             // The completion event carries no device, so its handler must not read Device.
             DeviceEvent ambEvent = new DeviceEvent(DateTime.UtcNow, null, AmbientEventType.AseventSearchComplete, errCode);
-            Services.Events.PushEvent(ambEvent);
+            Services.Events.TryEnqueue(ambEvent);
         }
 
         /// <summary>

@@ -122,7 +122,7 @@ namespace Discovery
         public static async Task<List<DeviceInfo>> ProbeAsync(IPAddress localAddress)
         {
             IPEndPoint localEndPoint = new IPEndPoint(localAddress, 0);
-            IPEndPoint broadcastEndPoint = new IPEndPoint(IPAddress.Broadcast, 0x12c0);
+            IPEndPoint broadcastEndPoint = new IPEndPoint(DiscoveryConfig.BroadcastAddress, DiscoveryConfig.BroadcastPort);
             List<DeviceInfo> devices = new List<DeviceInfo>();
             // Binding to the interface's own address with port 0 makes the broadcast leave from
             // that interface on a free local port.

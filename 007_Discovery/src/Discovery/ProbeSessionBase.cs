@@ -150,17 +150,17 @@ namespace Discovery
 			if (SendCommand("?01D=") != AserrType.AserrNoError) return null;
 			// Any failed send or missing reply stops the read with null, so a partly filled device
 			// is never returned.
-			if (!WaitForResponse("*00P4\r  ", out num)) return null;
+			if (!WaitForResponse("*00P4", out num)) return null;
 
 			uint num2;
 
 			// Get device manufacture date
 			if (SendCommand("?01C=") != AserrType.AserrNoError) return null;
-			if (!WaitForResponse("*00P=\r", out num2)) return null;
+			if (!WaitForResponse("*00P=", out num2)) return null;
 
 			uint num3;
 			if (SendCommand("?01B=") != AserrType.AserrNoError) return null;
-			if (!WaitForResponse("*00A=\r", out num3)) return null;
+			if (!WaitForResponse("*00A=", out num3)) return null;
 
 			uint num4;
 			ushort num5;
