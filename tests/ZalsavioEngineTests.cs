@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Discovery;
+using EVRALIX.ZalsavioEngine;
+using Xunit;
+
+namespace Garrezo.Tests
+{
+    [Collection("EApr")]
+    public class ZalsavioEngineTests
+    {
+        [Fact]
+        public void EngineSamplesTheEAprSourceInBatchesOnTheTenthSecondGrid()
+        {
+            using (EAprTests.StartDevice(815, 61.25f))
+            using (var engine = new ZalsavioEngine(null))
+            {
+                Assert.Contains(engine.EnumerateAvailableFahis(), d => d.ZalsavioId == DiscoveryConfig.ServiceId);
+                Assert.Contains(engine.AvailableSignalTypes, t => t.Family == EVRALIX.Common.Zalsavio.SignalFamily.SoundIntensity);
+
+                var unit = ZalsavioUnitRegistry.Instance.FindById(DiscoveryConfig.ServiceId);
+                Assert.True(unit.SetConfiguration(EAprTests.Configuration(new FusionImplementor(), 815), true));
+                Assert.Single(engine.Configuration.EnumerateConfiguredDataSources(DiscoveryConfig.ServiceId));
+
+                Assert.True(engine.SamplingEngine.StartAll());
+                var batches = new List<IAcqApplicationPacket>();
+                var deadline = DateTime.UtcNow.AddSeconds(25);
+                while (DateTime.UtcNow < deadline && !batches.Any(b => Value(b) == 61.25f))
+                {
+                    Thread.Sleep(200);
+                    var data = engine.SamplingEngine.GetData();
+                    if (data != null)
+                        batches.AddRange(data);
+                }
+                engine.SamplingEngine.StopAll();
+
+                Assert.Contains(batches, b => Value(b) == 61.25f);
+                Assert.All(batches, b => Assert.Equal(0, b.TimeStamp.Ticks % TimeSpan.FromMilliseconds(100).Ticks));
+                Assert.All(batches, b => Assert.Equal(EAprTests.SourceId(815), b.Sources.Single().DataSourceIndex));
+                // Later batches are later on the grid.
+                Assert.True(batches.Zip(batches.Skip(1), (a, b) => a.TimeStamp < b.TimeStamp).All(x => x));
+            }
+        }
+
+        private static float Value(IAcqApplicationPacket batch)
+        {
+            return batch.Sources.Single().Channels.Single().ChannelData[0];
+        }
+    }
+}
