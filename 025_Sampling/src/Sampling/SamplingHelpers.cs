@@ -159,7 +159,7 @@ namespace Sampling
                     {
                         long uniqueSource = srcToSampleId;
                         ZalsavioDataSource theSource = listDataSource.FirstOrDefault(src => src.Id == uniqueSource);
-                        if (theSource != null && theSource.SourceType == ZalsavioDataSourceTypeEnum.Channel)
+                        if (theSource != null && theSource.SourceType == ZalsavioDataSourceType.Channel)
                         {
                             if (!zalsavioIdToDataSourceIds.ContainsKey(id))
                             {

@@ -93,7 +93,7 @@ namespace Sampling
                             ZalsavioDataSource source = sourceEnumerator.Current;
                             // Only subject-channel sources can be reserved; other source types
                             // never enter the map.
-                            if (ZalsavioSourceType.SubjectChannel == source.SourceType)
+                            if (ZalsavioDataSourceType.SubjectChannel == source.SourceType)
                             {
                                 if (!subjectChannelIds.ContainsKey(zalsavio.ZalsavioId))
                                 {

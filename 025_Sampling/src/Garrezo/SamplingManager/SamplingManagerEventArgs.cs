@@ -10,7 +10,7 @@ namespace Garrezo.SamplingManager
 		/// </summary>
 		public SamplingManagerEventArgs() : this(DateTime.UtcNow, SamplingManagerEventType.General, SamplingManagerSeverity.None, string.Empty, null, null)
 		{}
-		public SamplingManagerEventArgs(DateTime time, SamplingManagerEventType eventType, SamplingManagerSeverity severity, string message, long?subjectId)
+		public SamplingManagerEventArgs(DateTime time, SamplingManagerEventType eventType, SamplingManagerSeverity severity, string message, long? subjectId = null)
 			: this(time, eventType, severity, message, subjectId, null)
 		{ }
 
