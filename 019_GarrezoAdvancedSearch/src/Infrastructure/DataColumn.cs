@@ -12,7 +12,7 @@ namespace Garrezo.AdvancedSearch.Infrastructure
     {
         private readonly Type _propertyType;
 
-        public DataColumn(string name, Type type, Attribute[] attrs) : base(name, attrs)
+        public DataColumn(string name, Type type, Attribute[] attrs = null) : base(name, attrs)
         {
             _propertyType = type;
         }

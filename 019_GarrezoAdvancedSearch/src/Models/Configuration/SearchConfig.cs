@@ -1,6 +1,5 @@
 using Garrezo.AdvancedSearch.Helpers;
 using Garrezo.AdvancedSearch.Models.DomainModel;
-using Garrezo.AdvancedSearch.Models.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;

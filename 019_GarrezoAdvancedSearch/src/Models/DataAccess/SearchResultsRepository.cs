@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using Garrezo.AdvancedSearch.Interfaces;
 using Garrezo.AdvancedSearch.Models.DomainModel;
-using Garrezo.AdvancedSearch.Utilities;
 
 namespace Garrezo.AdvancedSearch.Models.DataAccess
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Garrezo.AdvancedSearch.Models.DomainModel.BaseModel;
 using Garrezo.AdvancedSearch.Models.Configuration;
 using Garrezo.AdvancedSearch.Helpers;
 namespace Garrezo.AdvancedSearch.Models.DomainModel

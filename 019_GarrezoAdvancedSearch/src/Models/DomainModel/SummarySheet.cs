@@ -1,5 +1,4 @@
 using Garrezo.AdvancedSearch.Models.Configuration;
-using Garrezo.AdvancedSearch.Models.DomainModel.BaseModel;
 using Garrezo.AdvancedSearch.Helpers;
 using System;
 using System.Collections;

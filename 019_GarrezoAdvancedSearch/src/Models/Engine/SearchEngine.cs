@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Garrezo.AdvancedSearch.Common.Logging;
 using Garrezo.AdvancedSearch.Interfaces;
 using Garrezo.AdvancedSearch.Models.Configuration;
 using Garrezo.AdvancedSearch.Models.DataAccess;

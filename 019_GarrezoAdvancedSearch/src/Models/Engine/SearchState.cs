@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Garrezo.AdvancedSearch.Common;
-using Garrezo.AdvancedSearch.Exceptions;
 using Garrezo.AdvancedSearch.Models.DataAccess;
 using Garrezo.AdvancedSearch.Models.DomainModel;
 
