@@ -678,6 +678,7 @@ namespace Garrezo.AdvancedSearch {
             try
             {
                 GarrezoLogger.InfoFormat("AdvancedSearchManager :: ResultsSaved called");
+                SearchService.ResultsSaved();
             }
             catch (Exception ex)
             {

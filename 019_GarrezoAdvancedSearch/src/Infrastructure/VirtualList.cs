@@ -139,7 +139,13 @@ namespace Garrezo.AdvancedSearch.Infrastructure
             }
         }
 
-        public object this[int index]
+        object IList.this[int index]
+        {
+            get { return this[index]; }
+            set { throw new NotSupportedException(); }
+        }
+
+        public DataRefBase<T> this[int index]
         {
             get
             {
@@ -154,7 +160,6 @@ namespace Garrezo.AdvancedSearch.Infrastructure
                 }
                 return dataRef;
             }
-            set { throw new NotSupportedException(); }
         }
 
         private T[] LoadPage(int page)

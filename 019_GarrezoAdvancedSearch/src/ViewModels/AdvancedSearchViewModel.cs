@@ -963,7 +963,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
 					errorMessage += Environment.NewLine;
 					// Legacy versions label an entry by channel only. Other versions add the
 					// subject and call the channel an input.
-					if (ReviewConfig.P3Version == GarrezoVersion.Legacy)
+					if (ReviewConfig.P3Version == GarrezoVersion.Garrezo5X)
 					{
 						errorMessage += String.Format("    {0}. Channel: {1}, Search: {2}",
 							n, invalidSearch.PrimaryChannel.GetDisplayLabel(ReviewConfig.P3Version), invalidSearch.SearchDefinition.Name);
@@ -993,7 +993,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
                     if (SearchService.GetMatchResultsCount(validSearch, MatchResultType.Rejected) > 0)
                     {
                         errorSubMessage += Environment.NewLine;
-						if (ReviewConfig.P3Version == GarrezoVersion.Legacy)
+						if (ReviewConfig.P3Version == GarrezoVersion.Garrezo5X)
 						{
 							errorSubMessage += String.Format("    {0}. Channel: {1}, Search: {2}",
 								n, validSearch.PrimaryChannel.GetDisplayLabel(ReviewConfig.P3Version), validSearch.SearchDefinition.Name);

@@ -110,7 +110,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
             {
                 // Sort key for the channel column differs by version: channel number on 5.x,
                 // channel name otherwise.
-                return _reviewConfig.P3Version == GarrezoVersion.Garrezo5x ?
+                return _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ?
                     ChannelNumberParam : ChannelNameParam;
             }
         }
@@ -142,8 +142,8 @@ namespace Garrezo.AdvancedSearch.ViewModels
 
         public MatchResultType ResultType { get; set; }
 
-        public string SubjectColumnHeader => (_reviewConfig.P3Version == GarrezoVersion.Garrezo5x) ? "Group" : "Subject";
-        public string ChannelColumnHeader => (_reviewConfig.P3Version == GarrezoVersion.Garrezo5x) ? "Channel" : "Input";
+        public string SubjectColumnHeader => (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X) ? "Group" : "Subject";
+        public string ChannelColumnHeader => (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X) ? "Channel" : "Input";
 
         #endregion Public Properties
 
@@ -167,7 +167,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
 
             // On 5.x the list starts sorted by channel; on other versions it starts sorted by
             // subject.
-            _sortBy = (_reviewConfig.P3Version == GarrezoVersion.Garrezo5x) ? ChannelSortParam : SubjectSortParam;
+            _sortBy = (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X) ? ChannelSortParam : SubjectSortParam;
 
             ResultType = MatchResultType.Accepted;
 

@@ -233,7 +233,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
         /// </summary>
         public string FieldName
         {
-            get { return _searchClause.ClauseLhs.GetDisplayString(_searchConfig, _reviewConfig, withAlgorithm: true); }
+            get { return _searchClause.ClauseLhs.GetDisplayString(_searchConfig, _reviewConfig, addAlgo: true); }
         }
 
         /// <summary>
@@ -242,7 +242,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
         /// </summary>
         public string FieldNameNoAlgo
         {
-            get { return _searchClause.ClauseLhs.GetDisplayString(_searchConfig, _reviewConfig, withAlgorithm: false); }
+            get { return _searchClause.ClauseLhs.GetDisplayString(_searchConfig, _reviewConfig, addAlgo: false); }
         }
 
         public MatchConditionFieldViewModel(SearchClause searchClause, Search search, MatchConditionsTable table, 

@@ -343,7 +343,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
 
    // Status is a flag set: any value other than Successful means at least one truncation flag is
    // set. "{0}" is filled with the file path when the message is shown.
-   resultMessage = reportGenerationStatus.Status == ReportGenerationStatusType.Successful
+   resultMessage = reportGenerationStatus.Status == ReportGenerationStatusType.Sucess
     ?
     "Report {0} successfully created."
     :
@@ -371,13 +371,13 @@ namespace Garrezo.AdvancedSearch.ViewModels
    }
 
    // Any truncation adds the advice line after the detailed lists.
-   if (reportGenerationStatus.Status != ReportGenerationStatusType.Successful)
+   if (reportGenerationStatus.Status != ReportGenerationStatusType.Sucess)
    {
     resultMessage += $"{Environment.NewLine}Reduce Content to avoid truncation";
    }
 
    // only generate a signature file on a complete and valid report
-   if (reportGenerationStatus.Status == ReportGenerationStatusType.Successful)
+   if (reportGenerationStatus.Status == ReportGenerationStatusType.Sucess)
    {
     // A signature is produced only for the exact Successful status, so a truncated report is never
     // signed.

@@ -506,7 +506,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
                     // Rejecting from the current search moves the matches to the rejected list;
                     // when the rejected list is being shown, the same command deletes them
                     // instead.
-                    if (_resultsType == MatchResultType.CurSearch)
+                    if (_resultsType == MatchResultType.Accepted)
                     {
                         _searchService.RejectSearchResults(Search, logTimes, _searchConfig);
                     }
@@ -992,7 +992,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
 
                 // Only current-search results show the real-time, duration, cycle and clause
                 // columns; the rejected list shows just LogTime and Duration.
-                if (_resultsType == MatchResultType.CurSearch)
+                if (_resultsType == MatchResultType.Accepted)
                 {
                     _doesCurSearchHasRealTimeClause = Search.SearchDefinition.HasRealTimeClause();
                     _doesCurSearchHasSeriesClause = Search.SearchDefinition.HasSeriesClause();

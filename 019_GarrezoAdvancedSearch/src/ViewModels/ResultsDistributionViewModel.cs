@@ -110,7 +110,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
                     IsPanEnabled = false,
                     IsZoomEnabled = false
                 });
-                if (_reviewConfig.P3Version == GarrezoVersion.Garrezo52)
+                if (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X)
                 {
                     DistributionHistogram.Axes.Add(new TimeSpanAxis
                     {
@@ -362,7 +362,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
                 // Drops the old series and annotations so that only one column series exists.
                 ClearDistributionHistogram();
 
-                var series = new ColumnSeries
+                var series = new BarSeries
                 {
                     ItemsSource = _bins,
                     ValueField = "Value",
@@ -550,7 +550,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
                 // Axis 2 is the time axis added third in the constructor. On this version it is a
                 // TimeSpanAxis in seconds, which is why nanoseconds are divided by 1e9 and the
                 // minutes are multiplied by 60.
-                if (_reviewConfig.P3Version == GarrezoVersion.Garrezo52)
+                if (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X)
                 {
                     DistributionHistogram.Axes[2].Minimum = ((double)_startTime) / 1e9;
                     DistributionHistogram.Axes[2].Maximum = DistributionHistogram.Axes[2].Minimum + (BinCount * _advSearchVm.BinLength * 60);

@@ -439,7 +439,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
         {
             var ds = new MyDataSeries
             {
-                Smooth = false,
+                InterpolationAlgorithm = null,
                 StrokeThickness = 1,
                 Color = MyModel.TextColor
             };
@@ -584,7 +584,6 @@ namespace Garrezo.AdvancedSearch.ViewModels
                         Color = OxyColor.FromArgb(color.A, color.R, color.G, color.B),
                         Type = LineAnnotationType.Vertical,
                         X = segSmpEnd - (_currentMatchEndCnt - markOffsets[i]),
-                        ClipText = true,
                         Layer = AnnotationLayer.AboveSeries,
                         ToolTip = string.Format("Cycle {0}\n{1}", displayCyc, _markInfo[markLabelIndex].Label),
                         Tag = "M"
@@ -701,7 +700,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
             if (lastValidResult != null)
             {
                 // Valid results are rejected. Results in any other view are deleted.
-                if (_resultsType == MatchResultType.Valid)
+                if (_resultsType == MatchResultType.Accepted)
                     _searchService.RejectSearchResults(CurrentSearch, sortedList, _searchConfig);
                 else
                     _searchService.DeleteSearchResults(CurrentSearch, sortedList, _searchConfig);
@@ -1125,7 +1124,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
 
                         for (var i = startSmp; i < startSmp + smpCount; ++i)
                         {
-                            var dp = new DataPoint {X = i, Y = samples[i - startSmp]};
+                            var dp = new DataPoint(i, samples[i - startSmp]);
                             ds.Points.Add(dp);
                             // TimeOffset is parallel to Points. The tracker looks a hit's index up
                             // in it to recover the sample's real channel index.

@@ -265,7 +265,7 @@ namespace Garrezo.AdvancedSearch.Models.Configuration
 			lock (_lock)
 			{
 				// Update the channel search definition associations to save out.
-				if (_p3Version == GarrezoVersion.Legacy)
+				if (_p3Version == GarrezoVersion.Garrezo5X)
 				{
 					// Legacy files key associations by channel index as int. A channel id above
 					// int.MaxValue would be truncated here.

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using Garrezo.AdvancedSearch.Interfaces;
 using Garrezo.AdvancedSearch.Models.DomainModel;
+using Garrezo.AdvancedSearch.Utilities;
 
 namespace Garrezo.AdvancedSearch.Models.DataAccess
 {
@@ -115,7 +116,7 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
             lock (_lock)
             {
                 _searchResultsStorage.BeginWriting();
-                if (rangeType == RejectRangeType.Above)
+                if (rangeType == RejectRangeType.Single)
                 {
                     totalRejects = _searchResultsStorage.RejectResultWithStartTime(startTime);
                 }

@@ -124,5 +124,8 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
 
         [Display(Name = "Glucose", ShortName = "GLU")]
         Glu = 39, // GLUCOSE
+
+        [Display(Name = "Marker", ShortName = "MARK")]
+        Marker = 40, // carries the templates (DataTag.Template)
     }
 }

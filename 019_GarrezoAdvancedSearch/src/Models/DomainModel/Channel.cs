@@ -30,11 +30,11 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
         {
             switch (p3Version)
             {
-                case GarrezoVersion.P35:
+                case GarrezoVersion.Garrezo5X:
                     // P35 shows a 1-based number before the label, e.g. Id 0 with label "ECG"
                     // gives "0+1" as "1:ECG".
                     return string.Format("{0}:{1}", this.Id + 1, this.Label);
-                case GarrezoVersion.P6:
+                case GarrezoVersion.Garrezo6X:
                 default:
                     return this.Label;
             }

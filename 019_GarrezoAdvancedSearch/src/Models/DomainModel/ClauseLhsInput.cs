@@ -24,7 +24,7 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
         /// AlgoIndex selects which instance of the algorithm the input reads, as one algo id can
         /// have several channels.
         /// </summary>
-        public ClauseLhsInput(int algoId, int algoIndex, int paramId, ERange range, int rangeOffset)
+        public ClauseLhsInput(int algoId, int algoIndex = 0, int paramId = 0, ERange range = ERange.ECycle, int rangeOffset = 0)
         {
             AlgoId = algoId;
             AlgoIndex = algoIndex;

@@ -13,6 +13,8 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
         [Display(Name = "logged line - avg", ShortName = "avg")]
         ELogLineAvg,                                
         [Display(Name = "logged line - sd", ShortName = "sd")]
-        ELogLineSd                      
+        ELogLineSd,
+        [Display(Name = "previous cycle", ShortName = "prev")]
+        EPrevious
     }
 }

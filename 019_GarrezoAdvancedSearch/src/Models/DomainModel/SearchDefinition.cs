@@ -123,7 +123,7 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
 			}
 		}
 
-		public List<Guid> GetAssociatedSearchDefinitionIds(Guid excludeSearchId)
+		public List<Guid> GetAssociatedSearchDefinitionIds(Guid excludeSearchId = default(Guid))
 		{
 			Guid retVal;
 			var associatedIds = new List<Guid>();

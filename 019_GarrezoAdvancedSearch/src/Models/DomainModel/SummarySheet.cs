@@ -85,9 +85,9 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
         {
             switch (p3Version)
             {
-                case GarrezoVersion.P35:
+                case GarrezoVersion.Garrezo5X:
                     return this.Name;
-                case GarrezoVersion.P6:
+                case GarrezoVersion.Garrezo6X:
                 default:
                     return "Subject Sheet";
             }
@@ -144,7 +144,7 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
                 // file name, and the summary sheet also drops the raw file length.
                 switch (reviewConfig.P3Version)
                 {
-                    case Models.Configuration.GarrezoVersion.P35:
+                    case GarrezoVersion.Garrezo5X:
                         if (fieldType == HeaderTableFieldType.StartTime || fieldType == HeaderTableFieldType.EndTime)
                         {
                             continue;
@@ -154,7 +154,7 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
                             continue;
                         }                        
                         break;
-                    case Models.Configuration.GarrezoVersion.P6:
+                    case GarrezoVersion.Garrezo6X:
                     default:
                         if (fieldType == HeaderTableFieldType.RawFileName ||
                             (fieldType == HeaderTableFieldType.RawFileLength && parentSheet is SummarySheet))

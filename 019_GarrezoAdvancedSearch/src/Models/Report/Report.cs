@@ -265,7 +265,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
             _isReviewParserSegmentsOnly = _garrezoReview.IsReviewParserSegmentsOnly();
 
             // _dataLength is review file length, which is only relevant for P3.
-            if (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X)
+            if (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X)
             {
                 _dataLength = _garrezoReview.GetDataLength();
             }
@@ -445,7 +445,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
                         WriteCellValue(wspWriter, 1, Environment.MachineName);
                         break;
                     case HeaderTableFieldType.ReviewFileName:
-                        WriteCellValue(wspWriter, 1, _reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? _reviewConfig.ReviewFilePath : Path.Combine(_reviewConfig.ExperimentFolderPath, _reviewConfig.ExperimentName));
+                        WriteCellValue(wspWriter, 1, _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? _reviewConfig.ReviewFilePath : Path.Combine(_reviewConfig.ExperimentFolderPath, _reviewConfig.ExperimentName));
                         break;
                     case HeaderTableFieldType.RawFileName:
                         WriteCellValue(wspWriter, 1, _reviewConfig.RawFilePath);
@@ -457,7 +457,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
                             // Data lengths are in nanoseconds. Dividing by 100 turns them into
                             // TimeSpan ticks of 100 ns each. Only Hours, Minutes and Seconds are
                             // printed, so whole days are dropped: 25 hours prints as 1:0:0.
-                            tSpn = _reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? new TimeSpan(_dataLength / 100) : new TimeSpan(_subjDataLengthDict[subjId] / 100);
+                            tSpn = _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? new TimeSpan(_dataLength / 100) : new TimeSpan(_subjDataLengthDict[subjId] / 100);
                         }
                         else
                         {
@@ -1323,7 +1323,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
                             }
                             // Garrezo 3.x shows elapsed log time. Other versions convert it to a
                             // wall-clock time.
-                            sl.SetCellValue(rowIndx, colIndx, _reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? GetElapsedTimeDisplayString(matchResult.MatchSegment.LogTime) : _garrezoReview.GetRealTimeFromElapsedTime(matchResult.MatchSegment.LogTime).ToString("M/d/yyyy h:mm:ss.fff tt"));
+                            sl.SetCellValue(rowIndx, colIndx, _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? GetElapsedTimeDisplayString(matchResult.MatchSegment.LogTime) : _garrezoReview.GetRealTimeFromElapsedTime(matchResult.MatchSegment.LogTime).ToString("M/d/yyyy h:mm:ss.fff tt"));
 
                             if (doMerge)
                             {
@@ -1409,7 +1409,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
         private void AddBinGraphs( SLDocument sl, ResultsGraph rG, int rowIndx, int colIndx, IList<Search> srh, out int newRow)
         {
             // Column header
-            sl.SetCellValue(rowIndx, 1,  _reviewConfig.P3Version == GarrezoVersion.Garrezo3X? "Elapsed Time": "Real Time");
+            sl.SetCellValue(rowIndx, 1,  _reviewConfig.P3Version == GarrezoVersion.Garrezo5X? "Elapsed Time": "Real Time");
             foreach (var search in srh)
             {
                 List<Guid> searchDefIds;
@@ -1439,7 +1439,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
                         {
                             // TimeSpan ticks are 100 ns, so Ticks * 100 gives nanoseconds for the
                             // elapsed-time formatter.
-                            sl.SetCellValue(bin, 1, _reviewConfig.P3Version == GarrezoVersion.Garrezo3X? GetElapsedTimeDisplayString(time.Ticks * 100) : _garrezoReview.GetRealTimeFromElapsedTime(_startTime + (time.Ticks * 100)).ToString("M/d/yyyy h:mm:ss.fff tt"));
+                            sl.SetCellValue(bin, 1, _reviewConfig.P3Version == GarrezoVersion.Garrezo5X? GetElapsedTimeDisplayString(time.Ticks * 100) : _garrezoReview.GetRealTimeFromElapsedTime(_startTime + (time.Ticks * 100)).ToString("M/d/yyyy h:mm:ss.fff tt"));
                             time = time.Add(new TimeSpan(0, _searchConfig.BinLength, 0));
                         }
                         sl.SetCellValue(bin++, colIndx, b.BinValue);
@@ -1465,7 +1465,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
                 chart.ChartName = rG.Name;
                 chart.ShowChartLegend(DocumentFormat.OpenXml.Drawing.Charts.LegendPositionValues.Bottom, false);
                 chart.Title.SetTitle(rG.Name);
-                chart.PrimaryTextAxis.Title.Text = _reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? "Elapsed Time" : "Real Time";
+                chart.PrimaryTextAxis.Title.Text = _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? "Elapsed Time" : "Real Time";
                 chart.PrimaryTextAxis.ShowTitle = true;
                 chart.PrimaryValueAxis.Title.Text = "Match Count";
                 chart.PrimaryValueAxis.ShowTitle = true;
@@ -1505,10 +1505,10 @@ namespace Garrezo.AdvancedSearch.Models.Report
 
             if (timeCol)
             {
-                sl.MergeWorksheetCells(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? colIndx + 1 : colIndx + 2));
-                sl.SetCellStyle(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X? colIndx + 1 : colIndx + 2), _tableHeaderStyle);
+                sl.MergeWorksheetCells(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? colIndx + 1 : colIndx + 2));
+                sl.SetCellStyle(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X? colIndx + 1 : colIndx + 2), _tableHeaderStyle);
                 sl.SetCellValue(rowIndx, colIndx, "Time");
-                colIndx += _reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? 2 : 3;
+                colIndx += _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? 2 : 3;
             }
 
             foreach (var search in lst)
@@ -1566,10 +1566,10 @@ namespace Garrezo.AdvancedSearch.Models.Report
 
                 if (timeCol)
                 {
-                    sl.MergeWorksheetCells(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? colIndx + 1 : colIndx + 2));
-                    sl.SetCellStyle(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? colIndx + 1 : colIndx + 2), _tableRegularStyle);
+                    sl.MergeWorksheetCells(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? colIndx + 1 : colIndx + 2));
+                    sl.SetCellStyle(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? colIndx + 1 : colIndx + 2), _tableRegularStyle);
                     sl.SetCellValue(rowIndx, colIndx, "x");
-                    colIndx += _reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? 2 : 3;
+                    colIndx += _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? 2 : 3;
                 }
 
                 // For each channel, check if search definitions (one to many in the case of COMB) are used.
@@ -1672,7 +1672,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
                 for (var binIndx = 0; binIndx < maxBinCount; binIndx++)
                 {
                     colIndx = 1;
-                    var elapsedTime = _reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? GetElapsedTimeDisplayString((binIndx*_searchConfig.BinLength*60* NanoMultiplier)) : _garrezoReview.GetRealTimeFromElapsedTime(_startTime + (binIndx * _searchConfig.BinLength * 60 * NanoMultiplier)).ToString("M/d/yyyy h:mm:ss.fff tt");
+                    var elapsedTime = _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? GetElapsedTimeDisplayString((binIndx*_searchConfig.BinLength*60* NanoMultiplier)) : _garrezoReview.GetRealTimeFromElapsedTime(_startTime + (binIndx * _searchConfig.BinLength * 60 * NanoMultiplier)).ToString("M/d/yyyy h:mm:ss.fff tt");
                     if (rowIndx - tableStart > _maxRowCountTable)
                     {
                         Status.Status |= ReportGenerationStatusType.SuccessTableRowCountExceeded;
@@ -1693,10 +1693,10 @@ namespace Garrezo.AdvancedSearch.Models.Report
                                 sl.SetCellValue(rowIndx, colIndx, string.Format("Bin {0} Value", binIndx + 1));
                                 colIndx += 3;
 
-                                sl.MergeWorksheetCells(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? colIndx + 1 : colIndx + 2));
-                                sl.SetCellStyle(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? colIndx + 1 : colIndx + 2), _tableRegularStyle);
+                                sl.MergeWorksheetCells(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? colIndx + 1 : colIndx + 2));
+                                sl.SetCellStyle(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? colIndx + 1 : colIndx + 2), _tableRegularStyle);
                                 sl.SetCellValue(rowIndx, colIndx, elapsedTime);
-                                colIndx += _reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? 2 : 3;
+                                colIndx += _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? 2 : 3;
 
                                 foreach (var search in lst)
                                 {
@@ -1720,10 +1720,10 @@ namespace Garrezo.AdvancedSearch.Models.Report
                                 sl.SetCellValue(rowIndx, colIndx, string.Format("Bin {0} Data Length", binIndx + 1));
                                 colIndx += 3;
 
-                                sl.MergeWorksheetCells(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? colIndx + 1 : colIndx + 2));
-                                sl.SetCellStyle(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? colIndx + 1 : colIndx + 2), _tableRegularStyle);
+                                sl.MergeWorksheetCells(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? colIndx + 1 : colIndx + 2));
+                                sl.SetCellStyle(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? colIndx + 1 : colIndx + 2), _tableRegularStyle);
                                 sl.SetCellValue(rowIndx, colIndx, elapsedTime);
-                                colIndx += _reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? 2 : 3;
+                                colIndx += _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? 2 : 3;
 
                                 foreach (var search in lst)
                                 {
@@ -1748,10 +1748,10 @@ namespace Garrezo.AdvancedSearch.Models.Report
                                 sl.SetCellValue(rowIndx, colIndx, string.Format("Bin {0} Data Percentage", binIndx + 1));
                                 colIndx += 3;
 
-                                sl.MergeWorksheetCells(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? colIndx + 1 : colIndx + 2));
-                                sl.SetCellStyle(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? colIndx + 1 : colIndx + 2), _tableRegularStyle);
+                                sl.MergeWorksheetCells(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? colIndx + 1 : colIndx + 2));
+                                sl.SetCellStyle(rowIndx, colIndx, rowIndx, (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? colIndx + 1 : colIndx + 2), _tableRegularStyle);
                                 sl.SetCellValue(rowIndx, colIndx, elapsedTime);
-                                colIndx += _reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? 2 : 3;
+                                colIndx += _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? 2 : 3;
 
                                 foreach (var search in lst)
                                 {
@@ -1946,7 +1946,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
                         sl.SetCellValue(rowIndx, 4, Environment.MachineName);
                         break;
                     case HeaderTableFieldType.ReviewFileName:
-                        sl.SetCellValue(rowIndx, 4, _reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? _reviewConfig.ReviewFilePath : Path.Combine(_reviewConfig.ExperimentFolderPath, _reviewConfig.ExperimentName));
+                        sl.SetCellValue(rowIndx, 4, _reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? _reviewConfig.ReviewFilePath : Path.Combine(_reviewConfig.ExperimentFolderPath, _reviewConfig.ExperimentName));
                         break;
                     case HeaderTableFieldType.RawFileName:
                         sl.SetCellValue(rowIndx, 4, _reviewConfig.RawFilePath);
@@ -1955,7 +1955,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
                         {
                             // Nanoseconds are passed straight to the elapsed formatter, so the
                             // Open XML /100 tick conversion does not apply here.
-                            var totalFileLength = isGroupSheetTable ? (_reviewConfig.P3Version == GarrezoVersion.Garrezo3X ? _dataLength : _subjDataLengthDict[subjId]) : _dataLength;
+                            var totalFileLength = isGroupSheetTable ? (_reviewConfig.P3Version == GarrezoVersion.Garrezo5X ? _dataLength : _subjDataLengthDict[subjId]) : _dataLength;
                             sl.SetCellValue(rowIndx, 4, GetElapsedTimeDisplayString(totalFileLength));
                             break;
                         }
