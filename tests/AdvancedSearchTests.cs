@@ -97,6 +97,8 @@ namespace Garrezo.Tests
                 var file = Path.Combine(Path.GetTempPath(), "AdvancedSearchReport_" + Guid.NewGuid() + ".xlsx");
                 try
                 {
+                    // As the report dialog does: the default layout, then the chosen file.
+                    manager.SearchConfig.ReportConfig = ReportConfig.GetDefaultReportConfig(manager.SearchConfig, manager.ReviewConfig);
                     manager.SearchConfig.ReportConfig.File = file;
                     var status = manager.SearchService.GenerateReport(manager.SearchConfig);
                     Assert.Equal(ReportGenerationStatusType.Sucess, status.Status);

@@ -13,8 +13,6 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
         [Display(Name = "logged line - avg", ShortName = "avg")]
         ELogLineAvg,                                
         [Display(Name = "logged line - sd", ShortName = "sd")]
-        ELogLineSd,
-        [Display(Name = "previous cycle", ShortName = "prev")]
-        EPrevious
+        ELogLineSd                      
     }
 }

@@ -153,7 +153,7 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
                 if (searchClause.ClauseLhs.Input1 != null)
                 {
                     // Previous row belongs to cycle
-                    if (searchClause.ClauseLhs.Input1.Range == ERange.EPrevious)
+                    if (searchClause.ClauseLhs.Input1.Range == ERange.ECycle)
                         containsCycle = true;
                     // Belongs to log
                     if (searchClause.ClauseLhs.Input1.Range == ERange.ELogLineAvg
@@ -164,7 +164,7 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
                 if (searchClause.ClauseLhs.Input2 != null)
                 {
                     // Previous row belongs to cycle
-                    if (searchClause.ClauseLhs.Input2.Range == ERange.EPrevious)
+                    if (searchClause.ClauseLhs.Input2.Range == ERange.ECycle)
                         containsCycle = true;
                     // Belongs to log
                     if (searchClause.ClauseLhs.Input2.Range == ERange.ELogLineAvg
@@ -177,7 +177,7 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
             if (containsCycle) return SearchType.CycleBased;
             if (containsLog) return SearchType.LogBased;
 
-            // For example, a definition that only uses current-row Value clauses ends up here.
+            // For example, a definition whose only clauses are Real Time ends up here.
             throw new Exception("Search should be atleast of either cycle or log type");
         }
 
