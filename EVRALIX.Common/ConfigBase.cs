@@ -171,6 +171,14 @@ namespace EVRALIX.Common
         }
 
         /// <summary>
+        /// Gives the property the value a comparison rule (one property checked against another) is to see; the
+        /// base has no such rule and ignores it.
+        /// </summary>
+        public virtual void SetValueForComparisonValidatorsOnly(String propertyName, Object inputValue)
+        {
+        }
+
+        /// <summary>
         /// Records the error of a property (format and args as String.Format) and returns its text; a null format
         /// clears the property's error and returns null.
         /// </summary>

@@ -19,9 +19,9 @@ namespace EVRALIX.Common
         }
 
         /// <summary>Points in the window.</summary>
-        public Int32 Count
+        public UInt32 Count
         {
-            get { return _window.Count; }
+            get { return (UInt32)_window.Count; }
         }
 
         public void AddPoint(Double x)
