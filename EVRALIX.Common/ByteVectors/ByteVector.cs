@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml.Serialization;
 
@@ -531,7 +530,7 @@ namespace EVRALIX.Common
                 fields = chain
                     .SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                         .OrderBy(f => f.MetadataToken))
-                    .Where(f => !f.IsDefined(typeof(XmlIgnoreAttribute), false) && !f.IsNotSerialized
+                    .Where(f => (IsMarshalledString(f) || !f.IsDefined(typeof(XmlIgnoreAttribute), false)) && !f.IsNotSerialized
                                 && !typeof(Delegate).IsAssignableFrom(f.FieldType))
                     .ToArray();
                 LayoutCache[type] = fields;
@@ -539,18 +538,36 @@ namespace EVRALIX.Common
             }
         }
 
+        /// <summary>
+        /// A string field with a marshalling descriptor: Mono aborts when reflection reads the
+        /// attributes of one declared ByValArray, so its attributes are not read.
+        /// </summary>
+        private static bool IsMarshalledString(FieldInfo field)
+        {
+            return field.FieldType == typeof(string) && (field.Attributes & FieldAttributes.HasFieldMarshal) != 0;
+        }
+
+        private static readonly Dictionary<FieldInfo, int> SizeConstCache = new Dictionary<FieldInfo, int>();
+
+        /// <summary>
+        /// N of [MarshalAs(ByValArray/ByValTStr, SizeConst = N)], else -1.
+        /// </summary>
         private static int SizeConstOf(FieldInfo field)
         {
-            if (field == null)
+            if (field == null || (field.Attributes & FieldAttributes.HasFieldMarshal) == 0)
             {
                 return -1;
             }
-            var marshal = (MarshalAsAttribute)Attribute.GetCustomAttribute(field, typeof(MarshalAsAttribute));
-            if (marshal != null && (marshal.Value == UnmanagedType.ByValArray || marshal.Value == UnmanagedType.ByValTStr) && marshal.SizeConst > 0)
+            lock (SizeConstCache)
             {
-                return marshal.SizeConst;
+                int size;
+                if (!SizeConstCache.TryGetValue(field, out size))
+                {
+                    size = FieldMarshalReader.SizeConstOf(field);
+                    SizeConstCache[field] = size;
+                }
+                return size;
             }
-            return -1;
         }
 
         private static object CreateInstance(Type type)

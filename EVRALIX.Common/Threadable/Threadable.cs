@@ -76,6 +76,14 @@ namespace EVRALIX.Common
             _threadName = GetType().Name;
         }
 
+        /// <summary>
+        /// The exception handler given to the constructor, for handing on to helper threads.
+        /// </summary>
+        protected ThreadExceptionEventHandler BaseOnThreadExceptionCallback
+        {
+            get { return _onThreadException; }
+        }
+
         public virtual string ThreadName
         {
             get { return _threadName; }
