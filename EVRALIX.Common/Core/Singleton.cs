@@ -36,5 +36,19 @@ namespace EVRALIX.Common
         protected virtual void InitInstance()
         {
         }
+
+        /// <summary>
+        /// Drops the current instance, so the next Instance access creates a new one.
+        /// </summary>
+        public void DisposeOfSingleton()
+        {
+            lock (InstanceLock)
+            {
+                if (ReferenceEquals(_instance, this))
+                {
+                    _instance = null;
+                }
+            }
+        }
     }
 }
