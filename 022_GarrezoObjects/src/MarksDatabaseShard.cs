@@ -694,7 +694,8 @@ namespace Garrezo.Objects
             {
                 cmd.CommandText = Resources.MarksDatabase_SelectMarks_sql;
 
-                var scid = cmd.Parameters.AddWithValue("@subjectChannelId", subjectChannelId);
+                // Cycles are stored under the channel's context id, as AddCycle writes them.
+                var scid = cmd.Parameters.AddWithValue("@subjectChannelId", _subjectChannelToContextId[subjectChannelId]);
                 var sbegin = cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
                 var send = cmd.Parameters.AddWithValue("@end", endTime.Ticks);
 
@@ -799,6 +800,7 @@ namespace Garrezo.Objects
 
                 var scid = cmd.Parameters.AddWithValue("@subjectChannelId", contextId);
                 var sbegin = cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
+                var send = cmd.Parameters.AddWithValue("@end", DateTime.MaxValue.Ticks);
                 
                 using (var reader = cmd.ExecuteReader())
                 {
@@ -920,7 +922,7 @@ namespace Garrezo.Objects
         /// it is. Returns null for a null or empty input. For example, {100, MinValue} with 10000
         /// gives {1,000,000, MinValue}.
         /// </summary>
-        private static long[] StretchByTicksPerSample(ICollection<long> marks, long mark)
+        internal static long[] StretchByTicksPerSample(ICollection<long> marks, long mark)
         {
             long[] retVal = null;
             if (marks != null && marks.Count > 0)
@@ -948,7 +950,7 @@ namespace Garrezo.Objects
         /// markVal at markIndex. An int.MinValue or int.MaxValue offset becomes long.MinValue.
         /// Example: markIndex 1, markVal 150, offsets {-50, 70} gives {100, 150, 220}.
         /// </summary>
-        private static long[] DecompressMarks(int markIndex, long markVal, byte[] diffValues)
+        internal static long[] DecompressMarks(int markIndex, long markVal, byte[] diffValues)
         {
             if (diffValues.Length == 0)
             {

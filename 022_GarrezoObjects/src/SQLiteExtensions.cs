@@ -323,6 +323,19 @@ namespace Garrezo.Objects
 
         #endregion
         #endregion
+
+        /// <summary>
+        /// Decodes the cycle row of the marks query (tick, markData, cycleMarkIndex, ticksPerSample)
+        /// into its marks in ticks, unset marks as long.MinValue.
+        /// </summary>
+        public static long[] ToMarkList(this SQLiteDataReader reader)
+        {
+            var ticksPerSample = Convert.ToInt64(reader["ticksPerSample"]);
+            var markData = reader["markData"] as byte[] ?? new byte[0];
+            var tickMark = Convert.ToInt64(reader[Resources.Utility_tickmark]) / ticksPerSample;
+            return MarksDatabaseShard.StretchByTicksPerSample(
+                MarksDatabaseShard.DecompressMarks(Convert.ToInt32(reader["cycleMarkIndex"]), tickMark, markData), ticksPerSample);
+        }
     }
 
 
