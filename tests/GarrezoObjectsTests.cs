@@ -100,5 +100,39 @@ namespace Garrezo.Tests
                 Assert.Equal("mmHg", results.GetParameterUnits(channel.SubjectChannelId, 0)[0]);
             }
         }
+            [Fact]
+        public async System.Threading.Tasks.Task MarksWrittenThroughTheBufferedWriterAndTheDatabaseAreReadBack()
+        {
+            var experiment = CreateExperimentWithOneSubject("Exp3");
+            var subject = experiment.Subjects[0];
+            var channelId = subject.Channels.Single().SubjectChannelId;
+            var t0 = new DateTime(2024, 1, 2, 3, 0, 0, DateTimeKind.Utc);
+
+            using (var writer = new BufferedMarksDatabaseWriter(experiment, null, null))
+            {
+                writer.ConfigureChannel(channelId, 10000, 1, 1, 0);
+                writer.AddCycle(channelId, new long[] { 100, 150, 220 });
+                writer.AddEvent(subject.SubjectId, 2, "Dose", t0);
+                writer.AddBadDataMark(channelId, t0.AddSeconds(10), t0.AddSeconds(20));
+                Assert.Equal(2, await writer.FlushAndWait(true));
+                writer.InsertNote(channelId, t0.AddSeconds(5), "Moved", true, false, "tech", "2024-01-02 03:00");
+            }
+
+            Assert.True(File.Exists(Path.Combine(_root, "Exp3", "Exp3 (" + subject.SubjectId + " RatA).DravadexMarks")));
+            using (var marks = new MarksDatabase(experiment, null))
+            {
+                Assert.Equal(new long[] { 1000000, 1500000, 2200000 }, Assert.Single(marks.ReadMarks(channelId, DateTime.MinValue, DateTime.MaxValue)));
+                var ev = Assert.Single(marks.ReadEvents(subject.SubjectId, DateTime.MinValue, DateTime.MaxValue));
+                Assert.Equal(new object[] { 2, "Dose", t0 }, new object[] { ev.Index, ev.Name, ev.Time });
+                var bdm = Assert.Single(marks.ReadBadDataMarks(channelId, t0.AddSeconds(15), t0.AddSeconds(30)));
+                Assert.Equal(t0.AddSeconds(10).Ticks, bdm.StartTime.Ticks);
+                Assert.True(marks.IsAnyPartialBadMarks(channelId, t0.AddSeconds(15), t0.AddSeconds(30)));
+                var note = Assert.Single(marks.GetNotes(channelId, DateTime.MinValue, DateTime.MaxValue));
+                Assert.Equal(new object[] { "Moved", true, false, "tech" }, new object[] { note.Text, note.IsNewNote, note.IsChangeNote, note.UserName });
+                Assert.True(marks.MarksDataExists());
+                marks.DeleteBadDataMarks(channelId, t0);
+                Assert.Empty(marks.ReadBadDataMarks(DateTime.MinValue, DateTime.MaxValue));
+            }
+        }
     }
 }
