@@ -134,5 +134,29 @@ namespace Garrezo.Tests
                 Assert.Empty(marks.ReadBadDataMarks(DateTime.MinValue, DateTime.MaxValue));
             }
         }
+            [Fact]
+        public void DerivedDataExportWritesAnXlsxThatOpenXmlReadsBack()
+        {
+            var file = Path.Combine(_root, "derived.xlsx");
+            var day = new DateTime(2024, 1, 2, 12, 0, 0);
+            var export = new DerivedDataExport(file);
+            export.AddSheet("Derived");
+            export.AddRow("Derived", "RatA", 1.5, new DerivedDateTime(day, false));
+            export.AddSheet("Scratch");
+            export.AddRow("Scratch", "x");
+            // the finished sheet's old part and then the whole sheet are deleted from the package
+            export.DeleteSheet("Scratch");
+            export.Close();
+
+            using (var doc = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(file, false))
+            {
+                var sheet = doc.WorkbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Single();
+                Assert.Equal("Derived", sheet.Name.Value);
+                var part = (DocumentFormat.OpenXml.Packaging.WorksheetPart)doc.WorkbookPart.GetPartById(sheet.Id);
+                var row = part.Worksheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>().Single();
+                Assert.Equal(new[] { "RatA", "1.5", day.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture) },
+                    row.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>().Select(c => c.InnerText).ToArray());
+            }
+        }
     }
 }

@@ -466,7 +466,7 @@ namespace Garrezo.Objects
     )
     {
       return (
-        XmlReader.Create( part.GetStream( FileMode.Open, FileAccess.Read ) )
+        XmlReader.Create( part.GetStream( FileMode.Open, FileAccess.Read ), new XmlReaderSettings { CloseInput = true } )
       );
     }
 
@@ -481,7 +481,7 @@ namespace Garrezo.Objects
     )
     {
       return (
-        XmlWriter.Create( part.GetStream( FileMode.Create, FileAccess.Write ) )
+        XmlWriter.Create( part.GetStream( FileMode.Create, FileAccess.Write ), new XmlWriterSettings { CloseOutput = true } )
       );
     }
 
