@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using EVRALIX.Common;
 using EVRALIX.Common.Logging;
+using ErrorMessageStrings = EVRALIX.ZALSAVIO.Common.Framework.Configuration.ECC;
 
 namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
 {

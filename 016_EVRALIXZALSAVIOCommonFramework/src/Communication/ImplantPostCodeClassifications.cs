@@ -41,7 +41,12 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         None = 0,
         Dacss = 1,
         TruSense = 2,
-        EDem = 4
+        EDem = 4,
+        // Other spellings the parts use: the common set, the TruSense family and the eDEM family.
+        NotSet = None, Generic = Dacss, cMxDef = Dacss,
+        TruSenseNextGen = TruSense, Ng = TruSense, Clc = TruSense, Cu = TruSense, Cfg = TruSense, Evt = TruSense,
+        TrumsgGeneric = TruSense, ZalsavioSpecificMessages = TruSense, Diagnostic = TruSense,
+        EDEM = EDem, Edem = EDem, eDem = EDem, Eds = EDem, UPNP_TCP = EDem
     }
 
     public enum MxMessageTypes
@@ -53,7 +58,8 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         Response = 1,      // single consecutive message
         Data = 2,			// multiple consecutive message
         Event = 3,			// multiple consecutive message
-        InternalDacss = 4
+        InternalDacss = 4,
+        Cmd = Command, Query = Command, Rsp = Response, RESPONSE = Response
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1008:EnumsShouldHaveZeroValue")]

@@ -251,6 +251,15 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Configuration {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to  .
+        /// </summary>
+        internal static string Space {
+            get {
+                return ResourceManager.GetString("Space", _resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Unknown error code.
         /// </summary>
         internal static string UnknownErrorCode {

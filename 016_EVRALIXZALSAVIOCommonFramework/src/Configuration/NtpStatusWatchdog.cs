@@ -11,7 +11,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Configuration
         /// <summary>
         /// This is the matrix object
         /// </summary>
-        private readonly EVRALIX.ZALSAVIO.Common.Framework.Communication.IMatrixStatus _matrixStatus;
+        private readonly EVRALIX.ZALSAVIO.Common.Framework.Configuration.IMatrixStatus _matrixStatus;
 
         /// <summary>
         /// This is a reference to the timer for the polling
@@ -44,7 +44,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Configuration
         /// </summary>
         /// <param name="matrixStatus"> this is the Matrix object for this client </param>
         /// <param name="messageSet"> Indicates the MxMessageSets up communication we will be using in conjunction with this task</param>
-        public NtpStatusWatchdog(EVRALIX.ZALSAVIO.Common.Framework.Communication.IMatrixStatus matrixStatus, 
+        public NtpStatusWatchdog(EVRALIX.ZALSAVIO.Common.Framework.Configuration.IMatrixStatus matrixStatus, 
             EVRALIX.ZALSAVIO.Common.Framework.Communication.MxMessageSets messageSet)
         {
             this._matrixStatus = matrixStatus;

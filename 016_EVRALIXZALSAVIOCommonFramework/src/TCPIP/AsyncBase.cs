@@ -7,10 +7,6 @@ using EVRALIX.ZALSAVIO.Common.Framework.Annotations;
 
 namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
 {
-    public delegate void MessageInEvent(uint connectionId, object context, ByteVector data);
-
-    public delegate void TcpConnectionChangeEvent(uint connectionId, uint requestId, object context);
-
     public abstract class AsyncBase : ThreadableWait, IAsyncBase
     {
         private readonly object _lockConnection = new object();
