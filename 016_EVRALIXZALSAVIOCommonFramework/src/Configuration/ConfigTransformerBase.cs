@@ -269,7 +269,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Configuration
 
                                 var theMessage = (DacssRspGeneralMessage)MxMessage.FactoryResponseOf(
                                     message.Header.Cmd, message.Header.Seq);
-                                theMessage.MessageSet = message.MessageSet;
+                                theMessage.MessageSet = ((DacssCmdGeneralMessage)message).MessageSet;
                                 // ASCII decoding replaces any byte above 127 with '?'.
                                 theMessage.Message = Encoding.ASCII.GetString(responseMessageBytes.ToArray());
                                 responseMessage = theMessage;
