@@ -116,7 +116,7 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
             lock (_lock)
             {
                 _searchResultsStorage.BeginWriting();
-                if (rangeType == RejectRangeType.Above)
+                if (rangeType == RejectRangeType.Single)
                 {
                     totalRejects = _searchResultsStorage.RejectResultWithStartTime(startTime);
                 }

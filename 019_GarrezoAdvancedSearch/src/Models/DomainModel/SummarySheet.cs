@@ -1,5 +1,4 @@
 using Garrezo.AdvancedSearch.Models.Configuration;
-using Garrezo.AdvancedSearch.Models.DomainModel.BaseModel;
 using Garrezo.AdvancedSearch.Helpers;
 using System;
 using System.Collections;
@@ -86,9 +85,9 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
         {
             switch (p3Version)
             {
-                case GarrezoVersion.P35:
+                case GarrezoVersion.Garrezo5X:
                     return this.Name;
-                case GarrezoVersion.P6:
+                case GarrezoVersion.Garrezo6X:
                 default:
                     return "Subject Sheet";
             }
@@ -145,7 +144,7 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
                 // file name, and the summary sheet also drops the raw file length.
                 switch (reviewConfig.P3Version)
                 {
-                    case Models.Configuration.GarrezoVersion.P35:
+                    case GarrezoVersion.Garrezo5X:
                         if (fieldType == HeaderTableFieldType.StartTime || fieldType == HeaderTableFieldType.EndTime)
                         {
                             continue;
@@ -155,7 +154,7 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
                             continue;
                         }                        
                         break;
-                    case Models.Configuration.GarrezoVersion.P6:
+                    case GarrezoVersion.Garrezo6X:
                     default:
                         if (fieldType == HeaderTableFieldType.RawFileName ||
                             (fieldType == HeaderTableFieldType.RawFileLength && parentSheet is SummarySheet))

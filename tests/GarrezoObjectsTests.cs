@@ -1,0 +1,162 @@
+using System;
+using System.IO;
+using System.Linq;
+using Garrezo.Objects;
+using Xunit;
+
+namespace Garrezo.Tests
+{
+    public class GarrezoObjectsTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "GarrezoObjectsTests_" + Guid.NewGuid().ToString("N"));
+
+        public GarrezoObjectsTests()
+        {
+            Directory.CreateDirectory(_root);
+        }
+
+        public void Dispose()
+        {
+            Experiment.CurrExperiment?.UnloadExperiment();
+            Experiment.CurrExperiment = null;
+            try { Directory.Delete(_root, true); } catch (IOException) { }
+        }
+
+        private Experiment CreateExperimentWithOneSubject(string name)
+        {
+            var experiment = new Experiment();
+            Experiment.CurrExperiment = experiment;
+            experiment.CreateExperiment(Path.Combine(_root, name), false);
+            var subject = new Subject { Name = "RatA", Species = "Rat" };
+            var channel = new SubjectChannel { IsEnabled = true, Label = "BP", SignalFamily = KnownZalsavioSignalFamily.Pressure };
+            subject.Channels.Add(channel);
+            experiment.Subjects.Add(subject);
+            experiment.SaveExperiment(false);
+            return experiment;
+        }
+
+        [Fact]
+        public void ExperimentCreatedSavedAndReloadedKeepsItsSubjectsAndLock()
+        {
+            var created = CreateExperimentWithOneSubject("Exp1");
+            string file = created.ExperimentFilePath;
+            Assert.Equal(Path.Combine(_root, "Exp1", "Exp1.DravadexExp"), file);
+            long subjectId = created.Subjects[0].SubjectId;
+            Assert.True(subjectId > 0);
+            Assert.True(File.Exists(Path.Combine(_root, "Exp1", "~TempExpLockFile.tmp")));
+
+            // A second instance finds the edit lock held and opens the experiment review-only.
+            var second = new Experiment();
+            Experiment.CurrExperiment = second;
+            Assert.True(second.LoadExperiment(file, false, false, () => true));
+            Assert.True(second.IsReviewOnlyMode());
+            second.UnloadExperiment();
+
+            created.UnloadExperiment();
+            var reloaded = new Experiment();
+            Experiment.CurrExperiment = reloaded;
+            Assert.True(reloaded.LoadExperiment(file, false, false, () => true));
+            Assert.False(reloaded.IsReviewOnlyMode());
+            var subject = Assert.Single(reloaded.Subjects);
+            Assert.Equal(subjectId, subject.SubjectId);
+            Assert.Equal("RatA", subject.Name);
+            Assert.Equal("BP", subject.Channels.Single().Label);
+            Assert.Equal(SamplingStateEnum.Error, subject.SamplingState);
+            Assert.Equal(3, reloaded.Samplings.Count);
+        }
+
+        [Fact]
+        public void ResultsWrittenToASubjectShardAreReadBack()
+        {
+            var experiment = CreateExperimentWithOneSubject("Exp2");
+            var subject = experiment.Subjects[0];
+            var channel = subject.Channels.Single();
+            var start = new DateTime(2024, 1, 2, 3, 0, 0, DateTimeKind.Utc);
+
+            using (var results = new ResultsDatabase(experiment))
+            {
+                results.ConfigureChannel(channel, 0, "BP", "Bp");
+                results.InsertParameter(channel, 0, "Systolic", "mmHg");
+                results.InsertAveragedResult(channel, 0, start, start.AddMinutes(1), 120.5f);
+                // a second insert for the same parameter and interval replaces the value
+                results.InsertAveragedResult(channel, 0, start, start.AddMinutes(1), 121.5f);
+                results.InsertReductionStatistic(subject, 2, "Mean");
+                results.InsertReductionResult(channel, 0, 2, start, start.AddHours(1), "Hour 1", 99.0);
+            }
+
+            Assert.True(File.Exists(Path.Combine(_root, "Exp2", "Exp2." + subject.SubjectId + ".RatA.DravadexResults")));
+            using (var results = new ResultsDatabase(experiment))
+            {
+                var averages = results.ReadEnumerableAverageData(subject).ToList();
+                var average = Assert.Single(averages);
+                Assert.Equal(121.5, Convert.ToDouble(average.Value), 3);
+                Assert.Equal(start, average.StartTime);
+                Assert.Equal(channel.SubjectChannelId, average.SubjectChannelID);
+
+                var reduction = Assert.Single(results.ReadEnumerableReductionData(subject).ToList());
+                Assert.Equal("mean", reduction.StatName);
+                Assert.Equal(99.0, Convert.ToDouble(reduction.Value), 3);
+                Assert.Equal("Hour1", reduction.IntervalLabel);
+                Assert.Equal("mmHg", results.GetParameterUnits(channel.SubjectChannelId, 0)[0]);
+            }
+        }
+            [Fact]
+        public async System.Threading.Tasks.Task MarksWrittenThroughTheBufferedWriterAndTheDatabaseAreReadBack()
+        {
+            var experiment = CreateExperimentWithOneSubject("Exp3");
+            var subject = experiment.Subjects[0];
+            var channelId = subject.Channels.Single().SubjectChannelId;
+            var t0 = new DateTime(2024, 1, 2, 3, 0, 0, DateTimeKind.Utc);
+
+            using (var writer = new BufferedMarksDatabaseWriter(experiment, null, null))
+            {
+                writer.ConfigureChannel(channelId, 10000, 1, 1, 0);
+                writer.AddCycle(channelId, new long[] { 100, 150, 220 });
+                writer.AddEvent(subject.SubjectId, 2, "Dose", t0);
+                writer.AddBadDataMark(channelId, t0.AddSeconds(10), t0.AddSeconds(20));
+                Assert.Equal(2, await writer.FlushAndWait(true));
+                writer.InsertNote(channelId, t0.AddSeconds(5), "Moved", true, false, "tech", "2024-01-02 03:00");
+            }
+
+            Assert.True(File.Exists(Path.Combine(_root, "Exp3", "Exp3 (" + subject.SubjectId + " RatA).DravadexMarks")));
+            using (var marks = new MarksDatabase(experiment, null))
+            {
+                Assert.Equal(new long[] { 1000000, 1500000, 2200000 }, Assert.Single(marks.ReadMarks(channelId, DateTime.MinValue, DateTime.MaxValue)));
+                var ev = Assert.Single(marks.ReadEvents(subject.SubjectId, DateTime.MinValue, DateTime.MaxValue));
+                Assert.Equal(new object[] { 2, "Dose", t0 }, new object[] { ev.Index, ev.Name, ev.Time });
+                var bdm = Assert.Single(marks.ReadBadDataMarks(channelId, t0.AddSeconds(15), t0.AddSeconds(30)));
+                Assert.Equal(t0.AddSeconds(10).Ticks, bdm.StartTime.Ticks);
+                Assert.True(marks.IsAnyPartialBadMarks(channelId, t0.AddSeconds(15), t0.AddSeconds(30)));
+                var note = Assert.Single(marks.GetNotes(channelId, DateTime.MinValue, DateTime.MaxValue));
+                Assert.Equal(new object[] { "Moved", true, false, "tech" }, new object[] { note.Text, note.IsNewNote, note.IsChangeNote, note.UserName });
+                Assert.True(marks.MarksDataExists());
+                marks.DeleteBadDataMarks(channelId, t0);
+                Assert.Empty(marks.ReadBadDataMarks(DateTime.MinValue, DateTime.MaxValue));
+            }
+        }
+            [Fact]
+        public void DerivedDataExportWritesAnXlsxThatOpenXmlReadsBack()
+        {
+            var file = Path.Combine(_root, "derived.xlsx");
+            var day = new DateTime(2024, 1, 2, 12, 0, 0);
+            var export = new DerivedDataExport(file);
+            export.AddSheet("Derived");
+            export.AddRow("Derived", "RatA", 1.5, new DerivedDateTime(day, false));
+            export.AddSheet("Scratch");
+            export.AddRow("Scratch", "x");
+            // the finished sheet's old part and then the whole sheet are deleted from the package
+            export.DeleteSheet("Scratch");
+            export.Close();
+
+            using (var doc = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(file, false))
+            {
+                var sheet = doc.WorkbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Single();
+                Assert.Equal("Derived", sheet.Name.Value);
+                var part = (DocumentFormat.OpenXml.Packaging.WorksheetPart)doc.WorkbookPart.GetPartById(sheet.Id);
+                var row = part.Worksheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>().Single();
+                Assert.Equal(new[] { "RatA", "1.5", day.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture) },
+                    row.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>().Select(c => c.InnerText).ToArray());
+            }
+        }
+    }
+}
