@@ -142,10 +142,10 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
                 switch (format)
                 {
                     case 0:  // OutputDataFormats.Log3
-                        int count = itemCount / 2 * 3 + itemCount % 2 * 2;
+                        int count = itemIndex + itemCount / 2 * 3 + itemCount % 2 * 2;
                         _threeByteData.Clear();
-                        // The bytes are copied starting at data offset 0, so itemIndex, the offset
-                        // of this channel, is then applied within the copied range.
+                        // The bytes are copied from data offset 0 up to the end of this channel,
+                        // so itemIndex, the offset of this channel, is applied within the copy.
                         var v = _threeByteData.ReplaceBytes(msg.DataAsBytes(0, count), 0, count);
                         for (int i = 0; i < itemCount; i++)
                         {

@@ -22,11 +22,14 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
         {
             // The classification depends on enum member names, so renaming a member changes its
             // class; the prefix match ignores case.
-            if (code.ToString().StartsWith("ERR_", StringComparison.OrdinalIgnoreCase))
+            if (code.ToString().StartsWith("PostError", StringComparison.OrdinalIgnoreCase))
                 return ImplantPostCodeClassifications.Error;
 
-            if (code.ToString().StartsWith("WRN_", StringComparison.OrdinalIgnoreCase))
-                return ImplantPostCodeClassifications.Warning;
+            if (code.ToString().StartsWith("PostFatal", StringComparison.OrdinalIgnoreCase))
+                return ImplantPostCodeClassifications.Fatal;
+
+            if (code.ToString().StartsWith("PostInfo", StringComparison.OrdinalIgnoreCase))
+                return ImplantPostCodeClassifications.Info;
 
             return ImplantPostCodeClassifications.Unknown;
         }

@@ -18,9 +18,9 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
         [MxMessageValueDisplayFormatting(typeof(TimeT))]
         private uint time;
 
-        private byte implantRssi;
-
         private byte unused2 = 0xFF;   // TrxBeaconId
+
+        private byte implantRssi;
 
         private NgDtaTrxData[] trx = new NgDtaTrxData[3];
 

@@ -55,7 +55,9 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 	  NonInterpolatedFloat, /*!< float point values non interpolated.
                            array length is received in bytes and needs to be divided by 4.
                            */
-    InterpolatedFloat
+    InterpolatedFloat,
+    // Names the sensor-data readers use.
+    Floats = NonInterpolatedFloat, LogFloat = InterpolatedFloat
 	}
 
 	public enum BioPotentialGain
