@@ -10,6 +10,9 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         Info = 0,
         Error = 1,
         Fatal = 2,
+        Unknown = 3,
+        // Names 015 uses.
+        IMPLANT_POST_CLS_INFORMATION = Info, IMPLANT_POST_CLS_ERROR = Error, IMPLANT_POST_CLS_BREAK = Fatal
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1008:EnumsShouldHaveZeroValue")]
