@@ -179,6 +179,14 @@ namespace EVRALIX.Common
         }
 
         /// <summary>
+        /// True while the named property holds a recorded error.
+        /// </summary>
+        protected Boolean IsItemInError(String propertyName)
+        {
+            return _itemErrors != null && _itemErrors.ContainsKey(propertyName ?? String.Empty);
+        }
+
+        /// <summary>
         /// Records the error of a property (format and args as String.Format) and returns its text; a null format
         /// clears the property's error and returns null.
         /// </summary>
@@ -202,7 +210,7 @@ namespace EVRALIX.Common
         /// <summary>
         /// Replaces the characters a name may not hold by '_'; replaced tells whether any was found.
         /// </summary>
-        protected static String ReplaceInvalidCharacters(String value, out Boolean replaced)
+        protected static String ReplaceInvalidCharacters(String value, ref Boolean replaced)
         {
             replaced = false;
             if (value == null)

@@ -80,6 +80,31 @@ namespace EVRALIX.Common.SafeCollections
             lock (_syncRoot) { base.ClearItems(); }
         }
 
+        /// <summary>
+        /// The first item that matches, or the default of T.
+        /// </summary>
+        public T Find(System.Predicate<T> match)
+        {
+            foreach (T item in this)
+            {
+                if (match(item)) return item;
+            }
+            return default(T);
+        }
+
+        /// <summary>
+        /// Every item that matches, in order.
+        /// </summary>
+        public List<T> FindAll(System.Predicate<T> match)
+        {
+            List<T> found = new List<T>();
+            foreach (T item in this)
+            {
+                if (match(item)) found.Add(item);
+            }
+            return found;
+        }
+
         public void AddRange(IEnumerable<T> items)
         {
             foreach (T item in items)
