@@ -210,7 +210,7 @@ namespace EVRALIX.Common
         /// <summary>
         /// Replaces the characters a name may not hold by '_'; replaced tells whether any was found.
         /// </summary>
-        protected static String ReplaceInvalidCharacters(String value, ref Boolean replaced)
+        protected static String ReplaceInvalidCharacters(String value, out Boolean replaced)
         {
             replaced = false;
             if (value == null)
