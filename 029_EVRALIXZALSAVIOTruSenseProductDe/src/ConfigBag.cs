@@ -621,7 +621,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                 xmlDocument.Load(stream);
 
                 //get the version node from the document
-                var node = xmlDocument.SelectSingleNode(@"ConfigBag/Version");
+                var node = xmlDocument.SelectSingleNode(@"ConfigBag/@Version");
                 // The path is relative to the document root and expects a Version node under the
                 // ConfigBag root.
                 if (node != null)

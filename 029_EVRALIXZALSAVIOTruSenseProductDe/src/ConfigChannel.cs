@@ -417,7 +417,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                             ProductDefinitionResource.Resource.ChannelNameMaxLength));
                     {
                         bool invalidCharacters = false;
-                        ReplaceInvalidCharacters(tempValue, ref invalidCharacters);
+                        ReplaceInvalidCharacters(tempValue, out invalidCharacters);
 
                         if (invalidCharacters)
                             return (SetItemError(propertyName, tempValue, "Invalid characters"));

@@ -130,7 +130,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
 						Boolean updated = false;
 						// The cleaned string is discarded; only the flag is used, to reject names
 						// that would need changing.
-						ReplaceInvalidCharacters(name, ref updated);
+						ReplaceInvalidCharacters(name, out updated);
 						if (updated)
 						{
 							return SetItemError(propertyName, value, "Implant name contains invalid characters");

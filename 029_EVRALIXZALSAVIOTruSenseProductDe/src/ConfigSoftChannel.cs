@@ -236,7 +236,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
 				Boolean updated = false;
 				// Only the flag is used; any value that would need characters replaced is
 				// rejected.
-				ReplaceInvalidCharacters(value, ref updated);
+				ReplaceInvalidCharacters(value, out updated);
 				if (updated)
 				{
 					return SetItemError(propertyName, value, "Implant name contains invalid characters");

@@ -13,7 +13,6 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
     using EVRALIX.Common.SafeCollections;
     using EVRALIX.Common.Logging;
 
-    using EVRALIX.ZALSAVIO.TruSense.SignalDataDefinitions;
 
     /// <summary>
     /// ProductDefinition defines the configuration elements which identify and interpret configuration data from the CLCs and Implant.

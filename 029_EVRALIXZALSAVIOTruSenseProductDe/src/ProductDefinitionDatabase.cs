@@ -120,7 +120,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                         // Same XPath as the file check in ProductDefinitionResource; both must
                         // change together or the versions will not compare.
                         XmlNode versionNode = document.SelectSingleNode(
-                            "//productDefinition/definition/version");
+                            "/ProductDefinition/Version");
 
                         if (versionNode != null)
                         {

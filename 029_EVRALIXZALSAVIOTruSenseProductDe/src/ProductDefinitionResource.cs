@@ -64,7 +64,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                 document.Load(fileStream);
 
                 XmlNode versionNode = document.SelectSingleNode(
-                    "//productDefinition/definition/version");
+                    "/ProductDefinition/Version");
 
                 if (versionNode != null)
                 {
