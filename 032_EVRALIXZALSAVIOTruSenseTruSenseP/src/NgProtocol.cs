@@ -32,7 +32,15 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 		/// <summary>
 		/// 0xff sits outside the letter codes, so it marks an unused channel.
 		/// </summary>
-		Unused = 0xff
+		Unused = 0xff,
+		// Names the product definition and the transformer use: ECG is a biopotential, the
+		// activity channels are the three accelerometer axes.
+		Ecg = Biopotential,
+		ActivityX = AccelerometerX, ActivityY = AccelerometerY, ActivityZ = AccelerometerZ,
+		ACTIVITY_STATE = AccelerometerX, ACTIVITY_STEPS = AccelerometerY, ACTIVITY_ENERGY = AccelerometerZ,
+		Accelerometer = 'A',
+		BioimpedanceSensor = 'i',
+		NerveImpulseSensor = 'n'
 	}
 
 	public enum NgMessageConstants
@@ -57,7 +65,10 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
                            */
     InterpolatedFloat,
     // Names the sensor-data readers use.
-    Floats = NonInterpolatedFloat, LogFloat = InterpolatedFloat
+    Floats = NonInterpolatedFloat, LogFloat = InterpolatedFloat,
+    // Names the product definition and the transformer use.
+    Enum_12bit = Packed12Bit, Enum_16bit = Unpacked16Bit, Enum_32bitFloat = NonInterpolatedFloat,
+    Enum_Reserved = InterpolatedFloat, compFloat = InterpolatedFloat
 	}
 
 	public enum BioPotentialGain
@@ -72,7 +83,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
   {
     Unknown = 0,
     Primary,
-    Secondary
+    Secondary,
+    UNSPEC = Unknown
   }
 
   /// <summary>
@@ -90,7 +102,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
     	Rus = 'R', /*!< Data radio configuration for Russia (RUS)*/
     	In = 'V', /*!< Data radio configuration for India (IN)*/
     	Is = 'W',  /*!< Data radio configuration for Israel (IS)*/
-    	Unknown = 'N'
+    	Unknown = 'N',
+    	UNSPEC = Unknown, UNKNOWN = Unknown,
+    	/// <summary>
+    	/// A transceiver model that works in every region.
+    	/// </summary>
+    	Any = 'A'
   }
 
   /// <summary>
@@ -120,6 +137,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
     RfFreqF2C1 = 0x24,
 
     RfFreqUnknown = 0x30,
+    UNSPEC = RfFreqUnknown,
     RfFreqF6C2 = 0x35,
     RfFreqF6D1 = 0x36,
     RfFreqF6D2 = 0x37,
