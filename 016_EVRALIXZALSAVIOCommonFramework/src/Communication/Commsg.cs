@@ -109,6 +109,10 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         MatrixDisconnected,
         RegainHwControl,
         ReleaseHwControl,
+        /// <summary>
+        /// The CLC sends its DSP configuration (a ConfigBag) as the message text when it connects.
+        /// </summary>
+        DspConfigFileConfirmation,
     }
 
 }

@@ -220,6 +220,11 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication {
     [MxMessageDescription(MxMessageTypes.Response, MxMessageSets.Dacss, 268438793,
                           "Events from the dacss", 0)]
     public class DacssEvtGeneralMessage : MxResponseMessage {
+        /// <summary>
+        ///     Message id of this event (the attribute's), for switches on a command id
+        /// </summary>
+        public const uint COMMAND_CODE = 268438793;
+
         #region Instance Variables
 
         /// <summary>
