@@ -18,6 +18,12 @@ namespace EVRALIX.Common
             return Epoch.AddTicks((Int64)Math.Round(timeT * TimeSpan.TicksPerSecond));
         }
 
+        /// <summary>The UTC time of a device's time_t.</summary>
+        public static DateTime ToDateTime(this UInt32 timeT)
+        {
+            return Epoch.AddSeconds(timeT);
+        }
+
         /// <summary>Whole seconds since 1970 UTC; a local time is converted to UTC first, an unspecified one is taken as UTC.</summary>
         public static UInt32 ToTimeT(DateTime dateTime)
         {
