@@ -13,6 +13,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
     [MxMessageDescription(MxMessageTypes.Response, MxMessageSets.Cu, 33556993, "CLCCMD_IMPLANT_SENSOR_DATA - data", 0)]
     public class NgDtaImplantSensorData : MxResponseMessage
     {
+        public const uint COMMAND_CODE = 33556993;
+
         private uint implantId;
 
         [MxMessageValueDisplayFormatting(typeof(TimeT))]

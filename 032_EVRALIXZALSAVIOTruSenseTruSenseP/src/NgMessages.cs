@@ -423,6 +423,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 	[MxMessageDescription(MxMessageTypes.Response,MxMessageSets.Ng, 0x03000A03, "CLCCMD_DSP_IMPLANT_STATS - DSP Implant dropout stats for 11s time period",0)]
 	public class NgDtaDspImplantStats: MxResponseMessage
 	{
+		public const uint COMMAND_CODE = 0x03000A03;
+
 		[MxMessageValueDisplayFormatting(typeof(TimeT))]
 		private UInt32 m_time;
 		private UInt32 m_implantId;
@@ -532,6 +534,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
   [MxMessageDescription(MxMessageTypes.Response,MxMessageSets.Ng, 0x03000A12,"General message - event",0)]
   public class NgEvtMatrixGeneralMessage : MxResponseMessage
   {
+    public const uint COMMAND_CODE = 0x03000A12;
+
     [MxMessageValueDisplayFormatting(typeof(TimeT))]
     private UInt32 m_time;
     /// <summary>

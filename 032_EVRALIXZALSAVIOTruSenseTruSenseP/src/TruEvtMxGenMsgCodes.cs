@@ -81,6 +81,13 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
         MatrixDspOutgoingDataQueueFull = DeviceCodeMatrix | 0x09,
         MatrixDspFpgaCommunicationError = DeviceCodeMatrix | 0x0A,
         MatrixArmDspCommunicationError = DeviceCodeMatrix | 0x0B,
-        MatrixFpgaDspMemoryCrcError = DeviceCodeMatrix | 0x0C
+        MatrixFpgaDspMemoryCrcError = DeviceCodeMatrix | 0x0C,
+        // Link assessment messages of the CLC (the assessment transformer reads them).
+        DeviceEnteredAssessment = DeviceCodeMatrix | 0x0D,
+        AssociateDevice70Failure = DeviceCodeMatrix | 0x0E,
+        DeviceCommandTimeout = DeviceCodeMatrix | 0x0F,
+        DeviceConnectionFailure = DeviceCodeMatrix | 0x10,
+        CLCSnapshot = DeviceCodeMatrix | 0x11,
+        CLCTemperature = DeviceCodeMatrix | 0x12
     }
 }

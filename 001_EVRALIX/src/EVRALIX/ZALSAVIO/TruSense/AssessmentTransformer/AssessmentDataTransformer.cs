@@ -10,7 +10,7 @@ using EVRALIX.Common.Logging;
 using EVRALIX.ZALSAVIO.Common.Framework.Communication;
 using EVRALIX.ZALSAVIO.Common.Framework.Interfaces;
 using EVRALIX.ZALSAVIO.TruSense.ProductDef;
-using EVRALIX.ZALSAVIO.TruSense.ProductDef.ProductDefinitionResource;
+using static EVRALIX.ZALSAVIO.TruSense.ProductDef.ProductDefinitionResource;
 using EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol;
 
 namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
@@ -252,7 +252,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
                 // queued. Any other code under this command is ignored, since the method returns
                 // either way.
                 DacssEvtGeneralMessage generalMsg = (DacssEvtGeneralMessage)MxMessage.Factory (data);
-                if (generalMsg.MessageCode == (Int64)DacssEvtMatrixGeneralMessageCodes.DspConfigFileConfirmation)
+                if (generalMsg.MessageCode == (Int64)DacssEvtGeneralMessageCode.DspConfigFileConfirmation)
                 {
                     using (MemoryStream dspconfigStream = new MemoryStream(Encoding.UTF8.GetBytes(generalMsg.Message)))
                     {

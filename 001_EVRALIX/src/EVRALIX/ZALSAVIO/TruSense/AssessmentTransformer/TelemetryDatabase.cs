@@ -1,7 +1,6 @@
 using EVRALIX.Common;
 using EVRALIX.Common.Logging;
-using EVRALIX.ZALSAVIO.TruSense.Protocol.Implant_Protocol;
-using EVRALIX.ZALSAVIO.TruSense.Protocol.Types;
+using EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -740,9 +739,9 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
         /// <returns></returns>
         public static string GenerateDefaultShardPath(string path, DateTime startTime)
         {
-            // The end is always the start plus DurationInDays. Both dates are formatted with the
-            // current culture's DateTime.ToString, so the file name depends on that culture.
-            return string.Format("{0}\\{1}_{2}.{3}", path, startTime, startTime.AddDays(DurationInDays), TelemetryDatabaseSuffix);
+            // The end is always the start plus DurationInDays. Both dates are formatted the same
+            // way whatever the culture, with no character a file name may not hold.
+            return Path.Combine(path, string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:yyyyMMdd_HHmmss}_{1:yyyyMMdd_HHmmss}.{2}", startTime, startTime.AddDays(DurationInDays), TelemetryDatabaseSuffix));
         }
         #endregion Private Methods
 
@@ -780,7 +779,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
         {
             // This path is built from the base folder each time it is read. It is the folder where
             // new shard files are created and where the constructor looks for existing ones.
-            get { return String.Format(@"{0}\{1}", _baseFolderPath, TelemetryAssessmentFolder); }
+            get { return Path.Combine(_baseFolderPath, TelemetryAssessmentFolder); }
         }
 
         #endregion Private Properties

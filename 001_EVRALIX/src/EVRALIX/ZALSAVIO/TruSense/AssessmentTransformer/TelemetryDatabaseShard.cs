@@ -65,7 +65,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
             // than a reason to create one.
             if (!File.Exists(existingShardPath))
             {
-                throw new Common.DacssExceptionInvalidCondition("Shard files not found.");
+                throw new EVRALIX.Common.DacssExceptionInvalidCondition("Shard files not found.");
             }
 
             this.cnnDB = new SQLiteConnection(GetConnectionString(existingShardPath));
@@ -90,7 +90,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
         {
             if (!Directory.Exists(telemAssessmentFolder))
             {
-                throw new Common.DacssExceptionInvalidCondition("Cannot create a DB shard without the target directory");
+                throw new EVRALIX.Common.DacssExceptionInvalidCondition("Cannot create a DB shard without the target directory");
             }
 
             // The file name is derived from the folder and start time, so two shards for the same
@@ -100,7 +100,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
             //Do not open an existing shard because that causes headaches when opening the shard repeatedly
             if (File.Exists(this.shardPath))
             {
-                throw new Common.DacssExceptionInvalidCondition("The shard already exists; do not create a new shard at this location");
+                throw new EVRALIX.Common.DacssExceptionInvalidCondition("The shard already exists; do not create a new shard at this location");
             }
 
             //Remove the intra-day time
@@ -886,6 +886,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
             // The timestamp is stored as ticks, which the configuration readers expect.
             var pTime = insertConfigurationCmd.Parameters.AddWithValue("@Timestamp", now.Ticks);
             var pConfig = insertConfigurationCmd.Parameters.AddWithValue("@ConfigXml", configXml);
+            var pComment = insertConfigurationCmd.Parameters.AddWithValue("@Comment", DBNull.Value);
 
             int rowsCreated = insertConfigurationCmd.ExecuteNonQuery();
         }
