@@ -60,6 +60,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.DataTransformer
                 !String.IsNullOrWhiteSpace( _config.BaseFilename )
                     ? _config.BaseFilename
                     : _folderDate.ToString( "yyyy_MM_dd" ) );
+            Directory.CreateDirectory( _dataFolder );
         }
 
         #endregion
