@@ -77,7 +77,7 @@ namespace Garrezo.Objects
             m_SheetList = new List<string>();
         }
 
-        private static Stylesheet GenerateStyleSheet()
+        internal static Stylesheet GenerateStyleSheet()
         {
             return new Stylesheet(
                 new Fonts(

@@ -481,6 +481,11 @@ namespace Garrezo.Objects
             private set { _timeZero = value; }
         }
 
+        /// <summary>
+        /// Minutes from TimeZero until now.
+        /// </summary>
+        public double Duration { get { return (DateTime.UtcNow - TimeZero.ToUniversalTime()).TotalMinutes; } }
+
         public ExperimentPersistence GlobalSettings { get { return _persistenceSection.Persistence; } }
         public WindowPlacement SamplingControlUiWindowPlacement
         {

@@ -13,7 +13,7 @@ namespace Garrezo.Objects
     /// This loads in the subject marks databases
     /// for reading and writing and tracking.
     /// </summary>
-    public class MarksDatabase : IDisposable
+    public partial class MarksDatabase : IDisposable
     {
         /// <summary>
         /// The current experiment

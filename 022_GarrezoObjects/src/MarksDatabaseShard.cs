@@ -1333,11 +1333,11 @@ SELECT * FROM bdm
                     while (reader.Read())
                     {
                         yield return new MarksEvent(
-                            Convert.ToInt64(reader[Resources.Mscf_id]),
+                            Convert.ToInt64(reader[Resources.Mscf_subjectId]),
                             Convert.ToInt32(reader[Resources.Mscf_eventIndex]),
                             (string)reader[Resources.Mscf_eventName],
                             new DateTime(Convert.ToInt64(reader[Resources.Mscf_Tick]), DateTimeKind.Utc)
-                            );
+                            ) { EventId = Convert.ToUInt64(reader[Resources.Mscf_id]) };
                     }
                 }
             }

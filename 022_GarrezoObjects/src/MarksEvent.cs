@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Garrezo.Objects
 {
@@ -21,6 +22,21 @@ namespace Garrezo.Objects
         public DateTime Time { get; set; }
 
         /// <summary>
+        /// Row id of the event in its subject's marks database.
+        /// </summary>
+        public ulong EventId { get; set; }
+        public string SubjectName { get; set; }
+        /// <summary>
+        /// Events are placed on a subject, not on a channel, and carry no comment, fields or
+        /// grouping here; the export reads these and finds them empty.
+        /// </summary>
+        public string ChannelName { get; set; }
+        public string EventComment { get; set; }
+        public Dictionary<MarksEventField, object> EventFieldValues { get; } = new Dictionary<MarksEventField, object>();
+        public bool IsGrouped { get; set; }
+        public double RelativeTimeInMinutes { get; set; }
+
+        /// <summary>
         /// Maps Index to a letter: 0 gives 'a' and 2 gives 'c'. A negative index gives 'x'. Large
         /// indexes run past 'z' into other characters.
         /// </summary>
@@ -35,5 +51,14 @@ namespace Garrezo.Objects
                 return (char)('a' + Index);
             }
         }
+    }
+
+    /// <summary>
+    /// A named field of an event, with the fields it depends on.
+    /// </summary>
+    public class MarksEventField
+    {
+        public string Name { get; set; }
+        public List<MarksEventField> IndependentVariables { get; } = new List<MarksEventField>();
     }
 }

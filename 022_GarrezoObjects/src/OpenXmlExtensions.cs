@@ -745,11 +745,19 @@ namespace Garrezo.Objects
       writer.WriteEndElement();
     }
 
+    /// <summary>
+    /// Header cells of the streamed sheets, in the header style (5). Cells are written in call
+    /// order; the number the callers pass is the header's slot in their layout.
+    /// </summary>
+    public static void WriteTextHeaderCell( this XmlWriter writer, string text, uint slot ) => WriteTextCell( writer, text, 5u );
+    public static void WriteIntegerHeaderCell( this XmlWriter writer, string text, uint slot ) => WriteTextCell( writer, text, 5u );
+    public static void WriteDateTimeHeaderCell( this XmlWriter writer, string text, uint slot ) => WriteTextCell( writer, text, 5u );
+
     public static void WriteCell(
       this XmlWriter writer,
       string text,
       CellValues dataType,
-      uint? style
+      uint? style = null
     )
     {
       writer.WriteStartElement( XLSX_PREFIX, XLSX_CELL, XLSX_NS );

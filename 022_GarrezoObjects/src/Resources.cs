@@ -68,6 +68,8 @@ namespace Garrezo.Objects
         internal const string Mscf_id = "id";
         internal const string Mscf_Id = "id";
         internal const string Mscf_eventIndex = "eventIndex";
+        internal const string Mscf_subjectId = "subjectId";
+        internal const string AVERAGE_FILE_COUNT_EXPORTED = "Exporting average data {0} row {1} ({2}%)";
         internal const string Mscf_eventName = "eventName";
         internal const string Mscf_Tick = "Tick";
         internal const string Utility_tickmark = "tick";

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace Garrezo.Objects
 {
-    public class ResultsDatabase : IDisposable
+    public partial class ResultsDatabase : IDisposable
     {
         /// <summary>
         /// The suffix of the results database.

@@ -39,19 +39,19 @@ namespace Garrezo.Objects
 
 			// Loading runs in parallel and is not interrupted itself, so cancellation is checked
 			// once all subjects have loaded.
-			CheckCancellation(cancellationToken);
+			ThrowIfCancelled(cancellationToken);
 
 			if (pivotOnly)
 			{
 				// In pivot-only mode no per-subject sheets are written, even when SubjectSheets is
 				// set.
-				WriteAverageDataPivotOnly(averageData, averageCounts, subjects, "Average Data", progress, cancellationToken);
+				GetAverageDataForExport(averageData, averageCounts, subjects, "Average Data", progress, cancellationToken);
 				return;
 			}
 
 			if (exportOptions.SubjectSheets)
 			{
-				WriteAverageDataSheets(averageData, averageCounts, subjects, "Average Data", progress, cancellationToken, exportOptions.PivotCompatibleSheets);
+				GetAverageDataForExport(averageData, averageCounts, subjects, "Average Data", progress, cancellationToken, exportOptions.PivotCompatibleSheets);
 			}
 		}
 
@@ -89,9 +89,9 @@ namespace Garrezo.Objects
 			MergeCells mergeCells = new MergeCells();
 			// Merge ranges are collected while the body is written and emitted afterwards, so the
 			// same MergeCells instance must be shared by both callbacks.
-			CreatePartUsingStream(sheetName,
-				writer => WriteReductionSheetBody(writer, reductionData, reductionCounts, subjects, sheetName, progress, cancellationToken, pivotCompatible, mergeCells),
-				writer => WriteReductionSheetMergeCells(writer, mergeCells));
+			CreateSheet(sheetName,
+				writer => WriteResultsSheet(writer, subjects, mergeCells, reductionData, reductionCounts, cancellationToken, pivotCompatible, progress, sheetName),
+				writer => WriteMergeCells(writer, mergeCells));
 		}
 
 		private void WriteReductionDataPivotOnly(IEnumerable<IEnumerable<ReductionData>> reductionData, IEnumerable<int> reductionCounts, IEnumerable<Subject> subjects, string sheetName, IProgress<ExportStatus> progress, CancellationToken cancellationToken)
@@ -106,7 +106,7 @@ namespace Garrezo.Objects
 			{
 				foreach (SubjectChannel channel in subject.Channels)
 				{
-					foreach (ChannelParameterLabel label in GetChannelParameterLabels(channel))
+					foreach (ChannelParameterLabel label in ChannelParameterLabels(channel))
 					{
 						// Dictionary.Add throws if two channels produce the same label, so labels
 						// must be unique across all subjects.
@@ -116,7 +116,7 @@ namespace Garrezo.Objects
 				}
 			}
 
-			List<Tuple<IEnumerator<ReductionData>, bool[]>> enumerators = new List<Tuple<IEnumerator<ReductionData>, bool[]>>();
+			List<System.Tuple<IEnumerator<ReductionData>, bool[]>> enumerators = new List<System.Tuple<IEnumerator<ReductionData>, bool[]>>();
 			List<ReductionData> rowData = new List<ReductionData>();
 
 			foreach (IEnumerable<ReductionData> data in reductionData)
@@ -129,7 +129,7 @@ namespace Garrezo.Objects
 				// The one-element array acts as a mutable "finished" flag, because a Tuple's items
 				// cannot be reassigned. It becomes true once that subject's enumerator has no more
 				// items.
-				enumerators.Add(Tuple.Create(enumerator, new bool[1]));
+				enumerators.Add(System.Tuple.Create(enumerator, new bool[1]));
 			}
 
 			long totalCount = reductionCounts.Aggregate(0L, (sum, count) => sum + count);
@@ -141,7 +141,7 @@ namespace Garrezo.Objects
 				do
 				{
 					rowData.Clear();
-					foreach (Tuple<IEnumerator<ReductionData>, bool[]> entry in enumerators)
+					foreach (System.Tuple<IEnumerator<ReductionData>, bool[]> entry in enumerators)
 					{
 						// Items are taken from each subject until the reduction interval or the
 						// statistic changes. One pass of the outer loop therefore gathers a single
@@ -198,7 +198,7 @@ namespace Garrezo.Objects
 						// The percentage is the share of intervals seen so far. For example, 250
 						// intervals out of a total count of 1000 gives 25.
 						int percent = (int)((double)intervalCount / (double)totalCount * 100d);
-						ReportProgress(progress, string.Format("{0}: {1} ({2}%)", sheetName, rowCount, percent), percent, null, null);
+						ReportScaledProgress(progress, string.Format("{0}: {1} ({2}%)", sheetName, rowCount, percent), percent, null, null);
 					}
 				} while (rowData.Count > 0);
 			}
@@ -225,8 +225,8 @@ namespace Garrezo.Objects
 			OpenXmlExtensions.WriteTextCell(writer, first.StatName);
 			OpenXmlExtensions.WriteTextCell(writer, first.IntervalLabel);
 
-			DateTime startTime = ToExportTime(first.StartTime.ToUniversalTime());
-			DateTime endTime = ToExportTime(first.EndTime.ToUniversalTime());
+			DateTime startTime = ApplyTimeZone(first.StartTime.ToUniversalTime());
+			DateTime endTime = ApplyTimeZone(first.EndTime.ToUniversalTime());
 			OpenXmlExtensions.WriteDateTimeCell(writer, startTime, 7u);
 			OpenXmlExtensions.WriteDateTimeCell(writer, startTime, 8u);
 			OpenXmlExtensions.WriteDateTimeCell(writer, endTime, 7u);
@@ -263,7 +263,7 @@ namespace Garrezo.Objects
 
 					if (pivotCompatible)
 					{
-						int rowIndex = c6dd86086785da2de819cfab89091d517;
+						int rowIndex = _sheetIndex;
 						Subject subject = Experiment.CurrExperiment.Subjects.Find(item => MatchesSubject(item, data));
 						string subjectName = subject != null ? subject.Name : string.Empty;
 						string gender;
@@ -275,16 +275,16 @@ namespace Garrezo.Objects
 						{
 							gender = subject.Gender.Value.ToString();
 						}
-						string duration = FormatDuration(first.EndTime.Subtract(first.StartTime));
+						string duration = CreateTimeCellValue(first.EndTime.Subtract(first.StartTime));
 						string parameter = string.Format("{0} {1}", label.ParameterName, label.ChannelLabel);
-						AddRow("Pivot Data", new object[] { rowIndex, subjectName, gender, first.IntervalLabel, first.StatName, GetDateString(startTime), GetTimeString(startTime), GetDateString(endTime), GetTimeString(endTime), duration, parameter, value });
+						AddRow("Pivot Data", new object[] { rowIndex, subjectName, gender, first.IntervalLabel, first.StatName, GetDate(startTime), GetTime(startTime), GetDate(endTime), GetTime(endTime), duration, parameter, value });
 					}
 				}
 			}
 
 			// The row index advances once per source row, so every pivot row added above for that
 			// row shares one index.
-			c6dd86086785da2de819cfab89091d517++;
+			_sheetIndex++;
 			writer.WriteEndElement();
 		}
 
@@ -296,8 +296,8 @@ namespace Garrezo.Objects
 			}
 
 			ReductionData first = reductionData.First();
-			DateTime startTime = ToExportTime(first.StartTime.ToUniversalTime());
-			DateTime endTime = ToExportTime(first.EndTime.ToUniversalTime());
+			DateTime startTime = ApplyTimeZone(first.StartTime.ToUniversalTime());
+			DateTime endTime = ApplyTimeZone(first.EndTime.ToUniversalTime());
 
 			foreach (ReductionData data in reductionData)
 			{
@@ -307,7 +307,7 @@ namespace Garrezo.Objects
 					if (columnIndexes.ContainsKey(label))
 					{
 						object value = data.Value;
-						int rowIndex = c6dd86086785da2de819cfab89091d517;
+						int rowIndex = _sheetIndex;
 						Subject subject = Experiment.CurrExperiment.Subjects.Find(item => MatchesSubject(item, data));
 						string subjectName = subject != null ? subject.Name : string.Empty;
 						string gender;
@@ -319,16 +319,16 @@ namespace Garrezo.Objects
 						{
 							gender = subject.Gender.Value.ToString();
 						}
-						string duration = FormatDuration(first.EndTime.Subtract(first.StartTime));
+						string duration = CreateTimeCellValue(first.EndTime.Subtract(first.StartTime));
 						string parameter = string.Format("{0} {1}", label.ParameterName, label.ChannelLabel);
-						AddRow("Pivot Data", new object[] { rowIndex, subjectName, gender, first.IntervalLabel, first.StatName, GetDateString(startTime), GetTimeString(startTime), GetDateString(endTime), GetTimeString(endTime), duration, parameter, value });
+						AddRow("Pivot Data", new object[] { rowIndex, subjectName, gender, first.IntervalLabel, first.StatName, GetDate(startTime), GetTime(startTime), GetDate(endTime), GetTime(endTime), duration, parameter, value });
 					}
 				}
 			}
 
 			// Pivot rows built from the same gathered set share this index. It advances once per
 			// set.
-			c6dd86086785da2de819cfab89091d517++;
+			_sheetIndex++;
 		}
 
 		private bool IsTimeStatistic(string statName)
@@ -418,7 +418,7 @@ namespace Garrezo.Objects
 			using (ResultsExporterUsingOpenXml exporterUsingOpenXml = new ResultsExporterUsingOpenXml(strPath))
 			{
 				// No merge-cell callback is needed for the test sheet, so null is passed.
-				exporterUsingOpenXml.CreatePartUsingStream(string.Format("{0}", 0), writeBodyFunc, null);
+				exporterUsingOpenXml.CreateSheet(string.Format("{0}", 0), writeBodyFunc, null);
 			}
 		}
 
@@ -426,19 +426,19 @@ namespace Garrezo.Objects
 		{
 			// Adding the sheet part and recording the name happen under one lock so the two stay
 			// in step.
-			lock (cace01a98a3eef3ab7a461bc2a9d87466)
+			lock (_lock)
 			{
-				AddSheetPart(c5f6f14eb3db68312b4b7ecfdb83c1d7f, sheetName);
-				cdda8e2013444050f0a8826a4c65959e5.Add(sheetName);
+				CreateSheet(spreadsheetDocument, sheetName);
+				_sheetNames.Add(sheetName);
 			}
 		}
 
 		public void AddRow(string sheetName, params object[] values)
 		{
-			var sheetWriter = c08f1f4e2526271ef940039adbb66cab9[sheetName];
+			var sheetWriter = _sheetStatistics[sheetName];
 			++sheetWriter.RowCount;
 			// Rows past the limit are still counted in RowCount but are not written.
-			if (c08f1f4e2526271ef940039adbb66cab9[sheetName].RowCount <= cec8ee202ddb991e293dffb96670b05c9)
+			if (_sheetStatistics[sheetName].RowCount <= MaxExcelRows)
 			{
 				AddRowHelper(sheetName, values);
 			}
@@ -446,7 +446,7 @@ namespace Garrezo.Objects
 
 		void AddRowHelper(string sheetName, params object[] values)
 		{
-			var sheetWriterData = c08f1f4e2526271ef940039adbb66cab9[sheetName];
+			var sheetWriterData = _sheetStatistics[sheetName];
 			var writer = sheetWriterData.Writer;
 
 			// Locking on the writer keeps the start, cells and end of one row together when
@@ -475,7 +475,7 @@ namespace Garrezo.Objects
 					// IEnumerable<object>, so it stays a single cell.
 					WriteValuesRecursively(writer, value as IEnumerable<object>);
 				}
-				else if (IsNumeric(value))
+				else if (IsNumericType(value))
 				{
 					OpenXmlExtensions.WriteCell(writer, value.ToString(), CellValues.Number, 9u);
 				}

@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using ConnectionState = System.Data.ConnectionState;
+using Garrezo.Log;
 
 namespace Garrezo.Objects
 {
@@ -44,11 +45,11 @@ namespace Garrezo.Objects
 		/// </summary>
 		private void CreateSheet(string itemName, Action<XmlWriter> definitionAction, Action<XmlWriter> dataAction = null)
 		{
-			CreateSheet(c5f6f14eb3db68312b4b7ecfdb83c1d7f, itemName);
-			var info = c08f1f4e2526271ef940039adbb66cab9[itemName];
+			CreateSheet(spreadsheetDocument, itemName);
+			var info = _sheetStatistics[itemName];
 			definitionAction(info.Writer);
 
-			FinishSheet(c5f6f14eb3db68312b4b7ecfdb83c1d7f, itemName, dataAction);
+			FinishSheet(spreadsheetDocument, itemName, dataAction);
 		}
 
 		/// <summary>
@@ -69,12 +70,12 @@ namespace Garrezo.Objects
 			var writer = newPart.ToXmlWriter();
 
 			// Get the preamble of the new sheet (up to but not including SheetData)
-			CopySheetPreamble(reader, writer);
+			CopyNonSheetDataElement(reader, writer);
 
-			var newSheetInfo = new SheetInfo(itemName, sheet, reader, writer, oldPart, newPart);
+			var newSheetInfo = new WorksheetWriter(itemName, sheet, reader, writer, oldPart, newPart);
 			// A second sheet with the same name is not added here, and the first entry's reader
 			// and writer stay in use.
-			var success = c08f1f4e2526271ef940039adbb66cab9.TryAdd(itemName, newSheetInfo);
+			var success = _sheetStatistics.TryAdd(itemName, newSheetInfo);
 		}
 
 		private void FinishSheet(SpreadsheetDocument doc, string itemName)
@@ -88,7 +89,7 @@ namespace Garrezo.Objects
 		/// </summary>
 		private void FinishSheet(SpreadsheetDocument doc, string itemName, Action<XmlWriter> sheetDataAction)
 		{
-			var oldSheetInfo = c08f1f4e2526271ef940039adbb66cab9[itemName];
+			var oldSheetInfo = _sheetStatistics[itemName];
 
 			var sheet = oldSheetInfo.Sheet;
 			var oldPart = oldSheetInfo.WorksheetPart;
@@ -99,7 +100,7 @@ namespace Garrezo.Objects
 			var writer = oldSheetInfo.Writer;
 
 			// Finish writing the new sheet
-			FinishXmlWriting(reader, writer, sheetDataAction);
+			CopyLeftoverData(reader, writer, sheetDataAction);
 
 			// Both streams must be closed before the old part is deleted, because the reader still
 			// reads from it and the new part is not complete until its writer is flushed.
@@ -113,7 +114,7 @@ namespace Garrezo.Objects
 			var success = doc.WorkbookPart.DeletePart(oldPart);
 			// Removing the entry marks the sheet as finished, which is what Dispose checks to
 			// avoid finishing it twice.
-			var removed = c08f1f4e2526271ef940039adbb66cab9.TryRemove(itemName, out oldSheetInfo);
+			var removed = _sheetStatistics.TryRemove(itemName, out oldSheetInfo);
 		}
 
 		/// <summary>
@@ -122,7 +123,7 @@ namespace Garrezo.Objects
 		/// <param name="sheetName">Name of the sheet to finish.</param>
 		public void FinishSheet(string sheetName)
 		{
-			FinishSheet(c5f6f14eb3db68312b4b7ecfdb83c1d7f, sheetName);
+			FinishSheet(spreadsheetDocument, sheetName);
 		}
 
 		#region CreateSheet
@@ -131,7 +132,7 @@ namespace Garrezo.Objects
 		{
 			// The map is reset on every call. It ends up holding only subjects that produced
 			// events, and the all-subjects sheet relies on that.
-			cf99644bd3680a4aba9a50e675b3c881d = new Dictionary<long, List<MarksEvent>>();
+			_runs = new Dictionary<long, List<MarksEvent>>();
 			if (!subjects.Any())
 				return;
 
@@ -140,17 +141,17 @@ namespace Garrezo.Objects
 				{
 					// First add marks events for each individual subject
 					var usedNames = new List<string>();
-					subjects.ForEach(
+					Array.ForEach(subjects,
 						delegate(Subject s)
 						{
-							var subjectMarkLabel = marksDatabase.GetEventLabelForSubjectId(s.Id);
+							var subjectMarkLabel = marksDatabase.GetEventLabelForSubjectId(s.SubjectId);
 							var eventMarker = new SpreadsheetWriter<MarksEvent>(subjectMarkLabel,
 																				Messages.MarksExporter_MarkLabel_DefaultColumn)
 													{
 														{e => e.EventId, Messages.MarksExporter_EventId},
-														{e => e.AbsoluteTime, Messages.MarksExporter_EventTime},
+														{e => e.Time, Messages.MarksExporter_EventTime},
 														{e => e.ChannelName, Messages.MarksExporter_Channel},
-														{e => e.EventLabel, Messages.MarksExporter_MarkLabel},
+														{e => e.Name, Messages.MarksExporter_MarkLabel},
 														{e => e.EventComment, Messages.MarksExporter_Comment},
 														{e => e.EventFieldValues.FirstOrDefault(f => f.Key.Name == Messages.MarksExporter_MarkLabel_DepGroupingColumn).Value, Messages.MarksExporter_MarkLabel_DepGroupingColumn},
 														{
@@ -163,15 +164,15 @@ namespace Garrezo.Objects
 													};
 							// The range runs from zero to the experiment duration, which is given
 							// in minutes.
-							var marks = marksDatabase.GetMarksInRange(s.Id, new TimeSpan(0), TimeSpan.FromMinutes(Experiment.CurrExperiment.Duration));
-							cf99644bd3680a4aba9a50e675b3c881d.Add(s.Id, marks);
+							var marks = marksDatabase.GetMarksInRange(s.SubjectId, new TimeSpan(0), TimeSpan.FromMinutes(Experiment.CurrExperiment.Duration));
+							_runs.Add(s.SubjectId, marks);
 
 							// Find the ids of the events.
 							var eventIdFilter = new List<ulong>();
 							marks.ForEach(delegate(MarksEvent evt) { eventIdFilter.Add(evt.EventId); });
 
 							// Get all the events
-							var allEvents = marksDatabase.GetMarksEvents(s.Id, eventIdFilter, new FieldIdFilter(new List<string>()))
+							var allEvents = marksDatabase.GetMarksEvents(s.SubjectId, eventIdFilter, new FieldIdFilter(new List<string>()))
 														 .ToList();
 
 							// Only add the marks to the worksheet if we have marks for them.
@@ -183,7 +184,7 @@ namespace Garrezo.Objects
 							else
 							{
 								// Discard the marks for this subject.
-								cf99644bd3680a4aba9a50e675b3c881d.Remove(s.Id);
+								_runs.Remove(s.SubjectId);
 							}
 						});
 
@@ -197,20 +198,20 @@ namespace Garrezo.Objects
 													{
 														{e => e.SubjectName, Messages.MarksExporter_SubjectName},
 														{ e => e.EventId, Messages.MarksExporter_EventId},
-														{ e => e.AbsoluteTime, Messages.MarksExporter_EventTime},
+														{ e => e.Time, Messages.MarksExporter_EventTime},
 														{ e => e.RelativeTimeInMinutes, Messages.MarksExporter_RelativeTimeInMinutes},
 														{ e => e.ChannelName, Messages.MarksExporter_Channel},
-														{ e => e.EventLabel, Messages.MarksExporter_MarkLabel},
+														{ e => e.Name, Messages.MarksExporter_MarkLabel},
 														{ e => e.EventComment, Messages.MarksExporter_Comment}
 													};
 
 					// Find the ids of the events.
 					var allEventIdFilter = new List<ulong>();
 					// The filter gathers event ids from every subject that still has marks.
-					cf99644bd3680a4aba9a50e675b3c881d.Values.ForEach(delegate(List<MarksEvent> evtList) { evtList.ForEach(delegate(MarksEvent evt) { allEventIdFilter.Add(evt.EventId); }); });
+					_runs.Values.ToList().ForEach(delegate(List<MarksEvent> evtList) { evtList.ForEach(delegate(MarksEvent evt) { allEventIdFilter.Add(evt.EventId); }); });
 
 					// Get all the events
-					var allEvents = marksDatabase.GetMarksEvents(cf99644bd3680a4aba9a50e675b3c881d.Keys.ToList(), allEventIdFilter, new FieldIdFilter(new List<string>()))
+					var allEvents = marksDatabase.GetMarksEvents(_runs.Keys.ToList(), allEventIdFilter, new FieldIdFilter(new List<string>()))
 													.ToList();
 					if (allEvents.Any())
 					{
@@ -219,10 +220,10 @@ namespace Garrezo.Objects
 							// The event's ClosestWaveformSourceAlias is used as the subject key.
 							// An event whose alias is not among the kept subjects makes the
 							// indexer throw.
-							var v = cf99644bd3680a4aba9a50e675b3c881d[marksEvent.ClosestWaveformSourceAlias].First(f => f.EventId == marksEvent.EventId);
+							var v = _runs[marksEvent.SubjectId].First(f => f.EventId == marksEvent.EventId);
 							// Relative time is minutes since the epoch start. For example, a begin
 							// time of 10:00 and an event at 10:30 give 30.0.
-							marksEvent.RelativeTimeInMinutes = marksEvent.AbsoluteTime.Subtract(new DateTime(v.Epoch.BeginTime.Ticks)).TotalMinutes;
+							marksEvent.RelativeTimeInMinutes = marksEvent.Time.Subtract(new DateTime(Experiment.CurrExperiment.TimeZero.Ticks)).TotalMinutes;
 						});
 						// Inserting at index 0 keeps the combined sheet ahead of the per-subject
 						// names.
@@ -237,7 +238,7 @@ namespace Garrezo.Objects
 		/// </summary>
 		private void CreateExperimentLogSheet(IExportOptionsRetriever optionsRetriever, IProgress<ExportStatus> progress)
 		{
-			var logFilePath = Path.Combine(c7c07efdff76524cbd4f1b5281878d4b8, c9cc299d06a9c1ad971a97c467d42148c + Messages.EventLog_FileNameSuffix);
+			var logFilePath = Path.Combine(_experimentFolder, _experimentName + Messages.EventLog_FileNameSuffix);
 			if (!File.Exists(logFilePath))
 				return; // This is a valid case -- not all the experiments have an experiment log.
 			if (!optionsRetriever.IncludeExperimentLog)
@@ -246,8 +247,8 @@ namespace Garrezo.Objects
 			{
 				var logWriter = new SpreadsheetWriter<ExperimentLogEntry>(Messages.MarksExporter_LogSheetName, string.Empty)
 					{
-						{e => e.TimeStamp, Messages.MarksExporter_ExperimentLogTimeStampColumn},
-						{e => e.Body, Messages.MarksExporter_ExperimentLogColumn}
+						{e => e.Time, Messages.MarksExporter_ExperimentLogTimeStampColumn},
+						{e => e.Description, Messages.MarksExporter_ExperimentLogColumn}
 					};
 				// With this setting a log entry with no body still takes its cell, so the columns
 				// stay aligned.
@@ -278,9 +279,9 @@ namespace Garrezo.Objects
 				status = Messages.ExportProgress_Signals;
 				index = 0;
 				// Get the reporter to write all the requested fields
-				var requestedSubjectNames = subjects.Select(s => new { s.Id, s.Name });
+				var requestedSubjectNames = subjects.Select(s => new { s.SubjectId, s.Name });
 				var signals = from s in requestedSubjectNames
-							  from signal in c5385042a7b0a5d7dc2ad8db076cd2bbc.GetSignalsForSubjectId(c7c07efdff76524cbd4f1b5281878d4b8, s.Id, 0, Experiment.CurrExperiment.Duration)
+							  from signal in _database.GetSignalsForSubjectId(_experimentFolder, s.SubjectId, 0, Experiment.CurrExperiment.Duration)
 							  select signal;
 
 				var index1 = 0;
@@ -319,45 +320,45 @@ namespace Garrezo.Objects
 		protected virtual void Dispose(bool disposing)
 		{
 			// Repeated calls do nothing once the first call has finished.
-			if (c3028ff2a3a21bed5ecdff2897cbbad98)
+			if (_disposed)
 				return;
 			if (disposing)
 			{
 				// Open sheets are finished under the lock before the document is closed. A sheet
 				// still holding its reader and writer when the package closes would be left
 				// incomplete.
-				lock (cace01a98a3eef3ab7a461bc2a9d87466)
+				lock (_lock)
 				{
-					foreach (var s in cdda8e2013444050f0a8826a4c65959e5)
+					foreach (var s in _sheetNames)
 					{
-						if (c08f1f4e2526271ef940039adbb66cab9.ContainsKey(s))
+						if (_sheetStatistics.ContainsKey(s))
 							FinishSheet(s);
 					}
 
-					cdda8e2013444050f0a8826a4c65959e5.Clear();
+					_sheetNames.Clear();
 				}
 
-				c08f1f4e2526271ef940039adbb66cab9?.Clear();
-				c08f1f4e2526271ef940039adbb66cab9 = null;
+				_sheetStatistics?.Clear();
+				_sheetStatistics = null;
 
-				cf99644bd3680a4aba9a50e675b3c881d?.Clear();
-				cf99644bd3680a4aba9a50e675b3c881d = null;
+				_runs?.Clear();
+				_runs = null;
 
-				if (c5f6f14eb3db68312b4b7ecfdb83c1d7f != null)
+				if (spreadsheetDocument != null)
 				{
 					// Close saves the package, and only after that are the handles released.
-					c5f6f14eb3db68312b4b7ecfdb83c1d7f.Close();
+					spreadsheetDocument.Close();
 
-					c5f6f14eb3db68312b4b7ecfdb83c1d7f.Dispose();
-					c5f6f14eb3db68312b4b7ecfdb83c1d7f = null;
+					spreadsheetDocument.Dispose();
+					spreadsheetDocument = null;
 				}
 
 				// Dispose of the results database.
-				c5385042a7b0a5d7dc2ad8db076cd2bbc?.Dispose();
-				c5385042a7b0a5d7dc2ad8db076cd2bbc = null;
+				_database?.Dispose();
+				_database = null;
 			}
 			// The flag is set even on the finalizer path, where managed members are left alone.
-			c3028ff2a3a21bed5ecdff2897cbbad98 = true;
+			_disposed = true;
 		}
 
 		#endregion
@@ -374,7 +375,7 @@ namespace Garrezo.Objects
 			// from zero. A negative value makes ElementAt throw.
 			while (AlphaList.Count() - 1 < value)
 			{
-				AlphaList = ce68978a9637513bfa461e12d1f5ef84c.Take(1).Union(AlphaList.SelectMany(s => ce68978a9637513bfa461e12d1f5ef84c));
+				AlphaList = _alphaList.Take(1).Union(AlphaList.SelectMany(s => _alphaList.Select(t => s + t)));
 			}
 			return AlphaList.ElementAt(value);
 		}

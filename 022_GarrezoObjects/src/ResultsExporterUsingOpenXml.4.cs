@@ -26,13 +26,13 @@ namespace Garrezo.Objects
 		private void PrepareDocument()
 		{
 			// Create the Excel Workbook
-			this.c5f6f14eb3db68312b4b7ecfdb83c1d7f = SpreadsheetDocument.Create(this.c818eea01396d4881aedf6ea35db4839e, SpreadsheetDocumentType.Workbook);
+			this.spreadsheetDocument = SpreadsheetDocument.Create(this._filename, SpreadsheetDocumentType.Workbook);
 
 			// Add a WorkbookPart to the document
-			var workbookPart = this.c5f6f14eb3db68312b4b7ecfdb83c1d7f.WorkbookPart;
+			var workbookPart = this.spreadsheetDocument.WorkbookPart;
 			if (workbookPart == null)
 			{
-				workbookPart = this.c5f6f14eb3db68312b4b7ecfdb83c1d7f.AddWorkbookPart();
+				workbookPart = this.spreadsheetDocument.AddWorkbookPart();
 				workbookPart.Workbook = new Workbook();
 				// The default "r" namespace declaration is removed from the new workbook element
 				// before the first save.
@@ -48,8 +48,8 @@ namespace Garrezo.Objects
 			}
 
 			// Add a Stylesheet Part for Excel styles
-			var dataWorkbookStylesPart = this.c5f6f14eb3db68312b4b7ecfdb83c1d7f.WorkbookPart.AddNewPart<WorkbookStylesPart>();
-			dataWorkbookStylesPart.Stylesheet = Stylesheet();
+			var dataWorkbookStylesPart = this.spreadsheetDocument.WorkbookPart.AddNewPart<WorkbookStylesPart>();
+			dataWorkbookStylesPart.Stylesheet = DerivedDataExport.GenerateStyleSheet();
 			dataWorkbookStylesPart.Stylesheet.Save();
 
 			workbookPart.Workbook.Save();
@@ -148,11 +148,11 @@ namespace Garrezo.Objects
 
 		private IEnumerable<ChannelParameterLabel> ChannelParameterLabels(SubjectChannel channel)
 		{
-			var parameterLabels = this.c5385042a7b0a5d7dc2ad8db076cd2bbc.ReadIndividualChannelParameterLabelsForExport(channel);
+			var parameterLabels = this._database.ReadIndividualChannelParameterLabelsForExport(channel).ToList();
 
 			// Only visible derived parameters whose index falls inside the label list are kept. An
 			// index that is out of range is skipped rather than throwing.
-			var channelParameterLabels = channel.AlgorithmInfo.DerivedParameters.Where(p => p.Visible).Select(p => p.Index).Where(index => index >= 0 && index < parameterLabels.Count).Select(index => parameterLabels[index]);
+			var channelParameterLabels = channel.AlgorithmInfo.DerivedParameters.Where(p => p.IsEnabled).Select(p => p.Index).Where(index => index >= 0 && index < parameterLabels.Count).Select(index => parameterLabels[index]);
 
 			return channelParameterLabels;
 		}
@@ -167,7 +167,7 @@ namespace Garrezo.Objects
 
 			var mergeCells = new MergeCells();
 
-			WriteXmlSheet(label, writer =>
+			CreateSheet(label, writer =>
 			{
 				// First set of column headers
 				writer.WriteStartElement(OpenXmlExtensions.XLSX_PREFIX, OpenXmlExtensions.XLSX_ROW, OpenXmlExtensions.XLSX_NS);
@@ -236,7 +236,7 @@ namespace Garrezo.Objects
 				OpenXmlExtensions.WriteDateTimeHeaderCell(writer, "Time", 3);
 
 				OpenXmlExtensions.WriteTextHeaderCell(writer, "Time Zone", 4);
-				OpenXmlExtensions.WriteTextHeaderCell(writer, $"Elapsed time of experiment (from start @ {Experiment.CurrExperiment.ExpStartTimeUTC})", 5);
+				OpenXmlExtensions.WriteTextHeaderCell(writer, $"Elapsed time of experiment (from start @ {Experiment.CurrExperiment.TimeZero})", 5);
 
 				OpenXmlExtensions.WriteTextHeaderCell(writer, "MarksEvent", 6);
 
@@ -267,7 +267,7 @@ namespace Garrezo.Objects
 				writer.WriteEndElement();
 
 				// Write the values rows
-				var enumerators = new List<Tuple<IEnumerator<AverageData>, bool[]>>();
+				var enumerators = new List<System.Tuple<IEnumerator<AverageData>, bool[]>>();
 				foreach (var av in averageData)
 				{
 					var enumerator = av.GetEnumerator();
@@ -278,7 +278,7 @@ namespace Garrezo.Objects
 					// A one-element array is used as the finished flag because Tuple items are
 					// read-only. The array lets the flag be set from inside the loop.
 					var isFinished = new bool[1];
-					enumerators.Add(new Tuple<IEnumerator<AverageData>, bool[]>(enumerator, isFinished));
+					enumerators.Add(new System.Tuple<IEnumerator<AverageData>, bool[]>(enumerator, isFinished));
 				}
 
 				// The expected row count is the sum of the interval values. The total is
@@ -345,7 +345,7 @@ namespace Garrezo.Objects
 						if (nRows % 100 == 0)
 						{
 							var portion = (int)(((double)nRows / (double)totalRows) * 100);
-							Report(progress, string.Format("Exporting data for results {0} row {1} ({2}%)", label, nRows, portion), portion, null, null);
+							ReportScaledProgress(progress, string.Format("Exporting data for results {0} row {1} ({2}%)", label, nRows, portion), portion, null, null);
 						}
 
 					} while (grouped.Count > 0);
@@ -389,12 +389,12 @@ namespace Garrezo.Objects
 			}
 
 			var rowData = new List<AverageData>();
-			var sources = new List<Tuple<IEnumerator<AverageData>, bool[]>>();
+			var sources = new List<System.Tuple<IEnumerator<AverageData>, bool[]>>();
 			foreach (var source in averageData)
 			{
 				var sourceEnumerator = source.GetEnumerator();
 				sourceEnumerator.MoveNext();
-				sources.Add(Tuple.Create(sourceEnumerator, new bool[1]));
+				sources.Add(System.Tuple.Create(sourceEnumerator, new bool[1]));
 			}
 
 			var expectedRows = averageIntervalIndices.Aggregate(0L, (sum, count) => sum + count);
@@ -444,7 +444,7 @@ namespace Garrezo.Objects
 					if (writtenRows % 100 == 0)
 					{
 						var percent = (int)((double)writtenRows / (double)expectedRows * 100);
-						Report(progress, string.Format("Exporting data for results {0} row {1} ({2}%)", label, writtenRows, percent), percent, null, null);
+						ReportScaledProgress(progress, string.Format("Exporting data for results {0} row {1} ({2}%)", label, writtenRows, percent), percent, null, null);
 					}
 				} while (rowData.Count > 0);
 			}
@@ -467,8 +467,8 @@ namespace Garrezo.Objects
 
 			// Both times are converted to UTC before ToSpecialUtcTime, so the cells do not depend
 			// on the Kind of the stored value.
-			var rowStartTime = ToSpecialUtcTime(time.StartTime.ToUniversalTime());
-			var rowEndTime = ToSpecialUtcTime(time.EndTime.ToUniversalTime());
+			var rowStartTime = ApplyTimeZone(time.StartTime.ToUniversalTime());
+			var rowEndTime = ApplyTimeZone(time.EndTime.ToUniversalTime());
 
 			OpenXmlExtensions.WriteDateTimeCell(writer, rowStartTime, 7);
 			OpenXmlExtensions.WriteDateTimeCell(writer, rowStartTime, 8);
@@ -479,8 +479,8 @@ namespace Garrezo.Objects
 			OpenXmlExtensions.WriteTextCell(writer, string.Format("TZ: {0}", Experiment.CurrExperiment.GlobalSettings.ExperimentTimeZoneID));
 
 			// Elapsed time is measured from the interval's end in UTC.
-			var timeSpan = time.EndTime.ToUniversalTime().Subtract(this.ceef37d0b4295fa21b7dc6ddbe5055b19);
-			OpenXmlExtensions.WriteTextCell(writer, TimeSpanToString(timeSpan));
+			var timeSpan = time.EndTime.ToUniversalTime().Subtract(this._timeZero);
+			OpenXmlExtensions.WriteTextCell(writer, CreateTimeCellValue(timeSpan));
 
 			int columnIndex = 7;
 			long lastSubjectId = long.MinValue;
@@ -492,11 +492,11 @@ namespace Garrezo.Objects
 				// on values being grouped by subject in the row data.
 				if (lastSubjectId != ca.SubjectID)
 				{
-					if (this.cf99644bd3680a4aba9a50e675b3c881d.ContainsKey(ca.SubjectID))
+					if (this._runs.ContainsKey(ca.SubjectID))
 					{
-						if (this.cf99644bd3680a4aba9a50e675b3c881d[ca.SubjectID].Any())
+						if (this._runs[ca.SubjectID].Any())
 						{
-							foreach (var me in this.cf99644bd3680a4aba9a50e675b3c881d[ca.SubjectID].FindAll(m => m != null && !m.IsGrouped))
+							foreach (var me in this._runs[ca.SubjectID].FindAll(m => m != null && !m.IsGrouped))
 							{
 								if (me != null)
 								{
@@ -516,9 +516,8 @@ namespace Garrezo.Objects
 				lastSubjectId = ca.SubjectID;
 
 				var channelParameterLabel = channelParameterLabelColumnIndexes.Keys.FirstOrDefault(c =>
-						c.SubjectID == ca.SubjectID
-						&& c.ChannelID == ca.ChannelID
-						&& c.ParameterIndex == ca.ParameterIndex);
+						c.SubjectChannelId == ca.SubjectChannelID
+						&& c.ParameterId == ca.ParameterID);
 
 				if (channelParameterLabel != null)
 				{
@@ -539,7 +538,7 @@ namespace Garrezo.Objects
 
 						if (includeGender)
 						{
-							var subject = Experiment.CurrExperiment.Subjects.Find(s => s.ScheduleId == ca.SubjectID);
+							var subject = Experiment.CurrExperiment.Subjects.Find(s => s.SubjectId == ca.SubjectID);
 							var subjectName = subject != null ? subject.Name : string.Empty;
 							var subjectGender = subject != null && subject.Gender.HasValue ? subject.Gender.Value.ToString() : string.Empty;
 
@@ -578,13 +577,13 @@ namespace Garrezo.Objects
 			{
 				if (lastSubjectId != ca.SubjectID)
 				{
-					if (this.cf99644bd3680a4aba9a50e675b3c881d.ContainsKey(ca.SubjectID))
+					if (this._runs.ContainsKey(ca.SubjectID))
 					{
-						if (this.cf99644bd3680a4aba9a50e675b3c881d[ca.SubjectID].Any())
+						if (this._runs[ca.SubjectID].Any())
 						{
 							// Unlike the XML writer, this picks grouped marks and has no null
 							// check in the predicate, so a null mark in the list would throw here.
-							foreach (var me in this.cf99644bd3680a4aba9a50e675b3c881d[ca.SubjectID].FindAll(m => m.IsGrouped))
+							foreach (var me in this._runs[ca.SubjectID].FindAll(m => m.IsGrouped))
 							{
 								if (me != null)
 								{
@@ -600,9 +599,8 @@ namespace Garrezo.Objects
 				lastSubjectId = ca.SubjectID;
 
 				var channelParameterLabel = channelParameterLabelColumnIndexes.Keys.FirstOrDefault(c =>
-						c.SubjectID == ca.SubjectID
-						&& c.ChannelID == ca.ChannelID
-						&& c.ParameterIndex == ca.ParameterIndex);
+						c.SubjectChannelId == ca.SubjectChannelID
+						&& c.ParameterId == ca.ParameterID);
 
 				if (channelParameterLabel != null)
 				{
@@ -617,7 +615,7 @@ namespace Garrezo.Objects
 
 						columnIndex++;
 
-						var subject = Experiment.CurrExperiment.Subjects.Find(s => s.ScheduleId == ca.SubjectID);
+						var subject = Experiment.CurrExperiment.Subjects.Find(s => s.SubjectId == ca.SubjectID);
 						var subjectName = subject != null ? subject.Name : string.Empty;
 						var subjectGender = subject != null && subject.Gender.HasValue ? subject.Gender.Value.ToString() : string.Empty;
 

@@ -46,7 +46,7 @@ namespace Garrezo.Objects {
     /// values already in UTC pass through unchanged.
     /// </summary>
     private DateTime ApplyTimeZone(DateTime dateTime) {
-      return TimeZoneInfo.ConvertTimeFromUtc(dateTime.ToUniversalTime(), c1a55b5de93bf6a2f4d3a854f345244a4);
+      return TimeZoneInfo.ConvertTimeFromUtc(dateTime.ToUniversalTime(), _timeZoneInfo);
     }
     private class WorksheetWriter {
       public WorksheetWriter(string sheetName, Sheet sheet, XmlReader reader, XmlWriter writer, WorksheetPart worksheetPart, WorksheetPart replacementPart) {

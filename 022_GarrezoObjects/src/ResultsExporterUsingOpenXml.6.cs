@@ -33,7 +33,7 @@ namespace Garrezo.Objects
                 // A subject spans one column per label. With startCol 7 and three labels, the
                 // merge covers row 1 from column 7 to column 9. A subject with no labels gets no
                 // merge and no cells.
-                var labelCount = CountLabels(subject);
+                var labelCount = SubjectChannelParameterLabelCount(subject);
                 if (labelCount > 0)
                     mergeCells.Append(new MergeCell() { Reference = $@"{IntToAa(startCol)}{1}:{IntToAa(startCol + labelCount - 1)}{1}" });
                 startCol += labelCount;
@@ -53,7 +53,7 @@ namespace Garrezo.Objects
             foreach (Subject subject in subjectList)
                 foreach (var channel in subject.Channels)
                 {
-                    var labels = EnumerateLabels(channel).ToList();
+                    var labels = ChannelParameterLabels(channel).ToList();
                     var labelCount = labels.Count;
                     if (labelCount > 0)
                     {
@@ -82,9 +82,9 @@ namespace Garrezo.Objects
             foreach (Subject subject in subjectList)
                 foreach (var channel in subject.Channels)
                 {
-                    foreach (ChannelParameterLabel channelParameterLabel in EnumerateLabels(channel))
+                    foreach (ChannelParameterLabel channelParameterLabel in ChannelParameterLabels(channel))
                     {
-                        OpenXmlExtensions.WriteTextCell(writer, BuildChannelParameterColTitle(channelParameterLabel), 5);
+                        OpenXmlExtensions.WriteTextCell(writer, GetParameterName(channelParameterLabel), 5);
                         labelToColMap.Add(channelParameterLabel, startCol2);
                         startCol2++;
                     }
@@ -95,7 +95,7 @@ namespace Garrezo.Objects
             // Each subject's results are read as a separate stream and merged in time order. The
             // one-element bool array is the stream's "exhausted" flag. A Tuple's items are
             // read-only, so the flag is changed through the array instead.
-            var readers = new List<Tuple<IEnumerator<ReductionData>, bool[]>>();
+            var readers = new List<System.Tuple<IEnumerator<ReductionData>, bool[]>>();
             var results = new List<ReductionData>();
 
             foreach (var subjectResult in subjectResults)
@@ -107,7 +107,7 @@ namespace Garrezo.Objects
                 reader.MoveNext();
 
                 readers.Add(
-                    Tuple.Create(
+                    System.Tuple.Create(
                         item1: reader,
                         item2: new bool[] { false }
                     ));
@@ -200,7 +200,7 @@ namespace Garrezo.Objects
 
                     if (results.Count > 0)
                     {
-                        WriteRows(writer, results, labelToColMap, includeArtifactColumn);
+                        WriteReductionRow(writer, results, labelToColMap, includeArtifactColumn);
                         exportBatches++;
                     }
 
@@ -210,7 +210,7 @@ namespace Garrezo.Objects
                     {
                         var percentDone = (int)(resultsWritten / (double)maxRecords * 100);
 
-                        ReportProgress(p, $@"{fileName} Batch {exportBatches}, {percentDone}% complete...", percentDone, null, null);
+                        ReportScaledProgress(p, $@"{fileName} Batch {exportBatches}, {percentDone}% complete...", percentDone, null, null);
                     }
                 } while (results.Count > 0);
             }
@@ -240,7 +240,7 @@ namespace Garrezo.Objects
             var progress = 0;
             var sw = Stopwatch.StartNew();
 
-            for (var row = 0; row < TestRowCount; row++) // column = letter, row = number
+            for (var row = 0; row < MaxExcelRows; row++) // column = letter, row = number
             {
                 var percentComplete = (int)(100.0 * row / 1048576);
 
@@ -250,7 +250,7 @@ namespace Garrezo.Objects
                     // This extrapolates from the elapsed time. At 25% after 10 s, it estimates 30
                     // s remaining. It is only reached once percentComplete is non-zero.
                     var timeRemaining = sw.Elapsed.TotalSeconds * (100.0 / percentComplete - 1.0);
-                    Trace.WriteLine($@" {percentComplete}, {row}/{TestRowCount}, est {timeRemaining} seconds remaining");
+                    Trace.WriteLine($@" {percentComplete}, {row}/{MaxExcelRows}, est {timeRemaining} seconds remaining");
                 }
 
                 writer.WriteStartElement(
@@ -270,7 +270,7 @@ namespace Garrezo.Objects
 
         /// <summary>
         /// This writes one row per mark event across the given subjects. It also fills
-        /// _marksBySubject as a side effect, so the events are read only once.
+        /// _runs as a side effect, so the events are read only once.
         /// </summary>
         private void WriteMarksSheet(XmlWriter writer, MarksDatabase marksDatabase, Subject[] subjects)
         {
@@ -292,10 +292,10 @@ namespace Garrezo.Objects
             {
                 foreach (MarksEvent marksEvent in marksDatabase.ReadEvents(subject.SubjectId, DateTime.MinValue, DateTime.MaxValue))
                 {
-                    if (!_marksBySubject.ContainsKey(subject.SubjectId))
-                        _marksBySubject.Add(subject.SubjectId, new List<MarksEvent>());
+                    if (!_runs.ContainsKey(subject.SubjectId))
+                        _runs.Add(subject.SubjectId, new List<MarksEvent>());
 
-                    _marksBySubject[subject.SubjectId].Add(marksEvent);
+                    _runs[subject.SubjectId].Add(marksEvent);
 
                     // When a zone id is set, the stored time is converted from UTC into that zone.
                     // Otherwise it is written as stored.
@@ -304,7 +304,7 @@ namespace Garrezo.Objects
                         : marksEvent.Time;
                     // The experiment time is measured from the experiment start in UTC. Events
                     // before the start give a negative offset.
-                    var elapsed = marksEvent.Time.ToUniversalTime().Subtract(_experimentStartUtc);
+                    var elapsed = marksEvent.Time.ToUniversalTime().Subtract(_timeZero);
 
                     writer.WriteStartElement(OpenXmlExtensions.XLSX_PREFIX, OpenXmlExtensions.XLSX_ROW, OpenXmlExtensions.XLSX_NS);
                     // The same instant is written twice with styles 7 and 8, so it appears in two
@@ -312,7 +312,7 @@ namespace Garrezo.Objects
                     OpenXmlExtensions.WriteDateTimeCell(writer, localTime, 7);
                     OpenXmlExtensions.WriteDateTimeCell(writer, localTime, 8);
                     OpenXmlExtensions.WriteTextCell(writer, _timeZoneId);
-                    OpenXmlExtensions.WriteTextCell(writer, OffsetToString(elapsed));
+                    OpenXmlExtensions.WriteTextCell(writer, CreateTimeCellValue(elapsed));
                     OpenXmlExtensions.WriteTextCell(writer, marksEvent.Character.ToString());
                     OpenXmlExtensions.WriteTextCell(writer, subject.Name);
                     OpenXmlExtensions.WriteTextCell(writer, index.ToString(CultureInfo.InvariantCulture));
@@ -350,7 +350,7 @@ namespace Garrezo.Objects
                     // Column 0 holds UTC ticks. It is converted to the configured zone before
                     // writing.
                     var dt = new DateTime(reader.GetInt64(0), DateTimeKind.Utc);
-                    dt = TimeZoneInfo.ConvertTimeFromUtc(dt, _timeZone);
+                    dt = TimeZoneInfo.ConvertTimeFromUtc(dt, _timeZoneInfo);
                     OpenXmlExtensions.WriteDateTimeCell(writer, dt, 7);
                     OpenXmlExtensions.WriteDateTimeCell(writer, dt, 8);
                     OpenXmlExtensions.WriteTextCell(writer, reader.GetString(1));

@@ -79,7 +79,7 @@ namespace Garrezo.Objects
 
                 // A subject with no channels adds no columns and no merge, which keeps rows 1 to 3
                 // aligned.
-                int channelCount = GetChannelCount(subject);
+                int channelCount = SubjectChannelParameterLabelCount(subject);
 
                 if (channelCount > 0)
                 {
@@ -124,7 +124,7 @@ namespace Garrezo.Objects
             {
                 // This blank cell sits under the subject ID column, so the channel merges start
                 // one column to the right.
-                if (GetChannelCount(subject) > 0)
+                if (SubjectChannelParameterLabelCount(subject) > 0)
                 {
                     OpenXmlExtensions.WriteTextCell(writer, String.Empty);
                     colOffset++;
@@ -134,7 +134,7 @@ namespace Garrezo.Objects
                 {
                     // Each channel is merged across one column per parameter label, so a channel
                     // with no labels writes no cells.
-                    var labelList = GetParameterLabels(subjChl).ToList();
+                    var labelList = ChannelParameterLabels(subjChl).ToList();
 
                     int count = labelList.Count;
                     if (count > 0)
@@ -194,7 +194,7 @@ namespace Garrezo.Objects
 
             foreach (var subject in exportedSubjects)
             {
-                if (GetChannelCount(subject) > 0)
+                if (SubjectChannelParameterLabelCount(subject) > 0)
                 {
                     OpenXmlExtensions.WriteTextCell(writer, ColumnLabel.SubjectID.ToString(), 5u);
                     paramDataColumn++;
@@ -202,13 +202,13 @@ namespace Garrezo.Objects
 
                 foreach (SubjectChannel subjChl in subject.Channels)
                 {
-                    foreach (var label in GetParameterLabels(subjChl))
+                    foreach (var label in ChannelParameterLabels(subjChl))
                     {
                         //create unit extension
                         string toOut =
                             string.IsNullOrEmpty(label.ParameterUnit)
-                            ? GetParameterDisplayName(label)
-                            : string.Format("{0}_[{1}]", GetParameterDisplayName(label), label.ParameterUnit);
+                            ? GetParameterName(label)
+                            : string.Format("{0}_[{1}]", GetParameterName(label), label.ParameterUnit);
 
                         OpenXmlExtensions.WriteTextCell(writer, toOut, 5u);
                         parameterIDLookup.Add(label, paramDataColumn);
@@ -223,7 +223,7 @@ namespace Garrezo.Objects
             int lineCount = 0;
 
             var innerDataList = new List<AverageData>();
-            var outputList = new List<Tuple<IEnumerator<AverageData>, bool[]>>();
+            var outputList = new List<System.Tuple<IEnumerator<AverageData>, bool[]>>();
             // Each data set is read through its own enumerator. The flag marks it as exhausted, so
             // no merged list of all data sets is built.
             foreach (var x in averagedDataSets)
@@ -232,7 +232,7 @@ namespace Garrezo.Objects
                 // The result of MoveNext is ignored, so an empty set relies on Current being null
                 // to be skipped.
                 enumerator.MoveNext();
-                outputList.Add(Tuple.Create(enumerator, new bool[1]));
+                outputList.Add(System.Tuple.Create(enumerator, new bool[1]));
             }
 
 
@@ -309,7 +309,7 @@ namespace Garrezo.Objects
 
                     if (innerDataList.Count > 0)
                     {
-                        CreateAverageBlockRow(writer, innerDataList, parameterIDLookup, exportArrhythmias);
+                        WriteAverageDataRow(writer, innerDataList, parameterIDLookup, exportArrhythmias);
                         dataRowsProcessed++;
                     }
 
@@ -319,7 +319,7 @@ namespace Garrezo.Objects
                     if (dataRowsProcessed % 100L == 0L)
                     {
                         var percentage = numDataRows > 0 ? (int)(((double)dataRowsProcessed / (double)numDataRows) * 100.0d) : 0;
-                        UpdateProgress(progress, string.Format(Resources.AVERAGE_FILE_COUNT_EXPORTED, fileName, dataRowsProcessed, percentage), percentage, null, null);
+                        ReportScaledProgress(progress, string.Format(Resources.AVERAGE_FILE_COUNT_EXPORTED, fileName, dataRowsProcessed, percentage), percentage, null, null);
                     }
 
                     lineCount = innerDataList.Count;

@@ -48,7 +48,7 @@ namespace Garrezo.Objects
         /// This is concurrent because sheet statistics may be updated from more than one thread
         /// during an export; each key is a sheet name mapped to its row count.
         /// </summary>
-        private ConcurrentDictionary<string, SheetStatistics> _sheetStatistics = new ConcurrentDictionary<string, SheetStatistics>();
+        private ConcurrentDictionary<string, WorksheetWriter> _sheetStatistics = new ConcurrentDictionary<string, WorksheetWriter>();
         private object _lock = new object();
 
         #endregion Member Variables
@@ -63,7 +63,7 @@ namespace Garrezo.Objects
             }
 
             _filename = filename;
-            CreateSpreadsheetDocument();
+            PrepareDocument();
             _sheetNames = new List<string>();
         }
         #region Properties
@@ -71,37 +71,37 @@ namespace Garrezo.Objects
         #region Public Properties
         /// <summary>
         /// The first entry is empty, so an index of 0 maps to no prefix; indexes 1 to 26 give the
-        /// two-letter prefixes AA to AZ.
+        /// column letters A to Z.
         /// </summary>
         private static readonly string[] _alphaList = new string[]
         {
                         string.Empty,
-                        "AA",
-                        "AB",
-                        "AC",
-                        "AD",
-                        "AE",
-                        "AF",
-                        "AG",
-                        "AH",
-                        "AI",
-                        "AJ",
-                        "AK",
-                        "AL",
-                        "AM",
-                        "AN",
-                        "AO",
-                        "AP",
-                        "AQ",
-                        "AR",
-                        "AS",
-                        "AT",
-                        "AU",
-                        "AV",
-                        "AW",
-                        "AX",
-                        "AY",
-                        "AZ"
+                        "A",
+                        "B",
+                        "C",
+                        "D",
+                        "E",
+                        "F",
+                        "G",
+                        "H",
+                        "I",
+                        "J",
+                        "K",
+                        "L",
+                        "M",
+                        "N",
+                        "O",
+                        "P",
+                        "Q",
+                        "R",
+                        "S",
+                        "T",
+                        "U",
+                        "V",
+                        "W",
+                        "X",
+                        "Y",
+                        "Z"
         };
         public static IEnumerable<string> AlphaList = _alphaList;
 
@@ -206,10 +206,10 @@ namespace Garrezo.Objects
                 // like any other failure: it sets ErrorMessage, shows a message box and reports
                 // 100.
                 ResultsExporterUsingOpenXml.ThrowIfCancelled(cancellationToken);
-                this.PrepareSheets(subjects);
+                this.CreateMarksEventsSheets(subjects);
                 ResultsExporterUsingOpenXml.ReportProgress(progress, EncodedStrings.Get(54755), 5);
                 ResultsExporterUsingOpenXml.ThrowIfCancelled(cancellationToken);
-                this.WriteExportSettings(exportOptionsRetriever, progress);
+                this.CreateExperimentLogSheet(exportOptionsRetriever, progress);
                 ResultsExporterUsingOpenXml.ThrowIfCancelled(cancellationToken);
 
                 // The pivot sheets and their header rows are created before any data is written,
@@ -253,13 +253,13 @@ namespace Garrezo.Objects
                     ResultsExporterUsingOpenXml.ThrowIfCancelled(cancellationToken);
 
                     this.ReportScaledProgress(progress, null, 0.0, new double?(30.0), new double?(60.0));
-                    this.ExportAllReductionData(subjects, exportOptionsRetriever, progress, cancellationToken, isPivotCompatibleAndWarningCheckRequired);
+                    this.ExportReductionData(subjects, exportOptionsRetriever, progress, cancellationToken, isPivotCompatibleAndWarningCheckRequired);
 
                     ResultsExporterUsingOpenXml.ReportProgress(progress, EncodedStrings.Get(55272), 60);
                     ResultsExporterUsingOpenXml.ThrowIfCancelled(cancellationToken);
 
                     this.ReportScaledProgress(progress, null, 0.0, new double?(60.0), new double?(90.0));
-                    this.ExportAllAverageData(subjects, exportOptionsRetriever, progress, cancellationToken, isPivotCompatibleAndWarningCheckRequired);
+                    this.ExportAverageData(subjects, exportOptionsRetriever, progress, cancellationToken, isPivotCompatibleAndWarningCheckRequired);
 
                     ResultsExporterUsingOpenXml.ReportProgress(progress, EncodedStrings.Get(55357), 90);
                     ResultsExporterUsingOpenXml.ThrowIfCancelled(cancellationToken);
@@ -373,7 +373,7 @@ namespace Garrezo.Objects
             // written.
             if (pivotCompatible)
             {
-                WritePivotAverageData(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), (object)subject.Name), progress, cancellationToken);
+                GetAverageDataForExport(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), (object)subject.Name), progress, cancellationToken);
                 return;
             }
 
@@ -382,7 +382,7 @@ namespace Garrezo.Objects
                 return;
             }
 
-            this.WriteAverageData(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), (object)subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
+            this.GetAverageDataForExport(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), (object)subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
 
         }
 
@@ -417,11 +417,11 @@ namespace Garrezo.Objects
                 return;
             if (pivotCompatible)
             {
-                WritePivotReductionData(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), (object)subject.Name), progress, cancellationToken);
+                WriteReductionDataPivotOnly(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), (object)subject.Name), progress, cancellationToken);
             }
             else
             {
-                WriteReductionData(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), (object)subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
+                WriteReductionDataSheet(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), (object)subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
             }
         }
 
