@@ -7,10 +7,6 @@ using EVRALIX.ZALSAVIO.Common.Framework.Annotations;
 
 namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
 {
-    public delegate void MessageInEvent(uint connectionId, object context, ByteVector data);
-
-    public delegate void TcpConnectionChangeEvent(uint connectionId, uint requestId, object context);
-
     public abstract class AsyncBase : ThreadableWait, IAsyncBase
     {
         private readonly object _lockConnection = new object();
@@ -23,7 +19,13 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
 
         protected AsyncBase(ThreadExceptionEventHandler onThreadExceptionCallback) : base(onThreadExceptionCallback)
         {
+            BaseOnThreadExceptionCallback = onThreadExceptionCallback;
         }
+
+        /// <summary>
+        /// The exception callback this thread was given; each connection thread reports to it too.
+        /// </summary>
+        protected ThreadExceptionEventHandler BaseOnThreadExceptionCallback { get; private set; }
 
         [NotNull]
         protected object ConnectionLock => _lockConnection;
