@@ -158,5 +158,68 @@ namespace Garrezo.Tests
                     row.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>().Select(c => c.InnerText).ToArray());
             }
         }
+
+        private class ExportOptions : IExportOptionsRetriever
+        {
+            public bool ExportEntireExperiment => true;
+            public bool ExportOnlyDefinition => false;
+            public bool ExportDateTimeFilter => false;
+            public DateTime StartDateTime => DateTime.MinValue;
+            public DateTime EndDateTime => DateTime.MaxValue;
+            public bool IncludeExperimentLog => false;
+            public System.Collections.Generic.IEnumerable<Subject> SubjectsToExport { get; set; }
+            public bool AggregateExport => false;
+            public bool PivotCompatibleSheets => false;
+            public bool SubjectSheets => true;
+        }
+
+        [Fact]
+        public void ResultsExporterWritesSubjectReductionAndAverageSheetsThatOpenXmlReadsBack()
+        {
+            var experiment = CreateExperimentWithOneSubject("Exp4");
+            var subject = experiment.Subjects[0];
+            var channel = subject.Channels.Single();
+            channel.AlgorithmInfo.SetAlgorithm(1, "", new[] { new DerivedParameter { Index = 0, IsEnabled = true, Name = "Systolic" } });
+            var start = new DateTime(2024, 1, 2, 3, 0, 0, DateTimeKind.Utc);
+            using (var results = new ResultsDatabase(experiment))
+            {
+                results.ConfigureChannel(channel, 1, "BP", "Bp");
+                results.InsertParameter(channel, 0, "Systolic", "mmHg");
+                results.InsertAveragedResult(channel, 0, start, start.AddMinutes(1), 121.5f);
+                results.InsertReductionStatistic(subject, 2, "Mean");
+                results.InsertReductionResult(channel, 0, 2, start, start.AddHours(1), "Hour 1", 99.0);
+            }
+
+            var file = Path.Combine(_root, "results.xlsx");
+            using (var exporter = new ResultsExporterUsingOpenXml(file))
+            {
+                exporter.OpenDatabase(experiment, "UTC");
+                exporter.ExportData(new ExportOptions { SubjectsToExport = new[] { subject } });
+                Assert.Null(exporter.ErrorMessage);
+            }
+
+            using (var doc = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(file, false))
+            {
+                var sheets = doc.WorkbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>()
+                    .ToDictionary(sh => sh.Name.Value, sh => ((DocumentFormat.OpenXml.Packaging.WorksheetPart)doc.WorkbookPart.GetPartById(sh.Id)).Worksheet);
+                Func<string, string[][]> rows = name => sheets[name].Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>()
+                    .Select(r => r.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>().Select(c => c.InnerText).ToArray()).ToArray();
+
+                // sheet names are hidden strings: their placeholders are the string ids
+                Assert.Equal(new[] { "RatA", "Rat", "SUBJECT_GENDER_UNKNOWN" }, rows("56042")[1]);
+
+                var reduction = rows("56029");
+                Assert.Equal(new[] { "RatA" }, reduction[0].Where(c => c != "").ToArray());
+                Assert.Equal("Systolic", reduction[2][6]);
+                Assert.Equal(new[] { "mean", "Hour1" }, reduction[3].Take(2).ToArray());
+                Assert.Equal(99.0, double.Parse(reduction[3][6], System.Globalization.CultureInfo.InvariantCulture), 3);
+                // the subject's name spans its one parameter column, G
+                Assert.Equal("G1:G1", sheets["56029"].Descendants<DocumentFormat.OpenXml.Spreadsheet.MergeCell>().First().Reference.Value);
+
+                var average = rows("56000");
+                Assert.Equal(121.5, double.Parse(average.Last().Last(), System.Globalization.CultureInfo.InvariantCulture), 3);
+                Assert.Equal(start.ToOADate(), double.Parse(average.Last()[0], System.Globalization.CultureInfo.InvariantCulture), 6);
+            }
+        }
     }
 }

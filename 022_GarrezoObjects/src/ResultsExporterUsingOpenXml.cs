@@ -316,11 +316,17 @@ namespace Garrezo.Objects
             {
                 GarrezoLogger.ErrorFormat(EncodedStrings.Get(55650), new object[] { this._experimentName, this._experimentFolder, ex.Message });
                 this.ErrorMessage = ex.Message;
-                MessageBox.Show(EncodedStrings.Get(55794) + ex.Message, EncodedStrings.Get(55851), MessageBoxButton.OK, MessageBoxImage.Hand);
+                ShowExportError(EncodedStrings.Get(55794) + ex.Message, EncodedStrings.Get(55851));
                 StackTrace stackTrace = new StackTrace(ex, true);
                 GarrezoLogger.ErrorFormat(EncodedStrings.Get(55892), new object[] { stackTrace.ToString() });
                 ResultsExporterUsingOpenXml.ReportProgress(progress, EncodedStrings.Get(55959), 100);
             }
+        }
+
+        // Apart from ExportData, so that its compilation does not load WPF where WPF is absent (Mono).
+        private static void ShowExportError(string text, string caption)
+        {
+            MessageBox.Show(text, caption, MessageBoxButton.OK, MessageBoxImage.Hand);
         }
 
         private static void ThrowIfCancelled(CancellationToken cancellationToken)
