@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using EVRALIX.ZALSAVIO.TruSense.ProductDef;
+using Xunit;
+
+namespace Garrezo.Tests
+{
+    public class TruSenseProductDefTests
+    {
+        [Fact]
+        public void ProductDefinitionInstalledAndImplantFound()
+        {
+            string file = ProductDefinition.DefaultLoadFilespec();
+            string folder = Path.GetDirectoryName(file);
+            foreach (string f in Directory.GetFiles(folder, Path.GetFileName(file) + "*"))
+                File.Delete(f);
+
+            ProductDefinitionResource.ReloadInstance();
+            Assert.True(File.Exists(file));
+            ImplantInfo implant = ProductDefinitionResource.Resource.FindImplantInfo(1);
+            Assert.NotNull(implant);
+            Assert.Equal(12, implant.Channels.Count);
+            Assert.Equal(ProductDefinitionDatabase.Version().ToString(), ProductDefinitionResource.Resource.Version);
+            Assert.NotEqual(new Version(0, 0, 0, 0), ProductDefinitionDatabase.Version());
+
+            // The installed file carries the embedded version, so a second start keeps it (no archive copy).
+            ProductDefinitionResource.ReloadInstance();
+            Assert.Single(Directory.GetFiles(folder, Path.GetFileName(file) + "*"));
+            Assert.NotNull(ProductDefinitionResource.Resource.FindClc(1));
+            Assert.NotNull(SignalTypeDefinitionResource.Resource.FindOrDefault(new Guid(SignalTypeGuids.EcgSignalType)));
+        }
+
+        private static ConfigBag BagWithOneImplant()
+        {
+            var bag = new ConfigBag();
+            var clc = new ConfigClc { Model = 1, Serial = 5 };
+            clc.Implants.Add(new ConfigImplant { Model = 1, Serial = 42 });
+            bag.Clcs.Add(clc);
+            return bag;
+        }
+
+        [Fact]
+        public void ConfigBagSavedThenLoaded()
+        {
+            using (var stream = new MemoryStream())
+            {
+                BagWithOneImplant().Save(stream);
+                stream.Position = 0;
+                Assert.Equal(ConfigBag.ConfigBagCodeVersion, ConfigBag.GetVersion(stream));
+
+                ConfigBag loaded = ConfigBag.Load(stream);
+                Assert.Equal(5u, loaded.FindClc(5).Serial);
+                Assert.Equal(5u, loaded.GetClcFromImplantSn(42).Serial);
+            }
+        }
+
+        [Fact]
+        public void OlderConfigBagIsUpgradedBeforeLoading()
+        {
+            string xml;
+            using (var stream = new MemoryStream())
+            {
+                BagWithOneImplant().Save(stream);
+                xml = Encoding.UTF8.GetString(stream.ToArray()).Replace("Version=\"6\"", "Version=\"5\"");
+            }
+            using (var old = new MemoryStream(Encoding.UTF8.GetBytes(xml)))
+            {
+                Assert.Equal(5u, ConfigBag.GetVersion(old));
+                Assert.Throws<EVRALIX.Common.DacssExceptionUpgradeError>(() => ConfigBag.Load(old));
+
+                using (Stream upgraded = ConfigBag.UpgradeConfigBagVersion(old, 5))
+                {
+                    ConfigBag loaded = ConfigBag.Load(upgraded);
+                    Assert.Equal(ConfigBag.ConfigBagCodeVersion, loaded.Version);
+                    Assert.NotNull(loaded.FindClc(5));
+                }
+            }
+        }
+    }
+}
