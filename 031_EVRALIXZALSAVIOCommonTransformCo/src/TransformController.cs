@@ -744,7 +744,7 @@ private void instantiateAllTransformers()
         EVRALIX.ZALSAVIO.Common.TransformController.TransformerConfiguration configuration = new TransformerConfiguration();
         // Candidate types come only from files named like "ITransformer<digits>.dll" in this
         // assembly's folder.
-        List<Type> transformerTypes = new List<Type>(ReflectionUtil.GetAssemblyTypes(dir, typeof(EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer), new string[] { "ITransformer[0-9]+\\.dll" }));
+        List<Type> transformerTypes = new List<Type>(ReflectionUtil.GetAssemblyTypes(dir, typeof(EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer), new string[] { @"EVRALIX\..*Transformer.*\.dll" }));
         foreach (Type type in transformerTypes)
         {
             configuration.Transformers.Add(new TransformerConfig(String.Format("{0} ({1})", type.FullName, type.Module.Name), null));
@@ -833,11 +833,11 @@ static private bool IsSimpleTransformer(System.Type invokingType)
 
     // These checks match on a substring of the type name, ignoring case. Renaming a transformer
     // type changes how it is classified.
-    return invokingType.Name.IndexOf("SimpleTransformer", 0, invokingType.Name.Length, StringComparison.CurrentCultureIgnoreCase) >= 0;
+    return invokingType.Name.IndexOf("Transformer", 0, invokingType.Name.Length, StringComparison.CurrentCultureIgnoreCase) >= 0;
 }
 static private bool IsUiTransformer(System.Type invokingType)
 {
-    return invokingType.Name.IndexOf("Controller", 0, invokingType.Name.Length, StringComparison.CurrentCultureIgnoreCase) >= 0;
+    return invokingType.Name.IndexOf("Transformer", 0, invokingType.Name.Length, StringComparison.CurrentCultureIgnoreCase) >= 0;
 }
 static private bool IsWpfTransformer(System.Type invokingType)
 {

@@ -518,7 +518,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
             if (_transmitableMessages == null)
             {
                IList<Type> msgTypes = ReflectionUtil.GetAssemblyTypes(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), null,
-                  new string[] { "assembly-filter-1", "assembly-filter-2" });
+                  new string[] { @"Framework\.dll", @"EVRALIX\.ZALSAVIO\..*Protocol\.dll" });
                var messageIds = new Dictionary<string, uint>();
                var transmitableMessages = new List<TransmitableMessage>();
                foreach (Type assemblyType in msgTypes)
