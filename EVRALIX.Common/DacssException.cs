@@ -18,6 +18,16 @@ namespace EVRALIX.Common
         {
         }
 
+        public DacssException(Exception innerException)
+            : base(innerException == null ? null : innerException.Message, innerException)
+        {
+        }
+
+        public DacssException(String message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+
         protected static String Format(String format, Object[] args)
         {
             if (format == null || args == null || args.Length == 0)

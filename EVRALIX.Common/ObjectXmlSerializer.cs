@@ -141,6 +141,22 @@ namespace EVRALIX.Common
             }
         }
 
+        /// <summary>
+        /// Writes the object at the stream's position and leaves the stream open.
+        /// </summary>
+        public void Save(Stream stream)
+        {
+            PreSave();
+            try
+            {
+                ObjectXmlSerializer<T>.Save((T)this, stream, SerializedFormat.Document);
+            }
+            finally
+            {
+                PostSave();
+            }
+        }
+
         public String SaveToXmlString()
         {
             PreSave();

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -7,8 +6,7 @@ using System.Text;
 namespace EVRALIX.Common
 {
     /// <summary>
-    /// Reflection and persistence helpers the framework calls in extension form (MxMessage,
-    /// ConfigTransformerBase) over EVRALIX.Common's ReflectionUtil and ObjectXmlSerializer.
+    /// Reflection helpers MxMessage calls in extension form, over EVRALIX.Common's ReflectionUtil.
     /// </summary>
     internal static class FrameworkReflectionExtensions
     {
@@ -61,24 +59,6 @@ namespace EVRALIX.Common
                 first = false;
             }
             return sb.ToString();
-        }
-
-        /// <summary>
-        /// Writes the object's XML at the stream's position, with the same hooks as Save(filespec).
-        /// </summary>
-        public static void Save<T>(this ObjectXmlSerializable<T> obj, Stream stream) where T : ObjectXmlSerializable<T>
-        {
-            MethodInfo preSave = typeof(ObjectXmlSerializable<T>).GetMethod("PreSave", AllInstance);
-            MethodInfo postSave = typeof(ObjectXmlSerializable<T>).GetMethod("PostSave", AllInstance);
-            preSave.Invoke(obj, null);
-            try
-            {
-                ObjectXmlSerializer<T>.Save((T)obj, stream, SerializedFormat.Document);
-            }
-            finally
-            {
-                postSave.Invoke(obj, null);
-            }
         }
     }
 }

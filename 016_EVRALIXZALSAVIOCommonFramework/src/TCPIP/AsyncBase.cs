@@ -19,13 +19,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
 
         protected AsyncBase(ThreadExceptionEventHandler onThreadExceptionCallback) : base(onThreadExceptionCallback)
         {
-            BaseOnThreadExceptionCallback = onThreadExceptionCallback;
         }
-
-        /// <summary>
-        /// The exception callback this thread was given; each connection thread reports to it too.
-        /// </summary>
-        protected ThreadExceptionEventHandler BaseOnThreadExceptionCallback { get; private set; }
 
         [NotNull]
         protected object ConnectionLock => _lockConnection;
