@@ -102,9 +102,9 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Configuration
             }
 
             this._originalStatus = statusString;
-            // Plus, minus and asterisk become spaces so sign and tally marks split fields apart; a
-            // negative offset is therefore parsed as positive, which the Abs check tolerates.
-            var strSets = Regex.Replace(statusString, @"(\+|\-|\*)", " ")
+            // A leading plus, minus or asterisk tally mark becomes a space so it splits from the
+            // remote name; signs of the numbers and a "-" when field stay.
+            var strSets = Regex.Replace(statusString, @"^\s*(\+|\-|\*)", " ")
                 .Split(_splitString, StringSplitOptions.RemoveEmptyEntries);
 
             // Exactly ten fields are needed: remote, refid, st, t, when, poll, reach, delay,
