@@ -1,0 +1,148 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using EVRALIX.Common;
+using EVRALIX.ZALSAVIO.Common.Framework.Communication;
+using EVRALIX.ZALSAVIO.Common.Framework.Configuration;
+using EVRALIX.ZALSAVIO.Common.Framework.TCPIP;
+using Xunit;
+
+namespace Garrezo.Tests
+{
+    public class FrameworkTests
+    {
+        static byte[] Bytes(MxMessage msg)
+        {
+            ByteVector bv = msg.ToByteVector();
+            return bv.Buffer.Take(bv.Length).ToArray();
+        }
+
+        [Fact]
+        public void MessageEncodesAndDecodesByteForByte()
+        {
+            var cmd = new MxCmdSetMatrixName("Hub-7");
+            cmd.Header.Seq = 5;
+            byte[] wire = Bytes(cmd);
+
+            // u32 length, u32 command, u32 sequence, then the name zero padded to 51 bytes
+            Assert.Equal(12 + 51, wire.Length);
+            Assert.Equal(new byte[] { 63, 0, 0, 0, 33, 0, 0, 0, 5, 0, 0, 0, (byte)'H', (byte)'u', (byte)'b', (byte)'-', (byte)'7', 0 }, wire.Take(18));
+            Assert.All(wire.Skip(17), b => Assert.Equal(0, b));
+
+            MxMessage decoded = MxMessage.Factory(ByteVector.Factory(wire));
+            Assert.Equal("Hub-7", Assert.IsType<MxCmdSetMatrixName>(decoded).Name);
+            Assert.Equal(wire, Bytes(decoded));
+
+            // the response pairs by command | 0x01000000 and the sequence; its error code sits at offset 12
+            MxResponseMessage rsp = MxMessage.FactoryResponseOf(33, 5);
+            rsp.ErrorCode = 2;
+            Assert.IsType<MxRspSetMatrixName>(rsp);
+            Assert.Equal(new byte[] { 14, 0, 0, 0, 0x21, 0, 0, 1, 5, 0, 0, 0, 2, 0 }, Bytes(rsp));
+            Assert.True(MxMessage.IsErrorResponse(rsp.ToByteVector()));
+        }
+
+        [Fact]
+        public void ScriptedSeriesSavesAndLoadsBack()
+        {
+            var series = new MxMessageSeries { Name = "script" };
+            var begin = new MxMessageBeginScope { RepeatTimes = 3, Description = "loop" };
+            series.Series.Add(begin);
+            series.Series.Add(new MxCmdSetNtpAddress { IpAddress = "127.0.0.1" });
+            series.Series.Add(new MxMessageEndScope(begin.ControlId));
+
+            MxMessageSeries loaded = MxMessageSeries.LoadFromXmlString(series.SaveToXmlString());
+
+            Assert.Equal(3, loaded.Series.Count);
+            var loadedBegin = Assert.IsType<MxMessageBeginScope>(loaded.Series[0]);
+            Assert.Equal(3u, loadedBegin.RepeatTimes);
+            Assert.Equal("127.0.0.1", Assert.IsType<MxCmdSetNtpAddress>(loaded.Series[1]).IpAddress);
+            Assert.Same(loaded.Series[2], loaded.FindMxMessageEndScope(loadedBegin.ControlId));
+        }
+
+        [Fact]
+        public void ClientAndServerExchangeOnLoopbackAndMatchResponses()
+        {
+            const int port = 45123;
+            var server = new AsyncServer(IPAddress.Loopback, port, null);
+            // the server answers every command first with a stale sequence, then with the right one
+            server.MessageIn += (connectionId, context, data) =>
+            {
+                MxMessage cmd = MxMessage.Factory(data);
+                server.Send(connectionId, MxMessage.FactoryResponseOf(cmd.Header.Cmd, cmd.Header.Seq - 1).ToByteVector());
+                server.Send(connectionId, MxMessage.FactoryResponseOf(cmd.Header.Cmd, cmd.Header.Seq).ToByteVector());
+            };
+            var client = new AsyncClient(null);
+            var connected = new ManualResetEvent(false);
+            uint connection = 0;
+            client.Connected += (connectionId, requestId, context) => { connection = connectionId; connected.Set(); };
+            var response = new AsyncResponse(9, 0, null, null, 5000);
+            int matched = 0;
+            client.MessageIn += (connectionId, context, data) =>
+            {
+                if (response.MessageIn(MxMessage.Factory(data), data)) Interlocked.Increment(ref matched);
+            };
+            try
+            {
+                server.LaunchThread("server", ApartmentState.MTA, true);
+                client.LaunchThread("client", ApartmentState.MTA, true);
+                client.Connect(null, IPAddress.Loopback, port, 1, null);
+                Assert.True(connected.WaitOne(5000));
+
+                var ping = new MxCmdMatrixPing();
+                ping.Header.Seq = 9;
+                client.Send(connection, ping.ToByteVector());
+
+                Assert.True(response.AsyncWaitHandle.WaitOne(5000));
+                Assert.Equal(0, response.ErrorCode);
+                Assert.IsType<MxRspMatrixPing>(response.ResponseMessage);
+                Assert.Equal(9u, response.ResponseMessage.Header.Seq);
+                Assert.Equal(1, matched);
+            }
+            finally
+            {
+                client.Done = true;
+                server.Done = true;
+                client.WaitForShutdown(5000);
+                server.WaitForShutdown(5000);
+            }
+        }
+
+        class DescriptionMap : ErrorMapBase
+        {
+            public DescriptionMap() { Init(); }
+            protected override void AddDescriptionMap() { }
+        }
+
+        [Fact]
+        public void UnansweredRequestTimesOutWithItsDescribedErrorCode()
+        {
+            var response = new AsyncResponse(3, 0, null, null, 100);
+            Assert.True(response.AsyncWaitHandle.WaitOne(5000));
+            Assert.Equal(15003, response.ErrorCode);
+            Assert.Null(response.ResponseMessage);
+
+            var map = new DescriptionMap();
+            Assert.Equal("E15003: The operation timed out.", map.GetDescription(response.ErrorCode));
+            Assert.Equal("E42: Unknown error code", map.GetDescription(42));
+        }
+
+        [Fact]
+        public void NtpqLineParsesPolledAndNotYetPolledPeers()
+        {
+            var polled = new NtpqStatus("*10.0.0.1       .GPS.            1 u   20   64  377    0.123   -1.456   0.012");
+            Assert.True(polled.IsValid);
+            Assert.Equal("10.0.0.1", polled.Remote);
+            Assert.Equal(20u, polled.When);
+            Assert.Equal(-1.456f, polled.Offset);
+            Assert.Equal(44000u, polled.EstimatedMillisecToNextSync);
+
+            var notYetPolled = new NtpqStatus(" 10.0.0.1       .INIT.          16 u    -   64    0    0.000    0.000   0.000");
+            Assert.True(notYetPolled.IsValid);
+            Assert.Equal(0u, notYetPolled.When);
+            Assert.Equal(64000u, notYetPolled.EstimatedMillisecToNextSync);
+
+            Assert.False(new NtpqStatus("     remote           refid      st t when poll reach   delay   offset  jitter").IsValid);
+        }
+    }
+}
