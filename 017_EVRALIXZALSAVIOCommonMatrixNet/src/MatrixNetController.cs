@@ -118,10 +118,8 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
 
         private void SaveUpnpDevices()
         {
-            // The "1" suffix makes the save go to a different file from the one
-            // LoadSavedUnpnDevices reads. A save therefore never overwrites the file that is
-            // loaded at start-up.
-            var filespec = DeviceDescriptionCollection.DefaultFilespec() + "1";
+            // Saved to the file LoadSavedUnpnDevices reads at the next start-up.
+            var filespec = DeviceDescriptionCollection.DefaultFilespec();
             var deviceList = new List<DeviceDescription>(UpnpList());
             var deviceCollection = new DeviceDescriptionCollection();
             deviceCollection.DevDescCollection.AddRange(deviceList);

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using SimpleSsdp;
 
@@ -30,14 +31,30 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.UPnP
         /// </summary>
         public event EventHandler<SsdpDiscovery.DeviceFoundEventArgs> OnAddedDevice
         {
-            add { WeakEventManager<SsdpDiscovery, SsdpDiscovery.DeviceFoundEventArgs>.AddHandler(_mSsdpDiscovery, "OnAddedDevice", value); }
-            remove { WeakEventManager<SsdpDiscovery, SsdpDiscovery.DeviceFoundEventArgs>.RemoveHandler(_mSsdpDiscovery, "OnAddedDevice", value); }
+            add { try { AddWeakHandler("OnAddedDevice", value); } catch (TypeLoadException) { _mSsdpDiscovery.OnAddedDevice += value; } }
+            remove { try { RemoveWeakHandler("OnAddedDevice", value); } catch (TypeLoadException) { _mSsdpDiscovery.OnAddedDevice -= value; } }
         }
 
         public event EventHandler<SsdpDiscovery.DeviceFoundEventArgs> OnRemovedDevice
         {
-            add { WeakEventManager<SsdpDiscovery, SsdpDiscovery.DeviceFoundEventArgs>.AddHandler(_mSsdpDiscovery, "OnRemovedDevice", value); }
-            remove { WeakEventManager<SsdpDiscovery, SsdpDiscovery.DeviceFoundEventArgs>.RemoveHandler(_mSsdpDiscovery, "OnRemovedDevice", value); }
+            add { try { AddWeakHandler("OnRemovedDevice", value); } catch (TypeLoadException) { _mSsdpDiscovery.OnRemovedDevice += value; } }
+            remove { try { RemoveWeakHandler("OnRemovedDevice", value); } catch (TypeLoadException) { _mSsdpDiscovery.OnRemovedDevice -= value; } }
+        }
+
+        /// <summary>
+        /// The weak subscription; where the runtime has no generic WeakEventManager (Mono) the
+        /// events above subscribe directly.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void AddWeakHandler(string eventName, EventHandler<SsdpDiscovery.DeviceFoundEventArgs> handler)
+        {
+            WeakEventManager<SsdpDiscovery, SsdpDiscovery.DeviceFoundEventArgs>.AddHandler(_mSsdpDiscovery, eventName, handler);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void RemoveWeakHandler(string eventName, EventHandler<SsdpDiscovery.DeviceFoundEventArgs> handler)
+        {
+            WeakEventManager<SsdpDiscovery, SsdpDiscovery.DeviceFoundEventArgs>.RemoveHandler(_mSsdpDiscovery, eventName, handler);
         }
 
         #endregion
