@@ -1,4 +1,7 @@
 using System;
+using System.Net;
+using EVRALIX.Common;
+using EVRALIX.ZALSAVIO.Common.Framework.Communication;
 using System.Threading;
 using EVRALIX.ZALSAVIO.Common.Framework.UPnP;
 using EVRALIX.ZALSAVIO.Common.MatrixNet;
@@ -41,6 +44,45 @@ namespace Garrezo.Tests
                 Assert.Equal("03", found.FrequencyStr);       // asked from the device over UPnP control
                 Assert.Equal("0.0.0.0", found.ConnectedIp);    // nobody connected yet
                 Assert.Single(controller.UpnpList());
+            }
+        }
+
+        [Fact]
+        public void PingVersionAndNameAnsweredByTheHub()
+        {
+            using (var hub = new Hub(new HubSettings { MajorVersion = 2, MinorVersion = 3, BuildVersion = 4 }))
+            using (var controller = new MatrixNetController())
+            {
+                hub.Start();
+                var connected = new ManualResetEvent(false);
+                uint connection = 0;
+                controller.ConnectionChanged += (made, connectionId, requestId, detail) =>
+                {
+                    if (made) { connection = connectionId; connected.Set(); }
+                };
+                AsyncResponse pending = null;
+                controller.MessageIn += (connectionId, context, data) => pending.MessageIn(MxMessage.Factory(data), data);
+                controller.InitInstance();
+                controller.Connect(null, IPAddress.Loopback, 1, "hub");
+                Assert.True(connected.WaitOne(5000));
+
+                Func<MxCommandMessage, uint, MxMessage> ask = (cmd, seq) =>
+                {
+                    cmd.Header.Seq = seq;
+                    pending = new AsyncResponse(seq, 0, null, null, 5000);
+                    controller.Send(connection, cmd.ToByteVector());
+                    Assert.True(pending.AsyncWaitHandle.WaitOne(5000));
+                    Assert.Equal(0, pending.ErrorCode);
+                    return pending.ResponseMessage;
+                };
+
+                Assert.IsType<MxRspMatrixPing>(ask(new MxCmdMatrixPing(), 1));
+                var version = Assert.IsType<MxRspGetDacssVersion>(ask(new MxCmdGetDacssVersion(), 2));
+                Assert.Equal(new ushort[] { 2, 3, 4 }, new[] { version.MajorVersion, version.MinorVersion, version.BuildVersion });
+                Assert.IsType<MxRspSetMatrixName>(ask(new MxCmdSetMatrixName("Bench 2"), 3));
+                Assert.Equal("Bench 2", hub.Name);
+                var ntp = Assert.IsType<MxRspQueryNtp>(ask(new MxCmdQueryNtp(), 4));
+                Assert.True(new EVRALIX.ZALSAVIO.Common.Framework.Configuration.NtpqStatus(ntp.NtpStatus).IsValid);
             }
         }
     }
