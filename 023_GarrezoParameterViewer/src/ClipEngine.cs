@@ -1,7 +1,7 @@
 using Garrezo.ParameterViewer.ViewModels;
 using Garrezo.Logger;
 using System.Collections.Generic;
-using P6DatabaseExtractor;
+using static Garrezo.ParameterViewer.P6DatabaseExtractor;
 using System.Linq;
 
 namespace Garrezo.ParameterViewer

@@ -4,6 +4,7 @@ using System.Linq;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
+using static Garrezo.ParameterViewer.P6DatabaseExtractor;
 
 
 namespace Garrezo.ParameterViewer

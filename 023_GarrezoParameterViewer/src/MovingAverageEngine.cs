@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using P6DatabaseExtractor;
+using static Garrezo.ParameterViewer.P6DatabaseExtractor;
 
 using Garrezo.Logger;
 using Garrezo.ParameterViewer.ViewModels;

@@ -9,7 +9,7 @@ using OxyPlot.Series;
 using Garrezo.Logger;
 using Garrezo.ParameterViewer.Extensions;
 
-using P6DatabaseExtractor;
+using static Garrezo.ParameterViewer.P6DatabaseExtractor;
 
 
 namespace Garrezo.ParameterViewer

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using P6DatabaseExtractor;
+using static Garrezo.ParameterViewer.P6DatabaseExtractor;
 
 namespace Garrezo.ParameterViewer.ViewModels
 {

@@ -141,7 +141,7 @@ namespace Garrezo.ParameterViewer.ViewModels
         {
             foreach (var window in PlotWindows)
             {
-                window?.Series.Clear();
+                window?.Model?.Series.Clear();
             }
             PlotWindows.Clear();
 
@@ -355,7 +355,7 @@ namespace Garrezo.ParameterViewer.ViewModels
                 {
                     view.Model.TitleFontSize = dtitle;
                     view.Model.DefaultFontSize = d12;
-                    view.Model.LegendFontSize = d12;
+                    view.Model.Legends.Add(new OxyPlot.Legends.Legend { FontSize = d12 });
                     view.Model.IsLegendVisible = _showLegend;
                 }
 
