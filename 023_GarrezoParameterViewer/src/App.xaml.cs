@@ -52,7 +52,7 @@ namespace Garrezo.ParameterViewer
             // TextBoxes inside these up-down and watermark controls keep their own mouse handling.
             while (parent != null)
             {
-                if (parent is TimeSpanUpDown)
+                if (parent is DateTimeControl)
                 {
                     return;
                 }

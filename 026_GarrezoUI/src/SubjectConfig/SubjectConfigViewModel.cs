@@ -8,7 +8,6 @@ using System.Linq;
 using System.ComponentModel;
 using System.Windows.Data;
 using Garrezo.UI.Objects;
-using Garrezo.UI.SubjectConfig.DigitalDisplay;
 
 namespace Garrezo.UI.SubjectConfig
 {
