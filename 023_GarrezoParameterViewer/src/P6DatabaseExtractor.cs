@@ -375,7 +375,7 @@ namespace Garrezo.ParameterViewer
                 }
 
                 using (SQLiteCommand command = new SQLiteCommand(
-                           "SELECT * FROM ConfigInfo WHERE ConfigSection='Experiment'",
+                           "SELECT * FROM ConfigInfo WHERE ConfigSection='ExperimentPersistenceConfigSection'",
                            cn))
                 {
                     using (SQLiteDataReader reader = command.ExecuteReader())
@@ -517,7 +517,7 @@ namespace Garrezo.ParameterViewer
             // This is an overlap test with inclusive bounds. With a span of 100..200, the interval
             // 50..100 and the interval 200..300 are both returned.
             string sql =
-                $"SELECT StartTime, EndTime, Label FROM ReductionDataInterval WHERE EndTime>={startSpan.Ticks} AND StartTime<={endSpan.Ticks} ORDER BY StartTime";
+                $"SELECT StartTime, EndTime, Label FROM ReductionDataInterval WHERE IsAverage = 'False' AND EndTime>={startSpan.Ticks} AND StartTime<={endSpan.Ticks} ORDER BY StartTime";
 
             using (var connection = new SQLiteConnection(
                        GetConnectionString(importResultsPath)))
@@ -563,7 +563,7 @@ namespace Garrezo.ParameterViewer
             BinaryWriter indexWriter)
         {
             string sql =
-                $"SELECT StartTime, EndTime, Label FROM ReductionDataInterval WHERE EndTime>={startSpan.Ticks} AND StartTime<={endSpan.Ticks} ORDER BY StartTime";
+                $"SELECT StartTime, EndTime, Label FROM ReductionDataInterval WHERE IsAverage = 'False' AND EndTime>={startSpan.Ticks} AND StartTime<={endSpan.Ticks} ORDER BY StartTime";
 
             using (var connection = new SQLiteConnection(
                        GetConnectionString(importResultsPath)))
@@ -622,14 +622,14 @@ namespace Garrezo.ParameterViewer
             if (DateTime.MinValue == startTime && DateTime.MaxValue == endTime)
             {
                 querySql =
-                    $"SELECT ar.Value, adi.StartTime, adi.EndTime FROM AveragedResult ar JOIN AveragedDataInterval adi ON adi.AveragedIntervalId = ar.AveragedIntervalId " +
-                    $"WHERE ar.ChannelParameterId = {channelParameterId} ORDER BY adi.EndTime";
+                    $"SELECT ar.Value, adi.StartTime, adi.EndTime FROM ReductionResult ar JOIN ReductionDataInterval adi ON adi.ReductionIntervalId = ar.ReductionIntervalId " +
+                    $"WHERE ar.StatisticId IS NULL AND ar.ChannelParameterId = {channelParameterId} ORDER BY adi.EndTime";
             }
             else
             {
                 querySql =
-                    $"SELECT ar.Value, adi.StartTime, adi.EndTime FROM AveragedResult ar JOIN AveragedDataInterval adi ON adi.AveragedIntervalId = ar.AveragedIntervalId " +
-                    $"WHERE ar.ChannelParameterId = {channelParameterId} AND adi.EndTime>={startTime.ToUniversalTime().Ticks} AND adi.EndTime<={endTime.ToUniversalTime().Ticks} ORDER BY adi.EndTime";
+                    $"SELECT ar.Value, adi.StartTime, adi.EndTime FROM ReductionResult ar JOIN ReductionDataInterval adi ON adi.ReductionIntervalId = ar.ReductionIntervalId " +
+                    $"WHERE ar.StatisticId IS NULL AND ar.ChannelParameterId = {channelParameterId} AND adi.EndTime>={startTime.ToUniversalTime().Ticks} AND adi.EndTime<={endTime.ToUniversalTime().Ticks} ORDER BY adi.EndTime";
             }
 
             using (var connection = new SQLiteConnection(
@@ -717,7 +717,7 @@ namespace Garrezo.ParameterViewer
         }
 
         /// <summary>
-        /// Original Garrezo marks database path: import_0-0000_SubjectName.635835412931833345.{SubjectId}.{SubjectName}.DravadexMarks
+        /// Garrezo marks database path: {ExperimentName} ({SubjectId} {SubjectName}).DravadexMarks
         /// </summary>
         /// <param name="importFolderPath"></param>
         /// <param name="subjectId"></param>
@@ -726,20 +726,20 @@ namespace Garrezo.ParameterViewer
         public static string GetMarksDatabasePath(string importFolderPath, long subjectId, string subjectName)
         {
             // This uses the same matching rules as the results lookup, with the marks extension.
-            var searchPattern = $"*.{subjectId}.{subjectName}{P6DatabaseExtractor.MarksFileExtension}";
+            var searchPattern = $"* ({subjectId} {subjectName}){P6DatabaseExtractor.MarksFileExtension}";
             var fileName = Directory.GetFiles(importFolderPath, searchPattern).FirstOrDefault();
             return fileName != null ? Path.Combine(importFolderPath, fileName) : null;
         }
 
         /// <summary>
-        /// Original Garrezo marks database path: import_0-0000_SubjectName.635835412931833345.{SubjectId}.{SubjectName}.DravadexMarks
+        /// Garrezo marks database path: {ExperimentName} ({SubjectId} {SubjectName}).DravadexMarks
         /// </summary>
         /// <param name="importFolderPath"></param>
         /// <param name="subject"></param>
         /// <returns></returns>
         public static string GetMarksDatabasePath(string importFolderPath, GarrezoSubject subject)
         {
-            var searchPattern = $"*.{subject.SubjectId}.{subject.Name}{P6DatabaseExtractor.MarksFileExtension}";
+            var searchPattern = $"* ({subject.SubjectId} {subject.Name}){P6DatabaseExtractor.MarksFileExtension}";
             var fileName = Directory.GetFiles(importFolderPath, searchPattern).FirstOrDefault();
             return fileName != null ? Path.Combine(importFolderPath, fileName) : null;
         }
@@ -779,8 +779,8 @@ namespace Garrezo.ParameterViewer
             {
                 connection.Open();
                 using (SQLiteCommand command = new SQLiteCommand(
-                           "SELECT cp.ParameterId, cci.AlgorithmId, cp.ParameterName, " +
-                           "cp.ParameterUnit, cp.ChannelParameterId, cci.ChannelContextId, cci.SubjectChannelId, cci.ChannelLabel, cci.AlgorithmLabel " +
+                           "SELECT cp.ParameterId, cci.AlgorithmId, cp.Name AS ParameterName, " +
+                           "cp.Unit AS ParameterUnit, cp.ChannelParameterId, cci.ChannelContextId, cci.SubjectChannelId, cci.ChannelLabel, cci.AlgorithmLabel " +
                            "FROM ChannelParameter cp " +
                            "INNER JOIN ChannelContextInfo cci on cci.ChannelContextId = cp.ChannelContextId", connection))
                 {
@@ -873,7 +873,7 @@ namespace Garrezo.ParameterViewer
                 using (var command = cn.CreateCommand())
                 {
                     command.CommandText =
-                        $"SELECT COUNT(Value) FROM AveragedResult WHERE ChannelParameterId = {channelParameterId}";
+                        $"SELECT COUNT(Value) FROM ReductionResult WHERE ChannelParameterId = {channelParameterId} AND StatisticId IS NULL";
 
                     var reader = command.ExecuteReader();
                     if (reader.Read())
@@ -935,7 +935,7 @@ namespace Garrezo.ParameterViewer
             TimeZoneInfo experimentTimeZoneInfo)
         {
             // Read all events from the marks DB instance
-            string sql = $"SELECT EventId, SubjectId, EventIndex, EventName, EventTime FROM ExperimentEvent ORDER BY EventTime";
+            string sql = $"SELECT id, subjectId, eventIndex, eventName, Tick FROM event ORDER BY Tick";
 
             string connectionString = GetConnectionString(importMarksPath);
             var events = new List<GarrezoEvent>();
@@ -999,7 +999,7 @@ namespace Garrezo.ParameterViewer
             TimeZoneInfo experimentTimeZoneInfo)
         {
             // Read all notes from the marks DB instance
-            string sql = $"SELECT NoteId, SubjectChannelId, NoteText, UserName, NoteTime, CreatedTime FROM Note ORDER BY NoteTime";
+            string sql = $"SELECT id, subjectChannelId, text, userName, tick, createdTime FROM note ORDER BY tick";
 
             string connectionString = GetConnectionString(importMarksPath);
 
