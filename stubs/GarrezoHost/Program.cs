@@ -1,0 +1,296 @@
+// Stand-in for the lost native main program (the host around 028's managed glue). Run under Mono, it
+// does the host's part for the managed entry points that do not need WPF, and no more: it wires
+// ExperimentGateway to 028's interop classes (ClrInit without the WPF application), creates or opens
+// the experiment named on its command line, puts one subject on a channel of a device the engine
+// finds (the hub stand-in, started here unless NoHub is given), samples it through the sampling
+// manager with DravadexAcquire, writes what arrives to the waveform, marks and results files as the
+// native side did, reads them back through 028's readers and prints what it read.
+//
+//   mono GarrezoHost.exe <experiment folder> [Seconds=5] [NoHub] [hub settings Name=value ...]
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using EVRALIX.Common.Zalsavio;
+using Garrezo.Objects;
+using Garrezo.WaveformFile;
+
+namespace GarrezoHost
+{
+    public static class Program
+    {
+        /// <summary>The averaged result the host stores per second of each channel (parameter 0).</summary>
+        private const int MeanParameter = 0;
+
+        public static int Main(string[] args)
+        {
+            string folder = args.FirstOrDefault(a => !a.Contains("=") && a != "NoHub");
+            if (folder == null)
+            {
+                Console.Error.WriteLine("usage: GarrezoHost <experiment folder> [Seconds=5] [NoHub] [hub Name=value ...]");
+                return 2;
+            }
+            string secondsArg = args.FirstOrDefault(a => a.StartsWith("Seconds=", StringComparison.OrdinalIgnoreCase));
+            int seconds = secondsArg == null ? 5 : int.Parse(secondsArg.Substring(8));
+
+            MatrixHub.Hub hub = null;
+            if (!args.Contains("NoHub"))
+            {
+                hub = new MatrixHub.Hub(MatrixHub.HubSettings.Load(args));
+                hub.Start();
+            }
+            try
+            {
+                // ClrInit's part without the WPF application object.
+                ExperimentGateway.Initialize(new WINAP.ExperimentNativeInterop(), new WINAP.WPFStateInterop(), new DerivedParameterFactory());
+                Experiment experiment = OpenExperiment(Path.GetFullPath(folder));
+                Module1.ConfigClrHardwareObjects(experiment);
+                Subject subject = ConfigureSubject(experiment);
+                if (subject == null)
+                {
+                    Console.Error.WriteLine("No device channel found to sample.");
+                    return 1;
+                }
+                Sample(experiment, subject, seconds);
+                Module1.DestroySamplingManagerInstance();
+                return ReadBack(experiment, subject);
+            }
+            finally
+            {
+                Module1.UnloadExperiment();
+                if (hub != null)
+                {
+                    hub.Dispose();
+                }
+            }
+        }
+
+        private static Experiment OpenExperiment(string folder)
+        {
+            Experiment experiment = new Experiment();
+            Experiment.CurrExperiment = experiment;
+            string file = Path.Combine(folder, Path.GetFileName(folder) + ".DravadexExp");
+            if (File.Exists(file))
+            {
+                if (!experiment.LoadExperiment(file, false, false, () => true))
+                {
+                    throw new InvalidOperationException("Experiment could not be opened: " + file);
+                }
+                Console.WriteLine("Opened experiment {0}", experiment.ExperimentFilePath);
+            }
+            else
+            {
+                experiment.CreateExperiment(folder, false);
+                Console.WriteLine("Created experiment {0}", experiment.ExperimentFilePath);
+            }
+            return experiment;
+        }
+
+        /// <summary>
+        /// The subject setup of the host: the experiment's first subject, or a new one on the first
+        /// channel of the first configured data source the engine offers.
+        /// </summary>
+        private static Subject ConfigureSubject(Experiment experiment)
+        {
+            Subject subject = experiment.Subjects.FirstOrDefault(s => s.Channels.Any(c => c.HardwareChannelIdentifier != null));
+            if (subject != null)
+            {
+                return subject;
+            }
+            var manager = ClrGlobal.g_SamplingManager;
+            foreach (var fahi in manager.EnumerateAvailableFahis())
+            {
+                foreach (ZalsavioDataSource source in manager.EnumerateConfiguredDataSources(fahi.ZalsavioId))
+                {
+                    ZalsavioChannel channel = source.Channels.FirstOrDefault(c => c.Enabled);
+                    if (channel == null)
+                    {
+                        continue;
+                    }
+                    subject = new Subject { Name = "Subject1", Species = "Rat", SamplingId = SamplingTypeID.Continuous };
+                    subject.Channels.Add(new SubjectChannel
+                    {
+                        IsEnabled = true,
+                        Label = channel.Label,
+                        HardwareChannelIdentifier = new HardwareChannelIdInfo(fahi.ZalsavioId, source.Id, channel.ChannelNumber)
+                    });
+                    experiment.Subjects.Add(subject);
+                    Module1.SaveExperiment();
+                    Module1.ConfigClrHardwareObjects(experiment);
+                    Console.WriteLine("Subject {0} on {1} source {2} channel {3}", subject.SubjectId, fahi.ZalsavioId, source.Label, channel.ChannelNumber);
+                    return subject;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Samples the subject until the given seconds of data have arrived; each packet goes to the
+        /// waveform files, a start and a stop event and each run of missing samples to the marks,
+        /// and each second's mean to the results.
+        /// </summary>
+        private static void Sample(Experiment experiment, Subject subject, int seconds)
+        {
+            var manager = ClrGlobal.g_SamplingManager;
+            var channels = subject.Channels.Where(c => c.IsEnabled).ToList();
+            Module1.InitBufferedResultsDatabase();
+            using (ResultsDatabase results = Module1.InitResultsDatabase())
+            {
+                foreach (SubjectChannel channel in channels)
+                {
+                    results.ConfigureChannel(channel, 0, channel.Label, "Mean");
+                    results.InsertParameter(channel, MeanParameter, "Mean", string.Empty);
+                }
+            }
+            var marks = new BufferedMarksDatabaseWriter(experiment, null, null);
+            var waveform = new WaveformDatasetWriter();
+            waveform.OpenDataset(experiment.ExperimentFolder, experiment.ExperimentName, TimeZoneInfo.Local.Id);
+            waveform.CreateSubject(subject.SubjectId, subject.Name);
+            var secondValues = new Dictionary<long, List<float>>();
+            var secondStart = new Dictionary<long, DateTime>();
+            foreach (SubjectChannel channel in channels)
+            {
+                waveform.CreateChannel(subject.SubjectId, channel.SubjectChannelId);
+                secondValues[channel.SubjectChannelId] = new List<float>();
+            }
+
+            if (!manager.StartSubjects(new List<long> { subject.SubjectId }))
+            {
+                throw new InvalidOperationException("Sampling did not start.");
+            }
+            DateTime? first = null, last = null;
+            DateTime deadline = DateTime.UtcNow.AddSeconds(seconds + 30);
+            while (DateTime.UtcNow < deadline && (first == null || (last.Value - first.Value).TotalSeconds < seconds))
+            {
+                ExperimentPacket packet = manager.GetData();
+                if (packet == null)
+                {
+                    Thread.Sleep(100);
+                    continue;
+                }
+                if (first == null)
+                {
+                    first = packet.TimeStamp;
+                    marks.AddEvent(subject.SubjectId, 1, "Sampling started", packet.TimeStamp);
+                }
+                last = packet.TimeStamp;
+                waveform.SetCurrentTime(packet.TimeStamp);
+                foreach (ExperimentChannelPacket data in packet.ExperimentSubjectPackets.Where(s => s.SubjectId == subject.SubjectId).SelectMany(s => s.ExperimentChannelPackets))
+                {
+                    if (!secondValues.ContainsKey(data.SubjectChannelId) || data.ChannelData == null || data.ChannelData.Length == 0)
+                    {
+                        continue;
+                    }
+                    // a packet holds 100 ms of the channel
+                    TimeSpan span = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 10 / data.ChannelData.Length);
+                    waveform.SetChannelTicksPerSample(subject.SubjectId, data.SubjectChannelId, span);
+                    waveform.PutFloats(subject.SubjectId, data.SubjectChannelId, data.ChannelData);
+                    MarkMissingSamples(marks, data, packet.TimeStamp, span);
+                    AddToSecond(data, packet.TimeStamp, secondValues, secondStart);
+                }
+            }
+            manager.StopSubjects(new List<long> { subject.SubjectId });
+            if (last != null)
+            {
+                marks.AddEvent(subject.SubjectId, 2, "Sampling stopped", last.Value);
+            }
+            foreach (long channelId in secondValues.Keys)
+            {
+                StoreMean(channelId, secondValues, secondStart);
+            }
+            waveform.CloseDataset();
+            waveform.Dispose();
+            marks.Dispose();
+            Module1.DisposeBufferedResultsDatabase();
+            Module1.SaveExperiment();
+        }
+
+        private static void MarkMissingSamples(BufferedMarksDatabaseWriter marks, ExperimentChannelPacket data, DateTime time, TimeSpan span)
+        {
+            int start = -1;
+            for (int i = 0; i <= data.ChannelData.Length; i++)
+            {
+                bool missing = i < data.ChannelData.Length && float.IsNaN(data.ChannelData[i]);
+                if (missing && start < 0)
+                {
+                    start = i;
+                }
+                else if (!missing && start >= 0)
+                {
+                    marks.AddBadDataMark(data.SubjectChannelId, time.AddTicks(span.Ticks * start), time.AddTicks(span.Ticks * i));
+                    start = -1;
+                }
+            }
+        }
+
+        private static void AddToSecond(ExperimentChannelPacket data, DateTime time, Dictionary<long, List<float>> values, Dictionary<long, DateTime> starts)
+        {
+            DateTime second = new DateTime(time.Ticks - time.Ticks % TimeSpan.TicksPerSecond, time.Kind);
+            DateTime current;
+            if (starts.TryGetValue(data.SubjectChannelId, out current) && current != second)
+            {
+                StoreMean(data.SubjectChannelId, values, starts);
+            }
+            starts[data.SubjectChannelId] = second;
+            values[data.SubjectChannelId].AddRange(data.ChannelData.Where(v => !float.IsNaN(v)));
+        }
+
+        private static void StoreMean(long channelId, Dictionary<long, List<float>> values, Dictionary<long, DateTime> starts)
+        {
+            DateTime start;
+            if (!starts.TryGetValue(channelId, out start))
+            {
+                return;
+            }
+            List<float> second = values[channelId];
+            float? mean = second.Count == 0 ? (float?)null : second.Average();
+            ClrGlobal.g_BufferedResultsDB.InsertAveragedResult(channelId, MeanParameter, start, start.AddSeconds(1), mean);
+            second.Clear();
+            starts.Remove(channelId);
+        }
+
+        /// <summary>Reads the three kinds of files back through 028's readers and prints them.</summary>
+        private static int ReadBack(Experiment experiment, Subject subject)
+        {
+            Console.WriteLine("Waveform files: {0}", string.Join(", ", Directory.GetFiles(experiment.ExperimentFolder, "*.DravadexWav").Select(Path.GetFileName)));
+            ClrGlobal.ACQ_FileReader = new WaveformDatasetReader();
+            ClrGlobal.ACQ_FileReader.OpenDataset(experiment.ExperimentFolder);
+            ClrGlobal.ACQ_FileReader.ScanForAvailableData();
+            int total = 0;
+            foreach (SubjectChannel channel in subject.Channels)
+            {
+                foreach (TimeSegment segment in ClrGlobal.ACQ_FileReader.GetChannelTimeSegments(channel.SubjectChannelId))
+                {
+                    float[] buffer = new float[100000];
+                    int count = ClrGlobal.ACQ_FileReader.GetSamples(channel.SubjectChannelId, segment.Start, buffer, buffer.Length);
+                    total += count;
+                    Console.WriteLine("Channel {0} '{1}': {2:O} to {3:O}, {4} samples, first {5}", channel.SubjectChannelId, channel.Label,
+                        segment.Start, segment.End, count, count > 0 ? buffer[0].ToString() : "-");
+                }
+            }
+            Module1.DestroyACQReader();
+
+            using (var marks = new MarksDatabase(experiment, null))
+            {
+                foreach (MarksEvent ev in marks.ReadEvents(subject.SubjectId, DateTime.MinValue, DateTime.MaxValue))
+                {
+                    Console.WriteLine("Event {0} '{1}' at {2:O}", ev.Index, ev.Name, ev.Time);
+                }
+                foreach (MarksBdm bdm in marks.ReadBadDataMarks(DateTime.MinValue, DateTime.MaxValue))
+                {
+                    Console.WriteLine("Bad data on channel {0}: {1:O} to {2:O}", bdm.SubjectChannelId, bdm.StartTime, bdm.EndTime);
+                }
+            }
+            using (ResultsDatabase results = Module1.InitResultsDatabase())
+            {
+                foreach (AverageData average in results.ReadEnumerableAverageData(subject))
+                {
+                    Console.WriteLine("Result channel {0} {1:O}: {2}", average.SubjectChannelID, average.StartTime, average.Value);
+                }
+            }
+            Console.WriteLine("Samples read back: {0}", total);
+            return total > 0 ? 0 : 1;
+        }
+    }
+}
