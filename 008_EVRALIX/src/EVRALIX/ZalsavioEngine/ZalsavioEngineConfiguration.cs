@@ -58,7 +58,7 @@ namespace EVRALIX.ZalsavioEngine
             // maps to an empty list.
             return
                 ZalsavioUnitRegistry.Instance.GetUnits()
-                    .ToDictionary(c => c.ZalsavioId, DictionaryDelegate);
+                    .ToDictionary(ZalsavioIdOf, DictionaryDelegate);
         }
 
         /// <summary>
@@ -307,7 +307,7 @@ namespace EVRALIX.ZalsavioEngine
             {
                 // Each error is rendered with ToString; an empty list means either no errors or an
                 // unknown unit.
-                result.AddRange(fu.ConfigurationErrors.Select(c => c.ToString()));
+                result.AddRange(fu.ConfigurationErrors.Select(ErrorText));
             }
 
             return result;
@@ -449,6 +449,12 @@ namespace EVRALIX.ZalsavioEngine
             // iterator.
             return EnumerateConfiguredDataSources(fu.ZalsavioId).ToList();
         }
+
+        // Methods, not lambdas: the lambdas of the window methods share the compiler's lambda class,
+        // whose fields name WPF types, and that class does not load where WPF is absent (Mono).
+        static Guid ZalsavioIdOf(ZalsavioUnit fu) { return fu.ZalsavioId; }
+
+        static string ErrorText(ZalsavioEvent error) { return error.ToString(); }
     }
     #pragma warning restore 1591
 }
