@@ -15,6 +15,14 @@ namespace Garrezo.Objects
         [Display(Name = "Waiting...")]
         Waiting,
         Error,
-        Enabled
+        Enabled,
+        // States the sampling manager (025) gives a subject.
+        Ready,
+        Discovering,
+        Producing,
+        Unable,
+        NotSampling,
+        InProgress,
+        Completed
     }
 }

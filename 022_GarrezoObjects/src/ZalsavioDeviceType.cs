@@ -6,6 +6,8 @@ namespace Garrezo.Objects
     public enum ZalsavioDeviceType
     {
         Standard,
+        // The sampling manager's name for the standard (implant) device, the one each subject counts once.
+        NotchumPrimary = Standard,
         AmbientPressure,
         Bpr,
         ConditionedHardwareInput,

@@ -249,8 +249,9 @@ namespace Sampling
         /// <param name="numInstruments">number of instruments to sample</param>
         /// <param name="startTime">time to sample, null for immediate start</param>
         /// <param name="startTimeout">timeout for ZALSAVIO engine to start sampling</param>
+        /// <param name="stopTime">time to stop sampling (a window's end), null for no set end</param>
         /// <returns>true if sampling start correctly</returns>
-        public static bool StartZalsavioSampling(IZalsavioEngine zalsavioEngine, Dictionary<Guid, IList<long>> uniqueZalsavioIdToDataSourceIds, uint numInstruments, DateTime? startTime, DateTime? startTimeout = null)
+        public static bool StartZalsavioSampling(IZalsavioEngine zalsavioEngine, Dictionary<Guid, IList<long>> uniqueZalsavioIdToDataSourceIds, uint numInstruments, DateTime? startTime, DateTime? startTimeout = null, DateTime? stopTime = null)
         {
             if (uniqueZalsavioIdToDataSourceIds == null)
             {
@@ -287,7 +288,13 @@ namespace Sampling
                 var sources = SubjectRegistry.Instance.ReserveSubjects(kvPair.Key, idsToSample, numInstruments);
                 if (sources.Count > 0)
                 {
-                    started = zalsavioEngine.SamplingEngine.Start(kvPair.Key, sources, syncStart, startTimeout);
+                    started = zalsavioEngine.SamplingEngine.Start(kvPair.Key, sources, syncStart, stopTime);
+                    // A start that returns after the timeout counts as failed and is rolled back.
+                    if (started && startTimeout != null && DateTime.UtcNow > startTimeout.Value)
+                    {
+                        started = false;
+                        startedSources.Add(kvPair.Key, sources.ToArray());
+                    }
                     if (!started)
                     {
                         GarrezoLogger.ErrorFormat(Resources.FailedZalsavioSourceStart, kvPair.Key);

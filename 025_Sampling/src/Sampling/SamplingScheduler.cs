@@ -92,7 +92,7 @@ namespace Sampling
                 _scheduledGroupsEnum.Current.Value.StartTime, _scheduledGroupsEnum.Current.Value.EndTime);
 
             if (SamplingHelpers.StartZalsavioSampling(_zalsavioEngine, _scheduledGroupsEnum.Current.Value.ChannelSamples, 0,
-              _scheduledGroupsEnum.Current.Value.StartTime, _scheduledGroupsEnum.Current.Value.EndTime))
+              _scheduledGroupsEnum.Current.Value.StartTime, stopTime: _scheduledGroupsEnum.Current.Value.EndTime))
             {
               SamplingHelpers.SetSubjectsSamplingState(_experiment, _scheduledGroupsEnum.Current.Value.PendingIds, SamplingStateEnum.InProgress, _zalsavioEngine);
             }

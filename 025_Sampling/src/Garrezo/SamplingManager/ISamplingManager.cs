@@ -67,5 +67,13 @@ namespace Garrezo.SamplingManager
         event EventHandler<SamplingStateEventArgs> SamplingStateEventHandler;
 
         event EventHandler<SamplingManagerEventArgs> ZalsavioEngineEventHandler;
+
+        event EventHandler<BindableAlarmInfoEventArgs> AlarmInfoChanged;
+
+        /// <summary>
+        /// The sampling control's answer whether a schedule has subjects, which guards a reset of
+        /// the configuration.
+        /// </summary>
+        ISamplingControlStateRetriever SamplingControlStateRetriever { get; set; }
     }
 }
