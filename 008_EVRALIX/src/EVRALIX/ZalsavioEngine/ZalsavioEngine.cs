@@ -218,6 +218,17 @@ namespace EVRALIX.ZalsavioEngine
                     engineSampling = null;
                 }
 
+                // The mutex is owned since construction: releasing it lets a later engine be
+                // created in this process (Mono keeps an owned named mutex while its owner lives).
+                // Only the creating thread can release it.
+                try
+                {
+                    this.appMutex.ReleaseMutex();
+                }
+                catch (ApplicationException)
+                {
+                }
+
                 this.appMutex.Dispose();
             }
         }
