@@ -10,6 +10,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
     public class ConfigChannelCalsDisplay
     {
         #region Fields
+        /// <summary>A calibration that may take any value, zero and either sign, counts as validated when changed.</summary>
+        public const string ValidationRangeNegPosParam = EdemCalFloatsMappingInfo.ValidationParamNameZeroAllowed;
         private Dictionary<string, string> _validationParams;
         private string _validationParamString = string.Empty;
         #endregion

@@ -13,7 +13,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
 	{
 		public EdemCalFloatsMappingInfo() { }
 
-		private static readonly string[] _ValidationParamsNames = new string[] { "ValidationParamName1", "ValidationParamName2" };
+		private static readonly string[] _ValidationParamsNames = new string[] { ValidationParamNameMiddleCal, ValidationParamNameZeroAllowed };
 
 		[Category("2 - Properties")]
 		[Description("CalFloatTypes - type")]
@@ -82,8 +82,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
 		/// Entries are separated by '/' and blank entries are skipped. Keys are trimmed and
 		/// lowercased. The value is the text after the last '=', or empty if there is no '='. Keys
 		/// not in _ValidationParamsNames are logged and dropped. For a duplicate key, the later
-		/// entry wins. Example: "ValidationParamName1 = 2.5 / ValidationParamName2" gives
-		/// {"validationparamname1":"2.5", "validationparamname2":""}.
+		/// entry wins. Example: "MiddleCal = 2.5 / ZeroAllowed" gives
+		/// {"middlecal":"2.5", "zeroallowed":""}.
 		/// </summary>
 		public static Dictionary<string, string> ValidationParamsToDictionary(string validationParams)
 		{

@@ -55,7 +55,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
     /// Implemented by per-channel configuration. ChannelIndex follows the 1-based, contiguous rule
     /// checked in ImplantInfo.ValidateThisObject.
     /// </summary>
-    public interface IConfigChannel : IValidateConfigItem
+    public interface IConfigChannel : EVRALIX.Common.IValidateConfigItem
     {
         uint ChannelIndex { get; set; }
         bool EnableChannel { get; }
