@@ -200,6 +200,22 @@ namespace EVRALIX.Common
         }
 
         /// <summary>
+        /// Clears the property's error (the property passed its checks); returns null.
+        /// </summary>
+        protected String SetItemError(String propertyName, Object value)
+        {
+            return SetItemError(propertyName, value, null);
+        }
+
+        /// <summary>
+        /// True while an error is recorded for the property.
+        /// </summary>
+        protected Boolean IsItemInError(String propertyName)
+        {
+            return _itemErrors != null && _itemErrors.ContainsKey(propertyName ?? String.Empty);
+        }
+
+        /// <summary>
         /// Replaces the characters a name may not hold by '_'; replaced tells whether any was found.
         /// </summary>
         protected static String ReplaceInvalidCharacters(String value, out Boolean replaced)

@@ -38,6 +38,17 @@ namespace EVRALIX.Common
         }
 
         /// <summary>
+        /// Raises PropertyChanged for each of the names.
+        /// </summary>
+        protected void OnPropertyChanged(string[] propertyNames)
+        {
+            foreach (string propertyName in propertyNames)
+            {
+                OnPropertyChanged(propertyName);
+            }
+        }
+
+        /// <summary>
         /// A copy starts with no listeners of its own.
         /// </summary>
         protected void ClearPropertyChangedListeners()

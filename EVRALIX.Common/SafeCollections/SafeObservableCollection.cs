@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
@@ -85,6 +86,40 @@ namespace EVRALIX.Common.SafeCollections
             foreach (T item in items)
             {
                 Add(item);
+            }
+        }
+
+        /// <summary>
+        /// The collection's name, for messages; without one, the name of its item type.
+        /// </summary>
+        public string CollectionName
+        {
+            get { return Name ?? typeof(T).Name; }
+        }
+
+        /// <summary>
+        /// The first item that matches, or the default of T.
+        /// </summary>
+        public T Find(Predicate<T> match)
+        {
+            foreach (T item in this)
+            {
+                if (match(item))
+                {
+                    return item;
+                }
+            }
+            return default(T);
+        }
+
+        /// <summary>
+        /// Removes each of the items (a copy of the list may be passed while it is enumerated elsewhere).
+        /// </summary>
+        public void RemoveRangeFast(IEnumerable<T> items)
+        {
+            foreach (T item in new List<T>(items))
+            {
+                Remove(item);
             }
         }
     }
