@@ -241,6 +241,19 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
 
         #region IValidateConfigItem Members
 
+        private static bool BoundText(object inputValue, out string formValue)
+        {
+            formValue = null;
+            var textBinding = inputValue as System.Windows.Data.BindingExpression;
+            if (textBinding == null)
+            {
+                return false;
+            }
+            var textBox = textBinding.Target as System.Windows.Controls.TextBox;
+            formValue = textBox == null ? string.Empty : textBox.Text;
+            return true;
+        }
+
         /// <summary>
         /// Runs each serialized property, as invariant-culture text, through ValidatePropertyValue
         /// and returns every non-empty message; an empty list means the object passed. Calibrations
@@ -294,11 +307,10 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
             string formValue;
             // With a WPF binding the text is read from the bound TextBox, so unparsed user input
             // is checked rather than the stored property value.
-            var textBinding = inputValue as System.Windows.Data.BindingExpression;
-            if (textBinding != null)
+            // (The WPF types are touched in BoundText only, so plain values are checked where WPF
+            // is not installed.)
+            if (!(inputValue is string || inputValue is ValueType) && inputValue != null && BoundText(inputValue, out formValue))
             {
-                var textBox = textBinding.Target as System.Windows.Controls.TextBox;
-                formValue = textBox == null ? string.Empty : textBox.Text;
             }
             else
             {

@@ -47,7 +47,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
         private void Init()
         {
             // Drops subscribers that a clone would otherwise inherit from its source.
-            ClearPropertyChangedEventHandlers();
+            ClearPropertyChangedListeners();
             _channels = new SafeObservableCollection<ConfigChannel>(true);
             _rxs = new SafeObservableCollection<ConfigRx>(true);
             CollectionInit(Rxs);

@@ -1,8 +1,10 @@
 namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
 {
     /// <summary>
-    /// Identity properties checked for uniqueness by Validate, and limits the configuration validations read.
+    /// Identity properties checked for uniqueness by Validate, and limits the configuration validations read. The
+    /// document's root is ProductMetaTypes, where the installer reads the Version.
     /// </summary>
+    [System.Xml.Serialization.XmlRoot("ProductMetaTypes")]
     public partial class EDemProductDefinition
     {
         /// <summary>Identity of eDEMs, receivers and implants.</summary>

@@ -33,8 +33,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
 
         static public string DatabaseFilename
         {
-            // Yields only a suffix, ".Mx2In.xml" or ".xml", with no base name in front.
-            get { return string.Format(@"{0}{1}", UseMx2InHouseDatabase ? @".Mx2In" : string.Empty, @".xml"); }
+            // "EDemProductDefinition.Mx2In.xml" or "EDemProductDefinition.xml", the names of the embedded resources.
+            get { return string.Format(@"{0}{1}{2}", Path.GetFileNameWithoutExtension(ResourceDatabaseFile), UseMx2InHouseDatabase ? @".Mx2In" : string.Empty, @".xml"); }
         }
 
         /// <summary>

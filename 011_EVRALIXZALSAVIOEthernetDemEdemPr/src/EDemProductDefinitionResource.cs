@@ -70,9 +70,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
                      tFileVersion < tResourceVersion)
                 {
                     SystemLogger.Instance.LogInfo("Version Local {0} is less than Resource {1}, updating file.", tFileVersion != null ? tFileVersion.ToString() : @"None", tResourceVersion.ToString());
-                    // The archive target is the file path with "/Archive" appended; any earlier
-                    // archive at that path is deleted first, so only one is kept.
-                    var tDir = string.Format(@"{0}{1}", EDemProductDefinition.DefaultLoadFilespec(), @"/Archive");
+                    // The old file goes to the Archive folder beside it; any earlier archive of
+                    // that name is deleted first, so only one is kept.
+                    var tArchiveDir = Path.Combine(Path.GetDirectoryName(EDemProductDefinition.DefaultLoadFilespec()), @"Archive");
+                    Directory.CreateDirectory(tArchiveDir);
+                    var tDir = Path.Combine(tArchiveDir, Path.GetFileName(EDemProductDefinition.DefaultLoadFilespec()));
                     if (File.Exists(tDir))
                     {
                         File.Delete(tDir);

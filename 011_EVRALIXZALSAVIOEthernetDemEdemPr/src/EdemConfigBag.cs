@@ -401,7 +401,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
                 doc.XmlResolver = null;
                 doc.Load(stream);
 
-                XmlNode node = doc.SelectSingleNode(@"/@Version");
+                XmlNode node = doc.SelectSingleNode(@"/EdemConfigBag/@Version");
 
                 if (node != null)
                 {

@@ -1,0 +1,14 @@
+namespace AppSupport
+{
+    /// <summary>
+    /// Stands in for the product definition's hidden string table read by number. The table is not in the first
+    /// commit: a lookup returns the number itself as a neutral placeholder.
+    /// </summary>
+    internal static class StringResources
+    {
+        internal static string ReadString(int id)
+        {
+            return id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+    }
+}
