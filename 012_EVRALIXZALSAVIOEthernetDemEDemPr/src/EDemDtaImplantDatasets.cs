@@ -5,7 +5,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
 {
 	#region Class EDemDtaImplantDatasets
 
-	[MxMessageDescription(MxMessageTypes.RESPONSE,MxMessageSets.EDEM,
+	[MxMessageDescription(MxMessageTypes.Response,MxMessageSets.EDem,
 		(uint) Edemmsg.MsgtypeDataPacket | (uint) Edemmsg.ImplantDatasets, 
 		"IMPLANT_DATASETS - This packet is used for delivering processed sensor data originating from " +
 		" one or more transmiters to the DACSS.  " +

@@ -8,7 +8,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
 
 #region Class EDemEvtMatrixGeneralMessage
     // EDEM_EVT_GEN_MSG
-    [MxMessageDescriptionAttribute(MxMessageTypes.RESPONSE,MxMessageSets.EDEM,
+    [MxMessageDescriptionAttribute(MxMessageTypes.Response,MxMessageSets.EDem,
          (uint) Edemmsg.MsgtypeMatrix2Dacss | (uint) Edemmsg.GeneralMessageEvt, "General message - event", 0)]
 	public class EDemEvtMatrixGeneralMessage : MxResponseMessage
 	{

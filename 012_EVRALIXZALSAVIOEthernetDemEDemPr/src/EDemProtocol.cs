@@ -7,7 +7,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
 {
 	#region Enum Edemmsg
 
-	[MxMessageIdDescription(MxMessageSets.EDEM, "Common Messages")]	
+	[MxMessageIdDescription(MxMessageSets.EDem, "Common Messages")]	
 	[Flags]
 	// EDEMMSG
 	   

@@ -13,7 +13,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
   /// <summary>
   /// Asks for the hub's persistent status. The request carries no payload.
   /// </summary>
-  [MxMessageDescriptor (MxMessageTypes.Command, MxMessageSets.eDem, (UInt32)EDemCommands.CMD_GET_MATRIX_STATIC_STATUS,
+  [MxMessageDescriptor (MxMessageTypes.Command, MxMessageSets.EDem, (UInt32)EDemCommands.CMD_GET_MATRIX_STATIC_STATUS,
     "The CMD_GET_MATRIX_STATIC_STATUS request command will trigger the MATRIX to issue a Static System Status response packet as described in the following section.  This packet will contain information stored persistently on the MATRIX. No Payload.", 2)]
   public class EDemCmdGetMatrixStaticStatus : MxCommandMessage
   {
@@ -26,7 +26,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
   /// The response id is the command id with bit 24 set, so command 0x00000005 would pair with
   /// response 0x01000005; every response class in this set uses the same rule.
   /// </summary>
-  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.eDem, (uint)EDemCommands.CMD_GET_MATRIX_STATIC_STATUS | 0x01000000u,
+  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_GET_MATRIX_STATIC_STATUS | 0x01000000u,
     "CMD_GET_MATRIX_STATIC_STATUS - response.  This response message will report the structure which will contain the static system level status of the MATRIX.  This information will be determined at startup.")]
   public class EDemRspGetMatrixStaticStatus : MxResponseMessage
   {
@@ -108,7 +108,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
     }
   }
 
-  [MxMessageDescriptor (MxMessageTypes.Command, MxMessageSets.eDem, (UInt32)EDemCommands.CMD_GET_MATRIX_DYNAMIC_STATUS,
+  [MxMessageDescriptor (MxMessageTypes.Command, MxMessageSets.EDem, (UInt32)EDemCommands.CMD_GET_MATRIX_DYNAMIC_STATUS,
     "The MATRIX Dynamic System Status request command will trigger the MATRIX to issue a Dynamic System Status response packet as described in the following section.  No payload.", 2)]
   public class EDemCmdGetMatrixDynamicStatus : MxCommandMessage
   {
@@ -135,7 +135,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
     }
   }
 
-  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.eDem, (uint)EDemCommands.CMD_GET_MATRIX_DYNAMIC_STATUS | 0x01000000u,
+  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_GET_MATRIX_DYNAMIC_STATUS | 0x01000000u,
     "MATRIXCMD_GET_MATRIX_DYNAMIC_STATUS - response.  This response packet will contain the dynamic system system level MATRIX status that will potentially change.  This data will be reported as one complete block upon the MATRIX Dynamic System Status request command.")]
   public class EDemRspGetMatrixDynamicStatus : MxResponseMessage
   {

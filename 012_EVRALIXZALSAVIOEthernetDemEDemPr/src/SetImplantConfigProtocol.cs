@@ -9,7 +9,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
   /// Replaces every earlier implant configuration on the hub, so all eight entries are sent each
   /// time, including unused ones.
   /// </summary>
-  [MxMessageDescriptor (MxMessageTypes.Command, MxMessageSets.eDem, (uint)EDemCommands.CMD_IMPLANT_CONFIGURATIONS,
+  [MxMessageDescriptor (MxMessageTypes.Command, MxMessageSets.EDem, (uint)EDemCommands.CMD_IMPLANT_CONFIGURATIONS,
     "This command will configure the all the implants in preparation for sampling, and to associate an implant with one or more (DRA) receivers.  This command will replace all prior implant configurations.", 15)]
   public class EDemCmdImplantConfigurations : MxCommandMessage
   {
@@ -42,7 +42,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
   /// <summary>
   /// The acknowledgement carries no payload.
   /// </summary>
-  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.eDem, (uint)EDemCommands.CMD_IMPLANT_CONFIGURATIONS | 0x01000000u,
+  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_IMPLANT_CONFIGURATIONS | 0x01000000u,
     "IMPLANT_CONFIGURATIONS - response. No payload.")]
   public class EDemRspImplantConfigurations : MxResponseMessage
   {

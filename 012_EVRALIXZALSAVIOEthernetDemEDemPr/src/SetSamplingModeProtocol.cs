@@ -1,3 +1,4 @@
+using System;
 using EVRALIX.Common;
 using EVRALIX.ZALSAVIO.Common.Framework.Communication;
 
@@ -9,7 +10,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
   /// <summary>
   /// An ImplantId of zero starts or stops sampling on every implant rather than on one.
   /// </summary>
-  [MxMessageDescriptor (MxMessageTypes.Command, MxMessageSets.eDem, (uint)EDemCommands.CMD_SET_SAMPLING_MODE,
+  [MxMessageDescriptor (MxMessageTypes.Command, MxMessageSets.EDem, (uint)EDemCommands.CMD_SET_SAMPLING_MODE,
     "The EDEM_SET_SAMPLING_MODE command will trigger the eDEM to start/stop sampling data from a specific or all implants if the Implant ID is set to zero.", 15)]
   public class EDemCmdSetSamplingmode : MxCommandMessage
   {
@@ -78,7 +79,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
   /// <summary>
   /// The acknowledgement carries no payload.
   /// </summary>
-  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.eDem, (uint)EDemCommands.CMD_SET_SAMPLING_MODE | 0x01000000u,
+  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_SET_SAMPLING_MODE | 0x01000000u,
     "SET_SAMPLING_MODE - response. No payload.")]
   public class EDemRspSetSamplingmode : MxResponseMessage
   {

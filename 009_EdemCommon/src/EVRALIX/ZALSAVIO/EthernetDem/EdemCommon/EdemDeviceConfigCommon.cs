@@ -13,7 +13,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemCommon
     public class EdemDeviceConfigCommon : DeviceConfigCommon
     {
         public EdemDeviceConfigCommon(ITransformController transformController, IMatrixStatus mxStatus)
-            : base(transformController, mxStatus, MxMessageSets.Eds, EDemProductDefinitionResource.Resource.GetEDemModels())
+            : base(transformController, mxStatus, MxMessageSets.EDem, EDemProductDefinitionResource.Resource.GetEDemModels())
         {
         }
 

@@ -100,7 +100,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
                         if (_transformController != null)
                         {
-                            var regainEvent = MxDefUtil.CreateRegainHwControlEvent(MxMessageSets.Edem);
+                            var regainEvent = MxDefUtil.CreateRegainHwControlEvent(MxMessageSets.EDem);
                             _transformController.TransformerIncomingBroadcast(regainEvent);
                         }
 
@@ -122,7 +122,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
                     if (_transformController != null)
                     {
-                        var releaseEvent = MxDefUtil.CreateReleaseHwControlEvent(MxMessageSets.Edem);
+                        var releaseEvent = MxDefUtil.CreateReleaseHwControlEvent(MxMessageSets.EDem);
                         _transformController.TransformerIncomingBroadcast(releaseEvent);
                     }
                 }
@@ -252,7 +252,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
             _allKnownHardwareModels.AddRange(EDemProductDefinitionResource.Resource.GetEDemModels());
 
             matrixMessageSetList =
-                new MatrixMessageSetList(_allKnownHardwareModels.Select(mm => new MatrixMessageSet(mm, MxMessageSets.Edem)));
+                new MatrixMessageSetList(_allKnownHardwareModels.Select(mm => new MatrixMessageSet(mm, MxMessageSets.EDem)));
         }
 
         /// <summary>
@@ -358,7 +358,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                 }
             }
 
-            if (!mxMsg.IsMessageSet(MxMessageSets.Edem))
+            if (!mxMsg.IsMessageSet(MxMessageSets.EDem))
             {
                 return;
             }
@@ -1120,7 +1120,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                 return;
             }
 
-            var pm = new DacssCommunicationsStatusMessage((uint) MxMessageSets.Edem,
+            var pm = new DacssCommunicationsStatusMessage((uint) MxMessageSets.EDem,
                                                           (int) DacssCommStatusCodes.NoTrxConnected, dacssEdem.Edem.Name,
                                                           string.Format(StringTable.DecodeString(12068), dacssEdem.Edem.Name), false);
 
