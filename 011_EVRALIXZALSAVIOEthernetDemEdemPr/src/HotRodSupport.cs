@@ -31,6 +31,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
         Data = 2,       // sync window shares bit and data stream
         NotApplicable = 3,  // bit and data stream are the same, not application
         HotRod = 4,     // HOTROD SYNC MODE
+        Implant = 5,    // the implant sends the sync; the pipeline prepends sync codes itself
     }
 
     /// <summary>
@@ -70,7 +71,20 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
         Ignore,
         Remove,
         Pass,
-        TODO
+        TODO,
+        Mean,
+        // Names the signal processor (013) and its .pip files (codes 0 to 2) use for these
+        NormalData = Pass,
+        Subtracted = Remove,
+        Provide = Pass,
+        Aver = Mean,
+        Learn = Remove,
+    }
+
+    // whether a channel takes part in processing at all (compared with MeanMethodEnum by value)
+    public enum DispositionEnum
+    {
+        Ignore = MeanMethodEnum.Ignore,
     }
 
     // these calibration type operate on raw integers values

@@ -5,7 +5,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
 #region Class IMPLANT_DATAPACKET
 
 	// IMPLANT_DATAPACKET
-	public struct EDemImplantDataPacket 
+	public partial struct EDemImplantDataPacket 
 	{
 
 		// data members

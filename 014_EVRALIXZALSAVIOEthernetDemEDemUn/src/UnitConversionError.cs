@@ -9,6 +9,9 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemUnitConversion
     public enum UnitConversionError
     {
         UCERR_NONE                  = 0,
+        // Names the signal processor reads the same code by
+        None                        = UCERR_NONE,
+        Success                     = UCERR_NONE,
         UCERR_ID_NOT_FOUND          = -701,
         UCERR_BAD_CALIBRATIONS      = -702,
         UCERR_RESP_SAME_X           = -703,

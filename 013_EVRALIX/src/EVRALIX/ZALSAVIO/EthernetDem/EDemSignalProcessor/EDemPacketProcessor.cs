@@ -4,7 +4,7 @@ using EVRALIX.Common.Zalsavio;
 using EVRALIX.Common.Logging;
 using EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol;
 using EVRALIX.Uab.Strings;
-using EdemProductDef.PhysioToEdemConfig;
+using EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -172,7 +172,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             // writers.
             if (cCircleState >= CircState.CircleFlush)
             {
-                Common.Logging.SystemLogger.Instance.LogError("Cannot write to circle when flushing or done", cCircleState);
+                EVRALIX.Common.Logging.SystemLogger.Instance.LogError("Cannot write to circle when flushing or done", cCircleState);
                 return PhysioTelError.ERR_CIRC_BAD_OPERATION;
             }
 
@@ -224,7 +224,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                         // anyone asking will see circle has data
                         if (!cQueryWaitEvent.Set())
                         {
-                            Common.Logging.SystemLogger.Instance.LogError("Couldn't set query event");
+                            EVRALIX.Common.Logging.SystemLogger.Instance.LogError("Couldn't set query event");
                             return PhysioTelError.ERR_CIRC_BAD_OPERATION;
                         }
                     }
@@ -250,7 +250,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 
             if (cCircleState == CircState.CircleDone)
             {
-                Common.Logging.SystemLogger.Instance.LogError("Cannot flush done circle");
+                EVRALIX.Common.Logging.SystemLogger.Instance.LogError("Cannot flush done circle");
                 return PhysioTelError.ERR_CIRC_BAD_OPERATION;
             }
 
@@ -268,8 +268,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                         // assert
 
                         string assertMsg = $"Flushing {cWriteIndex} items cannot be mod {cItemsPerChunk}";
-                        Common.Logging.SystemLogger.Instance.LogFatal(assertMsg);
-                        throw new Common.DacssExceptionInvalidCondition(assertMsg);
+                        EVRALIX.Common.Logging.SystemLogger.Instance.LogFatal(assertMsg);
+                        throw new EVRALIX.Common.DacssExceptionInvalidCondition(assertMsg);
                     }
                 }
                 else
@@ -282,13 +282,13 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                     }
                     catch (SemaphoreFullException e)
                     {
-                        Common.Logging.SystemLogger.Instance.LogWarning("Release of datasemaphore raising:",e);
+                        EVRALIX.Common.Logging.SystemLogger.Instance.LogWarning("Release of datasemaphore raising:",e);
                         result = PhysioTelError.None; // Don't know (but suspect) that semaphore raises exception when there
                                                         // are now more available chunks than the maximum
                     }
                     catch (Exception e)
                     {
-                        Common.Logging.SystemLogger.Instance.LogError("Release of datasemaphore raising:",e);
+                        EVRALIX.Common.Logging.SystemLogger.Instance.LogError("Release of datasemaphore raising:",e);
                         return PhysioTelError.ERR_WHOOPS;
                     }
 
@@ -298,14 +298,14 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 // set query event, as we know the circle is not empty
                 if (cQueryWaitEvent == null || !cQueryWaitEvent.Set())
                 {
-                    Common.Logging.SystemLogger.Instance.LogError("Couldn't set query event");
+                    EVRALIX.Common.Logging.SystemLogger.Instance.LogError("Couldn't set query event");
                     return PhysioTelError.ERR_CIRC_BAD_OPERATION;
                 }
 
                 // allow any waiters to pass through
                 if (cAbortDataWaitEvent == null || !cAbortDataWaitEvent.Set())
                 {
-                    Common.Logging.SystemLogger.Instance.LogError("Couldn't set read abort event");
+                    EVRALIX.Common.Logging.SystemLogger.Instance.LogError("Couldn't set read abort event");
                     result = PhysioTelError.ERR_CIRC_BAD_OPERATION;
                 }
             }
@@ -345,7 +345,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                         // reset query event, as circle is empty
                         if (!cQueryWaitEvent.Reset())
                         {
-                            Common.Logging.SystemLogger.Instance.LogInfo("Couldn't set query event");
+                            EVRALIX.Common.Logging.SystemLogger.Instance.LogInfo("Couldn't set query event");
                             result = PhysioTelError.ERR_CIRC_BAD_OPERATION;
                         }
                     }
@@ -361,13 +361,13 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 int prevCount = cFreeSemaphore.Release();
                 if ((uint)prevCount > cSemMaxChunk)
                 {
-                    Common.Logging.SystemLogger.Instance.LogInfo("Semaphore release returns {0} > {1}", prevCount);
+                    EVRALIX.Common.Logging.SystemLogger.Instance.LogInfo("Semaphore release returns {0} > {1}", prevCount);
 
                     if ((uint)prevCount > cSemMaxChunk)
                     {
                         string assertMsg = $"Semaphore count {prevCount} > {cSemMaxChunk}";
-                        Common.Logging.SystemLogger.Instance.LogFatal(assertMsg);
-                        throw new Common.DacssExceptionInvalidCondition(assertMsg);
+                        EVRALIX.Common.Logging.SystemLogger.Instance.LogFatal(assertMsg);
+                        throw new EVRALIX.Common.DacssExceptionInvalidCondition(assertMsg);
                     }
                 }
                 // The read index wraps only on a chunk boundary. This is valid because cBufferSize
@@ -423,7 +423,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 b = cDataSemaphore.WaitOne(0);
                 if (!b)
                 {
-                    Common.Logging.SystemLogger.Instance.LogTrace("TODO: set all waiters and queries");
+                    EVRALIX.Common.Logging.SystemLogger.Instance.LogTrace("TODO: set all waiters and queries");
                 }
             }
             int prevCount;
@@ -440,12 +440,12 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             }
             catch (SemaphoreFullException e)
             {
-                Common.Logging.SystemLogger.Instance.LogInfo("SemaphoreFullE : on first release of cFreeSemaphore", e);
+                EVRALIX.Common.Logging.SystemLogger.Instance.LogInfo("SemaphoreFullE : on first release of cFreeSemaphore", e);
                 if (cItemsPerChunk == 1)
                     prevCount = (int)cSemMaxChunk;
                 else
                 {
-                    Common.Logging.SystemLogger.Instance.LogFatal("Unknown SemaphoreFullE : {0}", cItemsPerChunk);
+                    EVRALIX.Common.Logging.SystemLogger.Instance.LogFatal("Unknown SemaphoreFullE : {0}", cItemsPerChunk);
                     throw;
                 }
             }
@@ -456,22 +456,22 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             if (prevCountExpected > 0)
             {
                 prevCount = cFreeSemaphore.Release(prevCountExpected);
-                Common.Logging.SystemLogger.Instance.LogTrace("TODO: Release free semaphore {0} times", prevCount);
+                EVRALIX.Common.Logging.SystemLogger.Instance.LogTrace("TODO: Release free semaphore {0} times", prevCount);
             }
 
             // Taking one count and releasing it again must return max - 1. This proves the
             // semaphore is exactly full.
             if (!cFreeSemaphore.WaitOne(0))
             {
-                Common.Logging.SystemLogger.Instance.LogFatal("Free semaphore not sufficiently released");
-                throw new Common.DacssExceptionInvalidCondition("Free semaphore not sufficiently released");
+                EVRALIX.Common.Logging.SystemLogger.Instance.LogFatal("Free semaphore not sufficiently released");
+                throw new EVRALIX.Common.DacssExceptionInvalidCondition("Free semaphore not sufficiently released");
             }
             prevCount = cFreeSemaphore.Release();// restore the semaphore
             if (prevCount != cSemMaxChunk - 1)
             {
                 var assertMsg = $"Last release in Reset returns {prevCount} should be {cSemMaxChunk}";
-                Common.Logging.SystemLogger.Instance.LogFatal(assertMsg);
-                throw new Common.DacssExceptionInvalidCondition(assertMsg);
+                EVRALIX.Common.Logging.SystemLogger.Instance.LogFatal(assertMsg);
+                throw new EVRALIX.Common.DacssExceptionInvalidCondition(assertMsg);
             }
             cReadCount = cReadIndex = cWriteIndex = 0;
             cFreeChunks = 0;
@@ -506,7 +506,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             }
             catch (Exception e)
             {
-                Common.Logging.SystemLogger.Instance.LogError("Exception {0} on destroy", e);
+                EVRALIX.Common.Logging.SystemLogger.Instance.LogError("Exception {0} on destroy", e);
                 return PhysioTelError.ERR_CIRC_BAD_OPERATION;
             }
         }
@@ -531,7 +531,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 
             if (!waitHandle.Any(hdl => hdl != null))
             {
-                Common.Logging.SystemLogger.Instance.LogError("DrainQuerySem requires some arguments");
+                EVRALIX.Common.Logging.SystemLogger.Instance.LogError("DrainQuerySem requires some arguments");
                 return PhysioTelError.ERR_CIRC_BAD_OPERATION;
             }
 
@@ -560,7 +560,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                             case cAborted: return PhysioTelError.ERR_CIRC_USER_ABORT;
 
                             default:
-                                Common.Logging.SystemLogger.Instance.LogError("Unknown return {0} on queryWaitSem reset");
+                                EVRALIX.Common.Logging.SystemLogger.Instance.LogError("Unknown return {0} on queryWaitSem reset");
                                 return PhysioTelError.ERR_CIRC_BAD_OPERATION;
                         }
                     } while (ret != WaitHandle.WaitTimeout);
@@ -578,8 +578,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                         if (cFreeChunks >= cItemsPerChunk)
                         {
                             var assertMsg = $"TODO, cWriteCount {cFreeChunks} >= cItemsPerChunk {cItemsPerChunk} ";
-                            Common.Logging.SystemLogger.Instance.LogFatal(assertMsg);
-                            throw new Common.DacssExceptionInvalidCondition(assertMsg);
+                            EVRALIX.Common.Logging.SystemLogger.Instance.LogFatal(assertMsg);
+                            throw new EVRALIX.Common.DacssExceptionInvalidCondition(assertMsg);
                         }
                         cReadCount -= chunksRemaining;
 
@@ -591,7 +591,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             }
             catch (Exception e)
             {
-                Common.Logging.SystemLogger.Instance.LogError("Reading data semaphore", e);
+                EVRALIX.Common.Logging.SystemLogger.Instance.LogError("Reading data semaphore", e);
                 return PhysioTelError.ERR_CIRC_BAD_OPERATION;
             }
         }
@@ -627,7 +627,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 
                     if (cCircleState == CircState.CircleDone)
                     {
-                        Common.Logging.SystemLogger.Instance.LogError("TODO : exception with no data and circle done");
+                        EVRALIX.Common.Logging.SystemLogger.Instance.LogError("TODO : exception with no data and circle done");
                         return PhysioTelError.ERR_CIRC_BAD_READ_OPERATION;
                     }
 
@@ -643,11 +643,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                             break;
 
                         case cAborted:
-                            Common.Logging.SystemLogger.Instance.LogInfo("TODO: Exception exit on abort");
+                            EVRALIX.Common.Logging.SystemLogger.Instance.LogInfo("TODO: Exception exit on abort");
                             return PhysioTelError.ERR_CIRC_USER_ABORT;
 
                         default:
-                            Common.Logging.SystemLogger.Instance.LogError("TODO Exception on unknown error");
+                            EVRALIX.Common.Logging.SystemLogger.Instance.LogError("TODO Exception on unknown error");
                             return PhysioTelError.ERR_CIRC_BAD_OPERATION;
                     }
                     // This drains again after waking, so chunks that arrived together are all
@@ -661,7 +661,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 {
                     // The error is logged only on the first empty read after the circle is done.
                     // Later calls return the error silently.
-                    if( !bChkCirc) Common.Logging.SystemLogger.Instance.LogError("WaitForData cReadCount == 0");
+                    if( !bChkCirc) EVRALIX.Common.Logging.SystemLogger.Instance.LogError("WaitForData cReadCount == 0");
                     bChkCirc = true;
                     return PhysioTelError.ERR_CIRC_BAD_OPERATION;
                 }

@@ -443,7 +443,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 if (fForwardLostTime &&
                     (_accumTime > _blockMillis))
                 {
-                    float realReason = Common.NaN.NaNFromRC(-898);
+                    float realReason = EVRALIX.Common.NaN.NaNFromRC(-898);
                     float fMaxDataTime = PipeArgs.MaxPulseSec;
                     double fltTimeToForward = _accumTime;
 
