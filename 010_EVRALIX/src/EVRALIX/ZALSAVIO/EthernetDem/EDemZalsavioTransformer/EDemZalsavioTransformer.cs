@@ -1779,6 +1779,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                         // The signal processor is told the start moved back by the same pre-sample
                         // time, so its timing matches the shifted start count.
                         var endTime = newStartTime.AddSeconds(implantStatus.ProductImplantInfo.PreSampleTime*-1);
+                        // Data is taken from the (pre-sample) start on.
+                        implantStatus.EnableUtcTime = endTime;
                         var result = implantStatus.InitSignalProcessor(_dataQueue, null, SignalProcessor_IdChanged,
                                                                        SignalProcessor_ErrorNotification, endTime);
                         if (result != 0)
@@ -1799,6 +1801,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                         // time rather than immediately, so data up to the switch is still
                         // processed.
                         implantStatus.StopSignalProcessorAt(newStartTime);
+                        implantStatus.DisableUtcTime = newStartTime;
                         break;
                 }
 

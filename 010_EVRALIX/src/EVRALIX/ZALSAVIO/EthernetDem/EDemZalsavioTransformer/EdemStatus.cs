@@ -13,15 +13,8 @@ using EVRALIX.Common;
 using EVRALIX.Common.Zalsavio;
 using EVRALIX.Common.Security;
 
-using EVRALIX.ZALSAVIO.Common.Framework.Archive;
 using EVRALIX.ZALSAVIO.Common.Framework.Communication;
 using EVRALIX.ZALSAVIO.Common.Framework.Configuration;
-using EVRALIX.ZALSAVIO.Common.Framework.Control;
-using EVRALIX.ZALSAVIO.Common.Framework.Control.Requests;
-using EVRALIX.ZALSAVIO.Common.Framework.Data.Model;
-using EVRALIX.ZALSAVIO.Common.Framework.Data.Validation;
-using EVRALIX.ZALSAVIO.Common.Framework.Licensing;
-using EVRALIX.ZALSAVIO.Common.Framework.Threading;
 using EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef;
 using EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol;
 

@@ -294,7 +294,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 				// is alive.
 				StopSignalProcessor();
 				signalProcessor = new SignalProcessor();
-				uint num = signalProcessor.Init(implant, zalsavioDataQueue, imagingSensor: false, expectedStartTime, ipEeprom, ipId, ipError);
+				uint num = signalProcessor.Init(implant, zalsavioDataQueue, isDiscovery: false, expectedStartTime, ipEeprom, ipId, ipError);
 				// A non-zero result from Init is returned to the caller, but the new processor
 				// stays assigned.
 				if (num != 0)
