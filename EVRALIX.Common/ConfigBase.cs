@@ -179,6 +179,14 @@ namespace EVRALIX.Common
         }
 
         /// <summary>
+        /// True while the named property holds a recorded error.
+        /// </summary>
+        protected Boolean IsItemInError(String propertyName)
+        {
+            return _itemErrors != null && _itemErrors.ContainsKey(propertyName ?? String.Empty);
+        }
+
+        /// <summary>
         /// Records the error of a property (format and args as String.Format) and returns its text; a null format
         /// clears the property's error and returns null.
         /// </summary>

@@ -13,14 +13,16 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
     [MxMessageDescription(MxMessageTypes.Response, MxMessageSets.Cu, 33556993, "CLCCMD_IMPLANT_SENSOR_DATA - data", 0)]
     public class NgDtaImplantSensorData : MxResponseMessage
     {
+        public const uint COMMAND_CODE = 33556993;
+
         private uint implantId;
 
         [MxMessageValueDisplayFormatting(typeof(TimeT))]
         private uint time;
 
-        private byte implantRssi;
-
         private byte unused2 = 0xFF;   // TrxBeaconId
+
+        private byte implantRssi;
 
         private NgDtaTrxData[] trx = new NgDtaTrxData[3];
 
