@@ -216,14 +216,6 @@ namespace EVRALIX.Common
         }
 
         /// <summary>
-        /// True while an error is recorded for the property.
-        /// </summary>
-        protected Boolean IsItemInError(String propertyName)
-        {
-            return _itemErrors != null && _itemErrors.ContainsKey(propertyName ?? String.Empty);
-        }
-
-        /// <summary>
         /// Replaces the characters a name may not hold by '_'; replaced tells whether any was found.
         /// </summary>
         protected static String ReplaceInvalidCharacters(String value, out Boolean replaced)

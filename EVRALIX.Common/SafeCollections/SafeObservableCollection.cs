@@ -123,21 +123,6 @@ namespace EVRALIX.Common.SafeCollections
         }
 
         /// <summary>
-        /// The first item that matches, or the default of T.
-        /// </summary>
-        public T Find(Predicate<T> match)
-        {
-            foreach (T item in this)
-            {
-                if (match(item))
-                {
-                    return item;
-                }
-            }
-            return default(T);
-        }
-
-        /// <summary>
         /// Removes each of the items (a copy of the list may be passed while it is enumerated elsewhere).
         /// </summary>
         public void RemoveRangeFast(IEnumerable<T> items)
