@@ -208,6 +208,14 @@ namespace EVRALIX.Common
         }
 
         /// <summary>
+        /// Clears the property's error (the property passed its checks); returns null.
+        /// </summary>
+        protected String SetItemError(String propertyName, Object value)
+        {
+            return SetItemError(propertyName, value, null);
+        }
+
+        /// <summary>
         /// Replaces the characters a name may not hold by '_'; replaced tells whether any was found.
         /// </summary>
         protected static String ReplaceInvalidCharacters(String value, out Boolean replaced)
