@@ -104,6 +104,15 @@ namespace App.UrlCache {
         }
         
         /// <summary>
+        ///   Looks up a localized string for the title of an error box.
+        /// </summary>
+        internal static string ErrorMsgTitle {
+            get {
+                return ResourceManager.GetString("ErrorMsgTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to E&amp;xit.
         /// </summary>
         internal static string ExitMenuItem {
@@ -127,6 +136,15 @@ namespace App.UrlCache {
         internal static string HelpMenu {
             get {
                 return ResourceManager.GetString("HelpMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string for a device address that is not a valid URI.
+        /// </summary>
+        internal static string InvalidUriErrorMsg {
+            get {
+                return ResourceManager.GetString("InvalidUriErrorMsg", resourceCulture);
             }
         }
         
