@@ -399,7 +399,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
                     IPInterfaceProperties ipProperties = networkInterface.GetIPProperties();
 
                     // Connection status must be up, and must be IPv4 capable.
-                    bool connected = !networkInterface.IsReceiveOnly && (networkInterface.OperationalStatus == OperationalStatus.Up) && networkInterface.Supports(NetworkInterfaceComponent.IPv4) && ipProperties != null && ipProperties.UnicastAddresses != null && ipProperties.UnicastAddresses.Count > 0;
+                    bool connected = !networkInterface.IsReceiveOnly && (networkInterface.OperationalStatus == OperationalStatus.Up || networkInterface.NetworkInterfaceType == NetworkInterfaceType.Loopback) && networkInterface.Supports(NetworkInterfaceComponent.IPv4) && ipProperties != null && ipProperties.UnicastAddresses != null && ipProperties.UnicastAddresses.Count > 0;
 
                     if (connected)
                     {

@@ -742,8 +742,8 @@ private void instantiateAllTransformers()
         // Create default
         failPoint = "create config";
         EVRALIX.ZALSAVIO.Common.TransformController.TransformerConfiguration configuration = new TransformerConfiguration();
-        // Candidate types come only from files named like "ITransformer<digits>.dll" in this
-        // assembly's folder.
+        // Candidate types come only from this product's transformer assemblies
+        // ("EVRALIX.*Transformer*.dll") in this assembly's folder.
         List<Type> transformerTypes = new List<Type>(ReflectionUtil.GetAssemblyTypes(dir, typeof(EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer), new string[] { @"EVRALIX\..*Transformer.*\.dll" }));
         foreach (Type type in transformerTypes)
         {
@@ -778,8 +778,8 @@ private void instantiateAllTransformers()
             loadedPredefinedTransformers.Where((item) => { return !TransformController.IsUiTransformer(item.GetType()); })
         );
 
-        // At least one transformer whose type name contains "SimpleTransformer" must be present,
-        // or loading fails.
+        // At least one transformer whose type name contains "Transformer" must be present, or
+        // loading fails.
         if(readyTransformers.FirstOrDefault((item) => { return IsSimpleTransformer(item.GetType()); })==null)
         {
             throw new DacssExceptionInvalidCondition("None transformers support WPF");
