@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
@@ -110,6 +111,25 @@ namespace EVRALIX.Common.SafeCollections
             foreach (T item in items)
             {
                 Add(item);
+            }
+        }
+
+        /// <summary>
+        /// The collection's name, for messages; without one, the name of its item type.
+        /// </summary>
+        public string CollectionName
+        {
+            get { return Name ?? typeof(T).Name; }
+        }
+
+        /// <summary>
+        /// Removes each of the items (a copy of the list may be passed while it is enumerated elsewhere).
+        /// </summary>
+        public void RemoveRangeFast(IEnumerable<T> items)
+        {
+            foreach (T item in new List<T>(items))
+            {
+                Remove(item);
             }
         }
     }

@@ -100,7 +100,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
                         if (_transformController != null)
                         {
-                            var regainEvent = MxDefUtil.CreateRegainHwControlEvent(MxMessageSets.Edem);
+                            var regainEvent = MxDefUtil.CreateRegainHwControlEvent(MxMessageSets.EDem);
                             _transformController.TransformerIncomingBroadcast(regainEvent);
                         }
 
@@ -122,7 +122,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
                     if (_transformController != null)
                     {
-                        var releaseEvent = MxDefUtil.CreateReleaseHwControlEvent(MxMessageSets.Edem);
+                        var releaseEvent = MxDefUtil.CreateReleaseHwControlEvent(MxMessageSets.EDem);
                         _transformController.TransformerIncomingBroadcast(releaseEvent);
                     }
                 }
@@ -252,7 +252,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
             _allKnownHardwareModels.AddRange(EDemProductDefinitionResource.Resource.GetEDemModels());
 
             matrixMessageSetList =
-                new MatrixMessageSetList(_allKnownHardwareModels.Select(mm => new MatrixMessageSet(mm, MxMessageSets.Edem)));
+                new MatrixMessageSetList(_allKnownHardwareModels.Select(mm => new MatrixMessageSet(mm, MxMessageSets.EDem)));
         }
 
         /// <summary>
@@ -358,7 +358,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                 }
             }
 
-            if (!mxMsg.IsMessageSet(MxMessageSets.Edem))
+            if (!mxMsg.IsMessageSet(MxMessageSets.EDem))
             {
                 return;
             }
@@ -1120,7 +1120,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                 return;
             }
 
-            var pm = new DacssCommunicationsStatusMessage((uint) MxMessageSets.Edem,
+            var pm = new DacssCommunicationsStatusMessage((uint) MxMessageSets.EDem,
                                                           (int) DacssCommStatusCodes.NoTrxConnected, dacssEdem.Edem.Name,
                                                           string.Format(StringTable.DecodeString(12068), dacssEdem.Edem.Name), false);
 
@@ -1779,6 +1779,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                         // The signal processor is told the start moved back by the same pre-sample
                         // time, so its timing matches the shifted start count.
                         var endTime = newStartTime.AddSeconds(implantStatus.ProductImplantInfo.PreSampleTime*-1);
+                        // Data is taken from the (pre-sample) start on.
+                        implantStatus.EnableUtcTime = endTime;
                         var result = implantStatus.InitSignalProcessor(_dataQueue, null, SignalProcessor_IdChanged,
                                                                        SignalProcessor_ErrorNotification, endTime);
                         if (result != 0)
@@ -1799,6 +1801,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                         // time rather than immediately, so data up to the switch is still
                         // processed.
                         implantStatus.StopSignalProcessorAt(newStartTime);
+                        implantStatus.DisableUtcTime = newStartTime;
                         break;
                 }
 
