@@ -80,8 +80,7 @@ namespace Garrezo.Tests
             IntPtr created = Marshal.StringToHGlobalAnsi("2024-01-02 03:00");
             try
             {
-                // the buffered writer: an event and a bad-data mark, written when the writer is released
-                // (the bridge's own flush starts the three queues' flushes at once on one shard connection)
+                // the buffered writer: an event and a bad-data mark, flushed through the bridge
                 IntPtr writerSlot = Slot("InitBufferedWriterRoot");
                 var writer = new BufferedMarksDatabaseWriter(experiment, null, null);
                 Call("SetBufferedWriter", writerSlot, writer);
@@ -89,6 +88,7 @@ namespace Garrezo.Tests
                 Call("BufferedWriterAddEvent", writerSlot, subjectId, 2, dose, t0.Ticks);
                 Call("BufferedWriterAddBadDataMark", writerSlot, channelId, t0.AddSeconds(10).Ticks, t0.AddSeconds(20).Ticks);
                 Assert.Same(writer, Call("GetBufferedWriter", writerSlot));
+                Call("BufferedWriterFlush", writerSlot);
                 writer.Dispose();
                 Free("FreeBufferedWriterRoot", writerSlot);
 

@@ -11,7 +11,6 @@ namespace Garrezo.Objects
     internal class TransactionSourceQueue : IDisposable
     {
         private readonly Queue<Action> _actions = new Queue<Action>();
-        private readonly object _writeLock = new object();
 
         public int MaxBufferedCount { get; set; }
 
@@ -37,7 +36,8 @@ namespace Garrezo.Objects
         {
             return Task.Run(() =>
             {
-                lock (_writeLock)
+                // Queues that share one shard share its transaction: they write one at a time.
+                lock (TransactionSource)
                 {
                     var batch = new List<Action>();
                     lock (_actions)
