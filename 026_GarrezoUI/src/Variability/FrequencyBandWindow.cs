@@ -173,7 +173,7 @@ namespace Garrezo.UI.Variability
             LowLimit = 0;
             HighLimit = 0.5;
             BinColor = Color.FromRgb(0, 0, 255);
-            FrequencyCompnentIndex = EFreqComponent.fbtotal;
+            FrequencyCompnentIndex = EFreqComponent.Unspecified;
         }
         public void Copy(FreqBinDefinition value)
         {
@@ -313,7 +313,7 @@ namespace Garrezo.UI.Variability
             this.Sort();
             FreqBinDefinition pre = null;
             FreqBinDefinition lastCompBin = null;
-            int lastComp = (int)EFreqComponent.fbtotal;
+            int lastComp = (int)EFreqComponent.Unspecified;
             foreach (var bin in this)
             {
                 // validate lowrange and highrangelimit of consecutive bins
@@ -332,12 +332,12 @@ namespace Garrezo.UI.Variability
                     error = "Bin " + pre.Name + "'s Upper Limit can not be greater than bin " + bin.Name + "'s Lower Limit";
                     return bin;
                 }
-                // Bins set to fbtotal are skipped. Each other bin must have a component greater
-                // than the previous non-fbtotal bin. lastComp starts at fbtotal, meaning no such
+                // Bins set to Unspecified are skipped. Each other bin must have a component greater
+                // than the previous non-Unspecified bin. lastComp starts at Unspecified, meaning no such
                 // bin has been seen yet.
-                if (EFreqComponent.fbtotal != bin.FrequencyCompnentIndex && lastComp <= (int)EFreqComponent.fbtotal)
+                if (EFreqComponent.Unspecified != bin.FrequencyCompnentIndex && lastComp <= (int)EFreqComponent.Unspecified)
                 {
-                    if (((int)EFreqComponent.fbtotal != lastComp) && (int)bin.FrequencyCompnentIndex <= lastComp)
+                    if (((int)EFreqComponent.Unspecified != lastComp) && (int)bin.FrequencyCompnentIndex <= lastComp)
                     {
                         // When the edited bin is not the offending one, the earlier bin's
                         // component is reported instead.

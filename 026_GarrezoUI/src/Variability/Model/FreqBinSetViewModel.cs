@@ -72,7 +72,7 @@ namespace Garrezo.UI.Variability.Model
          // fresh database.
          GarrezoDb.CreateBinSetTables();
         
-         DataRow[] rows = GarrezoDb.GetBinSets();
+         DataRow[] rows = GarrezoDb.GetBinSets().ToArray();
          foreach (DataRow row in rows)
          {
             var binsetname = Convert.ToString(row["BinsetName"]);

@@ -40,7 +40,7 @@ namespace Garrezo.UI.Variability.Model
             {
                string err;
                PgDefinition pgDef = CurrentPgDefinition;
-               VariabilityDefinitionValidationErrorCodes errCode = pgDef.Validate(out err);
+               ErrorCodes errCode = pgDef.Validate(out err);
                if (errCode != 0)
                {
                   IsCurrentDefinitionValid = false;
@@ -111,6 +111,19 @@ namespace Garrezo.UI.Variability.Model
             cDef.Name = def.Name;
             PgDefinitionsBackup.Add(cDef);
          }
+      }
+
+      /// <summary>
+      /// Puts back the copies taken by BackupPgDefintions (the editor's Cancel).
+      /// </summary>
+      public void RestorePgDefinitions()
+      {
+         _currentPgDefinition = null;
+         PgDefinitions.Clear();
+         foreach (PgDefinition def in PgDefinitionsBackup)
+            PgDefinitions.Add(def);
+         BackupPgDefintions();
+         OnPropertyChanged("CurrentPgDefinition");
       }
 
       /// <summary>
@@ -608,7 +621,7 @@ namespace Garrezo.UI.Variability.Model
          var newBinset = VmFreqMngr.FreqBinSets.FirstOrDefault(binset => binset.Name == binSetname);
          foreach (FreqBinDefinition binDef in newBinset.FreqBinSet)
          {
-            FreqBinDefinition bindef = new Garrezo.Objects.Variability.FreqBinDefinition(binDef.Name, binDef.LowLimit, binDef.HighLimit, binDef.BinColor, (int)binDef.FrequencyCompnentIndex);
+            FreqBinDefinition bindef = new FreqBinDefinition(binDef.Name, binDef.LowLimit, binDef.HighLimit, binDef.BinColor, (int)binDef.FrequencyCompnentIndex);
             CurrentPgDefinition.PgBinSet.Add(bindef);
          }
          CurrentPgDefinition.PgBinSet.Sort();
