@@ -218,7 +218,7 @@ namespace Garrezo.UI.DataSelectionControl
             //add episode 1 subjects
             var episodicSubjects1 = new ListCollectionView(subjects);
             episodicSubjects1.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
-            episodicSubjects1.Filter = s => ((DataSelectionItemViewModel) s).SamplingMethod == SamplingTypeID.EpisodicSchedule1;
+            episodicSubjects1.Filter = s => ((DataSelectionItemViewModel) s).SamplingMethod == SamplingTypeID.Schedule1;
             episodicSubjects1.IsLiveFiltering = true;
             episodicSubjects1.LiveFilteringProperties.Add("SamplingMethod");
 
@@ -244,7 +244,7 @@ namespace Garrezo.UI.DataSelectionControl
             //add episode 2 subjects
             var episodicSubjects2 = new ListCollectionView(subjects);
             episodicSubjects2.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
-            episodicSubjects2.Filter = s => ((DataSelectionItemViewModel) s).SamplingMethod == SamplingTypeID.EpisodicSchedule2;
+            episodicSubjects2.Filter = s => ((DataSelectionItemViewModel) s).SamplingMethod == SamplingTypeID.Schedule2;
             episodicSubjects2.IsLiveFiltering = true;
             episodicSubjects2.LiveFilteringProperties.Add("SamplingMethod");
 
