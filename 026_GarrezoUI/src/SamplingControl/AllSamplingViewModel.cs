@@ -244,7 +244,7 @@ namespace Garrezo.UI.SamplingControl
                     return System.Windows.Visibility.Collapsed;
                 }
 
-                bool isVideoAllowed = license.IsOptionEnabled(LicenseOption.VideoRecording);
+                bool isVideoAllowed = license.IsOptionEnabled(LicenseOption.Video);
                 
                 return isVideoAllowed ? System.Windows.Visibility.Visible: System.Windows.Visibility.Collapsed;
             }

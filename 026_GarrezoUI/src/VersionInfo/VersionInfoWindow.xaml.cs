@@ -110,22 +110,17 @@ namespace Garrezo.UI.VersionInfo
 			lstGeneral.Items.Add( new LviCustomItem { Text = "Permitted Channels", SubItems = new[] { permittedChannels.ToString() } } );
 			lstGeneral.Items.Add( new LviCustomItem { Text = "Windows Version", SubItems = new[] { windowsVersion } } );
 			lstGeneral.Items.Add( new LviCustomItem { Text = "Current User", SubItems = new[] { string.Format( "{0}\\{1}", Environment.UserDomainName, Environment.UserName ) } } );
-			if( licenseFile != null && licenseFile.IsOptionEnabled( LicenseOption.SoftwareSubscriptionServices ) )
+			if( licenseFile != null && licenseFile.IsOptionEnabled( LicenseOption.SubscriptionLicense ) )
 			{
 				// Expiry is taken at midnight and Days truncates toward zero. With expiry tomorrow
 				// and the time now 15:00, 9 hours remain and 0 days is shown.
 				var remainingDays = new DateTime( licenseFile.ExpirationDate.Year, licenseFile.ExpirationDate.Month, licenseFile.ExpirationDate.Day ) - DateTime.Now;
 				lstGeneral.Items.Add( new LviCustomItem { Text = "Days left on subscription", SubItems = new[] { string.Format( "{0}", remainingDays.Days ) } } );
 			}
-			// Any of the PP feature licences hides the SavePPChanges option from the list.
-			var hasPPFeaturesLicense = licenseFile != null && ( licenseFile.IsOptionEnabled( LicenseOption.PPFeatures1To8 ) || licenseFile.IsOptionEnabled( LicenseOption.PPFeatures16 ) || licenseFile.IsOptionEnabled( LicenseOption.PPFeatures32 ) || licenseFile.IsOptionEnabled( LicenseOption.PPFeatures64 ) );
-			// Enabled options are listed in enum declaration order.
+			// Enabled options are listed in enum declaration order. (The licence's options hold no
+			// PP feature or SavePPChanges option, so none is hidden here.)
 			foreach( LicenseOption item in Enum.GetValues( typeof( LicenseOption ) ) )
 			{
-				if( hasPPFeaturesLicense && item == LicenseOption.SavePPChanges )
-					continue;
-
-
 				if( licenseFile != null && licenseFile.IsOptionEnabled( item ) )
 					lstP3Options.Items.Add( new LviCustomItem { Text = LicenseFile.GetOptionName( item ) } );
 			}
