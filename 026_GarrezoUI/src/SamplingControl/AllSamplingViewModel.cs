@@ -111,9 +111,9 @@ namespace Garrezo.UI.SamplingControl
                 {
                     GroupNames =
                     {
-                        SamplingTypeID.Constant,
-                        SamplingTypeID.ScheduleOne,
-                        SamplingTypeID.ScheduleTwo
+                        SamplingTypeID.Continuous,
+                        SamplingTypeID.Schedule1,
+                        SamplingTypeID.Schedule2
                     }
                 };
 
@@ -213,12 +213,12 @@ namespace Garrezo.UI.SamplingControl
 
         public bool IsSchedule1Running
         {
-            get { return _samplingManager.IsScheduleSamplingInProgress( SamplingTypeID.ScheduleOne ); }
+            get { return _samplingManager.IsScheduleSamplingInProgress( SamplingTypeID.Schedule1 ); }
         }
 
         public bool IsSchedule2Running
         {
-            get { return _samplingManager.IsScheduleSamplingInProgress( SamplingTypeID.ScheduleTwo ); }
+            get { return _samplingManager.IsScheduleSamplingInProgress( SamplingTypeID.Schedule2 ); }
         }
 
         public Visibility VideoFeatureVisibility
@@ -309,7 +309,7 @@ namespace Garrezo.UI.SamplingControl
         private void StartSamplingAllContinuousSubjects()
         {
             var eligibleSubjectIDs = SubjectViewModels
-                .Where(s => s.IsEnabled && s.SamplingMethod == SamplingTypeID.Constant)
+                .Where(s => s.IsEnabled && s.SamplingMethod == SamplingTypeID.Continuous)
                 .Select(s => s.Id).ToList();
 
             // A true result means the limit was exceeded; the start is then abandoned entirely,
@@ -330,9 +330,9 @@ namespace Garrezo.UI.SamplingControl
         {
             // All() on an empty sequence is true, so this stays enabled when no enabled continuous
             // subject exists. StartSubjects then gets an empty list.
-            var subjectsStateList = SubjectViewModels.Where(s => s.IsEnabled && s.SamplingMethod == SamplingTypeID.Constant);
+            var subjectsStateList = SubjectViewModels.Where(s => s.IsEnabled && s.SamplingMethod == SamplingTypeID.Continuous);
 
-            return (subjectsStateList.All(x => x.SamplingState != SamplingStateEnum.NoSampling));
+            return (subjectsStateList.All(x => x.SamplingState != SamplingStateEnum.Unable));
         }
 
         public DelegateCommand StopSamplingAllContinuousSubjectsCommand { get; private set; }
@@ -340,7 +340,7 @@ namespace Garrezo.UI.SamplingControl
         private void StopSamplingAllContinuousSubjects()
         {
             var continuousSamplingSubjectIDs = SubjectViewModels
-                .Where(s => s.IsEnabled && s.SamplingMethod == SamplingTypeID.Constant)
+                .Where(s => s.IsEnabled && s.SamplingMethod == SamplingTypeID.Continuous)
                 .Select(s => s.Id).ToList();
 
             _samplingManager.StopSubjects( continuousSamplingSubjectIDs );// this command is only enabled when some are able to be stopped...
@@ -380,8 +380,8 @@ namespace Garrezo.UI.SamplingControl
         {
             // Only selected, enabled, continuous subjects are checked. With none selected, All()
             // is true and the command is enabled even though the fallback starts every subject.
-            var subjectsStateList = SubjectViewModels.Where(s => s.IsSelected && s.IsEnabled && s.SamplingMethod == SamplingTypeID.Constant);
-            return (subjectsStateList.All(x => x.SamplingState != SamplingStateEnum.NoSampling));
+            var subjectsStateList = SubjectViewModels.Where(s => s.IsSelected && s.IsEnabled && s.SamplingMethod == SamplingTypeID.Continuous);
+            return (subjectsStateList.All(x => x.SamplingState != SamplingStateEnum.Unable));
         }
 
         public DelegateCommand StopSamplingSelectedSubjectsCommand { get; private set; }
@@ -410,12 +410,12 @@ namespace Garrezo.UI.SamplingControl
         private void StartSamplingSchedule1()
         {
             // Already running: return without firing notifications.
-            if( _samplingManager.IsScheduleSamplingInProgress( SamplingTypeID.ScheduleOne ) )
+            if( _samplingManager.IsScheduleSamplingInProgress( SamplingTypeID.Schedule1 ) )
             {
                 return;
             }
 
-            _samplingManager.StartSchedule( SamplingTypeID.ScheduleOne );
+            _samplingManager.StartSchedule( SamplingTypeID.Schedule1 );
             
             StartSamplingSchedule1Command.FireCanExecuteChanged();
             StopSamplingSchedule1Command.FireCanExecuteChanged();
@@ -424,7 +424,7 @@ namespace Garrezo.UI.SamplingControl
 
         private void StopSamplingSchedule1()
         {
-            _samplingManager.StopSchedule( SamplingTypeID.ScheduleOne );
+            _samplingManager.StopSchedule( SamplingTypeID.Schedule1 );
             
             StartSamplingSchedule1Command.FireCanExecuteChanged();
             StopSamplingSchedule1Command.FireCanExecuteChanged();
@@ -435,14 +435,14 @@ namespace Garrezo.UI.SamplingControl
         {
             // A schedule can only start when every subject on it is enabled; one disabled subject
             // disables the command.
-            var disabledSchedule1Subjects = SubjectViewModels.Where(s => s.SamplingMethod == SamplingTypeID.ScheduleOne && !s.IsEnabled);
+            var disabledSchedule1Subjects = SubjectViewModels.Where(s => s.SamplingMethod == SamplingTypeID.Schedule1 && !s.IsEnabled);
             if (disabledSchedule1Subjects.Any()) // force stop because all sources in the schedule should be enabled to start the schedule.
                 return false;
 
             // Every enabled scheduled subject must also be in some state other than NoSampling.
             // This is true when the schedule has no subjects.
-            var subjectsStateList = SubjectViewModels.Where(s => s.IsEnabled && s.SamplingMethod == SamplingTypeID.ScheduleOne);
-            return (subjectsStateList.All(x => x.SamplingState != SamplingStateEnum.NoSampling));
+            var subjectsStateList = SubjectViewModels.Where(s => s.IsEnabled && s.SamplingMethod == SamplingTypeID.Schedule1);
+            return (subjectsStateList.All(x => x.SamplingState != SamplingStateEnum.Unable));
         }
 
         private bool CanStopSamplingSchedule1()
@@ -456,12 +456,12 @@ namespace Garrezo.UI.SamplingControl
         private void StartSamplingSchedule2()
         {
             // Already running: return without firing notifications.
-            if( _samplingManager.IsScheduleSamplingInProgress( SamplingTypeID.ScheduleTwo ) )
+            if( _samplingManager.IsScheduleSamplingInProgress( SamplingTypeID.Schedule2 ) )
             {
                 return;
             }
 
-            _samplingManager.StartSchedule( SamplingTypeID.ScheduleTwo );
+            _samplingManager.StartSchedule( SamplingTypeID.Schedule2 );
             
             StartSamplingSchedule2Command.FireCanExecuteChanged();
             StopSamplingSchedule2Command.FireCanExecuteChanged();
@@ -470,7 +470,7 @@ namespace Garrezo.UI.SamplingControl
 
         private void StopSamplingSchedule2()
         {
-            _samplingManager.StopSchedule( SamplingTypeID.ScheduleTwo );
+            _samplingManager.StopSchedule( SamplingTypeID.Schedule2 );
             
             StartSamplingSchedule2Command.FireCanExecuteChanged();
             StopSamplingSchedule2Command.FireCanExecuteChanged();
@@ -480,12 +480,12 @@ namespace Garrezo.UI.SamplingControl
         private bool CanStartSamplingSchedule2()
         {
             // Same rule as CanStartSamplingSchedule1, applied to schedule two.
-            var disabledSchedule2Subjects = SubjectViewModels.Where(s => s.SamplingMethod == SamplingTypeID.ScheduleTwo && !s.IsEnabled);
+            var disabledSchedule2Subjects = SubjectViewModels.Where(s => s.SamplingMethod == SamplingTypeID.Schedule2 && !s.IsEnabled);
             if (disabledSchedule2Subjects.Any()) // force stop because all sources in the schedule should be enabled to start the schedule.
                 return false;
 
-            var subjectsStateList = SubjectViewModels.Where(s => s.IsEnabled && s.SamplingMethod == SamplingTypeID.ScheduleTwo);
-            return (subjectsStateList.All(x => x.SamplingState != SamplingStateEnum.NoSampling));
+            var subjectsStateList = SubjectViewModels.Where(s => s.IsEnabled && s.SamplingMethod == SamplingTypeID.Schedule2);
+            return (subjectsStateList.All(x => x.SamplingState != SamplingStateEnum.Unable));
         }
 
         private bool CanStopSamplingSchedule2()
@@ -498,8 +498,8 @@ namespace Garrezo.UI.SamplingControl
         /// </summary>
         private void RefreshNextScheduledIntervalStart(object sender, EventArgs eventArgs)
         {
-            NextSchedule1IntervalTime = _samplingManager.GetNextScheduledIntervalStartTime( SamplingTypeID.ScheduleOne );
-            NextSchedule2IntervalTime = _samplingManager.GetNextScheduledIntervalStartTime( SamplingTypeID.ScheduleTwo );
+            NextSchedule1IntervalTime = _samplingManager.GetNextScheduledIntervalStartTime( SamplingTypeID.Schedule1 );
+            NextSchedule2IntervalTime = _samplingManager.GetNextScheduledIntervalStartTime( SamplingTypeID.Schedule2 );
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace Garrezo.UI.SamplingControl
 {
     public class ScheduledSamplingViewModel : NotifyPropertyChangedViewModel
     {
-        private readonly Sampling _sampling;
+        private readonly Garrezo.Objects.Sampling _sampling;
         private readonly List<SubjectSamplingViewModel> _subjects;
         private readonly SamplingManagerInstance _samplingManager;
         private readonly IUserInterface _userInterface;
@@ -98,8 +98,8 @@ namespace Garrezo.UI.SamplingControl
 
             public void UpdateIsRunning()
             {
-                IsRunning = AssignedSubjects.Cast<SubjectSamplingViewModel>().Any(s => s.SamplingState == SamplingStateEnum.Presample ||
-                                                                                       s.SamplingState == SamplingStateEnum.Sampling);
+                IsRunning = AssignedSubjects.Cast<SubjectSamplingViewModel>().Any(s => s.SamplingState == SamplingStateEnum.InProgress ||
+                                                                                       s.SamplingState == SamplingStateEnum.Producing);
             }
         }
         public class UnassignedSubjectsGroup : DropTarget
@@ -107,7 +107,7 @@ namespace Garrezo.UI.SamplingControl
             public ListCollectionView Subjects { get; set; }
         }
 
-        public ScheduledSamplingViewModel(Sampling sampling, List<SubjectSamplingViewModel> subjects, SamplingManagerInstance samplingManager, IUserInterface userInterface)
+        public ScheduledSamplingViewModel(Garrezo.Objects.Sampling sampling, List<SubjectSamplingViewModel> subjects, SamplingManagerInstance samplingManager, IUserInterface userInterface)
         {
             _sampling = sampling;
             _subjects = subjects;
@@ -122,7 +122,7 @@ namespace Garrezo.UI.SamplingControl
             ListCollectionView clv = new ListCollectionView(subjects);
             clv.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
             // Only enabled subjects with no sampling method are listed as unassigned.
-            clv.Filter = s => ((SubjectSamplingViewModel)s).SamplingMethod == SamplingTypeID.None && ((SubjectSamplingViewModel)s).IsEnabled;
+            clv.Filter = s => ((SubjectSamplingViewModel)s).SamplingMethod == SamplingTypeID.Continuous && ((SubjectSamplingViewModel)s).IsEnabled;
             clv.IsLiveFiltering = true;
             clv.LiveFilteringProperties.Add("SamplingMethod");
             clv.LiveFilteringProperties.Add("State");
@@ -404,7 +404,7 @@ namespace Garrezo.UI.SamplingControl
             // Only unassigned subjects that are not in presample, sampling or postsample are
             // placed. Subjects fill groups in sort order, GroupSize at a time, and the rest stay
             // unassigned once every group is full.
-            foreach (var subject in _subjects.OrderBy(sort).Where(subject => subject.SamplingMethod == SamplingTypeID.None && Moveable(subject)))
+            foreach (var subject in _subjects.OrderBy(sort).Where(subject => subject.SamplingMethod == SamplingTypeID.Continuous && Moveable(subject)))
             {
                 subject.PriorityIndex = priority;
                 subject.SamplingMethod = SamplingType;
@@ -428,9 +428,9 @@ namespace Garrezo.UI.SamplingControl
         public Boolean Moveable(SubjectSamplingViewModel subject)
         {
             Boolean result = true;
-            if ((subject.SamplingState == SamplingStateEnum.Presample) ||
-                (subject.SamplingState == SamplingStateEnum.Postsample) ||
-                (subject.SamplingState == SamplingStateEnum.Sampling))
+            if ((subject.SamplingState == SamplingStateEnum.InProgress) ||
+                (subject.SamplingState == SamplingStateEnum.InProgress) ||
+                (subject.SamplingState == SamplingStateEnum.Producing))
             {
                 result = false;
             }
@@ -453,7 +453,7 @@ namespace Garrezo.UI.SamplingControl
 
         private void Unassign(SubjectSamplingViewModel subject)
         {
-            subject.SamplingMethod = SamplingTypeID.None;
+            subject.SamplingMethod = SamplingTypeID.Continuous;
             // Priority is reset to 0 so that an unassigned subject carries no stale group index.
             subject.PriorityIndex = 0;
         }

@@ -19,9 +19,9 @@ namespace Garrezo.UI.SamplingControl
             // Continuous counts subjects that are stopped and triggerable. Other types give false.
             switch ( scheduleType )
             {
-                case Objects.SamplingTypeID.SchduleOne:
+                case Objects.SamplingTypeID.Schedule1:
                     return SamplingControlViewModel.Schedule1.AreAnySubjectsAssigned() && SamplingControlViewModel.Schedule1.CanSwitchSampling;
-                case Objects.SamplingTypeID.SchduleTwo:
+                case Objects.SamplingTypeID.Schedule2:
                     return SamplingControlViewModel.Schedule2.AreAnySubjectsAssigned() && SamplingControlViewModel.Schedule2.CanSwitchSampling;
                 case Objects.SamplingTypeID.Continuous:
                     return SamplingControlViewModel.AreAnySubjectsContinuous();

@@ -118,9 +118,9 @@ namespace Garrezo.UI.SamplingControl
                 All = new AllSamplingViewModel(_subjectViewModels, SamplingManagerInstance.SamplingManager, this);
 
                 // Single throws unless the experiment holds exactly one sampling of this type.
-                Schedule1 = CreateScheduledSamplingViewModel(SamplingTypeID.SchduleOne);
+                Schedule1 = CreateScheduledSamplingViewModel(SamplingTypeID.Schedule1);
 
-                Schedule2 = CreateScheduledSamplingViewModel(SamplingTypeID.SchduleTwo);
+                Schedule2 = CreateScheduledSamplingViewModel(SamplingTypeID.Schedule2);
 
                 HardwareNotification = new HardwareNotificationViewModel(SamplingManagerInstance.SamplingManager);
                 IsExperimentEmpty = Experiment.CurrExperiment.Subjects.Count(s => s.IsEnabled()) == 0;
@@ -171,7 +171,7 @@ namespace Garrezo.UI.SamplingControl
         /// </summary>
         private int CanStartContinuousSamplingCount()
         {
-            return _subjectViewModels.Count(s => s.SamplingMethod == SamplingTypeID.Continuous && s.SamplingState == SamplingStateEnum.StoppedTriggerable);
+            return _subjectViewModels.Count(s => s.SamplingMethod == SamplingTypeID.Continuous && s.SamplingState == SamplingStateEnum.NotSampling);
         }
 
         /// <summary>
@@ -187,8 +187,8 @@ namespace Garrezo.UI.SamplingControl
             }
             return
                 _subjectViewModels.Count(s => s.SamplingMethod == SamplingTypeID.Continuous &&
-                                              (s.SamplingState != SamplingStateEnum.StoppedTriggerable && 
-                                              s.SamplingState != SamplingStateEnum.InitFailed)
+                                              (s.SamplingState != SamplingStateEnum.NotSampling && 
+                                              s.SamplingState != SamplingStateEnum.Unable)
                                               && s.Subject.IsEnabled());
         }
 
