@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Garrezo.Objects;
@@ -54,6 +56,74 @@ namespace Garrezo.Tests
                 Assert.Equal(1, wizard.SelectedIndex);
                 form.Close();
             }
+        }
+        // The data-selection helpers are internal and WPF-free; reached by reflection from an
+        // assembly type that names no WPF type (Mono has no PresentationFramework).
+        static object CallDataSelection(string type, string method, params object[] args)
+        {
+            var t = typeof(ParserSegmentConverter.ManagedParserSegment).Assembly.GetType("Garrezo.UI.DataSelectionControl." + type, true);
+            foreach (var m in t.GetMethods(BindingFlags.Public | BindingFlags.Static))
+                if (m.Name == method && m.GetParameters().Length == args.Length &&
+                    (args.Length == 0 || m.GetParameters()[0].ParameterType.IsInstanceOfType(args[0])))
+                    return m.Invoke(null, args);
+            throw new MissingMethodException(type, method);
+        }
+
+        static ChannelSegment Segment(long channel, string label, int startMinute, int endMinute, int spanMs)
+        {
+            var zero = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            return new ChannelSegment
+            {
+                ChannelId = channel, Label = label, Start = zero.AddMinutes(startMinute), End = zero.AddMinutes(endMinute),
+                InterSampleSpan = TimeSpan.FromMilliseconds(spanMs)
+            };
+        }
+
+        [Fact]
+        public void DataSelectionReportsEachSampleRateChangeWithinAChannelOnly()
+        {
+            var segments = new List<ChannelSegment>
+            {
+                // Out of order on purpose: the check walks each channel in start order.
+                Segment(1, "Rat1 - ECG", 20, 30, 2),
+                Segment(1, "Rat1 - ECG", 0, 10, 1),
+                Segment(1, "Rat1 - ECG", 10, 20, 1),
+                Segment(1, "Rat1 - ECG", 30, 40, 1),
+                // Another channel at another rate is no change.
+                Segment(2, "Rat2 - BP", 0, 10, 4),
+                Segment(2, "Rat2 - BP", 10, 20, 4),
+            };
+
+            var changes = (List<Tuple<string, DateTime>>)CallDataSelection("SegmentDataProvider", "CheckForSampleRateChanges", (IEnumerable<ChannelSegment>)segments);
+
+            Assert.Equal(2, changes.Count);
+            Assert.All(changes, c => Assert.Equal("Rat1 - ECG", c.Item1));
+            Assert.Equal(new[] { 20, 30 }, changes.ConvertAll(c => c.Item2.Minute));
+        }
+
+        [Fact]
+        public void DataSelectionRangeAndSizeEstimateCoverOnlyTheChosenChannels()
+        {
+            var segments = new List<ChannelSegment>
+            {
+                Segment(1, "a", 5, 10, 1),
+                Segment(1, "a", 15, 25, 1),
+                Segment(3, "c", 0, 60, 1),
+            };
+
+            var range = (Tuple<DateTime, DateTime>)CallDataSelection("SegmentDataProvider", "GetSelectedMinMax", (IEnumerable<ChannelSegment>)segments, (IEnumerable<long>)new List<long> { 1 });
+            Assert.Equal(5, range.Item1.Minute);
+            Assert.Equal(25, range.Item2.Minute);
+
+            // No chosen channel with data gives the inverted range the wizard treats as nothing.
+            var none = (Tuple<DateTime, DateTime>)CallDataSelection("SegmentDataProvider", "GetSelectedMinMax", (IEnumerable<ChannelSegment>)segments, (IEnumerable<long>)new List<long> { 2 });
+            Assert.True(none.Item1 > none.Item2);
+
+            // 2 bytes a sample: 768 samples at 1 ms make 1536 bytes, shown as 1.5 KB.
+            var size = (long)CallDataSelection("SegmentDataProvider", "CalculateDataSize", range.Item1, range.Item1.AddMilliseconds(768), TimeSpan.FromMilliseconds(1));
+            Assert.Equal(1536L, size);
+            Assert.Equal("1.5 KB", CallDataSelection("ReviewDataFormatter", "FormatDataSize", size));
+            Assert.Equal("0 B", CallDataSelection("ReviewDataFormatter", "FormatDataSize", 0L));
         }
     }
 }
