@@ -9,6 +9,9 @@ namespace Garrezo.Objects
         ReplayMode = 1,
         AcquireMode = 2,
         StartAd = 3,
-        ReviewMode = 4
+        ReviewMode = 4,
+        // Used by the subject configuration (026): derived parameter flags are locked in these modes.
+        Baseline = 5,
+        Pause = 6
     }
 }

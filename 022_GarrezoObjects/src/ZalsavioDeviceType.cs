@@ -12,6 +12,8 @@ namespace Garrezo.Objects
         Bpr,
         ConditionedHardwareInput,
         VirtualAcquisitionDevice,
+        // A channel read from a waveform file rather than a device; sorted last in the subject configuration (026).
+        OfflineWaveform,
         Unknown = -1
     }
 }
