@@ -302,7 +302,7 @@ namespace Garrezo.UI.SubjectConfig
             SetPendingAlgorithmChange(null);
         }
 
-        public bool IsAlgorithmChangeAllowed { get { return _currentMode == Mode.Idle && !_mainUIState.InReviewOnlyIdleMode; } }
+        public bool IsAlgorithmChangeAllowed { get { return _currentMode == Mode.IdleMode && !_mainUIState.InReviewOnlyIdleMode; } }
         public bool IsAlgorithmConfigAllowed { get { return !_mainUIState.InReviewMode && !_mainUIState.InReviewOnlyIdleMode; } }
         public ListCollectionView AvailableAlgorithms { get; private set; }
 
@@ -555,7 +555,7 @@ namespace Garrezo.UI.SubjectConfig
 
             //Digital Display Limitations check
             int totalDerived = CurrentAlgorithmInfo.DerivedParameters.Count(d => d.IsDigitalDisplayEnabled) * (affectedChannels + 1) + irregularDerived;
-            if (_parentViewModel.Experiment.DigitalDisplayParameters.TimerCondition != TimerCondition.NotActive)
+            if (_parentViewModel.Experiment.DigitalDisplayParameters.TimerCondition != TimerCondition.None)
             {
                 totalDerived++;
             }

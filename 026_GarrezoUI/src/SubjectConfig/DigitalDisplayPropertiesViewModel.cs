@@ -39,8 +39,8 @@ namespace Garrezo.UI.SubjectConfig
             IsTimerEnabled = _model.TimerCondition != TimerCondition.None;
             AvailableTimerConditions = new List<TimerConditionViewModel>
                 {
-                    new TimerConditionViewModel{Condition = TimerCondition.TimerUp, Description = "Timer Up"},
-                    new TimerConditionViewModel { Condition = TimerCondition.TimerDown, Description = "Timer Down" }
+                    new TimerConditionViewModel{Condition = TimerCondition.Up, Description = "Timer Up"},
+                    new TimerConditionViewModel { Condition = TimerCondition.Down, Description = "Timer Down" }
                 };
             // A stored None matches neither entry, so Timer Up is preselected in case the user
             // turns the timer on.
@@ -48,8 +48,8 @@ namespace Garrezo.UI.SubjectConfig
 
             AvailableTimerActions = new List<TimerActionViewModel>
                 {
-                    new TimerActionViewModel{Action = TimerActionOnCompletion.ConditionNotReset, Description = "Go into Alarm Condition"},
-                    new TimerActionViewModel{Action = TimerActionOnCompletion.ResetToDefaultSetting, Description = "Reset Timer Automatically"}
+                    new TimerActionViewModel{Action = TimerActionOnCompletion.Alarm, Description = "Go into Alarm Condition"},
+                    new TimerActionViewModel{Action = TimerActionOnCompletion.ResetAutomatically, Description = "Reset Timer Automatically"}
                 };
             // Single throws unless the stored action matches exactly one of the two listed
             // entries.

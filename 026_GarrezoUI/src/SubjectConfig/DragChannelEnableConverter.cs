@@ -16,7 +16,7 @@ namespace Garrezo.UI.SubjectConfig
             if (value is ReadOnlyObservableCollection<object>)
             {
                 return (value as ReadOnlyObservableCollection<object>).OfType<ChannelViewModel>()
-                    .All(o => o.CanBeReassigned && o.SignalFamily != Garrezo.Objects.KnownZalsavioSignalFamily.Event && !o.IsSoftChannel);
+                    .All(o => o.CanBeReassigned && o.SignalFamily != Garrezo.Objects.KnownZalsavioSignalFamily.EventCount && !o.IsSoftChannel);
             }
 
             // Any input other than the selection collection returns this string instead of a bool.

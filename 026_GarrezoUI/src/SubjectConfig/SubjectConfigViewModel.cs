@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Linq;
 using System.ComponentModel;
 using System.Windows.Data;
-using Garrezo.UI.Objects;
 
 namespace Garrezo.UI.SubjectConfig
 {
@@ -277,6 +276,15 @@ namespace Garrezo.UI.SubjectConfig
         {
             get;
             private set;
+        }
+
+        /// <summary>
+        /// Keeps the edits (Cancel is what rolls them back) and the subjects' expansion state.
+        /// </summary>
+        private void Ok()
+        {
+            SaveUiState();
+            OnRequestClose(true);
         }
 
         #endregion // OkCommand
