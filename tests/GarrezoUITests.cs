@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Garrezo.Objects;
 using Garrezo.UI;
 using Garrezo.UI.Controls;
+using Garrezo.UI.SubjectConfig;
 using Xunit;
 
 namespace Garrezo.Tests
@@ -124,6 +125,52 @@ namespace Garrezo.Tests
             Assert.Equal(1536L, size);
             Assert.Equal("1.5 KB", CallDataSelection("ReviewDataFormatter", "FormatDataSize", size));
             Assert.Equal("0 B", CallDataSelection("ReviewDataFormatter", "FormatDataSize", 0L));
+        }
+
+        private class RecordingUserInterface : IUserInterface
+        {
+            public readonly List<string> Notices = new List<string>();
+            public void InvokeAfterRepaint(Action action) { action(); }
+            public bool ConfirmAction(string message, string caption) { return true; }
+            public void Notify(string message, string caption) { Notices.Add(message); }
+        }
+
+        [Fact]
+        public void SubjectConfigRefusesADigitalDisplayOnceDisplaysAndAnActiveTimerFillThe33Slots()
+        {
+            // 32 displays on over two subjects, and one parameter still off.
+            var experiment = new Experiment();
+            var parameters = new List<DerivedParameter>();
+            for (int subjectIndex = 0; subjectIndex < 2; subjectIndex++)
+            {
+                var channel = new SubjectChannel { IsEnabled = true, Label = "BP" };
+                var subjectParameters = new List<DerivedParameter>();
+                for (int i = 0; i < 16 + subjectIndex; i++)
+                    subjectParameters.Add(new DerivedParameter { Name = "P" + i, IsDigitalDisplayEnabled = i < 16 });
+                channel.AlgorithmInfo.SetAlgorithm(1, string.Empty, subjectParameters);
+                var subject = new Subject { Name = "Rat" + subjectIndex };
+                subject.Channels.Add(channel);
+                experiment.Subjects.Add(subject);
+                parameters.AddRange(channel.AlgorithmInfo.DerivedParameters);
+            }
+            var ui = new RecordingUserInterface();
+            var last = new DerivedParameterViewModel(parameters[32], null, experiment, Mode.IdleMode, ui, null);
+
+            // With the timer on, 32 displays count as 33: the full 33 slots, so the 33rd display is refused.
+            experiment.DigitalDisplayParameters.TimerCondition = TimerCondition.Up;
+            last.IsDigitalDisplayEnabled = true;
+            Assert.False(parameters[32].IsDigitalDisplayEnabled);
+            Assert.Equal(new[] { "A maximum of 33 digital displays can be enabled" }, ui.Notices);
+
+            // Without it there is room for one more; switching a display off is never refused.
+            experiment.DigitalDisplayParameters.TimerCondition = TimerCondition.None;
+            last.IsDigitalDisplayEnabled = true;
+            Assert.True(parameters[32].IsDigitalDisplayEnabled);
+            Assert.Equal(33, experiment.GetDigitalDisplayCount());
+            experiment.DigitalDisplayParameters.TimerCondition = TimerCondition.Up;
+            last.IsDigitalDisplayEnabled = false;
+            Assert.False(parameters[32].IsDigitalDisplayEnabled);
+            Assert.Single(ui.Notices);
         }
     }
 }
