@@ -116,5 +116,9 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
         SlottedChannelNanCounts = 1038,    // NAN count during the last "key" timeout period
         UnslottedChannelNanCounts = 1039,  // NAN count during the last "key" timeout period
         ImplantRssi = 1040,    // Sensor's RSSI from BLE advertising data
+        TBD_0x04BD = 0x04BD,   // reserved soft channel, always 0
+        TBD_0x04BE = 0x04BE,   // reserved soft channel, always 0
+        MediumPowerSampleRateTotal = 260, // sum of the enabled rates of channels 1-4
+        LowPowerSampleRateTotal = 261,    // sum of the enabled rates of channels 5-12
     }
 }

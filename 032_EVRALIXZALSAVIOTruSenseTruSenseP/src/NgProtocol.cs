@@ -235,6 +235,14 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 		SensorDataProcessingConfigurationMissing = 9,
 		ImplantDoesNotRespondToCommands = 10,
 		ImplantOutOfRange = 11,
+		RespMsgRfComError = 12,
+		RespMsgCantStartTimedInterval = 13,
+		RespMsgMemoryAllocationFailure = 14,
+		RespMsgMessageBufferOverflow = 15,
+		RespMsgInvalidMessageLength = 16,
+		RespMsgInvalidMessageType = 17,
+		RespMsgUnexpectedLeakageTestParameters = 18,
+		RespMsgImplantForceJoinFailed = 19,
 		/// <summary>
 		/// This is the only negative member; all the others are small non-negative codes.
 		/// </summary>

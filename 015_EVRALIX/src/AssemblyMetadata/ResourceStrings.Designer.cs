@@ -751,5 +751,329 @@ namespace AssemblyMetadata {
                 return ResourceManager.GetString("ValidateDataPacket_NoDataItems", resourceCulture);
             }
         }
+        
+        internal static string CLCNullValue {
+            get {
+                return ResourceManager.GetString("CLCNullValue", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_CannotConnect {
+            get {
+                return ResourceManager.GetString("ClcMsg_CannotConnect", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_CouldNotResolveImplantSerial {
+            get {
+                return ResourceManager.GetString("ClcMsg_CouldNotResolveImplantSerial", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_GeneralClcError {
+            get {
+                return ResourceManager.GetString("ClcMsg_GeneralClcError", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_GeneralClcError2 {
+            get {
+                return ResourceManager.GetString("ClcMsg_GeneralClcError2", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_HandleCLCErrorForceJoin {
+            get {
+                return ResourceManager.GetString("ClcMsg_HandleCLCErrorForceJoin", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_ImplantDataStreamFoundHuh {
+            get {
+                return ResourceManager.GetString("ClcMsg_ImplantDataStreamFoundHuh", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_ImplantInRange {
+            get {
+                return ResourceManager.GetString("ClcMsg_ImplantInRange", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_ImplantModeChangeAlsoDetected {
+            get {
+                return ResourceManager.GetString("ClcMsg_ImplantModeChangeAlsoDetected", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_ImplantModeChangeOffSetPowerSOff {
+            get {
+                return ResourceManager.GetString("ClcMsg_ImplantModeChangeOffSetPowerSOff", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_ImplantModeChangeSleepSet {
+            get {
+                return ResourceManager.GetString("ClcMsg_ImplantModeChangeSleepSet", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_ImplantModeChangeStandbySetToStandby {
+            get {
+                return ResourceManager.GetString("ClcMsg_ImplantModeChangeStandbySetToStandby", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_ImplantOutOfRange {
+            get {
+                return ResourceManager.GetString("ClcMsg_ImplantOutOfRange", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_ImplantRejoinedButWasOff {
+            get {
+                return ResourceManager.GetString("ClcMsg_ImplantRejoinedButWasOff", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_ImplantSweptMagneticReed {
+            get {
+                return ResourceManager.GetString("ClcMsg_ImplantSweptMagneticReed", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_NoImplantID {
+            get {
+                return ResourceManager.GetString("ClcMsg_NoImplantID", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_NoStatus {
+            get {
+                return ResourceManager.GetString("ClcMsg_NoStatus", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_RetrivedSeverityNotRecognized {
+            get {
+                return ResourceManager.GetString("ClcMsg_RetrivedSeverityNotRecognized", resourceCulture);
+            }
+        }
+        
+        internal static string ClcMsg_Unknown {
+            get {
+                return ResourceManager.GetString("ClcMsg_Unknown", resourceCulture);
+            }
+        }
+        
+        internal static string ClcRange {
+            get {
+                return ResourceManager.GetString("ClcRange", resourceCulture);
+            }
+        }
+        
+        internal static string ClcStatus_NoClcStatus {
+            get {
+                return ResourceManager.GetString("ClcStatus_NoClcStatus", resourceCulture);
+            }
+        }
+        
+        internal static string ClcStatus_NullConnectionId {
+            get {
+                return ResourceManager.GetString("ClcStatus_NullConnectionId", resourceCulture);
+            }
+        }
+        
+        internal static string ConvertDataMsgToFloatArrays_UnknownPacketType {
+            get {
+                return ResourceManager.GetString("ConvertDataMsgToFloatArrays_UnknownPacketType", resourceCulture);
+            }
+        }
+        
+        internal static string CreateSoftChannelChannelPacket_InvalidChannel {
+            get {
+                return ResourceManager.GetString("CreateSoftChannelChannelPacket_InvalidChannel", resourceCulture);
+            }
+        }
+        
+        internal static string CreateSoftChannelChannelPacket_NullInfo {
+            get {
+                return ResourceManager.GetString("CreateSoftChannelChannelPacket_NullInfo", resourceCulture);
+            }
+        }
+        
+        internal static string CreateSoftChannelChannelPacket_SoftChannelError {
+            get {
+                return ResourceManager.GetString("CreateSoftChannelChannelPacket_SoftChannelError", resourceCulture);
+            }
+        }
+        
+        internal static string DacssCommStatusCodes_Unhandled {
+            get {
+                return ResourceManager.GetString("DacssCommStatusCodes_Unhandled", resourceCulture);
+            }
+        }
+        
+        internal static string DacssTrans_Start {
+            get {
+                return ResourceManager.GetString("DacssTrans_Start", resourceCulture);
+            }
+        }
+        
+        internal static string DacssTransformer_Stop {
+            get {
+                return ResourceManager.GetString("DacssTransformer_Stop", resourceCulture);
+            }
+        }
+        
+        internal static string DacssVersionMsg {
+            get {
+                return ResourceManager.GetString("DacssVersionMsg", resourceCulture);
+            }
+        }
+        
+        internal static string DisconnectMxRawItem_NullContext {
+            get {
+                return ResourceManager.GetString("DisconnectMxRawItem_NullContext", resourceCulture);
+            }
+        }
+        
+        internal static string ErrorResponseMessageHandler_MessageNull {
+            get {
+                return ResourceManager.GetString("ErrorResponseMessageHandler_MessageNull", resourceCulture);
+            }
+        }
+        
+        internal static string ExceptionFormatter_OuterAndInner {
+            get {
+                return ResourceManager.GetString("ExceptionFormatter_OuterAndInner", resourceCulture);
+            }
+        }
+        
+        internal static string GenericReturnNoError {
+            get {
+                return ResourceManager.GetString("GenericReturnNoError", resourceCulture);
+            }
+        }
+        
+        internal static string HandleClcError_UnableResolveStatus {
+            get {
+                return ResourceManager.GetString("HandleClcError_UnableResolveStatus", resourceCulture);
+            }
+        }
+        
+        internal static string HandleClcError_UnmatchingSerials {
+            get {
+                return ResourceManager.GetString("HandleClcError_UnmatchingSerials", resourceCulture);
+            }
+        }
+        
+        internal static string HandleClcError_UnresolveClc {
+            get {
+                return ResourceManager.GetString("HandleClcError_UnresolveClc", resourceCulture);
+            }
+        }
+        
+        internal static string HandleDataPacket_NullValue {
+            get {
+                return ResourceManager.GetString("HandleDataPacket_NullValue", resourceCulture);
+            }
+        }
+        
+        internal static string HandleDataPacket_VerboseMsg {
+            get {
+                return ResourceManager.GetString("HandleDataPacket_VerboseMsg", resourceCulture);
+            }
+        }
+        
+        internal static string HandleGeneralMessage_FullMessage {
+            get {
+                return ResourceManager.GetString("HandleGeneralMessage_FullMessage", resourceCulture);
+            }
+        }
+        
+        internal static string HandleGeneralMessage_NullMessage {
+            get {
+                return ResourceManager.GetString("HandleGeneralMessage_NullMessage", resourceCulture);
+            }
+        }
+        
+        internal static string InitChild_MisingFile {
+            get {
+                return ResourceManager.GetString("InitChild_MisingFile", resourceCulture);
+            }
+        }
+        
+        internal static string InitChild_misingSignalTypesFile {
+            get {
+                return ResourceManager.GetString("InitChild_misingSignalTypesFile", resourceCulture);
+            }
+        }
+        
+        internal static string MxMessageIgnoreFilter_DacssEvt {
+            get {
+                return ResourceManager.GetString("MxMessageIgnoreFilter_DacssEvt", resourceCulture);
+            }
+        }
+        
+        internal static string ProcessItem_ClcMessageResponseError {
+            get {
+                return ResourceManager.GetString("ProcessItem_ClcMessageResponseError", resourceCulture);
+            }
+        }
+        
+        internal static string ProcessItem_InvalidConversion {
+            get {
+                return ResourceManager.GetString("ProcessItem_InvalidConversion", resourceCulture);
+            }
+        }
+        
+        internal static string ProcessItem_NoDTcast {
+            get {
+                return ResourceManager.GetString("ProcessItem_NoDTcast", resourceCulture);
+            }
+        }
+        
+        internal static string ResponseMsgBand {
+            get {
+                return ResourceManager.GetString("ResponseMsgBand", resourceCulture);
+            }
+        }
+        
+        internal static string SetNewConfigBag_InvalidConfig {
+            get {
+                return ResourceManager.GetString("SetNewConfigBag_InvalidConfig", resourceCulture);
+            }
+        }
+        
+        internal static string TransceiverRange {
+            get {
+                return ResourceManager.GetString("TransceiverRange", resourceCulture);
+            }
+        }
+        
+        internal static string TrxWithSn {
+            get {
+                return ResourceManager.GetString("TrxWithSn", resourceCulture);
+            }
+        }
+        
+        internal static string UnknownValue {
+            get {
+                return ResourceManager.GetString("UnknownValue", resourceCulture);
+            }
+        }
+        
+        internal static string ValidateDataPacket_UnknownDataFormat {
+            get {
+                return ResourceManager.GetString("ValidateDataPacket_UnknownDataFormat", resourceCulture);
+            }
+        }
+        
+        internal static string ValidateDataPacket_UnknownMessage {
+            get {
+                return ResourceManager.GetString("ValidateDataPacket_UnknownMessage", resourceCulture);
+            }
+        }
     }
 }

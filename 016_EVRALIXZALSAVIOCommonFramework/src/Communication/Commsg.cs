@@ -84,7 +84,30 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         CmdGetTrxInformation,
         AsynchronousCommandFailure,
         UnsupportedMatrixVersion,
-        BusyMatrix
+        BusyMatrix,
+        // Connection states of the daemon and the matrix link as the TruSense transformer reads
+        // them from DacssCommunicationsStatusMessage.MessageCode.
+        DCSM_DaemonConnected,
+        DCSM_DaemonDisconnected,
+        DCSM_CommOpened,
+        DCSM_CommClosed,
+        DCSM_ExceededRetries,
+        DCSM_MXIC_NegotiationFailed,
+        DCSM_MXIC_DaemonToClcDelivery_Failure,
+        DCSM_MXIC_MatrixConnected,
+        DCSM_MXIC_MatrixNotConnected,
+        DCSM_MXIC_MatrixInRange,
+        DCSM_MXIC_ImplantNRange,
+        DCSM_MXIC_MatrixRunning,
+        DCSM_MXIC_MatrixStopped,
+        DCSM_MXIC_ConprotClcConnected,
+        DCSM_MXIC_ConprotClcDisconnected,
+        DCSM_MXIC_ImplantConnected,
+        DCSM_MXIC_ImplantDisconnected,
+        DCSM_MXIC_ManualShutdownCmd,
+        DCSM_MXIC_TX_Uninstalled,
+        /// <summary>No status received yet.</summary>
+        Operational = 0,
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1008:EnumsShouldHaveZeroValue")]
@@ -113,6 +136,14 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         /// The CLC sends its DSP configuration (a ConfigBag) as the message text when it connects.
         /// </summary>
         DspConfigFileConfirmation,
+        /// <summary>
+        /// A matrix was added to the list of matrices the DACSS communicates with.
+        /// </summary>
+        DomErrInfoMatrixAddedToCommList,
+        /// <summary>
+        /// A matrix reported a reset; its message text says why.
+        /// </summary>
+        DomAlertMatrixResetInformation,
     }
 
 }

@@ -81,7 +81,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer {
         public NgCmdSetImplantMode StartupImplantMode {
             get {
                 return new NgCmdSetImplantMode((uint)(Implant!=null ? Implant.Serial:0), 
-                    (byte) PowerMode.Medium, 0, 0);
+                    (byte) ImplantModes.Standby, 0, 0);
             }
         }
 

@@ -291,12 +291,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
 
             switch ( channelConfig.SoftChannelSource )
             {
-            case SoftChannelSources.ClcBeaconId:
+            case SoftChannelSources.TrxBeaconId:
                 // A beacon id of 255 means no beacon and becomes NaN.
                 chan.ChannelData[0] = ( dataMsg.TrxBeaconId == 255 ) ? float.NaN : dataMsg.TrxBeaconId;
                 break;
 
-            case SoftChannelSources.ClcRssi:
+            case SoftChannelSources.SignalStrength:
                 chan.ChannelData[0] = ProductAlgorithms.CalculateSignalStrength( dataMsg );
                 break;
 
@@ -305,7 +305,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                 chan.ChannelData[0] = ( dataMsg.ImplantRssi == 0 ) ? float.NaN : dataMsg.ImplantRssi;
                 break;
 
-            case SoftChannelSources.ImplanttoClcRetryCounts:
+            case SoftChannelSources.RetryCounts:
                 // 65535, the 16-bit maximum, means no retry count and becomes NaN.
                 chan.ChannelData[0] = ( dataMsg.RetryCounts == 65535 ) ? float.NaN : dataMsg.RetryCounts;
                 break;
@@ -318,59 +318,59 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                 chan.ChannelData[0] = ProductAlgorithms.BatteryDaysRemaining( dataMsg, info );
                 break;
 
-            case SoftChannelSources.ImplantaActivityJetValue:
+            case SoftChannelSources.Activity:
                 // Reads the float arrays and keeps state from previous messages, so it must run
                 // after conversion for this message.
                 chan.ChannelData[0] = CalculateImplantActivityIndex( dataMsg, implantStatus );
                 break;
 
-            case SoftChannelSources.ImplantTimeTransmitON:
+            case SoftChannelSources.TxOnTime:
                 chan.ChannelData[0] = (float)dataMsg.TxOnTime;
                 break;
 
-            case SoftChannelSources.ImplantTimeReceiveON:
+            case SoftChannelSources.RxOnTime:
                 chan.ChannelData[0] = (float)dataMsg.RxOnTime;
                 break;
 
-            case SoftChannelSources.ImplantTimeActiveON:
+            case SoftChannelSources.ActiveOnTime:
                 chan.ChannelData[0] = (float)dataMsg.ActiveOnTime;
                 break;
 
-            case SoftChannelSources.ImplantTimeStandbyON:
+            case SoftChannelSources.StandbyOnTime:
                 chan.ChannelData[0] = (float)dataMsg.StandbyOnTime;
                 break;
 
-            case SoftChannelSources.ClcTrx1Rssi:
+            case SoftChannelSources.Rssi1:
                 // Comes from PerformCalculations for this message; NaN where that transceiver sent
                 // no report.
                 chan.ChannelData[0] = implantStatus.TrxRssiStrength[0];
                 break;
 
-            case SoftChannelSources.ClcTrx2Rssi:
+            case SoftChannelSources.Rssi2:
                 chan.ChannelData[0] = implantStatus.TrxRssiStrength[1];
                 break;
 
-            case SoftChannelSources.ClcTrx3Rssi:
+            case SoftChannelSources.Rssi3:
                 chan.ChannelData[0] = implantStatus.TrxRssiStrength[2];
                 break;
 
-            case SoftChannelSources.ClcTrx4Rssi:
+            case SoftChannelSources.Rssi4:
                 chan.ChannelData[0] = implantStatus.TrxRssiStrength[3];
                 break;
 
-            case SoftChannelSources.ClcTrx5Rssi:
+            case SoftChannelSources.Rssi5:
                 chan.ChannelData[0] = implantStatus.TrxRssiStrength[4];
                 break;
 
-            case SoftChannelSources.ClcTrx6Rssi:
+            case SoftChannelSources.Rssi6:
                 chan.ChannelData[0] = implantStatus.TrxRssiStrength[5];
                 break;
 
-            case SoftChannelSources.ClcTrx7Rssi:
+            case SoftChannelSources.Rssi7:
                 chan.ChannelData[0] = implantStatus.TrxRssiStrength[6];
                 break;
 
-            case SoftChannelSources.ClcTrx8Rssi:
+            case SoftChannelSources.Rssi8:
                 chan.ChannelData[0] = implantStatus.TrxRssiStrength[7];
                 break;
 
@@ -1045,7 +1045,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
             // Handle the message type specific error.
             switch ( resp )
             {
-            case (short)NgResponseMsgErrorCodes.RespMsgUnavailableImplant:
+            case (short)NgResponseMsgErrorCodes.ImplantDoesNotRespondToCommands:
                 {
                     NgResponseMsgErrorCodes respCode = (NgResponseMsgErrorCodes)resp;
                     // When the client puts messages out on the network, it may send messages
@@ -1070,8 +1070,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
             case (short)NgResponseMsgErrorCodes.RespMsgInvalidMessageType:
             case (short)NgResponseMsgErrorCodes.RespMsgUnexpectedLeakageTestParameters:
             case (short)NgResponseMsgErrorCodes.RespMsgImplantForceJoinFailed:
-            case (short)NgResponseMsgErrorCodes.RespMsgNotAllowedInCurrentState:
-            case (short)NgResponseMsgErrorCodes.RespMsgImplantNotInRange:
+            case (short)NgResponseMsgErrorCodes.CommandUnavailableImplantActive:
+            case (short)NgResponseMsgErrorCodes.ImplantOutOfRange:
                 {
                     NgResponseMsgErrorCodes respCode = (NgResponseMsgErrorCodes)resp;
                     string message = string.Format( ResourceStrings.ClcResponseErrMsg, matrixName, resp);
@@ -1105,7 +1105,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
 
                     // Command NotAllowedInCurrentState probably means that a CLC is stuck,
                     // so let's get it unstuck using the force join messages.
-                    if ( resp == (short)NgResponseMsgErrorCodes.RespMsgNotAllowedInCurrentState )
+                    if ( resp == (short)NgResponseMsgErrorCodes.CommandUnavailableImplantActive )
                     {
                         if ( clcStatus != null )
                         {
@@ -1130,7 +1130,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                             }
                         }
                     }
-                    else if ( resp == (short)NgResponseMsgErrorCodes.RespMsgImplantNotInRange )
+                    else if ( resp == (short)NgResponseMsgErrorCodes.ImplantOutOfRange )
                     {
                         var implantStatus = m_dacssStatus.FindImplant( respMessage.GetImplantId_TruSenseOnly() );
                         if ( implantStatus != null )
@@ -2452,8 +2452,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
             switch ( resolved )
             {
             // Only these three codes are handled; all others return without effect.
-            case DacssEvtGeneralMessageCode.DomErrInfoMatrixHwControlRelease:
-            case DacssEvtGeneralMessageCode.DomErrInfoMatrixHwControlRegain:
+            case DacssEvtGeneralMessageCode.ReleaseHwControl:
+            case DacssEvtGeneralMessageCode.RegainHwControl:
             case DacssEvtGeneralMessageCode.DomAlertMatrixResetInformation:
                 break;
 
@@ -2475,12 +2475,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
 
             switch ( resolved )
             {
-            case DacssEvtGeneralMessageCode.DomErrInfoMatrixHwControlRegain:
+            case DacssEvtGeneralMessageCode.RegainHwControl:
                 // Regain raises an event only if release had marked the CLC out of sync, so
                 // repeats are quiet.
-                if ( clcStatus.SynchronizationStatus == MatrixSynchronizationStatus.MatrixOutOfSynch )
+                if ( clcStatus.SynchronizationStatus == MatrixSynchronizationStatus.Unsynchronized )
                 {
-                    clcStatus.SynchronizationStatus = MatrixSynchronizationStatus.MatrixInSynch;
+                    clcStatus.SynchronizationStatus = MatrixSynchronizationStatus.Synchronized;
                     HandleErrorEvent
                     (
                         message.MessageCode,
@@ -2493,8 +2493,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                 }
                 break;
 
-            case DacssEvtGeneralMessageCode.DomErrInfoMatrixHwControlRelease:
-                clcStatus.SynchronizationStatus = MatrixSynchronizationStatus.MatrixOutOfSynch;
+            case DacssEvtGeneralMessageCode.ReleaseHwControl:
+                clcStatus.SynchronizationStatus = MatrixSynchronizationStatus.Unsynchronized;
                 HandleErrorEvent
                 (
                     message.MessageCode,

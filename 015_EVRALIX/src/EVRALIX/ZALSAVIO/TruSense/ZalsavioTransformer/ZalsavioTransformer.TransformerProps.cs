@@ -167,8 +167,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
 
                 switch ( (DacssEvtGeneralMessageCode)evt.MessageCode )
                 {
-                    case DacssEvtGeneralMessageCode.DomErrInfoMatrixHwControlRegain:
-                    case DacssEvtGeneralMessageCode.DomErrInfoMatrixHwControlRelease:
+                    case DacssEvtGeneralMessageCode.RegainHwControl:
+                    case DacssEvtGeneralMessageCode.ReleaseHwControl:
                     case DacssEvtGeneralMessageCode.DomErrInfoMatrixAddedToCommList:
                         // These control and list change events are dropped before queuing.
                         return true;

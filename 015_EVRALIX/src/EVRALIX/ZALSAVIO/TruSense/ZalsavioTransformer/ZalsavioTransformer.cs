@@ -570,13 +570,14 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                 }
 
                 // Any power mode outside the switch leaves the implant mode at presampling.
-                ImplantModes newMode = ImplantModes.Enum_presampling;
+                ImplantModes newMode = ImplantModes.Off;
 
                 switch ( powerMode )
                 {
+                case PowerMode.Sampling:
                 case PowerMode.PowerModeHigh:
                 case PowerMode.PowerModeLow:
-                    newMode = ImplantModes.Enum_sampling;
+                    newMode = ImplantModes.Active;
                     // Clearing the timestamp makes the next data packet count as the first, so no
                     // gap is reported across the restart.
                     implantStatus.LastPacketTimestamp = null;
@@ -586,15 +587,16 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                     break;
 
                 case PowerMode.PowerModeNormal:
-                    newMode = ImplantModes.Enum_postsampling;
+                    newMode = ImplantModes.Sleep;
                     break;
 
                 case PowerMode.PowerModeOff:
-                    newMode = ImplantModes.Enum_presampling;
+                    newMode = ImplantModes.Off;
                     break;
 
+                case PowerMode.Idle:
                 case PowerMode.PowerModeStandby:
-                    newMode = ImplantModes.Enum_standby;
+                    newMode = ImplantModes.Standby;
                     break;
                 }
 
@@ -610,8 +612,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                         startTime_t = DateTimeUtil.ToTimeT( (DateTime)startTime );
                         switch ( newMode )
                         {
-                        case ImplantModes.Enum_postsampling:
-                        case ImplantModes.Enum_standby:
+                        case ImplantModes.Sleep:
+                        case ImplantModes.Standby:
                             // Standby and postsampling start later by the post sample time;
                             // sampling starts earlier by the pre sample time. With a start at t,
                             // pre time 5 and post time 10, sampling gets t minus 5 and standby
@@ -619,7 +621,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                             startTime_t += implantStatus.ProductImplantInfo.PostSampleTime;
                             break;
 
-                        case ImplantModes.Enum_sampling:
+                        case ImplantModes.Active:
                             // Unsigned arithmetic: if the pre sample time were larger than the
                             // time value the result would wrap around.
                             startTime_t -= implantStatus.ProductImplantInfo.PreSampleTime;
@@ -640,7 +642,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                 // Convert DateTime timespan to minutes, until Implant updated to
                 // support second precision.
                 uint asyncSleepDuration = 0;
-                if ( newMode == ImplantModes.Enum_postsampling ) 
+                if ( newMode == ImplantModes.Sleep ) 
                 {
                     if ( startTime != null ) 
                     {
@@ -665,14 +667,14 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
 
                 // When sampling is started with a stop time, the standby message
                 // is queued together with the start message.
-                if ( ( stopTime != null ) && ( newMode == ImplantModes.Enum_sampling ) )
+                if ( ( stopTime != null ) && ( newMode == ImplantModes.Active ) )
                 {
                     // Implant id and mode are the only fields; AsyncSleepDuration is 0 because the
                     // scheduled standby has no sleep interval.
                     var timedMsg = new NgCmdSetImplantMode() 
                                     { 
                                         ImplantId = (UInt32)dataSourceId,
-                                        ImplantMode = (byte)ImplantModes.Enum_standby,
+                                        ImplantMode = (byte)ImplantModes.Standby,
                                         StartTime = implantStopTime_t,
                                         AsyncSleepDuration = 0
                                     };
@@ -1127,7 +1129,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                     var msg = new NgCmdSetImplantMode
                         ( 
                             UInt32.MaxValue, 
-                            (byte)ImplantModes.Enum_standby, 
+                            (byte)ImplantModes.Standby, 
                             0, 
                             0
                         );

@@ -23,7 +23,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer {
                     var zalsavioSignalTypeDefinition = new SignalTypeDefinition(
                         signalType.SignalTypeId,
                         signalType.Description,
-                        signalType.Family,
+                        (ChannelSignalFamilys)signalType.Family,
                         signalType.Units,
                         signalType.SampleRate,
                         signalType.FilterCutoff,
