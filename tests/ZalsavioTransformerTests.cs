@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using EVRALIX.Common.Zalsavio;
+using EVRALIX.ZALSAVIO.TruSense.ProductDef;
+using EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol;
+using EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer;
+using MatrixHub;
+using Xunit;
+
+namespace Garrezo.Tests
+{
+    [Collection("MatrixHub")]
+    public class ZalsavioTransformerTests
+    {
+        private static Stream OneImplantBag(uint clcSerial, uint implantSerial)
+        {
+            Assert.NotNull(ProductDefinitionResource.Resource);
+            Assert.NotNull(ProductDefinitionResource.Resource.FindImplantTemplate(0));
+            var implant = (ConfigImplant)ProductDefinitionResource.Resource.FindImplantTemplate(0).Clone();
+            implant.Model = 1;
+            implant.Serial = implantSerial;
+            implant.OutputDataFormat = OutputDataFormats.Enum_16bit;
+            var clc = new ConfigClc { Model = 1, Serial = clcSerial, Name = "Bench" };
+            clc.Implants.Add(implant);
+            var bag = new ConfigBag();
+            bag.Clcs.Add(clc);
+            var stream = new MemoryStream();
+            bag.Save(stream);
+            stream.Position = 0;
+            return stream;
+        }
+
+        [Fact]
+        public void OneSecondOfHubSensorDataBecomesTenDataPacketsOnceSamplingStarts()
+        {
+            var transformer = new ZalsavioTransformer();
+            using (var hub = new Hub(new HubSettings { Serial = 4711, Model = 1 }))
+            {
+                hub.Start();
+                var dataEvent = new ManualResetEvent(false);
+                Assert.Null(transformer.SetConfiguration(OneImplantBag(4711, 42)));
+                Assert.True(transformer.Init(dataEvent, (s, e) => { }));
+                transformer.StartTransformer("TruSense", false);
+
+                // Nothing arrives before sampling starts; then the hub streams once a second.
+                Thread.Sleep(3000);
+                transformer.SetSampling(42, PowerMode.Sampling, null, null);
+                Assert.True(dataEvent.WaitOne(30000), "no sensor data reached the transformer");
+
+                var packets = new List<DataPacket>();
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                while (packets.Count < 10 && DateTime.UtcNow < deadline)
+                {
+                    DataPacket packet;
+                    transformer.ReadDataPacket(out packet);
+                    if (packet == null) { Thread.Sleep(50); continue; }
+                    packets.Add(packet);
+                }
+
+                Assert.Equal(10, packets.Count);
+                Assert.All(packets, p => Assert.Equal(42, p.DataSourceId));
+                // 100 samples a second: 10 per packet, 0.1 s apart.
+                Assert.Equal(10, packets[0].ChannelPackets.First(c => c.ChannelId == 1).ChannelData.Length);
+                Assert.Equal(TimeSpan.FromSeconds(0.1), packets[1].Timestamp - packets[0].Timestamp);
+                Assert.Equal(new float[] { 10, 11, 12, 13, 14, 15, 16, 17, 18, 19 },
+                             packets[1].ChannelPackets.First(c => c.ChannelId == 1).ChannelData);
+            }
+        }
+    }
+}
