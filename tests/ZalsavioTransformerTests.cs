@@ -17,8 +17,6 @@ namespace Garrezo.Tests
     {
         private static Stream OneImplantBag(uint clcSerial, uint implantSerial)
         {
-            Assert.NotNull(ProductDefinitionResource.Resource);
-            Assert.NotNull(ProductDefinitionResource.Resource.FindImplantTemplate(0));
             var implant = (ConfigImplant)ProductDefinitionResource.Resource.FindImplantTemplate(0).Clone();
             implant.Model = 1;
             implant.Serial = implantSerial;
@@ -67,6 +65,7 @@ namespace Garrezo.Tests
                 Assert.Equal(TimeSpan.FromSeconds(0.1), packets[1].Timestamp - packets[0].Timestamp);
                 Assert.Equal(new float[] { 10, 11, 12, 13, 14, 15, 16, 17, 18, 19 },
                              packets[1].ChannelPackets.First(c => c.ChannelId == 1).ChannelData);
+                transformer.Dispose();
             }
         }
     }
