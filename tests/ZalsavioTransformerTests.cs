@@ -21,10 +21,13 @@ namespace Garrezo.Tests
             implant.Model = 1;
             implant.Serial = implantSerial;
             implant.OutputDataFormat = OutputDataFormats.Enum_16bit;
-            var clc = new ConfigClc { Model = 1, Serial = clcSerial, Name = "Bench" };
+            implant.Name = "Rat1";
+            foreach (var soft in implant.SoftChannels) soft.Description = "Signal";
+            var clc = new ConfigClc { Model = 1, Serial = clcSerial, Name = "Bench", Frequency = ProductDefinitionResource.Resource.Frequencies.First() };
             clc.Implants.Add(implant);
             var bag = new ConfigBag();
             bag.Clcs.Add(clc);
+            Assert.True(bag.Validate(), bag.ErrorsAndWarningsListText());
             var stream = new MemoryStream();
             bag.Save(stream);
             stream.Position = 0;
@@ -39,8 +42,9 @@ namespace Garrezo.Tests
             {
                 hub.Start();
                 var dataEvent = new ManualResetEvent(false);
+                var events = new List<string>();
                 Assert.Null(transformer.SetConfiguration(OneImplantBag(4711, 42)));
-                Assert.True(transformer.Init(dataEvent, (s, e) => { }));
+                Assert.True(transformer.Init(dataEvent, (s, e) => { lock (events) events.Add(e.ToString()); }));
                 transformer.StartTransformer("TruSense", false);
 
                 // Nothing arrives before sampling starts; then the hub streams once a second.
@@ -59,6 +63,7 @@ namespace Garrezo.Tests
                 }
 
                 Assert.Equal(10, packets.Count);
+                lock (events) Assert.True(false, string.Join(" | ", events));
                 Assert.All(packets, p => Assert.Equal(42, p.DataSourceId));
                 // 100 samples a second: 10 per packet, 0.1 s apart.
                 Assert.Equal(10, packets[0].ChannelPackets.First(c => c.ChannelId == 1).ChannelData.Length);
