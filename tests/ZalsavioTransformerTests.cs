@@ -63,7 +63,7 @@ namespace Garrezo.Tests
                 }
 
                 Assert.Equal(10, packets.Count);
-                lock (events) Assert.True(false, string.Join(" | ", events));
+                lock (events) Assert.DoesNotContain(events, e => e.Contains("Incorrect data format"));
                 Assert.All(packets, p => Assert.Equal(42, p.DataSourceId));
                 // 100 samples a second: 10 per packet, 0.1 s apart.
                 Assert.Equal(10, packets[0].ChannelPackets.First(c => c.ChannelId == 1).ChannelData.Length);
