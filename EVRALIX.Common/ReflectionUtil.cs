@@ -208,7 +208,7 @@ namespace EVRALIX.Common
         /// <summary>
         /// True when both are null, or are of one type with equal instance fields (public or not).
         /// </summary>
-        public static Boolean IsIdentical(Object a, Object b)
+        public static Boolean IsIdentical(this Object a, Object b)
         {
             if (ReferenceEquals(a, b))
             {
