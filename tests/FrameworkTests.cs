@@ -146,3 +146,118 @@ namespace Garrezo.Tests
         }
     }
 }
+
+namespace Garrezo.Tests
+{
+    using System.Collections.Generic;
+    using EVRALIX.ZALSAVIO.Common.Framework.Interfaces;
+    using EVRALIX.ZALSAVIO.Common.Framework.UPnP;
+    using EVRALIX.ZALSAVIO.Common.TransformController;
+    using MatrixHub;
+
+    [Collection("MatrixHub")]
+    public class DeviceConfigCommonTests
+    {
+        /// <summary>The status a product transformer hands in (connected while it holds a connection id, as ClcStatus).</summary>
+        class HubStatus : IMatrixStatus
+        {
+            public string Name { get; set; }
+            public uint Serial { get; set; }
+            public uint Model { get; set; }
+            public bool IsConnected { get { return ConnectionId != 0; } set { if (!value) ConnectionId = 0; } }
+            public uint ConnectionId { get; set; }
+            public bool HaveStatus { get; set; }
+            public MatrixSynchronizationStatus SynchronizationStatus { get; set; }
+            public int Resets;
+            public void ResetMachineState() { Resets++; }
+            public object SyncRoot { get; } = new object();
+        }
+
+        /// <summary>Receives what the controller routes to its transformers.</summary>
+        class ProbeTransformer : ITransformer
+        {
+            public readonly List<DacssEvtGeneralMessage> GeneralMessages = new List<DacssEvtGeneralMessage>();
+            public bool IsShutdown { get; private set; }
+            public void Init(ITransformController transformController, out MatrixMessageSetList matrixMessageSetList) { matrixMessageSetList = null; }
+            public void Show(object sender) { }
+            public void StartTransformer(string uiDescription, bool showAtStartup) { }
+            public void StopTransformer() { IsShutdown = true; }
+            public string Description { get { return "probe"; } }
+            public void IncomingMessage(DateTime timestamp, object context, MxMessage message, ByteVector data)
+            {
+                var general = message as DacssEvtGeneralMessage;
+                if (general != null) lock (GeneralMessages) GeneralMessages.Add(general);
+            }
+            public void OutgoingMessageEcho(DateTime timestamp, MxMessage message, ByteVector data) { }
+        }
+
+        [Fact]
+        public void DeviceCommandsAndNtpWatchdogReachTheHubThroughTheController()
+        {
+            var probe = new ProbeTransformer();
+            using (var hub = new Hub(new HubSettings { Serial = 4715, Model = 78, MajorVersion = 3, MinorVersion = 2, BuildVersion = 17 }))
+            {
+                hub.Start();
+                var controller = TransformController.Factory(probe);
+                var status = new HubStatus { Name = "Ward-3", Serial = 4715, Model = 78 };
+                var config = new DeviceConfigCommon(controller, status, MxMessageSets.TruSense, new uint[] { 78 });
+                try
+                {
+                    // the hub as discovery describes it
+                    DeviceDescription device = null;
+                    for (int i = 0; i < 100 && device == null; i++)
+                    {
+                        Thread.Sleep(100);
+                        device = config.FindDeviceDescription();
+                    }
+                    Assert.NotNull(device);
+                    Assert.Equal("127.0.0.1", device.IpAddressStr);
+
+                    Assert.Equal(0, config.SendConnect(device));
+                    Assert.True(status.IsConnected);
+                    Assert.Equal(1, hub.ConnectionCount);
+
+                    Assert.Equal(0, config.SendPing());
+
+                    MxRspGetDacssVersion version;
+                    Assert.Equal(0, config.SendGetDacssVersion(out version));
+                    Assert.Equal(new[] { 3, 2, 17 }, new int[] { version.MajorVersion, version.MinorVersion, version.BuildVersion });
+
+                    // the name is sent only where it differs from the hub's
+                    Assert.Equal(0, config.SendSetMatrixNameIfDiff("MatrixHub", 51));
+                    Assert.Equal("Ward-3", hub.Name);
+
+                    Assert.Equal(0, config.SendSetNtpServerAddress("127.0.0.1"));
+
+                    // the first poll goes out at once; the hub's peer 127.0.0.1 is not one of this
+                    // workstation's own addresses, so the status reported is unacceptable
+                    config.NtpStartWatchdog();
+                    DacssEvtGeneralMessage reported = null;
+                    for (int i = 0; i < 100 && reported == null; i++)
+                    {
+                        Thread.Sleep(50);
+                        lock (probe.GeneralMessages) reported = probe.GeneralMessages.FirstOrDefault();
+                    }
+                    config.NtpStopWatchdog();
+                    Assert.NotNull(reported);
+                    Assert.Equal((short)DacssEvtGeneralMessageCode.MatrixTimeSyncUnacceptable, reported.MessageCode);
+                    Assert.Equal((uint)MxMessageSets.TruSense, reported.MessageSet);
+                    Assert.Equal(4715u, reported.MatrixSerial);
+                    Assert.Contains("Matrix is not set to use local time", reported.Message);
+                    Assert.EndsWith("[127.0.0.1]", reported.Message);
+
+                    config.Disconnect(true);
+                    Assert.False(status.IsConnected);
+                    Assert.Equal(1, status.Resets);
+                }
+                finally
+                {
+                    config.Dispose();
+                    foreach (ITransformer t in ((TransformController)controller).Transformers)
+                        t.StopTransformer();
+                    controller.UnRegisterTransformer(probe);
+                }
+            }
+        }
+    }
+}
