@@ -153,6 +153,8 @@ namespace Garrezo.Tests
     using EVRALIX.ZALSAVIO.Common.Framework.Interfaces;
     using EVRALIX.ZALSAVIO.Common.Framework.UPnP;
     using EVRALIX.ZALSAVIO.Common.TransformController;
+    using EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer;
+    using EVRALIX.ZALSAVIO.TruSense.DataTransformer;
     using MatrixHub;
 
     [Collection("MatrixHub")]
@@ -189,6 +191,17 @@ namespace Garrezo.Tests
                 if (general != null) lock (GeneralMessages) GeneralMessages.Add(general);
             }
             public void OutgoingMessageEcho(DateTime timestamp, MxMessage message, ByteVector data) { }
+
+            public DacssEvtGeneralMessage WaitFor(Func<DacssEvtGeneralMessage, bool> match)
+            {
+                DacssEvtGeneralMessage found = null;
+                for (int i = 0; i < 100 && found == null; i++)
+                {
+                    Thread.Sleep(100);
+                    lock (GeneralMessages) found = GeneralMessages.FirstOrDefault(match);
+                }
+                return found;
+            }
         }
 
         [Fact]
@@ -198,19 +211,20 @@ namespace Garrezo.Tests
             using (var hub = new Hub(new HubSettings { Serial = 4715, Model = 78, MajorVersion = 3, MinorVersion = 2, BuildVersion = 17 }))
             {
                 hub.Start();
-                var controller = TransformController.Factory(probe);
+                var first = new ChannelDataTransformer();
+                var controller = (TransformController)TransformController.Factory(first);
                 var status = new HubStatus { Name = "Ward-3", Serial = 4715, Model = 78 };
                 var config = new DeviceConfigCommon(controller, status, MxMessageSets.TruSense, new uint[] { 78 });
                 try
                 {
-                    // the hub as discovery describes it
-                    DeviceDescription device = null;
-                    for (int i = 0; i < 100 && device == null; i++)
-                    {
+                    // once the product's transformers are loaded, another one registers with the
+                    // running controller and learns the hub from discovery's found event
+                    for (int i = 0; i < 100 && !controller.Transformers.Any(t => t is AssessmentDataTransformer); i++)
                         Thread.Sleep(100);
-                        device = config.FindDeviceDescription();
-                    }
-                    Assert.NotNull(device);
+                    Assert.Same(controller, TransformController.Factory(probe));
+                    DacssEvtGeneralMessage found = probe.WaitFor(m => m.MessageCode == (short)DacssEvtGeneralMessageCode.UpnpDeviceFound && m.MatrixSerial == 4715);
+                    Assert.NotNull(found);
+                    DeviceDescription device = DeviceDescription.LoadFromXmlString(found.Message);
                     Assert.Equal("127.0.0.1", device.IpAddressStr);
 
                     Assert.Equal(0, config.SendConnect(device));
@@ -232,12 +246,8 @@ namespace Garrezo.Tests
                     // the first poll goes out at once; the hub's peer 127.0.0.1 is not one of this
                     // workstation's own addresses, so the status reported is unacceptable
                     config.NtpStartWatchdog();
-                    DacssEvtGeneralMessage reported = null;
-                    for (int i = 0; i < 100 && reported == null; i++)
-                    {
-                        Thread.Sleep(50);
-                        lock (probe.GeneralMessages) reported = probe.GeneralMessages.FirstOrDefault();
-                    }
+                    DacssEvtGeneralMessage reported = probe.WaitFor(m => m.MessageCode == (short)DacssEvtGeneralMessageCode.MatrixTimeSyncUnacceptable
+                                                                        || m.MessageCode == (short)DacssEvtGeneralMessageCode.MatrixTimeSyncAcceptable);
                     config.NtpStopWatchdog();
                     Assert.NotNull(reported);
                     Assert.Equal((short)DacssEvtGeneralMessageCode.MatrixTimeSyncUnacceptable, reported.MessageCode);
@@ -249,13 +259,17 @@ namespace Garrezo.Tests
                     config.Disconnect(true);
                     Assert.False(status.IsConnected);
                     Assert.Equal(1, status.Resets);
+                    for (int i = 0; i < 50 && hub.ConnectionCount > 0; i++)
+                        Thread.Sleep(100);
+                    Assert.Equal(0, hub.ConnectionCount);
                 }
                 finally
                 {
                     config.Dispose();
-                    foreach (ITransformer t in ((TransformController)controller).Transformers)
+                    foreach (ITransformer t in controller.Transformers)
                         t.StopTransformer();
                     controller.UnRegisterTransformer(probe);
+                    controller.UnRegisterTransformer(first);
                 }
             }
         }
