@@ -97,6 +97,7 @@ namespace Garrezo.Tests
                 Assert.Equal(0, response.ErrorCode);
                 Assert.IsType<MxRspMatrixPing>(response.ResponseMessage);
                 Assert.Equal(9u, response.ResponseMessage.Header.Seq);
+                for (int i = 0; i < 100 && matched == 0; i++) Thread.Sleep(10); // counted after MessageIn completes the wait
                 Assert.Equal(1, matched);
             }
             finally
