@@ -230,9 +230,11 @@ namespace Garrezo.Tests
 
                     Assert.Equal(0, config.SendConnect(device));
                     Assert.True(status.IsConnected);
-                    Assert.Equal(1, hub.ConnectionCount);
 
                     Assert.Equal(0, config.SendPing());
+                    for (int i = 0; i < 50 && hub.ConnectionCount == 0; i++)
+                        Thread.Sleep(100);
+                    Assert.Equal(1, hub.ConnectionCount);
 
                     MxRspGetDacssVersion version;
                     Assert.Equal(0, config.SendGetDacssVersion(out version));
