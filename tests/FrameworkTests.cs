@@ -97,6 +97,7 @@ namespace Garrezo.Tests
                 Assert.Equal(0, response.ErrorCode);
                 Assert.IsType<MxRspMatrixPing>(response.ResponseMessage);
                 Assert.Equal(9u, response.ResponseMessage.Header.Seq);
+                for (int i = 0; i < 100 && matched == 0; i++) Thread.Sleep(10); // counted after MessageIn completes the wait
                 Assert.Equal(1, matched);
             }
             finally
@@ -143,6 +144,137 @@ namespace Garrezo.Tests
             Assert.Equal(64000u, notYetPolled.EstimatedMillisecToNextSync);
 
             Assert.False(new NtpqStatus("     remote           refid      st t when poll reach   delay   offset  jitter").IsValid);
+        }
+    }
+}
+
+namespace Garrezo.Tests
+{
+    using System.Collections.Generic;
+    using EVRALIX.ZALSAVIO.Common.Framework.Interfaces;
+    using EVRALIX.ZALSAVIO.Common.Framework.UPnP;
+    using EVRALIX.ZALSAVIO.Common.TransformController;
+    using EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer;
+    using EVRALIX.ZALSAVIO.TruSense.DataTransformer;
+    using MatrixHub;
+
+    [Collection("MatrixHub")]
+    public class DeviceConfigCommonTests
+    {
+        /// <summary>The status a product transformer hands in (connected while it holds a connection id, as ClcStatus).</summary>
+        class HubStatus : IMatrixStatus
+        {
+            public string Name { get; set; }
+            public uint Serial { get; set; }
+            public uint Model { get; set; }
+            public bool IsConnected { get { return ConnectionId != 0; } set { if (!value) ConnectionId = 0; } }
+            public uint ConnectionId { get; set; }
+            public bool HaveStatus { get; set; }
+            public MatrixSynchronizationStatus SynchronizationStatus { get; set; }
+            public int Resets;
+            public void ResetMachineState() { Resets++; }
+            public object SyncRoot { get; } = new object();
+        }
+
+        /// <summary>Receives what the controller routes to its transformers.</summary>
+        class ProbeTransformer : ITransformer
+        {
+            public readonly List<DacssEvtGeneralMessage> GeneralMessages = new List<DacssEvtGeneralMessage>();
+            public bool IsShutdown { get; private set; }
+            public void Init(ITransformController transformController, out MatrixMessageSetList matrixMessageSetList) { matrixMessageSetList = null; }
+            public void Show(object sender) { }
+            public void StartTransformer(string uiDescription, bool showAtStartup) { }
+            public void StopTransformer() { IsShutdown = true; }
+            public string Description { get { return "probe"; } }
+            public void IncomingMessage(DateTime timestamp, object context, MxMessage message, ByteVector data)
+            {
+                var general = message as DacssEvtGeneralMessage;
+                if (general != null) lock (GeneralMessages) GeneralMessages.Add(general);
+            }
+            public void OutgoingMessageEcho(DateTime timestamp, MxMessage message, ByteVector data) { }
+
+            public DacssEvtGeneralMessage WaitFor(Func<DacssEvtGeneralMessage, bool> match)
+            {
+                DacssEvtGeneralMessage found = null;
+                for (int i = 0; i < 100 && found == null; i++)
+                {
+                    Thread.Sleep(100);
+                    lock (GeneralMessages) found = GeneralMessages.FirstOrDefault(match);
+                }
+                return found;
+            }
+        }
+
+        [Fact]
+        public void DeviceCommandsAndNtpWatchdogReachTheHubThroughTheController()
+        {
+            var probe = new ProbeTransformer();
+            using (var hub = new Hub(new HubSettings { Serial = 4715, Model = 78, MajorVersion = 3, MinorVersion = 2, BuildVersion = 17 }))
+            {
+                hub.Start();
+                var first = new ChannelDataTransformer();
+                var controller = (TransformController)TransformController.Factory(first);
+                var status = new HubStatus { Name = "Ward-3", Serial = 4715, Model = 78 };
+                var config = new DeviceConfigCommon(controller, status, MxMessageSets.TruSense, new uint[] { 78 });
+                try
+                {
+                    // once the product's transformers are loaded, another one registers with the
+                    // running controller and learns the hub from discovery's found event
+                    for (int i = 0; i < 100 && !controller.Transformers.Any(t => t is AssessmentDataTransformer); i++)
+                        Thread.Sleep(100);
+                    Assert.Same(controller, TransformController.Factory(probe));
+                    DacssEvtGeneralMessage found = probe.WaitFor(m => m.MessageCode == (short)DacssEvtGeneralMessageCode.UpnpDeviceFound && m.MatrixSerial == 4715);
+                    Assert.NotNull(found);
+                    DeviceDescription device = DeviceDescription.LoadFromXmlString(found.Message);
+                    Assert.Equal("127.0.0.1", device.IpAddressStr);
+
+                    Assert.Equal(0, config.SendConnect(device));
+                    Assert.True(status.IsConnected);
+
+                    Assert.Equal(0, config.SendPing());
+                    for (int i = 0; i < 50 && hub.ConnectionCount == 0; i++)
+                        Thread.Sleep(100);
+                    Assert.Equal(1, hub.ConnectionCount);
+
+                    MxRspGetDacssVersion version;
+                    Assert.Equal(0, config.SendGetDacssVersion(out version));
+                    Assert.Equal(new[] { 3, 2, 17 }, new int[] { version.MajorVersion, version.MinorVersion, version.BuildVersion });
+
+                    // the name is sent only where it differs from the hub's
+                    Assert.Equal(0, config.SendSetMatrixNameIfDiff("MatrixHub", 51));
+                    Assert.Equal("Ward-3", hub.Name);
+
+                    Assert.Equal(0, config.SendSetNtpServerAddress("127.0.0.1"));
+
+                    // the first poll goes out at once; the hub's peer 127.0.0.1 is not one of this
+                    // workstation's own addresses, so the status reported is unacceptable
+                    config.NtpStartWatchdog();
+                    DacssEvtGeneralMessage reported = probe.WaitFor(m => m.MessageCode == (short)DacssEvtGeneralMessageCode.MatrixTimeSyncUnacceptable
+                                                                        || m.MessageCode == (short)DacssEvtGeneralMessageCode.MatrixTimeSyncAcceptable);
+                    config.NtpStopWatchdog();
+                    Assert.NotNull(reported);
+                    Assert.Equal((short)DacssEvtGeneralMessageCode.MatrixTimeSyncUnacceptable, reported.MessageCode);
+                    Assert.Equal((uint)MxMessageSets.TruSense, reported.MessageSet);
+                    Assert.Equal(4715u, reported.MatrixSerial);
+                    Assert.Contains("Matrix is not set to use local time", reported.Message);
+                    Assert.EndsWith("[127.0.0.1]", reported.Message);
+
+                    config.Disconnect(true);
+                    Assert.False(status.IsConnected);
+                    Assert.Equal(1, status.Resets);
+                    for (int i = 0; i < 50 && hub.ConnectionCount > 0; i++)
+                        Thread.Sleep(100);
+                    Assert.Equal(0, hub.ConnectionCount);
+                }
+                finally
+                {
+                    config.Dispose();
+                    foreach (ITransformer t in controller.Transformers)
+                        t.StopTransformer();
+                    controller.UnRegisterTransformer(probe);
+                    controller.UnRegisterTransformer(first);
+                }
+            }
         }
     }
 }
