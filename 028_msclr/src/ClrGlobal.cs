@@ -15,7 +15,14 @@ internal class ClrGlobal
 
 	public static Garrezo.SamplingManager.SamplingManagerInstance g_SamplingManager = null;
 
-	public static System.Windows.Application g_App = null;
+	// Held in a nested class: a type with a WPF-typed field does not load where WPF is missing (Mono),
+	// and the non-WPF entry points use the other slots.
+	public static System.Windows.Application g_App { get { return WpfSlot.App; } set { WpfSlot.App = value; } }
+
+	private static class WpfSlot
+	{
+		public static System.Windows.Application App = null;
+	}
 
 	public static Garrezo.WaveformFile.WaveformDatasetReader ACQ_FileReader = null;
 }

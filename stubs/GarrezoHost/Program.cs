@@ -2,8 +2,8 @@
 // does the host's part for the managed entry points that do not need WPF, and no more: it wires
 // ExperimentGateway to 028's interop classes (ClrInit without the WPF application), creates or opens
 // the experiment named on its command line, puts one subject on a channel of a device the engine
-// finds (the hub stand-in, started here unless NoHub is given), samples it through the sampling
-// manager with DravadexAcquire, writes what arrives to the waveform, marks and results files as the
+// finds (the EApr instrument stand-in started here on loopback; the hub stand-in is started too
+// unless NoHub is given), samples it through the sampling manager with DravadexAcquire, writes what arrives to the waveform, marks and results files as the
 // native side did, reads them back through 028's readers and prints what it read.
 //
 //   mono GarrezoHost.exe <experiment folder> [Seconds=5] [NoHub] [hub settings Name=value ...]
@@ -12,7 +12,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Serialization;
+using Discovery;
 using EVRALIX.Common.Zalsavio;
+using EVRALIX.ZALSAVIO.EApr;
+using EVRALIX.ZalsavioEngine;
 using Garrezo.Objects;
 using Garrezo.WaveformFile;
 
@@ -22,6 +26,10 @@ namespace GarrezoHost
     {
         /// <summary>The averaged result the host stores per second of each channel (parameter 0).</summary>
         private const int MeanParameter = 0;
+
+        /// <summary>Type code and serial number of the EApr instrument stand-in.</summary>
+        private const ushort EAprTypeCode = 0x8001;
+        private const uint EAprSerial = 1001;
 
         public static int Main(string[] args)
         {
@@ -40,12 +48,16 @@ namespace GarrezoHost
                 hub = new MatrixHub.Hub(MatrixHub.HubSettings.Load(args));
                 hub.Start();
             }
+            // The instrument listens where the settings (EApr.BroadcastAddress, EApr.BroadcastPort,
+            // EApr.ProbePort) point the plug-in's search and probe.
+            var eapr = new EAprDevice.EAprDeviceStandIn(DiscoveryConfig.BroadcastAddress, DiscoveryConfig.BroadcastPort, DiscoveryConfig.ProbePort, EAprTypeCode, EAprSerial);
             try
             {
                 // ClrInit's part without the WPF application object.
                 ExperimentGateway.Initialize(new WINAP.ExperimentNativeInterop(), new WINAP.WPFStateInterop(), new DerivedParameterFactory());
                 Experiment experiment = OpenExperiment(Path.GetFullPath(folder));
                 Module1.ConfigClrHardwareObjects(experiment);
+                ConfigureEApr(new AmbientDevice(EAprTypeCode, EAprSerial, DiscoveryConfig.BroadcastAddress));
                 Subject subject = ConfigureSubject(experiment);
                 if (subject == null)
                 {
@@ -53,16 +65,17 @@ namespace GarrezoHost
                     return 1;
                 }
                 Sample(experiment, subject, seconds);
-                Module1.DestroySamplingManagerInstance();
                 return ReadBack(experiment, subject);
             }
             finally
             {
+                Module1.DestroySamplingManagerInstance();
                 Module1.UnloadExperiment();
                 if (hub != null)
                 {
                     hub.Dispose();
                 }
+                eapr.Dispose();
             }
         }
 
@@ -85,6 +98,32 @@ namespace GarrezoHost
                 Console.WriteLine("Created experiment {0}", experiment.ExperimentFilePath);
             }
             return experiment;
+        }
+
+        /// <summary>
+        /// The hardware setup the EApr configuration window saves, without the window: the
+        /// instrument on the system, applied to the plug-in as its configuration.
+        /// </summary>
+        private static void ConfigureEApr(AmbientDevice device)
+        {
+            ZalsavioUnit unit = ZalsavioUnitRegistry.Instance.FindById(DiscoveryConfig.ServiceId);
+            if (unit == null)
+            {
+                Console.WriteLine("The EApr plug-in is not loaded.");
+                return;
+            }
+            var sources = new SourcesManager();
+            sources.AddSource(device);
+            using (var configuration = new MemoryStream())
+            {
+                new XmlSerializer(typeof(SourcesManager)).Serialize(configuration, sources);
+                if (!unit.SetConfiguration(configuration, true))
+                {
+                    Console.WriteLine("EApr configuration refused.");
+                }
+            }
+            ClrGlobal.g_SamplingManager.Refresh();
+            Console.WriteLine("EApr instrument {0} configured", device.SerialNumber);
         }
 
         /// <summary>
@@ -134,14 +173,14 @@ namespace GarrezoHost
         {
             var manager = ClrGlobal.g_SamplingManager;
             var channels = subject.Channels.Where(c => c.IsEnabled).ToList();
-            Module1.InitBufferedResultsDatabase();
-            using (ResultsDatabase results = Module1.InitResultsDatabase())
+            // One results database for the run, as the native side held one (030's results root):
+            // the buffered one (InitBufferedResultsDatabase) opens shards of its own, and nothing
+            // configures channels on those, so its inserts would find no channel.
+            ResultsDatabase results = Module1.InitResultsDatabase();
+            foreach (SubjectChannel channel in channels)
             {
-                foreach (SubjectChannel channel in channels)
-                {
-                    results.ConfigureChannel(channel, 0, channel.Label, "Mean");
-                    results.InsertParameter(channel, MeanParameter, "Mean", string.Empty);
-                }
+                results.ConfigureChannel(channel, 0, channel.Label, "Mean");
+                results.InsertParameter(channel, MeanParameter, "Mean", string.Empty);
             }
             var marks = new BufferedMarksDatabaseWriter(experiment, null, null);
             var waveform = new WaveformDatasetWriter();
@@ -149,9 +188,15 @@ namespace GarrezoHost
             waveform.CreateSubject(subject.SubjectId, subject.Name);
             var secondValues = new Dictionary<long, List<float>>();
             var secondStart = new Dictionary<long, DateTime>();
+            var sampleSpans = new Dictionary<long, TimeSpan>();
             foreach (SubjectChannel channel in channels)
             {
+                // the rate and range of the device channel the subject channel is on
+                ZalsavioChannel source = SourceChannel(channel);
+                sampleSpans[channel.SubjectChannelId] = TimeSpan.FromTicks(source.TicksPerSample);
                 waveform.CreateChannel(subject.SubjectId, channel.SubjectChannelId);
+                waveform.SetChannelTicksPerSample(subject.SubjectId, channel.SubjectChannelId, sampleSpans[channel.SubjectChannelId]);
+                waveform.SetChannelScalingInfo(subject.SubjectId, channel.SubjectChannelId, source.LowerLimit, source.UpperLimit);
                 secondValues[channel.SubjectChannelId] = new List<float>();
             }
 
@@ -182,12 +227,9 @@ namespace GarrezoHost
                     {
                         continue;
                     }
-                    // a packet holds 100 ms of the channel
-                    TimeSpan span = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 10 / data.ChannelData.Length);
-                    waveform.SetChannelTicksPerSample(subject.SubjectId, data.SubjectChannelId, span);
                     waveform.PutFloats(subject.SubjectId, data.SubjectChannelId, data.ChannelData);
-                    MarkMissingSamples(marks, data, packet.TimeStamp, span);
-                    AddToSecond(data, packet.TimeStamp, secondValues, secondStart);
+                    MarkMissingSamples(marks, data, packet.TimeStamp, sampleSpans[data.SubjectChannelId]);
+                    AddToSecond(results, data, packet.TimeStamp, secondValues, secondStart);
                 }
             }
             manager.StopSubjects(new List<long> { subject.SubjectId });
@@ -197,13 +239,23 @@ namespace GarrezoHost
             }
             foreach (long channelId in secondValues.Keys)
             {
-                StoreMean(channelId, secondValues, secondStart);
+                StoreMean(results, channelId, secondValues, secondStart);
             }
+            results.Dispose();
             waveform.CloseDataset();
             waveform.Dispose();
             marks.Dispose();
-            Module1.DisposeBufferedResultsDatabase();
             Module1.SaveExperiment();
+        }
+
+        /// <summary>The engine's channel that a subject channel is on.</summary>
+        private static ZalsavioChannel SourceChannel(SubjectChannel channel)
+        {
+            HardwareChannelIdInfo id = channel.HardwareChannelIdentifier;
+            return ClrGlobal.g_SamplingManager.EnumerateConfiguredDataSources(id.ZalsavioId)
+                .Where(s => s.Id == id.SourceId)
+                .SelectMany(s => s.Channels)
+                .First(c => c.ChannelNumber == id.ZalsavioChannelIndex);
         }
 
         private static void MarkMissingSamples(BufferedMarksDatabaseWriter marks, ExperimentChannelPacket data, DateTime time, TimeSpan span)
@@ -224,19 +276,19 @@ namespace GarrezoHost
             }
         }
 
-        private static void AddToSecond(ExperimentChannelPacket data, DateTime time, Dictionary<long, List<float>> values, Dictionary<long, DateTime> starts)
+        private static void AddToSecond(ResultsDatabase results, ExperimentChannelPacket data, DateTime time, Dictionary<long, List<float>> values, Dictionary<long, DateTime> starts)
         {
             DateTime second = new DateTime(time.Ticks - time.Ticks % TimeSpan.TicksPerSecond, time.Kind);
             DateTime current;
             if (starts.TryGetValue(data.SubjectChannelId, out current) && current != second)
             {
-                StoreMean(data.SubjectChannelId, values, starts);
+                StoreMean(results, data.SubjectChannelId, values, starts);
             }
             starts[data.SubjectChannelId] = second;
             values[data.SubjectChannelId].AddRange(data.ChannelData.Where(v => !float.IsNaN(v)));
         }
 
-        private static void StoreMean(long channelId, Dictionary<long, List<float>> values, Dictionary<long, DateTime> starts)
+        private static void StoreMean(ResultsDatabase results, long channelId, Dictionary<long, List<float>> values, Dictionary<long, DateTime> starts)
         {
             DateTime start;
             if (!starts.TryGetValue(channelId, out start))
@@ -245,7 +297,7 @@ namespace GarrezoHost
             }
             List<float> second = values[channelId];
             float? mean = second.Count == 0 ? (float?)null : second.Average();
-            ClrGlobal.g_BufferedResultsDB.InsertAveragedResult(channelId, MeanParameter, start, start.AddSeconds(1), mean);
+            results.InsertAveragedResult(channelId, MeanParameter, start, start.AddSeconds(1), mean);
             second.Clear();
             starts.Remove(channelId);
         }
