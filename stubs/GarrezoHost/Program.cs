@@ -3,8 +3,9 @@
 // ExperimentGateway to 028's interop classes (ClrInit without the WPF application), creates or opens
 // the experiment named on its command line, puts one subject on a channel of a device the engine
 // finds (the EApr instrument stand-in started here on loopback; the hub stand-in is started too
-// unless NoHub is given), samples it through the sampling manager with DravadexAcquire, writes what arrives to the waveform, marks and results files as the
-// native side did, reads them back through 028's readers and prints what it read.
+// unless NoHub is given), samples it through the sampling manager with DravadexAcquire, writes
+// what arrives to the waveform, marks and results files as the native side did, reads them back
+// through 028's readers and prints what it read.
 //
 //   mono GarrezoHost.exe <experiment folder> [Seconds=5] [NoHub] [hub settings Name=value ...]
 using System;
