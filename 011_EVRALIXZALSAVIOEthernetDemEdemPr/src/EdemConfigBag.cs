@@ -107,6 +107,23 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
         }
 
         /// <summary>
+        /// True when both bags save to the same XML (Configure tells from this whether the editor changed anything).
+        /// </summary>
+        public bool IsIdentical(EdemConfigBag rhs)
+        {
+            if (rhs == null)
+            {
+                return false;
+            }
+
+            var mine = new MemoryStream();
+            var theirs = new MemoryStream();
+            Save(mine);
+            rhs.Save(theirs);
+            return mine.ToArray().SequenceEqual(theirs.ToArray());
+        }
+
+        /// <summary>
         /// Defines the Bag configuration storage in the Windows C:\ProgramData\EVRALIX\SystemConfiguration\resources\AIGBA3100\configs directory.
         /// </summary>
         /// <returns></returns>

@@ -54,6 +54,14 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
 		InvalidImplantConfiguration = 6,
 		ImplantRequestedInfoUnavailable,
 		ImplantOutOfRange = 11,
+		// Names the transformer (010) uses: spellings of the codes above, and the codes between them.
+		ImplantUnavailable = ImplantRequestedInfoUnavailable,
+		BadConfig = InvalidImplantConfiguration,
+		BadSnSet = 5,
+		NoAnalogRx = 8,
+		BadMode = 9,
+		BadHashCode = 10,
+		WaveformNotSupported = 12,
 		// unsuccessful - error detected but no response seen by eMATRIX
         UnspecifiedError = -1,
 	}
@@ -85,6 +93,10 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
         ActivityOnly = 1,
 		// Implant will transmist all sMEM values ("full data" mode).
         Full = 3,
+        // Names the transformer (010) uses: stop, standby (activity only) and sampling (full data).
+        StopSampling = Off,
+        Idle = ActivityOnly,
+        Sampling = Full,
 	}
 #endregion
 
@@ -104,6 +116,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
         ImplantSamplingModeChangedToOff = 0x1E03,
         ImplantSamplingModeChangedToFull = 0x1E04,
         ImplantSamplingModeChangedToActivityOnly = 0x1E05,
+        // Names ImplantStatus (010) uses; Unknown stands for a code outside this list.
+        Unknown = 0,
+        ImplantStopped = ImplantSamplingModeChangedToOff,
+        ImplantStarted = ImplantSamplingModeChangedToFull,
+        ImplantRunning = ImplantSamplingModeChangedToActivityOnly,
 
         RxError = 0x2E01,
         RxConnected = 0x2E02,

@@ -84,7 +84,25 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         CmdGetTrxInformation,
         AsynchronousCommandFailure,
         UnsupportedMatrixVersion,
-        BusyMatrix
+        BusyMatrix,
+        // Communication states the eDEM transformer (010) reports; the hub without a receiver is
+        // MatrixDoesNotHaveaTrxConnected.
+        NoTrxConnected = MatrixDoesNotHaveaTrxConnected,
+        DeviceCommunicationsError = BusyMatrix + 1,
+        DeviceCommunicationsRestored,
+        DeviceCommunicationsTimeout,
+        TransmitterConnected,
+        TransmitterDisconnected,
+        TransmitterTimeout,
+        TransmitterMissing,
+        TransmitterStatusUnknown,
+        TransmitterSignalWeak,
+        TransmitterSignalGood,
+        TransmitterSignalNoisy,
+        TrxRouteOn,
+        TrxRouteOff,
+        TrxRouteChanged,
+        TrxRouteError
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1008:EnumsShouldHaveZeroValue")]
@@ -113,6 +131,14 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         /// The CLC sends its DSP configuration (a ConfigBag) as the message text when it connects.
         /// </summary>
         DspConfigFileConfirmation,
+        // Names the eDEM transformer (010) uses: the hardware-control events, and the hub client's
+        // configuration state.
+        HwControlRegain = RegainHwControl,
+        HwControlRelease = ReleaseHwControl,
+        HwControlInUse = DspConfigFileConfirmation + 1,
+        MxClientConfigSynchronized,
+        MxClientConfigUnSynchronized,
+        MxClientStatusQueryResponse,
     }
 
 }

@@ -31,7 +31,9 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         PostErrorDataPartitionRepaired = 0x20,
         PostErrorDataPartitionRepairFail = 0x40,
         PostErrorScratchPartitionRepaired = 0x80,
-        PostErrorScratchPartitionRepairFail = 0x100
+        PostErrorScratchPartitionRepairFail = 0x100,
+        // Name 010 uses.
+        Good = PostInfoNoError
     }
 
     /// <summary>

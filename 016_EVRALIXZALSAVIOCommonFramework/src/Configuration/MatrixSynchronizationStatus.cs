@@ -6,6 +6,9 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Configuration
         /// Zero is Unsynchronized, so a default status reads as unsynchronized.
         /// </summary>
         Unsynchronized = 0,
-        Synchronized = 1
+        Synchronized = 1,
+        // Names 010 uses.
+        UnKnown = Unsynchronized,
+        Okay = Synchronized
     }
 }

@@ -929,6 +929,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     break;
                 case 0x1E03:
                     type = ZalsavioEventType.PowerModeChanged;
+                    implantStatus.IncomingModeChangeEvt(rspMsg);
                     implantStatus.CurrentPowerMode = PowerMode.Idle;
                     implantStatus.DesiredImplantMode.Mode = 0;
                     severity = SeverityLevel.Info;
@@ -939,6 +940,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     break;
                 case 0x1E04:
                     type = ZalsavioEventType.PowerModeChanged;
+                    implantStatus.IncomingModeChangeEvt(rspMsg);
                     implantStatus.CurrentPowerMode = PowerMode.Active;
                     severity = SeverityLevel.Info;
 
@@ -948,6 +950,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     break;
                 case 0x1E05:
                     type = ZalsavioEventType.PowerModeChanged;
+                    implantStatus.IncomingModeChangeEvt(rspMsg);
                     severity = SeverityLevel.Info;
 
                     implantStatus.EdemStatus.MyDeviceConfig.StartNtpStatusWatchdog();
