@@ -27,6 +27,7 @@ namespace MatrixHub
         private readonly Dictionary<uint, Func<MxMessage, IEnumerable<MxMessage>>> _handlers =
             new Dictionary<uint, Func<MxMessage, IEnumerable<MxMessage>>>();
         private readonly List<uint> _connections = new List<uint>();
+        private readonly List<IHubModule> _modules = new List<IHubModule>();
         private AsyncServer _server;
         private SsdpResponder _ssdp;
 
@@ -37,11 +38,19 @@ namespace MatrixHub
             foreach (Type type in typeof(Hub).Assembly.GetTypes()
                         .Where(t => typeof(IHubModule).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface))
             {
-                ((IHubModule)Activator.CreateInstance(type)).Register(this);
+                var module = (IHubModule)Activator.CreateInstance(type);
+                module.Register(this);
+                _modules.Add(module);
             }
         }
 
         public HubSettings Settings { get; private set; }
+
+        /// <summary>The registered module of type T (what it was sent).</summary>
+        public T Module<T>() where T : IHubModule
+        {
+            return _modules.OfType<T>().First();
+        }
 
         /// <summary>The hub's name (MxCmdSetMatrixName).</summary>
         public string Name { get; set; }
