@@ -75,8 +75,9 @@ namespace Garrezo.Tests
             var packets = Drain(queue, dataEvent, 3000);
             processor.StopAt(DateTime.UtcNow);
             processor.Dispose();
-            Thread.Sleep(300);
             DataPacket late;
+            do { queue.GetItem(out late); } while (late != null); // made before the stop
+            Thread.Sleep(500);
             queue.GetItem(out late);
             Assert.Null(late);
 

@@ -37,6 +37,7 @@ namespace Garrezo.Tests
             using (var hub = new Hub(new HubSettings { Serial = 4714, Model = 1 }))
             {
                 hub.Start();
+                EdemCommonTests.AwaitNoController();
                 var transformer = new EDemZalsavioTransformer();
                 try
                 {
@@ -58,7 +59,8 @@ namespace Garrezo.Tests
                         }
                     }
 
-                    var sample = packets.First(p => !float.IsNaN(p.ChannelPackets[0].ChannelData[0]));
+                    var sample = packets.FirstOrDefault(p => !float.IsNaN(p.ChannelPackets[0].ChannelData[0]));
+                    Assert.True(sample != null, string.Join("\n", events.Select(e => e.ToString())) + " packets " + packets.Count);
                     Assert.Equal((long)implant.AggregateImplantId, sample.DataSourceId);
                     Assert.Equal(new[] { 1, 2 }, sample.ChannelPackets.Select(c => c.ChannelId));
                     var sent = hub.Module<EDemModule>().Implants;
@@ -72,6 +74,7 @@ namespace Garrezo.Tests
                 {
                     transformer.StopTransformer();
                     transformer.Dispose();
+                    EdemCommonTests.AwaitNoController();
                 }
             }
         }
