@@ -108,6 +108,24 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         DCSM_MXIC_TX_Uninstalled,
         /// <summary>No status received yet.</summary>
         Operational = 0,
+        // Communication states the eDEM transformer (010) reports; the hub without a receiver is
+        // MatrixDoesNotHaveaTrxConnected.
+        NoTrxConnected = MatrixDoesNotHaveaTrxConnected,
+        DeviceCommunicationsError = DCSM_MXIC_TX_Uninstalled + 1,
+        DeviceCommunicationsRestored,
+        DeviceCommunicationsTimeout,
+        TransmitterConnected,
+        TransmitterDisconnected,
+        TransmitterTimeout,
+        TransmitterMissing,
+        TransmitterStatusUnknown,
+        TransmitterSignalWeak,
+        TransmitterSignalGood,
+        TransmitterSignalNoisy,
+        TrxRouteOn,
+        TrxRouteOff,
+        TrxRouteChanged,
+        TrxRouteError
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1008:EnumsShouldHaveZeroValue")]
@@ -144,6 +162,14 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         /// A matrix reported a reset; its message text says why.
         /// </summary>
         DomAlertMatrixResetInformation,
+        // Names the eDEM transformer (010) uses: the hardware-control events, and the hub client's
+        // configuration state.
+        HwControlRegain = RegainHwControl,
+        HwControlRelease = ReleaseHwControl,
+        HwControlInUse = DomAlertMatrixResetInformation + 1,
+        MxClientConfigSynchronized,
+        MxClientConfigUnSynchronized,
+        MxClientStatusQueryResponse,
     }
 
 }
