@@ -702,9 +702,10 @@ namespace Garrezo.Objects
                                 // with the same id overwrite earlier ones.
                                 m_channelCache[channelContextId] = Tuple.Create(subjectChannelId, algorithmId);
                                 // The reverse lookup from subject channel to context is filled
-                                // only in fix mode. The first context seen for a subject channel
-                                // wins, and later duplicates are ignored.
-                                if (bIsFix) {
+                                // outside fix mode, so a shard opened on an existing file can
+                                // insert without a ConfigureChannel call. The first context seen
+                                // for a subject channel wins, and later duplicates are ignored.
+                                if (!bIsFix) {
                                     if (!m_channelIdLookup.ContainsKey(subjectChannelId)) {
                                         m_channelIdLookup[subjectChannelId] = channelContextId;
                                     }
@@ -823,7 +824,7 @@ namespace Garrezo.Objects
 
         /// <summary>
         /// Resolves a subject channel and statistic to the stored statistic id, caching the result
-        /// by context id and statistic. This throws if ConfigureChannel or the fix-mode integrity
+        /// by context id and statistic. This throws if ConfigureChannel or the integrity
         /// load has not mapped the channel, or if the statistic row is missing.
         /// </summary>
         private int AddStatIdToDatabaseCache(long subjectChannelId, int statId)
