@@ -100,6 +100,34 @@ namespace Garrezo.Tests
                 Assert.Equal("mmHg", results.GetParameterUnits(channel.SubjectChannelId, 0)[0]);
             }
         }
+
+        [Fact]
+        public void ResultsWrittenThroughTheBufferedDatabaseAreReadBack()
+        {
+            var experiment = CreateExperimentWithOneSubject("Exp5");
+            var subject = experiment.Subjects[0];
+            var channel = subject.Channels.Single();
+            var start = new DateTime(2024, 1, 2, 3, 0, 0, DateTimeKind.Utc);
+            using (var results = new ResultsDatabase(experiment))
+            {
+                results.ConfigureChannel(channel, 0, "BP", "Bp");
+                results.InsertParameter(channel, 0, "Systolic", "mmHg");
+            }
+
+            // built as 028's InitBufferedResultsDatabase builds it: its shards find the channel in the file;
+            // the insert is queued and Dispose flushes it
+            using (var buffered = new BufferedResultsDatabase(new ResultsDatabase(experiment)))
+            {
+                buffered.InsertAveragedResult(channel.SubjectChannelId, 0, start, start.AddMinutes(1), 120.5f);
+            }
+
+            using (var results = new ResultsDatabase(experiment))
+            {
+                var average = Assert.Single(results.ReadEnumerableAverageData(subject).ToList());
+                Assert.Equal(120.5, Convert.ToDouble(average.Value), 3);
+                Assert.Equal(channel.SubjectChannelId, average.SubjectChannelID);
+            }
+        }
             [Fact]
         public async System.Threading.Tasks.Task MarksWrittenThroughTheBufferedWriterAndTheDatabaseAreReadBack()
         {
