@@ -174,15 +174,18 @@ namespace GarrezoHost
         {
             var manager = ClrGlobal.g_SamplingManager;
             var channels = subject.Channels.Where(c => c.IsEnabled).ToList();
-            // One results database for the run, as the native side held one (030's results root):
-            // the buffered one (InitBufferedResultsDatabase) opens shards of its own, and nothing
-            // configures channels on those, so its inserts would find no channel.
-            ResultsDatabase results = Module1.InitResultsDatabase();
-            foreach (SubjectChannel channel in channels)
+            // The channels are configured in the results files (030's results root), then the means
+            // go through the buffered results database, whose shards find them there.
+            using (ResultsDatabase configured = Module1.InitResultsDatabase())
             {
-                results.ConfigureChannel(channel, 0, channel.Label, "Mean");
-                results.InsertParameter(channel, MeanParameter, "Mean", string.Empty);
+                foreach (SubjectChannel channel in channels)
+                {
+                    configured.ConfigureChannel(channel, 0, channel.Label, "Mean");
+                    configured.InsertParameter(channel, MeanParameter, "Mean", string.Empty);
+                }
             }
+            Module1.InitBufferedResultsDatabase();
+            BufferedResultsDatabase results = ClrGlobal.g_BufferedResultsDB;
             var marks = new BufferedMarksDatabaseWriter(experiment, null, null);
             var waveform = new WaveformDatasetWriter();
             waveform.OpenDataset(experiment.ExperimentFolder, experiment.ExperimentName, TimeZoneInfo.Local.Id);
@@ -242,7 +245,7 @@ namespace GarrezoHost
             {
                 StoreMean(results, channelId, secondValues, secondStart);
             }
-            results.Dispose();
+            Module1.DisposeBufferedResultsDatabase();
             waveform.CloseDataset();
             waveform.Dispose();
             marks.Dispose();
@@ -277,7 +280,7 @@ namespace GarrezoHost
             }
         }
 
-        private static void AddToSecond(ResultsDatabase results, ExperimentChannelPacket data, DateTime time, Dictionary<long, List<float>> values, Dictionary<long, DateTime> starts)
+        private static void AddToSecond(BufferedResultsDatabase results, ExperimentChannelPacket data, DateTime time, Dictionary<long, List<float>> values, Dictionary<long, DateTime> starts)
         {
             DateTime second = new DateTime(time.Ticks - time.Ticks % TimeSpan.TicksPerSecond, time.Kind);
             DateTime current;
@@ -289,7 +292,7 @@ namespace GarrezoHost
             values[data.SubjectChannelId].AddRange(data.ChannelData.Where(v => !float.IsNaN(v)));
         }
 
-        private static void StoreMean(ResultsDatabase results, long channelId, Dictionary<long, List<float>> values, Dictionary<long, DateTime> starts)
+        private static void StoreMean(BufferedResultsDatabase results, long channelId, Dictionary<long, List<float>> values, Dictionary<long, DateTime> starts)
         {
             DateTime start;
             if (!starts.TryGetValue(channelId, out start))
