@@ -79,9 +79,11 @@ namespace MatrixHub
             lock (_processing) { _processing.TryGetValue(implantId, out processing); }
             if (processing == null) return null;
 
-            var counts = new ushort[processing.ChannelCount];
+            // The reader (NgDtaImplantSensorData.ToObject) takes the lengths of its own arrays: 3 trx
+            // entries and NumChannels item counts, so the hub lays out exactly those.
+            var counts = new ushort[ImplantSensorDataAnalysis.NumChannels];
             var data = new MemoryStream();
-            for (int ch = 0; ch < counts.Length; ch++)
+            for (int ch = 0; ch < Math.Min(counts.Length, processing.ChannelCount); ch++)
             {
                 NgChannelDetailedInformation channel = processing.Channels[ch];
                 if (!channel.Enabled) continue;
@@ -106,7 +108,7 @@ namespace MatrixHub
                     break;
                 }
             }
-            var trx = new[] { new NgDtaTrxData(0, 180) };
+            var trx = new[] { new NgDtaTrxData(0, 180), new NgDtaTrxData(0, 0), new NgDtaTrxData(0, 0) };
             return new NgDtaImplantSensorData(implantId, time, 1, 200, trx, 0, 0, 0, 0, 0, processing.OutputDataFormat, 0, counts, data.ToArray());
         }
     }
