@@ -49,6 +49,9 @@ namespace Garrezo.Tests
 
                 // Nothing arrives before sampling starts; then the hub streams once a second.
                 Thread.Sleep(3000);
+                DataPacket early;
+                transformer.ReadDataPacket(out early);
+                Assert.Null(early);
                 transformer.SetSampling(42, PowerMode.Sampling, null, null);
                 Assert.True(dataEvent.WaitOne(30000), "no sensor data reached the transformer");
 
@@ -70,6 +73,9 @@ namespace Garrezo.Tests
                 Assert.Equal(TimeSpan.FromSeconds(0.1), packets[1].Timestamp - packets[0].Timestamp);
                 Assert.Equal(new float[] { 10, 11, 12, 13, 14, 15, 16, 17, 18, 19 },
                              packets[1].ChannelPackets.First(c => c.ChannelId == 1).ChannelData);
+                // Stopped as the controller stops it: Dispose alone, while holding hardware control,
+                // releases the control lock twice and throws (original Dispose order).
+                transformer.StopTransformer();
                 transformer.Dispose();
             }
         }
