@@ -190,7 +190,17 @@ public static EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformController 
             _instance._appRegisteredTransformers.Add(firstTransformer);
 
             // It is started with its type name as the UI description and is not shown at startup.
-            firstTransformer.StartTransformer(firstTransformer.GetType().Name, false);
+            // One that fails to start is not kept, so it cannot keep the singleton alive.
+            try
+            {
+                firstTransformer.StartTransformer(firstTransformer.GetType().Name, false);
+            }
+            catch
+            {
+                _instance._transformers.Remove(firstTransformer);
+                _instance._appRegisteredTransformers.Remove(firstTransformer);
+                throw;
+            }
         }
     }
     return _instance;
@@ -696,6 +706,7 @@ private void registerTransformer(EVRALIX.ZALSAVIO.Common.Framework.Interfaces.IT
 
 public void UnRegisterTransformer(EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer transformer)
 {
+    TransformController last = null;
     lock (_transformers.SyncRoot)
     {
         _transformers.Remove(transformer);
@@ -706,12 +717,14 @@ public void UnRegisterTransformer(EVRALIX.ZALSAVIO.Common.Framework.Interfaces.I
         if (_appRegisteredTransformers.Count == 0)
         {
             this.Done = true;
-            if (_instance != null)
-            {
-                _instance.Dispose();
-            }
+            last = _instance;
             _instance = null;
         }
+    }
+    // Disposed outside the lock: its thread takes the lock to stop the other transformers.
+    if (last != null)
+    {
+        last.Dispose();
     }
 }
 
@@ -737,6 +750,7 @@ private void instantiateAllTransformers()
 
     // Any parsing failure should result in losing all the transformers:
     string failPoint = "Configuration file: " + filespec;
+    List<EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer> readyTransformers = null;
     try
     {
         // Create default
@@ -764,7 +778,7 @@ private void instantiateAllTransformers()
 
         // Initiailze
         failPoint = "initialize transformers";
-        List<EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer> readyTransformers = new List<EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer>();
+        readyTransformers = new List<EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer>();
         // UI transformers are placed first, so they are initialized and started before the others.
         // At least one UI transformer is required.
         readyTransformers.AddRange(
@@ -818,6 +832,19 @@ private void instantiateAllTransformers()
     catch(Exception ex)
     {
         SystemLogger.Instance.LogError(String.Format("Unhandled exception during configuration section {0}: {1}", failPoint, ex));
+        // Transformers initialized before the failure may hold hardware control; none of them is
+        // registered yet, so the shutdown would not stop them.
+        foreach (EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer transformer in readyTransformers ?? new List<EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer>())
+        {
+            try
+            {
+                transformer.StopTransformer();
+            }
+            catch (Exception stopException)
+            {
+                SystemLogger.Instance.LogError(stopException);
+            }
+        }
         // Any failure here propagates out of Run and puts the thread into the Shutdown | Error
         // state.
         throw;

@@ -34,6 +34,8 @@ namespace EVRALIX.ZalsavioEngine
                 if (!Regex.IsMatch(Path.GetFileName(file), PlugInFilePattern, RegexOptions.IgnoreCase))
                     continue;
 
+                object cfg = null, acq = null;
+                ZalsavioUnit unit = null;
                 try
                 {
                     Type[] types = GetPlugInTypes(file);
@@ -42,8 +44,9 @@ namespace EVRALIX.ZalsavioEngine
                     if (cfgType == null || acqType == null)
                         continue;
 
-                    var unit = new ZalsavioUnit((IZalsavioCfg)Activator.CreateInstance(cfgType),
-                                                (IZalsavioAcq)Activator.CreateInstance(acqType));
+                    cfg = Activator.CreateInstance(cfgType);
+                    acq = Activator.CreateInstance(acqType);
+                    unit = new ZalsavioUnit((IZalsavioCfg)cfg, (IZalsavioAcq)acq);
                     if (_units.Any(u => u.ZalsavioId == unit.ZalsavioId))
                     {
                         unit.Dispose();
@@ -58,6 +61,19 @@ namespace EVRALIX.ZalsavioEngine
                 catch (Exception e)
                 {
                     Log.ErrorFormat("The Zalsavio plug-in {0} could not be loaded: {1}", Path.GetFileName(file), e);
+                    // A driver that failed half way may already hold hardware control or have
+                    // started the transform controller: dispose what was made.
+                    foreach (object part in unit != null ? new object[] { unit } : new[] { acq, cfg })
+                    {
+                        try
+                        {
+                            (part as IDisposable)?.Dispose();
+                        }
+                        catch (Exception de)
+                        {
+                            Log.Error(de);
+                        }
+                    }
                 }
             }
         }

@@ -1531,7 +1531,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
             // no standby commands are sent.
             CloseAllDevices();
             StopTransformer();
-            _transformController.UnRegisterTransformer(this);
+            _transformController?.UnRegisterTransformer(this);
         }
 
         private void RefreshConfig()

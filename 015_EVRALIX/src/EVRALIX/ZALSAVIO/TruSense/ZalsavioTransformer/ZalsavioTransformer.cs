@@ -275,12 +275,9 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
             {
                 if ( disposing )
                 {
-                    // The result is ignored; disposal continues whether or not the mutex was
-                    // released.
-                    var oldState = GlobalMutexLock.ReleaseLock( m_mutex );
-
                     // Close all threads and release resources for all
-                    // loaded implants and CLCs.
+                    // loaded implants and CLCs; StopTransformer in it releases hardware control
+                    // (and the mutex) once.
                     TermChild();
 
                     // Remove event handler
@@ -884,7 +881,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
             StopTransformer();
 
             // Shut down interface to TransformController
-            m_transformController.UnRegisterTransformer( this );
+            m_transformController?.UnRegisterTransformer( this );
         }
 
         private void RefreshConfig()
