@@ -19,7 +19,7 @@ namespace Garrezo.Tests
         internal static EdemConfigBag Bag(uint edemSerial, ConfigImplant implant)
         {
             var bag = new EdemConfigBag();
-            var edem = new ConfigEdem { Name = "eDEM " + edemSerial, Model = 1, Serial = edemSerial };
+            var edem = new ConfigEdem { Name = "eDEM " + edemSerial, Model = 2, Serial = edemSerial };
             edem.Implants.Add(implant);
             bag.Edems.Add(edem);
             return bag;
@@ -34,7 +34,7 @@ namespace Garrezo.Tests
 
             var events = new List<ZalsavioEventArgs>();
             var dataEvent = new ManualResetEvent(false);
-            using (var hub = new Hub(new HubSettings { Serial = 4714, Model = 1 }))
+            using (var hub = new Hub(new HubSettings { Serial = 4714, Model = 2 }))
             {
                 hub.Start();
                 EdemCommonTests.AwaitNoController();

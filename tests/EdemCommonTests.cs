@@ -39,7 +39,7 @@ namespace Garrezo.Tests
             var bag = EDemZalsavioTransformerTests.Bag(4715, implant);
             bag.Edems[0].Implants.Add(ignored);
 
-            using (var hub = new Hub(new HubSettings { Serial = 4715, Model = 1 }))
+            using (var hub = new Hub(new HubSettings { Serial = 4715, Model = 2 }))
             {
                 hub.Start();
                 AwaitNoController();

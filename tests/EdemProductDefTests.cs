@@ -55,7 +55,7 @@ namespace Garrezo.Tests
             var definition = EDemProductDefinitionResource.Resource;
 
             Assert.True(File.Exists(Path.Combine(folder, "EDemProductDefinition.xml")));
-            Assert.Equal(new[] { 1u }, definition.GetEDemModels());
+            Assert.Equal(new[] { 2u }, definition.GetEDemModels());
             var implant = definition.FindImplantInfo(100);
             Assert.Equal("PT2", implant.ModelName);
             Assert.Equal(2, implant.Channels.Count);
@@ -101,7 +101,7 @@ namespace Garrezo.Tests
         {
             var folder = EdemDataFolder.Use();
             var bag = new EdemConfigBag();
-            var edem = new ConfigEdem { Name = "Rack 1", Model = 1, Serial = 1234 };
+            var edem = new ConfigEdem { Name = "Rack 1", Model = 2, Serial = 1234 };
             edem.Implants.Add(EdemDataFolder.Implant(7));
             bag.Edems.Add(edem);
             var file = Path.Combine(folder, "bag.xml");
@@ -122,7 +122,7 @@ namespace Garrezo.Tests
         {
             EdemDataFolder.Use();
             var bag = new EdemConfigBag();
-            var edem = new ConfigEdem { Name = "Rack", Model = 1, Serial = 1 };
+            var edem = new ConfigEdem { Name = "Rack", Model = 2, Serial = 1 };
             var implant = EdemDataFolder.Implant(0);
             implant.Rxs[0].Model = 99;
             edem.Implants.Add(implant);
@@ -138,7 +138,7 @@ namespace Garrezo.Tests
         {
             EdemDataFolder.Use();
             var bag = new EdemConfigBag { Version = 1 };
-            var edem = new ConfigEdem { Name = "Rack", Model = 1, Serial = 3 };
+            var edem = new ConfigEdem { Name = "Rack", Model = 2, Serial = 3 };
             bag.Edems.Add(edem);
             var stream = new MemoryStream();
             bag.Save(stream);
