@@ -86,7 +86,12 @@ namespace Garrezo.Tests
             {
                 server.LaunchThread("server", ApartmentState.MTA, true);
                 client.LaunchThread("client", ApartmentState.MTA, true);
-                client.Connect(null, IPAddress.Loopback, port, 1, null);
+                // the server's listener starts inside its thread: retry until it accepts
+                for (int i = 0; i < 25 && !connected.WaitOne(0); i++)
+                {
+                    client.Connect(null, IPAddress.Loopback, port, 1, null);
+                    connected.WaitOne(200);
+                }
                 Assert.True(connected.WaitOne(5000));
 
                 var ping = new MxCmdMatrixPing();

@@ -38,11 +38,12 @@ namespace Garrezo.Tests
             using (var process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();
-                output = process.StandardOutput.ReadToEnd() + error.Result;
+                var standardOutput = process.StandardOutput.ReadToEndAsync();
                 if (!process.WaitForExit(180000))
                 {
                     process.Kill();
                 }
+                output = standardOutput.Result + error.Result;
                 return process.ExitCode;
             }
         }

@@ -141,6 +141,8 @@ protected TransformController(EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITran
 
 protected override void Dispose(bool disposing)
 {
+    // The thread is stopped first: it still uses the MatrixNet controller until it shuts down.
+    base.Dispose(disposing);
     if(disposing)
     {
         if (_matrixNetController != null)
@@ -148,7 +150,6 @@ protected override void Dispose(bool disposing)
             _matrixNetController.Dispose();
         }
     }
-    base.Dispose(disposing);
 }
 
 /// <summary>

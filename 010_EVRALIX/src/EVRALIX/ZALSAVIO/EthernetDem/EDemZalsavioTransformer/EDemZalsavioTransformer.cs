@@ -119,12 +119,14 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     }
 
                     _hasHwControl = false;
+                }
 
-                    if (_transformController != null)
-                    {
-                        var releaseEvent = MxDefUtil.CreateReleaseHwControlEvent(MxMessageSets.EDem);
-                        _transformController.TransformerIncomingBroadcast(releaseEvent);
-                    }
+                // Broadcast outside the lock: the controller holds its transformer lock while it
+                // starts this transformer, which takes this lock.
+                if (_transformController != null)
+                {
+                    var releaseEvent = MxDefUtil.CreateReleaseHwControlEvent(MxMessageSets.EDem);
+                    _transformController.TransformerIncomingBroadcast(releaseEvent);
                 }
             }
         }
@@ -320,7 +322,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
             var mxResponseMessage = message as DacssEvtGeneralMessage;
             if (mxResponseMessage != null)
             {
-                if (!Enum.IsDefined(typeof(DacssEvtGeneralMessageCode), mxResponseMessage.MessageCode))
+                if (!Enum.IsDefined(typeof(DacssEvtGeneralMessageCode), (int)mxResponseMessage.MessageCode))
                 {
                     throw new DacssExceptionInvalidParameter("MessageCode",
                                                              mxResponseMessage.MessageCode + " is an unknown code");
