@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using EVRALIX.Common;
 using EVRALIX.Common.Zalsavio;
+using EVRALIX.ZALSAVIO.Common.Framework.Communication;
 using EVRALIX.ZALSAVIO.Common.Framework.Interfaces;
 using EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef;
 using EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer;
@@ -26,6 +27,16 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void HardwareControlEventsOfOtherTransformersAreFilteredOut()
+        {
+            using (var transformer = new EDemZalsavioTransformer())
+            {
+                // a general message code is a short on the wire, its enum an int: no exception
+                transformer.IncomingMessage(DateTime.UtcNow, null, MxDefUtil.CreateReleaseHwControlEvent(MxMessageSets.EDem), null);
+            }
+        }
+
+        [Fact]
         public void ConfiguredTransformerSamplesAnImplantOfTheHubIntoDataPackets()
         {
             var implant = EdemDataFolder.Implant(5151);
@@ -43,6 +54,7 @@ namespace Garrezo.Tests
                 {
                     Assert.True(transformer.Init(dataEvent, (s, e) => { lock (events) events.Add(e); }));
                     Assert.Null(transformer.SetConfiguration(stream));
+                    EdemCommonTests.AwaitStarted(transformer);
                     transformer.SetSampling((long)implant.AggregateImplantId, PowerMode.Sampling, null, null);
 
                     // the eDEM is found, connected and configured; the queued mode starts the hub's datasets

@@ -30,6 +30,17 @@ namespace Garrezo.Tests
             }
         }
 
+        /// <summary>The controller starts (and configures) the transformer on its own thread.</summary>
+        internal static void AwaitStarted(EDemZalsavioTransformer transformer)
+        {
+            var controller = (TransformController)typeof(TransformController)
+                .GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            for (int i = 0; i < 100 && !controller.Transformers.Contains(transformer); i++)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
         [Fact]
         public void ImplantConfigurationsAreBuiltAndSentToTheEdem()
         {
