@@ -251,12 +251,14 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                     }
 
                     m_haveHwControl = false;
+                }
 
-                    if ( m_transformController != null )
-                    {
-                        var releaseEvent = MxDefUtil.CreateReleaseHwControlEvent( MxMessageSets.ZalsavioSpecificMessages );
-                        m_transformController.TransformerIncomingBroadcast( releaseEvent );
-                    }
+                // Broadcast outside the lock: the controller holds its transformer lock while it
+                // starts this transformer, which takes this lock.
+                if ( m_transformController != null )
+                {
+                    var releaseEvent = MxDefUtil.CreateReleaseHwControlEvent( MxMessageSets.ZalsavioSpecificMessages );
+                    m_transformController.TransformerIncomingBroadcast( releaseEvent );
                 }
             }
         }
