@@ -76,7 +76,7 @@ namespace Garrezo.Tests
             var connected = new ManualResetEvent(false);
             uint connection = 0;
             client.Connected += (connectionId, requestId, context) => { connection = connectionId; connected.Set(); };
-            var response = new AsyncResponse(9, 0, null, null, 5000);
+            AsyncResponse response = null;
             int matched = 0;
             client.MessageIn += (connectionId, context, data) =>
             {
@@ -94,6 +94,8 @@ namespace Garrezo.Tests
                 }
                 Assert.True(connected.WaitOne(5000));
 
+                // its timeout runs from here
+                response = new AsyncResponse(9, 0, null, null, 5000);
                 var ping = new MxCmdMatrixPing();
                 ping.Header.Seq = 9;
                 client.Send(connection, ping.ToByteVector());

@@ -98,35 +98,30 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
                         _hasHwControl = true;
 
-                        if (_transformController != null)
-                        {
-                            var regainEvent = MxDefUtil.CreateRegainHwControlEvent(MxMessageSets.EDem);
-                            _transformController.TransformerIncomingBroadcast(regainEvent);
-                        }
-
                         // The config is rebuilt inside the lock, right after control is gained, so
                         // devices are only started while this instance owns the hardware.
                         RefreshConfig();
-                        return;
                     }
-
-                    // Control is released only after the mutex is actually freed. If ReleaseLock
-                    // fails, the flag stays true and the setter throws.
-                    if (!GlobalMutexLock.ReleaseLock(_hwControlMutex))
+                    else
                     {
-                        SystemLogger.Instance.LogFatal(StringTable.DecodeString(8281));
-                        throw new DacssException(StringTable.DecodeString(8415));
-                    }
+                        // Control is released only after the mutex is actually freed. If ReleaseLock
+                        // fails, the flag stays true and the setter throws.
+                        if (!GlobalMutexLock.ReleaseLock(_hwControlMutex))
+                        {
+                            SystemLogger.Instance.LogFatal(StringTable.DecodeString(8281));
+                            throw new DacssException(StringTable.DecodeString(8415));
+                        }
 
-                    _hasHwControl = false;
+                        _hasHwControl = false;
+                    }
                 }
 
                 // Broadcast outside the lock: the controller holds its transformer lock while it
-                // starts this transformer, which takes this lock.
+                // starts or stops this transformer, which takes this lock.
                 if (_transformController != null)
                 {
-                    var releaseEvent = MxDefUtil.CreateReleaseHwControlEvent(MxMessageSets.EDem);
-                    _transformController.TransformerIncomingBroadcast(releaseEvent);
+                    var hwControlEvent = value ? MxDefUtil.CreateRegainHwControlEvent(MxMessageSets.EDem) : MxDefUtil.CreateReleaseHwControlEvent(MxMessageSets.EDem);
+                    _transformController.TransformerIncomingBroadcast(hwControlEvent);
                 }
             }
         }

@@ -227,38 +227,35 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
 
                         m_haveHwControl = true;
 
-                        if ( m_transformController != null )
-                        {
-                            var regainEvent = MxDefUtil.CreateRegainHwControlEvent( MxMessageSets.ZalsavioSpecificMessages );
-                            // The regain broadcast carries the whole current configuration as
-                            // text, letting other listeners see what is about to be installed.
-                            regainEvent.Message = m_cfgBag.OutputAsString();
-                            m_transformController.TransformerIncomingBroadcast( regainEvent );
-                        }
-
                         // Taking control always reinstalls the configuration into the devices,
                         // even if it has not changed.
                         RefreshConfig();
-                        return;
                     }
-
-                    // A failed release throws and leaves the flag true, so the transformer still
-                    // counts itself as the owner.
-                    if ( !GlobalMutexLock.ReleaseLock( m_mutex ) )
+                    else
                     {
-                        SystemLogger.Instance.LogFatal( "Unable to release the hardware control mutex." );
-                        throw new DacssException( "Unable to release hardware control." );
-                    }
+                        // A failed release throws and leaves the flag true, so the transformer still
+                        // counts itself as the owner.
+                        if ( !GlobalMutexLock.ReleaseLock( m_mutex ) )
+                        {
+                            SystemLogger.Instance.LogFatal( "Unable to release the hardware control mutex." );
+                            throw new DacssException( "Unable to release hardware control." );
+                        }
 
-                    m_haveHwControl = false;
+                        m_haveHwControl = false;
+                    }
                 }
 
                 // Broadcast outside the lock: the controller holds its transformer lock while it
-                // starts this transformer, which takes this lock.
+                // starts or stops this transformer, which takes this lock.
                 if ( m_transformController != null )
                 {
-                    var releaseEvent = MxDefUtil.CreateReleaseHwControlEvent( MxMessageSets.ZalsavioSpecificMessages );
-                    m_transformController.TransformerIncomingBroadcast( releaseEvent );
+                    var hwControlEvent = value ? MxDefUtil.CreateRegainHwControlEvent( MxMessageSets.ZalsavioSpecificMessages ) : MxDefUtil.CreateReleaseHwControlEvent( MxMessageSets.ZalsavioSpecificMessages );
+                    if ( value )
+                    {
+                        // The regain broadcast carries the whole current configuration as text.
+                        hwControlEvent.Message = m_cfgBag.OutputAsString();
+                    }
+                    m_transformController.TransformerIncomingBroadcast( hwControlEvent );
                 }
             }
         }
