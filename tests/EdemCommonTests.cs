@@ -20,10 +20,16 @@ namespace Garrezo.Tests
         /// The controller is a singleton that a test before may still be shutting down; a transformer handed to
         /// it then would never connect.
         /// </summary>
+        /// <summary>The controller singleton, or null.</summary>
+        private static TransformController Controller()
+        {
+            return (TransformController)typeof(TransformController)
+                .GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        }
+
         internal static void AwaitNoController()
         {
-            var controller = (TransformController)typeof(TransformController)
-                .GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var controller = Controller();
             if (controller != null)
             {
                 controller.WaitForShutdown(10000);
@@ -33,8 +39,7 @@ namespace Garrezo.Tests
         /// <summary>The controller starts (and configures) the transformer on its own thread.</summary>
         internal static void AwaitStarted(EDemZalsavioTransformer transformer)
         {
-            var controller = (TransformController)typeof(TransformController)
-                .GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var controller = Controller();
             for (int i = 0; i < 100 && !controller.Transformers.Contains(transformer); i++)
             {
                 Thread.Sleep(100);
