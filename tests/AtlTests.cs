@@ -57,6 +57,18 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void NegativeTimeSpanTextParsesBackToWhatFormatWrites()
+        {
+            InCulture("en-US", () =>
+            {
+                TimeSpan span = -new TimeSpan(1, 30, 0);
+                object text = Invoke("FormatTimeSpan", 2, NoApp, span);
+                Assert.Equal("-0001:30:00.000", text);
+                Assert.Equal(span, Invoke("ParseTimeSpan", 2, NoApp, text));
+            });
+        }
+
+        [Fact]
         public void NumbersBecomeDoubleLongOrStayText()
         {
             InCulture("en-US", () =>

@@ -64,5 +64,39 @@ namespace Garrezo.Tests
                 Assert.Contains(rows.SelectMany(r => r.Descendants<Cell>()), c => c.InnerText == "LVP");
             }
         }
+
+        [Fact]
+        public void DayFilterKeepsTheEntriesOfTheLocalDayOutsideUtc()
+        {
+            // The filter's day is the local one; TimeZoneInfo.Local is cached, so the zone is
+            // changed through TZ and the cache cleared, and both restored afterwards.
+            string savedZone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            var log = new ExperimentLog();
+            try
+            {
+                Assert.Equal(TimeSpan.FromHours(1), TimeZoneInfo.Local.GetUtcOffset(new DateTime(2024, 3, 11)));
+                log.Open(Path.Combine(_root, "Day.log"));
+                foreach (var time in new[] { new DateTime(2024, 3, 10, 23, 30, 0), new DateTime(2024, 3, 11, 0, 30, 0),
+                                             new DateTime(2024, 3, 11, 23, 30, 0), new DateTime(2024, 3, 12, 0, 30, 0) })
+                {
+                    log.WriteEntry(new ExperimentLogEntry(time, "UI", "tech", "PC1", time.ToString("MM-dd HH:mm"), "", ""));
+                }
+
+                var query = log.CreateExperimentLogQueryProvider();
+                query.FilterToDateRange = true;
+                query.QueryStartTime = new DateTime(2024, 3, 11, 12, 0, 0);
+                query.QueryEndTime = new DateTime(2024, 3, 11, 12, 0, 0);
+                Assert.Equal(2, query.FetchCount());
+                Assert.Equal(new[] { "03-11 23:30", "03-11 00:30" }, query.FetchRange(0, 10).Select(e => e.Description).ToArray());
+            }
+            finally
+            {
+                log.Close();
+                Environment.SetEnvironmentVariable("TZ", savedZone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
     }
 }

@@ -75,6 +75,24 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void GluRowsWithATimeColumnButNoColHeadersTakeTheDefaultTypeAndEnabled()
+        {
+            string path = Write("period.glu",
+                "#Time: 2024-03-05 10:00:00",
+                "#Period: Seconds",
+                "0,120",
+                "1,130",
+                "2,140");
+            var import = new GluImport();
+            import.Import(path);
+
+            Assert.Equal(new double[] { 120, 130, 140 }, import.Calibrations.Select(c => c.ReferenceValue).ToArray());
+            Assert.All(import.Calibrations, c => Assert.Equal(CalibrationType.mgdl, c.CalibrationType));
+            Assert.All(import.Calibrations, c => Assert.True(c.Enabled));
+            Assert.Empty(import.LinesNotImported());
+        }
+
+        [Fact]
         public void CsvImportReadsWhatTheCalibrationExportWrites()
         {
             // written as GlucoseViewModel.ExportCalibrations writes it, plus a line without a type

@@ -70,6 +70,7 @@ internal partial class Module1
                 // gives 30 h 15 min 20 s; a non-numeric hour throws here.
                 int hours = int.Parse(parts[0]);
                 TimeSpan.TryParse(string.Format("00{0}{1}{0}{2}", separator, parts[1], parts[2]), out result);
+                if (parts[0].StartsWith("-")) result = result.Negate();
                 result = result.Add(TimeSpan.FromHours(hours));
                 break;
             case 4:

@@ -166,8 +166,8 @@ namespace welreNex
                 if( has_time_col )
                 {
                   val_col++;
-                  type_col++;
-                  enable_col++;
+                  if(type_col >= 0) type_col++;
+                  if(enable_col >= 0) enable_col++;
                 }
 
                 while(!sr.EndOfStream)

@@ -184,28 +184,27 @@ namespace Garrezo.Log
         }
 
         /// <summary>
-        /// Reads the ticks as local time, moves them to UTC, then takes 23:59:59 of that UTC
-        /// calendar day. In UTC+5, 02:00 local falls on the previous UTC day, so the bound is
-        /// 23:59:59 of that earlier day.
+        /// Takes 23:59:59 of the local calendar day and moves it to UTC, the form the stored
+        /// times take. In UTC+5 that is 18:59:59 UTC of the same day.
         /// </summary>
         private DateTime GetDateTimeAtEndOfDay(DateTime dateTime)
         {
-            DateTime dateTimeAtBeginningOfDay = new DateTime(dateTime.Ticks, DateTimeKind.Local);
+            DateTime dateTimeAtBeginningOfDay = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 23, 59, 59, DateTimeKind.Local);
             DateTime dateTimeInUtc = dateTimeAtBeginningOfDay.ToUniversalTime();
 
-            return new DateTime(dateTimeInUtc.Year, dateTimeInUtc.Month, dateTimeInUtc.Day, 23, 59, 59);
+            return dateTimeInUtc;
         }
 
         /// <summary>
-        /// Same UTC-day conversion as GetDateTimeAtEndOfDay, giving 00:00:00 of the UTC calendar
-        /// day.
+        /// Same conversion as GetDateTimeAtEndOfDay, giving local midnight at the start of the day
+        /// in UTC.
         /// </summary>
         private DateTime GetDateTimeAtBeginningOfDay(DateTime dateTime)
         {
-            DateTime dateTimeAtBeginningOfDay = new DateTime(dateTime.Ticks, DateTimeKind.Local);
+            DateTime dateTimeAtBeginningOfDay = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 0, 0, 0, DateTimeKind.Local);
             DateTime dateTimeInUtc = dateTimeAtBeginningOfDay.ToUniversalTime();
 
-            return new DateTime(dateTimeInUtc.Year, dateTimeInUtc.Month, dateTimeInUtc.Day, 0, 0, 0);
+            return dateTimeInUtc;
         }
 
         public IList<ExperimentLogEntry> GetAll()
