@@ -66,6 +66,79 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void ExperimentSavedAsIsLoadedFromTheNewPlace()
+        {
+            var created = CreateExperimentWithOneSubject("Exp6");
+            created.Subjects.Add(new Subject { Name = "NoChannels" });
+            string newFolder = Path.Combine(_root, "Exp6Copy");
+            created.SaveExperiment(newFolder, false);
+            Assert.Equal(Path.Combine(newFolder, "Exp6Copy.DravadexExp"), created.ExperimentFilePath);
+
+            var reloaded = new Experiment();
+            Experiment.CurrExperiment = reloaded;
+            Assert.True(reloaded.LoadExperiment(created.ExperimentFilePath, false, false, () => true));
+            // the subject without channels is left out of the copy
+            var subject = Assert.Single(reloaded.Subjects);
+            Assert.Equal("RatA", subject.Name);
+            Assert.Equal("BP", subject.Channels.Single().Label);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task SplitOfOneSubjectOpensInTheNewFolderWithItsWaveformMarksAndResults()
+        {
+            var experiment = CreateExperimentWithOneSubject("Exp7");
+            var other = new Subject { Name = "RatB", Species = "Rat" };
+            other.Channels.Add(new SubjectChannel { IsEnabled = true, Label = "HR", SignalFamily = KnownZalsavioSignalFamily.Pressure });
+            experiment.Subjects.Add(other);
+            experiment.SaveExperiment(false);
+            var t0 = new DateTime(2024, 1, 2, 3, 0, 0, DateTimeKind.Utc);
+            using (var waveform = new Garrezo.WaveformFile.WaveformDatasetWriter())
+            using (var results = new ResultsDatabase(experiment))
+            using (var marks = new MarksDatabase(experiment, null))
+            {
+                waveform.OpenDataset(experiment.ExperimentFolder, experiment.ExperimentName, "UTC");
+                foreach (var subject in experiment.Subjects)
+                {
+                    var channel = subject.Channels.Single();
+                    waveform.CreateSubject(subject.SubjectId, subject.Name);
+                    waveform.CreateChannel(subject.SubjectId, channel.SubjectChannelId);
+                    waveform.SetChannelTicksPerSample(subject.SubjectId, channel.SubjectChannelId, TimeSpan.FromMilliseconds(1));
+                    waveform.SetChannelScalingInfo(subject.SubjectId, channel.SubjectChannelId, -100f, 100f);
+                    waveform.SetCurrentTime(t0);
+                    waveform.PutFloats(subject.SubjectId, channel.SubjectChannelId, Enumerable.Repeat((float)subject.SubjectId, 1000).ToArray());
+                    results.ConfigureChannel(channel, 0, channel.Label, "Mean");
+                    results.InsertParameter(channel, 0, "Mean", "");
+                    results.InsertAveragedResult(channel, 0, t0, t0.AddSeconds(1), 10f * subject.SubjectId);
+                    marks.AddEvent(subject.SubjectId, 1, "Dose " + subject.Name, t0);
+                }
+                waveform.CloseDataset();
+            }
+
+            string newFolder = Path.Combine(_root, "Split");
+            var splitter = new ExperimentSplitter(newFolder, "Split", new System.Collections.Generic.List<Subject> { other });
+            await splitter.SplitExperimentAsync(System.Threading.CancellationToken.None, null);
+            Assert.Null(splitter.ErrorMessage);
+
+            var split = new Experiment();
+            Experiment.CurrExperiment = split;
+            Assert.True(split.LoadExperiment(Path.Combine(newFolder, "Split.DravadexExp"), false, false, () => true));
+            var subjectB = split.Subjects.Single(s => s.SubjectId == other.SubjectId);
+            using (var reader = new Garrezo.WaveformFile.WaveformDatasetReader())
+            {
+                reader.OpenDataset(split.ExperimentFolder);
+                reader.ScanForAvailableData();
+                Assert.Equal(new[] { other.SubjectId }, reader.GetSubjectIds());
+                var buffer = new float[1000];
+                Assert.Equal(1000, reader.GetSamples(subjectB.Channels.Single().SubjectChannelId, t0, buffer, 1000));
+                Assert.Equal(other.SubjectId, buffer[999], 1);
+            }
+            using (var marks = new MarksDatabase(split, null))
+                Assert.Equal("Dose RatB", Assert.Single(marks.ReadEvents(other.SubjectId, DateTime.MinValue, DateTime.MaxValue)).Name);
+            using (var results = new ResultsDatabase(split))
+                Assert.Equal(10.0 * other.SubjectId, Convert.ToDouble(Assert.Single(results.ReadEnumerableAverageData(subjectB).ToList()).Value), 3);
+        }
+
+        [Fact]
         public void ResultsWrittenToASubjectShardAreReadBack()
         {
             var experiment = CreateExperimentWithOneSubject("Exp2");
@@ -196,7 +269,7 @@ namespace Garrezo.Tests
             public DateTime EndDateTime => DateTime.MaxValue;
             public bool IncludeExperimentLog => false;
             public System.Collections.Generic.IEnumerable<Subject> SubjectsToExport { get; set; }
-            public bool AggregateExport => false;
+            public bool AggregateExport { get; set; }
             public bool PivotCompatibleSheets => false;
             public bool SubjectSheets => true;
         }
@@ -247,6 +320,40 @@ namespace Garrezo.Tests
                 var average = rows("56000");
                 Assert.Equal(121.5, double.Parse(average.Last().Last(), System.Globalization.CultureInfo.InvariantCulture), 3);
                 Assert.Equal(start.ToOADate(), double.Parse(average.Last()[0], System.Globalization.CultureInfo.InvariantCulture), 6);
+                // the second header row names the value's parameter and channel above it
+                Assert.Equal(average.Last().Length, average[1].Length);
+                Assert.Equal("Systolic" + Environment.NewLine + "BP", average[1].Last());
+            }
+
+            // all subjects on one sheet: the second subject's value column follows its event column
+            var second = new Subject { Name = "RatB", Species = "Rat" };
+            var heartRate = new SubjectChannel { IsEnabled = true, Label = "HR", SignalFamily = KnownZalsavioSignalFamily.Pressure };
+            second.Channels.Add(heartRate);
+            experiment.Subjects.Add(second);
+            experiment.SaveExperiment(false);
+            heartRate.AlgorithmInfo.SetAlgorithm(1, "", new[] { new DerivedParameter { Index = 0, IsEnabled = true, Name = "Rate" } });
+            using (var results = new ResultsDatabase(experiment))
+            {
+                results.ConfigureChannel(heartRate, 1, "HR", "Hr");
+                results.InsertParameter(heartRate, 0, "Rate", "bpm");
+                results.InsertAveragedResult(heartRate, 0, start, start.AddMinutes(1), 300f);
+            }
+            file = Path.Combine(_root, "aggregate.xlsx");
+            using (var exporter = new ResultsExporterUsingOpenXml(file))
+            {
+                exporter.OpenDatabase(experiment, "UTC");
+                exporter.ExportData(new ExportOptions { SubjectsToExport = new[] { subject, second }, AggregateExport = true });
+                Assert.Null(exporter.ErrorMessage);
+            }
+            using (var doc = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(file, false))
+            {
+                var sheet = doc.WorkbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Single(sh => sh.Name.Value == "Average Data");
+                var average = ((DocumentFormat.OpenXml.Packaging.WorksheetPart)doc.WorkbookPart.GetPartById(sheet.Id)).Worksheet
+                    .Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>()
+                    .Select(r => r.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>().Select(c => c.InnerText).ToArray()).ToArray();
+                var values = average.Last();
+                var headers = new[] { "121.5", "300" }.Select(v => average[1][Array.IndexOf(values, v)]).ToArray();
+                Assert.Equal(new[] { "Systolic" + Environment.NewLine + "BP", "Rate" + Environment.NewLine + "HR" }, headers);
             }
         }
     }

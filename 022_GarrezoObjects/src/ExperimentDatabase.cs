@@ -38,9 +38,16 @@ namespace Garrezo.Objects
             Open(path);
         }
 
+        /// <summary>
+        /// Opens an existing file; a missing one (Save As) is created, as
+        /// A.ExperimentConfigDatabase.OpenOrCreateDatabase does.
+        /// </summary>
         public void OpenForWrite(string path)
         {
-            OpenDatabase(path);
+            if (File.Exists(path))
+                OpenDatabase(path);
+            else
+                CreateDatabase(path);
         }
 
         /// <summary>

@@ -120,12 +120,6 @@ namespace Garrezo.Objects
                 var ntIFOFileSize = ntIFOFileInfo.Length;
                 pathsToCopy.Add(currentOriginalPath);
 
-                // The companion stream file sits beside the experiment file under the same name.
-                currentOriginalPath = Path.ChangeExtension(currentOriginalPath, ".stream");
-                var secondaryFileInfo = new FileInfo(currentOriginalPath);
-                ntIFOFileSize += secondaryFileInfo.Length;
-                pathsToCopy.Add(currentOriginalPath);
-
                 using (var waveformReader = new WaveformDatasetReader())
                 {
                     ReportStatus(progress, "Scanning existing data.", 0);
@@ -157,17 +151,16 @@ namespace Garrezo.Objects
                 foreach (var sm in _subjects)
                 {
                     ReportStatus(progress,$"Reading {sm.Name}",0);
-                    // The path is built from the experiment name, subject id and subject name, so
-                    // a renamed file gives FileInfo.Length a FileNotFoundException and the split
-                    // fails.
-                    currentOriginalPath =
-                        Path.Combine(Experiment.CurrExperiment.ExperimentFolder, $"{Experiment.CurrExperiment.ExperimentName}_{sm.SubjectId}_{sm.Name}_WaveformType_250_64.wdt");
+                    // The subject's results and marks files are named from the experiment name, subject id
+                    // and subject name, so a renamed file gives FileInfo.Length a FileNotFoundException and
+                    // the split fails.
+                    currentOriginalPath = ResultsDatabaseShard.DatabaseFilePath(ResultsDatabase.GetResultsBaseString(Experiment.CurrExperiment), sm);
 
                     var fileInfo = new FileInfo(currentOriginalPath);
                     ntIFOFileSize += fileInfo.Length;
                     pathsToCopy.Add(currentOriginalPath);
 
-                    currentOriginalPath = Path.ChangeExtension(currentOriginalPath, WaveformDatasetReader.SecondaryFileExtension);
+                    currentOriginalPath = MarksDatabase.DatabaseFilePath(MarksDatabase.GetMarksBaseString(Experiment.CurrExperiment), sm);
                     var sm1 = new FileInfo(currentOriginalPath);
                     ntIFOFileSize += sm1.Length;
                     pathsToCopy.Add(currentOriginalPath);
@@ -208,16 +201,18 @@ namespace Garrezo.Objects
                     var parentFolderPath = _experimentPath;
                     var extension = Path.GetExtension(creFilePath);
                     string newFilePath;
-                    // The experiment file and its stream file are renamed to the new experiment
-                    // name; all other files keep their names.
-                    if (string.Compare(".nti", extension, StringComparison.OrdinalIgnoreCase) == 0)
+                    // The experiment file, and the results and marks files that the new experiment looks
+                    // up under its own name, are renamed to the new experiment name; the waveform files keep
+                    // their names.
+                    if (string.Compare(Experiment.ExperimentDatabaseExtension, extension, StringComparison.OrdinalIgnoreCase) == 0)
                     {
                         newFilePath = $"{parentFolderPath}\\{_experimentName}{extension}";
                         newFile = newFilePath;
                     }
-                    else if (string.Compare(".stream", extension, StringComparison.OrdinalIgnoreCase) == 0)
+                    else if (string.Compare("." + ResultsDatabase.ResultsDatabaseSuffix, extension, StringComparison.OrdinalIgnoreCase) == 0
+                        || string.Compare("." + MarksDatabase.MarksDatabaseSuffix, extension, StringComparison.OrdinalIgnoreCase) == 0)
                     {
-                        newFilePath = $"{parentFolderPath}\\{_experimentName}{extension}";
+                        newFilePath = $"{parentFolderPath}\\{_experimentName}{Path.GetFileName(creFilePath).Substring(Experiment.CurrExperiment.ExperimentName.Length)}";
                     }
                     else
                     {

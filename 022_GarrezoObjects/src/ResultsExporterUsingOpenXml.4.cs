@@ -190,7 +190,8 @@ namespace Garrezo.Objects
 
 				writer.WriteEndElement();
 
-				int columnIndex = 7;
+				// The value columns follow the ten leading cells of the second header row.
+				int columnIndex = 9;
 				Dictionary<ChannelParameterLabel, int> columnIndexByChannelParameterLabel = new Dictionary<ChannelParameterLabel, int>();
 
 				foreach (var subject in subjects)
@@ -200,7 +201,7 @@ namespace Garrezo.Objects
 					// Each subject that has at least one visible parameter reserves one extra
 					// column before its parameters. That column holds the subject's event-mark
 					// text written in WriteAverageDataRow. Example: two subjects with 3 and 2
-					// parameters give columns 8 to 10 and 12 to 13, with 7 and 11 reserved.
+					// parameters give columns 10 to 12 and 14 to 15, with 9 and 13 reserved.
 					if (columnCount > 0) { columnIndex++; }
 
 					foreach (var channel in subject.Channels)
@@ -245,6 +246,7 @@ namespace Garrezo.Objects
 				OpenXmlExtensions.WriteTextHeaderCell(writer, "Variable", 8);
 				OpenXmlExtensions.WriteTextHeaderCell(writer, $"*Parameter*{Environment.NewLine}Mean", 9);
 
+				int headerColumn = 10;
 				foreach (var subject in subjects)
 				{
 					foreach (var channel in subject.Channels)
@@ -258,7 +260,13 @@ namespace Garrezo.Objects
 							int index;
 							if (columnIndexByChannelParameterLabel.TryGetValue(channelParameterLabel, out index))
 							{
+								// Cells carry no column reference, so blank cells pad up to the value's column.
+								for (; headerColumn < index; headerColumn++)
+								{
+									OpenXmlExtensions.WriteTextHeaderCell(writer, string.Empty, (uint)headerColumn);
+								}
 								OpenXmlExtensions.WriteTextHeaderCell(writer, columnHeaderText, (uint)index);
+								headerColumn++;
 							}
 						}
 					}
@@ -482,7 +490,8 @@ namespace Garrezo.Objects
 			var timeSpan = time.EndTime.ToUniversalTime().Subtract(this._timeZero);
 			OpenXmlExtensions.WriteTextCell(writer, CreateTimeCellValue(timeSpan));
 
-			int columnIndex = 7;
+			// the column of the next cell: six are written above
+			int columnIndex = 6;
 			long lastSubjectId = long.MinValue;
 			string eventText = string.Empty;
 

@@ -20,12 +20,6 @@ namespace Garrezo.WaveformFile
             }
         }
 
-        /// <summary>
-        /// Extension of the index file that sits beside a waveform data (.wdt) file under the
-        /// same name; the experiment splitter copies both.
-        /// </summary>
-        public static string SecondaryFileExtension => ".wdx";
-
         private readonly List<WaveformFileReader> _waveReaders = new List<WaveformFileReader>();
         private readonly CircularBuffer<WaveformFileReader> _wavCache;
 
