@@ -157,14 +157,19 @@ namespace Garrezo.Tests
                 Assert.Equal("broken.DravadexWav", fixer.GetBrokenFileNames());
                 Assert.True(fixer.Fix());
             }
-            Assert.True(File.Exists(Path.Combine(crashDir, "broken_fixed.DravadexWav")));
+            // the copy of the broken file is kept beside it, not as a data file
+            Assert.Equal(new[] { "broken.DravadexWav", "broken_fixed.DravadexWav.bak" }, Directory.GetFiles(crashDir).Select(Path.GetFileName).OrderBy(n => n));
 
-            var recheck = Directory.CreateDirectory(Path.Combine(_dir, "recheck")).FullName;
-            File.Copy(broken, Path.Combine(recheck, "broken.DravadexWav"));
             using (var again = new WaveformFileFixer("UTC"))
             {
-                again.OpenWaveformFiles(recheck);
+                again.OpenWaveformFiles(crashDir);
                 Assert.False(again.IsAnyBroken());   // the repaired file is marked completed
+            }
+            using (var dr = new WaveformDatasetReader())
+            {
+                dr.OpenDataset(crashDir);
+                dr.ScanForAvailableData();
+                Assert.Equal(Tuple.Create(T0, T0.AddSeconds(6)), dr.GetChannelTimeSegments(1).Select(s => Tuple.Create(s.Start, s.End)).Single());
             }
             using (var r = new WaveformFileReader())
             {

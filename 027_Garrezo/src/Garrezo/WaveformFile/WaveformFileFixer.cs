@@ -130,9 +130,9 @@ namespace Garrezo.WaveformFile
             //We should fix each broken files
             foreach (var brokenFileName in _brokenFileNames)
             {
-                // The copy sits next to the original, e.g. "a.DravadexWav" becomes "a_fixed.DravadexWav"; an
-                // older copy with that name is deleted first.
-                string newFile = brokenFileName.Substring(0, brokenFileName.LastIndexOf(".", StringComparison.Ordinal)) + "_fixed." + FileSearchExtension;
+                // The copy sits next to the original, e.g. "a.DravadexWav" becomes "a_fixed.DravadexWav.bak", a
+                // name the waveform scans do not take for data; an older copy with that name is deleted first.
+                string newFile = brokenFileName.Substring(0, brokenFileName.LastIndexOf(".", StringComparison.Ordinal)) + "_fixed." + FileSearchExtension + ".bak";
 
                 using (var waveformFile = new WaveformFileWriter(TimeZoneId))
                 {
