@@ -96,6 +96,39 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void LogViewerListsTheEntriesOfTheExperimentLogTheGlueOpened()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "MsclrTests_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            IntPtr path = Marshal.StringToHGlobalAnsi(Path.Combine(dir, "Experiment.log"));
+            IntPtr origin = Marshal.StringToHGlobalAnsi("Host");
+            IntPtr description = Marshal.StringToHGlobalAnsi("Experiment opened");
+            IntPtr log = AsIntPtr(Call("GetExperimentLogHandle"));
+            try
+            {
+                Call("OpenExperimentLog", log, path);
+                Call("WriteExperimentLogEntry", log, origin, description);
+
+                Assert.True(Garrezo.UI.LogViewer.LogViewerViewModel.CanCreateLogViewerViewModel);
+                var entry = Assert.Single(new Garrezo.UI.LogViewer.LogViewerViewModel(null).Entries);
+                Assert.Equal(new[] { "Host", "Experiment opened" }, new[] { entry.Origin, entry.Description });
+
+                // closed with its handle, the log is no longer the current one
+                Call("CloseExperimentLogHandle", log);
+                Assert.False(Garrezo.UI.LogViewer.LogViewerViewModel.CanCreateLogViewerViewModel);
+            }
+            finally
+            {
+                Call("CloseExperimentLogHandle", log);
+                foreach (IntPtr text in new[] { path, origin, description })
+                {
+                    Marshal.FreeHGlobal(text);
+                }
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void ReviewFileReaderReadsSectionsEventsAndChannelMarks()
         {
             string dir = Path.Combine(Path.GetTempPath(), "MsclrTests_" + Guid.NewGuid().ToString("N"));

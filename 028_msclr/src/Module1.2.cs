@@ -880,6 +880,8 @@ internal partial class Module1
 
         GetExperimentLogHandle();
         ExperimentLogInstance.pLog.Open(path2);
+        // The opened log is the application's current one, which 026's log viewer and split read.
+        ExperimentLogInstanceTracker.CurrentAppLevelExperimentLog = ExperimentLogInstance.pLog as ExperimentLog;
         // Hands the log to the ODBC layer only after Open has succeeded; an exception from Open
         // skips this.
         ODBCSetExpLog((CExpLogs*)log);

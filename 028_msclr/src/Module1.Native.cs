@@ -665,6 +665,7 @@ internal partial class Module1
     internal static unsafe void fri(ExperimentLogImpl* log)
     {
         ExperimentLogInstance.pLog.Close();
+        ExperimentLogInstanceTracker.CurrentAppLevelExperimentLog = null;
     }
 
     /// <summary>Closes the log when the native log handle is closed.</summary>
@@ -673,6 +674,7 @@ internal partial class Module1
         if (ExperimentLogInstance.pLog != null && ExperimentLogInstance.pLog.IsOpen())
         {
             ExperimentLogInstance.pLog.Close();
+            ExperimentLogInstanceTracker.CurrentAppLevelExperimentLog = null;
         }
     }
 }
