@@ -68,10 +68,12 @@ namespace Garrezo.Tests
             Assert.Single(Directory.GetFiles(folder, "*.DravadexWav"));
 
             // the instrument stand-in's level (40 dB) came through the engine into each file
+            string zone;
             using (var reader = new WaveformDatasetReader())
             {
                 reader.OpenDataset(folder);
                 reader.ScanForAvailableData();
+                zone = reader.GetTimeZoneIds().Single();
                 long channelId = reader.GetChannelIds(reader.GetSubjectIds().Single()).Single();
                 var segment = reader.GetChannelTimeSegments(channelId).First();
                 var samples = new float[100];
@@ -84,8 +86,12 @@ namespace Garrezo.Tests
             Experiment.CurrExperiment = experiment;
             Assert.True(experiment.LoadExperiment(Path.Combine(folder, "Demo.DravadexExp"), false, false, () => true));
             var subject = experiment.Subjects.Single();
+            // the new experiment was saved with the zone its waveform files were written in
+            Assert.Equal(zone, experiment.GlobalSettings.ExperimentTimeZoneID);
             using (var marks = new MarksDatabase(experiment, null))
             {
+                // the host configured its channel in the marks database
+                Assert.Equal(0, marks.GetChannelAlgorithmMarksVersion(subject.Channels.Single().SubjectChannelId, 0));
                 Assert.Equal(new[] { 1, 2 }, marks.ReadEvents(subject.SubjectId, DateTime.MinValue, DateTime.MaxValue).Select(e => e.Index));
             }
             using (var results = new ResultsDatabase(experiment))

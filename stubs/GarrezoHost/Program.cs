@@ -96,6 +96,9 @@ namespace GarrezoHost
             else
             {
                 experiment.CreateExperiment(folder, false);
+                // A new experiment takes the zone its waveform files are written in (Sample), saved with it.
+                experiment.GlobalSettings.ExperimentTimeZoneID = TimeZoneInfo.Local.Id;
+                Module1.SaveExperiment();
                 Console.WriteLine("Created experiment {0}", experiment.ExperimentFilePath);
             }
             return experiment;
@@ -201,6 +204,8 @@ namespace GarrezoHost
                 waveform.CreateChannel(subject.SubjectId, channel.SubjectChannelId);
                 waveform.SetChannelTicksPerSample(subject.SubjectId, channel.SubjectChannelId, sampleSpans[channel.SubjectChannelId]);
                 waveform.SetChannelScalingInfo(subject.SubjectId, channel.SubjectChannelId, source.LowerLimit, source.UpperLimit);
+                // configured in the marks database as 030's BufferedWriterConfigureChannel does (no marking algorithm)
+                marks.ConfigureChannel(channel.SubjectChannelId, source.TicksPerSample, 0, 0, channel.AlgorithmInfo.AlgorithmId);
                 secondValues[channel.SubjectChannelId] = new List<float>();
             }
 
