@@ -12,20 +12,20 @@ namespace Garrezo.Objects
     public static class SettingsHelper
     {
         /// <summary>
-        /// Names of the settings read by the e-mail alerts.
+        /// Names of the settings read by the e-mail alerts: GarrezoDatabase.CFG's keys.
         /// </summary>
         public static class Key
         {
-            public const string SMTPMailHost = "Email.SMTPMailHost";
-            public const string SMTPMailPort = "Email.SMTPMailPort";
-            public const string SMTPUsername = "Email.SMTPUsername";
-            public const string SMTPPassword = "Email.SMTPPassword";
-            public const string SMTPUseSSL = "Email.SMTPUseSSL";
-            public const string EmailFromAddress = "Email.EmailFromAddress";
-            public const string EmailRecipientsFault = "Email.EmailRecipientsFault";
-            public const string EmailRecipientsAlarm = "Email.EmailRecipientsAlarm";
-            public const string SendEmailAlarm = "Email.SendEmailAlarm";
-            public const string SendEmailFault = "Email.SendEmailFault";
+            public const string SMTPMailHost = GarrezoDatabase.CFG.EMAILALERT_SERVER;
+            public const string SMTPMailPort = GarrezoDatabase.CFG.EMAILALERT_PORT;
+            public const string SMTPUsername = GarrezoDatabase.CFG.EMAILALERT_USERNAME;
+            public const string SMTPPassword = GarrezoDatabase.CFG.EMAILALERT_PASSWORD;
+            public const string SMTPUseSSL = GarrezoDatabase.CFG.EMAILALERT_ENABLE_SSL;
+            public const string EmailFromAddress = GarrezoDatabase.CFG.EMAILALERT_FROM_ADDRESS;
+            public const string EmailRecipientsFault = GarrezoDatabase.CFG.EMAILALERT_FAULT_ADDRESS;
+            public const string EmailRecipientsAlarm = GarrezoDatabase.CFG.EMAILALERT_ALARMS_ADDRESS;
+            public const string SendEmailAlarm = GarrezoDatabase.CFG.EMAILALERT_ALARMS;
+            public const string SendEmailFault = GarrezoDatabase.CFG.EMAILALERT_FAULTS;
         }
         /// <summary>
         /// Returns an empty string on failure.
