@@ -1,11 +1,20 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using Garrezo.AdvancedSearch.Models.Configuration;
+using Garrezo.AdvancedSearch.Models.DomainModel;
 using Garrezo.Objects;
 using Garrezo.WaveformFile;
 using Xunit;
+using ReviewChannel = Garrezo.AdvancedSearch.Models.DomainModel.Channel;
+using ReviewSubject = Garrezo.AdvancedSearch.Models.DomainModel.Subject;
+using Subject = Garrezo.Objects.Subject;
 
 namespace Garrezo.Tests
 {
@@ -94,6 +103,87 @@ namespace Garrezo.Tests
                 Assert.True(averages.Count >= 3, output);
                 Assert.All(averages, a => Assert.Equal(40.0, Convert.ToDouble(a.Value), 1));
             }
+        }
+
+        /// <summary>The report file the host names in its output, opened: its sheet names and strings.</summary>
+        private static List<string> ReadReport(string output)
+        {
+            string file = Regex.Match(output, "^Report (.+\\.xlsx): Sucess", RegexOptions.Multiline).Groups[1].Value;
+            using (var document = SpreadsheetDocument.Open(file, false))
+            {
+                var workbookPart = document.WorkbookPart;
+                var texts = workbookPart.Workbook.Descendants<Sheet>().Select(s => s.Name.Value).ToList();
+                if (workbookPart.SharedStringTablePart != null)
+                    texts.AddRange(workbookPart.SharedStringTablePart.SharedStringTable.Elements<SharedStringItem>().Select(i => i.InnerText));
+                return texts;
+            }
+        }
+
+        [Fact]
+        public void ReviewRunsTheExperimentsSearchesOverItsAveragedResults()
+        {
+            string folder = Path.Combine(_root, "Demo");
+            Directory.CreateDirectory(_root);
+            int exitCode = -1;
+            string output = null;
+            for (int attempt = 0; attempt < 10 && (output == null || output.Contains("Address already in use")); attempt++)
+            {
+                if (output != null)
+                    Thread.Sleep(15000);
+                exitCode = RunHost("\"" + folder + "\" Seconds=3", out output);
+            }
+            Assert.True(exitCode == 0, output);
+
+            // no search stored: none runs, and the report still opens
+            Assert.True(RunHost("\"" + folder + "\" Review", out output) == 0, output);
+            Assert.Contains("Searches: 0, hits: 0", output);
+            Assert.DoesNotContain("Hit ", output);
+            Assert.NotEmpty(ReadReport(output));
+
+            // the search window's part, through 019's own classes: two searches on the subject's channel,
+            // one whose clause every averaged line meets (the stand-in's 40 dB) and one none meets
+            string file = Path.Combine(folder, "Demo.DravadexExp");
+            var experiment = new Experiment();
+            Experiment.CurrExperiment = experiment;
+            Assert.True(experiment.LoadExperiment(file, false, false, () => true));
+            Subject subject = experiment.Subjects.Single();
+            SubjectChannel channel = subject.Channels.Single();
+            var reviewSubject = new ReviewSubject(subject.SubjectId, subject.Name, ESpecies.Rat);
+            reviewSubject.Channels.Add(new ReviewChannel(channel.SubjectChannelId, channel.Label, channel.AlgorithmInfo.AlgorithmId, 1));
+            var config = new SearchConfig();
+            foreach (float threshold in new[] { 30f, 50f })
+            {
+                var mean = new ClauseLhsInput(channel.AlgorithmInfo.AlgorithmId, 0, 0, ERange.ELogLineAvg, 0);
+                var definition = new SearchDefinition("Mean above " + threshold, new List<SearchClause>
+                {
+                    new SearchClause(0, EBoolAction.ESearchNa, new ClauseLhs(EFunction.EValue, mean, mean), EOperator.EGreaterThan, threshold)
+                }, ESpecies.Rat);
+                config.AddSearchDefinition(definition);
+                config.AddSearch(new Search(definition, reviewSubject.Channels[0], reviewSubject, reviewSubject.Channels));
+            }
+            config.Initialize(GarrezoVersion.Garrezo6X, null);
+            experiment.AdvancedSearchConfiguration = config.GetConfiguration();
+            experiment.SaveExperiment(false);
+            List<string> expected;
+            using (var results = new ResultsDatabase(experiment))
+            {
+                expected = results.ReadEnumerableAverageData(subject).Where(a => !(a.Value is DBNull) && Convert.ToDouble(a.Value) > 30)
+                    .OrderBy(a => a.StartTime).Select(a => string.Format("Hit 'Mean above 30' subject 'Subject1' at {0:O}", a.StartTime)).ToList();
+            }
+            experiment.UnloadExperiment();
+            Assert.True(expected.Count >= 3);
+
+            Assert.True(RunHost("\"" + folder + "\" Review", out output) == 0, output);
+            Assert.Equal(expected, output.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("Hit ")).ToList());
+            Assert.Contains("Searches: 2, hits: " + expected.Count, output);
+            List<string> report = ReadReport(output);
+            Assert.Contains("Subject1", report);
+            Assert.Contains("Mean above 30", report);
+
+            // the configuration went back into the experiment, with the report's file
+            Assert.True(experiment.LoadExperiment(file, false, false, () => true));
+            Assert.Contains(Path.GetFileName(Regex.Match(output, "^Report (.+): ", RegexOptions.Multiline).Groups[1].Value), experiment.AdvancedSearchConfiguration);
+            Assert.Contains("Mean above 50", experiment.AdvancedSearchConfiguration);
         }
     }
 }

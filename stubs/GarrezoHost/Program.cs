@@ -42,6 +42,10 @@ namespace GarrezoHost
             }
             string secondsArg = args.FirstOrDefault(a => a.StartsWith("Seconds=", StringComparison.OrdinalIgnoreCase));
             int seconds = secondsArg == null ? 5 : int.Parse(secondsArg.Substring(8));
+            if (args.Contains("Review"))
+            {
+                return ExperimentReview.Run(Path.GetFullPath(folder));
+            }
 
             MatrixHub.Hub hub = null;
             if (!args.Contains("NoHub"))
