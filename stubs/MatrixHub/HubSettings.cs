@@ -19,8 +19,9 @@ namespace MatrixHub
         public uint Serial = 4711;
         public uint Model = 1;
         public string Frequency = "01";
-        public ushort MajorVersion = 1;
-        public ushort MinorVersion = 0;
+        /// <summary>DACSS protocol version: 0.1.0, the one the eDEM and TruSense transformers speak.</summary>
+        public ushort MajorVersion = 0;
+        public ushort MinorVersion = 1;
         public ushort BuildVersion = 0;
 
         /// <summary>
