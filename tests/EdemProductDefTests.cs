@@ -118,6 +118,21 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void ConfigBagValidationAcceptsAnOrdinaryTwoPointCalibration()
+        {
+            var implant = EdemDataFolder.Implant(8);
+            implant.Channels[0].Calibrations[0] = 5;
+            implant.Channels[0].Calibrations[1] = 205;
+            var bag = new EdemConfigBag();
+            var edem = new ConfigEdem { Name = "Rack", Model = 2, Serial = 2 };
+            edem.Implants.Add(implant);
+            bag.Edems.Add(edem);
+
+            Assert.True(bag.Validate(), bag.ErrorListText());
+            Assert.Empty(bag.Warnings());
+        }
+
+        [Fact]
         public void ConfigBagValidationReportsAnUnknownModelAndAZeroSerial()
         {
             EdemDataFolder.Use();
