@@ -102,10 +102,11 @@ namespace MatrixHub
             bool sampling = _modes.Values.Any(m => m == ImplantSamplingMode.Full);
             if (sampling && _timer == null)
             {
-                // packets stamped from the whole second that has just begun on
-                _time = DateTimeUtil.ToTimeT(DateTime.UtcNow);
+                // packets stamped from the next whole second on, each sent once its 100 ms are over
+                DateTime now = DateTime.UtcNow;
+                _time = DateTimeUtil.ToTimeT(now) + 1;
                 _subSec = 0;
-                _timer = new Timer(SendDatasets, null, 0, 100);
+                _timer = new Timer(SendDatasets, null, 1100 - now.Millisecond, 100);
             }
             else if (!sampling && _timer != null)
             {
