@@ -1,15 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using EVRALIX.Common;
+using EVRALIX.Common.Zalsavio;
 using EVRALIX.ZALSAVIO.Common.Framework.Communication;
 using EVRALIX.ZALSAVIO.Common.Framework.Interfaces;
 using EVRALIX.ZALSAVIO.Common.TransformController;
 using EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer;
 using EVRALIX.ZALSAVIO.TruSense.DataTransformer;
 using EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol;
+using EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer;
 using MatrixHub;
 using Xunit;
 
@@ -70,6 +73,80 @@ namespace Garrezo.Tests
                         t.StopTransformer();
                     controller.UnRegisterTransformer(first);
                     try { Directory.Delete(folder, true); } catch (IOException) { }
+                }
+            }
+        }
+
+        [Fact]
+        public void WithAssessmentOnTheControllerRunsTheTruSenseAndAssessmentTransformers()
+        {
+            // The settings are read from the application's configuration: this run gets its own,
+            // in an application domain of its own, with its data folder in a temporary one.
+            string root = Path.Combine(Path.GetTempPath(), "AssessmentOn_" + Guid.NewGuid().ToString("N"));
+            string config = Path.Combine(Directory.CreateDirectory(root).FullName, "assessment.config");
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"EnableTelemetryAssessment\" value=\"1\" />" +
+                "<add key=\"SystemRootDataFolder\" value=\"" + root + "\" /></appSettings></configuration>");
+            AppDomain domain = AppDomain.CreateDomain("AssessmentOn", null,
+                new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                var run = (AssessmentOnRun)domain.CreateInstanceAndUnwrap(typeof(AssessmentOnRun).Assembly.FullName, typeof(AssessmentOnRun).FullName);
+                const uint linkTime = 1000000000;   // 2001-09-09 01:46:40 UTC
+                // 015's data arrives: a second of the hub's stream as ten packets
+                Assert.Equal(10, run.Run(linkTime, linkTime + 8 * 86400));
+                // 001 stored the link statistics of the two implants a week apart in two weekly files
+                Assert.Equal(new[] { "20010909_014640_20010916_014640.db", "20010917_014640_20010924_014640.db" },
+                    Directory.GetFiles(Path.Combine(root, "assmnts"), "2001*.db").Select(Path.GetFileName).OrderBy(f => f));
+            }
+            finally
+            {
+                // The domain is not unloaded: Mono 6.8 crashes later reflecting on the types it shared.
+                try { Directory.Delete(root, true); } catch (IOException) { }
+            }
+        }
+
+        /// <summary>015 started as the engine starts it (IZalsavioAcq.Init), beside the hub stand-in.</summary>
+        public class AssessmentOnRun : MarshalByRefObject
+        {
+            /// <summary>The packets that 015 read; the hub sends link statistics of two implants at the given times.</summary>
+            public int Run(uint firstLinkTime, uint secondLinkTime)
+            {
+                var transformer = new ZalsavioTransformer();
+                using (var hub = new Hub(new HubSettings { Serial = 4715, Model = 1 }))
+                {
+                    hub.Start();
+                    var dataEvent = new ManualResetEvent(false);
+                    Assert.Null(transformer.SetConfiguration(ZalsavioTransformerTests.OneImplantBag(4715, 42)));
+                    Assert.True(transformer.Init(dataEvent, (s, e) => { }));
+                    transformer.StartTransformer("TruSense", false);
+                    try
+                    {
+                        transformer.SetSampling(42, PowerMode.Sampling, null, null);
+                        dataEvent.WaitOne(30000);
+                        var counts = new ushort[12];
+                        var trx = new[] { new NgDtaTrxData(1, 2), new NgDtaTrxData(3, 4), new NgDtaTrxData(5, 6) };
+                        hub.Broadcast(new NgDtaImplantSensorData(7, firstLinkTime, 9, 200, trx, 0, 0, 0, 0, 0, (byte)OutputDataFormats.Floats, 0, counts, new byte[0]));
+                        hub.Broadcast(new NgDtaImplantSensorData(8, secondLinkTime, 9, 180, trx, 0, 0, 0, 0, 0, (byte)OutputDataFormats.Floats, 0, counts, new byte[0]));
+
+                        var packets = new List<DataPacket>();
+                        var deadline = DateTime.UtcNow.AddSeconds(10);
+                        while (packets.Count < 10 && DateTime.UtcNow < deadline)
+                        {
+                            DataPacket packet;
+                            transformer.ReadDataPacket(out packet);
+                            if (packet == null) { Thread.Sleep(50); continue; }
+                            packets.Add(packet);
+                        }
+                        string shards = Path.Combine(SystemUtil.GetSystemRootDataFolder(), "assmnts");
+                        for (int i = 0; i < 100 && !(Directory.Exists(shards) && Directory.GetFiles(shards, "2001*.db").Length == 2); i++)
+                            Thread.Sleep(100);
+                        return packets.Count;
+                    }
+                    finally
+                    {
+                        transformer.StopTransformer();
+                        transformer.Dispose();
+                    }
                 }
             }
         }

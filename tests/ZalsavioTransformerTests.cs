@@ -15,7 +15,7 @@ namespace Garrezo.Tests
     [Collection("MatrixHub")]
     public class ZalsavioTransformerTests
     {
-        private static Stream OneImplantBag(uint clcSerial, uint implantSerial)
+        internal static Stream OneImplantBag(uint clcSerial, uint implantSerial)
         {
             var implant = (ConfigImplant)ProductDefinitionResource.Resource.FindImplantTemplate(0).Clone();
             implant.Model = 1;

@@ -812,9 +812,11 @@ private void instantiateAllTransformers()
                 {
                     foreach (MatrixMessageSet ms in mmsList)
                     {
-                        // Add throws if two transformers declare the same model number. The
-                        // exception is then rethrown below.
-                        _messageSetMap.Add(ms.MatrixModelNo, ms.MessageSet);
+                        // Transformers that declare the same model number join their sets:
+                        // the device's MessageSetCode is tested bit by bit.
+                        MxMessageSets joined;
+                        _messageSetMap.TryGetValue(ms.MatrixModelNo, out joined);
+                        _messageSetMap[ms.MatrixModelNo] = joined | ms.MessageSet;
                     }
                 }
             }
