@@ -72,6 +72,15 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void TwelveBitSamplesOfAnOddCountAsTheTransformerReadsThem()
+        {
+            // 0x123, 0x456 in 3 bytes, then 0x789 in the last 2 bytes; a 1 Hz channel: 0xABC in 2 bytes
+            byte[] data = { 0x12, 0x34, 0x56, 0x78, 0x90, 0xAB, 0xC0 };
+            Assert.Equal(new float[] { 0x123, 0x456, 0x789 }, NgDtaImplantSensorDataVector.Data12BitAsFloats(data, 0, 3).ToArray());
+            Assert.Equal(new float[] { 0xABC }, NgDtaImplantSensorDataVector.Data12BitAsFloats(data, 5, 1).ToArray());
+        }
+
+        [Fact]
         public void FloatChannelAverages()
         {
             var counts = new ushort[12];

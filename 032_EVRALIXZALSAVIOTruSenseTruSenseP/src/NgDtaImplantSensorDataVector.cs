@@ -180,7 +180,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
             // the next byte. When it is true, the sample comes from the low nibble plus the
             // following byte.
             bool first = false;
-            for (int i = 0; i < packedInts; )
+            for (int i = 0, n = 0; n < count; n++)
             {
                 ushort firstByte = data[byteOffset + i];
                 ushort secondByte = data[byteOffset + i + 1];
