@@ -1,7 +1,10 @@
+using System;
 using EVRALIX.Common.Circ;
 using EVRALIX.ZALSAVIO.Common.DiagnosticTransformer;
 using EVRALIX.ZALSAVIO.Common.Framework.Communication;
 using EVRALIX.ZALSAVIO.Common.Framework.UPnP;
+using EVRALIX.ZALSAVIO.TruSense.ConfigTransformer;
+using EVRALIX.ZALSAVIO.TruSense.ProductDef;
 using Xunit;
 
 namespace Garrezo.Tests
@@ -9,32 +12,51 @@ namespace Garrezo.Tests
     public class DiagnosticTransformerTests
     {
         [Fact]
-        public void ProxyHandsTheDiagnosticQueueToTheViewerAndStopsAtASystemLog()
+        public void ProxyHandsTheConfigTransformersDiagnosticQueueToTheViewerAndStopsAtASystemLog()
         {
-            const string transformer = "DiagTestTransformer";
-            var device = new DeviceDescription { FriendlyName = "Hub", SerialNumber = "4711", ModelNumber = "77" };
-            using (var proxy = new DiagnosticProxy())
+            Func<short, string, DacssEvtGeneralMessage> discovery = (code, serial) => new DacssEvtGeneralMessage
             {
-                proxy.Init("127.0.0.1", 45123, transformer);
-                // the config transformer's side of the queue (002 ConfigTransformer.SuperInit / DiagnosticEnqueue)
-                using (var queue = CircMessageQueue.FactoryGlobalWithLocalFallback(
-                           string.Format(DacssConstants.IncomingDiagnosticNameFormatter, transformer), 1u << 20, null, CircResizeModes.Resize))
+                MessageSet = (uint)MxMessageSets.TruSense, MessageCode = code,
+                Message = new DeviceDescription { FriendlyName = "Hub", SerialNumber = serial, ModelNumber = "77" }.SaveToXmlString()
+            };
+            // the TruSense config transformer (002) writes discovery events to its diagnostic queue
+            var config = new ConfigTransformer();
+            MatrixMessageSetList sets;
+            config.Init(null, out sets);
+            try
+            {
+                using (var proxy = new DiagnosticProxy())
                 {
-                    queue.Enqueue(new DacssEvtGeneralMessage { MessageSet = 2, MessageCode = DacssDiagAppMessageCode.DiagsUpnpDiscRespAvailableEvt, Message = device.SaveToXmlString() });
-                    queue.Enqueue(new DacssSystemLog(1, "log entry"));
-                    queue.Enqueue(new DacssEvtGeneralMessage { MessageCode = 15211 });
+                    // the TruSense plug-in (015 Diagnose) opens the proxy under the config transformer's name
+                    proxy.Init("127.0.0.1", 45123, TruSenseConstants.ConfigTransformerName);
+
+                    // nothing is queued until diagnostics are enabled (the release of hardware control)
+                    config.IncomingMessage(DateTime.UtcNow, null, discovery(DacssDiagAppMessageCode.DiagsUpnpDiscRespAvailableEvt, "1"), null);
+                    config.IncomingMessage(DateTime.UtcNow, null, new DacssEvtGeneralMessage { MessageSet = (uint)MxMessageSets.TruSense, MessageCode = 15223 }, null);
+                    config.IncomingMessage(DateTime.UtcNow, null, discovery(DacssDiagAppMessageCode.DiagsUpnpDiscRespAvailableEvt, "4711"), null);
 
                     var first = Assert.IsType<DacssEvtGeneralMessage>(proxy.DequeueIncomingDeviceMessage());
                     Assert.Equal(DacssDiagAppMessageCode.DiagsUpnpDiscRespAvailableEvt, first.MessageCode);
                     Assert.Equal(2u, first.MessageSet);
                     // the viewer reads the device from the event's message
                     Assert.Equal("4711", DeviceDescription.LoadFromXmlString(first.Message).SerialNumber);
+                    Assert.Null(proxy.DequeueIncomingDeviceMessage());
 
                     // a system log entry is consumed and ends the drain with null; the next tick goes on
+                    using (var queue = CircMessageQueue.FactoryGlobalWithLocalFallback(
+                               string.Format(DacssConstants.IncomingDiagnosticNameFormatter, TruSenseConstants.ConfigTransformerName), null))
+                    {
+                        queue.Enqueue(new DacssSystemLog(1, "log entry"));
+                    }
+                    config.IncomingMessage(DateTime.UtcNow, null, discovery(15211, "4711"), null);
                     Assert.Null(proxy.DequeueIncomingDeviceMessage());
                     Assert.Equal(15211, Assert.IsType<DacssEvtGeneralMessage>(proxy.DequeueIncomingDeviceMessage()).MessageCode);
                     Assert.Null(proxy.DequeueIncomingDeviceMessage());
                 }
+            }
+            finally
+            {
+                config.StopTransformer();
             }
         }
 

@@ -79,7 +79,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ConfigTransformer
             // Create up the message queue that we will use to send diagnostic messages.
             if (IncomingDiagnosticQueue == null)
             {
-                string Name = String.Format(DacssConstants.IncomingDiagnosticNameFormatter, this.Name);
+                string Name = String.Format(DacssConstants.IncomingDiagnosticNameFormatter, TruSenseConstants.ConfigTransformerName);
                 // The queue takes the incoming queue's capacity, so it must be created after
                 // IncomingQueue exists.
                 IncomingDiagnosticQueue = CircMessageQueue.FactoryGlobalWithLocalFallback(Name, IncomingQueue.CircCapacity, null, CircResizeModes.Resize);
