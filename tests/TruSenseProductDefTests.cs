@@ -57,6 +57,22 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void ClcsOnTheFrequenciesTheirHubsReportAreAcceptedUnlessTheyShareOne()
+        {
+            // the frequencies two hubs report over UPnP (GetDeviceFreq), looked up in the definition
+            ProductDefinition definition = ProductDefinitionResource.Resource;
+            var bag = new ConfigBag();
+            bag.Clcs.Add(new ConfigClc { Model = 1, Serial = 5, Name = "Bench", Frequency = definition.FreqToObj("01") });
+            var second = new ConfigClc { Model = 1, Serial = 6, Name = "Rack", Frequency = definition.FreqToObj("03") };
+            bag.Clcs.Add(second);
+            Assert.True(bag.Validate(), bag.ErrorsAndWarningsListText());
+
+            second.Frequency = definition.FreqToObj("01");
+            Assert.False(bag.Validate());
+            Assert.Contains("\"Rack\" has a duplicate channel pair \"01\".", bag.Errors());
+        }
+
+        [Fact]
         public void OlderConfigBagIsUpgradedBeforeLoading()
         {
             string xml;
