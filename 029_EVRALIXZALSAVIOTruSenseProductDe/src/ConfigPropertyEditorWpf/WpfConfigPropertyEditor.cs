@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -8,16 +9,39 @@ using EVRALIX.ZALSAVIO.TruSense.ProductDef;
 namespace EVRALIX.ZALSAVIO.TruSense.ConfigPropertyEditorWpf.View
 {
     /// <summary>
+    /// Opens the configuration editor window. A plain class, so that the plug-in's callers compile
+    /// under Mono without WPF: only a real edit loads the window.
+    /// </summary>
+    public static class WpfConfigPropertyEditor
+    {
+        /// <summary>
+        /// Opens the editor on the bag (a new empty bag when null). Returns true on OK, with the
+        /// edited bag in <paramref name="bag"/>, false on Cancel.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool? Edit(ref ConfigBag bag, bool browseOnly)
+        {
+            var editor = new WpfConfigPropertyEditorWindow(bag ?? new ConfigBag(), browseOnly);
+            bool? result = editor.ShowDialog();
+            if (result == true)
+            {
+                bag = editor.Bag;
+            }
+            return result;
+        }
+    }
+
+    /// <summary>
     /// The TruSense configuration editor in its plainest form: a window showing the ConfigBag as
     /// XML text. OK loads the edited text back into a bag (an invalid text keeps the window open
     /// with the error); Cancel leaves the bag as it was. Browse only shows the text read-only.
     /// </summary>
-    public class WpfConfigPropertyEditor : Window
+    public class WpfConfigPropertyEditorWindow : Window
     {
         private readonly TextBox mText;
         private readonly bool mBrowseOnly;
 
-        private WpfConfigPropertyEditor(ConfigBag bag, bool browseOnly)
+        internal WpfConfigPropertyEditorWindow(ConfigBag bag, bool browseOnly)
         {
             mBrowseOnly = browseOnly;
             Title = "TruSense Configuration";
@@ -72,21 +96,6 @@ namespace EVRALIX.ZALSAVIO.TruSense.ConfigPropertyEditorWpf.View
                 }
             }
             DialogResult = true;
-        }
-
-        /// <summary>
-        /// Opens the editor on the bag (a new empty bag when null). Returns true on OK, with the
-        /// edited bag in <paramref name="bag"/>, false on Cancel.
-        /// </summary>
-        public static bool? Edit(ref ConfigBag bag, bool browseOnly)
-        {
-            var editor = new WpfConfigPropertyEditor(bag ?? new ConfigBag(), browseOnly);
-            bool? result = editor.ShowDialog();
-            if (result == true)
-            {
-                bag = editor.Bag;
-            }
-            return result;
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -8,16 +9,41 @@ using EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef;
 namespace EVRALIX.ZALSAVIO.EthernetDem.EdemConfigEditor
 {
     /// <summary>
+    /// Opens the configuration editor window. A plain class, so that the plug-in's callers compile
+    /// under Mono without WPF: only a real edit loads the window.
+    /// </summary>
+    public static class EdemConfigEditor
+    {
+        /// <summary>
+        /// Shows the editor; on OK the configuration is replaced by the edited one. Returns the dialog result.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool? Edit(ref EdemConfigBag config, bool browseOnly)
+        {
+            var editor = new EdemConfigEditorWindow(config ?? new EdemConfigBag(), browseOnly);
+            bool? result = editor.ShowDialog();
+            if (result == true && editor.Result != null)
+            {
+                config = editor.Result;
+            }
+            return result;
+        }
+    }
+
+    /// <summary>
     /// The eDEM configuration editor in its plainest form: the configuration bag as XML text, taken back
     /// when it loads and validates.
     /// </summary>
-    public class EdemConfigEditor : Window
+    public class EdemConfigEditorWindow : Window
     {
         private readonly TextBox _text;
         private readonly TextBlock _errors;
         private EdemConfigBag _result;
 
-        public EdemConfigEditor(EdemConfigBag config, bool browseOnly)
+        /// <summary>The edited configuration after OK.</summary>
+        internal EdemConfigBag Result { get { return _result; } }
+
+        public EdemConfigEditorWindow(EdemConfigBag config, bool browseOnly)
         {
             Title = browseOnly ? "eDEM Configuration (read only)" : "eDEM Configuration";
             Width = 800;
@@ -50,20 +76,6 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemConfigEditor
             panel.Children.Add(_errors);
             panel.Children.Add(_text);
             Content = panel;
-        }
-
-        /// <summary>
-        /// Shows the editor; on OK the configuration is replaced by the edited one. Returns the dialog result.
-        /// </summary>
-        public static bool? Edit(ref EdemConfigBag config, bool browseOnly)
-        {
-            var editor = new EdemConfigEditor(config ?? new EdemConfigBag(), browseOnly);
-            bool? result = editor.ShowDialog();
-            if (result == true && editor._result != null)
-            {
-                config = editor._result;
-            }
-            return result;
         }
 
         private void OnOk(object sender, RoutedEventArgs e)
