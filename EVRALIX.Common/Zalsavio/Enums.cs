@@ -63,7 +63,7 @@ namespace EVRALIX.Common.Zalsavio
 
     /// <summary>
     /// Power mode of a data source. The engine asks for Sampling and Idle; a sampling source is
-    /// reported as On (engine), Active (010) or Sampling, which are one value.
+    /// reported as On (engine), Active (010), PowerModeHigh (015) or Sampling, which are one value.
     /// </summary>
     public enum PowerMode
     {
@@ -82,7 +82,7 @@ namespace EVRALIX.Common.Zalsavio
         Locator = 9,
         Inactive = 10,
         Mode2 = 11,
-        PowerModeHigh = 12,
+        PowerModeHigh = Sampling,
         PowerModeLow = 13,
         PowerModeNormal = 14,
         PowerModeOff = 15,

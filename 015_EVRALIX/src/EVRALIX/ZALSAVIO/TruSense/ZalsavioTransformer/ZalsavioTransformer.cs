@@ -570,7 +570,6 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
 
                 switch ( powerMode )
                 {
-                case PowerMode.Sampling:
                 case PowerMode.PowerModeHigh:
                 case PowerMode.PowerModeLow:
                     newMode = ImplantModes.Active;
