@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Discovery;
+using EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef;
+using EVRALIX.ZALSAVIO.TruSense.ProductDef;
 using EVRALIX.ZalsavioEngine;
 using Xunit;
 
@@ -18,6 +20,9 @@ namespace Garrezo.Tests
             using (var engine = new ZalsavioEngine(null))
             {
                 Assert.Contains(engine.EnumerateAvailableFahis(), d => d.ZalsavioId == DiscoveryConfig.ServiceId);
+                // every device plug-in of the folder is loaded: TruSense, EApr, eDEM
+                Assert.Equal(new[] { TruSenseConstants.ZalsavioId, DiscoveryConfig.ServiceId, EdemConstants.ZalsavioId },
+                    ZalsavioUnitRegistry.Instance.GetUnits().Select(u => u.ZalsavioId));
                 Assert.Contains(engine.AvailableSignalTypes, t => t.Family == EVRALIX.Common.Zalsavio.SignalFamily.SoundIntensity);
 
                 var unit = ZalsavioUnitRegistry.Instance.FindById(DiscoveryConfig.ServiceId);
