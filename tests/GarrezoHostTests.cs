@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -22,8 +24,24 @@ namespace Garrezo.Tests
             try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
-        /// <summary>Runs the built host from its own folder (where the engine finds the plug-ins).</summary>
+        /// <summary>
+        /// Runs the built host from its own folder (where the engine finds the plug-ins), again while
+        /// other programs on this machine hold the hub's fixed ports.
+        /// </summary>
         private static int RunHost(string args, out string output)
+        {
+            int exitCode = -1;
+            output = null;
+            for (int attempt = 0; attempt < 10 && (output == null || output.Contains("Address already in use")); attempt++)
+            {
+                if (output != null)
+                    Thread.Sleep(15000);
+                exitCode = RunHostOnce(args, out output);
+            }
+            return exitCode;
+        }
+
+        private static int RunHostOnce(string args, out string output)
         {
             string bin = Path.GetDirectoryName(typeof(GarrezoHostTests).Assembly.Location);
             string exe = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "stubs", "GarrezoHost", "bin", Path.GetFileName(bin), "GarrezoHost.exe"));
@@ -53,15 +71,8 @@ namespace Garrezo.Tests
         {
             string folder = Path.Combine(_root, "Demo");
             Directory.CreateDirectory(_root);
-            int exitCode = -1;
-            string output = null;
-            // other programs on this machine may hold the hub's fixed ports for a while
-            for (int attempt = 0; attempt < 10 && (output == null || output.Contains("Address already in use")); attempt++)
-            {
-                if (output != null)
-                    Thread.Sleep(15000);
-                exitCode = RunHost("\"" + folder + "\" Seconds=3", out output);
-            }
+            string output;
+            int exitCode = RunHost("\"" + folder + "\" Seconds=3", out output);
 
             Assert.True(exitCode == 0, output);
             Assert.Contains("Created experiment", output);
@@ -94,6 +105,54 @@ namespace Garrezo.Tests
                 Assert.True(averages.Count >= 3, output);
                 Assert.All(averages, a => Assert.Equal(40.0, Convert.ToDouble(a.Value), 1));
             }
+        }
+
+        /// <summary>
+        /// Samples one implant of the hub stand-in, which streams on channel 1 the value i as sample
+        /// i of each second (100 a second): each value follows from its time stamp.
+        /// </summary>
+        [Fact]
+        public void HostSamplesAnImplantOfTheHubsTruSenseClc()
+        {
+            var samples = SampledValues("TruSense");
+            // (the waveform file keeps 16 bits of the channel's range 0 to 4095)
+            Assert.All(samples, s => Assert.Equal(s.Key.Ticks % TimeSpan.TicksPerSecond / TimeSpan.FromMilliseconds(10).Ticks, s.Value, 0.1));
+        }
+
+        /// <summary>
+        /// Runs the host for the device kind and returns the channel's samples that came from the
+        /// device, by time stamp: at least one second of them, the first within a second of the
+        /// start of sampling (the hub connects first).
+        /// </summary>
+        private List<KeyValuePair<DateTime, float>> SampledValues(string device)
+        {
+            string folder = Path.Combine(_root, device);
+            Directory.CreateDirectory(_root);
+            string output;
+            Assert.True(RunHost("\"" + folder + "\" Device=" + device, out output) == 0, output);
+            Assert.DoesNotContain("not loaded", output);
+            string from = output.Split('\n').Single(l => l.StartsWith("Sampling from ")).Substring(14).Trim();
+            DateTime started = DateTime.Parse(from, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+
+            var samples = new List<KeyValuePair<DateTime, float>>();
+            using (var reader = new WaveformDatasetReader())
+            {
+                reader.OpenDataset(folder);
+                reader.ScanForAvailableData();
+                long channelId = reader.GetChannelIds(reader.GetSubjectIds().Single()).Single();
+                var segment = reader.GetChannelTimeSegments(channelId).Single();
+                var buffer = new float[100000];
+                int count = reader.GetSamples(channelId, segment.Start, buffer, buffer.Length);
+                long span = (segment.End - segment.Start).Ticks / count;
+                for (int i = 0; i < count; i++)
+                {
+                    if (!float.IsNaN(buffer[i]))
+                        samples.Add(new KeyValuePair<DateTime, float>(segment.Start.AddTicks(i * span), buffer[i]));
+                }
+            }
+            Assert.True(samples.Count >= 100, output);
+            Assert.InRange(samples[0].Key, started.AddSeconds(-1), started.AddSeconds(5));
+            return samples;
         }
     }
 }

@@ -1,13 +1,15 @@
 // Stand-in for the lost native main program (the host around 028's managed glue). Run under Mono, it
 // does the host's part for the managed entry points that do not need WPF, and no more: it wires
 // ExperimentGateway to 028's interop classes (ClrInit without the WPF application), creates or opens
-// the experiment named on its command line, puts one subject on a channel of a device the engine
-// finds (the EApr instrument stand-in started here on loopback; the hub stand-in is started too
-// unless NoHub is given), samples it through the sampling manager with DravadexAcquire, writes
+// the experiment named on its command line, applies the hardware setup of the device kind named
+// (Device=EApr: the EApr instrument stand-in started here on loopback; Device=TruSense or eDEM: a
+// CLC or eDEM of the hub stand-in, started here as that kind unless NoHub is given, with one implant
+// and its receiver), puts one subject on a channel of that device, samples it through the sampling
+// manager with DravadexAcquire, writes
 // what arrives to the waveform, marks and results files as the native side did, reads them back
 // through 028's readers and prints what it read.
 //
-//   mono GarrezoHost.exe <experiment folder> [Seconds=5] [NoHub] [hub settings Name=value ...]
+//   mono GarrezoHost.exe <experiment folder> [Device=EApr|TruSense|eDEM] [Seconds=5] [NoHub] [hub settings Name=value ...]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +19,9 @@ using System.Xml.Serialization;
 using Discovery;
 using EVRALIX.Common.Zalsavio;
 using EVRALIX.ZALSAVIO.EApr;
+using EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef;
+using EVRALIX.ZALSAVIO.TruSense.ProductDef;
+using EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol;
 using EVRALIX.ZalsavioEngine;
 using Garrezo.Objects;
 using Garrezo.WaveformFile;
@@ -32,34 +37,61 @@ namespace GarrezoHost
         private const ushort EAprTypeCode = 0x8001;
         private const uint EAprSerial = 1001;
 
+        /// <summary>Serial numbers of the implant and its receiver on the hub.</summary>
+        private const uint ImplantSerial = 42;
+        private const uint ReceiverSerial = 77;
+
         public static int Main(string[] args)
         {
             string folder = args.FirstOrDefault(a => !a.Contains("=") && a != "NoHub");
             if (folder == null)
             {
-                Console.Error.WriteLine("usage: GarrezoHost <experiment folder> [Seconds=5] [NoHub] [hub Name=value ...]");
+                Console.Error.WriteLine("usage: GarrezoHost <experiment folder> [Device=EApr|TruSense|eDEM] [Seconds=5] [NoHub] [hub Name=value ...]");
                 return 2;
             }
             string secondsArg = args.FirstOrDefault(a => a.StartsWith("Seconds=", StringComparison.OrdinalIgnoreCase));
             int seconds = secondsArg == null ? 5 : int.Parse(secondsArg.Substring(8));
+            string device = (args.FirstOrDefault(a => a.StartsWith("Device=", StringComparison.OrdinalIgnoreCase)) ?? "Device=EApr").Substring(7);
 
+            // The hub is a TruSense CLC or an eDEM by its model (the first of the product's definition).
+            uint model = device.Equals("eDEM", StringComparison.OrdinalIgnoreCase) ? EDemProductDefinitionResource.Resource.GetEDemModels().First()
+                : ProductDefinitionResource.Resource.GetClcModels().First();
+            MatrixHub.HubSettings hubSettings = MatrixHub.HubSettings.Load(new[] { "Model=" + model }.Concat(args).ToArray());
             MatrixHub.Hub hub = null;
             if (!args.Contains("NoHub"))
             {
-                hub = new MatrixHub.Hub(MatrixHub.HubSettings.Load(args));
+                hub = new MatrixHub.Hub(hubSettings);
                 hub.Start();
             }
             // The instrument listens where the settings (EApr.BroadcastAddress, EApr.BroadcastPort,
             // EApr.ProbePort) point the plug-in's search and probe.
-            var eapr = new EAprDevice.EAprDeviceStandIn(DiscoveryConfig.BroadcastAddress, DiscoveryConfig.BroadcastPort, DiscoveryConfig.ProbePort, EAprTypeCode, EAprSerial);
+            var eapr = device.Equals("EApr", StringComparison.OrdinalIgnoreCase)
+                ? new EAprDevice.EAprDeviceStandIn(DiscoveryConfig.BroadcastAddress, DiscoveryConfig.BroadcastPort, DiscoveryConfig.ProbePort, EAprTypeCode, EAprSerial) : null;
             try
             {
                 // ClrInit's part without the WPF application object.
                 ExperimentGateway.Initialize(new WINAP.ExperimentNativeInterop(), new WINAP.WPFStateInterop(), new DerivedParameterFactory());
                 Experiment experiment = OpenExperiment(Path.GetFullPath(folder));
                 Module1.ConfigClrHardwareObjects(experiment);
-                ConfigureEApr(new AmbientDevice(EAprTypeCode, EAprSerial, DiscoveryConfig.BroadcastAddress));
-                Subject subject = ConfigureSubject(experiment);
+                Guid zalsavioId;
+                if (eapr != null)
+                {
+                    zalsavioId = ConfigureEApr(new AmbientDevice(EAprTypeCode, EAprSerial, DiscoveryConfig.BroadcastAddress));
+                }
+                else if (device.Equals("TruSense", StringComparison.OrdinalIgnoreCase))
+                {
+                    zalsavioId = ConfigureTruSense(hubSettings.Serial, model);
+                }
+                else if (device.Equals("eDEM", StringComparison.OrdinalIgnoreCase))
+                {
+                    zalsavioId = ConfigureEdem(hubSettings.Serial, model);
+                }
+                else
+                {
+                    Console.Error.WriteLine("Unknown device kind {0}: EApr, TruSense or eDEM.", device);
+                    return 2;
+                }
+                Subject subject = ConfigureSubject(experiment, zalsavioId);
                 if (subject == null)
                 {
                     Console.Error.WriteLine("No device channel found to sample.");
@@ -76,7 +108,7 @@ namespace GarrezoHost
                 {
                     hub.Dispose();
                 }
-                eapr.Dispose();
+                eapr?.Dispose();
             }
         }
 
@@ -105,33 +137,89 @@ namespace GarrezoHost
         /// The hardware setup the EApr configuration window saves, without the window: the
         /// instrument on the system, applied to the plug-in as its configuration.
         /// </summary>
-        private static void ConfigureEApr(AmbientDevice device)
+        private static Guid ConfigureEApr(AmbientDevice device)
         {
-            ZalsavioUnit unit = ZalsavioUnitRegistry.Instance.FindById(DiscoveryConfig.ServiceId);
-            if (unit == null)
-            {
-                Console.WriteLine("The EApr plug-in is not loaded.");
-                return;
-            }
             var sources = new SourcesManager();
             sources.AddSource(device);
+            Configure(DiscoveryConfig.ServiceId, "EApr", configuration => new XmlSerializer(typeof(SourcesManager)).Serialize(configuration, sources));
+            Console.WriteLine("EApr instrument {0} configured", device.SerialNumber);
+            return DiscoveryConfig.ServiceId;
+        }
+
+        /// <summary>
+        /// The hardware setup the TruSense configuration window saves: the hub's CLC with a TRX on its
+        /// first jack and one implant of the definition's template (16-bit samples).
+        /// </summary>
+        private static Guid ConfigureTruSense(uint clcSerial, uint clcModel)
+        {
+            var definition = ProductDefinitionResource.Resource;
+            var implant = (EVRALIX.ZALSAVIO.TruSense.ProductDef.ConfigImplant)definition.FindImplantTemplate(0).Clone();
+            implant.Model = definition.GetImplantModels().First();
+            implant.Serial = ImplantSerial;
+            implant.Name = "Implant " + ImplantSerial;
+            implant.OutputDataFormat = OutputDataFormats.Enum_16bit;
+            foreach (ConfigSoftChannel soft in implant.SoftChannels)
+            {
+                soft.Description = soft.SoftChannelSource.ToString();
+            }
+            var clc = new ConfigClc { Model = clcModel, Serial = clcSerial, Name = "CLC " + clcSerial, Frequency = definition.Frequencies.First() };
+            clc.Trxs.Add(new ConfigTrx { Model = definition.GetTrxModels().First(), Serial = ReceiverSerial, JackNumber = 1 });
+            clc.Implants.Add(implant);
+            var bag = new ConfigBag();
+            bag.Clcs.Add(clc);
+            Configure(TruSenseConstants.ZalsavioId, "TruSense", bag.Save);
+            Console.WriteLine("TruSense CLC {0} configured with implant {1}", clcSerial, ImplantSerial);
+            return TruSenseConstants.ZalsavioId;
+        }
+
+        /// <summary>
+        /// The hardware setup the eDEM configuration window saves: the hub's eDEM with one implant of
+        /// the definition (its default channels and calibrations) and its receiver.
+        /// </summary>
+        private static Guid ConfigureEdem(uint edemSerial, uint edemModel)
+        {
+            var definition = EDemProductDefinitionResource.Resource;
+            var implant = new EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef.ConfigImplant { Name = "Implant " + ImplantSerial, Model = definition.GetImplantModels().First(), Serial = ImplantSerial };
+            implant.ReInitChannels();
+            foreach (var channel in implant.Channels)
+            {
+                EDemProductDefinition.InitializeChannelCalibrationsToDefault(channel);
+            }
+            implant.Rxs.Add(new ConfigRx { Model = definition.GetReceiverModels().First(), Serial = ReceiverSerial });
+            var edem = new ConfigEdem { Name = "eDEM " + edemSerial, Model = edemModel, Serial = edemSerial };
+            edem.Implants.Add(implant);
+            var bag = new EdemConfigBag();
+            bag.Edems.Add(edem);
+            Configure(EdemConstants.ZalsavioId, "eDEM", bag.Save);
+            Console.WriteLine("eDEM {0} configured with implant {1}", edemSerial, ImplantSerial);
+            return EdemConstants.ZalsavioId;
+        }
+
+        /// <summary>Applies the configuration written by <paramref name="write"/> to the plug-in.</summary>
+        private static void Configure(Guid zalsavioId, string name, Action<Stream> write)
+        {
+            ZalsavioUnit unit = ZalsavioUnitRegistry.Instance.FindById(zalsavioId);
+            if (unit == null)
+            {
+                Console.WriteLine("The {0} plug-in is not loaded.", name);
+                return;
+            }
             using (var configuration = new MemoryStream())
             {
-                new XmlSerializer(typeof(SourcesManager)).Serialize(configuration, sources);
+                write(configuration);
                 if (!unit.SetConfiguration(configuration, true))
                 {
-                    Console.WriteLine("EApr configuration refused.");
+                    Console.WriteLine("{0} configuration refused: {1}", name, string.Join("; ", unit.ConfigurationErrors.Select(e => e.ToString())));
                 }
             }
             ClrGlobal.g_SamplingManager.Refresh();
-            Console.WriteLine("EApr instrument {0} configured", device.SerialNumber);
         }
 
         /// <summary>
         /// The subject setup of the host: the experiment's first subject, or a new one on the first
-        /// channel of the first configured data source the engine offers.
+        /// channel of the first configured data source the device's plug-in offers.
         /// </summary>
-        private static Subject ConfigureSubject(Experiment experiment)
+        private static Subject ConfigureSubject(Experiment experiment, Guid zalsavioId)
         {
             Subject subject = experiment.Subjects.FirstOrDefault(s => s.Channels.Any(c => c.HardwareChannelIdentifier != null));
             if (subject != null)
@@ -139,7 +227,7 @@ namespace GarrezoHost
                 return subject;
             }
             var manager = ClrGlobal.g_SamplingManager;
-            foreach (var fahi in manager.EnumerateAvailableFahis())
+            foreach (var fahi in manager.EnumerateAvailableFahis().Where(f => f.ZalsavioId == zalsavioId))
             {
                 foreach (ZalsavioDataSource source in manager.EnumerateConfiguredDataSources(fahi.ZalsavioId))
                 {
@@ -201,9 +289,12 @@ namespace GarrezoHost
                 waveform.CreateChannel(subject.SubjectId, channel.SubjectChannelId);
                 waveform.SetChannelTicksPerSample(subject.SubjectId, channel.SubjectChannelId, sampleSpans[channel.SubjectChannelId]);
                 waveform.SetChannelScalingInfo(subject.SubjectId, channel.SubjectChannelId, source.LowerLimit, source.UpperLimit);
+                // the channel's marks context, under which its bad data marks are stored
+                marks.ConfigureChannel(channel, source.TicksPerSample, 0, 0, 0);
                 secondValues[channel.SubjectChannelId] = new List<float>();
             }
 
+            Console.WriteLine("Sampling from {0:O}", DateTime.UtcNow);
             if (!manager.StartSubjects(new List<long> { subject.SubjectId }))
             {
                 throw new InvalidOperationException("Sampling did not start.");
