@@ -120,9 +120,20 @@ namespace Garrezo.Tests
         }
 
         /// <summary>
+        /// Every 100 ms the hub stand-in's eDEM sends frames of pulses 1 ms and 0.9 ms apart: the
+        /// pressure channel reads 1 / 0.9 ms = 1111.1 Hz, on the definition's default calibration line
+        /// through (100 Hz, 0) and (1100 Hz, 100 mmHg): 101.11 mmHg.
+        /// </summary>
+        [Fact]
+        public void HostSamplesAnImplantOfTheHubsEdem()
+        {
+            Assert.All(SampledValues("eDEM"), s => Assert.Equal(101.11, s.Value, 0.01));
+        }
+
+        /// <summary>
         /// Runs the host for the device kind and returns the channel's samples that came from the
-        /// device, by time stamp: at least one second of them, the first within a second of the
-        /// start of sampling (the hub connects first).
+        /// device, by time stamp: at least one second of them, the first stamped from the whole second
+        /// in which sampling started on, once the hub's device is found, connected and configured.
         /// </summary>
         private List<KeyValuePair<DateTime, float>> SampledValues(string device)
         {
@@ -151,7 +162,7 @@ namespace Garrezo.Tests
                 }
             }
             Assert.True(samples.Count >= 100, output);
-            Assert.InRange(samples[0].Key, started.AddSeconds(-1), started.AddSeconds(5));
+            Assert.InRange(samples[0].Key, started.AddSeconds(-1), started.AddSeconds(15));
             return samples;
         }
     }

@@ -299,9 +299,11 @@ namespace GarrezoHost
             {
                 throw new InvalidOperationException("Sampling did not start.");
             }
-            DateTime? first = null, last = null;
+            // seconds of data counted from the first packet that carries samples (a hub's device
+            // is found and configured after sampling has started)
+            DateTime? first = null, last = null, firstData = null;
             DateTime deadline = DateTime.UtcNow.AddSeconds(seconds + 30);
-            while (DateTime.UtcNow < deadline && (first == null || (last.Value - first.Value).TotalSeconds < seconds))
+            while (DateTime.UtcNow < deadline && (firstData == null || (last.Value - firstData.Value).TotalSeconds < seconds))
             {
                 ExperimentPacket packet = manager.GetData();
                 if (packet == null)
@@ -325,6 +327,10 @@ namespace GarrezoHost
                     waveform.PutFloats(subject.SubjectId, data.SubjectChannelId, data.ChannelData);
                     MarkMissingSamples(marks, data, packet.TimeStamp, sampleSpans[data.SubjectChannelId]);
                     AddToSecond(results, data, packet.TimeStamp, secondValues, secondStart);
+                    if (firstData == null && data.ChannelData.Any(v => !float.IsNaN(v)))
+                    {
+                        firstData = packet.TimeStamp;
+                    }
                 }
             }
             manager.StopSubjects(new List<long> { subject.SubjectId });
