@@ -60,6 +60,7 @@ namespace Garrezo.Tests
                 if (!process.WaitForExit(180000))
                 {
                     process.Kill();
+                    process.WaitForExit();
                 }
                 output = standardOutput.Result + error.Result;
                 return process.ExitCode;

@@ -143,8 +143,11 @@ namespace Garrezo.SamplingManager
                 if (_zalsavioEngine != null)
                 {
                     StopAll();
-                    _zalsavioEngine.Dispose();
+                    // Cleared first: the events of devices that disconnect while their plug-ins are
+                    // disposed find no engine here, so they do not create the units anew.
+                    var engine = _zalsavioEngine;
                     _zalsavioEngine = null;
+                    engine.Dispose();
                 }
 
                 _schedulers.Clear();
