@@ -128,19 +128,11 @@ namespace Garrezo.Tests
                         hub.Broadcast(new NgDtaImplantSensorData(7, firstLinkTime, 9, 200, trx, 0, 0, 0, 0, 0, (byte)OutputDataFormats.Floats, 0, counts, new byte[0]));
                         hub.Broadcast(new NgDtaImplantSensorData(8, secondLinkTime, 9, 180, trx, 0, 0, 0, 0, 0, (byte)OutputDataFormats.Floats, 0, counts, new byte[0]));
 
-                        var packets = new List<DataPacket>();
-                        var deadline = DateTime.UtcNow.AddSeconds(10);
-                        while (packets.Count < 10 && DateTime.UtcNow < deadline)
-                        {
-                            DataPacket packet;
-                            transformer.ReadDataPacket(out packet);
-                            if (packet == null) { Thread.Sleep(50); continue; }
-                            packets.Add(packet);
-                        }
+                        int packets = ZalsavioTransformerTests.ReadPackets(transformer, 10).Count;
                         string shards = Path.Combine(SystemUtil.GetSystemRootDataFolder(), "assmnts");
                         for (int i = 0; i < 100 && !(Directory.Exists(shards) && Directory.GetFiles(shards, "2001*.db").Length == 2); i++)
                             Thread.Sleep(100);
-                        return packets.Count;
+                        return packets;
                     }
                     finally
                     {

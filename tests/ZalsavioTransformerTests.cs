@@ -15,6 +15,21 @@ namespace Garrezo.Tests
     [Collection("MatrixHub")]
     public class ZalsavioTransformerTests
     {
+        /// <summary>Up to <paramref name="count"/> packets that the transformer reads within 10 s.</summary>
+        internal static List<DataPacket> ReadPackets(ZalsavioTransformer transformer, int count)
+        {
+            var packets = new List<DataPacket>();
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (packets.Count < count && DateTime.UtcNow < deadline)
+            {
+                DataPacket packet;
+                transformer.ReadDataPacket(out packet);
+                if (packet == null) { Thread.Sleep(50); continue; }
+                packets.Add(packet);
+            }
+            return packets;
+        }
+
         internal static Stream OneImplantBag(uint clcSerial, uint implantSerial)
         {
             var implant = (ConfigImplant)ProductDefinitionResource.Resource.FindImplantTemplate(0).Clone();
@@ -55,15 +70,7 @@ namespace Garrezo.Tests
                 transformer.SetSampling(42, PowerMode.Sampling, null, null);
                 Assert.True(dataEvent.WaitOne(30000), "no sensor data reached the transformer");
 
-                var packets = new List<DataPacket>();
-                var deadline = DateTime.UtcNow.AddSeconds(10);
-                while (packets.Count < 10 && DateTime.UtcNow < deadline)
-                {
-                    DataPacket packet;
-                    transformer.ReadDataPacket(out packet);
-                    if (packet == null) { Thread.Sleep(50); continue; }
-                    packets.Add(packet);
-                }
+                List<DataPacket> packets = ReadPackets(transformer, 10);
 
                 Assert.Equal(10, packets.Count);
                 lock (events) Assert.DoesNotContain(events, e => e.Contains("Incorrect data format"));
