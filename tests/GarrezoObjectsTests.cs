@@ -274,6 +274,20 @@ namespace Garrezo.Tests
             public bool SubjectSheets => true;
         }
 
+        /// <summary>The workbook's worksheets by sheet name.</summary>
+        private static System.Collections.Generic.Dictionary<string, DocumentFormat.OpenXml.Spreadsheet.Worksheet> Sheets(DocumentFormat.OpenXml.Packaging.SpreadsheetDocument doc)
+        {
+            return doc.WorkbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>()
+                .ToDictionary(sh => sh.Name.Value, sh => ((DocumentFormat.OpenXml.Packaging.WorksheetPart)doc.WorkbookPart.GetPartById(sh.Id)).Worksheet);
+        }
+
+        /// <summary>The worksheet's rows as the texts of their cells.</summary>
+        private static string[][] Rows(DocumentFormat.OpenXml.Spreadsheet.Worksheet sheet)
+        {
+            return sheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>()
+                .Select(r => r.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>().Select(c => c.InnerText).ToArray()).ToArray();
+        }
+
         [Fact]
         public void ResultsExporterWritesSubjectReductionAndAverageSheetsThatOpenXmlReadsBack()
         {
@@ -301,10 +315,8 @@ namespace Garrezo.Tests
 
             using (var doc = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(file, false))
             {
-                var sheets = doc.WorkbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>()
-                    .ToDictionary(sh => sh.Name.Value, sh => ((DocumentFormat.OpenXml.Packaging.WorksheetPart)doc.WorkbookPart.GetPartById(sh.Id)).Worksheet);
-                Func<string, string[][]> rows = name => sheets[name].Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>()
-                    .Select(r => r.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>().Select(c => c.InnerText).ToArray()).ToArray();
+                var sheets = Sheets(doc);
+                Func<string, string[][]> rows = name => Rows(sheets[name]);
 
                 // sheet names are hidden strings: their placeholders are the string ids
                 Assert.Equal(new[] { "RatA", "Rat", "SUBJECT_GENDER_UNKNOWN" }, rows("56042")[1]);
@@ -347,10 +359,7 @@ namespace Garrezo.Tests
             }
             using (var doc = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(file, false))
             {
-                var sheet = doc.WorkbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Single(sh => sh.Name.Value == "Average Data");
-                var average = ((DocumentFormat.OpenXml.Packaging.WorksheetPart)doc.WorkbookPart.GetPartById(sheet.Id)).Worksheet
-                    .Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>()
-                    .Select(r => r.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>().Select(c => c.InnerText).ToArray()).ToArray();
+                var average = Rows(Sheets(doc)["Average Data"]);
                 var values = average.Last();
                 var headers = new[] { "121.5", "300" }.Select(v => average[1][Array.IndexOf(values, v)]).ToArray();
                 Assert.Equal(new[] { "Systolic" + Environment.NewLine + "BP", "Rate" + Environment.NewLine + "HR" }, headers);
