@@ -58,5 +58,26 @@ namespace Garrezo.Tests
                 Assert.Equal("<ConfigBag Version=\"6\" />", db.GetLatestConfiguration().Item2);
             }
         }
+
+        [Fact]
+        public void SensorTimesSkipAShardWithoutSensorData()
+        {
+            const uint week1 = 1700000000, week2 = week1 + 8 * 24 * 3600;
+            using (var db = new TelemetryDatabase(_root))
+            {
+                // a fresh database has no shard yet
+                Assert.Empty(db.GetConfigurations());
+
+                db.InsertImplantSensorData(new TelemetryAssessmentInfo { ImplantId = 42, Time = week1,
+                    Trx = new[] { new TrxRssiInfo(), new TrxRssiInfo(), new TrxRssiInfo() } });
+                // the next week's shard holds a message but no sensor data
+                db.InsertGeneralMessage(new GeneralMessage(week2, 0x3011, 42, "snapshot"));
+                db.FlushTelemetryDatabase();
+
+                var times = db.GetImplantSensorDataStartEndTimesBetweenTwoTimes(42, week1.ToDateTime().AddDays(-1), week2.ToDateTime().AddDays(1));
+                Assert.Equal(week1.ToDateTime(), times.Item1);
+                Assert.Equal(week1.ToDateTime(), times.Item2);
+            }
+        }
     }
 }

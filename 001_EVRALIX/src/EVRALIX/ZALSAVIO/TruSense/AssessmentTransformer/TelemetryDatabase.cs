@@ -301,8 +301,9 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
         public DateTime GetFirstSensorDataTime()
         {
             // This is the StartTime of the earliest shard file, not the time of its first stored
-            // record.
-            return GetLeastRecentPersistedShard().StartTime;
+            // record. With no shards, DateTime.MinValue is returned.
+            var shard = GetLeastRecentPersistedShard();
+            return shard == null ? DateTime.MinValue : shard.StartTime;
         }
 
         /// <summary>
@@ -313,8 +314,9 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
         public DateTime GetLastSensorDataTime()
         {
             // This is the EndTime of the shard with the latest start, not the time of its last
-            // stored record.
-            return GetMostRecentShard().EndTime;
+            // stored record. With no shards, DateTime.MinValue is returned.
+            var shard = GetMostRecentShard();
+            return shard == null ? DateTime.MinValue : shard.EndTime;
         }
 
         /// <summary>
@@ -352,16 +354,13 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
                         iEndTime = (DateTime)res.Item2;
                     }
                 }
-
-                else
-                {
-                    // One shard without data in the range makes the whole answer (null, null),
-                    // even when other shards had times.
-                    return new Tuple<DateTime?, DateTime?>(null, null);
-                }
             }
 
-            return new Tuple<DateTime?, DateTime?>(iStartTime, iEndTime);
+            // Shards without data in the range are skipped. The answer is (null, null) only when
+            // no overlapping shard had times.
+            return iStartTime == DateTime.MaxValue && shards.Count > 0
+                ? new Tuple<DateTime?, DateTime?>(null, null)
+                : new Tuple<DateTime?, DateTime?>(iStartTime, iEndTime);
         }
 
         /// <summary>
@@ -388,7 +387,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
         {
             List<TelemetryDatabaseShard> shards = QueryForShards(startTime, endTime);
 
-            // These sentinels and the early (null, null) return behave exactly as in the overload
+            // These sentinels and the (null, null) result behave exactly as in the overload
             // without implant IDs.
             var iStartTime = DateTime.MaxValue;
             var iEndTime = DateTime.MinValue;
@@ -409,16 +408,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
                         iEndTime = (DateTime)res.Item2;
                     }
                 }
-
-                else
-                {
-                    // One overlapping shard with no matching data for these implants makes the
-                    // whole answer (null, null).
-                    return new Tuple<DateTime?, DateTime?>(null, null);
-                }
             }
 
-            return new Tuple<DateTime?, DateTime?>(iStartTime, iEndTime);
+            // Overlapping shards with no matching data for these implants are skipped.
+            return iStartTime == DateTime.MaxValue && shards.Count > 0
+                ? new Tuple<DateTime?, DateTime?>(null, null)
+                : new Tuple<DateTime?, DateTime?>(iStartTime, iEndTime);
         }
 
         /// <summary>
