@@ -56,6 +56,8 @@ namespace Garrezo.Tests
                 Assert.Equal(180, sensor.ImplantRssi);
 
                 Assert.Equal("<ConfigBag Version=\"6\" />", db.GetLatestConfiguration().Item2);
+                // the reopened shard starts where the new one did: at the day's start
+                Assert.Equal(time.ToDateTime().Date, db.GetFirstSensorDataTime());
             }
         }
 

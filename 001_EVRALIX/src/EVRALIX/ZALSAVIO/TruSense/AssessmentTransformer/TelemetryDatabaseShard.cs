@@ -77,7 +77,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
             // StartTime comes from the DatabaseInfo row. If that table has no row, it falls back
             // to tick 0.
             GetDatabaseInfo(out version, out createDate, out readStartTime);
-            this.StartTime = readStartTime;
+            // The stored start keeps its time of day; the shard starts at midnight of that day.
+            this.StartTime = new DateTime(readStartTime.Year, readStartTime.Month, readStartTime.Day, 0, 0, 0);
 
             StartFlushTimer();
         }
@@ -1060,35 +1061,40 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
         {
             int numRecordsWritten = 0;
             // The transaction starts before queueLock is taken. All three queues therefore commit
-            // together at EndTransaction, or none of them do if an insert throws before it.
+            // together at EndTransaction, which also runs if an insert throws.
             StartTransaction(); //we must manually control the transaction for performance purposes
 
-            //Lock our memory structures long enough to commit the changes to the DB
-            lock (queueLock)
+            try
             {
-                // Telemetry is written first, then DSP stats, then messages; only the telemetry
-                // loop is counted.
-                while (telemetryInfoQueue.Count > 0)
+                //Lock our memory structures long enough to commit the changes to the DB
+                lock (queueLock)
                 {
-                    var telemInfo = telemetryInfoQueue.Dequeue();
-                    InsertStagedTelemetryDataLocked(telemInfo);
-                    ++numRecordsWritten;
-                }
+                    // Telemetry is written first, then DSP stats, then messages; only the telemetry
+                    // loop is counted.
+                    while (telemetryInfoQueue.Count > 0)
+                    {
+                        var telemInfo = telemetryInfoQueue.Dequeue();
+                        InsertStagedTelemetryDataLocked(telemInfo);
+                        ++numRecordsWritten;
+                    }
 
-                while (dspImplantStatQueue.Count > 0)
-                {
-                    var dspStat = dspImplantStatQueue.Dequeue();
-                    InsertDspImplantStatDataLocked(dspStat);
-                }
+                    while (dspImplantStatQueue.Count > 0)
+                    {
+                        var dspStat = dspImplantStatQueue.Dequeue();
+                        InsertDspImplantStatDataLocked(dspStat);
+                    }
 
-                while (generalMessageQueue.Count > 0)
-                {
-                    var generalMessage = generalMessageQueue.Dequeue();
-                    InsertStagedGeneralMessageLocked(generalMessage);
+                    while (generalMessageQueue.Count > 0)
+                    {
+                        var generalMessage = generalMessageQueue.Dequeue();
+                        InsertStagedGeneralMessageLocked(generalMessage);
+                    }
                 }
             }
-
-            EndTransaction();
+            finally
+            {
+                EndTransaction();
+            }
 
             return numRecordsWritten;
         }
