@@ -44,9 +44,10 @@ unsafe class SubjectIdFilter : IDisposable
 	[HandleProcessCorruptedStateExceptions]
 	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 	{
-		if (!disposing)
+		if (this.m_func != null)
 		{
 			this.ReleaseHandle();
+			this.m_func = null;
 		}
 	}
 
@@ -97,9 +98,10 @@ unsafe class SubjectIdFilterAlt : IDisposable
 	[HandleProcessCorruptedStateExceptions]
 	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 	{
-		if (!disposing)
+		if (this.m_func != null)
 		{
 			this.ReleaseHandle();
+			this.m_func = null;
 		}
 	}
 
