@@ -500,7 +500,7 @@ namespace EVRALIX.ZALSAVIO.Common.DiagnosticTransformer
       {
          RegistryKey rk = Registry.CurrentUser;
          string subkey =
-             @"Software\Microsoft\Internet Explorer\Main\FeatureControl" + name;
+             @"Software\Microsoft\Internet Explorer\Main\FeatureControl\" + name;
 
          using (RegistryKey skey = rk.CreateSubKey(subkey))
          {
