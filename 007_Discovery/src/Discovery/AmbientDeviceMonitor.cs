@@ -100,13 +100,16 @@ namespace Discovery
             }
 
             // Clean up any remaining 
-            foreach (var ad in _ambientDevices)
+            lock (_ambientDevices)
             {
-                // Probe workers are stopped on the way out, even when the loop ended on an
-                // exception.
-                ad.StopWorker();
+                foreach (var ad in _ambientDevices)
+                {
+                    // Probe workers are stopped on the way out, even when the loop ended on an
+                    // exception.
+                    ad.StopWorker();
+                }
+                _ambientDevices.Clear();
             }
-            _ambientDevices.Clear();
         }
 
         private void HandleEvent(DeviceEvent evt)
@@ -172,11 +175,16 @@ namespace Discovery
                                        select ambientDevice)
                 {
                     newAmb.StartWorker();
-                    _ambientDevices.Add(newAmb);
+                    lock (_ambientDevices)
+                        _ambientDevices.Add(newAmb);
                 }
 
+                ProbeTask[] started;
+                lock (_ambientDevices)
+                    started = _ambientDevices.ToArray();
+
                 // wait for all threads to stop.  No new ones allowed.
-                System.Threading.Tasks.Parallel.ForEach(_ambientDevices, current =>
+                System.Threading.Tasks.Parallel.ForEach(started, current =>
                 {
                     if (!current.Completion.WaitOne(DiscoveryConfig.FiveSecondInterval))
                         SystemLogger.Instance.LogWarning("In AmbientEventThread. Unable to initialize CCI internal thread.");
@@ -191,7 +199,8 @@ namespace Discovery
             }
 
             // The list is cleared even after an exception, so the next search starts empty.
-            _ambientDevices.Clear();
+            lock (_ambientDevices)
+                _ambientDevices.Clear();
 
             // Send this. It's okay if no devices are found.
             SearchComplete(AserrType.AserrNoError);
@@ -214,11 +223,14 @@ namespace Discovery
             {
                 if (_ambientDevices != null)
                 {
-                    foreach (var dev in _ambientDevices)
+                    lock (_ambientDevices)
                     {
-                        dev.StopWorker();
+                        foreach (var dev in _ambientDevices)
+                        {
+                            dev.StopWorker();
+                        }
+                        _ambientDevices.Clear();
                     }
-                    _ambientDevices.Clear();
                 }
                 if (thrd != null)
                     Stop();
