@@ -287,6 +287,7 @@ namespace EVRALIX.ZALSAVIO.EApr
                     return;
                 }
 
+                lock (s_callbackLock)
                 lock (_sources)
                 {
                     var source = _sources.GetSource(dataSourceId);
