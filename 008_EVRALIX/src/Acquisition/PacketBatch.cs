@@ -121,9 +121,9 @@ namespace Acquisition
                 ZalsavioSampler.rejections.LogRejection(PacketRejectionType.PacketNotUnique, packet.ZalsavioId, packet.DataSourceIndex, packet.ZalsavioDataPacket.Timestamp, null);
                 return;
             }
-            // Membership is tested with the packet's DataSourceId, whereas the duplicate check and
-            // AddNaNPackets match on DataSourceIndex.
-            if (!_activeDataSources.ContainsKey(packet.ZalsavioId) || !_activeDataSources[packet.ZalsavioId].Contains(packet.ZalsavioDataPacket.DataSourceId))
+            // Membership is tested with the packet's DataSourceIndex, as in the duplicate check and
+            // AddNaNPackets.
+            if (!_activeDataSources.ContainsKey(packet.ZalsavioId) || !_activeDataSources[packet.ZalsavioId].Contains(packet.DataSourceIndex))
             {
                 ZalsavioSampler.rejections.LogRejection(
                     PacketRejectionType.NoActiveDataSource, packet.ZalsavioId, packet.DataSourceIndex, packet.ZalsavioDataPacket != null ? packet.ZalsavioDataPacket.Timestamp : DateTime.UtcNow, null);
