@@ -146,7 +146,7 @@ namespace Acquisition
                 {
                     Log.Info ("First data for a time point has been received.");
                 }
-                else if (currentPacketTimeStamp < _lastTimePeriodOfPacketEnqueued)
+                else if (currentPacketTimeStamp <= _lastTimePeriodOfPacketEnqueued)
                 {
                     ZalsavioEngineException zalsavioException = new ZalsavioEngineException (String.Format ("Time ordering exception. Current: {0} Last: {1}", GetFormattedDateTime (currentPacketTimeStamp), GetFormattedDateTime (_lastTimePeriodOfPacketEnqueued)));
                     Log.Fatal (zalsavioException);
@@ -220,9 +220,7 @@ namespace Acquisition
                         else
                         {
                             // A peeked time stamp that is not later than the last one sent means
-                            // the queue order and the sent order disagree. Clear does not reset
-                            // the last sent time, so this can happen after Clear when older
-                            // packets are queued.
+                            // the queue order and the sent order disagree.
                             ZalsavioEngineException zalsavioException = new ZalsavioEngineException (String.Format ("Queue ordering problem detected. Current Time: {0}, Sent Time: {1}.", GetFormattedDateTime (peekPacket.TimeStamp), GetFormattedDateTime (_lastTimeStampSent)));
                             throw zalsavioException;
                         }
@@ -264,9 +262,10 @@ namespace Acquisition
             {
                 Log.InfoFormat ("The queue is being cleared.");
                 _outputQueue.Clear ();
-                // Only the enqueue ordering is reset; the first time stamp and the last sent time
-                // are kept.
+                // The enqueue ordering and the last sent time are reset; the first time stamp is
+                // kept.
                 _lastTimePeriodOfPacketEnqueued = DateTime.MinValue;
+                _lastTimeStampSent = DateTime.MinValue;
             }
         }
 
