@@ -25,7 +25,7 @@ namespace Acquisition
 		private readonly        ManualResetEvent startedEvent        = new ManualResetEvent(false);
 		internal static readonly PacketRejectionLogger     rejections    = new PacketRejectionLogger();
 		private readonly        PacketBuffer         packetBuffer               = null;
-		private readonly        List<Int64>      reportedDataSources           = new List<Int64>();
+		private readonly        HashSet<Tuple<Guid, Int64>> reportedDataSources = new HashSet<Tuple<Guid, Int64>>();
 		private readonly        object           syncRoot           = new Object();
 		/// <summary>
 		/// Copied once in the constructor, so configuration changes made later are not seen by this
@@ -289,11 +289,10 @@ namespace Acquisition
 				return;
 			}
 
-			// Only the first valid packet per data source id raises the event; the list is cleared
+			// Only the first valid packet per unit and data source id raises the event; the set is cleared
 			// each time the worker starts.
-			if (false == reportedDataSources.Contains(oZalsavioSourcePacket.DataSourceIndex))
+			if (reportedDataSources.Add(new Tuple<Guid, Int64>(oZalsavioSourcePacket.ZalsavioId, oZalsavioSourcePacket.DataSourceIndex)))
 			{
-				reportedDataSources.Add(oZalsavioSourcePacket.DataSourceIndex);
 				oUnitPolled.RaiseFirstPacketReceived(oZalsavioSourcePacket.DataSourceIndex);
 			}
 
