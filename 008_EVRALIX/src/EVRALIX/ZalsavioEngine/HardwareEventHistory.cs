@@ -50,6 +50,10 @@ namespace EVRALIX.ZalsavioEngine
                     return;
                 }
                 _codes = (HistoryClearingCodes)serializer.Deserialize(outStream);
+                if (_codes.SeedCodes == null)
+                {
+                    _codes.SeedCodes = new SeedCodeSet();
+                }
             }
             finally
             {
