@@ -30,11 +30,12 @@ namespace EVRALIX.ZalsavioEngine
 			// Reverse order keeps lower indexes valid after RemoveAt.
 			for (var i = Writers.Count - 1; i >= 0; i--)
 			{
-				// nStatus is overwritten per writer, so the result shows only the last writer
-				// processed, index 0, unless a later close fails.
-				nStatus = Writers[i].WriteData(packetToWrite);
-				if (0 != nStatus)
+				// nStatus keeps the last failure code seen, so one failing writer is not
+				// hidden by a later successful one.
+				var nWriteStatus = Writers[i].WriteData(packetToWrite);
+				if (0 != nWriteStatus)
 				{
+					nStatus = nWriteStatus;
 					var w = Writers[i];
 					log.ErrorFormat(Messages.ErrorWritingPacket, w.FriendlyName, nStatus);
 
