@@ -4,6 +4,7 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
 using System.Text;
 using Acquisition;
 using EVRALIX.Common.Zalsavio;
@@ -472,12 +473,11 @@ namespace EVRALIX.ZalsavioEngine
         {
             try
             {
-                var handler = eventPublisher;
+                var handler = ((AsyncResult)result).AsyncDelegate as EventHandler<ZalsavioEngineEventArgs>;
                 if (handler != null)
                 {
-                    // EndInvoke is called on whichever handler is current at completion time; if
-                    // the constructor has replaced it since BeginInvoke, this is a different
-                    // delegate from the one that began the call.
+                    // EndInvoke is called on the same delegate that began the call, even if the
+                    // constructor has replaced the shared handler since BeginInvoke.
                     handler.EndInvoke(result);
                 }
                 else
@@ -488,9 +488,8 @@ namespace EVRALIX.ZalsavioEngine
             catch (Exception e)
             {
                 log.ErrorFormat("EventPublishCompleted caught exception: {0}", e);
-                // Rethrows after logging, so the exception surfaces on the thread-pool thread that
-                // ran the callback.
-                throw;
+                // The exception is only logged, so it does not surface on the thread-pool thread
+                // that ran the callback.
             }
         }
 
