@@ -49,6 +49,27 @@ namespace Garrezo.Tests
             }
         }
 
+        [Fact]
+        public void StoppingASourceWithoutAStopTimeKeepsTheTimeAlreadySampledActive()
+        {
+            using (EAprTests.StartDevice(816, 40f))
+            using (new ZalsavioEngine(null))
+            {
+                var unit = ZalsavioUnitRegistry.Instance.FindById(DiscoveryConfig.ServiceId);
+                Assert.True(unit.SetConfiguration(EAprTests.Configuration(new FusionImplementor(), 816), true));
+                var source = EAprTests.SourceId(816);
+                var now = DateTime.UtcNow;
+                var start = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc).AddSeconds(-5);
+
+                unit.StartSampling(source, start);
+                unit.StopSampling(source);
+
+                // Packets of the seconds sampled before the stop are still taken; later ones are not.
+                Assert.Equal(new[] { source }, unit.ActiveDataSources(start.AddSeconds(2)));
+                Assert.Empty(unit.ActiveDataSources(now.AddSeconds(2)));
+            }
+        }
+
         private static float Value(IAcqApplicationPacket batch)
         {
             return batch.Sources.Single().Channels.Single().ChannelData[0];

@@ -290,9 +290,9 @@ namespace EVRALIX.ZalsavioEngine
             {
                 IList<ZalsavioEvent> result = _zalsavioCfg.ValidateConfiguration();
 
-                // A null result means there is nothing to validate. Any non-null list, even an
-                // empty one, ends in the exception below.
-                if (result == null)
+                // A null result means there is nothing to validate, and an empty list means no
+                // problems were found. Any non-empty list ends in the exception below.
+                if (result == null || result.Count == 0)
                     return;
 
                 // Must convert a EVRALIX.Common.Zalsavio.ZalsavioEvent collection to a Zalsavio.ZalsavioEngineEventArgs collection. 
@@ -694,10 +694,9 @@ namespace EVRALIX.ZalsavioEngine
             // Truncate when we get seconds only...
             stop = new DateTime(stop.Ticks - (stop.Ticks % TimeSpan.TicksPerSecond), stop.Kind);
 
-            // With no stop time the stop is set equal to the start, which collapses the window so
-            // the source counts as inactive at once. An explicit stop time keeps the window open
-            // until that second.
-            source.ActiveStopTime = (stopTime == null) ? source.ActiveStartTime : stop;
+            // With no stop time the window closes at the current whole second. An explicit stop
+            // time keeps the window open until that second.
+            source.ActiveStopTime = stop;
 
             Log.DebugFormat("{0}:{1}: Sampling from: {2} to {3}", this.ZalsavioName, source.Source.Label, "TIME", stop.ToString("u"));
 
