@@ -360,8 +360,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
                     {
                         return SetItemError(propertyName, formValue, Resources.msgValidationStringNotInteger);
                     }
-                    // The range check runs only when the property has no recorded error.
-                    if (!IsItemInError(propertyName) && EdemConfigBag.SampleRates.All(sr => sr != sampRateUser))
+                    // The range check runs on every parsed value.
+                    if (EdemConfigBag.SampleRates.All(sr => sr != sampRateUser))
                     {
                         return SetItemError(propertyName, formValue, Resources.msgValidationSampleRateInvalidSampleRate);
                     }
@@ -374,16 +374,13 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
                         return SetItemError(propertyName, formValue, Resources.msgValidationStringNotInteger);
                     }
 
-                    // The signal type lookup runs only when the property has no recorded error; an
+                    // The signal type lookup runs on every parsed value; an
                     // unknown Guid is rejected even when it parses.
-                    if (!IsItemInError(propertyName))
+                    //check the signal type
+                    var signalTypeInfo = EDemProductDefinitionResource.Resource.GetSignalTypeByTypeId(sigTypeId);
+                    if (signalTypeInfo == null)
                     {
-                        //check the signal type
-                        var signalTypeInfo = EDemProductDefinitionResource.Resource.GetSignalTypeByTypeId(sigTypeId);
-                        if (signalTypeInfo == null)
-                        {
-                            return SetItemError(propertyName, formValue, Resources.msgValidationSigTypeIdInvalidSignalType);
-                        }
+                        return SetItemError(propertyName, formValue, Resources.msgValidationSigTypeIdInvalidSignalType);
                     }
 
                     break;
