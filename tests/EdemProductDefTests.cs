@@ -85,6 +85,15 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void UnknownImplantModelIsStillAnErrorWhenValidatedAgain()
+        {
+            var implant = EdemDataFolder.Implant(5);
+            implant.Model = 999;
+            Assert.Contains(EDemConfigValidationErrors.PropNameModelUnknownError, implant.ValidateThisObject(false));
+            Assert.Contains(EDemConfigValidationErrors.PropNameModelUnknownError, implant.ValidateThisObject(false));
+        }
+
+        [Fact]
         public void ChannelCalibrationsTakeTheSignalTypeDefaults()
         {
             var implant = EdemDataFolder.Implant(5);

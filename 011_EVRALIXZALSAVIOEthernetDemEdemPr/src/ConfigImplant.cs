@@ -533,44 +533,44 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
             var errorList = new List<string>();
 
             // Name
-            var error = ValidatePropertyValue("Model", Model.ToString(CultureInfo.InvariantCulture));
+            var error = ValidatePropertyValue("Model", Model.ToString(CultureInfo.InvariantCulture), false);
             if (!String.IsNullOrEmpty(error))
             {
                 errorList.Add(error);
             }
 
-            error = ValidatePropertyValue("Name", Name.ToString(CultureInfo.InvariantCulture));
+            error = ValidatePropertyValue("Name", Name.ToString(CultureInfo.InvariantCulture), false);
             if (!String.IsNullOrEmpty(error))
             {
                 errorList.Add(error);
             }
 
-            error = ValidatePropertyValue("Serial", Serial.ToString(CultureInfo.InvariantCulture));
+            error = ValidatePropertyValue("Serial", Serial.ToString(CultureInfo.InvariantCulture), false);
             if (!String.IsNullOrEmpty(error))
             {
                 errorList.Add(error);
             }
 
-            error = ValidatePropertyValue("IsIgnored", IsIgnored.ToString(CultureInfo.InvariantCulture));
+            error = ValidatePropertyValue("IsIgnored", IsIgnored.ToString(CultureInfo.InvariantCulture), false);
             if (!String.IsNullOrEmpty(error))
             {
                 errorList.Add(error);
             }
 
-            error = ValidatePropertyValue("BatteryAlarmDays", BatteryAlarmDays.ToString(CultureInfo.InvariantCulture));
+            error = ValidatePropertyValue("BatteryAlarmDays", BatteryAlarmDays.ToString(CultureInfo.InvariantCulture), false);
             if (!String.IsNullOrEmpty(error))
             {
                 errorList.Add(error);
             }
 
             // The list checks read the collections themselves, so the value passed is empty.
-            error = ValidatePropertyValue(CONFIG_IMPLANT_PROP_NAME_LIST_CHANNELS, string.Empty);
+            error = ValidatePropertyValue(CONFIG_IMPLANT_PROP_NAME_LIST_CHANNELS, string.Empty, false);
             if (!String.IsNullOrEmpty(error))
             {
                 errorList.Add(error);
             }
 
-            error = ValidatePropertyValue(CONFIG_IMPLANT_PROP_NAME_LIST_RXS, string.Empty);
+            error = ValidatePropertyValue(CONFIG_IMPLANT_PROP_NAME_LIST_RXS, string.Empty, false);
             if (!String.IsNullOrEmpty(error))
             {
                 errorList.Add(error);
@@ -672,15 +672,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
                             return SetItemError(propertyName, value, EDemConfigValidationErrors.PropNameModelInvalidCharError);
                         }
 
-                        // The lookup of a known model is skipped while an error is already
-                        // recorded for this property.
-                        if (!IsItemInError(propertyName))
+                        // The lookup of a known model runs on every validation.
+                        var modelImplantInfo = EDemProductDefinitionResource.Resource.FindImplantInfo(model);
+                        if (modelImplantInfo == null)
                         {
-                            var modelImplantInfo = EDemProductDefinitionResource.Resource.FindImplantInfo(model);
-                            if (modelImplantInfo == null)
-                            {
-                                return SetItemError(propertyName, value, EDemConfigValidationErrors.PropNameModelUnknownError);
-                            }
+                            return SetItemError(propertyName, value, EDemConfigValidationErrors.PropNameModelUnknownError);
                         }
                         break;
                     case CONFIG_IMPLANT_PROP_NAME_UINT_SERIAL:
