@@ -40,6 +40,12 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
 			{
 				result.EDemChannelFamilies.Add(channelFamily);
 			}
+			result._calFloatMappingOverrides =
+				new SafeObservableCollection<EdemCalFloatsMappingInfo>("Channel cal floats overrides", true);
+			foreach (var mappingOverride in _calFloatMappingOverrides)
+			{
+				result._calFloatMappingOverrides.Add(mappingOverride);
+			}
 			return result;
 		}
 
@@ -191,7 +197,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
 		{
 			get { return _calFloatMappingOverrides; }
 		}
-		private readonly SafeObservableCollection<EdemCalFloatsMappingInfo> _calFloatMappingOverrides =
+		private SafeObservableCollection<EdemCalFloatsMappingInfo> _calFloatMappingOverrides =
 				new SafeObservableCollection<EdemCalFloatsMappingInfo>("Channel cal floats overrides", true);
 
 		#endregion
