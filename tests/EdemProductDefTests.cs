@@ -85,6 +85,17 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void ClonedDefinitionKeepsItsChannelTypes()
+        {
+            EdemDataFolder.Use();
+            var definition = EDemProductDefinitionResource.Resource;
+            var clone = definition.CloneMe();
+            Assert.NotEmpty(definition.EDemChannelTypes);
+            Assert.Equal(definition.EDemChannelTypes.Count, clone.EDemChannelTypes.Count);
+            Assert.True(clone.Validate(), clone.ErrorListText());
+        }
+
+        [Fact]
         public void UnknownImplantModelIsStillAnErrorWhenValidatedAgain()
         {
             var implant = EdemDataFolder.Implant(5);

@@ -85,6 +85,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
             clone._receivers.AddRange(CloneCollection(_receivers));
             clone._implants.AddRange(CloneCollection(_implants));
             clone._eDemSignalTypes.AddRange(CloneCollection(_eDemSignalTypes));
+            clone._eDemChannelTypes.AddRange(CloneCollection(_eDemChannelTypes));
             return clone;
         }
 
@@ -356,7 +357,10 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
                 Save(stream);
 
                 // Get the text
-                result = System.Text.Encoding.ASCII.GetString(stream.ToArray());
+                using (StreamReader reader = new StreamReader(new MemoryStream(stream.ToArray()), Encoding.UTF8, true))
+                {
+                    result = reader.ReadToEnd();
+                }
             }
             return result;
         }
