@@ -102,7 +102,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
             string paramValue = this.ValidationParamAsString(name);
             if (!string.IsNullOrWhiteSpace(paramValue))
             {
-                return (float)System.Convert.ToDouble(paramValue);
+                return (float)System.Convert.ToDouble(paramValue, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             return Single.NaN;

@@ -141,9 +141,9 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
 			string asString = ValidationParamAsString(name);
 			if (!string.IsNullOrWhiteSpace(asString))
 			{
-				// Uses the current culture's number format. A value that does not parse throws
+				// Uses the invariant culture's number format. A value that does not parse throws
 				// instead of returning NaN.
-				return (float)Convert.ToDouble(asString);
+				return (float)Convert.ToDouble(asString, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			// Also reached when the key is present but its value is blank.
 			return float.NaN;
