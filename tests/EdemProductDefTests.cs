@@ -96,6 +96,16 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void ReceiverZonesSurviveBeingSetToThemselves()
+        {
+            EdemDataFolder.Use();
+            var receiver = EDemProductDefinitionResource.Resource.Receivers.First(r => r.ActivityZones.Count > 0).CloneMe();
+            var zones = receiver.ActivityZones.Select(z => z.ToString()).ToList();
+            receiver.ActivityZones = receiver.ActivityZones;
+            Assert.Equal(zones, receiver.ActivityZones.Select(z => z.ToString()));
+        }
+
+        [Fact]
         public void UnknownImplantModelIsStillAnErrorWhenValidatedAgain()
         {
             var implant = EdemDataFolder.Implant(5);

@@ -73,10 +73,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
             get { return _implants; }
             set
             {
+                var items = value == null ? null : new List<ConfigImplant>(value);
                 _implants.Clear();
-                if (value != null)
+                if (items != null)
                 {
-                    _implants.AddRange(value);
+                    _implants.AddRange(items);
                 }
                 OnPropertyChanged(PropNameImplants);
             }

@@ -316,10 +316,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
             get { return _rxs; }
             set
             {
+                var items = value == null ? null : new List<ConfigRx>(value);
                 _rxs.Clear();
-                if (value != null)
+                if (items != null)
                 {
-                    foreach (var rx in value)
+                    foreach (var rx in items)
                     {
                         // Receivers are cloned and re-parented to this implant. The caller's items
                         // are not kept.

@@ -245,11 +245,12 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
                 // The setter never replaces the collection object. It clears and refills the
                 // existing one, so bindings and the CollectionInit hookup stay on the same
                 // instance.
+                var items = value?.ToList();
                 _channels.Clear();
                 // Setting null only empties the collection; the property never becomes null.
-                if (value != null)
+                if (items != null)
                 {
-                    foreach (var item in value)
+                    foreach (var item in items)
                     {
                         // Each incoming item is copied via CloneMe, so the caller's objects are
                         // never shared with this instance.
@@ -269,10 +270,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
             {
                 // This follows the same rule as Channels: the existing instance is kept, a null
                 // value empties it, and the items are copied.
+                var items = value?.ToList();
                 _hdCalibrationMap.Clear();
-                if (value != null)
+                if (items != null)
                 {
-                    foreach (var item in value)
+                    foreach (var item in items)
                     {
                         _hdCalibrationMap.Add((HdCalibrationMapInfo)item.CloneMe());
                     }

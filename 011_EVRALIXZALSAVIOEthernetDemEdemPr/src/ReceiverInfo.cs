@@ -144,10 +144,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
             // attached by CollectionInit stay in place. Null just empties it.
             set
             {
+                var items = value == null ? null : new List<ActivityZoneInfo>(value);
                 _activityZones.Clear();
-                if (value != null)
+                if (items != null)
                 {
-                    foreach (var item in value)
+                    foreach (var item in items)
                     {
                         _activityZones.Add(item.CloneMe());
                     }
