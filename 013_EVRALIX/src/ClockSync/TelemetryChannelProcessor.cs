@@ -619,6 +619,7 @@ namespace ClockSync
                 if (0 == aPulse)
                 {
                     SystemLogger.Instance.LogInfo(SignalProcessorLogMessages.ProcessSkipGapFromZeroPulse, mId);
+                    return ret;
                 }
                 else if (255 < aPulse)
                 {
