@@ -179,10 +179,10 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
         /// <param name="chanArgs"></param>
         public void Init(ChanArgs chanArgs)
         {
-            _filterOrder = chanArgs.FilterOrder;
+            _filterOrder = ComputeFilterOrder(chanArgs);
             // Order 0 leaves the buffer and coefficients unallocated, so AddPoint and Convolve
             // must not be used on a disabled filter.
-            _enabled = _filterOrder != 0;
+            _enabled = chanArgs.FilterOrder != 0;
 
             if (!_enabled)
             {
