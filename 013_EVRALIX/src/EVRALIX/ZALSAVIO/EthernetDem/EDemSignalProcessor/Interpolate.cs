@@ -394,6 +394,13 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 							}
 
 							UnitConversionError convertError = oUnitConvert.Convert(ref fltNewYVal);
+							// Battery sleep and pressure range codes report a state, not a bad value.
+							if (UnitConversionError.UCERR_BAD_CALIBRATIONS == convertError)
+							{
+								SystemLogger.Instance.LogError("Unit conversion failed with err {0}", convertError);
+								this.InitError(PhysioTelError.ERR_BAD_CALIBRATIONS, true);
+								return; //no point, so terminate thread
+							}
 
 							this.oDBG2.Dump(fltNewYVal);
 							if (bDoFiltering)
