@@ -65,6 +65,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                     if (pulse > PipeArgs.MaxPulseSec)
                     {
                         SendNotice(PhysioTelError.ERR_MULTI_BIG_PULSE);
+                        retError = UpdateAccumTime(pulse, Sending);
                         SetStateLooking();
                     }
                     else if (!looksGood)
@@ -205,6 +206,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                     else
                         doCleanup = true;
                 }
+                else
+                    doCleanup = true;
             }
 
             if (doCleanup)
