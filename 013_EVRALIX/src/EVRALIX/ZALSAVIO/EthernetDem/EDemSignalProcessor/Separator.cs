@@ -853,14 +853,15 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             // The mean span passed to each channel is the time accumulated since the last frame,
             // including the pulse when IncludePulseTime is set.
             float adjTime = GetAccumTime();
+            int slot = 0;
             for (int i = 0; i < PipeArgs.NumChanArgs; ++i)
             {
                 if (PipeArgs.ChanArgs[i].DataIndex > PipeConstants.MaxMulti)
                     continue;
 
-                // Uses the ChanArgs position as the channel slot; this matches AllocateChannels
-                // only while no earlier entry was skipped.
-                SeparatorChannel chan = GetChannel(i);
+                // Channel slots count only accepted entries, matching the order used by
+                // AllocateChannels.
+                SeparatorChannel chan = GetChannel(slot++);
                 chan.DataValue = ThisFrame.Data[1];
                 chan.AdjustMean(Sending, adjTime);
             }
