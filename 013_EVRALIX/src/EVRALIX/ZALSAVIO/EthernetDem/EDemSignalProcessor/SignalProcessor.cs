@@ -193,14 +193,15 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 _pipeArgs.OnTimeAlarmDays = imptInfo.BatteryWarrantyDays;   // how many days of warranty expiration battery alert
                 _pipeArgs.DumpID = implant.Serial;                          // DF#12
                 
-                // A positive short sync enables EEPROM and ID decoding and replaces the encoded id
-                // with the implant serial.
+                // A positive short sync enables EEPROM and ID decoding and, outside discovery,
+                // replaces the encoded id with the implant serial.
                 if (_pipeArgs.ShortSync > 0.0f)
                 {
                     // Only hawaii B model implants will support EEPROM/ID
                     _pipeArgs.EepromEventHandler += eepromHandler;
                     _pipeArgs.IdEventHandler += idHandler;
-                    _pipeArgs.EncodedID = implant.Serial;
+                    if (!isDiscovery)
+                        _pipeArgs.EncodedID = implant.Serial;
                     SystemLogger.Instance.LogTrace("Time Encoded {0}", _pipeArgs.EncodedID);
                 }
                 // Attach error event handler
