@@ -125,8 +125,16 @@ namespace Garrezo.Tests
         [Fact]
         public void UnansweredRequestTimesOutWithItsDescribedErrorCode()
         {
-            var response = new AsyncResponse(3, 0, null, null, 100);
+            int callbacks = 0;
+            var response = new AsyncResponse(3, 0, r => Interlocked.Increment(ref callbacks), null, 100);
             Assert.True(response.AsyncWaitHandle.WaitOne(5000));
+            Assert.Equal(15003, response.ErrorCode);
+            Assert.Null(response.ResponseMessage);
+            for (int i = 0; i < 100 && callbacks == 0; i++) Thread.Sleep(10); // the callback runs after the wait is released
+
+            // a reply that comes after the timeout neither reruns the callback nor replaces the result
+            response.MessageIn(MxMessage.FactoryResponseOf(new MxCmdMatrixPing().Header.Cmd, 3));
+            Assert.Equal(1, callbacks);
             Assert.Equal(15003, response.ErrorCode);
             Assert.Null(response.ResponseMessage);
 

@@ -24,6 +24,8 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         private readonly uint sendingSequenceId;
         private readonly uint sendingDeviceId;
         private int errorCode;
+        // Set once by whichever of reply or timeout completes first.
+        private int completionClaimed;
         #endregion
 
         #region Constructors
@@ -66,8 +68,8 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         public bool IsCompleted
         {
             get { return isCompleted; }
-            // Each true assignment runs the callback again; the timer is released first so a late
-            // timeout cannot follow a reply.
+            // Set true once, by the first of reply, timeout or error code; the timer is released
+            // first.
             private set
             {
                 isCompleted = value;
@@ -105,13 +107,14 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         #region IAsyncResponseMonitor
 
         /// <summary>
-        /// Setting 0 changes nothing; any other value completes at once.
+        /// Setting 0 changes nothing; any other value completes at once, unless already completed.
         /// </summary>
         public int ErrorCode
         {
             get { return errorCode; }
             set
             {
+                if (value != 0 && Interlocked.CompareExchange(ref completionClaimed, 1, 0) != 0) return;
                 errorCode = value;
                 if (errorCode != 0)
                 {
@@ -129,7 +132,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
             // away.
             var identifiedResponse = message.Header.Seq == sendingSequenceId &&
                                      (message.Header.Cmd & 0x7F000000u) == 0x01000000u;
-            if (identifiedResponse)
+            if (identifiedResponse && Interlocked.CompareExchange(ref completionClaimed, 1, 0) == 0)
             {
                 // The reply is stamped with the device that sent the command.
                 message.MsgDeviceId = SendingDeviceId;
