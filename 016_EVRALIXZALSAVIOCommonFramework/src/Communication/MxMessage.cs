@@ -566,11 +566,11 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
          }
 
          uint result = 0;
+         // Reading TransmitableMessages builds the table, and _msgIds with it, on first use.
+         IEnumerable<TransmitableMessage> loadedMessages = TransmitableMessages;
 
          foreach (string name in names)
          {
-            // _msgIds is filled only as a side effect of reading TransmitableMessages, so names
-            // resolve only after the table has been built.
             if (!_msgIds.ContainsKey(name))
             {
                throw new DacssExceptionInvalidValue(name, "Unsupported message name {0}", name);
