@@ -172,13 +172,15 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
 
                 oAsyncConnection.LaunchThread($"{oAsyncConnection.IpAddress}:{conId}", ApartmentState.MTA, false);
 
-                // Subscribers receive the original connect arguments rather than the caller's
-                // context alone; a missing argument object reports request id 0.
-                OnConnected(conId, (uint) (st?.RequestId ?? 0), pair.Second);
+                // Subscribers receive the caller's context; a missing argument object reports
+                // request id 0.
+                OnConnected(conId, (uint) (st?.RequestId ?? 0), st?.Context);
             }
             catch (SocketException x)
             {
                 SystemLogger.Instance.LogError(x);
+                var failedSoc = ((Pair<Socket, object>) r.AsyncState).First;
+                if (failedSoc != null && !failedSoc.Connected) failedSoc.Close();
             }
             catch (ObjectDisposedException x)
             {
