@@ -623,11 +623,11 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
                         // Verbose output is capped at the first 512 bytes of a message.
                         if (package.Length < 512)
                         {
-                            _systemLogger.LogVerbose("Getting bytestream data to return (package (length={0}): {1}", package.ToHexString());
+                            _systemLogger.LogVerbose("Getting bytestream data to return (package (length={0}): {1}", package.Length, package.ToHexString());
                         }
                         else
                         {
-                            _systemLogger.LogVerbose("Getting bytestream data to return (package (length={0}): {1}", package.ToHexString(0, 512));
+                            _systemLogger.LogVerbose("Getting bytestream data to return (package (length={0}): {1}", package.Length, package.ToHexString(0, 512));
                         }
                     }
                     _main.OnMessageIn(_id, _context, package);
