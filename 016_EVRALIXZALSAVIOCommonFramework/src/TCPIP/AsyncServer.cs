@@ -133,7 +133,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
                     {
                         // With a single allowed connection, an incoming socket from the same
                         // address replaces the existing one; any other address is refused.
-                        var existingConnection = Connections.First(c => c.IsConnected);
+                        var existingConnection = Connections.FirstOrDefault(c => c.IsConnected) ?? Connections.First();
                         if (_maxConnections == 1)
                         {
                             if (existingConnection.IpAddressOnly == ipAddress)
