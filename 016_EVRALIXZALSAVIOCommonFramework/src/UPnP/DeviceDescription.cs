@@ -404,6 +404,8 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.UPnP
 
         public override string ToString()
         {
+            if (_toStringExtension == null)
+                ToStringExtension = null;
             return ToStringExtension(this);
         }
 
