@@ -79,6 +79,7 @@ namespace Garrezo.Tests
         {
             string path = Write("period.glu",
                 "#Time: 2024-03-05 10:00:00",
+                "",
                 "#Period: Seconds",
                 "0,120",
                 "1,130",
@@ -87,6 +88,8 @@ namespace Garrezo.Tests
             import.Import(path);
 
             Assert.Equal(new double[] { 120, 130, 140 }, import.Calibrations.Select(c => c.ReferenceValue).ToArray());
+            // the blank line ends no header scan, and each row's seconds count from the start time
+            Assert.Equal(new double[] { 0, 1, 2 }, import.Calibrations.Select(c => c.Date.Subtract(new DateTime(2024, 3, 5, 10, 0, 0)).TotalSeconds).ToArray());
             Assert.All(import.Calibrations, c => Assert.Equal(CalibrationType.mgdl, c.CalibrationType));
             Assert.All(import.Calibrations, c => Assert.True(c.Enabled));
             Assert.Empty(import.LinesNotImported());

@@ -120,6 +120,11 @@ namespace welreNex
             m_columns.Clear();
             m_linesNotImported.Clear();
             AnimalID = string.Empty;
+            has_time_col = true;
+            m_multiplier = 0;
+            has_utc = false;
+            local = System.DateTime.Now;
+            utc = System.DateTime.UtcNow;
 
             if( filename.EndsWith(".csv", StringComparison.OrdinalIgnoreCase) )
             {
@@ -260,9 +265,12 @@ namespace welreNex
                         }
                       );
                     }
-                    // Each row's time becomes the base for the next row, so offsets are counted
-                    // from the previous row.
-                    starttime = lasttime;
+                    // Without a time column, each row's time becomes the base for the next row, so
+                    // intervals are counted from the previous row.
+                    if( !has_time_col )
+                    {
+                      starttime = lasttime;
+                    }
                 }
             }
         }
@@ -349,6 +357,10 @@ namespace welreNex
                     }
 
                     line = line.Trim();
+                    if( line.Length == 0 )
+                    {
+                      continue;
+                    }
                     string value;
                     token_type t = next_line(line, out value );
 
