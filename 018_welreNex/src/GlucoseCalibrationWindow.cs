@@ -568,9 +568,8 @@ namespace welreNex
 
                                 if (!channel.UseInitialSlopeOffset)
                                 {
-                                    // RemoveAt(0) assumes the Initial point is the first item in
-                                    // the collection.
-                                    channel.CalibrationCollection.RemoveAt(0);
+                                    // The bound collection is changed on the UI thread.
+                                    Dispatcher.Invoke(() => channel.CalibrationCollection.Remove(initialCalibration));
                                 }
                                 else
                                 {
@@ -591,7 +590,7 @@ namespace welreNex
                                     calibration.ReferenceValue = 0.0;
                                     calibration.Slope = channel.InitialSlope;
                                     calibration.Offset = channel.InitialOffset;
-                                    channel.CalibrationCollection.Add(calibration);
+                                    Dispatcher.Invoke(() => channel.CalibrationCollection.Add(calibration));
 
                                 }
                             }

@@ -587,10 +587,8 @@ namespace welreNex.ViewModel
             var initCal = chan.CalibrationCollection.FirstOrDefault(x => x.CalibrationType == CalibrationType.Initial);
             if (initCal != null)
             {
-                // Removes index 0, on the assumption that the Initial calibration is the first
-                // entry.
                 if (!chan.UseInitialSlopeOffset)
-                    chan.CalibrationCollection.RemoveAt(0);
+                    chan.CalibrationCollection.Remove(initCal);
                 else
                 {
                     initCal.Offset = chan.InitialOffset;
