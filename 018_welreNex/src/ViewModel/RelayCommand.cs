@@ -53,14 +53,14 @@ namespace welreNex.ViewModel
         }
 
         /// <summary>
-        /// A running task makes CanExecute false, because Wait(0) returns false until the task
+        /// A running task makes CanExecute false, because IsCompleted is false until the task
         /// completes. This blocks re-entry while the command is busy.
         /// </summary>
         public bool CanExecute(object parameter)
         {
             bool res = true;
             if (_executingTask != null)
-                res = _executingTask.Wait(0);
+                res = _executingTask.IsCompleted;
 
             return res && (this._canExecute == null || this._canExecute(parameter));
         }
