@@ -28,18 +28,22 @@ namespace Garrezo.AdvancedSearch
         {
             get
             {
+                Window wnd;
                 lock (_lock)
                 {
-                    return _advSearchModelessWnd != null && _advSearchModelessWnd.IsEnabled;
+                    wnd = _advSearchModelessWnd;
                 }
+                return wnd != null && wnd.Dispatcher.Invoke(() => wnd.IsEnabled);
             }
 
             set
             {
+                Window wnd;
                 lock (_lock)
                 {
-                    _advSearchModelessWnd?.Dispatcher.Invoke(() => { _advSearchModelessWnd.IsEnabled = value; });
+                    wnd = _advSearchModelessWnd;
                 }
+                wnd?.Dispatcher.Invoke(() => { wnd.IsEnabled = value; });
             }
         }
 
@@ -266,12 +270,13 @@ namespace Garrezo.AdvancedSearch
                 {
                     // A window is already open: restore it if minimized and focus it on its own
                     // thread, rather than opening a second one.
-                    _advSearchModelessWnd.Dispatcher.Invoke(() =>
+                    var wnd = _advSearchModelessWnd;
+                    wnd.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        if (_advSearchModelessWnd.WindowState == WindowState.Minimized)
-                            _advSearchModelessWnd.WindowState = WindowState.Normal;
-                        _advSearchModelessWnd.Focus();
-                    });
+                        if (wnd.WindowState == WindowState.Minimized)
+                            wnd.WindowState = WindowState.Normal;
+                        wnd.Focus();
+                    }));
                 }
 
                 return true;
