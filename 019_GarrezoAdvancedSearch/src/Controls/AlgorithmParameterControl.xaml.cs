@@ -70,7 +70,7 @@ namespace Garrezo.AdvancedSearch.Controls
           // which also sets the label.
           control.SelectedParameter = control.Parameters.FirstOrDefault();
         }
-        control._txtBlock.Text = control.SelectedParameter;
+        control._txtBlock.Text = string.IsNullOrEmpty(control.SelectedParameter) ? control.WatermarkText : control.SelectedParameter;
       }
     }
 
