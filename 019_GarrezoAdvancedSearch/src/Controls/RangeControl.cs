@@ -99,7 +99,8 @@ namespace Garrezo.AdvancedSearch.Controls
             Mouse.Capture(null);
             // Any mouse down reaching this control while editing commits the current values and
             // returns to the text summary.
-            el.SetIsEditing(false);
+            if (el.IsEditing)
+                el.SetIsEditing(false);
         }
 
         /// <summary>
