@@ -64,10 +64,13 @@ namespace Garrezo.AdvancedSearch.Controls
             if (headerControl.Range1List != null && headerControl.Range1List.Count() > 0)
                 headerControl._Range1.RangeList = headerControl.Range1List;
 
+            // No function chosen is treated like any other function name.
+            if (headerControl.SelectedFunction == null)
+                headerControl._Series1.Visibility = Visibility.Collapsed;
             // Function names match case-insensitively, so "value" and "VALUE" both take this
             // branch. "Value" keeps the first algorithm, parameter and full range list, with no
             // series and no second argument.
-            if (headerControl.SelectedFunction.Equals("Value", StringComparison.OrdinalIgnoreCase))
+            else if (headerControl.SelectedFunction.Equals("Value", StringComparison.OrdinalIgnoreCase))
             {
                 headerControl._Series1.Visibility = Visibility.Collapsed;
 
