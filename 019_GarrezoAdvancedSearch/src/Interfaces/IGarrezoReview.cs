@@ -144,7 +144,7 @@ namespace Garrezo.AdvancedSearch.Interfaces
         /// <param name="labels"></param>
         /// <param name="showCycleNum"></param>
         /// <returns></returns>
-        int GetAlgoMarksInfo(long channelId, int algoType, MarkLabel[] labels, [MarshalAs(UnmanagedType.Bool)] out bool showCycleNum);
+        int GetAlgoMarksInfo(long channelId, int algoType, [In, Out] MarkLabel[] labels, [MarshalAs(UnmanagedType.Bool)] out bool showCycleNum);
 
         /// <summary>
         /// The page background color
