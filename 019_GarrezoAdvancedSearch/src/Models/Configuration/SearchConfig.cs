@@ -352,11 +352,16 @@ namespace Garrezo.AdvancedSearch.Models.Configuration
 					new List<Guid>() { searchDefinition.Id } :
 					currentSearchDef.GetAssociatedSearchDefinitionIds(excludeSearchId);
 				// This is a work queue: children are appended and the head is removed. A cycle in
-				// the associations would never end the loop, and an id with no definition makes
-				// currentSearchDef null.
+				// the associations would never end the loop, and an id with no definition is
+				// skipped.
 				while (dependentSearches.Count > 0)
 				{
 					currentSearchDef = GetSearchDefinition(dependentSearches[0]);
+					if (currentSearchDef == null)
+					{
+						dependentSearches.Remove(dependentSearches[0]);
+						continue;
+					}
 					associatedSearchDefinitionIds = currentSearchDef.GetAssociatedSearchDefinitionIds(Guid.Empty);
 
 					if (associatedSearchDefinitionIds.Count > 0)
@@ -425,7 +430,7 @@ namespace Garrezo.AdvancedSearch.Models.Configuration
 					dependentSearchDefinitionIds.AddRange(dependentsToTest);
 					while (dependentsToTest.Count > 0)
 					{
-						var appendedDependentIds = GetSearchDefinition(dependentsToTest[0]).GetAssociatedSearchDefinitionIds(Guid.Empty);
+						var appendedDependentIds = GetSearchDefinition(dependentsToTest[0])?.GetAssociatedSearchDefinitionIds(Guid.Empty) ?? new List<Guid>();
 						dependentsToTest.AddRange(appendedDependentIds);
 						dependentSearchDefinitionIds.AddRange(appendedDependentIds);
 						dependentsToTest.Remove(dependentsToTest[0]);
