@@ -105,15 +105,18 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
         /// <param name="channel"></param>
         public void AddAssociatedChannel(Channel channel)
         {
-            // The algo index is the current count of channels under that algo id, so the first
-            // channel for an algo is index 0.
+            // The algo index is the first unused index from the current count of channels under
+            // that algo id, so the first channel for an algo is index 0.
             if (!_algoChannelDict.ContainsKey(channel.AlgorithmId))
                 _algoChannelDict[channel.AlgorithmId] = new Dictionary<long, Channel>();
 
             var channelDictForSelectedAlgo = _algoChannelDict[channel.AlgorithmId];
-            // Once a channel has been removed, Count can equal a key still in use and this
-            // assignment replaces that channel.
-            channelDictForSelectedAlgo[channelDictForSelectedAlgo.Count] = channel;
+            // Once a channel has been removed, Count can equal a key still in use, so the index
+            // moves past keys already taken.
+            long algoIndex = channelDictForSelectedAlgo.Count;
+            while (channelDictForSelectedAlgo.ContainsKey(algoIndex))
+                algoIndex++;
+            channelDictForSelectedAlgo[algoIndex] = channel;
         }
 
         /// <summary>
