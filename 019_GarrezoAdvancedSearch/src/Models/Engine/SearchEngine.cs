@@ -161,7 +161,11 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 
         public void Dispose()
         {
-            _tasks.Clear();
+            Shutdown();
+            lock (_dictLock)
+            {
+                _tasks.Clear();
+            }
         }
     }
 }
