@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Garrezo.AdvancedSearch;
 using Garrezo.AdvancedSearch.Interfaces;
 using Garrezo.AdvancedSearch.Models.Configuration;
 using Garrezo.AdvancedSearch.Models.DomainModel;
+using Garrezo.AdvancedSearch.Models.Engine;
 using Xunit;
 
 namespace Garrezo.Tests
@@ -118,6 +120,38 @@ namespace Garrezo.Tests
                     File.Delete(file);
                 }
             });
+        }
+
+        [Fact]
+        public void GroupedFirstClausesBeforeAnUngroupedClauseAreEvaluated()
+        {
+            // (HR > 400 AND HR < 460) OR HR < 305
+            var hr = new ClauseLhsInput(EcgAlgorithm, 0, 0, ERange.ECycle, 0);
+            var lhs = new ClauseLhs(EFunction.EValue, hr, hr);
+            var definition = new SearchDefinition("Grouped", new List<SearchClause>
+            {
+                new SearchClause(1, EBoolAction.ESearchNa, lhs, EOperator.EGreaterThan, 400f),
+                new SearchClause(1, EBoolAction.ESearchAnd, lhs, EOperator.ELessThan, 460f),
+                new SearchClause(0, EBoolAction.ESearchOr, lhs, EOperator.ELessThan, 305f)
+            }, ESpecies.Rat);
+            var subject = new Subject(SubjectId, "Rat 1", ESpecies.Rat);
+            subject.Channels.Add(new Channel(ChannelId, "ECG", EcgAlgorithm, 1000));
+            var search = new Search(definition, subject.Channels[0], subject, subject.Channels);
+
+            var matches = new List<bool>();
+            var evaluation = Task.Run(() =>
+            {
+                foreach (var heartRate in new[] { 450f, 470f, 300f, 320f })
+                {
+                    var input = new SearchInput(EcgAlgorithm, 0, ChannelId);
+                    input.BeatDataDict[0] = new[] { heartRate };
+                    var inputs = new Dictionary<int, IDictionary<int, SearchInput>> { { EcgAlgorithm, new Dictionary<int, SearchInput> { { 0, input } } } };
+                    IList<float> values;
+                    matches.Add(SearchHelper.CheckIfSearchConditionIsSatisfied(search, inputs, null, out values));
+                }
+            });
+            Assert.True(evaluation.Wait(TimeSpan.FromSeconds(10)), "evaluation did not finish");
+            Assert.Equal(new[] { true, false, true, false }, matches);
         }
 
         /// <summary>

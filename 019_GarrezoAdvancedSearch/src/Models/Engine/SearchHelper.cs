@@ -200,8 +200,8 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 			// Each pass folds a clause into its predecessor when it is nested at least as deep as
 			// the one before it and deeper than the one after it, or when it is the last entry and
 			// nested at least as deep as the one before it. Passes repeat until one result is
-			// left, or until a pass keeps only level-zero clauses, which are then combined left to
-			// right below.
+			// left, or until a pass keeps only level-zero clauses or reduces nothing, and what is
+			// left is then combined left to right below.
 			for (var j = results.Count; j > 1; j = results.Count)
 			{
 				var reduced = new List<KeyValuePair<SearchClause, bool>>();
@@ -212,7 +212,8 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 				}
 
 				// Assumed true for this pass and cleared as soon as a kept entry has a nested
-				// level other than zero, so the loop stops only after a flat pass.
+				// level other than zero, so the loop stops after a flat pass or one that reduces
+				// nothing.
 				potentialNestingExists = true;
 
 				// Two pass:
@@ -304,6 +305,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 					}
 				}
 
+				potentialNestingExists = potentialNestingExists || reduced.Count == results.Count;
 				results.Clear();
 				results = reduced;
 			}
