@@ -375,10 +375,9 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                                             long acceptedResultsCount2 = _baseSearchResultsRepositoriesDict[key2].AcceptedResultsCount;
                                             // This uses the same paging as the search-data window
                                             // above: 10 entries overlap, at most 1000 are held. It
-                                            // runs only once per step rather than looping, so a
-                                            // step that jumps more than one page ahead compares
-                                            // against a window that has not caught up.
-                                            if ((long)actRetreivedCount < acceptedResultsCount2 && logMarkTimeFromCycle > searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[key2][searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[key2].Count - 1])
+                                            // pages forward until the window reaches the step's
+                                            // log time or holds every accepted result.
+                                            while ((long)actRetreivedCount < acceptedResultsCount2 && logMarkTimeFromCycle > searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[key2][searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[key2].Count - 1])
                                             {
                                                 if (acceptedResultsCount2 < (long)(actRetreivedCount - 10 + 1000))
                                                 {
@@ -391,6 +390,9 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                                                     searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[key2] = _baseSearchResultsRepositoriesDict[key2].GetMatchLogTimes(actRetreivedCount - 10, 1000, MatchResultType.Accepted);
                                                     searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[key2] = actRetreivedCount - 10 + 1000;
                                                 }
+
+                                                actRetreivedCount = (int)searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[key2];
+                                                acceptedResultsCount2 = _baseSearchResultsRepositoriesDict[key2].AcceptedResultsCount;
                                             }
 
                                             bool contained = searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[key2].Contains(logMarkTimeFromCycle);
