@@ -149,9 +149,8 @@ namespace Garrezo.AdvancedSearch.Models.Report
                 // Only accepted matches are counted, and they are placed in bins by log time, not
                 // by segment start.
                 var resultsCount = resultsRepo.GetResultsCountInRangeUsingLogTime(startTime, endTime, MatchResultType.Accepted);
-                // A count of -1 stops filling bins, which leaves retList shorter than
-                // numberOfBins. The data-length pass below still indexes retList up to
-                // numberOfBins, so it depends on no early break happening.
+                // A count of -1 stops filling bins. The bin count is then cut to the bins
+                // filled before the data-length pass below.
                 if (resultsCount == -1)
                 {
                     break;
@@ -196,6 +195,8 @@ namespace Garrezo.AdvancedSearch.Models.Report
                     BinPercentage = binPctgFloat
                 });
             }
+
+            numberOfBins = retList.Count;
 
             // Second pass: the analysis segments are walked in time order to total the covered
             // nanoseconds inside each bin. This relies on the segments being sorted and not
@@ -915,18 +916,21 @@ namespace Garrezo.AdvancedSearch.Models.Report
 
                 foreach (var matchResult in _searchResultsManager.GetSearchResultsRepository(search).GetMatchResults(MatchResultType.Accepted))
                 {
-                    // i is meant to index matchResult.Values by clause. It only advances on
-                    // written rows, unlike the SpreadsheetLight version, which also advances on
-                    // clauses that are filtered out.
+                    // i is meant to index matchResult.Values by clause. As in the
+                    // SpreadsheetLight version, it also advances on clauses that are filtered out.
                     int i = 0;
                     foreach (var clause in search.SearchDefinition.SearchClauses)
                     {
                         if ((clause.ClauseLhs.Function == EFunction.ERealTime) ||
                             (clause.ClauseLhs.Function == EFunction.ESearch) ||
                             (clause.ClauseLhs.Function == EFunction.ETemplate) ||
-                            (clause.ClauseLhs.Function == EFunction.EInvalid) ||
-                            (!matchConditionFields.Contains(clause.ClauseLhs.GetDisplayString(_searchConfig, _reviewConfig))))
+                            (clause.ClauseLhs.Function == EFunction.EInvalid))
                         {
+                            continue;
+                        }
+                        if (!matchConditionFields.Contains(clause.ClauseLhs.GetDisplayString(_searchConfig, _reviewConfig)))
+                        {
+                            i++;
                             continue;
                         }
 
@@ -1111,7 +1115,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
                         }
                         writer.WriteElement(new Sheet
                         {
-                            Name = "S"+ (sheetCounter-1) + "_" + subj.Name,
+                            Name = GetSheetName("S"+ (sheetCounter-1) + "_" + subj.Name),
                             SheetId = sheetCounter++,
                             Id = workbookPart.GetIdOfPart(subjSheetPart)
                         });
@@ -1123,6 +1127,13 @@ namespace Garrezo.AdvancedSearch.Models.Report
             }
         }
         #endregion
+
+        private static string GetSheetName(string name)
+        {
+            name = Regex.Replace(name, @"[:\\/?*\[\]]", string.Empty);
+            name = name.Length > 31 ? name.Substring(0, 31) : name;
+            return name.TrimEnd('\'');
+        }
 
         #region Generate Report - SpreadsheetLight
         /// <summary>
@@ -1272,7 +1283,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
                             }
                             // Once the row limit is passed, the table is marked once and all loops
                             // unwind through the tableCountExceeded checks.
-                            if (totalRecords - rowIndx > _maxRowCountTable)
+                            if (rowIndx - totalRecords > _maxRowCountTable)
                             {
                                 Status.Status |= ReportGenerationStatusType.SuccessTableRowCountExceeded;
                                 Status.TablesTruncated.Add(sl.GetCurrentWorksheetName() + ":" + matchConditionsTable.Name);
@@ -1800,9 +1811,8 @@ namespace Garrezo.AdvancedSearch.Models.Report
                 AddSearchResultsTable(sl, resultsTable, lst, rowIndx, 1, out newRow, true);
                 rowIndx = newRow + 2;
 
-                // Adds the next start row, not the rows written, so the running total grows faster
-                // than the real row count.
-                _rowCountSheet += rowIndx;
+                // The next start row is the number of rows used on the sheet so far.
+                _rowCountSheet = rowIndx;
                 if (_rowCountSheet > _maxRowCountSheet)
                 {
                     Status.Status |= ReportGenerationStatusType.SuccessSheetRowCountExceeded;
@@ -2060,7 +2070,7 @@ namespace Garrezo.AdvancedSearch.Models.Report
                 // therefore end up with the same sheet name, and a name made only of such
                 // characters becomes empty.
                 subjName = Regex.Replace(subjName, @"([^a-zA-Z0-9]|^\s)", string.Empty);
-                sl.AddWorksheet(subjName);
+                sl.AddWorksheet(GetSheetName(subjName));
                 AddGroupBasicInfo_SL(sl, subjId);
                 stopWatch.Restart();
 
@@ -2221,8 +2231,14 @@ namespace Garrezo.AdvancedSearch.Models.Report
                 
                 // The worker thread has rights to create the report file, the main UI thread does not.
                 _garrezoReview.SecurityImpersonate();
-                sl.SaveAs(_searchConfig.ReportConfig.File);
-                _garrezoReview.SecurityRevertToSelf();
+                try
+                {
+                    sl.SaveAs(_searchConfig.ReportConfig.File);
+                }
+                finally
+                {
+                    _garrezoReview.SecurityRevertToSelf();
+                }
 
                 stopWatch.Stop();
             }
