@@ -432,7 +432,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
             {
                 foreach (var x in allSearchDefinitions)
                 {
-                    _searchList.Add(Tuple.Create(string.Format(x.Name), x.Id));
+                    _searchList.Add(Tuple.Create(x.Name, x.Id));
                 }
             }
             else

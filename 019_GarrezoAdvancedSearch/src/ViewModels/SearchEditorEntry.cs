@@ -293,7 +293,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
 		    if (AreSearchNamesUnique(searches))
 		    {
                 foreach (SearchDefinition search in searches)
-                    _searchList.Add(Tuple.Create(string.Format(search.Name), search.Id));
+                    _searchList.Add(Tuple.Create(search.Name, search.Id));
 		    }
 		    else
 		    {
@@ -338,7 +338,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
 		    if (AreSearchNamesUnique(search))
 		    {
                 foreach (SearchDefinition m in search)
-                    _tags.Add(Tuple.Create(string.Format(m.Name), m.Id));
+                    _tags.Add(Tuple.Create(m.Name, m.Id));
 		    }
 		    else
 		    {
