@@ -360,14 +360,14 @@ namespace Garrezo.AdvancedSearch.ViewModels
    {
     resultMessage += $"{Environment.NewLine}\tSheets truncated:";
     foreach (var sheet in reportGenerationStatus.SheetsTruncated)
-     resultMessage += $"{Environment.NewLine}\t\t{sheet}";
+     resultMessage += $"{Environment.NewLine}\t\t{sheet}".Replace("{", "{{").Replace("}", "}}");
    }
 
    if ((reportGenerationStatus.Status & ReportGenerationStatusType.SuccessTableRowCountExceeded) != 0)
    {
     resultMessage += $"{Environment.NewLine}\tTables truncated:";
     foreach (var table in reportGenerationStatus.TablesTruncated)
-     resultMessage += $"{Environment.NewLine}\t\t{table}";
+     resultMessage += $"{Environment.NewLine}\t\t{table}".Replace("{", "{{").Replace("}", "}}");
    }
 
    // Any truncation adds the advice line after the detailed lists.
