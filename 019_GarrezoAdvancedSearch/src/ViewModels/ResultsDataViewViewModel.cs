@@ -957,13 +957,12 @@ namespace Garrezo.AdvancedSearch.ViewModels
                 {
                     var lastSeg = nonOverlapSegList[nonOverlapSegList.Count - 1];
                     nonOverlapSegList.RemoveAt(nonOverlapSegList.Count - 1);
-                    // The merged segment takes the later segment's end as its end. If that segment
-                    // lies wholly inside the previous one, the merged end moves back and the span
-                    // shrinks.
-                    nonOverlapSegList.Add(new SegmentTime(lastSeg.StartTime, seg.EndTime));
+                    // The merged segment takes the later of the two ends as its end, so a segment
+                    // lying wholly inside the previous one does not shrink the span.
+                    nonOverlapSegList.Add(new SegmentTime(lastSeg.StartTime, Math.Max(lastSeg.EndTime, seg.EndTime)));
                 }
 
-                lastEndTime = seg.EndTime;
+                lastEndTime = Math.Max(lastEndTime, seg.EndTime);
             }
 
             return nonOverlapSegList;
