@@ -32,6 +32,8 @@ namespace Garrezo.AdvancedSearch.ViewModels
         /// </summary>
         private static readonly ManualResetEvent StopCalcThread = new ManualResetEvent(false);
         private readonly object _lock = new object();
+        // Counts the calculation runs; a run whose number is no longer current posts nothing.
+        private int _calcRun;
         private readonly List<HistogramBin> _bins;
         private long _startTime;
         private long _endTime;
@@ -69,8 +71,8 @@ namespace Garrezo.AdvancedSearch.ViewModels
 
         public ResultsDistributionViewModel(IAdvancedSearchViewModel advSearchVm, ISearchConfig searchConfig, IReviewConfig reviewConfig, IGarrezoReview garrezoReview, ISearchService searchService)
         {
-            // Every method takes this lock because the calculation thread fills _bins while the UI
-            // thread reads and clears it.
+            // Every method takes this lock because the calculation thread reads the search state
+            // while the UI thread changes it.
             lock (_lock)
             {
                 _garrezoReview = garrezoReview;
@@ -304,33 +306,44 @@ namespace Garrezo.AdvancedSearch.ViewModels
             }
         }
 
-        private void CalculateBinValues()
+        private void CalculateBinValues(int run)
         {
             GarrezoLogger.InfoFormat("ResultsDistribution : CalculateBinValues()  Thread ID = {0} ", Thread.CurrentThread.ManagedThreadId);
 
             // Read outside the lock; the bins are built from this one value even if BinLength
             // changes during the loop.
             long binDurationNs = _advSearchVm.BinLength * 60L * 1000000000L;
+            Search search;
+            long calcStartTime;
+            int binCount;
+            MatchResultType resultsType;
             lock (_lock)
             {
-                if (null != _search && null != _searchConfig.GetSearch(_search.Id))
+                search = _search;
+                calcStartTime = _startTime;
+                binCount = BinCount;
+                resultsType = _resultsType;
+            }
+            var bins = new List<HistogramBin>();
+            {
+                if (null != search && null != _searchConfig.GetSearch(search.Id))
                 {
-                    for (int bin = 0; bin < BinCount; bin++)
+                    for (int bin = 0; bin < binCount; bin++)
                     {
                         // Polled once per bin, so a newer DisplayBins can abort this loop between
                         // range queries.
-                        if (StopCalcThread.WaitOne(0))
+                        if (StopCalcThread.WaitOne(0) || run != Volatile.Read(ref _calcRun))
                         {
                             break;
                         }
 
-                        // Bins are appended in order, so _bins[bin] is the element just added. A
+                        // Bins are appended in order, so bins[bin] is the element just added. A
                         // stop or failure leaves the list short.
-                        _bins.Add(new HistogramBin());
-                        long startTime = _startTime + binDurationNs * bin;
+                        bins.Add(new HistogramBin());
+                        long startTime = calcStartTime + binDurationNs * bin;
                         long endTime = startTime + binDurationNs;
 
-                        long count = _searchService.GetResultsCountInRangeUsingLogTime(_search, startTime, endTime, _resultsType);
+                        long count = _searchService.GetResultsCountInRangeUsingLogTime(search, startTime, endTime, resultsType);
                         // A count of -1 means the query failed, and the remaining bins are left
                         // out.
                         if (count == -1)
@@ -338,16 +351,28 @@ namespace Garrezo.AdvancedSearch.ViewModels
                             break;
                         }
 
-                        _bins[bin].Value = count;
-                        _bins[bin].Label = _bins[bin].Value.ToString(CultureInfo.InvariantCulture);
-                        GarrezoLogger.InfoFormat("ResultsDistribution : DisplayBins()  bin start time = {0}, count = {1} ", startTime, _bins[bin].Value);
+                        bins[bin].Value = count;
+                        bins[bin].Label = bins[bin].Value.ToString(CultureInfo.InvariantCulture);
+                        GarrezoLogger.InfoFormat("ResultsDistribution : DisplayBins()  bin start time = {0}, count = {1} ", startTime, bins[bin].Value);
                     }
                 }
             }
             // Results are posted to the UI thread only if no newer run has signalled a stop.
             if (!StopCalcThread.WaitOne(0))
             {
-                _dispatcher.BeginInvoke((Action)(() => { BinResultsAvailable(); }));
+                _dispatcher.BeginInvoke((Action)(() =>
+                {
+                    lock (_lock)
+                    {
+                        if (run != _calcRun)
+                        {
+                            return;
+                        }
+                        _bins.Clear();
+                        _bins.AddRange(bins);
+                    }
+                    BinResultsAvailable();
+                }));
             }
 
             GarrezoLogger.InfoFormat("ResultsDistribution : CalculateBinValues() Posted BinResultsAvailable Thread ID = {0} ", Thread.CurrentThread.ManagedThreadId);
@@ -384,6 +409,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
                 GarrezoLogger.InfoFormat("ResultsDistributionViewModel : OnChannelListSelectionChanged called for channel: {0}, search: {1}", search == null ? "null" : search.PrimaryChannel.Label, search == null ? "null" : (search.SearchDefinition == null ? "null" : search.SearchDefinition.Name));
 
                 ClearDistributionHistogram();
+                ++_calcRun;
 
                 _resultsType = type;
                 _channel = -1;
@@ -494,7 +520,12 @@ namespace Garrezo.AdvancedSearch.ViewModels
             // event is static, so this also stops threads started by other instances.
             StopCalcThread.Set();
 
-            Thread binCalc = new Thread(CalculateBinValues)
+            int run;
+            lock (_lock)
+            {
+                run = ++_calcRun;
+            }
+            Thread binCalc = new Thread(() => CalculateBinValues(run))
             {
                 IsBackground = true,
                 Name = "BinCalcThread"
