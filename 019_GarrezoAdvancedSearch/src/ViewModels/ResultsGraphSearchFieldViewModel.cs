@@ -41,14 +41,13 @@ namespace Garrezo.AdvancedSearch.ViewModels
 
                 if (value)
                 {
-                    // List.Add does not check for duplicates, so setting true twice stores the id
-                    // twice.
-                    _graph.SearchFields[_search.PrimaryChannel.Id].Add(_search.SearchDefinition.Id);
+                    // Checked before adding so the same id is never stored twice.
+                    if (!_graph.SearchFields[_search.PrimaryChannel.Id].Contains(_search.SearchDefinition.Id))
+                        _graph.SearchFields[_search.PrimaryChannel.Id].Add(_search.SearchDefinition.Id);
                 }
                 else
                 {
-                    // Remove takes out only one copy, and an empty list stays in the map after the
-                    // last field is deselected.
+                    // An empty list stays in the map after the last field is deselected.
                     _graph.SearchFields[_search.PrimaryChannel.Id].Remove(_search.SearchDefinition.Id);
                 }
 

@@ -309,9 +309,9 @@ namespace Garrezo.AdvancedSearch.ViewModels
                 {
                     _table.SearchFields[_search.PrimaryChannel.Id] = new List<Guid>();
                 }
-                if (value)
+                if (value && !_table.SearchFields[_search.PrimaryChannel.Id].Contains(_search.SearchDefinition.Id))
                     _table.SearchFields[_search.PrimaryChannel.Id].Add(_search.SearchDefinition.Id);
-                else
+                else if (!value)
                     _table.SearchFields[_search.PrimaryChannel.Id].Remove(_search.SearchDefinition.Id);
                 OnPropertyChanged("IsSelected");
             }

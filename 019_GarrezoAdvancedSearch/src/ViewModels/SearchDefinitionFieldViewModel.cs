@@ -23,11 +23,9 @@ namespace Garrezo.AdvancedSearch.ViewModels
             get { return _table.SearchDefs.Contains(_searchDefinition.Id); }
             set
             {
-                // Add is called without a Contains check, so a duplicate id depends on what
-                // SearchDefs does with repeated adds.
-                if (value)
+                if (value && !_table.SearchDefs.Contains(_searchDefinition.Id))
                     _table.SearchDefs.Add(_searchDefinition.Id);
-                else
+                else if (!value)
                     _table.SearchDefs.Remove(_searchDefinition.Id);
                 OnPropertyChanged("IsSelected");
             }
