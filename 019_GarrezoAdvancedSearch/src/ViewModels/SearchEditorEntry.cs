@@ -27,6 +27,9 @@ namespace Garrezo.AdvancedSearch.ViewModels
 
 		private bool _valueError;
 		private bool _lhsError;
+		private bool _operatorError;
+		private bool _tagError;
+		private bool _templateError;
 
         private readonly List<Tuple<string, Guid>> _searchList;
         private readonly List<AlgorithmType> _algoList;
@@ -285,7 +288,7 @@ namespace Garrezo.AdvancedSearch.ViewModels
 				Params2 = new ObservableCollection<string>(_reviewConfig.LoadedAlgorithmInfosDictionary[_lhsCopy.Input2.AlgoId].GetAbbrParameterNames());
 
             // Create Search Dropdown
-		    IList<SearchDefinition> searches = advSearchConfig.GetIndependentSearchDefinitions(_reviewConfig, currentSearchDef, Guid.Empty);
+		    IList<SearchDefinition> searches = advSearchConfig.GetIndependentSearchDefinitions(_reviewConfig, currentSearchDef, _searchClause.ClauseLhs.Function == EFunction.ESearch ? _searchClause.ClauseLhs.SearchDefinitionId : Guid.Empty);
 			_searchList = new List<Tuple<string, Guid>>();
 
 		    // The names get a species suffix only when two searches share a name but differ in
@@ -384,7 +387,8 @@ namespace Garrezo.AdvancedSearch.ViewModels
 
 		public bool AnyErrors()
 		{
-			return _valueError || _lhsError;
+			EFunction function = _searchClause.ClauseLhs.Function;
+			return _valueError || _lhsError || _operatorError || (_tagError && function == EFunction.ESearch) || (_templateError && function == EFunction.ETemplate);
 		}
 
 	    /// <summary>
@@ -396,10 +400,9 @@ namespace Garrezo.AdvancedSearch.ViewModels
             foreach (SearchDefinition searchDefinition in searchDefinitions)
             {
                 SearchDefinition defintion = searchDefinition;
-                // The count is greater than 1 only when at least two other-species entries share
-                // the name. The entry under test never matches itself, because its species equals
-                // its own.
-                if (searchDefinitions.ToList().FindAll(x => x.Name == defintion.Name && x.Species != defintion.Species).Count > 1)
+                // The count is greater than 0 when any other-species entry shares the name. The
+                // entry under test never matches itself, because its species equals its own.
+                if (searchDefinitions.ToList().FindAll(x => x.Name == defintion.Name && x.Species != defintion.Species).Count > 0)
                 {
                     return false;
                 }
@@ -837,10 +840,10 @@ namespace Garrezo.AdvancedSearch.ViewModels
 		    switch (propertyName)
 		    {
 			    case "Operator":
-				    _valueError = false;
+				    _operatorError = false;
 					if (!GetOperators().Contains(EnumHelper<EOperator>.GetDisplayName(_searchClause.Operator)))
 				    {
-					    _valueError = true;
+					    _operatorError = true;
 					    return "Invalid Operator";
 				    }
 				    break;
@@ -856,6 +859,8 @@ namespace Garrezo.AdvancedSearch.ViewModels
 				    switch (_searchClause.ClauseLhs.Function)
 				    {
 					    case EFunction.EInvalid:
+					    case EFunction.ESearch:
+					    case EFunction.ETemplate:
 						    break;
 					    case EFunction.ERealTime:
 						    if (Value == null || !TimeHelper.IsTimeOfDayFormatValid(Value))
@@ -890,21 +895,21 @@ namespace Garrezo.AdvancedSearch.ViewModels
 					break;
                 case "SelectedTemplate":
 				{
-					_valueError = false;
+					_templateError = false;
 
 				    string template;
 				    if (!_templates.TryGetValue(_searchClause.ClauseLhs.TemplateTagId, out template))
 				    {
-					    _valueError = true;
+					    _templateError = true;
 					    return "Invalid Template";
 				    }
 					break;
 				}
 				case "SelectedTag":
-					_valueError = false;
+					_tagError = false;
 				    if (_tags.ToList().Find(x => x.Item2 == _searchClause.ClauseLhs.SearchDefinitionId) == null)
 				    {
-					    _valueError = true;
+					    _tagError = true;
 					    return "Invalid Search";
 				    }
 					break;
