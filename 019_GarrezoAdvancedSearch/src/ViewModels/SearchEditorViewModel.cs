@@ -741,7 +741,8 @@ namespace Garrezo.AdvancedSearch.ViewModels
             SearchEditorEntries.Insert(insertIndex, editorEntry);
             
             // Need to pad the search definition copy to set for the new index - allows it to be mutable.
-            if (insertIndex == SearchEditorEntries.Count - 1)
+            if (insertIndex == SearchEditorEntries.Count - 1 &&
+                !SearchDefinitionCopy.SearchClauses.Any(c => ReferenceEquals(c, editorEntry.SearchClause)))
             {
                 SearchDefinitionCopy.SearchClauses.Add(editorEntry.SearchClause);
             }
