@@ -264,7 +264,7 @@ namespace Garrezo.AdvancedSearch.Views
         {
             var advSearchViewModel = ((AdvancedSearchViewModel)DataContext);
             var channelListVm = advSearchViewModel.ChannelListVm;
-            // This is the ListView's live selection, so the RemoveAt below changes what is
+            // This is the ListView's live selection, so the Remove calls below change what is
             // selected.
             IList selectedItems = ((ListView)sender).SelectedItems;
 
@@ -276,11 +276,18 @@ namespace Garrezo.AdvancedSearch.Views
             // only runs on the final pass, once GetFirstInvalidSelectionIndex yields -1.
             if (selectedItems.Count > 1)
             {
+                object nonChannelItem = ((IEnumerable)selectedItems).Cast<object>().FirstOrDefault(x => !(x is ChannelListEntryViewModel));
+                if (nonChannelItem != null)
+                {
+                    // Remove any that are non channel selection (e.g. for time columns)
+                    selectedItems.Remove(nonChannelItem);
+                    return;
+                }
                 int itemToRemove = channelListVm.GetFirstInvalidSelectionIndex(selectedChannels);
                 if (-1 != itemToRemove)
                 {
                     // Remove any that are non channel selection (e.g. for time columns)
-                    selectedItems.RemoveAt(itemToRemove);
+                    selectedItems.Remove(selectedChannels[itemToRemove]);
                     return;
                 }
             }
