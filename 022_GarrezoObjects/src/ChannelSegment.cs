@@ -56,8 +56,19 @@ namespace Garrezo.Objects
         public Guid SignalTypeId { get; set; }
         /// <summary>
         /// Equal when channel id and time span match, regardless of label or subject; throws on a
-        /// null argument, and GetHashCode is not overridden to match.
+        /// null argument; GetHashCode is overridden to match.
         /// </summary>
         public bool Equals(ChannelSegment other) => ChannelId == other.ChannelId && Start == other.Start && End == other.End;
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                int hash = ChannelId.GetHashCode();
+                hash = (hash * 397) ^ Start.GetHashCode();
+                hash = (hash * 397) ^ End.GetHashCode();
+                return hash;
+            }
+        }
     }
 }
