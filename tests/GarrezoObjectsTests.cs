@@ -235,6 +235,19 @@ namespace Garrezo.Tests
                 Assert.Empty(marks.ReadBadDataMarks(DateTime.MinValue, DateTime.MaxValue));
             }
         }
+
+        [Fact]
+        public void CsvReaderSplitsQuotedAndEmptyQuotedFieldsAndEndsWithNull()
+        {
+            var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("a,\"\",\"b,c\"\r\n\"say \"\"hi\"\"\",x\r\n"));
+            using (var reader = new CsvReader(stream))
+            {
+                Assert.Equal(new[] { "a", "", "b,c" }, reader.ReadRecord());
+                Assert.Equal(new[] { "say \"hi\"", "x" }, reader.ReadRecord());
+                Assert.Null(reader.ReadRecord());
+            }
+        }
+
             [Fact]
         public void DerivedDataExportWritesAnXlsxThatOpenXmlReadsBack()
         {

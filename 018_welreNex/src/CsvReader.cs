@@ -38,12 +38,12 @@ namespace welreNex
             var contents = regex.Split(line);
             for (var i = 0; i < contents.Length; i++)
             {
-                if (contents[i].Contains("\""))
-                    contents[i] = contents[i].Replace("\"\"", "\"");
                 // Surrounding quotes are stripped only when the line has more than one field; a
                 // single quoted field keeps them.
                 if (contents[i].StartsWith("\"") && contents[i].EndsWith("\"") && contents.Length > 1)
                     contents[i] = contents[i].Substring(1, contents[i].Length - 2);
+                if (contents[i].Contains("\""))
+                    contents[i] = contents[i].Replace("\"\"", "\"");
             }
             return contents;
         }

@@ -18,18 +18,17 @@ namespace Garrezo.Objects
         public string[] ReadRecord()
         {
             string record = base.ReadLine();
+            if (record == null)
+            {
+                return null;
+            }
             // Splits on commas followed by an even number of quotes, i.e. commas outside quoted
             // fields; "a,\"b,c\"" gives two fields.
-            var regex = new Regex(",(?=([^\"]*\"[^\"]*\")*(?![^\"]*\"))");
+            var regex = new Regex(",(?=(?:[^\"]*\"[^\"]*\")*(?![^\"]*\"))");
             string[] ca = regex.Split(record);
 
             for (int i = 0; i < ca.Length; i++)
             {
-                // A doubled quote inside a field is the CSV escape for one literal quote.
-                if (ca[i].Contains("\"\""))
-                {
-                    ca[i] = ca[i].Replace(@"""""", @"""");
-                }
                 if (ca[i].StartsWith("\""))
                 {
                     // Outer quotes are removed only when the record has more than one field, so a
@@ -38,6 +37,11 @@ namespace Garrezo.Objects
                     {
                         ca[i] = ca[i].Substring(1, ca[i].Length - 2);
                     }
+                }
+                // A doubled quote inside a field is the CSV escape for one literal quote.
+                if (ca[i].Contains("\"\""))
+                {
+                    ca[i] = ca[i].Replace(@"""""", @"""");
                 }
             }
 
