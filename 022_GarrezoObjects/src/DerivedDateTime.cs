@@ -11,7 +11,7 @@ namespace Garrezo.Objects {
         private DateTime _dateTimeValue;
         private bool _isDate;
 
-        public DerivedDateTime(DateTime value, bool isDate) {
+        public DerivedDateTime(DateTime value, bool isDate) : this() {
             DateTimeValue = value;
             IsDate = isDate;
         }
