@@ -473,8 +473,10 @@ namespace Garrezo.Objects
         public void AddBinSet(string binSetName, string speciesName, bool isDefault)
         {
             int is_default = isDefault ? 1 : 0;
-            // The set and species names are formatted into the SQL text without the substitution
+            // The set and species names are formatted into the SQL text with the same substitution
             // used for setting names.
+            binSetName = binSetName.Replace(CED7CB5A2194.CED22D656, CED7CB5A2194.C0D184045);
+            speciesName = speciesName.Replace(CED7CB5A2194.CED22D656, CED7CB5A2194.C0D184045);
             string query = string.Format(CED7CB5A2194.C3E446579, binSetName, speciesName, is_default);
             int num = SqliteDatabase.ExecuteNonQuery(query);
         }
