@@ -203,6 +203,9 @@ namespace Garrezo.Objects
 			strQuery += " WHERE Name=@original AND BinSetID=(SELECT ID FROM BinSet WHERE Name=@binName)";
 			DbParameter[] parameterArray = new DbParameter[] {
 					SqliteDatabase.CreateParameter ("@name", strBinName),
+					SqliteDatabase.CreateParameter ("@lower", lowerLimit),
+					SqliteDatabase.CreateParameter ("@upper", upperLimit),
+					SqliteDatabase.CreateParameter ("@color", color),
 					SqliteDatabase.CreateParameter ("@original", strOriginalBinName),
 					SqliteDatabase.CreateParameter ("@binName", strBinSetName),
 					};
@@ -233,9 +236,9 @@ namespace Garrezo.Objects
 			{
 				// Each single quote in fullPath is doubled so that it is read as part of the SQL
 				// string literal.
-				string strQuery = "SELECT name FROM sqlite_master WHERE type='table' AND name='" + fullPath.Replace("'", "''");
+				string strQuery = "SELECT name FROM sqlite_master WHERE type='table' AND name='" + fullPath.Replace("'", "''") + "'";
 				DataSet ds = SqliteDatabase.ExecuteDataset(strQuery);
-				if ((ds != null) && (ds.Tables.Count > 0))
+				if ((ds != null) && (ds.Tables.Count > 0) && (ds.Tables[0].Rows.Count > 0))
 				{
 					return true;
 				}
