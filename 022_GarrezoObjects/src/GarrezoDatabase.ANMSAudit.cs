@@ -113,7 +113,7 @@ namespace Garrezo.Objects
         }
 
         /// <summary>
-        /// Writes an entry to the application log; a time zone following the first space
+        /// Writes an entry to the application log; a time zone following the last space
         /// of the real time is split off and stored separately.
         /// </summary>
         /// <param name="iLogFunction">
@@ -138,12 +138,11 @@ namespace Garrezo.Objects
             string timezone = TimeZoneInfo.Local.Id;
 
             // datetime with timezone ( 8/6/2017 10:58:06 AM -05:00)
-            if (strRealTime.IndexOf(" ", StringComparison.Ordinal) > 0)
+            if (strRealTime.LastIndexOf(" ", StringComparison.Ordinal) > 0)
             {
-                // Example: "8/6/2017 10:58:06 AM -05:00" splits at the first space into "8/6/2017"
-                // and "10:58:06 AM -05:00"; only a string with no spaces in the date and time part
-                // splits cleanly.
-                timezone = strRealTime.Substring(strRealTime.IndexOf(" ", StringComparison.Ordinal) + 1);
+                // Example: "8/6/2017 10:58:06 AM -05:00" splits at the last space into
+                // "8/6/2017 10:58:06 AM" and "-05:00".
+                timezone = strRealTime.Substring(strRealTime.LastIndexOf(" ", StringComparison.Ordinal) + 1);
 
                 // A trailing Z is stripped here, so an ISO string ending in Z with a space before
                 // it stores the text before the Z.
@@ -154,10 +153,10 @@ namespace Garrezo.Objects
                 }
 
                 strRealTime =
-                    strRealTime.Substring(0, strRealTime.IndexOf(" ", StringComparison.Ordinal));
+                    strRealTime.Substring(0, strRealTime.LastIndexOf(" ", StringComparison.Ordinal));
             }
 
-            // A null strRealTime throws on IndexOf before anything is written.
+            // A null strRealTime throws on LastIndexOf before anything is written.
             return ApplicationLog(iLogFunction, strLogMessage, strUserName, strRealTime, timezone);
         }
 
