@@ -15,8 +15,8 @@ namespace Garrezo.Objects
         /// <param name="replaySpeed">replay speed (kbps)</param>
         public void UpdateMisc(string techSupportEmail, int analysisReset, int replaySpeed)
         {
-            // Any failure, including the update itself, is only traced and swallowed, so callers
-            // get no signal and the cached properties keep their old values.
+            // Any failure, including the update itself, is traced and rethrown to the caller,
+            // and the cached properties keep their old values.
             try
             {
                 // No where clause: every row of misc is updated, so the table is treated as
@@ -37,6 +37,7 @@ namespace Garrezo.Objects
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine("UpdateMisc: " + ex.Message);
+                throw;
             }
         }
 
