@@ -330,6 +330,11 @@ namespace Garrezo.Objects
           // Copies the element with its attributes; the matching end is written when the reader
           // reaches its end tag.
           aoWriter.WriteStartElement( aoReader );
+
+          if (typeof( OpenXmlLeafTextElement ).IsAssignableFrom( aoReader.ElementType ))
+          {
+            aoWriter.WriteString( aoReader.GetText() );
+          }
         }
         else if (aoReader.IsEndElement)
         {
@@ -392,7 +397,7 @@ namespace Garrezo.Objects
       Cell cell = new Cell()
       {
         DataType = CellValues.Number,
-        CellValue = new CellValue( value.ToString() )
+        CellValue = new CellValue( Convert.ToString( value, CultureInfo.InvariantCulture ) )
       };
 
       writer.WriteElement( cell );
@@ -414,7 +419,7 @@ namespace Garrezo.Objects
       {
         DataType = CellValues.Number,
         StyleIndex = numberStyleIndex,
-        CellValue = new CellValue( value.ToString() )
+        CellValue = new CellValue( Convert.ToString( value, CultureInfo.InvariantCulture ) )
       };
 
       writer.WriteElement( cell );
@@ -677,7 +682,7 @@ namespace Garrezo.Objects
     )
     {
       writer.WriteCell(
-        value.ToString(),
+        Convert.ToString( value, CultureInfo.InvariantCulture ),
         CellValues.Number,
         numberStyleIndex
       );
