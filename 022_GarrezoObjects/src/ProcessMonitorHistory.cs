@@ -123,9 +123,9 @@ namespace Garrezo.Objects
 
                 if (!bStart)
                 {
-                    // This reads p.ProcessName directly, outside the guarded read above, so it can
-                    // throw where szName fell back to "<unknown>".
-                    m_ProcessNames[p.Id] = p.ProcessName;
+                    // This stores the name from the guarded read above, so it is "<unknown>"
+                    // where that read failed.
+                    m_ProcessNames[p.Id] = szName;
                     currentInterval.ProcessTimes[p.Id] = dUsage;
 
                     if (dUsage >= m_Threshold)
