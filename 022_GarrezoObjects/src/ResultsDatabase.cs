@@ -105,10 +105,10 @@ namespace Garrezo.Objects
 
         public static string GetConnectionString(string path)
         {
-            // A path starting with two backslashes is a UNC share and gets the "UNC" prefix before
-            // it reaches the builder; any path shorter than two characters makes Substring throw
+            // A path starting with two backslashes is a UNC share and gets two more leading
+            // backslashes before it reaches the builder; any path shorter than two characters makes Substring throw
             // ArgumentOutOfRangeException, so callers must pass a full file path.
-            path = path.Substring(0, 2) == @"\\" ? @"UNC" + path : path;
+            path = path.Substring(0, 2) == @"\\" ? @"\\" + path : path;
             // DefaultTimeout is in seconds, so each command waits up to 300 seconds (five minutes)
             // for a locked file before failing, which lets shards written from parallel tasks wait
             // on each other instead of erroring.
