@@ -200,19 +200,19 @@ namespace Garrezo.Objects
 
         public int GetAverageDataIntervalCount()
         {
-            const string sqlCommand = @"SELECT COUNT(ReductionIntervalId) FROM ReductionDataInterval di JOIN ReductionResult ar ON ar.ReductionInterVALiD=di.ReductionInterValID WHERE IsAverage='True'";
+            const string sqlCommand = @"SELECT COUNT(di.ReductionIntervalId) FROM ReductionDataInterval di JOIN ReductionResult ar ON ar.ReductionInterVALiD=di.ReductionInterValID WHERE IsAverage='True'";
             return DoScalarInt64Query(sqlCommand);
         }
 
         public int GetAverageDataIntervalCount(DateTime startDateTime, DateTime endDateTime)
         {
-            const string sqlCommand = @"SELECT COUNT(DISTINCT(ReductionIntervalId)) FROM ReductionDataInterval di JOIN ReductionResult ar ON ar.ReductionInterVALiD=di.ReductionInterValID WHERE IsAverage='True'  AND StartTime >= $startticks AND EndTime <= $endticks ";
+            const string sqlCommand = @"SELECT COUNT(DISTINCT(di.ReductionIntervalId)) FROM ReductionDataInterval di JOIN ReductionResult ar ON ar.ReductionInterVALiD=di.ReductionInterValID WHERE IsAverage='True'  AND StartTime >= $startticks AND EndTime <= $endticks ";
             return DoScalarInt64Query(sqlCommand, startDateTime.Ticks, endDateTime.Ticks);
         }
 
         public int GetReductionDataIntervalCount()
         {
-            const string sqlCommand = @"SELECT COUNT(ReductionInterValID) FROM ReductionDataInterval di JOIN ReductionResult ar	ON ar.ReductionInterVALiD=di.ReductionInterValID WHERE IsAverage='False'	";
+            const string sqlCommand = @"SELECT COUNT(di.ReductionInterValID) FROM ReductionDataInterval di JOIN ReductionResult ar	ON ar.ReductionInterVALiD=di.ReductionInterValID WHERE IsAverage='False'	";
             return DoScalarInt64Query(sqlCommand);
         }
 
