@@ -501,6 +501,7 @@ namespace Garrezo.Objects
 				// on values being grouped by subject in the row data.
 				if (lastSubjectId != ca.SubjectID)
 				{
+					eventText = string.Empty;
 					if (this._runs.ContainsKey(ca.SubjectID))
 					{
 						if (this._runs[ca.SubjectID].Any())
@@ -509,9 +510,8 @@ namespace Garrezo.Objects
 							{
 								if (me != null)
 								{
-									// eventText is never reset between subjects. A later subject's
-									// cell therefore also contains the marks of earlier subjects
-									// in the same row.
+									// eventText is reset for each subject, so each subject's
+									// cell contains only that subject's marks.
 									if (!string.IsNullOrEmpty(eventText)) { eventText += ","; }
 									eventText += me.Character.ToString();
 								}
@@ -663,7 +663,7 @@ namespace Garrezo.Objects
 
 			// The culture's time separator is replaced with ":" and milliseconds are added.
 			// Example: "HH.mm.ss" becomes "HH:mm:ss.fff".
-			var timeFormatString = string.Format("{0}.fff", timeFormat.LongTimePattern.Replace(timeFormat.TimeSeparator, ":"));
+			var timeFormatString = timeFormat.LongTimePattern.Replace(timeFormat.TimeSeparator, ":").Replace("ss", "ss.fff");
 
 			return date.ToString(timeFormatString);
 		}
