@@ -32,7 +32,7 @@ namespace Garrezo.Objects {
       var preValue = time.TotalSeconds < 0 ? "-" : string.Empty;
       var time2 = time.Duration();
       return string.Format(
-        "{1}{0}{2}{0}{3}{5}{4}{6}",
+        "{6}{1}{0}{2:00}{0}{3:00}{5}{4:000}",
         timeSeparator,
         (int)time2.TotalHours,
         time2.Minutes,
