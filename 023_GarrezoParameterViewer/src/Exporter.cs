@@ -315,7 +315,7 @@ namespace Garrezo.ParameterViewer
                     if (event_.EventTime > tMax)
                         break;
 
-                    line = string.Format("\"{0}\",\"{1}\",\"{2}\"", FormatDateTime(event_.EventTime), event_.EventLetter, event_.EventName);
+                    line = string.Format("\"{0}\",\"{1}\",\"{2}\"", FormatDateTime(event_.EventTime), event_.EventLetter, event_.EventName?.Replace("\"", "\"\""));
                     sw.WriteLine(line);
                     sampleCount++;
                 }
@@ -359,7 +359,7 @@ namespace Garrezo.ParameterViewer
                     if (note.NoteTime > tMax)
                         break;
 
-                    line = string.Format("\"{0}\",\"{1}\",\"{2}\"", FormatDateTime(note.NoteTime), note.NoteText, note.UserName);
+                    line = string.Format("\"{0}\",\"{1}\",\"{2}\"", FormatDateTime(note.NoteTime), note.NoteText?.Replace("\"", "\"\""), note.UserName?.Replace("\"", "\"\""));
                     sw.WriteLine(line);
                     sampleCount++;
                 }
