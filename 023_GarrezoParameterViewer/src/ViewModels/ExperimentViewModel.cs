@@ -512,7 +512,7 @@ namespace Garrezo.ParameterViewer.ViewModels
         /// </summary>
         public void OnClosing()
         {
-            foreach (var graphWindow in _graphWindows)
+            foreach (var graphWindow in _graphWindows.ToList())
             {
                 graphWindow.Close();
             }
@@ -528,6 +528,9 @@ namespace Garrezo.ParameterViewer.ViewModels
         private void UpdatePlot(bool forceRedraw = false)
         {
             GarrezoLogger.InfoFormat("UpdatePlot(forceRedraw = {0})", forceRedraw ? "true" : "false");
+
+            if (Subjects == null)
+                return;
 
             // Get the selected subjects.
             GraphSelections selectedItems = new GraphSelections();
@@ -654,16 +657,22 @@ namespace Garrezo.ParameterViewer.ViewModels
 
         /// <summary>
         /// Raised by the System.Timers timer every 30 s while DynamicSync is on. It runs off the UI
-        /// thread, so the graph refresh is queued to the application Dispatcher rather than called
-        /// directly.
+        /// thread, so the subject sync runs through the application Dispatcher and the graph
+        /// refresh is queued to it rather than called directly.
         /// </summary>
         private void DynamicSyncEvent(object sender, ElapsedEventArgs args)
         {
-            foreach (var subject in Subjects)
+            Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                subject.Sync(false);
-                GetEventTypes(subject);
-            }
+                if (Subjects == null)
+                    return;
+
+                foreach (var subject in Subjects)
+                {
+                    subject.Sync(false);
+                    GetEventTypes(subject);
+                }
+            }));
 
             // The Syncs would have happened in the background.  This requires our graph window to call back into the
             // Dispatcher to refresh itself - so queue that up to happen in a few milli-seconds.
@@ -1439,6 +1448,8 @@ namespace Garrezo.ParameterViewer.ViewModels
             var graphWindow = sender as GraphWindow;
             if (graphWindow == null)
                 return;
+
+            _graphWindows.Remove(graphWindow);
 
             MenuItem graphMenu = null;
             foreach (var item in _graphMenuItem.Items)
