@@ -674,8 +674,12 @@ namespace Garrezo.ParameterViewer.ViewModels
                 {
                     if (axis.IsHorizontal() && parameter.Values.Any())
                     {
-                        axis.AbsoluteMinimum = OxyPlot.Axes.DateTimeAxis.ToDouble(parameter.Values[0].Time.End);
-                        axis.AbsoluteMaximum = OxyPlot.Axes.DateTimeAxis.ToDouble(parameter.Values[parameter.Values.Count - 1].Time.End);
+                        // Limits are widened to cover every series already on this plot.
+                        bool firstSeries = plotView.Model.Series.Count == 0;
+                        double minTime = OxyPlot.Axes.DateTimeAxis.ToDouble(parameter.Values[0].Time.End);
+                        double maxTime = OxyPlot.Axes.DateTimeAxis.ToDouble(parameter.Values[parameter.Values.Count - 1].Time.End);
+                        axis.AbsoluteMinimum = firstSeries ? minTime : Math.Min(axis.AbsoluteMinimum, minTime);
+                        axis.AbsoluteMaximum = firstSeries ? maxTime : Math.Max(axis.AbsoluteMaximum, maxTime);
 
                         // A single value, or equal first and last times, would give a zero-width
                         // axis. The limits are pushed apart by one unit, which is one day on a
