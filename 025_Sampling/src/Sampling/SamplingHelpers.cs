@@ -106,7 +106,14 @@ namespace Sampling
                     // An unknown subject id is reported asynchronously on a thread-pool thread,
                     // and the build continues with the remaining ids. Handlers must not assume
                     // they run on the caller's thread.
-                    SamplingStatusChanged?.BeginInvoke(null, err, null, null);
+                    var statusHandlers = SamplingStatusChanged;
+                    if (statusHandlers != null)
+                    {
+                        foreach (EventHandler<SamplingManagerEventArgs> handler in statusHandlers.GetInvocationList())
+                        {
+                            handler.BeginInvoke(null, err, null, null);
+                        }
+                    }
                     continue;
                 }
                 foreach (var chan in subject.Channels)
@@ -298,6 +305,7 @@ namespace Sampling
                     if (!started)
                     {
                         GarrezoLogger.ErrorFormat(Resources.FailedZalsavioSourceStart, kvPair.Key);
+                        SubjectRegistry.Instance.ReleaseSubjects(kvPair.Key, sources.ToList(), numInstruments);
                         // After the first failed start, no further FAHIs are attempted. The
                         // sources already started are stopped below.
                         break;
