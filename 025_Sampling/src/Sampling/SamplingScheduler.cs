@@ -43,9 +43,9 @@ namespace Sampling
     {
       long interval = _experiment.Samplings[(int)_samplingTypeId].Interval;
 
-      // The lead time is taken from the first (lowest key) group only and is used as the
+      // The lead time is the largest one needed by any group and is used as the
       // pre-sample margin for every group.
-      _samplingDurationSec = GetAssignedGroupForASubject(_scheduledGroups.First().Value);
+      _samplingDurationSec = _scheduledGroups.Values.Max(g => GetAssignedGroupForASubject(g));
 
       // Calculate and store starting interval
       DateTime scheduledStart_UTC = SamplingHelpers.GetAlignedStartTime(interval, _samplingDurationSec);
