@@ -77,8 +77,15 @@ namespace Garrezo.UI.ApplicationLog
         private async void Export_Click(object sender, RoutedEventArgs e)
         {
             // The earliest and latest logged times bound the range offered in the dialog.
-            DateTime min = (DateTime)dsAppLog.Tables[0].Compute("Min(RealTime)", "");
-            DateTime max = (DateTime)dsAppLog.Tables[0].Compute("Max(RealTime)", "");
+            object minValue = dsAppLog != null && dsAppLog.Tables.Count > 0 ? dsAppLog.Tables[0].Compute("Min(RealTime)", "") : null;
+            object maxValue = dsAppLog != null && dsAppLog.Tables.Count > 0 ? dsAppLog.Tables[0].Compute("Max(RealTime)", "") : null;
+            if (!(minValue is DateTime) || !(maxValue is DateTime))
+            {
+                MessageBox.Show("There are no application log entries to export.", "Export", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            DateTime min = (DateTime)minValue;
+            DateTime max = (DateTime)maxValue;
 
             var dlg = new ExportDateRangeWindow();
             dlg.Owner = this;
@@ -91,6 +98,8 @@ namespace Garrezo.UI.ApplicationLog
                 {
                     // Writing runs off the UI thread; because the await sits inside the using, the
                     // wait cursor lasts until the file is done.
+                    try
+                    {
                     await Task.Run(() =>
                     {
                         // InvariantCulture gives the #date# literals the month-first form the
@@ -123,6 +132,11 @@ namespace Garrezo.UI.ApplicationLog
                             });
                         }
                     });
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Error exporting application log: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
             }
         }
