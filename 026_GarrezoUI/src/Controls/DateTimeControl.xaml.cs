@@ -33,13 +33,13 @@ namespace Garrezo.UI.Controls {
 		/// The DependencyProperty for Maximum
 		/// </summary>
 		/// <seealso cref="Maximum"/>
-		public static readonly DependencyProperty MaximumProperty = DependencyProperty.Register("Maximum", typeof(DateTime), typeof(DateTimeControl), new PropertyMetadata(null));
+		public static readonly DependencyProperty MaximumProperty = DependencyProperty.Register("Maximum", typeof(DateTime), typeof(DateTimeControl), new PropertyMetadata(DateTime.MaxValue));
 
 		/// <summary>
 		/// The DependencyProperty for Minimum
 		/// </summary>
 		/// <seealso cref="Minimum"/>
-		public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register("Minimum", typeof(DateTime), typeof(DateTimeControl), new PropertyMetadata(null));
+		public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register("Minimum", typeof(DateTime), typeof(DateTimeControl), new PropertyMetadata(DateTime.MinValue));
 
 		/// <summary>
 		/// The DependencyProperty for Culture
@@ -842,11 +842,12 @@ namespace Garrezo.UI.Controls {
 							}
 
 							// The hour value is 0..12, so adjust if we're in PM
+							hour %= 12;
 							if (1 == _amPmIndex) {
 								hour += 12;
 							}
-							// Without this, 12 in PM would reach 24, which the DateTime
-							// constructor rejects.
+							// This keeps the hour below 24, which the DateTime
+							// constructor requires.
 							if (24 == hour) {
 								hour = 0;
 							}
@@ -1124,6 +1125,7 @@ namespace Garrezo.UI.Controls {
 				_showCalendar = value;
 				OnPropertyChanged("ShowCalendar");
 				OnPropertyChanged("CalendarNotShown");
+				OnPropertyChanged("CalendarVisibility");
 			}
 		}
 
