@@ -64,6 +64,8 @@ namespace Garrezo.UI.Controls
 
                     parent = VisualTreeHelper.GetParent(parent);
                 }
+
+                RefreshBaseIsOpen();
             }
         }
 
@@ -82,6 +84,7 @@ namespace Garrezo.UI.Controls
 
                 _layoutSubscribedElements.Clear();
                 _parentWindow = null;
+                RefreshBaseIsOpen();
             }
         }
 
