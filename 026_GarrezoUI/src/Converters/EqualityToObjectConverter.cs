@@ -35,6 +35,10 @@ namespace Garrezo.UI.Converters
             // Values of the same type that are not already equal stay unequal.
             if (parameter.GetType() != value.GetType())
             {
+                if (value is Enum && parameter is string)
+                {
+                    return Equals(value, Enum.Parse(value.GetType(), (string)parameter));
+                }
                 var convertible = parameter as IConvertible;
                 if (convertible != null)
                 {
