@@ -132,6 +132,8 @@ namespace Garrezo.UI.DataSelectionControl
         /// </summary>
         private void RecomputeMinMax()
         {
+            RealMin = DateTime.MaxValue;
+            RealMax = DateTime.MinValue;
             foreach (var segment in _selectedSegmentsPerChannel.SelectMany(o => o.Value))
             {
                 RealMin = segment.Start < RealMin ? segment.Start : RealMin;
@@ -252,12 +254,12 @@ namespace Garrezo.UI.DataSelectionControl
             List<ChannelSegment> selectedChannelSegments;
             if (_selectedSegmentsPerChannel.TryGetValue(channelID, out selectedChannelSegments))
             {
+                _selectedSegmentsPerChannel.Remove(channelID);//remove the id
                 foreach (var selectedChannelSegment in selectedChannelSegments)
                 {//remove for each segment in the requested selection for deletion from the tracker's vies
                     DecrementValuesOnSegmentRemoval(selectedChannelSegment);
                 }
                 selectedChannelSegments.Clear();//clear channelid's data
-                _selectedSegmentsPerChannel.Remove(channelID);//remove the id
             }
         }
 
