@@ -12,10 +12,9 @@ namespace Garrezo.UI.DataSelectionControl
 
 		private void DataSelectionControl_OnLoaded(object sender, RoutedEventArgs e)
 		{
-			// Class handlers apply to every TextBox in the application, not just those inside this
-			// control.
-			EventManager.RegisterClassHandler(typeof(TextBox), TextBox.GotFocusEvent, new RoutedEventHandler(TextBox_GotFocus));
-			EventManager.RegisterClassHandler(typeof(TextBox), TextBox.PreviewMouseDownEvent, new RoutedEventHandler(TextBox_PreviewMouseDown));
+			// Handlers on this control apply only to the TextBoxes inside it.
+			AddHandler(TextBox.GotFocusEvent, new RoutedEventHandler(TextBox_GotFocus));
+			AddHandler(TextBox.PreviewMouseDownEvent, new RoutedEventHandler(TextBox_PreviewMouseDown));
 		}
 
 		private void DataSelectionControl_OnUnloaded(object sender, RoutedEventArgs e)
@@ -26,12 +25,12 @@ namespace Garrezo.UI.DataSelectionControl
 
 		private void TextBox_GotFocus(object sender, RoutedEventArgs e)
 		{
-			(sender as TextBox)?.SelectAll();
+			(e.Source as TextBox)?.SelectAll();
 		}
 
 		private void TextBox_PreviewMouseDown(object sender, RoutedEventArgs e)
 		{
-			var textBox = sender as TextBox;
+			var textBox = e.Source as TextBox;
 			if (textBox == null)
 			{
 				return;
