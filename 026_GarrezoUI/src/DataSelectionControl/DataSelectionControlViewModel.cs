@@ -980,6 +980,14 @@ namespace Garrezo.UI.DataSelectionControl
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                if (_experimentTimeZoneInfo.IsInvalidTime(_selectedStartTimeLocal))
+                {
+                    _selectedStartTimeLocal = TimeZoneInfo.ConvertTimeFromUtc(CurrentDefinition.StartTime, _experimentTimeZoneInfo);
+                }
+                if (_experimentTimeZoneInfo.IsInvalidTime(_selectedEndTimeLocal))
+                {
+                    _selectedEndTimeLocal = TimeZoneInfo.ConvertTimeFromUtc(CurrentDefinition.EndTime, _experimentTimeZoneInfo);
+                }
             }
 
             OnPropertyChanged(() => SelectedStartTimeLocal);
@@ -1613,12 +1621,11 @@ namespace Garrezo.UI.DataSelectionControl
                 }
                 else
                 {
-                    DataLimitationMessage = string.Empty;
+                    UpdateDataLimitationMessage();
                 }
 
-                // IsValid also reflects messages from earlier size or sample-rate checks only if
-                // ValidateSegments passed. A success here clears the message, even though size was
-                // not rechecked.
+                // A failed ValidateSegments shows its error; a success rechecks size and sample
+                // rates.
                 isValid = IsValid;
             }
 
