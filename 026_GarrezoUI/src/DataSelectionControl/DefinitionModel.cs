@@ -181,8 +181,8 @@ namespace Garrezo.UI.DataSelectionControl
         {
             unchecked
             {
-                var hashCode = (ChosenSubjectsList != null ? ChosenSubjectsList.GetHashCode() : 0);
-                hashCode = (hashCode*397) ^ (ChosenSignalTypesList != null ? ChosenSignalTypesList.GetHashCode() : 0);
+                var hashCode = (ChosenSubjectsList != null ? ChosenSubjectsList.Distinct().Aggregate(0, (h, s) => h ^ (s != null ? s.GetHashCode() : 0)) : 0);
+                hashCode = (hashCode*397) ^ (ChosenSignalTypesList != null ? ChosenSignalTypesList.Distinct().Aggregate(0, (h, s) => h ^ (s != null ? s.GetHashCode() : 0)) : 0);
                 hashCode = (hashCode*397) ^ (Name != null ? Name.GetHashCode() : 0);
                 hashCode = (hashCode*397) ^ (int) DefinitionType;
                 hashCode = (hashCode*397) ^ StartTime.GetHashCode();
