@@ -496,8 +496,8 @@ namespace Garrezo.UI.DataSelectionControl
         }
 
         /// <summary>
-        /// Returns false only when the user must stay in the dialog: an empty name, or a refused
-        /// overwrite. When saving is off it returns true and writes nothing.
+        /// Returns false only when the user must stay in the dialog: an empty name, a refused
+        /// overwrite, or a failed write. When saving is off it returns true and writes nothing.
         /// </summary>
         private bool SaveDefinitions()
         {
@@ -542,7 +542,16 @@ namespace Garrezo.UI.DataSelectionControl
             // The live _currentDefinition object is stored, not a copy. Later edits in this dialog
             // change the stored entry too.
             StoredDefinitions.Add(_currentDefinition);
-            DefinitionModelSerializer.SaveDefinitionsForExperiment(StoredDefinitions.ToList());
+            try
+            {
+                DefinitionModelSerializer.SaveDefinitionsForExperiment(StoredDefinitions.ToList());
+            }
+            catch (Exception ex)
+            {
+                StoredDefinitions.Remove(_currentDefinition);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
+            }
 
             return true;
         }

@@ -54,12 +54,7 @@ namespace Garrezo.UI.DataSelectionControl
         public static void SaveDefinitionsForExperiment(List<DefinitionModel> definitions)
         {
             var filePath = DefinitionsFileForCurrentExperiment;
-            // Deletes the old file first because File.OpenWrite does not truncate. Bytes from
-            // longer old content would otherwise remain after the new XML.
-            if (File.Exists(filePath))
-            {
-                File.Delete(filePath);
-            }
+            var tempFilePath = filePath + ".tmp";
             try
             {
                 foreach (var definitionModel in definitions)
@@ -68,20 +63,27 @@ namespace Garrezo.UI.DataSelectionControl
                     // counts as new.
                     definitionModel.IsNew = false;
                 }
-                using (FileStream stream = File.OpenWrite(filePath))
+                using (FileStream stream = File.Create(tempFilePath))
                 {
                     var dataContractSerializer = new DataContractSerializer(typeof(List<DefinitionModel>));
                     dataContractSerializer.WriteObject(stream, definitions);
                 }
-            }
-            catch (Exception)
-            {
-                // On any failure the partly written file is removed and the error is swallowed, so
-                // the caller gets no signal.
+                // The old file is replaced only after the new content has been fully written.
                 if (File.Exists(filePath))
                 {
                     File.Delete(filePath);
                 }
+                File.Move(tempFilePath, filePath);
+            }
+            catch (Exception)
+            {
+                // On any failure the partly written file is removed, unless the old file is already
+                // gone and it is the only copy left, and the error is passed on to the caller.
+                if (File.Exists(tempFilePath) && File.Exists(filePath))
+                {
+                    File.Delete(tempFilePath);
+                }
+                throw;
             }
         }
     }
