@@ -424,11 +424,13 @@ namespace Garrezo.UI.DragDrop
             position.Y -= clipScroll.VerticalOffset;
 
             //Perform cropping
-            var width = Math.Min(element.ActualWidth, bmp.Width - position.X);
+            var scaleX = bmp.DpiX / 96;
+            var scaleY = bmp.DpiY / 96;
+            var width = Math.Min(element.ActualWidth * scaleX, bmp.PixelWidth - position.X * scaleX);
             // The crop is clamped to the bitmap's right and bottom edges. An element 300 wide at X
             // 900 in a 1000-wide bitmap yields a width of 100.
-            var height = Math.Min(element.ActualHeight, bmp.Height - position.Y);
-            var rect = new Int32Rect((int)position.X, (int)position.Y, (int)width, (int)height);
+            var height = Math.Min(element.ActualHeight * scaleY, bmp.PixelHeight - position.Y * scaleY);
+            var rect = new Int32Rect((int)(position.X * scaleX), (int)(position.Y * scaleY), (int)width, (int)height);
 
             return new CroppedBitmap(bmp, rect);
         }
