@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace Garrezo.UI.Export {
     public partial class ExportOptionsControl : UserControl {
@@ -9,12 +10,19 @@ namespace Garrezo.UI.Export {
         }
 
         /// <summary>
-        /// Class handlers apply to every TextBox in the application, not only those inside this
-        /// control.
+        /// Handlers are attached to this control and apply to every TextBox inside it.
         /// </summary>
         private void ExportOptionsControl_OnLoaded(object sender, RoutedEventArgs e) {
-            EventManager.RegisterClassHandler(typeof(TextBox), GotFocusEvent, new RoutedEventHandler(TextBox_GotFocus));
-            EventManager.RegisterClassHandler(typeof(TextBox), PreviewMouseDownEvent, new RoutedEventHandler(TextBox_PreviewMouseDown));
+            this.AddHandler(GotFocusEvent, new RoutedEventHandler(TextBox_GotFocus));
+            this.AddHandler(PreviewMouseDownEvent, new RoutedEventHandler(TextBox_PreviewMouseDown));
+        }
+
+        private static TextBox FindTextBox(object source) {
+            var d = source as DependencyObject;
+            while (d != null && !(d is TextBox)) {
+                d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+            }
+            return d as TextBox;
         }
 
         private void ExportOptionsControl_OnUnloaded(object sender, RoutedEventArgs e) {
@@ -23,7 +31,7 @@ namespace Garrezo.UI.Export {
         }
 
         private void TextBox_GotFocus(object sender, RoutedEventArgs e) {
-            (sender as TextBox)?.SelectAll();
+            FindTextBox(e.OriginalSource)?.SelectAll();
         }
 
         /// <summary>
@@ -32,7 +40,7 @@ namespace Garrezo.UI.Export {
         /// normally.
         /// </summary>
         private void TextBox_PreviewMouseDown(object sender, RoutedEventArgs e) {
-            var tb = sender as TextBox;
+            var tb = FindTextBox(e.OriginalSource);
             if (tb == null) {
                 return;
             }
