@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Windows.Forms;
 using Garrezo.Objects;
@@ -171,6 +172,23 @@ namespace Garrezo.Tests
             last.IsDigitalDisplayEnabled = false;
             Assert.False(parameters[32].IsDigitalDisplayEnabled);
             Assert.Single(ui.Notices);
+        }
+
+        [Fact]
+        public void ExportDateFilterTurnsExperimentZoneTimesIntoUtc()
+        {
+            // The view model's constructor opens the results database and WPF views; only the
+            // zone and the shown times matter here.
+            var type = typeof(ParserSegmentConverter.ManagedParserSegment).Assembly.GetType("Garrezo.UI.Export.ExportOptionsViewModel", true);
+            var options = (IExportOptionsRetriever)FormatterServices.GetUninitializedObject(type);
+            var zone = TimeZoneInfo.CreateCustomTimeZone("Experiment", TimeSpan.FromHours(5), "Experiment", "Experiment");
+            type.GetField("_experimentTimeZoneInfo", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(options, zone);
+            type.GetProperty("DisplayableStartDateTime").SetValue(options, TimeZoneInfo.ConvertTimeFromUtc(new DateTime(2024, 3, 1, 6, 0, 0, DateTimeKind.Utc), zone));
+            type.GetProperty("DisplayableEndDateTime").SetValue(options, new DateTime(2024, 3, 1, 23, 30, 0));
+
+            Assert.Equal(new DateTime(2024, 3, 1, 6, 0, 0), options.StartDateTime);
+            Assert.Equal(new DateTime(2024, 3, 1, 18, 30, 0), options.EndDateTime);
+            Assert.Equal(DateTimeKind.Utc, options.EndDateTime.Kind);
         }
     }
 }

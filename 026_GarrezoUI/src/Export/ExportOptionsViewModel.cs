@@ -171,8 +171,15 @@ namespace Garrezo.UI.Export {
         /// <summary>
         /// The displayable values are converted back to UTC for filtering.
         /// </summary>
-        public DateTime StartDateTime => DisplayableStartDateTime.ToUniversalTime();
-        public DateTime EndDateTime => DisplayableEndDateTime.ToUniversalTime();
+        public DateTime StartDateTime => ToUtc(DisplayableStartDateTime);
+        public DateTime EndDateTime => ToUtc(DisplayableEndDateTime);
+
+        // Converted by the experiment zone's offset, so a time that its clock skips still converts.
+        private DateTime ToUtc(DateTime displayed)
+        {
+            displayed = DateTime.SpecifyKind(displayed, DateTimeKind.Unspecified);
+            return DateTime.SpecifyKind(displayed - _experimentTimeZoneInfo.GetUtcOffset(displayed), DateTimeKind.Utc);
+        }
         public DateTime DisplayableStartDateTime { get; set; }
         public DateTime DisplayableEndDateTime { get; set; }
 
