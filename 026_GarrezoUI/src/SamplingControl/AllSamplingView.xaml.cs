@@ -9,6 +9,8 @@ namespace Garrezo.UI.SamplingControl
     /// </summary>
     public partial class AllSamplingView : UserControl
     {
+        private bool _toggleButtonDoubleClicked;
+
         public AllSamplingView()
         {
             InitializeComponent();
@@ -20,17 +22,23 @@ namespace Garrezo.UI.SamplingControl
         /// </summary>
         private void ListViewItem_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+           if (_toggleButtonDoubleClicked)
+           {
+               _toggleButtonDoubleClicked = false;
+               return;
+           }
            ((SubjectSamplingViewModel)(((ListViewItem)sender).DataContext)).LaunchSubjectSetupCommand.Execute(null);
         }
 
         /// <summary>
-        /// Handling the preview also stops the double-click from reaching the row, whose handler
-        /// would open the subject setup.
+        /// The preview also records the double-click so that the row's handler, which would open
+        /// the subject setup, ignores it.
         /// </summary>
         private void ToggleContinuousButton_OnPreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             // Intercept the double-click of the button so it doesn't subsequently select all subjects.
             e.Handled = true;
+            _toggleButtonDoubleClicked = true;
         }
     }
 }
