@@ -340,7 +340,7 @@ namespace Garrezo.UI.SamplingControl
                 // Unassigning changes PriorityIndex, which the live filter watches, so subjects
                 // may leave this view during the loop; the group is removed right after either
                 // way.
-                foreach (var subject in Groups[numGroups].AssignedSubjects.Cast<SubjectSamplingViewModel>())
+                foreach (var subject in Groups[numGroups].AssignedSubjects.Cast<SubjectSamplingViewModel>().ToList())
                 {
                     Unassign(subject);
                 }
@@ -395,7 +395,7 @@ namespace Garrezo.UI.SamplingControl
         private void AutoAssignSubjects<T>(Func<SubjectSamplingViewModel, T> sort) where T : IComparable<T>
         {
             // All current assignments are cleared first so the ordering starts from empty groups.
-            foreach (var subject in Groups.SelectMany(g => g.AssignedSubjects.Cast<SubjectSamplingViewModel>()))
+            foreach (var subject in Groups.SelectMany(g => g.AssignedSubjects.Cast<SubjectSamplingViewModel>()).ToList())
             {
                 Unassign(subject);
             }
@@ -424,6 +424,7 @@ namespace Garrezo.UI.SamplingControl
                 }
 
             }
+            UpdateLongestPrePost();
         }
         public Boolean Moveable(SubjectSamplingViewModel subject)
         {
@@ -445,7 +446,7 @@ namespace Garrezo.UI.SamplingControl
             if (!_userInterface.ConfirmAction("Are you sure you want to unassign all subjects?", "Unassign All Subjects"))
                 return;
 
-            foreach (var subject in Groups.SelectMany(g => g.AssignedSubjects.Cast<SubjectSamplingViewModel>()))
+            foreach (var subject in Groups.SelectMany(g => g.AssignedSubjects.Cast<SubjectSamplingViewModel>()).ToList())
             {
                 Unassign(subject);
             }
