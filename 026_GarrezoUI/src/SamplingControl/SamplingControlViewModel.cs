@@ -33,8 +33,8 @@ namespace Garrezo.UI.SamplingControl
             samplingManager.SamplingStateEventHandler += SamplingManagerOnSamplingStateEventHandler;
             SamplingControlUIStateRetriever stateRetriever = new SamplingControlUIStateRetriever( this );
             samplingManager.SamplingControlStateRetriever = stateRetriever;
-            // Runs on the thread that raised the event, with no dispatch. It needs the subject
-            // models to exist.
+            // Runs on the thread that raised the event, with no dispatch. It is ignored until the
+            // subject models exist.
             samplingManager.AlarmInfoChanged += (sender, args) => UpdateAllAlarms(args.AlarmInfo);
         }
 
@@ -279,6 +279,11 @@ namespace Garrezo.UI.SamplingControl
 
         private void UpdateAllAlarms(BindableAlarmInfo alarmInfo)
         {
+            if (_subjectViewModels == null)
+            {
+                return;
+            }
+
             // Alarms are cleared first so any alarm missing from this update disappears.
             foreach (SubjectSamplingViewModel viewModel in _subjectViewModels)
             {
