@@ -471,9 +471,9 @@ namespace Garrezo.UI.Variability.Model
          GeneratePgName(CurrPgDef);
 
          
-         // Assumes at least one subject channel was assigned, either by the algorithm choice or by
-         // the copy.
-         CurrPgDef.AssignedChannels[0].Enabled = true;
+         // Enables the first subject channel, if the algorithm choice or the copy assigned any.
+         if (CurrPgDef.AssignedChannels.Any())
+            CurrPgDef.AssignedChannels[0].Enabled = true;
         
         
 
