@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
@@ -8,6 +9,7 @@ using Garrezo.Objects;
 using Garrezo.UI;
 using Garrezo.UI.Controls;
 using Garrezo.UI.SubjectConfig;
+using Garrezo.UI.Variability;
 using Xunit;
 
 namespace Garrezo.Tests
@@ -172,6 +174,29 @@ namespace Garrezo.Tests
             last.IsDigitalDisplayEnabled = false;
             Assert.False(parameters[32].IsDigitalDisplayEnabled);
             Assert.Single(ui.Notices);
+        }
+
+        [Fact]
+        public void VariabilityDefinitionReadsBackFractionalRatesUnderACommaDecimalCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                // Its constructors build the bin set, whose colours are WPF types.
+                var definition = (PgDefinition)FormatterServices.GetUninitializedObject(typeof(PgDefinition));
+                definition.Rate = 50.5;
+                definition.MinFrequency = 0.5;
+                definition.MaxFrequency = 4.5;
+
+                Assert.Equal(50.5, definition.Rate);
+                Assert.Equal(0.5, definition.MinFrequency);
+                Assert.Equal(4.5, definition.MaxFrequency);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

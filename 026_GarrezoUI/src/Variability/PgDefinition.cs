@@ -515,10 +515,9 @@ namespace Garrezo.UI.Variability
             get
             {
                 double retVal = 0;
-                // TryParse here uses the current culture while the setter writes invariant text,
-                // so under a culture with a comma decimal separator a value such as "50.5" may not
-                // read back the same.
-                if (double.TryParse(_strRate, out retVal))
+                // TryParse here uses the invariant culture, matching the invariant text the setter
+                // writes, so a value such as "50.5" reads back the same under any culture.
+                if (double.TryParse(_strRate, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out retVal))
                     return retVal;
                 else
                     return 0d;
@@ -594,7 +593,7 @@ namespace Garrezo.UI.Variability
             get
             {
                 double retVal = 0;
-                if (double.TryParse(_strMinFrequency, out retVal))
+                if (double.TryParse(_strMinFrequency, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out retVal))
                     return retVal;
                 else
                     return 0d;
@@ -615,7 +614,7 @@ namespace Garrezo.UI.Variability
             get
             {
                 double retVal = 0;
-                if (double.TryParse(_strMaxFrequency, out retVal))
+                if (double.TryParse(_strMaxFrequency, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out retVal))
                     return retVal;
                 else
                     return 0d;
