@@ -86,6 +86,8 @@ namespace Garrezo.UI.Variability
 			{
 				// Copies the name and id from the chosen channel. Changing ChannelId alone raises
 				// no notice.
+				if( value == null )
+					return;
 				ChannelName = value.Name;
 				ChannelId = value.Id;
 				OnPropertyChanged();
