@@ -8,9 +8,9 @@ namespace Garrezo.UI
     {
         public void InvokeAfterRepaint(Action action)
         { 
-            // Queued at Normal priority on the current thread's dispatcher, so the action runs
-            // only after pending work, not synchronously.
-            Dispatcher.CurrentDispatcher.BeginInvoke(action);
+            // Queued at Background priority on the current thread's dispatcher, so the action runs
+            // only after pending work and rendering, not synchronously.
+            Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, action);
         }
 
         public bool ConfirmAction(string message, string caption)
