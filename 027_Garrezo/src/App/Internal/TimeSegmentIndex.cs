@@ -81,9 +81,9 @@ namespace App.Internal
             SortedList<DateTime, ChannelTimeSegment> sortedList;
             if (_latestTimeSegments.TryGetValue(channelId, out sortedList))
             {
-                // Values[0] is the segment with the smallest end time on the channel; -1 marks an
+                // The last value is the segment with the latest end time on the channel; -1 marks an
                 // unknown channel.
-                return sortedList.Values[0].TicksPerSample;
+                return sortedList.Values[sortedList.Count - 1].TicksPerSample;
             }
             return -1;
         }
