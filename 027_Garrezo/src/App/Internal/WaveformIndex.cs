@@ -88,12 +88,13 @@ namespace App.Internal
             {
                 // A new segment is added only when both extend calls return false. Note that start
                 // and end are passed in swapped order here.
-                if (!superEntry.ExtendSegmentStart(be.ChannelId, be.BufferEndTime, be.BufferStartTime))
+                var channelDef = _channelDefinitions.GetChannelDef(be.ChannelId);
+                if (channelDef != null && !superEntry.ExtendSegmentStart(be.ChannelId, be.BufferEndTime, be.BufferStartTime))
                     superEntry.AddSegment(
                     new ChannelTimeSegment
                     {
                         ChannelId = be.ChannelId,
-                        TicksPerSample = _channelDefinitions.GetChannelDef(be.ChannelId).InterSampleSpan.Ticks,
+                        TicksPerSample = channelDef.InterSampleSpan.Ticks,
                         Start = be.BufferStartTime,
                         End = be.BufferEndTime
                     });
