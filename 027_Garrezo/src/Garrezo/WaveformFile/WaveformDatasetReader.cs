@@ -79,9 +79,10 @@ namespace Garrezo.WaveformFile
         {
             foreach (var f in Directory.GetFiles(CurrentDirectory, "*." + WaveformFileExtension))
             {
+                WaveformFileReader wfr = null;
                 try
                 {
-                    var wfr = new WaveformFileReader();
+                    wfr = new WaveformFileReader();
 
                     var ready = wfr.OpenWaveformFile(f);
 
@@ -96,10 +97,15 @@ namespace Garrezo.WaveformFile
                         {
                             _waveReaders.Add(wfr);
                         }
+                        else
+                        {
+                            wfr.Dispose();
+                        }
                     }
                 }
                 catch (Exception e)
                 {
+                    wfr?.Dispose();
 
                     GarrezoLogger.ErrorFormat("Error reading Waveform file {0}, exception {1}", f, e);
                 }
