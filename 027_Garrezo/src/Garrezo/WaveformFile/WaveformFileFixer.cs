@@ -59,7 +59,7 @@ namespace Garrezo.WaveformFile
             _availableTimesList = new List<Tuple<DateTime, DateTime>>();
             _zeroTimeSecondsList = new List<DateTime>();
 
-            // Starts at MaxValue so the first file's earliest time always replaces it; with no
+            // Starts at MaxValue so the first file's real earliest time always replaces it; with no
             // readable files TimeZero stays MaxValue.
             TimeZero = DateTime.MaxValue;
             var   fileNames = Directory.GetFiles(directory, "*." + FileSearchExtension);
@@ -89,7 +89,7 @@ namespace Garrezo.WaveformFile
                     {
                         GarrezoLogger.ErrorFormat( "Time zone id of the existing file {0} does not match current file's time zone id" , tmpWaveformFileReader.FilePath);
                                 }
-                    if (TimeZero > tmpWaveformFileReader.EarliestFileTime)
+                    if (TimeZero > tmpWaveformFileReader.EarliestFileTime && tmpWaveformFileReader.EarliestFileTime != DateTime.MinValue)
                     {
                         TimeZero = tmpWaveformFileReader.EarliestFileTime;
                     }
