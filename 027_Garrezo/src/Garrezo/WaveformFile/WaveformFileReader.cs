@@ -1381,11 +1381,14 @@ namespace Garrezo.WaveformFile
             {
                 _waveFile.Dispose();
             }
-            // The file and channel data are dropped, but superindex, block list and cached chunks
-            // are kept until they are reused or cleared.
+            // The file, channel data, superindex, block list and cached chunks are all dropped.
             _waveFile = null;
             _channelDefs.Clear();
             _channelDataDescriptors.Clear();
+            m_uniquechannelids = null;
+            _superBlockList.Clear();
+            _completeBlockList.Clear();
+            _completeChannelDataChunks.Clear();
         }
 
         public void Dispose()
