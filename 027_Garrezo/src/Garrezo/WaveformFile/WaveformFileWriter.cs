@@ -777,13 +777,14 @@ namespace Garrezo.WaveformFile
             }
             else
             {
+                mStream.BaseStream.Position = 0;
                 if (new BinaryReader(mStream.BaseStream).ReadUInt32() != 0xAA5555AFu)
                 {
                     throw new Exception("File does not contain waveform format!");
                 }
             }
 
-            using (var reader = new WaveformFileReader())
+            using (var reader = new WaveformFileReader() { CustomFileAccess = InternalCustomFileAccess })
             {
                 // Setting this prevents the channel list from being written again into the file
                 // being repaired.
