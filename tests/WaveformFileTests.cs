@@ -239,6 +239,29 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void SubjectWriterKeepsEverySampleWhenTheSizeLimitRollsOverWithinTheHour()
+        {
+            using (var sw = new WaveformSubjectWriter())
+            {
+                sw.OpenDataset(_dir, "Exp", 5, "S", "UTC");
+                sw.FileSizeLimit = 64 * 1024;
+                sw.CreateChannel(1);
+                sw.SetChannelTicksPerSample(1, OneMs);
+                sw.SetCurrentTime(T0);
+                for (int i = 0; i < 10; i++)
+                    sw.PutFloats(1, Ramp(8192));
+            }
+            // each new file of the same hour gets its own name instead of replacing the first
+            Assert.True(Directory.GetFiles(_dir, "*.DravadexWav").Length > 1);
+            using (var dr = new WaveformDatasetReader())
+            {
+                dr.OpenDataset(_dir);
+                dr.ScanForAvailableData();
+                Assert.Equal(Tuple.Create(T0, T0.AddMilliseconds(81920)), dr.GetChannelTimeSegments(1).Select(s => Tuple.Create(s.Start, s.End)).Single());
+            }
+        }
+
+        [Fact]
         public void SubjectWriterAppendsToItsOwnClosedFileWithinTheLimits()
         {
             for (int run = 0; run < 2; run++)

@@ -100,11 +100,20 @@ namespace Garrezo.WaveformFile
         /// <returns> file name </returns>
         private string CreateWaveformFileName(DateTime time)
         {
-            // The name carries only the hour, so two files started in the same hour for the same
-            // experiment and subject get the same name.
+            // The name carries only the hour, so a number is added when a file of that name
+            // already exists in the current directory.
             string timeString = time.ToString(Util.Globalization_YYYY_MM_DD_HH);
 
-            return ExperimentName + Util.Separator_Character + SubjectName + Util.Separator_Character + timeString + Util.Separator_Character + WaveformFileExtension;
+            string baseName = ExperimentName + Util.Separator_Character + SubjectName + Util.Separator_Character + timeString;
+            string fileName = baseName + Util.Separator_Character + WaveformFileExtension;
+            int index = 1;
+            while (System.IO.File.Exists(System.IO.Path.Combine(CurrentDirectory, fileName)))
+            {
+                fileName = baseName + Util.Separator_Character + index + Util.Separator_Character + WaveformFileExtension;
+                index++;
+            }
+
+            return fileName;
         }  
         
 
