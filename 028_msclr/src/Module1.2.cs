@@ -411,7 +411,7 @@ internal partial class Module1
         sbyte* ansi = (sbyte*)hglobal.ToPointer();
         // Copies at most length-1 bytes, so length must be at least 1 and give the size of dest.
         ulong maxCount = (ulong)(length - 1);
-        strncpy_s(dest, maxCount, ansi, maxCount);
+        strncpy_s(dest, (ulong)length, ansi, maxCount);
         // The temporary ANSI copy is freed once its bytes are in dest; the caller owns only dest.
         Marshal.FreeHGlobal((System.IntPtr)(void*)ansi);
         return dest;
