@@ -577,8 +577,8 @@ internal partial class Module1
         ATL.NativeHandleValue* str1,
         sbyte* psz2)
     {
-        // Returns true when the comparison result is non-zero.
-        return CompareNativeString(str1, psz2) != 0;
+        // Returns true when the comparison result is zero.
+        return CompareNativeString(str1, psz2) == 0;
     }
 
     internal static unsafe int FormatAscTime(FixedBuffers.CharBuffer32* _Buffer, tm* _Time)
