@@ -114,10 +114,11 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                 // The setter keeps the existing collection instance and refills it, so anything
                 // already bound to or watching the collection stays attached. Assigning null just
                 // empties it.
+                BioPotentialGain[] items = value == null ? null : value.ToArray();
                 _bioPotentialGains.Clear();
-                if (value != null)
+                if (items != null)
                 {
-                    foreach (BioPotentialGain current in value)
+                    foreach (BioPotentialGain current in items)
                     {
                         _bioPotentialGains.Add(current);
                     }
