@@ -232,10 +232,11 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                 // The existing collection instance is kept and refilled rather than replaced, so
                 // anyone holding a reference to Trxs sees the new contents. A null value leaves
                 // the collection empty.
+                var incoming = value != null ? value.ToList() : null;
                 _trxs.Clear();
                 if (value != null)
                 {
-                    foreach (var trx in value)
+                    foreach (var trx in incoming)
                     {
                         // Each incoming transceiver is stored as a clone, so later changes to the
                         // caller's objects do not reach this configuration.
@@ -255,10 +256,11 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
             {
                 // The same rule as Trxs applies: the instance is kept, null empties it, and each
                 // implant is stored as a clone.
+                var incoming = value != null ? value.ToList() : null;
                 _implants.Clear();
                 if (value != null)
                 {
-                    foreach (var val in value)
+                    foreach (var val in incoming)
                     {
                         _implants.Add((ConfigImplant)val.CloneMe());
                     }

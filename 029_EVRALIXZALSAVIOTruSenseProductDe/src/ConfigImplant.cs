@@ -315,11 +315,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
 			{
 				// The setter copies each item in rather than keeping the given collection, so the
 				// caller's list and its items are never shared with this implant.
+				var incoming = value != null ? value.ToList() : null;
 				_channels.Clear();
 
 				if (value != null)
 				{
-					foreach (ConfigChannel ci in value)
+					foreach (ConfigChannel ci in incoming)
 					{
 						_channels.Add((ConfigChannel)ci.CloneMe());
 					}
@@ -438,11 +439,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
 			set
 			{
 				// Same copy-in rule as Channels; the caller's items are cloned, not kept.
+				var incoming = value != null ? value.ToList() : null;
 				_softChannels.Clear();
 
 				if (value != null)
 				{
-					foreach (ConfigSoftChannel ci in value)
+					foreach (ConfigSoftChannel ci in incoming)
 					{
 						_softChannels.Add((ConfigSoftChannel)ci.CloneMe());
 					}
