@@ -346,10 +346,10 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
 					return allChannels;
 				}
 
-				// Pairs channels with the model's channel table by position, so that table must
-				// have at least as many entries as Channels; only channels marked implemented are
+				// Pairs channels with the model's channel table by position; channels beyond the
+				// end of that table are skipped, and only channels marked implemented are
 				// returned.
-				for (var i = 0; i < Channels.Count; ++i)
+				for (var i = 0; i < Channels.Count && i < imInfo.Channels.Count(); ++i)
 				{
 					var config = Channels[i];
 					if (imInfo.Channels[i].IsImplemented)
