@@ -353,11 +353,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
         {
             // Cleared before copying, so assigning null or an empty list leaves no channels, not
             // the old ones.
+            var items = infos == null ? null : new List<ChannelInfo>(infos);
             _channels.Clear();
 
-            if (infos != null)
+            if (items != null)
             {
-                foreach (var i in infos)
+                foreach (var i in items)
                 {
                     // Each item is cloned so that later edits to the caller's list do not reach
                     // this implant.
