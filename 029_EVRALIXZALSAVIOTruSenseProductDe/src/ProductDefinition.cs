@@ -541,16 +541,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                     {
                         if (chan.SignalTypeId == signalType.SignalTypeId)
                         {
-                            // A zero sample rate is skipped so the division cannot throw, and in
-                            // that case the channel keeps its existing SampRateUser value.
+                            // A zero sample rate is skipped, and in that case the channel keeps
+                            // its existing SampRateUser value.
                             if (signalType.SampleRate != 0)
                             {
-                                // Converts the signal's sample rate into the value stored in
-                                // SampRateUser as 10,000,000 divided by the rate. For example, a
-                                // rate of 1000 gives 10000 and a rate of 500 gives 20000. The
-                                // result is cast to short, so any rate below about 306 gives a
-                                // quotient above 32767 that does not fit.
-                                chan.SampRateUser = (short)(10000000L / signalType.SampleRate);
+                                // Both values are in Hz, so the signal's rate is taken as it is.
+                                chan.SampRateUser = (short)signalType.SampleRate;
                             }
                             foundSignal = true;
                             break;
