@@ -133,10 +133,10 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
             this.Description.Add(range.Map(0x102D), Messages.EventImplantEnteredRfRange);
             this.Description.Add(range.End, Messages.EventImplantUnknownEvent);
 
-            // CLC self-test codes are single bit flags from 0x0000 to 0x0100 and are mapped with
+            // CLC self-test codes are single bit flags from 0x0001 to 0x0100 and are mapped with
             // no base. The band from 16400 to 16699 holds 300 codes.
             range = AddRange("ClcPostError", 16400, 16699);
-            this.Description.Add(range.Map(0x0000), Messages.ErrClcPostDspLoadFailure);
+            this.Description.Add(range.Map(0x0001), Messages.ErrClcPostDspLoadFailure);
             this.Description.Add(range.Map(0x0002), Messages.ErrClcPostFpgaLoadFailure);
             this.Description.Add(range.Map(0x0004), Messages.ErrClcPostEepromReadFailure);
             this.Description.Add(range.Map(0x0008), Messages.ErrClcPostBootAFailure);
