@@ -50,6 +50,9 @@ namespace Garrezo.Tests
                     }
                     Assert.Equal(0, error);
                     Assert.True(Assert.IsType<DacssRspConnect>(rsp).ConnectionMade);
+                    // a transformer command that asks for nothing is still answered
+                    Assert.Equal(0, controller.Send(new DacssCmdGeneralMessage(0, 0, string.Empty), out rsp));
+                    Assert.IsType<DacssRspGeneralMessage>(rsp);
 
                     // the transformers of the product found beside the controller, the first one kept
                     Assert.Contains(first, controller.Transformers);

@@ -62,6 +62,11 @@ static TransformController _instance = null;
 static uint _mxSeqNo = 0;
 
 /// <summary>
+/// Guards the sequence counter.
+/// </summary>
+private static readonly object _mxSeqNoLock = new object();
+
+/// <summary>
 /// List of all collected transformers.
 /// </summary>
 private readonly SafeList<EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer> _transformers =
@@ -372,8 +377,8 @@ private void MatrixNetController_ConnectionChanged(bool isConnect, uint connecti
 
 /// <summary>
 /// Advances the shared sequence counter by one and skips zero on wraparound. For example, after
-/// 0xFFFFFFFF the loop runs twice and returns 1. The read and write are not atomic, so concurrent
-/// callers can receive the same number.
+/// 0xFFFFFFFF the loop runs twice and returns 1. The update runs under a lock, so concurrent
+/// callers each receive a distinct number.
 /// </summary>
 private static uint nextMxSeqNo()
 {
@@ -382,12 +387,15 @@ private static uint nextMxSeqNo()
     uint global;
     // The loop runs a second time only when the increment wrapped to zero. Zero means "no return
     // expected", so it is never handed out.
-    do
+    lock (_mxSeqNoLock)
     {
-        global = _mxSeqNo + 1;
-        _mxSeqNo = global;
-    } while (global == 0);
-    return _mxSeqNo;
+        do
+        {
+            global = _mxSeqNo + 1;
+            _mxSeqNo = global;
+        } while (global == 0);
+        return global;
+    }
 }
 
 /// <summary>
@@ -1110,9 +1118,10 @@ public IAsyncResult BeginSend(MxMessage message, AsyncCallback callback = null, 
 
                     switch (cmdMsg.UserCode)
                     {
-                        // UserCode 0 never calls MessageIn, so a caller in EndSend waits on the
-                        // monitor with no local reply to end it.
-                        case 0: break; // Nothing.
+                        // UserCode 0 does nothing but answer with an empty response.
+                        case 0:
+                            ar.MessageIn(rspMsg, null);
+                            break;
                         case 1:
                             RescanUpnp();
                             ar.MessageIn(rspMsg, null);
@@ -1148,8 +1157,8 @@ public IAsyncResult BeginSend(MxMessage message, AsyncCallback callback = null, 
                             }
                             ar.MessageIn(rspMsg, null);    // No error. Status bar will indicate error.
                             break;
-                        // UserCode 6 likewise sends no response. Any code not listed here also
-                        // sends none.
+                        // UserCode 6 and any code not listed here also answer with an empty
+                        // response.
                         case 6:
                             {
                                 EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer top = _transformers.FirstOrDefault((item) => { return EVRALIX.ZALSAVIO.Common.TransformController.TransformController.IsWpfTransformer(item.GetType()); });
@@ -1159,8 +1168,12 @@ public IAsyncResult BeginSend(MxMessage message, AsyncCallback callback = null, 
                                 }
 
                                 // Let the passive messages continue to function.
+                                ar.MessageIn(rspMsg, null);
                                 break;
                             }
+                        default:
+                            ar.MessageIn(rspMsg, null);
+                            break;
                     }
                     break;
                 }
