@@ -59,7 +59,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
                 // creation have a place to work in.
                 if (!Directory.Exists(TelemetryAssessmentFolderPath))
                 {
-                    DirectoryInfo dir = Directory.CreateDirectory(TelemetryAssessmentFolderPath);
+                    Directory.CreateDirectory(TelemetryAssessmentFolderPath);
                 }
 
                 // Only files ending in ".db" are loaded. Each one that fails to open is logged and

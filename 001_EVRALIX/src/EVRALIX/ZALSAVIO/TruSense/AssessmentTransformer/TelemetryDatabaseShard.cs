@@ -117,7 +117,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
                 // The schema script is an embedded resource. It must create every table that
                 // PrepareQueries and the readers refer to before those run.
                 cmdPopDb.CommandText = LoadSqlResourceFile("PopulateDatabase.sql");
-                int rowsCreated = cmdPopDb.ExecuteNonQuery();
+                cmdPopDb.ExecuteNonQuery();
             }
 
             // The commands bind to cnnDB, so they must be prepared after the connection is open.
@@ -297,14 +297,14 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
             try
             {
                 cmdDbVer.CommandText = @"INSERT INTO DatabaseInfo (VersionId,CreateDate,StartDate) VALUES(@VersionId,@CreateDate,@StartDate)";
-                SQLiteParameter pDb1 = cmdDbVer.Parameters.AddWithValue("@VersionId", 1);
+                cmdDbVer.Parameters.AddWithValue("@VersionId", 1);
                 // CreateDate is recorded in UTC.
-                SQLiteParameter pDb2 = cmdDbVer.Parameters.AddWithValue("@CreateDate", DateTime.UtcNow.Ticks);
+                cmdDbVer.Parameters.AddWithValue("@CreateDate", DateTime.UtcNow.Ticks);
                 // StartDate is stored as raw ticks; the existing-shard constructor reads it back
                 // into StartTime.
-                SQLiteParameter pDb3 = cmdDbVer.Parameters.AddWithValue("@StartDate", startDate.Ticks);
+                cmdDbVer.Parameters.AddWithValue("@StartDate", startDate.Ticks);
 
-                int rowsCreated = cmdDbVer.ExecuteNonQuery();
+                cmdDbVer.ExecuteNonQuery();
             }
             finally
             {
@@ -348,13 +348,13 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
             // so that two callers never interleave their parameter sets.
             this.insertGeneralMessageCmd.Parameters.Clear();
 
-            var pTime = insertGeneralMessageCmd.Parameters.AddWithValue("@Timestamp", generalMessage.Time);
-            var pMessageCode = insertGeneralMessageCmd.Parameters.AddWithValue("@Message_Code", generalMessage.MessageCode);
+            insertGeneralMessageCmd.Parameters.AddWithValue("@Timestamp", generalMessage.Time);
+            insertGeneralMessageCmd.Parameters.AddWithValue("@Message_Code", generalMessage.MessageCode);
 
-            var pDeviceId = insertGeneralMessageCmd.Parameters.AddWithValue("@Device_Id", generalMessage.DeviceId);
-            var pMessage = insertGeneralMessageCmd.Parameters.AddWithValue("@Message", generalMessage.Message);
+            insertGeneralMessageCmd.Parameters.AddWithValue("@Device_Id", generalMessage.DeviceId);
+            insertGeneralMessageCmd.Parameters.AddWithValue("@Message", generalMessage.Message);
 
-            int rowsCreated = insertGeneralMessageCmd.ExecuteNonQuery();
+            insertGeneralMessageCmd.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -452,22 +452,22 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
             // is shared between calls.
             this.insertDspImplantStatsCmd.Parameters.Clear();
 
-            var pImplantId = insertDspImplantStatsCmd.Parameters.AddWithValue("@ImplantId", dspImplantStat.ImplantId);
-            var pTime = insertDspImplantStatsCmd.Parameters.AddWithValue("@Timestamp", dspImplantStat.Time);
+            insertDspImplantStatsCmd.Parameters.AddWithValue("@ImplantId", dspImplantStat.ImplantId);
+            insertDspImplantStatsCmd.Parameters.AddWithValue("@Timestamp", dspImplantStat.Time);
 
-            var pHeaderGood = insertDspImplantStatsCmd.Parameters.AddWithValue("@SensorHeaderGood", dspImplantStat.SensorHeaderGood);
-            var pHeaderBad = insertDspImplantStatsCmd.Parameters.AddWithValue("@SensorHeaderBad", dspImplantStat.SensorHeaderBad);
+            insertDspImplantStatsCmd.Parameters.AddWithValue("@SensorHeaderGood", dspImplantStat.SensorHeaderGood);
+            insertDspImplantStatsCmd.Parameters.AddWithValue("@SensorHeaderBad", dspImplantStat.SensorHeaderBad);
 
-            var pGoodCount = insertDspImplantStatsCmd.Parameters.AddWithValue("@NetSlotCountGood", dspImplantStat.NetSlotCountGood);
-            var pBadCount = insertDspImplantStatsCmd.Parameters.AddWithValue("@NetSlotCountBad", dspImplantStat.NetSlotCountBad);
-            var pNonSlotGood = insertDspImplantStatsCmd.Parameters.AddWithValue("@NetNonSlotGood", dspImplantStat.NetNonSlotGood);
-            var pNonSlotBad = insertDspImplantStatsCmd.Parameters.AddWithValue("@NetNonSlotBad", dspImplantStat.NetNonSlotBad);
+            insertDspImplantStatsCmd.Parameters.AddWithValue("@NetSlotCountGood", dspImplantStat.NetSlotCountGood);
+            insertDspImplantStatsCmd.Parameters.AddWithValue("@NetSlotCountBad", dspImplantStat.NetSlotCountBad);
+            insertDspImplantStatsCmd.Parameters.AddWithValue("@NetNonSlotGood", dspImplantStat.NetNonSlotGood);
+            insertDspImplantStatsCmd.Parameters.AddWithValue("@NetNonSlotBad", dspImplantStat.NetNonSlotBad);
 
-            var pRetriesRequested = insertDspImplantStatsCmd.Parameters.AddWithValue("@RetriesRequested", dspImplantStat.RetriesRequested);
-            var pRetriesGood = insertDspImplantStatsCmd.Parameters.AddWithValue("@RetriesGood", dspImplantStat.RetriesGood);
-            var pRetriesBad = insertDspImplantStatsCmd.Parameters.AddWithValue("@RetriesBad", dspImplantStat.RetriesBad);
+            insertDspImplantStatsCmd.Parameters.AddWithValue("@RetriesRequested", dspImplantStat.RetriesRequested);
+            insertDspImplantStatsCmd.Parameters.AddWithValue("@RetriesGood", dspImplantStat.RetriesGood);
+            insertDspImplantStatsCmd.Parameters.AddWithValue("@RetriesBad", dspImplantStat.RetriesBad);
 
-            int rowsCreated = insertDspImplantStatsCmd.ExecuteNonQuery();
+            insertDspImplantStatsCmd.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -568,26 +568,26 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
         {
             this.insertImplantSensorDataCmd.Parameters.Clear();
 
-            var pImplantId = insertImplantSensorDataCmd.Parameters.AddWithValue("@ImplantId", telemInfo.ImplantId);
-            var pTime = insertImplantSensorDataCmd.Parameters.AddWithValue("@Timestamp", telemInfo.Time);
-            var pTrxBeaconId = insertImplantSensorDataCmd.Parameters.AddWithValue("@TrxBeaconId", telemInfo.TrxBeaconId);
-            var pImplantRssi = insertImplantSensorDataCmd.Parameters.AddWithValue("@ImplantRssi", telemInfo.ImplantRssi);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@ImplantId", telemInfo.ImplantId);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@Timestamp", telemInfo.Time);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@TrxBeaconId", telemInfo.TrxBeaconId);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@ImplantRssi", telemInfo.ImplantRssi);
 
             // Trx must hold at least three entries; indexes 0 to 2 are read unconditionally.
-            var pTrx1 = insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx1", telemInfo.Trx[0].TrxData);
-            var pTrx1Rssi = insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx1Rssi", telemInfo.Trx[0].TrxRssi);
-            var pTrx2 = insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx2", telemInfo.Trx[1].TrxData);
-            var pTrx2Rssi = insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx2Rssi", telemInfo.Trx[1].TrxRssi);
-            var pTrx3 = insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx3", telemInfo.Trx[2].TrxData);
-            var pTrx3Rssi = insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx3Rssi", telemInfo.Trx[2].TrxRssi);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx1", telemInfo.Trx[0].TrxData);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx1Rssi", telemInfo.Trx[0].TrxRssi);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx2", telemInfo.Trx[1].TrxData);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx2Rssi", telemInfo.Trx[1].TrxRssi);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx3", telemInfo.Trx[2].TrxData);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@Trx3Rssi", telemInfo.Trx[2].TrxRssi);
 
-            var pRetryCounts = insertImplantSensorDataCmd.Parameters.AddWithValue("@RetryCounts", telemInfo.RetryCounts);
-            var pTxOnTime = insertImplantSensorDataCmd.Parameters.AddWithValue("@TxOnTime", telemInfo.TxOnTime);
-            var pRxOnTime = insertImplantSensorDataCmd.Parameters.AddWithValue("@RxOnTime", telemInfo.RxOnTime);
-            var pActiveOnTime = insertImplantSensorDataCmd.Parameters.AddWithValue("@ActiveOnTime", telemInfo.ActiveOnTime);
-            var pStandbyOnTime = insertImplantSensorDataCmd.Parameters.AddWithValue("@StandbyOnTime", telemInfo.StandbyOnTime);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@RetryCounts", telemInfo.RetryCounts);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@TxOnTime", telemInfo.TxOnTime);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@RxOnTime", telemInfo.RxOnTime);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@ActiveOnTime", telemInfo.ActiveOnTime);
+            insertImplantSensorDataCmd.Parameters.AddWithValue("@StandbyOnTime", telemInfo.StandbyOnTime);
 
-            int rowsCreated = insertImplantSensorDataCmd.ExecuteNonQuery();
+            insertImplantSensorDataCmd.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -885,23 +885,23 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
             this.insertConfigurationCmd.Parameters.Clear();
 
             // The timestamp is stored as ticks, which the configuration readers expect.
-            var pTime = insertConfigurationCmd.Parameters.AddWithValue("@Timestamp", now.Ticks);
-            var pConfig = insertConfigurationCmd.Parameters.AddWithValue("@ConfigXml", configXml);
-            var pComment = insertConfigurationCmd.Parameters.AddWithValue("@Comment", DBNull.Value);
+            insertConfigurationCmd.Parameters.AddWithValue("@Timestamp", now.Ticks);
+            insertConfigurationCmd.Parameters.AddWithValue("@ConfigXml", configXml);
+            insertConfigurationCmd.Parameters.AddWithValue("@Comment", DBNull.Value);
 
-            int rowsCreated = insertConfigurationCmd.ExecuteNonQuery();
+            insertConfigurationCmd.ExecuteNonQuery();
         }
 
         public void StartTransaction()
         {
             // BEGIN fails if a transaction is already open on this connection. Callers must pair
             // this with EndTransaction and must not overlap it with FlushNowLocked.
-            int iRet = this.beginTransactionCmd.ExecuteNonQuery();
+            this.beginTransactionCmd.ExecuteNonQuery();
         }
 
         public void EndTransaction()
         {
-            int iRet = this.endTransactionCmd.ExecuteNonQuery();
+            this.endTransactionCmd.ExecuteNonQuery();
         }
 
         private static string LoadSqlResourceFile(string name)
