@@ -297,7 +297,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.AssessmentTransformer
             try
             {
                 cmdDbVer.CommandText = @"INSERT INTO DatabaseInfo (VersionId,CreateDate,StartDate) VALUES(@VersionId,@CreateDate,@StartDate)";
-                cmdDbVer.Parameters.AddWithValue("@VersionId", 1);
+                cmdDbVer.Parameters.AddWithValue("@VersionId", TelemetryDatabase.SchemaVersion);
                 // CreateDate is recorded in UTC.
                 cmdDbVer.Parameters.AddWithValue("@CreateDate", DateTime.UtcNow.Ticks);
                 // StartDate is stored as raw ticks; the existing-shard constructor reads it back
