@@ -59,7 +59,7 @@ namespace Discovery
             {
                 // The stopper must be reset before the new thread starts, or a stop set earlier
                 // would end the new loop at once.
-                bool setRes = stopper.Reset();
+                stopper.Reset();
 
                 thrd = new Thread(thrdProc);
                 thrd.Start();
@@ -147,7 +147,7 @@ namespace Discovery
                     case AmbientEventType.AseventSearchComplete:
                         // Setting SearchComplete releases whoever waits on the registry for the
                         // search to finish.
-                        bool ret = DeviceRegistry.SearchComplete.Set();
+                        DeviceRegistry.SearchComplete.Set();
                         break;
 
                     case AmbientEventType.AseventDeviceFound:

@@ -37,9 +37,9 @@ namespace Discovery
                 {
                     // Rewinds the input, so the stream must be seekable and is always read from
                     // its start.
-                    long inputPosition = input.Seek(0, SeekOrigin.Begin);
+                    input.Seek(0, SeekOrigin.Begin);
                     XmlReader inputReader = XmlReader.Create(input);
-                    XmlNodeType nodeType = inputReader.MoveToContent();
+                    inputReader.MoveToContent();
                     // WriteNode with defattr true copies the whole element after MoveToContent,
                     // including default attributes.
                     bufferWriter.WriteNode(inputReader, true);
@@ -50,7 +50,7 @@ namespace Discovery
             bufferWriter.Close();
 
             // The buffer is rewound so the XPathDocument reads the wrapped XML from its start.
-            long bufferPosition = buffer.Seek(0, SeekOrigin.Begin);
+            buffer.Seek(0, SeekOrigin.Begin);
             XPathDocument document =
                 new XPathDocument(buffer);
             if (document == null)

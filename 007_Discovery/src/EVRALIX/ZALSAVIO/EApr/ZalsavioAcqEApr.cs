@@ -146,7 +146,7 @@ namespace EVRALIX.ZALSAVIO.EApr
             {
                 DeviceRegistry.StopAll();
 
-                var retVal = GlobalMutexLock.ReleaseLock(_aprGlobalMutexLock);
+                GlobalMutexLock.ReleaseLock(_aprGlobalMutexLock);
 
                 if (_hookupApplicationCallback) // Once we are called by Fusion.App -- then we need to UNHOOK the callback
                 {
