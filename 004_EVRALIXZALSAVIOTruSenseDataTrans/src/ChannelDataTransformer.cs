@@ -16,7 +16,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.DataTransformer
         #region Data Members
 
         private const int ChannelCount = 12;
-        private const uint ImplantSensorDataCommandId = 33556993u;
+        private const uint ImplantSensorDataCommandId = NgDtaImplantSensorData.COMMAND_CODE;
 
         private ITransformController _transformController;
         private DataTransformerConfig _config = new DataTransformerConfig();
