@@ -12,24 +12,24 @@ using Garrezo.Objects;
 /// </summary>
 unsafe class SubjectIdFilter : IDisposable
 {
-	private unsafe SubjectIdHandle* m_func;
+	private unsafe SubjectIdHandle* m_handle;
 
 	public unsafe SubjectIdFilter(long subjectId)
 	{
-		this.m_func = (SubjectIdHandle*)global::Module1.@new(8UL);
-		*(long*)this.m_func = subjectId;
+		this.m_handle = (SubjectIdHandle*)global::Module1.@new(8UL);
+		*(long*)this.m_handle = subjectId;
 	}
 
 	private unsafe void ReleaseHandle()
 	{
 		// Frees 8 bytes, which is the declared size of SubjectIdHandle.
-		global::Module1.delete((void*)this.m_func, 8UL);
+		global::Module1.delete((void*)this.m_handle, 8UL);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool Callback(Subject p)
 	{
-		SubjectIdHandle* ptr = this.m_func;
+		SubjectIdHandle* ptr = this.m_handle;
 		// Only an exact match on the 64-bit identifier passes; a subject with any other identifier
 		// is filtered out.
 		return p.SubjectId == *(long*)ptr;
@@ -44,10 +44,10 @@ unsafe class SubjectIdFilter : IDisposable
 	[HandleProcessCorruptedStateExceptions]
 	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 	{
-		if (this.m_func != null)
+		if (this.m_handle != null)
 		{
 			this.ReleaseHandle();
-			this.m_func = null;
+			this.m_handle = null;
 		}
 	}
 
@@ -68,23 +68,23 @@ unsafe class SubjectIdFilter : IDisposable
 /// </summary>
 unsafe class SubjectIdFilterAlt : IDisposable
 {
-	private unsafe SubjectMatchHandle* m_func;
+	private unsafe SubjectMatchHandle* m_handle;
 
 	public unsafe SubjectIdFilterAlt(long subjectId)
 	{
-		this.m_func = (SubjectMatchHandle*)global::Module1.@new(8UL);
-		*(long*)this.m_func = subjectId;
+		this.m_handle = (SubjectMatchHandle*)global::Module1.@new(8UL);
+		*(long*)this.m_handle = subjectId;
 	}
 
 	private unsafe void ReleaseHandle()
 	{
-		global::Module1.delete((void*)this.m_func, 8UL);
+		global::Module1.delete((void*)this.m_handle, 8UL);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool Callback(Subject p)
 	{
-		SubjectMatchHandle* ptr = this.m_func;
+		SubjectMatchHandle* ptr = this.m_handle;
 		// Reads the first 8 bytes of the handle as the identifier to compare against.
 		return p.SubjectId == *(long*)ptr;
 	}
@@ -98,10 +98,10 @@ unsafe class SubjectIdFilterAlt : IDisposable
 	[HandleProcessCorruptedStateExceptions]
 	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 	{
-		if (this.m_func != null)
+		if (this.m_handle != null)
 		{
 			this.ReleaseHandle();
-			this.m_func = null;
+			this.m_handle = null;
 		}
 	}
 

@@ -411,7 +411,7 @@ namespace Interop.Filters
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	internal struct SubjectIdHandle
 	{
-		private long m_func;
+		private long m_subjectId;
 	}
 }
 namespace Interop.Matchers
@@ -423,6 +423,6 @@ namespace Interop.Matchers
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	internal struct SubjectMatchHandle
 	{
-		private long m_func;
+		private long m_subjectId;
 	}
 }
