@@ -25,7 +25,7 @@ namespace EVRALIX.ZALSAVIO.EApr
         private readonly SourcesManager _sources;
         private bool _hookupApplicationCallback;
         private IFusion _zalsavioApplication;
-        private bool _enableSource;
+        private bool _localAcquisitionEnabled;
         private GlobalMutexLock _aprGlobalMutexLock;
         private readonly DataQueue _zalsavioDataQueue = new DataQueue();
         private DateTime _timerStartTime = DateTime.MinValue;
@@ -56,18 +56,18 @@ namespace EVRALIX.ZALSAVIO.EApr
         }
 
         //  --------------------------
-        private readonly object s_callbackLock = new object();
-        private readonly object s_semaphoreLock = new object();
+        private readonly object _callbackLock = new object();
+        private readonly object _semaphoreLock = new object();
 
-        private bool EnableLocalApRAcquiA {
-            get { lock (s_semaphoreLock) { return _enableSource; } }
+        private bool LocalAcquisitionEnabled {
+            get { lock (_semaphoreLock) { return _localAcquisitionEnabled; } }
 
             set {
-                lock (s_semaphoreLock)
+                lock (_semaphoreLock)
                 {
-                    if (_enableSource == value)
+                    if (_localAcquisitionEnabled == value)
                     {
-                        SystemLogger.Instance.LogInfo("EApr - setting - NO CHANGE tp [{0}]", _enableSource);
+                        SystemLogger.Instance.LogInfo("EApr - setting - NO CHANGE tp [{0}]", _localAcquisitionEnabled);
                         return;
                     }
 
@@ -81,7 +81,7 @@ namespace EVRALIX.ZALSAVIO.EApr
                             throw new Exception("GetGlobalMutex FAILED to return a valid interface.");
                         }
 
-                        _enableSource = true;
+                        _localAcquisitionEnabled = true;
                     }
                     else
                     {
@@ -91,7 +91,7 @@ namespace EVRALIX.ZALSAVIO.EApr
                             throw new Exception("ReleaseGlobalMutex FAILED.");
                         }
 
-                        _enableSource = false;
+                        _localAcquisitionEnabled = false;
                     }
                 }
             }
@@ -109,7 +109,7 @@ namespace EVRALIX.ZALSAVIO.EApr
 
             _sources = new SourcesManager();
 
-            EnableLocalApRAcquiA = true;
+            LocalAcquisitionEnabled = true;
             _timer = new Timer(TimerCallbackMain, null, 0, _timeout);
         }
 
@@ -225,14 +225,14 @@ namespace EVRALIX.ZALSAVIO.EApr
                             new PowerModeAuxArg(PowerMode.LowPower));
             }
 
-            EnableLocalApRAcquiA = false;
+            LocalAcquisitionEnabled = false;
         }
 
         // --------------------------
         public void RegainHwControl(bool changed)
         {
             SystemLogger.Instance.LogInfo("EApr - RegainHwControl() for plugin: [{0}]", ZalsavioName);
-            EnableLocalApRAcquiA = true;
+            LocalAcquisitionEnabled = true;
 
             if(_sources.Sources.Count > 0)
             {
@@ -280,14 +280,14 @@ namespace EVRALIX.ZALSAVIO.EApr
                 SystemLogger.Instance.LogInfo("EApr - SetSampling() for plugin: [{0}] Src[{1}], PowerMode[{2}], START[{3}], STOP[{4}]",
                                             ZalsavioName, dataSourceId, powerMode, startTime, stopTime);
 
-                if (EnableLocalApRAcquiA == false)
+                if (LocalAcquisitionEnabled == false)
                 {
                     SystemLogger.Instance.LogInfo("EApr - SetSampling() for plugin: [{0}] - ignored - MUTEX state",
                                         ZalsavioName);
                     return;
                 }
 
-                lock (s_callbackLock)
+                lock (_callbackLock)
                 lock (_sources)
                 {
                     var source = _sources.GetSource(dataSourceId);
@@ -298,7 +298,7 @@ namespace EVRALIX.ZALSAVIO.EApr
                         return;
                     }
 
-                    lock (s_callbackLock)
+                    lock (_callbackLock)
                     {
                         _sources.AddModeChange(dataSourceId, powerMode, startTime, stopTime);
                         _timerStartTime = DateTime.MinValue;
@@ -366,7 +366,7 @@ namespace EVRALIX.ZALSAVIO.EApr
         //  ----------------------------
         public void TimerCallbackMain(object unused)
         {
-            if (Monitor.TryEnter(s_callbackLock) == false)      // avoid reentrancy
+            if (Monitor.TryEnter(_callbackLock) == false)      // avoid reentrancy
             {
                 return;
             }
@@ -436,7 +436,7 @@ namespace EVRALIX.ZALSAVIO.EApr
             }
             finally
             {
-                Monitor.Exit(s_callbackLock);
+                Monitor.Exit(_callbackLock);
             }
         }
         //
