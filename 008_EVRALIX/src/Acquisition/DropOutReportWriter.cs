@@ -198,7 +198,7 @@ namespace Acquisition
 
         #region IDisposable Members
 
-        protected virtual void Dispose3(
+        protected virtual void Dispose(
          bool disposing)
         {
             if (_bDisposed) return;
@@ -214,7 +214,7 @@ namespace Acquisition
 
         public void Dispose()
         {
-            Dispose3(true);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 

@@ -329,13 +329,13 @@ namespace Acquisition
 
         #region IDisposable Implementation
 
-        protected virtual void Dispose2 (bool disposing)
+        protected virtual void Dispose (bool disposing)
         {
         }
 
         public void Dispose ()
         {
-            Dispose2(true);
+            Dispose(true);
             // There is no finalizer, so this call only follows the usual dispose pattern.
             GC.SuppressFinalize(this);
         }
