@@ -8,12 +8,12 @@ namespace EVRALIX.ZalsavioEngine
     {
         private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private Dictionary<int, WriterHolder> _writerHolderDictionay;
+        private Dictionary<int, WriterHolder> _writerHolderDictionary;
         private long _maxFileSize;
 
         public DataStorage()
         {
-            _writerHolderDictionay = new Dictionary<int, WriterHolder>();
+            _writerHolderDictionary = new Dictionary<int, WriterHolder>();
             // Default limit is 16 MiB (16 * 1024 * 1024 = 16777216 bytes); the setter accepts any
             // value, including zero or negative.
             _maxFileSize = 16777216L;
