@@ -170,7 +170,7 @@ namespace Acquisition
             // Duration in milliseconds of the inclusive sample range, e.g. samples 0 to 999 at
             // 1000 Hz give 1000 ms; computed in int before widening, so large spans can overflow,
             // and a zero SampleRate throws.
-            long length = (1 + dropOutInfo.EndIndex - dropOutInfo.StartIndex) * 1000 / (long)dropOutInfo.SampleRate; //如果会很大就不行了
+            long length = (1 + dropOutInfo.EndIndex - dropOutInfo.StartIndex) * 1000 / dropOutInfo.SampleRate; //如果会很大就不行了
 
             if (_lastReceivedTime == DateTime.MinValue)
             {

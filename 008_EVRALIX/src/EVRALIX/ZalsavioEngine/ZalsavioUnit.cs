@@ -671,7 +671,7 @@ namespace EVRALIX.ZalsavioEngine
                 var currentTime = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
                 var wait        = source.Source.PreSampleSeconds > 0 ? source.Source.PreSampleSeconds : 0;
                     
-                source.ActiveStartTime = currentTime.AddSeconds((double)(wait + 1));
+                source.ActiveStartTime = currentTime.AddSeconds(wait + 1);
             }
 
             // A missing stop time means the source stays active with no end; DateTime.MaxValue is
