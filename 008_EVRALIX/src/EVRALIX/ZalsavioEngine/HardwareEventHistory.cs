@@ -102,14 +102,13 @@ namespace EVRALIX.ZalsavioEngine
                     // source and the same aux device.
                     foreach (var matchingCode in codeSet)
                     {
-                        var c = matchingCode;
                         // The alarm check must run before RemoveAll, or the matching entries would
                         // already be gone.
-                        if (_history.Any(entry => EventMatchesSeverityAndMatchesCodeAndDataset(c, dataSource, entry, aux)))
+                        if (_history.Any(entry => EventMatchesSeverityAndMatchesCodeAndDataset(matchingCode, dataSource, entry, aux)))
                         {
                             notifyGuiToClear = true;
                         }
-                        _history.RemoveAll(entry => EventMatchesCodeAndDataSource(c, dataSource, aux, entry));
+                        _history.RemoveAll(entry => EventMatchesCodeAndDataSource(matchingCode, dataSource, aux, entry));
                     }
                 }
             }
@@ -119,33 +118,26 @@ namespace EVRALIX.ZalsavioEngine
             {
                 _history.RemoveAll(entry => EventClearedBySignalType(dataSource, eventType, entry));
             }
-            var count = _history.Count;
-
-            bool unseeded = count == oldCount;
-            var res = !unseeded;
-            return res;
+            return _history.Count != oldCount;
         }
 
         bool EventMatchesSeverityAndMatchesCodeAndDataset(int matchingCode, long? dataSource, EventRecord entry, long? aux)
         {
-            var result = ((entry.Severity == SeverityLevel.SpecificAlarm || entry.Severity == SeverityLevel.NonSpecificAlarm)
+            return (entry.Severity == SeverityLevel.SpecificAlarm || entry.Severity == SeverityLevel.NonSpecificAlarm)
                 && entry.ErrorCode == matchingCode
                 && entry.DataSourceId == dataSource
-                && entry.AuxDeviceId == aux);
-            return result;
+                && entry.AuxDeviceId == aux;
         }
 
         bool EventClearedBySignalType(long? dataSource, ZalsavioEventType eventType, EventRecord entry)
         {
-            var result = (entry.DataSourceId == dataSource && eventType != entry.EventType && ClearsBySignalType(entry.EventType));
-            return result;
+            return entry.DataSourceId == dataSource && eventType != entry.EventType && ClearsBySignalType(entry.EventType);
         }
 
         private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         bool EventMatchesCodeAndDataSource(int? errorCode, long? dataSource, long? aux, EventRecord entry)
         {
-            var result = (entry.ErrorCode == errorCode && entry.DataSourceId == dataSource && entry.AuxDeviceId == aux);
-            return result;
+            return entry.ErrorCode == errorCode && entry.DataSourceId == dataSource && entry.AuxDeviceId == aux;
         }
 
         private void GetErrorCodeSetForSeed(int eventCode, List<int> codeSet)
