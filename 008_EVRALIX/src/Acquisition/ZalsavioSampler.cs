@@ -349,7 +349,7 @@ namespace Acquisition
 					{
 						// A missing channel is excused only when it is the 1 Hz channel,
 						// 10,000,000 ticks per sample, and the timestamp is not on a whole second.
-						if (sourcePacket.ZalsavioDataPacket.Timestamp.Millisecond == 0 || item.TicksPerSample != 10000000) // tickspersample != 1 second(10000000) means this is not the tos channel.
+						if (sourcePacket.ZalsavioDataPacket.Timestamp.Millisecond == 0 || item.TicksPerSample != TimeSpan.TicksPerSecond) // tickspersample != 1 second(10000000) means this is not the tos channel.
 						{
 							rejections.LogRejection(EVRALIX.ZalsavioEngine.Enums.PacketRejectionType.MissingSubjectChannel, sourcePacket.ZalsavioId, sourcePacket.DataSourceIndex, sourcePacket.ZalsavioDataPacket.Timestamp, null);
 
@@ -370,7 +370,7 @@ namespace Acquisition
 				}
 
 				// Sample Rate - 10MHz (default Windows file ticks per second) divided by ticks per sample.
-				var lTicksPerSample = 10000000L / (oDataSource.Channels.First(channel => channel.ChannelNumber == item.ChannelId).TicksPerSample);
+				var lTicksPerSample = TimeSpan.TicksPerSecond / (oDataSource.Channels.First(channel => channel.ChannelNumber == item.ChannelId).TicksPerSample);
 
 				// Rates of 1 Hz or lower must carry exactly one sample stamped on a whole second.
 				if (1 >= lTicksPerSample)

@@ -204,7 +204,7 @@ namespace EVRALIX.ZalsavioEngine
              // Truncates to a whole second; one second is 10,000,000 ticks. Example:
              // 12:00:05.7340000 becomes 12:00:05.0000000. Every unit receives this same value, so
              // all sources begin on one shared second boundary.
-             fourPointStartTime = new DateTime(fourPointStartTime.Ticks - (fourPointStartTime.Ticks % 10000000), fourPointStartTime.Kind);
+             fourPointStartTime = new DateTime(fourPointStartTime.Ticks - (fourPointStartTime.Ticks % TimeSpan.TicksPerSecond), fourPointStartTime.Kind);
              log.DebugFormat("StartAll: Calculated shared startTime={0}", fourPointStartTime.ToString("HH:mm:ss.FFFFFFF"));
 
             foreach (var zalsavioInfo in ZalsavioUnitRegistry.Instance.GetUnits())
