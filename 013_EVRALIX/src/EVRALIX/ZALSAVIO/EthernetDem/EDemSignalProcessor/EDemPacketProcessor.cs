@@ -224,13 +224,13 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
         /// The sub-second counts 0 to 9 and then rolls into the next second. For example, (100, 8)
         /// gives (100, 9), and (100, 9) gives (101, 0).
         /// </summary>
-        private static UInt64 CalcNextTimestamp(UInt32 d, UInt32 tick1oo)
+        private static UInt64 CalcNextTimestamp(UInt32 time, UInt32 timeSubsec)
         {
-            if (tick1oo + 1 < 10)
+            if (timeSubsec + 1 < 10)
             {
-                return CalcTimestamp(d, tick1oo + 1);
+                return CalcTimestamp(time, timeSubsec + 1);
             }
-            return CalcTimestamp(d + 1, 0);
+            return CalcTimestamp(time + 1, 0);
         }
 
         /// <summary>
