@@ -90,8 +90,7 @@ namespace ClockSync
             if (faulted)
             { // Something is seriously amiss; 
                 SystemLogger.Instance.LogError(@"HD_ECG overwriting Ekg data");
-                int czc = SamplesInBuffer;
-                retval = czc == ChannelSize;
+                retval = SamplesInBuffer == ChannelSize;
             }
             else
             {
@@ -227,7 +226,7 @@ namespace ClockSync
                     // The reset result is not checked, and the warning is logged either way.
                     if (Window.Count != 0u)
                     {
-                        PhysioTelError rrr = Window.Reset();
+                        Window.Reset();
                         SystemLogger.Instance.LogWarning(@"Contents of HD_ECG ringbuffer reset gracefully");
                     }
                 }

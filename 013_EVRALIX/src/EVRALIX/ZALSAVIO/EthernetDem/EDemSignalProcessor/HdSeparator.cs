@@ -148,14 +148,14 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 				if (cargs.UnitType == UnitType.CasingPressureTempFreqBP)
 				{
 					convTemperature = UnitConvert.GetConverter(UnitType.CasingPressureTempFreqBP);
-					var uce1 = convTemperature.Init();
-					var uce2 = convTemperature.PreProcess(cargs.UnitConvertVariable);
+					convTemperature.Init();
+					convTemperature.PreProcess(cargs.UnitConvertVariable);
 				}
 				if (cargs.UnitType == UnitType.HDBatteryVoltageBP || cargs.UnitType == UnitType.HDBatteryVoltageLow)
 				{
 					convBattery = UnitConvert.GetConverter(cargs.UnitType);
 					convBattery.Init();
-					var uce3 = convBattery.PreProcess(cargs.UnitConvertVariable);
+					convBattery.PreProcess(cargs.UnitConvertVariable);
 					// Only the BP battery converter receives temperature updates. It is subscribed
 					// only if it is an HDBatteryConvertLow.
 					if (cargs.UnitType == UnitType.HDBatteryVoltageBP)
