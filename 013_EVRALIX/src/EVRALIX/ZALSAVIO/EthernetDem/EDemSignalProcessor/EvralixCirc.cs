@@ -183,13 +183,13 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             // wait for buffer to become available
             if (cFreeChunks == 0)
             {
-                WaitHandle[] waithanlde = cAbortEvent != null ?
+                WaitHandle[] waitHandles = cAbortEvent != null ?
                     new WaitHandle[] { cFreeSemaphore, cAbortEvent } :
                     new WaitHandle[] { cFreeSemaphore };
 
                 // The index returned by WaitAny is the position in the array, so abort maps to 1
                 // only when the abort event is present.
-                switch (WaitHandle.WaitAny(waithanlde, waitInMsecs))
+                switch (WaitHandle.WaitAny(waitHandles, waitInMsecs))
                 {
                     case WaitHandle.WaitTimeout:
                         return PhysioTelError.ERR_CIRC_WRITE_TIMEOUT;
