@@ -30,17 +30,16 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             // Dump stays null and every write is skipped.
             if ((pipeArgs.DumpFlags & 512) != 0)
             {
-                uint did = pipeArgs.DumpID;
                 // The dump ID is appended after the extension, e.g. ID 3 gives "hdecg.txt3".
-                string fna = @"hdecg.txt" + did.ToString(CultureInfo.InvariantCulture);
+                string fileName = @"hdecg.txt" + pipeArgs.DumpID.ToString(CultureInfo.InvariantCulture);
                 try
                 {
-                    Dump = new StreamWriter(fna);
+                    Dump = new StreamWriter(fileName);
                 }
                 catch (IOException ex)
                 {
                     // A failed open is only logged, so decoding goes on without a dump.
-                    SystemLogger.Instance.LogError("Failed to create debug text file {0}: {1}", fna, ex);
+                    SystemLogger.Instance.LogError("Failed to create debug text file {0}: {1}", fileName, ex);
                 }
             }
         }
