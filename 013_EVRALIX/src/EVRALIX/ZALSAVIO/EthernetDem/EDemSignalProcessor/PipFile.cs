@@ -82,7 +82,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 
                 // Placeholder lines like this one and those below must still be read to stay in
                 // step with the file layout.
-                string extraNumberResevedOne = Line(stream); 
+                string extraNumberReservedOne = Line(stream); 
 
                 string gpsPpsPolarity = Line(stream); 
 
@@ -90,7 +90,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 
                 pipeArgs.DumpFlags              = Convert.ToUInt16(Line(stream));
 
-                string extraNumberResereved2 = Line(stream);
+                string extraNumberReserved2 = Line(stream);
 
                 // Read as a byte, so at most 255 channel blocks follow.
                 pipeArgs.NumChanArgs = Convert.ToByte(Line(stream));
@@ -114,7 +114,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                         pipeArgs.ChanArgs[chanArgCount] = new ChanArgs();
 
                         // Each channel block begins with a line that is read and ignored.
-                        string extraNumberResereved3 = Line(stream);
+                        string extraNumberReserved3 = Line(stream);
 
                         pipeArgs.ChanArgs[chanArgCount].DataIndex =Convert.ToByte(Line(stream));
 
