@@ -254,7 +254,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
                     {
                         // Each incoming item is copied via CloneMe, so the caller's objects are
                         // never shared with this instance.
-                        _channels.Add((EDemChannelInfo)item.CloneMe());
+                        _channels.Add(item.CloneMe());
                     }
                 }
 
@@ -276,7 +276,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
                 {
                     foreach (var item in items)
                     {
-                        _hdCalibrationMap.Add((HdCalibrationMapInfo)item.CloneMe());
+                        _hdCalibrationMap.Add(item.CloneMe());
                     }
                 }
 
