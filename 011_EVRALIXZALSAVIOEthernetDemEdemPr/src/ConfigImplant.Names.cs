@@ -16,7 +16,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
         public const string CONFIG_IMPLANT_PROP_NAME_LIST_CHANNELS = "Channels";
         public const string CONFIG_IMPLANT_PROP_NAME_LIST_RXS = "Rxs";
         public const string CONFIG_IMPLANT_PROP_NAME_CONNECTED = "Connected";
-        public const string CONFIG_IMPLANT_PROP_NAME_CONNETED_HOVER_TEXT = "ConnectedHoverText";
+        public const string CONFIG_IMPLANT_PROP_NAME_CONNECTED_HOVER_TEXT = "ConnectedHoverText";
         public const string CONFIG_IMPLANT_PROP_NAME_ARR_ACTIVE = "AllActiveChannels";
         public const string CONFIG_IMPLANT_PROP_NAME_ARR_INACTIVE = "AllInactiveChannels";
     }

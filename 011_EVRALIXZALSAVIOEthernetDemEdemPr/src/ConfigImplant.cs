@@ -384,7 +384,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
         public string ConnectedHoverText
         {
             get { return _connectedHoverText; }
-            set { SetNotifiableField(ref _connectedHoverText, value, CONFIG_IMPLANT_PROP_NAME_CONNETED_HOVER_TEXT); }
+            set { SetNotifiableField(ref _connectedHoverText, value, CONFIG_IMPLANT_PROP_NAME_CONNECTED_HOVER_TEXT); }
         }
 
         /// <summary>
