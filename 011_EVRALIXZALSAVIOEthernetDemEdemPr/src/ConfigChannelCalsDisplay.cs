@@ -97,7 +97,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
             return _validationParams[name.ToLower()];
         }
 
-        public float ValidationParamAsfloat(string name)
+        public float ValidationParamAsFloat(string name)
         {
             string paramValue = this.ValidationParamAsString(name);
             if (!string.IsNullOrWhiteSpace(paramValue))

@@ -136,7 +136,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
 		/// <summary>
 		/// Find the param and return it as a float.  If not found, return float.NaN
 		/// </summary>
-		public float ValidationParamAsfloat(string name)
+		public float ValidationParamAsFloat(string name)
 		{
 			string asString = ValidationParamAsString(name);
 			if (!string.IsNullOrWhiteSpace(asString))
