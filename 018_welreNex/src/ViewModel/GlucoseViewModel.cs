@@ -56,7 +56,7 @@ namespace welreNex.ViewModel
                 if (this.SelectedChannel.Unit == 0)
                     return _backingInt[0]; 
                 else
-                    return (int)this.CovertToMMOL(_backingInt[0]);
+                    return (int)this.ConvertToMMOL(_backingInt[0]);
             }
             set { SetProperty(ref _backingInt[0], value); }
         }
@@ -70,7 +70,7 @@ namespace welreNex.ViewModel
                     return _backingInt[1];
                 else
                 {
-                    float m = CovertToMMOL(_backingInt[1]);
+                    float m = ConvertToMMOL(_backingInt[1]);
                     int i = (int)m;
                     if (i < m)
                         i++;
@@ -223,11 +223,11 @@ namespace welreNex.ViewModel
         /// The glucose factor is 18.018 mg/dL per mmol/L. For example, 100 mg/dL is about 5.55
         /// mmol/L.
         /// </summary>
-        private float CovertToMMOL(float calRange)
+        private float ConvertToMMOL(float calRange)
         {
             return (float)(calRange / 18.018);
         }
-        private float CovertToMgDL(float calRange)
+        private float ConvertToMgDL(float calRange)
         {
             return (float)(calRange * 18.018);
         }
@@ -248,7 +248,7 @@ namespace welreNex.ViewModel
                         this.MinCalRange = _selectedChannel.MinCalRange;
                     else
                     {
-                        float minRange = CovertToMMOL(_selectedChannel.MinCalRange);
+                        float minRange = ConvertToMMOL(_selectedChannel.MinCalRange);
                         if (minRange < this.MinMinimumCalRange)
                             minRange = this.MinMinimumCalRange;
                         if (minRange > this.MaxMinimumCalRange)
@@ -568,7 +568,7 @@ namespace welreNex.ViewModel
             if (this.SelectedChannel.Unit == 0)
                 chan.MinCalRange = this.MinCalRange;
             else
-                chan.MinCalRange = this.CovertToMgDL(this.MinCalRange);
+                chan.MinCalRange = this.ConvertToMgDL(this.MinCalRange);
 
             // The flag is set before the assignment so that validation can request an NA update
             // only when the interval actually changed.
