@@ -24,7 +24,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.UPnP
         #endregion
 
         #region Private Methods
-        public TermDeviceDescription FindByConndectionId(uint connectionId)
+        public TermDeviceDescription FindByConnectionId(uint connectionId)
         {
             return Find(term => term.ConnectionId == connectionId);   
         }
