@@ -174,7 +174,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
 
                 // Subscribers receive the caller's context; a missing argument object reports
                 // request id 0.
-                OnConnected(conId, (uint) (st?.RequestId ?? 0), st?.Context);
+                OnConnected(conId, st?.RequestId ?? 0, st?.Context);
             }
             catch (SocketException x)
             {
