@@ -131,7 +131,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
             // Both the sequence and the response bit 0x01000000 must match; the top bit is masked
             // away.
             var identifiedResponse = message.Header.Seq == sendingSequenceId &&
-                                     (message.Header.Cmd & 0x7F000000u) == 0x01000000u;
+                                     (message.Header.Cmd & (uint)Commsg.MsgtypeMask) == (uint)Commsg.MsgtypeResponse;
             if (identifiedResponse && Interlocked.CompareExchange(ref completionClaimed, 1, 0) == 0)
             {
                 // The reply is stamped with the device that sent the command.
@@ -156,7 +156,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         /// </summary>
         private void OnMessageTimeout(object state)
         {
-            ErrorCode = 15003;
+            ErrorCode = (int)DacssCommStatusCodes.DacssTimeout;
         }
 
         #endregion
