@@ -102,16 +102,15 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
         /// <param name="data">incoming data</param>
         public virtual void OnMessageIn(uint connectionId, object context, ByteVector data)
         {
-            var d1 = MessageIn;
-            if (d1 == null)
+            var handlers = MessageIn;
+            if (handlers == null)
                 return;
 
             // Handlers are called one by one on the caller's thread; an exception in one stops the
             // rest from being called.
-            foreach (var s in d1.GetInvocationList())
+            foreach (MessageInEvent handler in handlers.GetInvocationList())
             {
-                var d2 = (MessageInEvent) s;
-                d2(connectionId, context, data);
+                handler(connectionId, context, data);
             }
         }
 
