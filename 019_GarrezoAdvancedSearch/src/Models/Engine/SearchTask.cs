@@ -238,33 +238,33 @@ namespace Garrezo.AdvancedSearch.Models.Engine
             // The match window starts at the start time of the cycle at the smallest offset.
             // MinCycleRangeOffset is clamped to at most 0, so the window never starts after the
             // cycle itself.
-            _garrezoReview.GetCycleTimes(searchState.SearchInputWithMinCycleRangeOffset.ChannelId, cycleNumbersDict[searchState.SearchInputWithMinCycleRangeOffset.ChannelId] + (long)searchState.MinCycleRangeOffset.Value, out long startTime, out long endTime, out long adjustedEndTime);
+            _garrezoReview.GetCycleTimes(searchState.SearchInputWithMinCycleRangeOffset.ChannelId, cycleNumbersDict[searchState.SearchInputWithMinCycleRangeOffset.ChannelId] + (long)searchState.MinCycleRangeOffset.Value, out long logTime, out long startTime, out long endTime);
 
+            long minCycleLogTime = logTime;
             long matchStartTime = startTime;
-            long matchEndTime = endTime;
-            long minCycleStartTime = -1L;
+            long matchLogTime = -1L;
 
             // The log mark time is only needed when neither end of the window sits on the primary
             // cycle at offset 0. This saves one call in the common single-channel case.
-            if (_primaryChanId == searchState.SearchInputWithMinCycleRangeOffset.ChannelId && searchState.MinCycleRangeOffset.Value == 0) minCycleStartTime = startTime;
+            if (_primaryChanId == searchState.SearchInputWithMinCycleRangeOffset.ChannelId && searchState.MinCycleRangeOffset.Value == 0) matchLogTime = logTime;
             // The second lookup is skipped when the min and max ends are the same cycle on the
-            // same channel. In that case startTime and adjustedEndTime from the first call already
+            // same channel. In that case logTime and endTime from the first call already
             // describe the end of the window.
-            if (searchState.SearchInputWithMaxCycleRangeOffset.ChannelId != searchState.SearchInputWithMinCycleRangeOffset.ChannelId || searchState.MinCycleRangeOffset.Value != searchState.MaxCycleRangeOffset.Value) _garrezoReview.GetCycleTimes(searchState.SearchInputWithMaxCycleRangeOffset.ChannelId, cycleNumbersDict[searchState.SearchInputWithMaxCycleRangeOffset.ChannelId] + (long)searchState.MaxCycleRangeOffset.Value, out startTime, out endTime, out adjustedEndTime);
+            if (searchState.SearchInputWithMaxCycleRangeOffset.ChannelId != searchState.SearchInputWithMinCycleRangeOffset.ChannelId || searchState.MinCycleRangeOffset.Value != searchState.MaxCycleRangeOffset.Value) _garrezoReview.GetCycleTimes(searchState.SearchInputWithMaxCycleRangeOffset.ChannelId, cycleNumbersDict[searchState.SearchInputWithMaxCycleRangeOffset.ChannelId] + (long)searchState.MaxCycleRangeOffset.Value, out logTime, out startTime, out endTime);
 
-            // matchCycleEndTime is the start time of the cycle at the largest offset. That time,
-            // not its end, is what is checked against the segment below.
-            long matchCycleEndTime = startTime;
-            long maxCycleAdjustedEndTime = adjustedEndTime;
-            if (minCycleStartTime == -1L)
+            // maxCycleLogTime is the log time of the cycle at the largest offset. That time, not
+            // its end, is what is checked against the segment below.
+            long maxCycleLogTime = logTime;
+            long maxCycleEndTime = endTime;
+            if (matchLogTime == -1L)
             {
-                minCycleStartTime = ((_primaryChanId == searchState.SearchInputWithMaxCycleRangeOffset.ChannelId && searchState.MaxCycleRangeOffset.Value == 0) ? startTime : _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, cycle));
+                matchLogTime = ((_primaryChanId == searchState.SearchInputWithMaxCycleRangeOffset.ChannelId && searchState.MaxCycleRangeOffset.Value == 0) ? logTime : _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, cycle));
             }
 
-            // The segment is chosen by the cycle's start time, and the whole window must fit
-            // inside it. Matches spanning two analysis segments are never recorded.
-            _garrezoReview.GetAnalysisSegmentThatHasTime(_primaryChanId, minCycleStartTime, out SegmentTime analysisSegmentThatHasTime);
-            if (matchStartTime < analysisSegmentThatHasTime.StartTime || matchCycleEndTime > analysisSegmentThatHasTime.EndTime)
+            // The segment is chosen by the match's log time, and the log times of the window's
+            // first and last cycles must fit inside it. Matches spanning two analysis segments are never recorded.
+            _garrezoReview.GetAnalysisSegmentThatHasTime(_primaryChanId, matchLogTime, out SegmentTime analysisSegmentThatHasTime);
+            if (minCycleLogTime < analysisSegmentThatHasTime.StartTime || maxCycleLogTime > analysisSegmentThatHasTime.EndTime)
             {
                 return true;
             }
@@ -441,7 +441,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
             float? realTime = null;
             if (_hasRealTimeClause)
             {
-                var realTime1 = _garrezoReview.GetRealTimeFromElapsedTime(minCycleStartTime);
+                var realTime1 = _garrezoReview.GetRealTimeFromElapsedTime(matchLogTime);
 
                 realTime =  realTime1.Hour * 60 * 60 + realTime1.Minute * 60 + realTime1.Second + realTime1.Millisecond / 1000.0f;
             }
@@ -451,33 +451,33 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                 long maxCycleUpdatedVal = maxCycleUpdated;
                 long? num15 = (searchState.MaxCycleRangeOffset != null) ? new long?(cycle + (long)searchState.MaxCycleRangeOffset.GetValueOrDefault()) : null;
                 // When a series run reaches past the normal window end (cycle +
-                // MaxCycleRangeOffset), the match end moves to the adjusted end of the last run
+                // MaxCycleRangeOffset), the match end moves to the end of the last run
                 // cycle. It never shrinks. Only the second GetCycleTimes call's outputs are used.
                 if (maxCycleUpdatedVal > num15.GetValueOrDefault() && num15 != null)
                 {
-                    _garrezoReview.GetCycleTimes(_primaryChanId, cycle, out startTime, out endTime, out adjustedEndTime);
-                    _garrezoReview.GetCycleTimes(_primaryChanId, maxCycleUpdated, out startTime, out endTime, out adjustedEndTime);
-                    if (adjustedEndTime > maxCycleAdjustedEndTime)
+                    _garrezoReview.GetCycleTimes(_primaryChanId, cycle, out logTime, out startTime, out endTime);
+                    _garrezoReview.GetCycleTimes(_primaryChanId, maxCycleUpdated, out logTime, out startTime, out endTime);
+                    if (endTime > maxCycleEndTime)
                     {
-                        maxCycleAdjustedEndTime = adjustedEndTime;
+                        maxCycleEndTime = endTime;
                     }
                 }
 
                 // The stored match is kept inside the analysis segment on both ends.
-                if (matchEndTime < analysisSegmentThatHasTime.StartTime)
+                if (matchStartTime < analysisSegmentThatHasTime.StartTime)
                 {
-                    matchEndTime = analysisSegmentThatHasTime.StartTime;
+                    matchStartTime = analysisSegmentThatHasTime.StartTime;
                 }
 
-                if (maxCycleAdjustedEndTime > analysisSegmentThatHasTime.EndTime)
+                if (maxCycleEndTime > analysisSegmentThatHasTime.EndTime)
                 {
-                    maxCycleAdjustedEndTime = analysisSegmentThatHasTime.EndTime;
+                    maxCycleEndTime = analysisSegmentThatHasTime.EndTime;
                 }
 
-                // The segment is built from the window start, the first cycle's end time and the
-                // adjusted end of the last cycle. It is stored as a System-mode accepted result.
-                MatchResult result4 = new MatchResult(new MatchResultSegment(minCycleStartTime, matchEndTime, maxCycleAdjustedEndTime, MatchResultMode.System, MatchResultType.Accepted), resultDataValues);
-                _resultsRepository.InsertResult(result4);
+                // The segment is built from the log time, the start of the first cycle and the
+                // end of the last cycle. It is stored as a System-mode accepted result.
+                MatchResult result = new MatchResult(new MatchResultSegment(matchLogTime, matchStartTime, maxCycleEndTime, MatchResultMode.System, MatchResultType.Accepted), resultDataValues);
+                _resultsRepository.InsertResult(result);
             }
 
             return true;
