@@ -120,9 +120,9 @@ namespace Garrezo.AdvancedSearch.Models.Engine
             {
                 foreach (KeyValuePair<int, SearchInput> entry in kvp.Value)
                 {
-                    long list = entry.Value.ChannelId;
-                    long cyclesCount = _garrezoReview.GetCyclesCount(list);
-                    searchState.ChanCyclesCountDict[list] = cyclesCount;
+                    long channelId = entry.Value.ChannelId;
+                    long cyclesCount = _garrezoReview.GetCyclesCount(channelId);
+                    searchState.ChanCyclesCountDict[channelId] = cyclesCount;
                 }
             }
 
