@@ -218,7 +218,7 @@ namespace Garrezo.Objects
             {
                 t = string.Format(CED7CB5A2194.C00E28494, settingName, (int)(dataType), settingValue);
             }
-            int num = SqliteDatabase.ExecuteNonQuery(t);
+            SqliteDatabase.ExecuteNonQuery(t);
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace Garrezo.Objects
             if (obj1 == null || Convert.ToInt64(obj1) == 0L)
             {
                 string text1 = string.Format(CED7CB5A2194.C1EA00C69, settingName, 9);
-                int num = SqliteDatabase.ExecuteNonQuery(text1);
+                SqliteDatabase.ExecuteNonQuery(text1);
             }
 
             // Update setting.
@@ -249,7 +249,7 @@ namespace Garrezo.Objects
                 {
                     Value = value
                 });
-                int num = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
 
@@ -345,7 +345,7 @@ namespace Garrezo.Objects
                 if (reader.Read())
                 {
                     buffer1 = new byte[reader.GetBytes(0, 0, null, 0, 0)];
-                    long num1 = reader.GetBytes(0, 0L, buffer1, 0, buffer1.Length);
+                    reader.GetBytes(0, 0L, buffer1, 0, buffer1.Length);
                 }
 
                 // The reader is closed explicitly because it is not in a using block.
@@ -418,11 +418,11 @@ namespace Garrezo.Objects
                 // statements that follow do not meet existing tables.
                 if (IsTableInDatabase(CED7CB5A2194.CFFA9CF65))
                 {
-                    int num1 = SqliteDatabase.ExecuteNonQuery(CED7CB5A2194.CAC32E22D);
-                    int num2 = SqliteDatabase.ExecuteNonQuery(CED7CB5A2194.C536A45A1);
+                    SqliteDatabase.ExecuteNonQuery(CED7CB5A2194.CAC32E22D);
+                    SqliteDatabase.ExecuteNonQuery(CED7CB5A2194.C536A45A1);
                 }
 
-                int num = SqliteDatabase.ExecuteNonQuery(strCreateBinSet);
+                SqliteDatabase.ExecuteNonQuery(strCreateBinSet);
                 SqliteDatabase.ExecuteNonQuery(strCreateBins);
                 // Default band sets are added only right after the tables are created, so they are
                 // never duplicated on later runs.
@@ -478,7 +478,7 @@ namespace Garrezo.Objects
             binSetName = binSetName.Replace(CED7CB5A2194.CED22D656, CED7CB5A2194.C0D184045);
             speciesName = speciesName.Replace(CED7CB5A2194.CED22D656, CED7CB5A2194.C0D184045);
             string query = string.Format(CED7CB5A2194.C3E446579, binSetName, speciesName, is_default);
-            int num = SqliteDatabase.ExecuteNonQuery(query);
+            SqliteDatabase.ExecuteNonQuery(query);
         }
 
         public void AddBin(string binSetName, string binName, float lowerLimit, float upperLimit, int color, int freqComponent)
@@ -486,19 +486,16 @@ namespace Garrezo.Objects
             string query = CED7CB5A2194.C44878A5E;
             query += CED7CB5A2194.C06F599FE;
             query += CED7CB5A2194.CD6DE5C8C;
-            // The variable names do not match their contents: paramBinSetName carries the bin name
-            // and paramName carries the set name. The parameter names, not the variable names,
-            // bind them in the query.
-            var paramBinSetName = SqliteDatabase.CreateParameter(CED7CB5A2194.C7FBB1A31, binName);
+            var paramBinName = SqliteDatabase.CreateParameter(CED7CB5A2194.C7FBB1A31, binName);
             var paramLower = SqliteDatabase.CreateParameter(CED7CB5A2194.C25ADCE42, lowerLimit);
             var paramUpper = SqliteDatabase.CreateParameter(CED7CB5A2194.C99C5B7CB, upperLimit);
             var paramColor = SqliteDatabase.CreateParameter(CED7CB5A2194.C618AD717, color);
             var paramFreqComponent = SqliteDatabase.CreateParameter(CED7CB5A2194.C5E12D57F, freqComponent);
-            var paramName = SqliteDatabase.CreateParameter(CED7CB5A2194.C57530EF2, binSetName);
+            var paramBinSetName = SqliteDatabase.CreateParameter(CED7CB5A2194.C57530EF2, binSetName);
 
-            int num = SqliteDatabase.ExecuteNonQuery(System.Data.CommandType.Text,
+            SqliteDatabase.ExecuteNonQuery(System.Data.CommandType.Text,
                 query,
-                paramBinSetName, paramLower, paramUpper, paramColor, paramFreqComponent, paramName);
+                paramBinName, paramLower, paramUpper, paramColor, paramFreqComponent, paramBinSetName);
         }
 
         /// <summary>
@@ -529,7 +526,7 @@ namespace Garrezo.Objects
             string query = CED7CB5A2194.CF41019CA;
             var paramBinSetName = SqliteDatabase.CreateParameter(CED7CB5A2194.C02F703CF, strDefaultBinSet);
 
-            int num = SqliteDatabase.ExecuteNonQuery(System.Data.CommandType.Text, query, paramBinSetName);
+            SqliteDatabase.ExecuteNonQuery(System.Data.CommandType.Text, query, paramBinSetName);
         }
 
         #endregion Public Methods

@@ -149,7 +149,7 @@ namespace Garrezo.Objects
 					SqliteDatabase.CreateParameter ("@name", strBinSetName),
 					SqliteDatabase.CreateParameter ("@original", strOriginalBinSetName),
 					};
-			var Result = SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
+			SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
 			// If SqliteDatabase.ExecuteNoneQuery doesn't thrown an exception then success.
 		}
 
@@ -160,9 +160,9 @@ namespace Garrezo.Objects
 		public void RemoveAll()
 		{
 			string strQuery = "DELETE FROM Bin";
-			var Result = SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, null);
+			SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, null);
 			strQuery = "DELETE FROM BinSet";
-		    Result = SqliteDatabase.ExecuteNonQuery(CommandType.Text, strQuery, null);
+		    SqliteDatabase.ExecuteNonQuery(CommandType.Text, strQuery, null);
 		}
 
 		/// <summary>
@@ -187,7 +187,7 @@ namespace Garrezo.Objects
 				parameterArray = new DbParameter[] {
 						SqliteDatabase.CreateParameter ("@id", Convert.ToInt32(ID)),
 						};
-				var nQuery = SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
+				SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
 			}
 		}
 
@@ -209,7 +209,7 @@ namespace Garrezo.Objects
 					SqliteDatabase.CreateParameter ("@original", strOriginalBinName),
 					SqliteDatabase.CreateParameter ("@binName", strBinSetName),
 					};
-			var nQuery = SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
+			SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
 		}
 
 		/// <summary>
@@ -223,7 +223,7 @@ namespace Garrezo.Objects
 					SqliteDatabase.CreateParameter ("@binName", strBinSetName),
 					SqliteDatabase.CreateParameter ("@name", strBinName),
 					};
-			var nQuery = SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
+			SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
 		}
 
 		/// <summary>
