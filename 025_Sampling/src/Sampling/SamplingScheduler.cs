@@ -18,7 +18,7 @@ namespace Sampling
     private DateTime _nextScheduledIntervalStartTime;
     private readonly Experiment _experiment;
     private readonly IZalsavioEngine _zalsavioEngine;
-    private long _samplingDurationSec;
+    private long _preSampleSec;
     private SortedDictionary<short, SampleWindow> _scheduledGroups;
     private SortedDictionary<short, SampleWindow>.Enumerator _scheduledGroupsEnum;
     private readonly EventHandler<SamplingManagerEventArgs> _SamplingManagerEvent = null;
@@ -35,7 +35,7 @@ namespace Sampling
       _SamplingManagerEvent = SamplingManagerEvent;
       _nextScheduledIntervalStartTime = DateTime.MaxValue;
     }
-    private long GetAssignedGroupForASubject(SampleWindow scheduledGroup)
+    private long GetMaxPreSampleSeconds(SampleWindow scheduledGroup)
     {
       return SamplingHelpers.GetMaxPreSampleSeconds(_experiment, _zalsavioEngine, scheduledGroup.PendingIds);
     }
@@ -45,14 +45,14 @@ namespace Sampling
 
       // The lead time is the largest one needed by any group and is used as the
       // pre-sample margin for every group.
-      _samplingDurationSec = _scheduledGroups.Values.Max(g => GetAssignedGroupForASubject(g));
+      _preSampleSec = _scheduledGroups.Values.Max(g => GetMaxPreSampleSeconds(g));
 
       // Calculate and store starting interval
-      DateTime scheduledStart_UTC = SamplingHelpers.GetAlignedStartTime(interval, _samplingDurationSec);
+      DateTime scheduledStart_UTC = SamplingHelpers.GetAlignedStartTime(interval, _preSampleSec);
       // The first window starts after the aligned start plus the lead time. Each later group
       // starts one Duration after the group before it, so the windows lie back to back. For
       // example, with three groups and Duration 600 s they start at T, T+600 and T+1200.
-      DateTime SamplingTime = scheduledStart_UTC.AddSeconds(_samplingDurationSec);
+      DateTime SamplingTime = scheduledStart_UTC.AddSeconds(_preSampleSec);
       NextScheduledIntervalStartTime = SamplingTime;
       foreach (KeyValuePair<short, SampleWindow> kvp in _scheduledGroups)
       {
@@ -67,7 +67,7 @@ namespace Sampling
       // The enumerator is left on the first group, which CheckDequeueSchedule reads through
       // Current. The groups are not empty here, because TryBuildGroups returns false when there
       // are none.
-      bool moveNext = _scheduledGroupsEnum.MoveNext();
+      _scheduledGroupsEnum.MoveNext();
     }
     private void CheckDequeueSchedule()
     {
@@ -78,7 +78,7 @@ namespace Sampling
         // A group is started once its start time is within the sampling duration plus five seconds
         // of now, so a tick that runs before the start still catches it. The five seconds is the
         // assumed gap between Tick calls; if ticks come further apart, a start can be late.
-        if (enqueueDelay.TotalSeconds <= _samplingDurationSec + 5) // Our checking cycle time
+        if (enqueueDelay.TotalSeconds <= _preSampleSec + 5) // Our checking cycle time
         {
           // An EndTime of DateTime.MaxValue marks a group that has not been started in this
           // interval. Setting a real EndTime here keeps later ticks from starting the same group
@@ -121,7 +121,7 @@ namespace Sampling
             {
               _scheduledGroupsEnum.Dispose();
               _scheduledGroupsEnum = _scheduledGroups.GetEnumerator();
-              bool moveNext = _scheduledGroupsEnum.MoveNext();
+              _scheduledGroupsEnum.MoveNext();
             }
           }
         }
