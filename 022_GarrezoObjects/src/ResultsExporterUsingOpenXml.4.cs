@@ -352,7 +352,7 @@ namespace Garrezo.Objects
 						// double division yields NaN or infinity before the cast to int.
 						if (nRows % 100 == 0)
 						{
-							var portion = (int)(((double)nRows / (double)totalRows) * 100);
+							var portion = (int)((double)nRows / totalRows * 100);
 							ReportScaledProgress(progress, string.Format("Exporting data for results {0} row {1} ({2}%)", label, nRows, portion), portion, null, null);
 						}
 
@@ -451,7 +451,7 @@ namespace Garrezo.Objects
 
 					if (writtenRows % 100 == 0)
 					{
-						var percent = (int)((double)writtenRows / (double)expectedRows * 100);
+						var percent = (int)((double)writtenRows / expectedRows * 100);
 						ReportScaledProgress(progress, string.Format("Exporting data for results {0} row {1} ({2}%)", label, writtenRows, percent), percent, null, null);
 					}
 				} while (rowData.Count > 0);
