@@ -48,7 +48,7 @@ namespace Garrezo.UI.Controls
                 _parentWindow = Window.GetWindow(this);
                 _parentWindow.Activated += parentWindow_Activated;
                 _parentWindow.Deactivated += parentWindow_Deactivated;
-                _parentWindow.LocationChanged += parenWindow_LocationChanged;
+                _parentWindow.LocationChanged += parentWindow_LocationChanged;
 
                 // Every visual ancestor is watched, so layout shifts inside the window also
                 // re-place the popup. The list lets Unloaded detach each one.
@@ -75,7 +75,7 @@ namespace Garrezo.UI.Controls
             {
                 _parentWindow.Activated -= parentWindow_Activated;
                 _parentWindow.Deactivated -= parentWindow_Deactivated;
-                _parentWindow.LocationChanged -= parenWindow_LocationChanged;
+                _parentWindow.LocationChanged -= parentWindow_LocationChanged;
 
                 foreach (var element in _layoutSubscribedElements)
                 {
@@ -98,7 +98,7 @@ namespace Garrezo.UI.Controls
             RefreshBaseIsOpen();
         }
 
-        private void parenWindow_LocationChanged(object sender, EventArgs e)
+        private void parentWindow_LocationChanged(object sender, EventArgs e)
         {
             RefreshPosition();
         }
