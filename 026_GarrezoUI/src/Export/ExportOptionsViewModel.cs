@@ -22,24 +22,24 @@ namespace Garrezo.UI.Export {
             using (var resultsDatabase = new ResultsDatabase(Experiment.CurrExperiment, Experiment.CurrExperiment.GlobalSettings.ExperimentTimeZoneID)) {
                 // The earliest result time seeds the displayed start, and the latest result time
                 // seeds the displayed end.
-                DateTime? max = resultsDatabase.MinResultTime;
+                DateTime? earliest = resultsDatabase.MinResultTime;
                 _experimentTimeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(Experiment.CurrExperiment.GlobalSettings.ExperimentTimeZoneID);
-                if (max.HasValue) {
-                    if (max.Value.Kind != DateTimeKind.Utc)
+                if (earliest.HasValue) {
+                    if (earliest.Value.Kind != DateTimeKind.Utc)
                         throw new Exception("Max Date time for filtering has to be retrieved as UTC");
                     // A stored earliest time of DateTime.MinValue marks results with invalid
                     // dates.
-                    if (max.Value == DateTime.MinValue) {
+                    if (earliest.Value == DateTime.MinValue) {
                         ContainsInvalidDates = true;
                     }
-                    DisplayableStartDateTime = TimeZoneInfo.ConvertTimeFromUtc(max.Value.ToUniversalTime(), _experimentTimeZoneInfo);                    
+                    DisplayableStartDateTime = TimeZoneInfo.ConvertTimeFromUtc(earliest.Value.ToUniversalTime(), _experimentTimeZoneInfo);                    
                 }
-                var min = resultsDatabase.MaxResultTime;
-                if (min.HasValue) {
-                    if (min.Value.Kind != DateTimeKind.Utc)
+                var latest = resultsDatabase.MaxResultTime;
+                if (latest.HasValue) {
+                    if (latest.Value.Kind != DateTimeKind.Utc)
                         throw new Exception("Max Date time for filtering has to be retrieved as UTC");                    
                     
-                    DisplayableEndDateTime  = TimeZoneInfo.ConvertTimeFromUtc(min.Value.ToUniversalTime(), _experimentTimeZoneInfo);
+                    DisplayableEndDateTime  = TimeZoneInfo.ConvertTimeFromUtc(latest.Value.ToUniversalTime(), _experimentTimeZoneInfo);
                 }
             }
             
