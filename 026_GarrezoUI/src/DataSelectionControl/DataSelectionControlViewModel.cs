@@ -1496,7 +1496,7 @@ namespace Garrezo.UI.DataSelectionControl
                 {
                     // Percent of the load limit, not of the study. For example, 1.5 GB of the
                     // default 3 GB shows 50.
-                    return (double)_channelSegmentSelectionTracker.TotalSize / (double)DataLoadingThreshold() * 100.0;
+                    return (double)_channelSegmentSelectionTracker.TotalSize / DataLoadingThreshold() * 100.0;
                 }
 
                 return 0.0f;
