@@ -1037,8 +1037,8 @@ namespace Garrezo.UI.DataSelectionControl
             // SelectedSubjects never returns null, so this branch does not run.
             if (subjects == null)
             {
-                var channelSigmentList = new List<ChannelSegment>();
-                _channelSegmentSelectionTracker.ReplaceAll(channelSigmentList);
+                var channelSegmentList = new List<ChannelSegment>();
+                _channelSegmentSelectionTracker.ReplaceAll(channelSegmentList);
             }
             else
             {
