@@ -78,7 +78,7 @@ namespace Garrezo.UI
         public static bool? DisplayVariabilityWindow()
         {
             // The backup is taken every time, immediately before the modal dialog opens.
-            _pgUiWindow.Vm.BackupPgDefintions();
+            _pgUiWindow.Vm.BackupPgDefinitions();
             return _pgUiWindow.ShowDialog();
         }
  

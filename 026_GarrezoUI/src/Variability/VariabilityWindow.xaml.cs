@@ -9,7 +9,7 @@ namespace Garrezo.UI.Variability
     /// <summary>
     /// Editor of the variability (HRV) definitions. The host fills Vm through VariabilityUiInterop,
     /// shows the window modally and reads the definitions back when it returns true; Cancel puts
-    /// back the copies taken by BackupPgDefintions.
+    /// back the copies taken by BackupPgDefinitions.
     /// </summary>
     public partial class VariabilityWindow : Window
     {

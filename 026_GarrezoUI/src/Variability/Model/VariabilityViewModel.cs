@@ -96,7 +96,7 @@ namespace Garrezo.UI.Variability.Model
       /// <summary>
       /// Creates a copy of existing pg definitiosn into PgDefintiosBackup for restoring them if somethign goes wrong.
       /// </summary>
-      public void BackupPgDefintions()
+      public void BackupPgDefinitions()
       {
          PgDefinitionsBackup.Clear();
          foreach (PgDefinition def in PgDefinitions)
@@ -114,7 +114,7 @@ namespace Garrezo.UI.Variability.Model
       }
 
       /// <summary>
-      /// Puts back the copies taken by BackupPgDefintions (the editor's Cancel).
+      /// Puts back the copies taken by BackupPgDefinitions (the editor's Cancel).
       /// </summary>
       public void RestorePgDefinitions()
       {
@@ -122,7 +122,7 @@ namespace Garrezo.UI.Variability.Model
          PgDefinitions.Clear();
          foreach (PgDefinition def in PgDefinitionsBackup)
             PgDefinitions.Add(def);
-         BackupPgDefintions();
+         BackupPgDefinitions();
          OnPropertyChanged("CurrentPgDefinition");
       }
 
