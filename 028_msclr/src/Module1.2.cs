@@ -769,22 +769,22 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int CopyRecordBuffer(a.RecordBuffer* _Destination, sbyte* _Source, ulong _Count)
     {
-        return strncpy_s((sbyte*)_Destination, (ulong)21L, _Source, _Count);
+        return strncpy_s((sbyte*)_Destination, 21, _Source, _Count);
     }
 
     internal static unsafe int CopyChannelRecord(a.ChannelRecord* _Destination, sbyte* _Source, ulong _Count)
     {
-        return strncpy_s((sbyte*)_Destination, (ulong)20L, _Source, _Count);
+        return strncpy_s((sbyte*)_Destination, 20, _Source, _Count);
     }
 
     internal static unsafe int CopyLabelRecord(a.LabelRecord* _Destination, sbyte* _Source, ulong _Count)
     {
-        return strncpy_s((sbyte*)_Destination, (ulong)9L, _Source, _Count);
+        return strncpy_s((sbyte*)_Destination, 9, _Source, _Count);
     }
 
     internal static unsafe int CopyDescriptionRecord(a.DescriptionRecord* _Destination, sbyte* _Source, ulong _Count)
     {
-        return strncpy_s((sbyte*)_Destination, (ulong)50L, _Source, _Count);
+        return strncpy_s((sbyte*)_Destination, 50, _Source, _Count);
     }
 
     internal static unsafe NativeInterop.StringBuffer* IdentityStringBuffer(NativeInterop.StringBuffer* _Arg)
