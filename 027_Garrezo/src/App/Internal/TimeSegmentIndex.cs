@@ -95,12 +95,11 @@ namespace App.Internal
             {
                 foreach (SuperEntry item in blockListEntries)
                 {
-                    SuperEntry cursor = item;
                     // Half-open range, and the first match in insertion order wins. A block from
                     // 10:00 to 10:05 covers 10:04:59 but not 10:05.
-                    if (cursor.Start <= date && cursor.End > date)
+                    if (item.Start <= date && item.End > date)
                     {
-                        return cursor.Address;
+                        return item.Address;
                     }
                 }
             }
@@ -119,7 +118,6 @@ namespace App.Internal
             // share a start time; the same holds for end times below.
             sortedList.Add(segment.Start, segment);
 
-            sortedList = null;
             if (!LatestTimeSegments.TryGetValue(segment.ChannelId, out sortedList))
             {
                 sortedList = new SortedList<DateTime, ChannelTimeSegment>();
@@ -140,7 +138,7 @@ namespace App.Internal
                     // The key must be replaced, because SortedList does not reorder when End
                     // changes. If newEndTime is already a key, Add throws after the old key is
                     // gone.
-                    bool result = sortedList.Remove(oldEndTime);
+                    sortedList.Remove(oldEndTime);
                     sortedList.Add(newEndTime, value);
                     return true;
                 }
@@ -159,7 +157,7 @@ namespace App.Internal
                     // Only the start-keyed list is re-keyed; the end-keyed list still holds this
                     // segment under its end time.
                     value.Start = newStartTime;
-                    bool result = sortedList.Remove(oldStartTime);
+                    sortedList.Remove(oldStartTime);
                     sortedList.Add(newStartTime, value);
                     return true;
                 }
@@ -196,17 +194,17 @@ namespace App.Internal
                 (List<SuperEntry> list) => list);
         }
 
-        internal void AddBlockEntry(SuperEntry BlockListEntry)
+        internal void AddBlockEntry(SuperEntry blockListEntry)
         {
             List<SuperEntry> list;
-            if (!BlockListEntries.TryGetValue(BlockListEntry.ChannelId, out list))
+            if (!BlockListEntries.TryGetValue(blockListEntry.ChannelId, out list))
             {
                 list = new List<SuperEntry>(10);
-                BlockListEntries.Add(BlockListEntry.ChannelId, list);
+                BlockListEntries.Add(blockListEntry.ChannelId, list);
             }
             // Entries keep insertion order with no overlap or duplicate check; GetBlockAddress
             // relies on that order.
-            list.Add(BlockListEntry);
+            list.Add(blockListEntry);
         }
     }
 }

@@ -74,7 +74,6 @@ namespace App.Internal
                 foreach (SuperEntry entry in channelBounds.Values)
                     superEntry.AddBlockEntry(entry);
 
-            channelBounds = null;
             channelBounds = new Dictionary<long, SuperEntry>();
 
         }
