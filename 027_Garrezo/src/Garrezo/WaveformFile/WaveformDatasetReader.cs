@@ -84,7 +84,7 @@ namespace Garrezo.WaveformFile
                 {
                     wfr = new WaveformFileReader();
 
-                    var ready = wfr.OpenWaveformFile(f);
+                    wfr.OpenWaveformFile(f);
 
 
                     if (channelIDs == null)
@@ -143,8 +143,7 @@ namespace Garrezo.WaveformFile
         //get a list of subject ids
         public IEnumerable<long> GetSubjectIds()
         {
-            var retVal = _waveReaders.Select(y => y.SubjectId).Distinct().OrderBy(z => z).ToList();
-            return retVal;
+            return _waveReaders.Select(y => y.SubjectId).Distinct().OrderBy(z => z).ToList();
         }
 
         /// <summary>
@@ -177,30 +176,27 @@ namespace Garrezo.WaveformFile
 
         public IEnumerable<long> GetChannelIds()
         {
-            var retVal = _waveReaders.SelectMany(y => { return y.GetChannelIds(); }).Distinct().OrderBy(z => z).ToList();
-            return retVal;
+            return _waveReaders.SelectMany(y => y.GetChannelIds()).Distinct().OrderBy(z => z).ToList();
         }
 
         //get a list of channels for a subject
         public IEnumerable<long> GetChannelIds(long subjectId)
         {
-            var retVal = _waveReaders.Where(x => x.SubjectId == subjectId).SelectMany(y => { return y.GetChannelIds(); }).Distinct().OrderBy(z => z).ToList();
-            return retVal;
+            return _waveReaders.Where(x => x.SubjectId == subjectId).SelectMany(y => y.GetChannelIds()).Distinct().OrderBy(z => z).ToList();
         }
 
         public IEnumerable<TimeSegment> GetChannelTimeSegments(long channelId)
         {
             // Segments from all files are combined, so one channel spread over several files gives
             // joined segments.
-            return TimeSegment.SortAndJoinSegments(_waveReaders.SelectMany(y => { return y.GetChannelTimeSegments(channelId); }));
+            return TimeSegment.SortAndJoinSegments(_waveReaders.SelectMany(y => y.GetChannelTimeSegments(channelId)));
         }
 
         //get a list of possible timezones
         public IEnumerable<string> GetTimeZoneIds()
         {
             // The order of the zones follows the order of the files; the list is not sorted.
-            var retVal = _waveReaders.Select(x => { return x.TimeZoneID; }).Distinct().ToList();
-            return retVal;
+            return _waveReaders.Select(x => x.TimeZoneID).Distinct().ToList();
         }
 
         /// <summary>

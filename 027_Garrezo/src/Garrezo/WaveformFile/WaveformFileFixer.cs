@@ -68,7 +68,7 @@ namespace Garrezo.WaveformFile
                 try
                 {
                     var tmpWaveformFileReader = new WaveformFileReader();
-                    bool isOld = tmpWaveformFileReader.OpenWaveformFile(fileName);
+                    tmpWaveformFileReader.OpenWaveformFile(fileName);
                     // Only files with both endpoints set to real times go into the available
                     // spans; a file with any endpoint at MinValue or MaxValue is still tracked.
                     if (tmpWaveformFileReader.EarliestFileTime != DateTime.MinValue && 

@@ -790,7 +790,7 @@ namespace Garrezo.WaveformFile
                 // being repaired.
                 mChannelListStarted = true;
                 reader.OpenWaveformFile(mFilePath);
-                var success = reader.BuildHelperSuperBlockList();
+                reader.BuildHelperSuperBlockList();
 
                 mBlockEntryList = reader.GetBlockEntries();
 
