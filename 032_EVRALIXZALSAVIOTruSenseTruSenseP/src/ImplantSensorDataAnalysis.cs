@@ -98,9 +98,9 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
                 // The cursor is reset to zero so the command id is read from the start of the
                 // buffer whatever its previous position.
                 value.Cursor = 0;
-                uint MsgId = MxMessage.CommandIdOf(value);
+                uint msgId = MxMessage.CommandIdOf(value);
                 // Only the implant sensor data message id 33556993 (0x2000A01) is accepted.
-                if (MsgId != 33556993 )
+                if (msgId != NgDtaImplantSensorData.COMMAND_CODE)
                     throw new DacssExceptionInvalidValue(nameof(value), "invalid MsgId");
 
                 NgMsg = new NgDtaImplantSensorDataVector(value);
