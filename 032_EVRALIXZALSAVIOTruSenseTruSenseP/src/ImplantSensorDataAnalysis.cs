@@ -17,8 +17,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
         private readonly Vector<float>[] _channelValues = new Vector<float>[NumChannels];
 
         /// <summary>
-        /// Pooled scratch buffer reused for every Log3 decode, so one instance must not be used
-        /// from several threads at once.
+        /// Pooled scratch buffer reused for every Packed12Bit decode, so one instance must not be
+        /// used from several threads at once.
         /// </summary>
         private readonly ByteVector _threeByteData = PoolableObject<ByteVector>.Factory();
 
@@ -119,15 +119,15 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 
             int itemIndex= 0;
             // Sums the sizes of all earlier channels to find where this channel starts in the data
-            // block, in bytes for Log3 and in items otherwise.
+            // block, in bytes for Packed12Bit and in items otherwise.
             for (int i = 0; i < channel; i++)
             {
                 var count = msg.ChannelItemCount(i);
                 switch (format)
                 {
-                    case 0:  // OutputDataFormats.Log3
-                        // Log3 packs two 12-bit samples into 3 bytes, and an odd last sample takes
-                        // 2 bytes; for example, 5 samples take 5/2*3 + 1*2 = 8 bytes.
+                    case 0:  // OutputDataFormats.Packed12Bit
+                        // Packed12Bit packs two 12-bit samples into 3 bytes, and an odd last sample
+                        // takes 2 bytes; for example, 5 samples take 5/2*3 + 1*2 = 8 bytes.
                         itemIndex += (count / 2 * 3 + count % 2 * 2);
                         break;
                     default:
@@ -141,7 +141,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
             {
                 switch (format)
                 {
-                    case 0:  // OutputDataFormats.Log3
+                    case 0:  // OutputDataFormats.Packed12Bit
                         int count = itemIndex + itemCount / 2 * 3 + itemCount % 2 * 2;
                         _threeByteData.Clear();
                         // The bytes are copied from data offset 0 up to the end of this channel,
@@ -165,7 +165,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
                         }
                         break;
 
-                    case 1:  // OutputDataFormats.Shorts
+                    case 1:  // OutputDataFormats.Unpacked16Bit
                         foreach (short val in msg.DataAsInts(itemIndex, itemCount))
                             channelValue.Add(val);
                         break;
@@ -192,7 +192,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 
         /// <summary>
         /// Fills channelAverages[0..11] with per-channel means. Channels with no items get NaN, and
-        /// Log3 messages leave the array untouched.
+        /// Packed12Bit messages leave the array untouched.
         /// </summary>
         public void ChannelAverage(Double[] channelAverages)
         {
@@ -207,9 +207,9 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
             if (channelAverages.Length < NumChannels)
                 throw new DacssExceptionInvalidValue("channelAverages", "not enough elements in array");
 
-            // This return comes before the NaN fill, so for Log3 data the caller's array keeps its
-            // previous values.
-            if (data.OutputMode == 0)   // OutputDataFormats.Log3
+            // This return comes before the NaN fill, so for Packed12Bit data the caller's array keeps
+            // its previous values.
+            if (data.OutputMode == 0)   // OutputDataFormats.Packed12Bit
                 return;
            
             for (int i = 0; i < NumChannels; i++)
