@@ -155,13 +155,13 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
             channelInfo.Init();
             // Copies references only, so the clone's collections are new but hold the same family
             // and gain items as the original.
-            foreach (ChannelSignalFamilys current in _channelFamilies)
+            foreach (ChannelSignalFamilys family in _channelFamilies)
             {
-                channelInfo.ChannelFamilies.Add(current);
+                channelInfo.ChannelFamilies.Add(family);
             }
-            foreach (BioPotentialGain current2 in _bioPotentialGains)
+            foreach (BioPotentialGain gain in _bioPotentialGains)
             {
-                channelInfo.BioPotentialGains.Add(current2);
+                channelInfo.BioPotentialGains.Add(gain);
             }
             return channelInfo;
         }

@@ -305,9 +305,9 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
         {
             // ToList takes a snapshot of the ignored implants first, because removing items from
             // Implants while enumerating it directly would throw.
-            foreach (var ignoredImplants in Implants.Where(implant => implant.IsIgnored).ToList())
+            foreach (var ignoredImplant in Implants.Where(implant => implant.IsIgnored).ToList())
             {
-                bool result = Implants.Remove(ignoredImplants);
+                Implants.Remove(ignoredImplant);
             }
         }
     }
