@@ -85,6 +85,36 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void ClonedDefinitionKeepsItsChannelTypes()
+        {
+            EdemDataFolder.Use();
+            var definition = EDemProductDefinitionResource.Resource;
+            var clone = definition.CloneMe();
+            Assert.NotEmpty(definition.EDemChannelTypes);
+            Assert.Equal(definition.EDemChannelTypes.Count, clone.EDemChannelTypes.Count);
+            Assert.True(clone.Validate(), clone.ErrorListText());
+        }
+
+        [Fact]
+        public void ReceiverZonesSurviveBeingSetToThemselves()
+        {
+            EdemDataFolder.Use();
+            var receiver = EDemProductDefinitionResource.Resource.Receivers.First(r => r.ActivityZones.Count > 0).CloneMe();
+            var zones = receiver.ActivityZones.Select(z => z.ToString()).ToList();
+            receiver.ActivityZones = receiver.ActivityZones;
+            Assert.Equal(zones, receiver.ActivityZones.Select(z => z.ToString()));
+        }
+
+        [Fact]
+        public void UnknownImplantModelIsStillAnErrorWhenValidatedAgain()
+        {
+            var implant = EdemDataFolder.Implant(5);
+            implant.Model = 999;
+            Assert.Contains(EDemConfigValidationErrors.PropNameModelUnknownError, implant.ValidateThisObject(false));
+            Assert.Contains(EDemConfigValidationErrors.PropNameModelUnknownError, implant.ValidateThisObject(false));
+        }
+
+        [Fact]
         public void ChannelCalibrationsTakeTheSignalTypeDefaults()
         {
             var implant = EdemDataFolder.Implant(5);

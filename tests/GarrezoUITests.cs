@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Windows.Forms;
 using Garrezo.Objects;
 using Garrezo.UI;
 using Garrezo.UI.Controls;
 using Garrezo.UI.SubjectConfig;
+using Garrezo.UI.Variability;
 using Xunit;
 
 namespace Garrezo.Tests
@@ -171,6 +174,46 @@ namespace Garrezo.Tests
             last.IsDigitalDisplayEnabled = false;
             Assert.False(parameters[32].IsDigitalDisplayEnabled);
             Assert.Single(ui.Notices);
+        }
+
+        [Fact]
+        public void VariabilityDefinitionReadsBackFractionalRatesUnderACommaDecimalCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                // Its constructors build the bin set, whose colours are WPF types.
+                var definition = (PgDefinition)FormatterServices.GetUninitializedObject(typeof(PgDefinition));
+                definition.Rate = 50.5;
+                definition.MinFrequency = 0.5;
+                definition.MaxFrequency = 4.5;
+
+                Assert.Equal(50.5, definition.Rate);
+                Assert.Equal(0.5, definition.MinFrequency);
+                Assert.Equal(4.5, definition.MaxFrequency);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void ExportDateFilterTurnsExperimentZoneTimesIntoUtc()
+        {
+            // The view model's constructor opens the results database and WPF views; only the
+            // zone and the shown times matter here.
+            var type = typeof(ParserSegmentConverter.ManagedParserSegment).Assembly.GetType("Garrezo.UI.Export.ExportOptionsViewModel", true);
+            var options = (IExportOptionsRetriever)FormatterServices.GetUninitializedObject(type);
+            var zone = TimeZoneInfo.CreateCustomTimeZone("Experiment", TimeSpan.FromHours(5), "Experiment", "Experiment");
+            type.GetField("_experimentTimeZoneInfo", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(options, zone);
+            type.GetProperty("DisplayableStartDateTime").SetValue(options, TimeZoneInfo.ConvertTimeFromUtc(new DateTime(2024, 3, 1, 6, 0, 0, DateTimeKind.Utc), zone));
+            type.GetProperty("DisplayableEndDateTime").SetValue(options, new DateTime(2024, 3, 1, 23, 30, 0));
+
+            Assert.Equal(new DateTime(2024, 3, 1, 6, 0, 0), options.StartDateTime);
+            Assert.Equal(new DateTime(2024, 3, 1, 18, 30, 0), options.EndDateTime);
+            Assert.Equal(DateTimeKind.Utc, options.EndDateTime.Kind);
         }
     }
 }

@@ -97,12 +97,12 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
             return _validationParams[name.ToLower()];
         }
 
-        public float ValidationParamAsfloat(string name)
+        public float ValidationParamAsFloat(string name)
         {
             string paramValue = this.ValidationParamAsString(name);
             if (!string.IsNullOrWhiteSpace(paramValue))
             {
-                return (float)System.Convert.ToDouble(paramValue);
+                return (float)System.Convert.ToDouble(paramValue, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             return Single.NaN;

@@ -149,7 +149,7 @@ namespace Garrezo.Objects
 					SqliteDatabase.CreateParameter ("@name", strBinSetName),
 					SqliteDatabase.CreateParameter ("@original", strOriginalBinSetName),
 					};
-			var Result = SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
+			SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
 			// If SqliteDatabase.ExecuteNoneQuery doesn't thrown an exception then success.
 		}
 
@@ -160,9 +160,9 @@ namespace Garrezo.Objects
 		public void RemoveAll()
 		{
 			string strQuery = "DELETE FROM Bin";
-			var Result = SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, null);
+			SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, null);
 			strQuery = "DELETE FROM BinSet";
-		    Result = SqliteDatabase.ExecuteNonQuery(CommandType.Text, strQuery, null);
+		    SqliteDatabase.ExecuteNonQuery(CommandType.Text, strQuery, null);
 		}
 
 		/// <summary>
@@ -187,7 +187,7 @@ namespace Garrezo.Objects
 				parameterArray = new DbParameter[] {
 						SqliteDatabase.CreateParameter ("@id", Convert.ToInt32(ID)),
 						};
-				var nQuery = SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
+				SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
 			}
 		}
 
@@ -203,10 +203,13 @@ namespace Garrezo.Objects
 			strQuery += " WHERE Name=@original AND BinSetID=(SELECT ID FROM BinSet WHERE Name=@binName)";
 			DbParameter[] parameterArray = new DbParameter[] {
 					SqliteDatabase.CreateParameter ("@name", strBinName),
+					SqliteDatabase.CreateParameter ("@lower", lowerLimit),
+					SqliteDatabase.CreateParameter ("@upper", upperLimit),
+					SqliteDatabase.CreateParameter ("@color", color),
 					SqliteDatabase.CreateParameter ("@original", strOriginalBinName),
 					SqliteDatabase.CreateParameter ("@binName", strBinSetName),
 					};
-			var nQuery = SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
+			SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
 		}
 
 		/// <summary>
@@ -220,7 +223,7 @@ namespace Garrezo.Objects
 					SqliteDatabase.CreateParameter ("@binName", strBinSetName),
 					SqliteDatabase.CreateParameter ("@name", strBinName),
 					};
-			var nQuery = SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
+			SqliteDatabase.ExecuteNonQuery (CommandType.Text, strQuery, parameterArray);
 		}
 
 		/// <summary>
@@ -233,9 +236,9 @@ namespace Garrezo.Objects
 			{
 				// Each single quote in fullPath is doubled so that it is read as part of the SQL
 				// string literal.
-				string strQuery = "SELECT name FROM sqlite_master WHERE type='table' AND name='" + fullPath.Replace("'", "''");
+				string strQuery = "SELECT name FROM sqlite_master WHERE type='table' AND name='" + fullPath.Replace("'", "''") + "'";
 				DataSet ds = SqliteDatabase.ExecuteDataset(strQuery);
-				if ((ds != null) && (ds.Tables.Count > 0))
+				if ((ds != null) && (ds.Tables.Count > 0) && (ds.Tables[0].Rows.Count > 0))
 				{
 					return true;
 				}

@@ -315,11 +315,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
 			{
 				// The setter copies each item in rather than keeping the given collection, so the
 				// caller's list and its items are never shared with this implant.
+				var incoming = value != null ? value.ToList() : null;
 				_channels.Clear();
 
 				if (value != null)
 				{
-					foreach (ConfigChannel ci in value)
+					foreach (ConfigChannel ci in incoming)
 					{
 						_channels.Add((ConfigChannel)ci.CloneMe());
 					}
@@ -345,10 +346,10 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
 					return allChannels;
 				}
 
-				// Pairs channels with the model's channel table by position, so that table must
-				// have at least as many entries as Channels; only channels marked implemented are
+				// Pairs channels with the model's channel table by position; channels beyond the
+				// end of that table are skipped, and only channels marked implemented are
 				// returned.
-				for (var i = 0; i < Channels.Count; ++i)
+				for (var i = 0; i < Channels.Count && i < imInfo.Channels.Count(); ++i)
 				{
 					var config = Channels[i];
 					if (imInfo.Channels[i].IsImplemented)
@@ -438,11 +439,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
 			set
 			{
 				// Same copy-in rule as Channels; the caller's items are cloned, not kept.
+				var incoming = value != null ? value.ToList() : null;
 				_softChannels.Clear();
 
 				if (value != null)
 				{
-					foreach (ConfigSoftChannel ci in value)
+					foreach (ConfigSoftChannel ci in incoming)
 					{
 						_softChannels.Add((ConfigSoftChannel)ci.CloneMe());
 					}

@@ -496,8 +496,8 @@ namespace Garrezo.UI.DataSelectionControl
         }
 
         /// <summary>
-        /// Returns false only when the user must stay in the dialog: an empty name, or a refused
-        /// overwrite. When saving is off it returns true and writes nothing.
+        /// Returns false only when the user must stay in the dialog: an empty name, a refused
+        /// overwrite, or a failed write. When saving is off it returns true and writes nothing.
         /// </summary>
         private bool SaveDefinitions()
         {
@@ -542,7 +542,16 @@ namespace Garrezo.UI.DataSelectionControl
             // The live _currentDefinition object is stored, not a copy. Later edits in this dialog
             // change the stored entry too.
             StoredDefinitions.Add(_currentDefinition);
-            DefinitionModelSerializer.SaveDefinitionsForExperiment(StoredDefinitions.ToList());
+            try
+            {
+                DefinitionModelSerializer.SaveDefinitionsForExperiment(StoredDefinitions.ToList());
+            }
+            catch (Exception ex)
+            {
+                StoredDefinitions.Remove(_currentDefinition);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
+            }
 
             return true;
         }
@@ -980,6 +989,14 @@ namespace Garrezo.UI.DataSelectionControl
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                if (_experimentTimeZoneInfo.IsInvalidTime(_selectedStartTimeLocal))
+                {
+                    _selectedStartTimeLocal = TimeZoneInfo.ConvertTimeFromUtc(CurrentDefinition.StartTime, _experimentTimeZoneInfo);
+                }
+                if (_experimentTimeZoneInfo.IsInvalidTime(_selectedEndTimeLocal))
+                {
+                    _selectedEndTimeLocal = TimeZoneInfo.ConvertTimeFromUtc(CurrentDefinition.EndTime, _experimentTimeZoneInfo);
+                }
             }
 
             OnPropertyChanged(() => SelectedStartTimeLocal);
@@ -1020,8 +1037,8 @@ namespace Garrezo.UI.DataSelectionControl
             // SelectedSubjects never returns null, so this branch does not run.
             if (subjects == null)
             {
-                var channelSigmentList = new List<ChannelSegment>();
-                _channelSegmentSelectionTracker.ReplaceAll(channelSigmentList);
+                var channelSegmentList = new List<ChannelSegment>();
+                _channelSegmentSelectionTracker.ReplaceAll(channelSegmentList);
             }
             else
             {
@@ -1479,7 +1496,7 @@ namespace Garrezo.UI.DataSelectionControl
                 {
                     // Percent of the load limit, not of the study. For example, 1.5 GB of the
                     // default 3 GB shows 50.
-                    return (double)_channelSegmentSelectionTracker.TotalSize / (double)DataLoadingThreshold() * 100.0;
+                    return (double)_channelSegmentSelectionTracker.TotalSize / DataLoadingThreshold() * 100.0;
                 }
 
                 return 0.0f;
@@ -1613,12 +1630,11 @@ namespace Garrezo.UI.DataSelectionControl
                 }
                 else
                 {
-                    DataLimitationMessage = string.Empty;
+                    UpdateDataLimitationMessage();
                 }
 
-                // IsValid also reflects messages from earlier size or sample-rate checks only if
-                // ValidateSegments passed. A success here clears the message, even though size was
-                // not rechecked.
+                // A failed ValidateSegments shows its error; a success rechecks size and sample
+                // rates.
                 isValid = IsValid;
             }
 

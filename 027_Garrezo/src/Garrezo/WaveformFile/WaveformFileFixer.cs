@@ -59,7 +59,7 @@ namespace Garrezo.WaveformFile
             _availableTimesList = new List<Tuple<DateTime, DateTime>>();
             _zeroTimeSecondsList = new List<DateTime>();
 
-            // Starts at MaxValue so the first file's earliest time always replaces it; with no
+            // Starts at MaxValue so the first file's real earliest time always replaces it; with no
             // readable files TimeZero stays MaxValue.
             TimeZero = DateTime.MaxValue;
             var   fileNames = Directory.GetFiles(directory, "*." + FileSearchExtension);
@@ -68,7 +68,7 @@ namespace Garrezo.WaveformFile
                 try
                 {
                     var tmpWaveformFileReader = new WaveformFileReader();
-                    bool isOld = tmpWaveformFileReader.OpenWaveformFile(fileName);
+                    tmpWaveformFileReader.OpenWaveformFile(fileName);
                     // Only files with both endpoints set to real times go into the available
                     // spans; a file with any endpoint at MinValue or MaxValue is still tracked.
                     if (tmpWaveformFileReader.EarliestFileTime != DateTime.MinValue && 
@@ -89,7 +89,7 @@ namespace Garrezo.WaveformFile
                     {
                         GarrezoLogger.ErrorFormat( "Time zone id of the existing file {0} does not match current file's time zone id" , tmpWaveformFileReader.FilePath);
                                 }
-                    if (TimeZero > tmpWaveformFileReader.EarliestFileTime)
+                    if (TimeZero > tmpWaveformFileReader.EarliestFileTime && tmpWaveformFileReader.EarliestFileTime != DateTime.MinValue)
                     {
                         TimeZero = tmpWaveformFileReader.EarliestFileTime;
                     }
