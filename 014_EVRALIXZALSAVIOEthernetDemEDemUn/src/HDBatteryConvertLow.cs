@@ -43,7 +43,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemUnitConversion
                 {
                     // Integer 1000 is promoted to float, so this divides slot 1 without
                     // truncation.
-                    _calc = UnitVar[3] / UnitVar[4] + UnitVar[5] + UnitVar[1] / (int)1000;
+                    _calc = UnitVar[3] / UnitVar[4] + UnitVar[5] + UnitVar[1] / 1000;
                 }
             }
             return ret;

@@ -35,11 +35,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemUnitConversion
             if (UnitConversionError.UCERR_NONE == ret)
             {
                 // Counts are x and values are y; both copies hold three entries.
-                var adcallvalues = variables.Skip(3).Take(3).ToArray();
-                var calvalues = variables.Take(3).ToArray();
+                var adcCalValues = variables.Skip(3).Take(3).ToArray();
+                var calValues = variables.Take(3).ToArray();
                 // The fit writes into the existing Coefs array, since coefficients are passed by
                 // reference.
-                ret = NumericHelpers.FitPolynomial(3, adcallvalues, calvalues, 2, ref _coefs);
+                ret = NumericHelpers.FitPolynomial(3, adcCalValues, calValues, 2, ref _coefs);
             }
             return ret;
         }

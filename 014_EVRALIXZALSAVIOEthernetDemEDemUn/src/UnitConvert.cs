@@ -4,7 +4,7 @@ using EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef;
 namespace EVRALIX.ZALSAVIO.EthernetDem.EDemUnitConversion
 {
     /// <summary>
-    /// Provides unit converrsion functions, data in, eng out.
+    /// Provides unit conversion functions, data in, eng out.
     /// </summary>
     public static class UnitConvert
     {

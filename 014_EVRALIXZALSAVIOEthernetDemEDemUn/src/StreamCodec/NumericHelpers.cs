@@ -29,10 +29,10 @@ namespace StreamCodec
         {
             int i, j, k;
             double sum;
-            var powers = new double[5, 5];
-            var transposed = new double[5, 5];
-            var normal = new double[5, 5];
-            var rhs = new double[5];
+            var powers = new double[MaxTerms, MaxTerms];
+            var transposed = new double[MaxTerms, MaxTerms];
+            var normal = new double[MaxTerms, MaxTerms];
+            var rhs = new double[MaxTerms];
             // After this, degree holds the term count, so degree 2 becomes 3.
             if (degree++ < 1)
             {
@@ -62,7 +62,7 @@ namespace StreamCodec
                 coefficients[degree - 2] = 1;
                 return EVRALIX.ZALSAVIO.EthernetDem.EDemUnitConversion.UnitConversionError.UCERR_NONE;
             }
-            else if (degree > pointCount || pointCount >= 5 || pointCount <= 0)
+            else if (degree > pointCount || pointCount >= MaxTerms || pointCount <= 0)
             {
                 return EVRALIX.ZALSAVIO.EthernetDem.EDemUnitConversion.UnitConversionError.UCERR_BAD_CALIBRATIONS;
             }
