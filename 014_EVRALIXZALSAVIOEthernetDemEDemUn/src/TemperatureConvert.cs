@@ -9,10 +9,10 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemUnitConversion
     /// </summary>
     public class TemperatureConvert : UnitConvertBase
     {
-        float _tempTolerance;           // m_atemp.tc1 in other system
-        float _temp0;                   // m_atemp.tc2 in other system
-        float _temp1;                // m_atemp.tc6 in other system
-        float _temp1Mult_Temp0;      // m_atemp.tc8 in other system
+        float _beta;           // m_atemp.tc1 in other system
+        float _logR1;                   // m_atemp.tc2 in other system
+        float _kelvinT1;                // m_atemp.tc6 in other system
+        float _kelvinT1Beta;      // m_atemp.tc8 in other system
 
         public override UnitConversionError Init()
         {
@@ -39,30 +39,30 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemUnitConversion
 
         public override UnitConversionError PreProcess(float[] variables)
         {
-            const float temp0Const = 273;
+            const float kelvinOffset = 273;
             var ret = base.PreProcess(variables);
             if (UnitConversionError.UCERR_NONE == ret)
             {
                 ret = ValidateCalibrations(UnitVar);
                 if (UnitConversionError.UCERR_NONE == ret)
                 {
-                    float logT1 = (float)Math.Log(UnitVar[1]);
-                    float logT2 = (float)Math.Log(UnitVar[2]);
-                    float inverseTemp1 = UnitVar[3] + temp0Const;
-                    float inverseTemp2 = UnitVar[4] + temp0Const;
+                    float logR1 = (float)Math.Log(UnitVar[1]);
+                    float logR2 = (float)Math.Log(UnitVar[2]);
+                    float kelvinT1 = UnitVar[3] + kelvinOffset;
+                    float kelvinT2 = UnitVar[4] + kelvinOffset;
                     // Equal calibration temperatures give a zero difference and no beta.
-                    float temp1_temp0 = (1 / inverseTemp2) - (1 / inverseTemp1);
-                    if (NumericHelpers.IsNearZero(temp1_temp0))
+                    float inverseTempDiff = (1 / kelvinT2) - (1 / kelvinT1);
+                    if (NumericHelpers.IsNearZero(inverseTempDiff))
                     {
                         ret = UnitConversionError.UCERR_BAD_CALIBRATIONS;
                     }
                     else
                     {
-                        _temp1 = inverseTemp1;
+                        _kelvinT1 = kelvinT1;
                         // beta = (ln R1 - ln R2) / (1/T2 - 1/T1), with T in kelvin.
-                        _tempTolerance = (logT1 - logT2) / temp1_temp0;
-                        _temp0 = logT1;
-                        _temp1Mult_Temp0 = _temp1 * _tempTolerance;
+                        _beta = (logR1 - logR2) / inverseTempDiff;
+                        _logR1 = logR1;
+                        _kelvinT1Beta = _kelvinT1 * _beta;
                     }
                 }
             }
@@ -71,12 +71,12 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemUnitConversion
 
         public override UnitConversionError Convert(ref float data)
         {
-            const float temp0Const = 273;
+            const float kelvinOffset = 273;
             // Readings below 1 are clamped so the log is not negative or undefined.
             if (data < 1)
                 data = 1;
             // 1/T = 1/T1 + ln(R/R1)/beta, then 273 is subtracted for Celsius.
-            data = (float)(_temp1Mult_Temp0 / (_temp1 * (_temp0 - Math.Log(data)) + _tempTolerance) - temp0Const);
+            data = (float)(_kelvinT1Beta / (_kelvinT1 * (_logR1 - Math.Log(data)) + _beta) - kelvinOffset);
             return UnitConversionError.UCERR_NONE;
         }
 
