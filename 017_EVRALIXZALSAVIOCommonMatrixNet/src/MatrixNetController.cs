@@ -85,7 +85,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
             _matrixNetAsyncClient.LaunchThread("MatrixNetController", System.Threading.ApartmentState.MTA, false);
 
             if (LoadUpnpDeviceDescriptions)
-                LoadSavedUnpnDevices();
+                LoadSavedUpnpDevices();
         }
 
         private static void _matrixNetAsyncClient_ThreadException(object sender, ThreadExceptionEventArgs e)
@@ -100,7 +100,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
             get { return SettingsUtil.Factory().Get("LoadUpnpDevices", 0) != 0; }
         }
 
-        private void LoadSavedUnpnDevices()
+        private void LoadSavedUpnpDevices()
         {
             var filespec = DeviceDescriptionCollection.DefaultFilespec();
             if (File.Exists(filespec))
@@ -118,11 +118,10 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
 
         private void SaveUpnpDevices()
         {
-            // Saved to the file LoadSavedUnpnDevices reads at the next start-up.
+            // Saved to the file LoadSavedUpnpDevices reads at the next start-up.
             var filespec = DeviceDescriptionCollection.DefaultFilespec();
-            var deviceList = new List<DeviceDescription>(UpnpList());
             var deviceCollection = new DeviceDescriptionCollection();
-            deviceCollection.DevDescCollection.AddRange(deviceList);
+            deviceCollection.DevDescCollection.AddRange(UpnpList());
             deviceCollection.Save(filespec);
         }
 
@@ -268,9 +267,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
 
         public IList<IConnectionStatus> ConnectionStatuses()
         {
-            var connectionStatuses = _matrixNetAsyncClient.ConnectionStatuses();
-
-            return connectionStatuses;
+            return _matrixNetAsyncClient.ConnectionStatuses();
         }
 
         /// <summary>
@@ -393,7 +390,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
 
         public IList<NetworkInterface> NicList(string macAddress)
         {
-            Predicate<NetworkInterface> predictate =
+            Predicate<NetworkInterface> predicate =
                 (networkInterface) =>
                 {
                     IPInterfaceProperties ipProperties = networkInterface.GetIPProperties();
@@ -427,7 +424,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
                 _networkInterfaces = new List<NetworkInterface>(NetworkInterface.GetAllNetworkInterfaces());
             }
 
-            return _networkInterfaces.FindAll(predictate);
+            return _networkInterfaces.FindAll(predicate);
         }
 
         /// <summary>
@@ -495,7 +492,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
             try
             {
                 DacssExceptionNullValue.ThrowIfNull(eventArgs, "Unexpected null device in device found event args");
-                var converted = ConvertToMyStruct(eventArgs);
+                var converted = ConvertToDeviceDescription(eventArgs);
                 // The UPnP device is kept as Tag so that the frequency and connected-address
                 // queries can call its actions. Devices loaded from file have no Tag, so those
                 // queries leave their defaults.
@@ -514,7 +511,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
             try
             {
                 DacssExceptionNullValue.ThrowIfNull(eventArgs.Device, "Unexpected null device in device found event args");
-                var converted = ConvertToMyStruct(eventArgs.Device);
+                var converted = ConvertToDeviceDescription(eventArgs.Device);
                 converted.Tag = eventArgs.Device;
                 _matrixDiscovery_OnAddedDevice(converted);
             }
@@ -542,7 +539,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
 
                 lock (_deviceDescriptionDictionary.SyncRoot)
                 {
-                    // The key is the serial number normalised by ConvertToMyStruct, so "007" and
+                    // The key is the serial number normalised by ConvertToDeviceDescription, so "007" and
                     // "7" map to the same entry. A non-numeric serial becomes an empty string, and
                     // all such devices then share one key.
                     var key = devDescription.SerialNumber;
@@ -577,7 +574,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
             try
             {
                 // If the item does not pass our inclusion filter test then do not process it further at all.
-                var devDescription = ConvertToMyStruct(eventArgs.Device);
+                var devDescription = ConvertToDeviceDescription(eventArgs.Device);
                 // Devices the filter rejects are ignored on removal as well, in line with how they
                 // are skipped on add.
                 if (_deviceDescriptionFilterPredicate(devDescription) == false)
@@ -609,7 +606,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
             }
         }
 
-        private DeviceDescription ConvertToMyStruct(UPnPDevice deviceToConvert)
+        private DeviceDescription ConvertToDeviceDescription(UPnPDevice deviceToConvert)
         {
             try
             {
@@ -677,7 +674,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
                     var action = service.Actions.Find(a => a.Name == "GetDeviceFreq");
                     if (action != null)
                     {
-                        object output = service.InvokeAction(action);
+                        service.InvokeAction(action);
                         var arg = action.Arguments.Find(argument => argument.Name == "CurrentFreq");
                         if (arg != null)
                         {
@@ -692,7 +689,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
             {
                 _logger.LogError(ex);
                 // We are going to ignore exceptions in here because of the nature of this request, 
-                // it is asynchronous with no acknowledgment requirments.
+                // it is asynchronous with no acknowledgment requirements.
             }
         }
 
@@ -713,7 +710,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
                     var action = service.Actions.Find(a => a.Name == "GetActiveMcssIp");
                     if (action != null)
                     {
-                        object output = service.InvokeAction(action);
+                        service.InvokeAction(action);
                         var arg = action.Arguments.Find(argument => argument.Name == "IPAddress");
                         if (arg != null)
                         {
@@ -726,7 +723,7 @@ namespace EVRALIX.ZALSAVIO.Common.MatrixNet
             {
                 _logger.LogError("Error geting connected TCP address for {FriendlyName}", devDescription.FriendlyName, ex);
                 // We are going to ignore exceptions in here because of the nature of this request, 
-                // it is asynchronous with no acknowledgment requirments.
+                // it is asynchronous with no acknowledgment requirements.
             }
         }
 
