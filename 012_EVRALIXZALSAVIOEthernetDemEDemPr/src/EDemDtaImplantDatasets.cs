@@ -44,7 +44,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
 			{
 				dataPackets[i].ToObject( bv , ref startIndex);                     
 			}              
-			// prepare reading the next object from here no matter rouded bytes are included or not
+			// prepare reading the next object from here no matter rounded bytes are included or not
 			startIndex = bv.Cursor;
 		}
 		

@@ -12,7 +12,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
          (uint) Edemmsg.MsgtypeMatrix2Dacss | (uint) Edemmsg.GeneralMessageEvt, "General message - event", 0)]
 	public class EDemEvtMatrixGeneralMessage : MxResponseMessage
 	{
-        // event_time is the timestamp when the event occured.
+        // event_time is the timestamp when the event occurred.
 		[MxMessageValueDisplayFormattingAttribute(typeof (EVRALIX.Common.TimeT))]
 	    private uint ulTime = 0;
 

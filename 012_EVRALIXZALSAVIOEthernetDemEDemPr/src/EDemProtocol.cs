@@ -91,7 +91,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
         Off = 0,
 		// Implant will only transmit the Activity value ("partial data" mode).
         ActivityOnly = 1,
-		// Implant will transmist all sMEM values ("full data" mode).
+		// Implant will transmit all sMEM values ("full data" mode).
         Full = 3,
         // Names the transformer (010) uses: stop, standby (activity only) and sampling (full data).
         StopSampling = Off,

@@ -26,7 +26,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
   /// The response id is the command id with bit 24 set, so command 0x00000005 would pair with
   /// response 0x01000005; every response class in this set uses the same rule.
   /// </summary>
-  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_GET_MATRIX_STATIC_STATUS | 0x01000000u,
+  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_GET_MATRIX_STATIC_STATUS | (uint)Edemmsg.MsgtypeResponse,
     "CMD_GET_MATRIX_STATIC_STATUS - response.  This response message will report the structure which will contain the static system level status of the MATRIX.  This information will be determined at startup.")]
   public class EDemRspGetMatrixStaticStatus : MxResponseMessage
   {
@@ -52,7 +52,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
     private UInt16 m_maxImplantCount = unchecked(8);
 
     public EDemRspGetMatrixStaticStatus ()
-    : base ((uint)EDemCommands.CMD_GET_MATRIX_STATIC_STATUS | 0x01000000u)
+    : base ((uint)EDemCommands.CMD_GET_MATRIX_STATIC_STATUS | (uint)Edemmsg.MsgtypeResponse)
     { }
 
     /// <summary>
@@ -135,7 +135,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
     }
   }
 
-  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_GET_MATRIX_DYNAMIC_STATUS | 0x01000000u,
+  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_GET_MATRIX_DYNAMIC_STATUS | (uint)Edemmsg.MsgtypeResponse,
     "MATRIXCMD_GET_MATRIX_DYNAMIC_STATUS - response.  This response packet will contain the dynamic system system level MATRIX status that will potentially change.  This data will be reported as one complete block upon the MATRIX Dynamic System Status request command.")]
   public class EDemRspGetMatrixDynamicStatus : MxResponseMessage
   {
@@ -159,7 +159,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
     private EDemRxInformation[] m_receiverInfo = new EDemRxInformation[8];
 
     public EDemRspGetMatrixDynamicStatus ()
-    : base ((uint)EDemCommands.CMD_GET_MATRIX_DYNAMIC_STATUS | 0x01000000u)
+    : base ((uint)EDemCommands.CMD_GET_MATRIX_DYNAMIC_STATUS | (uint)Edemmsg.MsgtypeResponse)
     {
       for (Int32 i = 0; i < m_receiverInfo.Length; ++i)
       {

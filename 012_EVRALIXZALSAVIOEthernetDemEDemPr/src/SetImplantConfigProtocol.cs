@@ -42,12 +42,12 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
   /// <summary>
   /// The acknowledgement carries no payload.
   /// </summary>
-  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_IMPLANT_CONFIGURATIONS | 0x01000000u,
+  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_IMPLANT_CONFIGURATIONS | (uint)Edemmsg.MsgtypeResponse,
     "IMPLANT_CONFIGURATIONS - response. No payload.")]
   public class EDemRspImplantConfigurations : MxResponseMessage
   {
     public EDemRspImplantConfigurations ()
-    : base ((uint)EDemCommands.CMD_IMPLANT_CONFIGURATIONS | 0x01000000u)
+    : base ((uint)EDemCommands.CMD_IMPLANT_CONFIGURATIONS | (uint)Edemmsg.MsgtypeResponse)
     {}
   }
 }

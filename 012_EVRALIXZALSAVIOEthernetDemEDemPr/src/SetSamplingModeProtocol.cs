@@ -79,12 +79,12 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemProtocol
   /// <summary>
   /// The acknowledgement carries no payload.
   /// </summary>
-  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_SET_SAMPLING_MODE | 0x01000000u,
+  [MxMessageDescriptor (MxMessageTypes.Response, MxMessageSets.EDem, (uint)EDemCommands.CMD_SET_SAMPLING_MODE | (uint)Edemmsg.MsgtypeResponse,
     "SET_SAMPLING_MODE - response. No payload.")]
   public class EDemRspSetSamplingmode : MxResponseMessage
   {
     public EDemRspSetSamplingmode ()
-    : base ((uint)EDemCommands.CMD_SET_SAMPLING_MODE | 0x01000000u)
+    : base ((uint)EDemCommands.CMD_SET_SAMPLING_MODE | (uint)Edemmsg.MsgtypeResponse)
     {}
   }
 }
