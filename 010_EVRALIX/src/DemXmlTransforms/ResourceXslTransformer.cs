@@ -54,11 +54,11 @@ namespace DemXmlTransforms
 
             // First - get the Input Stream into the Params file.
             // This contains metrics for the unit to be added into the download file
-            long seekResult = input.Seek(0, SeekOrigin.Begin);
+            input.Seek(0, SeekOrigin.Begin);
             XmlReader xmlDoc = XmlReader.Create(input);
             // This skips the XML declaration and leading whitespace so WriteNode copies the root
             // element; a second declaration inside <param> would be invalid.
-            XmlNodeType nType = xmlDoc.MoveToContent();
+            xmlDoc.MoveToContent();
             paramDoc.WriteNode(xmlDoc, true);
 
             // Second - get the templates from the EDem product definition resource
@@ -67,9 +67,9 @@ namespace DemXmlTransforms
             EDemProductDefinitionResource.Resource.Save(tempStream);
             // Rewinding is required because Save leaves the position at the end of the written
             // data.
-            seekResult = tempStream.Seek(0, SeekOrigin.Begin);
+            tempStream.Seek(0, SeekOrigin.Begin);
             xmlDoc = XmlReader.Create(tempStream);
-            nType = xmlDoc.MoveToContent();
+            xmlDoc.MoveToContent();
             paramDoc.WriteNode(xmlDoc, true);
 
             //Close off the root element
@@ -80,7 +80,7 @@ namespace DemXmlTransforms
             paramDoc.Close();
 
             // Load the param document
-            seekResult = ms.Seek(0, SeekOrigin.Begin);
+            ms.Seek(0, SeekOrigin.Begin);
             XPathDocument paramTransDoc = new XPathDocument(ms);
             DacssExceptionNullValue.ThrowIfNull(paramTransDoc, "paramTransDoc");
 
@@ -92,7 +92,7 @@ namespace DemXmlTransforms
             this.parameterTransform.Transform(paramTransDoc, outputWriter);
             // The output is rewound so the caller can read the result straight away; the writer is
             // not closed, so the output stream stays open.
-            seekResult = output.Seek(0, SeekOrigin.Begin);
+            output.Seek(0, SeekOrigin.Begin);
         }
 
     }

@@ -31,7 +31,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
         private bool _isInitialized;
         private ITransformController _transformController;
         private DacssStatus _dacssStatus;
-        private EdemConfigBag _mDacssConfiguration;
+        private EdemConfigBag _dacssConfiguration;
         private readonly DataQueue _dataQueue = new DataQueue();
         private EventHandler<ZalsavioEventArgs> _clientEventHandler;
         private bool _hasHwControl;
@@ -47,7 +47,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
         public EDemZalsavioTransformer(ITransformController transformController) : base(ThreadExceptionHandler)
         {
             _transformController = transformController;
-            _mDacssConfiguration = new EdemConfigBag();
+            _dacssConfiguration = new EdemConfigBag();
             _dacssStatus = new DacssStatus();
             Description = GetType().Name;
             EnsureMinThreadPoolThreads();
@@ -140,9 +140,9 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     ThreadPool.SetMinThreads(MinWorkerThreads, completionPortThreads);
                 }
             }
-            catch (Exception dorky)
+            catch (Exception ex)
             {
-                SystemLogger.Instance.LogError(dorky);
+                SystemLogger.Instance.LogError(ex);
             }
         }
 
@@ -193,39 +193,39 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
                 switch (message.Header.Cmd)
                 {
-                    case 0x02000E10:
+                    case (uint) Edemmsg.MsgtypeDataPacket | (uint) Edemmsg.ImplantDatasets:
                         HandleDataMsg(message as EDemDtaImplantDatasets);
                         break;
-                    case 0x03000E20:
+                    case (uint) Edemmsg.MsgtypeMatrix2Dacss | (uint) Edemmsg.GeneralMessageEvt:
                         HandleEventMsg(message as EDemEvtMatrixGeneralMessage, edemStatus);
                         break;
-                    case 0x01000E05:
+                    case (uint) Edemmsg.MsgtypeResponse | (uint) Edemmsg.GetMatrixDynamicStatus:
                         HandleMatrixDynamicStatus(message as EDemRspGetMatrixDynamicStatus);
                         break;
-                    case 0x01000D04:
+                    case (uint) Commsg.MsgtypeResponse | (uint) Commsg.DacssDisconnect:
                         OnOutputDevDisconnectMsg(message as DacssRspDisconnect, edemStatus);
                         break;
-                    case 0x01000D03:
+                    case (uint) Commsg.MsgtypeResponse | (uint) Commsg.DacssConnect:
                         OnOutputDevConnectMsg(message as DacssRspConnect, edemStatus);
                         break;
-                    case 0x10000D02:
+                    case (uint) Commsg.MsgtypeDacssInternal | (uint) Commsg.DacssCommunicationsStatusMessage:
                         OnCommStatusMsg(message as DacssCommunicationsStatusMessage);
                         break;
-                    case 0x10000D09:
+                    case DacssEvtGeneralMessage.COMMAND_CODE:
                         OnEdemConfigMsg(message as DacssEvtGeneralMessage);
                         break;
-                    case 0x01000004:
-                    case 0x01000028:
-                    case 0x01000E03:
+                    case (uint) Edemmsg.MsgtypeResponse | (uint) Edemmsg.MatrixPing:
+                    case (uint) Edemmsg.MsgtypeResponse | (uint) Edemmsg.QueryNtp:
+                    case (uint) Edemmsg.MsgtypeResponse | (uint) Edemmsg.SetSamplingMode:
                         break;
                     default:
                         SystemLogger.Instance.LogVerbose(Messages.ProcessItem_UnhandledMessage, message.GetType().Name);
                         break;
                 }
             }
-            catch (Exception dorky)
+            catch (Exception ex)
             {
-                SystemLogger.Instance.LogError(Messages.ProcessItem_Exception, dorky);
+                SystemLogger.Instance.LogError(Messages.ProcessItem_Exception, ex);
             }
 
             // This always returns true, even after an exception, so a single bad message is logged
@@ -258,7 +258,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
         /// <param name="sender"></param>
         public void Show(object sender)
         {
-            bool? result = EdemConfigEditor.EdemConfigEditor.Edit(ref _mDacssConfiguration, false);
+            EdemConfigEditor.EdemConfigEditor.Edit(ref _dacssConfiguration, false);
         }
 
         /// <summary>
@@ -455,9 +455,9 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     Thread.Sleep(1);
                 }
             }
-            catch (Exception dorky)
+            catch (Exception ex)
             {
-                SystemLogger.Instance.LogError(Messages.CloseAllDevices_Exception, dorky);
+                SystemLogger.Instance.LogError(Messages.CloseAllDevices_Exception, ex);
             }
         }
 
@@ -494,9 +494,9 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     Thread.Sleep(1);
                 }
             }
-            catch (Exception dorky)
+            catch (Exception ex)
             {
-                SystemLogger.Instance.LogError(Messages.CloseAllDevicesWithImplantsInStandby_Exception, dorky);
+                SystemLogger.Instance.LogError(Messages.CloseAllDevicesWithImplantsInStandby_Exception, ex);
             }
         }
 
@@ -686,19 +686,19 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
             // is a receiver, and 0x3xxx is the receiver unit itself. For example, 0x2E02 goes to
             // the receiver handler. In the default case hr stays 0, so no code is attached to the
             // event.
-            switch (rspMsg.MessageCode & 0xF000)
+            switch (rspMsg.MessageCode & (int) EdemEvtMxGenMsgCodes.DeviceCodeMask)
             {
-                case 0x1000:
+                case (int) EdemEvtMxGenMsgCodes.DeviceCodeImplant:
                     type = ImplantMessageEventHandler(rspMsg, out severity, out message, out auxData);
                     nChannelIndex = (long) rspMsg.DeviceId;
                     hr = EdemError.Instance.MapImplantEventCode((int) rspMsg.MessageCode);
                     break;
-                case 0x2000:
+                case (int) EdemEvtMxGenMsgCodes.DeviceCodeRx:
                     type = TrxMessageEventHandler(rspMsg, dacssEdem, out severity, out message);
                     rxId = (long) rspMsg.DeviceId;
                     hr = EdemError.Instance.MapRxEventCode((int) rspMsg.MessageCode);
                     break;
-                case 0x3000:
+                case (int) EdemEvtMxGenMsgCodes.DeviceCodeMatrix:
                     type = EdemMessageEventHandler(rspMsg, dacssEdem, out severity, out message);
                     rxId = (long) rspMsg.DeviceId;
                     hr = EdemError.Instance.MapEdemEventCode((int) rspMsg.MessageCode);
@@ -777,11 +777,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
             switch (rspMsg.MessageCode)
             {
-                case 0x2E01:
+                case (ushort) EdemEvtMxGenMsgCodes.RxError:
                     severity = SeverityLevel.Error;
                     message = string.Format(Messages.EdemMsg_TrxError, rxId, deviceName);
                     break;
-                case 0x2E02:
+                case (ushort) EdemEvtMxGenMsgCodes.RxConnected:
                 {
                     severity = SeverityLevel.Info;
                     message = string.Format(Messages.EdemMsg_TrxConnected, rxId, deviceName);
@@ -796,7 +796,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     }
                     break;
                 }
-                case 0x2E03:
+                case (ushort) EdemEvtMxGenMsgCodes.RxDisconnected:
                 {
                     severity = SeverityLevel.Error;
                     message = string.Format(Messages.EdemMsg_TrxDisconnected, rxId, deviceName);
@@ -848,42 +848,42 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
             switch (rspMsg.MessageCode)
             {
-                case 0x3E01:
+                case (ushort) EdemEvtMxGenMsgCodes.EdemReset:
                     message = string.Format(Messages.EdemMsg_EdemReset, edemId);
                     severity = SeverityLevel.Warning;
 
                     NotifyImplantsDisconnected(dacssEdem, Messages.Implant_DisconnectBecauseOfEdemReset,
                                                AddDebugInfo(message, rspMsg.Message));
                     break;
-                case 0x3E02:
+                case (ushort) EdemEvtMxGenMsgCodes.EdemDspCodePathError:
                     message = string.Format(Messages.EdemMsg_EdemDspCodePathError, edemId);
                     severity = SeverityLevel.Error;
                     break;
-                case 0x3E05:
+                case (ushort) EdemEvtMxGenMsgCodes.EdemDataDiscarded:
                     message = string.Format(Messages.EdemMsg_EdemDataDiscarded, edemId);
                     severity = SeverityLevel.Error;
                     break;
-                case 0x3E06:
+                case (ushort) EdemEvtMxGenMsgCodes.EdemBufferOverflow:
                     message = string.Format(Messages.EdemMsg_EdemBufferOverflow, edemId);
                     severity = SeverityLevel.Error;
                     break;
-                case 0x3E07:
+                case (ushort) EdemEvtMxGenMsgCodes.EdemDspFpgaCommunicationError:
                     message = string.Format(Messages.EdemMsg_EdemDspFpgaCommunicationError, edemId);
                     severity = SeverityLevel.Error;
                     break;
-                case 0x3E08:
+                case (ushort) EdemEvtMxGenMsgCodes.EdemArmDspCommunicationError:
                     message = string.Format(Messages.EdemMsg_EdemArmDspCommunicationError, edemId);
                     severity = SeverityLevel.Error;
                     break;
-                case 0x3E09:
+                case (ushort) EdemEvtMxGenMsgCodes.EdemRxAssignError:
                     message = string.Format(Messages.EdemMsg_EdemRxAssignError, edemId);
                     severity = SeverityLevel.Error;
                     break;
-                case 0x3E0A:
+                case (ushort) EdemEvtMxGenMsgCodes.EdemRxDetectError:
                     message = string.Format(Messages.EdemMsg_EdemRxDetectError, edemId);
                     severity = SeverityLevel.Error;
                     break;
-                case 0x3E0B:
+                case (ushort) EdemEvtMxGenMsgCodes.EdemError:
                     message = string.Format(Messages.EdemMsg_EdemError, edemId);
                     severity = SeverityLevel.Error;
                     break;
@@ -914,17 +914,17 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
             switch (rspMsg.MessageCode)
             {
-                case 0x1E01:
+                case (ushort) EdemEvtMxGenMsgCodes.ImplantDataStreamLost:
                     type = ZalsavioEventType.SignalLost;
                     severity = SeverityLevel.Error;
                     message = string.Format(Messages.EdemMsg_ImplantDataStreamLost, implantStatus.Implant.Name);
                     break;
-                case 0x1E02:
+                case (ushort) EdemEvtMxGenMsgCodes.ImplantDataStreamNoisy:
                     type = ZalsavioEventType.SignalLost;
                     severity = SeverityLevel.Error;
                     message = string.Format(Messages.EdemMsg_ImplantDataStreamNoisy, implantStatus.Implant.Name);
                     break;
-                case 0x1E03:
+                case (ushort) EdemEvtMxGenMsgCodes.ImplantSamplingModeChangedToOff:
                     type = ZalsavioEventType.PowerModeChanged;
                     implantStatus.IncomingModeChangeEvt(rspMsg);
                     implantStatus.CurrentPowerMode = PowerMode.Idle;
@@ -935,7 +935,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
                     message = string.Format(Messages.EdemMsg_ImplantModeChangeOff, implantStatus.Implant.Name);
                     break;
-                case 0x1E04:
+                case (ushort) EdemEvtMxGenMsgCodes.ImplantSamplingModeChangedToFull:
                     type = ZalsavioEventType.PowerModeChanged;
                     implantStatus.IncomingModeChangeEvt(rspMsg);
                     implantStatus.CurrentPowerMode = PowerMode.Active;
@@ -945,7 +945,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
                     message = string.Format(Messages.EdemMsg_ImplantModeChangeActive, implantStatus.Implant.Name);
                     break;
-                case 0x1E05:
+                case (ushort) EdemEvtMxGenMsgCodes.ImplantSamplingModeChangedToActivityOnly:
                     type = ZalsavioEventType.PowerModeChanged;
                     implantStatus.IncomingModeChangeEvt(rspMsg);
                     severity = SeverityLevel.Info;
@@ -1535,7 +1535,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
         {
             SystemLogger.Instance.LogTrace(Messages.RefreshConfig_DebugLogApi);
 
-            if (_mDacssConfiguration == null)
+            if (_dacssConfiguration == null)
             {
                 ClearConfiguration();
             }
@@ -1545,7 +1545,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
         private void ClearConfiguration()
         {
-            _mDacssConfiguration = new EdemConfigBag();
+            _dacssConfiguration = new EdemConfigBag();
         }
 
         public void ReleaseHwControl()
@@ -1556,7 +1556,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
             // by the setter below.
             CloseAllDevicesWithImplantsInStandby();
 
-            foreach (var configImplant in _mDacssConfiguration.EnumerateImplants())
+            foreach (var configImplant in _dacssConfiguration.EnumerateImplants())
             {
                 var implantStatus = _dacssStatus.FindImplant(configImplant.Model, configImplant.Serial);
                 if (implantStatus == null)
@@ -1618,7 +1618,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                 return errorsAndWarnings;
             }
 
-            foreach (var valerr in _mDacssConfiguration.Errors())
+            foreach (var valerr in _dacssConfiguration.Errors())
             {
                 errorsAndWarnings.Add(new ZalsavioEvent(ZalsavioId, ZalsavioName, valerr));
 
@@ -1666,11 +1666,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     result = ConfigConsistentAndSettingsMigratedToCurrentConfiguration(config);
                 }
             }
-            catch (Exception dorky)
+            catch (Exception ex)
             {
-                var message = string.Format(Messages.LoadConfigBag_LoadError, dorky.Message);
+                var message = string.Format(Messages.LoadConfigBag_LoadError, ex.Message);
                 SystemLogger.Instance.LogError(message);
-                var exception = new DacssException(message, dorky);
+                var exception = new DacssException(message, ex);
                 SystemLogger.Instance.LogError(exception);
             }
 
@@ -1686,7 +1686,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     var s = dacssConfig.WarningListText();
                     SystemLogger.Instance.LogTrace(s);
                 }
-                _mDacssConfiguration = dacssConfig;
+                _dacssConfiguration = dacssConfig;
             }
             else
             {
@@ -1829,16 +1829,16 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                 };
                 implantStatus.EdemStatus.MyDeviceConfig.QueueSetImplantMode(request);
             }
-            catch (DacssExceptionFail dorky)
+            catch (DacssExceptionFail ex)
             {
                 // Expected failures are reported as an event with code 666 and swallowed. Any
                 // other exception is logged as fatal and rethrown, wrapped, to the caller.
-                PassEvent(666, dorky.Message, StringTable.DecodeString(9874), dataSourceId);
+                PassEvent(666, ex.Message, StringTable.DecodeString(9874), dataSourceId);
             }
-            catch (Exception dorky)
+            catch (Exception ex)
             {
-                SystemLogger.Instance.LogFatal(Messages.SetSampling_Exception, dorky);
-                throw new DacssException(Messages.SetSampling_Exception, dorky);
+                SystemLogger.Instance.LogFatal(Messages.SetSampling_Exception, ex);
+                throw new DacssException(Messages.SetSampling_Exception, ex);
             }
         }
 
@@ -1849,7 +1849,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
         private void NewConfig()
         {
-            NewConfig(_mDacssConfiguration);
+            NewConfig(_dacssConfiguration);
         }
 
         private void NewConfig(EdemConfigBag config)
