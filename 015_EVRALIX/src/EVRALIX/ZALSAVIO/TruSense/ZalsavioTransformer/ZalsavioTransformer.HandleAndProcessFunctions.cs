@@ -1523,7 +1523,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
             {
                 // Yields once, then blocks until the response callback has run; a response that
                 // never comes blocks the processing thread for good.
-                Thread.Sleep((int) 0);
+                Thread.Sleep(0);
                 compResult.AsyncWaitHandle.WaitOne();
             }
         }

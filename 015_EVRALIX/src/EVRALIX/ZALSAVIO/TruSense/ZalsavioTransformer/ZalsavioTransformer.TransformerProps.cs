@@ -50,22 +50,22 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
         {
             try
             {
-                ConfigBag temp = null;
+                ConfigBag editedBag = null;
                 // Starts from null, so the editor is not seeded with the current configuration.
-                bool? wasCancel = WpfConfigPropertyEditor.Edit( ref temp, false );
+                bool? dialogResult = WpfConfigPropertyEditor.Edit( ref editedBag, false );
 
                 // This construct is declared in the SDK as a null-able bool, so
                 // we have to check that it is not null, and then check to see
                 // if it is either true (an OK) or false (a cancel).
-                if ( wasCancel.HasValue )
+                if ( dialogResult.HasValue )
                 {
-                    switch ( wasCancel.Value )
+                    switch ( dialogResult.Value )
                     {
                     case true:
-                        if ( temp != null )
+                        if ( editedBag != null )
                         {
                             // Returns true or throws, so the else branch is not reached.
-                            if ( SetConfigBag( temp ) )
+                            if ( SetConfigBag( editedBag ) )
                             {
                                 // Sucessfully applied new settings...so...
                                 LoadConfig();
@@ -74,7 +74,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                             {
                                 throw new DacssExceptionInvalidCondition(
                                     "New configuration settings were invalid", 
-                                    temp.ErrorsAndWarningsListText() );
+                                    editedBag.ErrorsAndWarningsListText() );
                             }
                         }
                         break;
