@@ -79,10 +79,10 @@ namespace EVRALIX.ZALSAVIO.TruSense.ConfigTransformer
             // Create up the message queue that we will use to send diagnostic messages.
             if (IncomingDiagnosticQueue == null)
             {
-                string Name = String.Format(DacssConstants.IncomingDiagnosticNameFormatter, TruSenseConstants.ConfigTransformerName);
+                string queueName = String.Format(DacssConstants.IncomingDiagnosticNameFormatter, TruSenseConstants.ConfigTransformerName);
                 // The queue takes the incoming queue's capacity, so it must be created after
                 // IncomingQueue exists.
-                IncomingDiagnosticQueue = CircMessageQueue.FactoryGlobalWithLocalFallback(Name, IncomingQueue.CircCapacity, null, CircResizeModes.Resize);
+                IncomingDiagnosticQueue = CircMessageQueue.FactoryGlobalWithLocalFallback(queueName, IncomingQueue.CircCapacity, null, CircResizeModes.Resize);
             }
 
             // Set up the valid matrix models.
@@ -126,8 +126,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.ConfigTransformer
             MxMessageConfigServiceContract.SetTransformSender(this);
             // The service name is built from this.Name, so each transformer class gets its own
             // endpoint.
-            string ServiceName = String.Format(DacssConstants.ServiceNameFormatter, this.Name);
-            this.ServiceHost.Open(IpcBindingScheme.NET_MSMQ, TruSenseConstants.ConfigServicePort, ServiceName, 1);
+            string serviceName = String.Format(DacssConstants.ServiceNameFormatter, this.Name);
+            this.ServiceHost.Open(IpcBindingScheme.NET_MSMQ, TruSenseConstants.ConfigServicePort, serviceName, 1);
         }
 
         /// <summary>
