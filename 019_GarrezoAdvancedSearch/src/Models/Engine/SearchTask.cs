@@ -156,12 +156,12 @@ namespace Garrezo.AdvancedSearch.Models.Engine
             foreach (Guid guid in _searchInputs[_primChanAlgoId][0].SeriesDataDict.Keys)
             {
                 searchState.SeriesRepCountDict[guid] = new Dictionary<int, IDictionary<EOperator, IDictionary<int, long>>>();
-                long count2 = _baseSearchResultsRepositoriesDict[guid].AcceptedResultsCount;
-                if (count2 < 1000L)
+                long count = _baseSearchResultsRepositoriesDict[guid].AcceptedResultsCount;
+                if (count < 1000L)
                 {
-                    searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[guid] = _baseSearchResultsRepositoriesDict[guid].GetMatchLogTimes(0, (int)count2, MatchResultType.Accepted);
+                    searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[guid] = _baseSearchResultsRepositoriesDict[guid].GetMatchLogTimes(0, (int)count, MatchResultType.Accepted);
 
-                    searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[guid] = count2;
+                    searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[guid] = count;
                 }
                 else
                 {
@@ -169,17 +169,17 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                     searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[guid] = 1000L;
                 }
 
-                foreach (int num in _searchInputs[_primChanAlgoId][0].SeriesDataDict[guid].Keys)
+                foreach (int cycleInterval in _searchInputs[_primChanAlgoId][0].SeriesDataDict[guid].Keys)
                 {
-                    searchState.SeriesRepCountDict[guid][num] = new Dictionary<EOperator, IDictionary<int, long>>();
-                    foreach (EOperator eoperator in _searchInputs[_primChanAlgoId][0].SeriesDataDict[guid][num].Keys)
+                    searchState.SeriesRepCountDict[guid][cycleInterval] = new Dictionary<EOperator, IDictionary<int, long>>();
+                    foreach (EOperator eoperator in _searchInputs[_primChanAlgoId][0].SeriesDataDict[guid][cycleInterval].Keys)
                     {
-                        searchState.SeriesRepCountDict[guid][num][eoperator] = new Dictionary<int, long>();
-                        foreach (int key in _searchInputs[_primChanAlgoId][0].SeriesDataDict[guid][num][eoperator].Keys)
+                        searchState.SeriesRepCountDict[guid][cycleInterval][eoperator] = new Dictionary<int, long>();
+                        foreach (int clauseValue in _searchInputs[_primChanAlgoId][0].SeriesDataDict[guid][cycleInterval][eoperator].Keys)
                         {
                             // -1 means no cycle is covered yet, so the first cycle (0) always
                             // starts a run count.
-                            searchState.SeriesRepCountDict[guid][num][eoperator][key] = -1L;
+                            searchState.SeriesRepCountDict[guid][cycleInterval][eoperator][clauseValue] = -1L;
                         }
                     }
                 }
@@ -198,9 +198,9 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 
             foreach (var kvp in _searchInputs)
             {
-                foreach (KeyValuePair<int, SearchInput> dict in kvp.Value)
+                foreach (KeyValuePair<int, SearchInput> inputEntry in kvp.Value)
                 {
-                    long channelId = dict.Value.ChannelId;
+                    long channelId = inputEntry.Value.ChannelId;
                     // Each input channel is looked at on the cycle that matches the primary cycle.
                     // A negative matching cycle means the channel has no counterpart, so the cycle
                     // is skipped rather than retried.
@@ -210,27 +210,27 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                     // reads it, so an early exit leaves no partial state behind.
                     if (matchingCycle < 0L) return true;
 
-                    foreach (KeyValuePair<int, float[]> kvp2 in dict.Value.BeatDataDict)
+                    foreach (KeyValuePair<int, float[]> beatEntry in inputEntry.Value.BeatDataDict)
                     {
                         // Every relative offset an input needs (beat, search and template data)
                         // must land inside [0, cycle count) on that channel. For example, with 500
                         // cycles and offset -3, primary cycles 0 to 2 are skipped.
-                        if (matchingCycle + (long)kvp2.Key < 0L || matchingCycle + (long)kvp2.Key >= searchState.ChanCyclesCountDict[channelId]) return true;
+                        if (matchingCycle + (long)beatEntry.Key < 0L || matchingCycle + (long)beatEntry.Key >= searchState.ChanCyclesCountDict[channelId]) return true;
                     }
 
-                    foreach (KeyValuePair<Guid, IDictionary<int, bool>> kvp3 in dict.Value.SearchDataDict)
+                    foreach (KeyValuePair<Guid, IDictionary<int, bool>> searchEntry in inputEntry.Value.SearchDataDict)
                     {
-                        foreach (KeyValuePair<int, bool> keyValuePair in kvp3.Value)
+                        foreach (KeyValuePair<int, bool> offsetEntry in searchEntry.Value)
                         {
-                            if (matchingCycle + (long)keyValuePair.Key < 0L || matchingCycle + (long)keyValuePair.Key >= searchState.ChanCyclesCountDict[channelId]) return true;
+                            if (matchingCycle + (long)offsetEntry.Key < 0L || matchingCycle + (long)offsetEntry.Key >= searchState.ChanCyclesCountDict[channelId]) return true;
                         }
                     }
 
-                    foreach (KeyValuePair<Guid, IDictionary<int, bool>> kvp4 in dict.Value.TemplateDataDict)
+                    foreach (KeyValuePair<Guid, IDictionary<int, bool>> templateEntry in inputEntry.Value.TemplateDataDict)
                     {
-                        foreach (KeyValuePair<int, bool> entry in kvp4.Value)
+                        foreach (KeyValuePair<int, bool> offsetEntry in templateEntry.Value)
                         {
-                            if (matchingCycle + entry.Key < 0L || matchingCycle + entry.Key >= searchState.ChanCyclesCountDict[channelId]) return true;
+                            if (matchingCycle + offsetEntry.Key < 0L || matchingCycle + offsetEntry.Key >= searchState.ChanCyclesCountDict[channelId]) return true;
                         }
                     }
                 }
@@ -272,30 +272,30 @@ namespace Garrezo.AdvancedSearch.Models.Engine
             long maxCycleUpdated = -1L;
             foreach (var kvp in _searchInputs)
             {
-                foreach (KeyValuePair<int, SearchInput> dict2 in kvp.Value)
+                foreach (KeyValuePair<int, SearchInput> inputEntry in kvp.Value)
                 {
-                    long channelId2 = dict2.Value.ChannelId;
-                    long cycle2 = cycleNumbersDict[channelId2];
-                    foreach (KeyValuePair<int, float[]> keyValuePair2 in dict2.Value.BeatDataDict)
+                    long channelId = inputEntry.Value.ChannelId;
+                    long channelCycle = cycleNumbersDict[channelId];
+                    foreach (KeyValuePair<int, float[]> beatEntry in inputEntry.Value.BeatDataDict)
                     {
-                        if (!_garrezoReview.GetBeatData(channelId2, cycle2 + (long)keyValuePair2.Key, keyValuePair2.Value))
+                        if (!_garrezoReview.GetBeatData(channelId, channelCycle + (long)beatEntry.Key, beatEntry.Value))
                         {
                             return false;
                         }
                     }
 
-                    IList<Guid> list = dict2.Value.SearchDataDict.Keys.ToList<Guid>();
-                    foreach (Guid key in list)
+                    IList<Guid> searchIds = inputEntry.Value.SearchDataDict.Keys.ToList<Guid>();
+                    foreach (Guid searchId in searchIds)
                     {
-                        IList<int> list2 = dict2.Value.SearchDataDict[key].Keys.ToList<int>();
-                        foreach (int key2 in list2)
+                        IList<int> offsets = inputEntry.Value.SearchDataDict[searchId].Keys.ToList<int>();
+                        foreach (int offset in offsets)
                         {
                             // Base-search results are compared by log mark time. The mark time is
-                            // always taken on the primary channel at cycle + key2, whatever
+                            // always taken on the primary channel at cycle + offset, whatever
                             // channel this input belongs to.
-                            long num5 = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, cycle + (long)key2);
-                            int retreivedCount = (int)searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[key];
-                            long acceptedResultsCount = _baseSearchResultsRepositoriesDict[key].AcceptedResultsCount;
+                            long logMarkTime = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, cycle + (long)offset);
+                            int retreivedCount = (int)searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[searchId];
+                            long acceptedResultsCount = _baseSearchResultsRepositoriesDict[searchId].AcceptedResultsCount;
                             // Accepted log times of a base search are held in a window of at most
                             // 1000 entries, which is paged forward while the time looked for lies
                             // past its last entry. Each new page starts 10 entries before the
@@ -304,105 +304,105 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             // count to 1990. With 1500 accepted it reads 510 entries from index
                             // 990 and sets the count to 1500. This relies on cycles being visited
                             // in increasing time order.
-                            while ((long)retreivedCount < acceptedResultsCount && num5 > searchState.SearchTypeBaseSearchDefResultsLogTimesDict[key][searchState.SearchTypeBaseSearchDefResultsLogTimesDict[key].Count - 1])
+                            while ((long)retreivedCount < acceptedResultsCount && logMarkTime > searchState.SearchTypeBaseSearchDefResultsLogTimesDict[searchId][searchState.SearchTypeBaseSearchDefResultsLogTimesDict[searchId].Count - 1])
                             {
                                 if (acceptedResultsCount < (long)(retreivedCount - 10 + 1000))
                                 {
-                                    searchState.SearchTypeBaseSearchDefResultsLogTimesDict[key] = _baseSearchResultsRepositoriesDict[key].GetMatchLogTimes(retreivedCount - 10, (int)acceptedResultsCount - retreivedCount + 10, MatchResultType.Accepted);
+                                    searchState.SearchTypeBaseSearchDefResultsLogTimesDict[searchId] = _baseSearchResultsRepositoriesDict[searchId].GetMatchLogTimes(retreivedCount - 10, (int)acceptedResultsCount - retreivedCount + 10, MatchResultType.Accepted);
 
-                                    searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[key] = acceptedResultsCount;
+                                    searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[searchId] = acceptedResultsCount;
                                 }
                                 else
                                 {
-                                    searchState.SearchTypeBaseSearchDefResultsLogTimesDict[key] = _baseSearchResultsRepositoriesDict[key].GetMatchLogTimes(retreivedCount - 10, 1000, MatchResultType.Accepted);
-                                    searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[key] = retreivedCount - 10 + 1000;
+                                    searchState.SearchTypeBaseSearchDefResultsLogTimesDict[searchId] = _baseSearchResultsRepositoriesDict[searchId].GetMatchLogTimes(retreivedCount - 10, 1000, MatchResultType.Accepted);
+                                    searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[searchId] = retreivedCount - 10 + 1000;
                                 }
 
-                                retreivedCount = (int)searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[key];
+                                retreivedCount = (int)searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[searchId];
                                 // The accepted count is read again because a base search may still
                                 // be adding results, so the loop ends when the window has caught
                                 // up with whatever has been accepted so far.
-                                acceptedResultsCount = _baseSearchResultsRepositoriesDict[key].AcceptedResultsCount;
+                                acceptedResultsCount = _baseSearchResultsRepositoriesDict[searchId].AcceptedResultsCount;
                             }
 
                             // A hit needs an exact log time, found by a linear scan of the current
                             // window (up to about 1000 entries per check).
-                            dict2.Value.SearchDataDict[key][key2] = searchState.SearchTypeBaseSearchDefResultsLogTimesDict[key].Contains(num5);
+                            inputEntry.Value.SearchDataDict[searchId][offset] = searchState.SearchTypeBaseSearchDefResultsLogTimesDict[searchId].Contains(logMarkTime);
                         }
                     }
 
-                    IList<Guid> seriesList = dict2.Value.SeriesDataDict.Keys.ToList<Guid>();
-                    foreach (Guid key2 in seriesList)
+                    IList<Guid> seriesIds = inputEntry.Value.SeriesDataDict.Keys.ToList<Guid>();
+                    foreach (Guid seriesId in seriesIds)
                     {
-                        IList<int> list3 = dict2.Value.SeriesDataDict[key2].Keys.ToList<int>();
-                        foreach (int key3 in list3)
+                        IList<int> cycleIntervals = inputEntry.Value.SeriesDataDict[seriesId].Keys.ToList<int>();
+                        foreach (int cycleInterval in cycleIntervals)
                         {
-                            IList<EOperator> list4 = dict2.Value.SeriesDataDict[key2][key3].Keys.ToList<EOperator>();
-                            foreach (EOperator key4 in list4)
+                            IList<EOperator> operators = inputEntry.Value.SeriesDataDict[seriesId][cycleInterval].Keys.ToList<EOperator>();
+                            foreach (EOperator seriesOperator in operators)
                             {
-                                IList<int> list5 = dict2.Value.SeriesDataDict[key2][key3][key4].Keys.ToList<int>();
-                                foreach (int key5 in list5)
+                                IList<int> clauseValues = inputEntry.Value.SeriesDataDict[seriesId][cycleInterval][seriesOperator].Keys.ToList<int>();
+                                foreach (int clauseValue in clauseValues)
                                 {
-                                    // num11 counts how many consecutive repetitions of the base
-                                    // search start at this cycle, stepping key3 cycles at a time.
+                                    // repCount counts how many consecutive repetitions of the base
+                                    // search start at this cycle, stepping cycleInterval cycles at a time.
                                     // It stays 0 when this cycle was already covered by an earlier
                                     // run.
-                                    int num11 = 0;
+                                    int repCount = 0;
 
-                                    long num12 = cycle + (long)key3 * (long)num11;
+                                    long stepCycle = cycle + (long)cycleInterval * (long)repCount;
 
-                                    _garrezoReview.GetAnalysisSegmentThatHasTime(_primaryChanId, _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, cycle), out SegmentTime num13);
+                                    _garrezoReview.GetAnalysisSegmentThatHasTime(_primaryChanId, _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, cycle), out SegmentTime cycleSegment);
 
                                     // SeriesRepCountDict holds the last cycle already covered by a
                                     // run for this series entry, -1 before any. A cycle inside an
                                     // earlier run gets a count of 0, so one run is counted only
                                     // once, at its first cycle.
-                                    if (num12 > searchState.SeriesRepCountDict[key2][key3][key4][key5])
+                                    if (stepCycle > searchState.SeriesRepCountDict[seriesId][cycleInterval][seriesOperator][clauseValue])
                                     {
                                         // The run stops at the end of the channel's cycles, at the
                                         // end of the analysis segment holding the current cycle,
                                         // or at the first step whose log mark time is not an
                                         // accepted base-search result.
-                                        while (num12 < searchState.ChanCyclesCountDict[channelId2])
+                                        while (stepCycle < searchState.ChanCyclesCountDict[channelId])
                                         {
-                                            long logMarkTimeFromCycle = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, num12);
-                                            if (logMarkTimeFromCycle > num13.EndTime)
+                                            long logMarkTimeFromCycle = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, stepCycle);
+                                            if (logMarkTimeFromCycle > cycleSegment.EndTime)
                                             {
                                                 break;
                                             }
 
-                                            int actRetreivedCount = (int)searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[key2];
-                                            long acceptedResultsCount2 = _baseSearchResultsRepositoriesDict[key2].AcceptedResultsCount;
+                                            int actRetreivedCount = (int)searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[seriesId];
+                                            long acceptedResultsCount = _baseSearchResultsRepositoriesDict[seriesId].AcceptedResultsCount;
                                             // This uses the same paging as the search-data window
                                             // above: 10 entries overlap, at most 1000 are held. It
                                             // pages forward until the window reaches the step's
                                             // log time or holds every accepted result.
-                                            while ((long)actRetreivedCount < acceptedResultsCount2 && logMarkTimeFromCycle > searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[key2][searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[key2].Count - 1])
+                                            while ((long)actRetreivedCount < acceptedResultsCount && logMarkTimeFromCycle > searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[seriesId][searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[seriesId].Count - 1])
                                             {
-                                                if (acceptedResultsCount2 < (long)(actRetreivedCount - 10 + 1000))
+                                                if (acceptedResultsCount < (long)(actRetreivedCount - 10 + 1000))
                                                 {
-                                                    searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[key2] = _baseSearchResultsRepositoriesDict[key2].GetMatchLogTimes(actRetreivedCount - 10, (int)acceptedResultsCount2 - actRetreivedCount + 10, MatchResultType.Accepted);
+                                                    searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[seriesId] = _baseSearchResultsRepositoriesDict[seriesId].GetMatchLogTimes(actRetreivedCount - 10, (int)acceptedResultsCount - actRetreivedCount + 10, MatchResultType.Accepted);
 
-                                                    searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[key2] = acceptedResultsCount2;
+                                                    searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[seriesId] = acceptedResultsCount;
                                                 }
                                                 else
                                                 {
-                                                    searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[key2] = _baseSearchResultsRepositoriesDict[key2].GetMatchLogTimes(actRetreivedCount - 10, 1000, MatchResultType.Accepted);
-                                                    searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[key2] = actRetreivedCount - 10 + 1000;
+                                                    searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[seriesId] = _baseSearchResultsRepositoriesDict[seriesId].GetMatchLogTimes(actRetreivedCount - 10, 1000, MatchResultType.Accepted);
+                                                    searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[seriesId] = actRetreivedCount - 10 + 1000;
                                                 }
 
-                                                actRetreivedCount = (int)searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[key2];
-                                                acceptedResultsCount2 = _baseSearchResultsRepositoriesDict[key2].AcceptedResultsCount;
+                                                actRetreivedCount = (int)searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[seriesId];
+                                                acceptedResultsCount = _baseSearchResultsRepositoriesDict[seriesId].AcceptedResultsCount;
                                             }
 
-                                            bool contained = searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[key2].Contains(logMarkTimeFromCycle);
+                                            bool contained = searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[seriesId].Contains(logMarkTimeFromCycle);
 
                                             // maxCycleUpdated records the furthest cycle a series
                                             // run reached, across all series entries. It is used
                                             // later to stretch the match end over the run.
-                                            if (num12 - 1L > maxCycleUpdated)
+                                            if (stepCycle - 1L > maxCycleUpdated)
                                             {
-                                                maxCycleUpdated = num12 - 1L;
+                                                maxCycleUpdated = stepCycle - 1L;
                                             }
 
                                             if (!contained)
@@ -410,27 +410,27 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                                                 break;
                                             }
 
-                                            num11++;
-                                            num12 = cycle + (long)key3 * (long)num11;
-                                            searchState.SeriesRepCountDict[key2][key3][key4][key5] = num12 - 1L;
+                                            repCount++;
+                                            stepCycle = cycle + (long)cycleInterval * (long)repCount;
+                                            searchState.SeriesRepCountDict[seriesId][cycleInterval][seriesOperator][clauseValue] = stepCycle - 1L;
                                         }
                                     }
 
-                                    dict2.Value.SeriesDataDict[key2][key3][key4][key5] = num11;
+                                    inputEntry.Value.SeriesDataDict[seriesId][cycleInterval][seriesOperator][clauseValue] = repCount;
                                 }
                             }
                         }
                     }
 
-                    IList<Guid> list6 = dict2.Value.TemplateDataDict.Keys.ToList<Guid>();
-                    foreach (Guid key6 in list6)
+                    IList<Guid> templateIds = inputEntry.Value.TemplateDataDict.Keys.ToList<Guid>();
+                    foreach (Guid templateId in templateIds)
                     {
-                        IList<int> list7 = dict2.Value.TemplateDataDict[key6].Keys.ToList<int>();
-                        foreach (int key7 in list7)
+                        IList<int> offsets = inputEntry.Value.TemplateDataDict[templateId].Keys.ToList<int>();
+                        foreach (int offset in offsets)
                         {
                             // The cycle number is narrowed to int here, so cycle numbers must fit
                             // in an int for the tag lookup.
-                            dict2.Value.TemplateDataDict[key6][key7] = _garrezoReview.IsCycleTagged(channelId2, (int)cycle2 + key7, key6);
+                            inputEntry.Value.TemplateDataDict[templateId][offset] = _garrezoReview.IsCycleTagged(channelId, (int)channelCycle + offset, templateId);
                         }
                     }
                 }
@@ -441,19 +441,18 @@ namespace Garrezo.AdvancedSearch.Models.Engine
             float? realTime = null;
             if (_hasRealTimeClause)
             {
-                var realTime1 = _garrezoReview.GetRealTimeFromElapsedTime(matchLogTime);
+                var realDateTime = _garrezoReview.GetRealTimeFromElapsedTime(matchLogTime);
 
-                realTime =  realTime1.Hour * 60 * 60 + realTime1.Minute * 60 + realTime1.Second + realTime1.Millisecond / 1000.0f;
+                realTime =  realDateTime.Hour * 60 * 60 + realDateTime.Minute * 60 + realDateTime.Second + realDateTime.Millisecond / 1000.0f;
             }
 
             if (SearchHelper.CheckIfSearchConditionIsSatisfied(_search, _searchInputs, realTime, out IList<float> resultDataValues))
             {
-                long maxCycleUpdatedVal = maxCycleUpdated;
-                long? num15 = (searchState.MaxCycleRangeOffset != null) ? new long?(cycle + (long)searchState.MaxCycleRangeOffset.GetValueOrDefault()) : null;
+                long? windowEndCycle = (searchState.MaxCycleRangeOffset != null) ? new long?(cycle + (long)searchState.MaxCycleRangeOffset.GetValueOrDefault()) : null;
                 // When a series run reaches past the normal window end (cycle +
                 // MaxCycleRangeOffset), the match end moves to the end of the last run
                 // cycle. It never shrinks. Only the second GetCycleTimes call's outputs are used.
-                if (maxCycleUpdatedVal > num15.GetValueOrDefault() && num15 != null)
+                if (maxCycleUpdated > windowEndCycle.GetValueOrDefault() && windowEndCycle != null)
                 {
                     _garrezoReview.GetCycleTimes(_primaryChanId, cycle, out logTime, out startTime, out endTime);
                     _garrezoReview.GetCycleTimes(_primaryChanId, maxCycleUpdated, out logTime, out startTime, out endTime);
@@ -493,31 +492,31 @@ namespace Garrezo.AdvancedSearch.Models.Engine
         {
             foreach (var kvp in _searchInputs)
             {
-                foreach (KeyValuePair<int, SearchInput> dict in kvp.Value)
+                foreach (KeyValuePair<int, SearchInput> inputEntry in kvp.Value)
                 {
-                    foreach (KeyValuePair<int, float[]> keyValuePair in dict.Value.AvgDataDict)
+                    foreach (KeyValuePair<int, float[]> avgEntry in inputEntry.Value.AvgDataDict)
                     {
                         // Every average or standard-deviation offset must land inside [0,
                         // NumLogLines), or the whole line is skipped.
-                        if ((long)keyValuePair.Key + logLine < 0L)
+                        if ((long)avgEntry.Key + logLine < 0L)
                         {
                             return true;
                         }
 
-                        if ((long)keyValuePair.Key + logLine >= (long)searchState.NumLogLines)
+                        if ((long)avgEntry.Key + logLine >= (long)searchState.NumLogLines)
                         {
                             return true;
                         }
                     }
 
-                    foreach (KeyValuePair<int, float[]> keyValuePair2 in dict.Value.StdDevDataDict)
+                    foreach (KeyValuePair<int, float[]> stdDevEntry in inputEntry.Value.StdDevDataDict)
                     {
-                        if ((long)keyValuePair2.Key + logLine < 0L)
+                        if ((long)stdDevEntry.Key + logLine < 0L)
                         {
                             return true;
                         }
 
-                        if ((long)keyValuePair2.Key + logLine >= (long)searchState.NumLogLines)
+                        if ((long)stdDevEntry.Key + logLine >= (long)searchState.NumLogLines)
                         {
                             return true;
                         }
@@ -532,7 +531,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                 throw new Exception("MinLogLineRangeOffset is null");
             }
 
-            _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, logLine + (long)searchState.MinLogLineRangeOffset.Value, out var num, out var beginTime, out var endTime);
+            _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, logLine + (long)searchState.MinLogLineRangeOffset.Value, out var logTime, out var beginTime, out var endTime);
             long startTime = beginTime;
 
             // The second lookup happens only when the min and max offsets differ. Otherwise
@@ -544,34 +543,34 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                     throw new Exception("MaxLogLineRangeOffset is null");
                 }
 
-                _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, logLine + (long)searchState.MaxLogLineRangeOffset.Value, out num, out beginTime, out endTime);
+                _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, logLine + (long)searchState.MaxLogLineRangeOffset.Value, out logTime, out beginTime, out endTime);
             }
 
-            long num3 = endTime;
+            long windowEndTime = endTime;
 
             // A window whose two ends fall in different analysis segments is skipped without a
             // match.
-            if (!_garrezoReview.AreBothTimesInSameSegment(_primaryChanId, startTime, num3))
+            if (!_garrezoReview.AreBothTimesInSameSegment(_primaryChanId, startTime, windowEndTime))
             {
                 return true;
             }
 
             foreach (var kvp in _searchInputs)
             {
-                foreach (KeyValuePair<int, SearchInput> dict2 in kvp.Value)
+                foreach (KeyValuePair<int, SearchInput> inputEntry in kvp.Value)
                 {
-                    long channelId = dict2.Value.ChannelId;
-                    foreach (KeyValuePair<int, float[]> keyValuePair2 in dict2.Value.AvgDataDict)
+                    long channelId = inputEntry.Value.ChannelId;
+                    foreach (KeyValuePair<int, float[]> avgEntry in inputEntry.Value.AvgDataDict)
                     {
-                        if (!_garrezoReview.GetAvgData(channelId, logLine + (long)keyValuePair2.Key, keyValuePair2.Value))
+                        if (!_garrezoReview.GetAvgData(channelId, logLine + (long)avgEntry.Key, avgEntry.Value))
                         {
                             return false;
                         }
                     }
 
-                    foreach (KeyValuePair<int, float[]> keyValuePair3 in dict2.Value.StdDevDataDict)
+                    foreach (KeyValuePair<int, float[]> stdDevEntry in inputEntry.Value.StdDevDataDict)
                     {
-                        if (!_garrezoReview.GetStdDevData(channelId, logLine + (long)keyValuePair3.Key, keyValuePair3.Value))
+                        if (!_garrezoReview.GetStdDevData(channelId, logLine + (long)stdDevEntry.Key, stdDevEntry.Value))
                         {
                             return false;
                         }
@@ -580,17 +579,17 @@ namespace Garrezo.AdvancedSearch.Models.Engine
             }
 
             // For searches that are not log-based, the line only selects cycles. The cycles from
-            // the one after the line's end time (less 1) back to the one before its third time
-            // value are each run through ProcessCycle, which stores its own matches. The log-line
+            // the one after the line's start time (less 1) to the one before its end time
+            // are each run through ProcessCycle, which stores its own matches. The log-line
             // condition check below is not reached.
             if (_searchType != SearchType.LogBased)
             {
                 searchState.MatchStartTime = startTime;
-                searchState.MatchEndTime = num3;
+                searchState.MatchEndTime = windowEndTime;
 
-                _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, logLine, out var beginTime2, out var endTime2, out var begingEndTime22);
-                bool nextCycle = _garrezoReview.GetNextCycle(_primaryChanId, endTime2 - 1L, out var minCycle);
-                bool previousCycle = _garrezoReview.GetPreviousCycle(_primaryChanId, begingEndTime22, out var maxCycle);
+                _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, logLine, out var _, out var lineStartTime, out var lineEndTime);
+                bool nextCycle = _garrezoReview.GetNextCycle(_primaryChanId, lineStartTime - 1L, out var minCycle);
+                bool previousCycle = _garrezoReview.GetPreviousCycle(_primaryChanId, lineEndTime, out var maxCycle);
 
                 // Without a cycle on both sides, the line holds no cycles and is skipped.
                 if (!nextCycle || !previousCycle)
@@ -598,8 +597,8 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                     return true;
                 }
 
-                long num16 = minCycle;
-                while (num16 <= maxCycle)
+                long cycleNum = minCycle;
+                while (cycleNum <= maxCycle)
                 {
                     // A stop returns true so the outer loop reaches its own stop check on the next
                     // pass instead of retrying.
@@ -608,38 +607,38 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                         break;
                     }
 
-                    if (!ProcessCycle(num16, searchState))
+                    if (!ProcessCycle(cycleNum, searchState))
                     {
                         System.Threading.Thread.Sleep(1);
                         continue;
                     }
 
-                    num16 += 1L;
+                    cycleNum += 1L;
                 }
 
                 return true;
             }
 
-            // With a non-zero max offset, num was overwritten by the max-line lookup, so it is
+            // With a non-zero max offset, logTime was overwritten by the max-line lookup, so it is
             // read again for the line itself. The match is stamped with this line's own time.
             if (searchState.MaxLogLineRangeOffset != 0)
             {
-                _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, logLine, out num, out beginTime, out endTime);
+                _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, logLine, out logTime, out beginTime, out endTime);
             }
 
-            long realElapsedTimeInKeyChransTimeBase = num;
+            long realElapsedTimeInKeyChransTimeBase = logTime;
 
-            float? realTime2 = null;
+            float? realTime = null;
             if (_hasRealTimeClause)
             {
-                DateTime realTime1 = _garrezoReview.GetRealTimeFromElapsedTime(realElapsedTimeInKeyChransTimeBase);
-                realTime2 = realTime1.Hour * 60 * 60 + realTime1.Minute * 60 + realTime1.Second + realTime1.Millisecond / 1000.0f;
+                DateTime realDateTime = _garrezoReview.GetRealTimeFromElapsedTime(realElapsedTimeInKeyChransTimeBase);
+                realTime = realDateTime.Hour * 60 * 60 + realDateTime.Minute * 60 + realDateTime.Second + realDateTime.Millisecond / 1000.0f;
             }
-            if (SearchHelper.CheckIfSearchConditionIsSatisfied(_search, _searchInputs, realTime2, out IList<float> resultDataValues))
+            if (SearchHelper.CheckIfSearchConditionIsSatisfied(_search, _searchInputs, realTime, out IList<float> resultDataValues))
             {
                 // Log-based matches are stored as (line time, window start, window end).
-                MatchResult result2 = new MatchResult(new MatchResultSegment(realElapsedTimeInKeyChransTimeBase, startTime, num3, MatchResultMode.System, MatchResultType.Accepted), resultDataValues);
-                _resultsRepository.InsertResult(result2);
+                MatchResult result = new MatchResult(new MatchResultSegment(realElapsedTimeInKeyChransTimeBase, startTime, windowEndTime, MatchResultMode.System, MatchResultType.Accepted), resultDataValues);
+                _resultsRepository.InsertResult(result);
             }
 
             return true;
@@ -678,19 +677,19 @@ namespace Garrezo.AdvancedSearch.Models.Engine
             }
 
             // A negative cycle id, or one with no matching primary cycle, is ignored.
-            foreach (var kvp in _search.SearchRange.ChannelCycleIds)
+            foreach (var channelCycleIds in _search.SearchRange.ChannelCycleIds)
             {
-                foreach (long num4 in kvp.Value)
+                foreach (long selectedCycle in channelCycleIds.Value)
                 {
-                    long num3 = num4;
-                    if (num3 >= 0L)
+                    long primaryCycle = selectedCycle;
+                    if (primaryCycle >= 0L)
                     {
-                        if (kvp.Key != _primaryChanId)
+                        if (channelCycleIds.Key != _primaryChanId)
                         {
-                            num3 = _garrezoReview.GetMatchingCycle(kvp.Key, num3, _primaryChanId);
+                            primaryCycle = _garrezoReview.GetMatchingCycle(channelCycleIds.Key, primaryCycle, _primaryChanId);
                         }
 
-                        if (num3 >= 0L)
+                        if (primaryCycle >= 0L)
                         {
                             if (searchState.MinCycleRangeOffset == null)
                             {
@@ -700,10 +699,10 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             // Each selected cycle is widened by 2 cycles on each side plus the
                             // search's own offsets, then clamped to [0, cyclesCount-1]. For
                             // example, cycle 10 with offsets -3 and +1 gives cycles 5 to 13.
-                            long num5 = num3 - 2L + (long)searchState.MinCycleRangeOffset.Value;
-                            if (num5 < 0L)
+                            long firstCycle = primaryCycle - 2L + (long)searchState.MinCycleRangeOffset.Value;
+                            if (firstCycle < 0L)
                             {
-                                num5 = 0L;
+                                firstCycle = 0L;
                             }
 
                             if (searchState.MaxCycleRangeOffset == null)
@@ -711,65 +710,63 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                                 throw new Exception("MaxCycleRangeOffset is null");
                             }
 
-                            long num6 = num3 + 2L + (long)searchState.MaxCycleRangeOffset.Value;
-                            if (num6 >= cyclesCount)
+                            long lastCycle = primaryCycle + 2L + (long)searchState.MaxCycleRangeOffset.Value;
+                            if (lastCycle >= cyclesCount)
                             {
-                                num6 = cyclesCount - 1L;
+                                lastCycle = cyclesCount - 1L;
                             }
 
-                            long num7 = num5;
-                            _garrezoReview.GetCycleTimes(_primaryChanId, num5, out var num8, out var _, out var _);
-                            long start = num8;
-                            _garrezoReview.GetCycleTimes(_primaryChanId, num6, out num8, out var _, out var _);
-                            long end = num8;
-                            // Results are deleted from the first cycle's start time to the last
-                            // cycle's start time before reprocessing.
+                            long cycleNum = firstCycle;
+                            _garrezoReview.GetCycleTimes(_primaryChanId, firstCycle, out var start, out var _, out var _);
+                            _garrezoReview.GetCycleTimes(_primaryChanId, lastCycle, out var end, out var _, out var _);
+                            // Results are deleted from the first cycle's log time to the last
+                            // cycle's log time before reprocessing.
                             _resultsRepository.DeleteResultsInRange(start, end);
-                            while (num7 <= num6)
+                            while (cycleNum <= lastCycle)
                             {
                                 if (_stop)
                                 {
                                     return;
                                 }
 
-                                if (!ProcessCycle(num7, searchState))
+                                if (!ProcessCycle(cycleNum, searchState))
                                 {
                                     System.Threading.Thread.Sleep(1);
                                     continue;
                                 }
 
-                                num7 += 1L;
+                                cycleNum += 1L;
                             }
                         }
                     }
                 }
             }
 
-            foreach (var kvp2 in _search.SearchRange.ChanelLogTimesDict)
+            foreach (var channelLogTimes in _search.SearchRange.ChanelLogTimesDict)
             {
-                foreach (long num8 in kvp2.Value)
+                foreach (long logTime in channelLogTimes.Value)
                 {
                     // Log times are first turned into a cycle on their own channel, then mapped to
                     // the primary channel.
-                    long num9 = _garrezoReview.GetCycleFromLogMarkTime(kvp2.Key, num8);
-                    if (num9 >= 0L)
+                    long primaryCycle = _garrezoReview.GetCycleFromLogMarkTime(channelLogTimes.Key, logTime);
+                    if (primaryCycle >= 0L)
                     {
-                        if (kvp2.Key != _primaryChanId)
+                        if (channelLogTimes.Key != _primaryChanId)
                         {
-                            num9 = _garrezoReview.GetMatchingCycle(kvp2.Key, num9, _primaryChanId);
+                            primaryCycle = _garrezoReview.GetMatchingCycle(channelLogTimes.Key, primaryCycle, _primaryChanId);
                         }
 
-                        if (num9 >= 0L)
+                        if (primaryCycle >= 0L)
                         {
                             if (searchState.MinCycleRangeOffset == null)
                             {
                                 throw new Exception("MinCycleRangeOffset is null");
                             }
 
-                            long num10 = num9 - 2L + (long)searchState.MinCycleRangeOffset.Value;
-                            if (num10 < 0L)
+                            long firstCycle = primaryCycle - 2L + (long)searchState.MinCycleRangeOffset.Value;
+                            if (firstCycle < 0L)
                             {
-                                num10 = 0L;
+                                firstCycle = 0L;
                             }
 
                             if (searchState.MaxCycleRangeOffset == null)
@@ -777,55 +774,53 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                                 throw new Exception("MaxCycleRangeOffset is null");
                             }
 
-                            long num11 = num9 + 2L + (long)searchState.MaxCycleRangeOffset.Value;
-                            if (num11 >= cyclesCount)
+                            long lastCycle = primaryCycle + 2L + (long)searchState.MaxCycleRangeOffset.Value;
+                            if (lastCycle >= cyclesCount)
                             {
-                                num11 = cyclesCount - 1L;
+                                lastCycle = cyclesCount - 1L;
                             }
 
-                            long num12 = num10;
-                            _garrezoReview.GetCycleTimes(_primaryChanId, num10, out var startTime, out var _, out var _);
-                            long start2 = startTime;
-                            _garrezoReview.GetCycleTimes(_primaryChanId, num11, out startTime, out var _, out var _);
-                            long end2 = startTime;
-                            _resultsRepository.DeleteResultsInRange(start2, end2);
-                            while (num12 <= num11)
+                            long cycleNum = firstCycle;
+                            _garrezoReview.GetCycleTimes(_primaryChanId, firstCycle, out var start, out var _, out var _);
+                            _garrezoReview.GetCycleTimes(_primaryChanId, lastCycle, out var end, out var _, out var _);
+                            _resultsRepository.DeleteResultsInRange(start, end);
+                            while (cycleNum <= lastCycle)
                             {
                                 if (_stop)
                                 {
                                     return;
                                 }
 
-                                if (!ProcessCycle(num12, searchState))
+                                if (!ProcessCycle(cycleNum, searchState))
                                 {
                                     System.Threading.Thread.Sleep(1);
                                     continue;
                                 }
 
-                                num12 += 1L;
+                                cycleNum += 1L;
                             }
                         }
                     }
                 }
             }
 
-            foreach (var kvp3 in _search.SearchRange.ChannelTimeRangesDict)
+            foreach (var channelTimeRanges in _search.SearchRange.ChannelTimeRangesDict)
             {
-                foreach (SegmentTime segmentTime in kvp3.Value)
+                foreach (SegmentTime segmentTime in channelTimeRanges.Value)
                 {
                     // Each end of the time range is snapped to a cycle. The start prefers the
                     // cycle before it and the end prefers the cycle after it, each falling back to
                     // the other side, so the range covers every cycle that touches it.
-                    bool previousCycle = _garrezoReview.GetPreviousCycle(kvp3.Key, segmentTime.StartTime, out var minCycle);
+                    bool previousCycle = _garrezoReview.GetPreviousCycle(channelTimeRanges.Key, segmentTime.StartTime, out var minCycle);
                     if (!previousCycle)
                     {
-                        previousCycle = _garrezoReview.GetNextCycle(kvp3.Key, segmentTime.StartTime, out minCycle);
+                        previousCycle = _garrezoReview.GetNextCycle(channelTimeRanges.Key, segmentTime.StartTime, out minCycle);
                     }
 
-                    bool nextCycle = _garrezoReview.GetNextCycle(kvp3.Key, segmentTime.EndTime, out var maxCycle);
+                    bool nextCycle = _garrezoReview.GetNextCycle(channelTimeRanges.Key, segmentTime.EndTime, out var maxCycle);
                     if (!nextCycle)
                     {
-                        nextCycle = _garrezoReview.GetPreviousCycle(kvp3.Key, segmentTime.EndTime, out maxCycle);
+                        nextCycle = _garrezoReview.GetPreviousCycle(channelTimeRanges.Key, segmentTime.EndTime, out maxCycle);
                     }
 
                     // With no cycle on either side, the range holds nothing to search, so only its
@@ -846,10 +841,10 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             minCycle = maxCycle;
                         }
 
-                        if (kvp3.Key != _primaryChanId)
+                        if (channelTimeRanges.Key != _primaryChanId)
                         {
-                            minCycle = _garrezoReview.GetMatchingCycle(kvp3.Key, minCycle, _primaryChanId);
-                            maxCycle = _garrezoReview.GetMatchingCycle(kvp3.Key, maxCycle, _primaryChanId);
+                            minCycle = _garrezoReview.GetMatchingCycle(channelTimeRanges.Key, minCycle, _primaryChanId);
+                            maxCycle = _garrezoReview.GetMatchingCycle(channelTimeRanges.Key, maxCycle, _primaryChanId);
                         }
 
                         minCycle -= 2L;
@@ -876,39 +871,36 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             maxCycle = cyclesCount - 1L;
                         }
 
-                        long num16 = minCycle;
-                        long num21;
-                        _garrezoReview.GetCycleTimes(_primaryChanId, minCycle, out var num17, out var _, out var _);
-                        long num18 = num17;
+                        long cycleNum = minCycle;
+                        _garrezoReview.GetCycleTimes(_primaryChanId, minCycle, out var start, out var _, out var _);
                         // The deletion range covers both the cycles' span and the requested time
                         // range, whichever is wider.
-                        if (segmentTime.StartTime < num18)
+                        if (segmentTime.StartTime < start)
                         {
-                            num18 = segmentTime.StartTime;
+                            start = segmentTime.StartTime;
                         }
 
-                        _garrezoReview.GetCycleTimes(_primaryChanId, maxCycle, out num17, out num21, out var _);
-                        long end3 = num17;
-                        if (segmentTime.EndTime > end3)
+                        _garrezoReview.GetCycleTimes(_primaryChanId, maxCycle, out var end, out var _, out var _);
+                        if (segmentTime.EndTime > end)
                         {
-                            end3 = segmentTime.EndTime;
+                            end = segmentTime.EndTime;
                         }
 
-                        _resultsRepository.DeleteResultsInRange(num18, end3);
-                        while (num16 <= maxCycle)
+                        _resultsRepository.DeleteResultsInRange(start, end);
+                        while (cycleNum <= maxCycle)
                         {
                             if (_stop)
                             {
                                 return;
                             }
 
-                            if (!ProcessCycle(num16, searchState))
+                            if (!ProcessCycle(cycleNum, searchState))
                             {
                                 System.Threading.Thread.Sleep(1);
                                 continue;
                             }
 
-                            num16 += 1L;
+                            cycleNum += 1L;
                         }
                     }
                 }
@@ -922,13 +914,13 @@ namespace Garrezo.AdvancedSearch.Models.Engine
         /// </summary>
         private void ProcessLogLineBasedSearch(SearchState searchState)
         {
-            long num = searchState.NumLogLines;
-            long num2 = searchState.ChanCyclesCountDict[_primaryChanId];
+            long numLogLines = searchState.NumLogLines;
+            long primaryCyclesCount = searchState.ChanCyclesCountDict[_primaryChanId];
             if (_search.SearchRange.IsFullRange)
             {
                 long i = 0L;
                 _resultsRepository.DeleteAllSystemResults();
-                while (i < num)
+                while (i < numLogLines)
                 {
                     if (_stop)
                     {
@@ -947,21 +939,21 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                 return;
             }
 
-            foreach (var kvp in _search.SearchRange.ChannelCycleIds)
+            foreach (var channelCycleIds in _search.SearchRange.ChannelCycleIds)
             {
-                foreach (long num3 in kvp.Value)
+                foreach (long selectedCycle in channelCycleIds.Value)
                 {
-                    long num4 = num3;
-                    if (num4 >= 0L)
+                    long primaryCycle = selectedCycle;
+                    if (primaryCycle >= 0L)
                     {
-                        if (kvp.Key != _primaryChanId)
+                        if (channelCycleIds.Key != _primaryChanId)
                         {
-                            num4 = _garrezoReview.GetMatchingCycle(kvp.Key, num4, _primaryChanId);
+                            primaryCycle = _garrezoReview.GetMatchingCycle(channelCycleIds.Key, primaryCycle, _primaryChanId);
                         }
 
-                        if (num4 >= 0L)
+                        if (primaryCycle >= 0L)
                         {
-                            long logMarkTimeFromCycle = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, num4);
+                            long logMarkTimeFromCycle = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, primaryCycle);
                             long minLogLine;
                             if (!_garrezoReview.GetPreviousLogLine(_primaryChanSubjectId, logMarkTimeFromCycle, out minLogLine))
                             {
@@ -983,13 +975,13 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             {
                                 if (searchState.MinCycleRangeOffset.HasValue)
                                 {
-                                    long minCycle = num4 + (long)((long)searchState.MinCycleRangeOffset.Value);
+                                    long minCycle = primaryCycle + (long)((long)searchState.MinCycleRangeOffset.Value);
                                     if (minCycle < 0L)
                                     {
                                         minCycle = 0L;
                                     }
 
-                                    if (minCycle < num4)
+                                    if (minCycle < primaryCycle)
                                     {
                                         logMarkTimeFromCycle = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, minCycle);
 
@@ -1009,7 +1001,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             ///maxlines
                             if (!_garrezoReview.GetNextLogLine(_primaryChanSubjectId, logMarkTimeFromCycle, out var maxLogLine))
                             {
-                                maxLogLine = num - 1L;
+                                maxLogLine = numLogLines - 1L;
                             }
 
                             if (searchState.MaxLogLineRangeOffset.HasValue)
@@ -1017,26 +1009,26 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                                 maxLogLine += (long)((long)searchState.MaxLogLineRangeOffset.Value);
                             }
 
-                            if (maxLogLine >= num)
+                            if (maxLogLine >= numLogLines)
                             {
-                                maxLogLine = num - 1L;
+                                maxLogLine = numLogLines - 1L;
                             }
 
                             // Likewise, the later of the line-offset end and the line after the
                             // max-offset cycle is kept, unless the span already reaches the last
                             // line.
-                            if (maxLogLine != num - 1L)
+                            if (maxLogLine != numLogLines - 1L)
                             {
                                 if (searchState.MaxCycleRangeOffset.HasValue)
                                 {
-                                    long nextCycle = num4 + (long)((long)searchState.MaxCycleRangeOffset.Value);
+                                    long nextCycle = primaryCycle + (long)((long)searchState.MaxCycleRangeOffset.Value);
                                     long cyclesCount = searchState.ChanCyclesCountDict[_primaryChanId];
                                     if (nextCycle >= cyclesCount)
                                     {
                                         nextCycle = cyclesCount - 1L;
                                     }
 
-                                    if (nextCycle > num4)
+                                    if (nextCycle > primaryCycle)
                                     {
                                         logMarkTimeFromCycle = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, nextCycle);
 
@@ -1045,7 +1037,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                                             // If no line follows the offset cycle, the span runs
                                             // to NumLogLines, and the clamp after the +2 brings it
                                             // back to the last line.
-                                            nextLogLine = num;
+                                            nextLogLine = numLogLines;
                                         }
 
                                         if (nextLogLine > maxLogLine)
@@ -1065,163 +1057,16 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             }
 
                             maxLogLine += 2L;
-                            if (maxLogLine >= num)
+                            if (maxLogLine >= numLogLines)
                             {
-                                maxLogLine = num - 1L;
+                                maxLogLine = numLogLines - 1L;
                             }
-                            long num9 = minLogLine;
+                            long lineNumber = minLogLine;
 
                             _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, minLogLine, out var _, out var start, out var _);
-                            long start2 = start;
-                            _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, maxLogLine, out var num5, out var _, out var num6);
-                            long num10 = num6;
-                            _resultsRepository.DeleteResultsInRange(start2, num10);
-                            while (num9 <= maxLogLine)
-                            {
-                                if (_stop)
-                                {
-                                    return;
-                                }
-
-                                if (!ProcessLogLine(num9, searchState))
-                                {
-                                    System.Threading.Thread.Sleep(1);
-                                    continue;
-                                }
-
-                                num9 += 1L;
-                            }
-                        }
-                    }
-                }
-            }
-
-            foreach (var kvp2 in _search.SearchRange.ChanelLogTimesDict)
-            {
-                foreach (long logTime in kvp2.Value)
-                {
-                    long num11 = _garrezoReview.GetCycleFromLogMarkTime(kvp2.Key, logTime);
-                    if (num11 >= 0L)
-                    {
-                        if (kvp2.Key != _primaryChanId)
-                        {
-                            num11 = _garrezoReview.GetMatchingCycle(kvp2.Key, num11, _primaryChanId);
-                        }
-
-                        if (num11 >= 0L)
-                        {
-                            long logMarkTimeFromCycle2 = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, num11);
-                            long minLogLine2;
-                            if (!_garrezoReview.GetPreviousLogLine(_primaryChanSubjectId, logMarkTimeFromCycle2, out minLogLine2))
-                            {
-                                minLogLine2 = 0L;
-                            }
-
-                            if (searchState.MinLogLineRangeOffset.HasValue)
-                            {
-                                minLogLine2 += (long)((long)searchState.MinLogLineRangeOffset.Value);
-                            }
-
-                            if (minLogLine2 < 0L)
-                            {
-                                minLogLine2 = 0L;
-                            }
-
-                            ///minlines
-                            if (minLogLine2 != 0L)
-                            {
-                                if (searchState.MinCycleRangeOffset.HasValue)
-                                {
-                                    long minCycle = num11 + (long)((long)searchState.MinCycleRangeOffset.Value);
-                                    if (minCycle < 0L)
-                                    {
-                                        minCycle = 0L;
-                                    }
-
-                                    if (minCycle < num11)
-                                    {
-                                        logMarkTimeFromCycle2 = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, minCycle);
-
-                                        if (!_garrezoReview.GetPreviousLogLine(_primaryChanSubjectId, logMarkTimeFromCycle2, out long prevLogLine))
-                                        {
-                                            prevLogLine = 0L;
-                                        }
-
-                                        if (prevLogLine < minLogLine2)
-                                        {
-                                            minLogLine2 = prevLogLine;
-                                        }
-                                    }
-                                }
-                            }
-
-                            ///maxlines
-                            if (!_garrezoReview.GetNextLogLine(_primaryChanSubjectId, logMarkTimeFromCycle2, out long maxLogLine2))
-                            {
-                                maxLogLine2 = num - 1L;
-                            }
-
-                            if (searchState.MaxLogLineRangeOffset.HasValue)
-                            {
-                                maxLogLine2 += (long)((long)searchState.MaxLogLineRangeOffset.Value);
-                            }
-
-                            if (maxLogLine2 >= num)
-                            {
-                                maxLogLine2 = num - 1L;
-                            }
-
-                            if (maxLogLine2 != num - 1L)
-                            {
-                                if (searchState.MaxCycleRangeOffset.HasValue)
-                                {
-                                    long nextCycle = num11 + (long)((long)searchState.MaxCycleRangeOffset.Value);
-                                    long cyclesCount = searchState.ChanCyclesCountDict[_primaryChanId];
-                                    if (nextCycle >= cyclesCount)
-                                    {
-                                        nextCycle = cyclesCount - 1L;
-                                    }
-
-                                    if (nextCycle > num11)
-                                    {
-                                        logMarkTimeFromCycle2 = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, nextCycle);
-
-                                        if (!_garrezoReview.GetNextLogLine(_primaryChanSubjectId, logMarkTimeFromCycle2, out long nextLogLine))
-                                        {
-                                            nextLogLine = num;
-                                        }
-
-                                        if (nextLogLine > maxLogLine2)
-                                        {
-                                            maxLogLine2 = nextLogLine;
-                                        }
-                                    }
-                                }
-                            }
-
-                            minLogLine2 -= 2L;
-                            if (minLogLine2 < 0L)
-                            {
-                                minLogLine2 = 0L;
-                            }
-
-                            maxLogLine2 += 2L;
-                            if (maxLogLine2 >= num)
-                            {
-                                maxLogLine2 = num - 1L;
-                            }
-                            long lineNumber = minLogLine2;
-
-                            // The deletion range for log times is taken from the lines' time
-                            // values before the walk starts.
-                            _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, minLogLine2, out long start3, out var endTime3, out long lineStart);
-                            long start4 = endTime3;
-
-                            _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, maxLogLine2, out start3, out endTime3, out long lineEnd);
-                            long end4 = lineEnd;
-
-                            _resultsRepository.DeleteResultsInRange(start4, end4);
-                            while (lineNumber <= maxLogLine2)
+                            _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, maxLogLine, out var _, out var _, out var end);
+                            _resultsRepository.DeleteResultsInRange(start, end);
+                            while (lineNumber <= maxLogLine)
                             {
                                 if (_stop)
                                 {
@@ -1241,122 +1086,265 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                 }
             }
 
-            foreach (var kvp4 in _search.SearchRange.ChannelTimeRangesDict)
+            foreach (var channelLogTimes in _search.SearchRange.ChanelLogTimesDict)
             {
-                foreach (SegmentTime segmentTime in kvp4.Value)
+                foreach (long logTime in channelLogTimes.Value)
                 {
-                    long minLogLine3;
-                    if (!_garrezoReview.GetPreviousLogLine(_primaryChanSubjectId, segmentTime.StartTime, out minLogLine3))
+                    long primaryCycle = _garrezoReview.GetCycleFromLogMarkTime(channelLogTimes.Key, logTime);
+                    if (primaryCycle >= 0L)
                     {
-                        minLogLine3 = 0L;
+                        if (channelLogTimes.Key != _primaryChanId)
+                        {
+                            primaryCycle = _garrezoReview.GetMatchingCycle(channelLogTimes.Key, primaryCycle, _primaryChanId);
+                        }
+
+                        if (primaryCycle >= 0L)
+                        {
+                            long logMarkTimeFromCycle = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, primaryCycle);
+                            long minLogLine;
+                            if (!_garrezoReview.GetPreviousLogLine(_primaryChanSubjectId, logMarkTimeFromCycle, out minLogLine))
+                            {
+                                minLogLine = 0L;
+                            }
+
+                            if (searchState.MinLogLineRangeOffset.HasValue)
+                            {
+                                minLogLine += (long)((long)searchState.MinLogLineRangeOffset.Value);
+                            }
+
+                            if (minLogLine < 0L)
+                            {
+                                minLogLine = 0L;
+                            }
+
+                            ///minlines
+                            if (minLogLine != 0L)
+                            {
+                                if (searchState.MinCycleRangeOffset.HasValue)
+                                {
+                                    long minCycle = primaryCycle + (long)((long)searchState.MinCycleRangeOffset.Value);
+                                    if (minCycle < 0L)
+                                    {
+                                        minCycle = 0L;
+                                    }
+
+                                    if (minCycle < primaryCycle)
+                                    {
+                                        logMarkTimeFromCycle = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, minCycle);
+
+                                        if (!_garrezoReview.GetPreviousLogLine(_primaryChanSubjectId, logMarkTimeFromCycle, out long prevLogLine))
+                                        {
+                                            prevLogLine = 0L;
+                                        }
+
+                                        if (prevLogLine < minLogLine)
+                                        {
+                                            minLogLine = prevLogLine;
+                                        }
+                                    }
+                                }
+                            }
+
+                            ///maxlines
+                            if (!_garrezoReview.GetNextLogLine(_primaryChanSubjectId, logMarkTimeFromCycle, out long maxLogLine))
+                            {
+                                maxLogLine = numLogLines - 1L;
+                            }
+
+                            if (searchState.MaxLogLineRangeOffset.HasValue)
+                            {
+                                maxLogLine += (long)((long)searchState.MaxLogLineRangeOffset.Value);
+                            }
+
+                            if (maxLogLine >= numLogLines)
+                            {
+                                maxLogLine = numLogLines - 1L;
+                            }
+
+                            if (maxLogLine != numLogLines - 1L)
+                            {
+                                if (searchState.MaxCycleRangeOffset.HasValue)
+                                {
+                                    long nextCycle = primaryCycle + (long)((long)searchState.MaxCycleRangeOffset.Value);
+                                    long cyclesCount = searchState.ChanCyclesCountDict[_primaryChanId];
+                                    if (nextCycle >= cyclesCount)
+                                    {
+                                        nextCycle = cyclesCount - 1L;
+                                    }
+
+                                    if (nextCycle > primaryCycle)
+                                    {
+                                        logMarkTimeFromCycle = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, nextCycle);
+
+                                        if (!_garrezoReview.GetNextLogLine(_primaryChanSubjectId, logMarkTimeFromCycle, out long nextLogLine))
+                                        {
+                                            nextLogLine = numLogLines;
+                                        }
+
+                                        if (nextLogLine > maxLogLine)
+                                        {
+                                            maxLogLine = nextLogLine;
+                                        }
+                                    }
+                                }
+                            }
+
+                            minLogLine -= 2L;
+                            if (minLogLine < 0L)
+                            {
+                                minLogLine = 0L;
+                            }
+
+                            maxLogLine += 2L;
+                            if (maxLogLine >= numLogLines)
+                            {
+                                maxLogLine = numLogLines - 1L;
+                            }
+                            long lineNumber = minLogLine;
+
+                            // The deletion range for log times is taken from the lines' time
+                            // values before the walk starts.
+                            _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, minLogLine, out var _, out var start, out var _);
+
+                            _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, maxLogLine, out var _, out var _, out var end);
+
+                            _resultsRepository.DeleteResultsInRange(start, end);
+                            while (lineNumber <= maxLogLine)
+                            {
+                                if (_stop)
+                                {
+                                    return;
+                                }
+
+                                if (!ProcessLogLine(lineNumber, searchState))
+                                {
+                                    System.Threading.Thread.Sleep(1);
+                                    continue;
+                                }
+
+                                lineNumber += 1L;
+                            }
+                        }
+                    }
+                }
+            }
+
+            foreach (var channelTimeRanges in _search.SearchRange.ChannelTimeRangesDict)
+            {
+                foreach (SegmentTime segmentTime in channelTimeRanges.Value)
+                {
+                    long minLogLine;
+                    if (!_garrezoReview.GetPreviousLogLine(_primaryChanSubjectId, segmentTime.StartTime, out minLogLine))
+                    {
+                        minLogLine = 0L;
                     }
 
                     if (searchState.MinLogLineRangeOffset.HasValue)
                     {
-                        minLogLine3 += (long)((long)searchState.MinLogLineRangeOffset.Value);
+                        minLogLine += (long)((long)searchState.MinLogLineRangeOffset.Value);
                     }
 
-                    if (minLogLine3 < 0L)
+                    if (minLogLine < 0L)
                     {
-                        minLogLine3 = 0L;
+                        minLogLine = 0L;
                     }
 
                     ///minlines
-                    if (minLogLine3 != 0L)
+                    if (minLogLine != 0L)
                     {
-                        bool hasPreviousCycle = _garrezoReview.GetPreviousCycle(kvp4.Key, segmentTime.StartTime, out var previousCycle);
+                        bool hasPreviousCycle = _garrezoReview.GetPreviousCycle(channelTimeRanges.Key, segmentTime.StartTime, out var previousCycle);
                         if (!hasPreviousCycle)
                         {
-                            hasPreviousCycle = _garrezoReview.GetNextCycle(kvp4.Key, segmentTime.StartTime, out previousCycle);
+                            hasPreviousCycle = _garrezoReview.GetNextCycle(channelTimeRanges.Key, segmentTime.StartTime, out previousCycle);
                         }
 
                         if (hasPreviousCycle)
                         {
-                            if (kvp4.Key != _primaryChanId)
+                            if (channelTimeRanges.Key != _primaryChanId)
                             {
-                                previousCycle = _garrezoReview.GetMatchingCycle(kvp4.Key, previousCycle, _primaryChanId);
+                                previousCycle = _garrezoReview.GetMatchingCycle(channelTimeRanges.Key, previousCycle, _primaryChanId);
                             }
 
-                            long num9 = previousCycle;
+                            long minCycle = previousCycle;
                             if (searchState.MinCycleRangeOffset.HasValue)
                             {
-                                num9 += (long)((long)searchState.MinCycleRangeOffset.Value);
+                                minCycle += (long)((long)searchState.MinCycleRangeOffset.Value);
                             }
 
-                            if (num9 < 0L)
+                            if (minCycle < 0L)
                             {
-                                num9 = 0L;
+                                minCycle = 0L;
                             }
 
-                            long logMarkTimeFromCycle3 = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, num9);
+                            long logMarkTimeFromCycle = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, minCycle);
 
-                            if (!_garrezoReview.GetPreviousLogLine(_primaryChanSubjectId, logMarkTimeFromCycle3, out long prevLogLine))
+                            if (!_garrezoReview.GetPreviousLogLine(_primaryChanSubjectId, logMarkTimeFromCycle, out long prevLogLine))
                             {
                                 prevLogLine = 0L;
                             }
 
-                            if (prevLogLine < minLogLine3)
+                            if (prevLogLine < minLogLine)
                             {
-                                minLogLine3 = prevLogLine;
+                                minLogLine = prevLogLine;
                             }
                         }
 
                     }
 
                     ///maxlines
-                    if (!_garrezoReview.GetNextLogLine(_primaryChanSubjectId, segmentTime.EndTime, out var maxLogLine3))
+                    if (!_garrezoReview.GetNextLogLine(_primaryChanSubjectId, segmentTime.EndTime, out var maxLogLine))
                     {
-                        maxLogLine3 = num - 1L;
+                        maxLogLine = numLogLines - 1L;
                     }
 
                     if (searchState.MaxLogLineRangeOffset.HasValue)
                     {
-                        maxLogLine3 += (long)((long)searchState.MaxLogLineRangeOffset.Value);
+                        maxLogLine += (long)((long)searchState.MaxLogLineRangeOffset.Value);
                     }
 
-                    if (maxLogLine3 >= num)
+                    if (maxLogLine >= numLogLines)
                     {
-                        maxLogLine3 = num - 1L;
+                        maxLogLine = numLogLines - 1L;
                     }
 
-                    if (maxLogLine3 != num - 1L)
+                    if (maxLogLine != numLogLines - 1L)
                     {
-                        long minCycle;
-                        bool hasNextCycle = _garrezoReview.GetNextCycle(kvp4.Key, segmentTime.EndTime, out minCycle);
+                        long endCycle;
+                        bool hasNextCycle = _garrezoReview.GetNextCycle(channelTimeRanges.Key, segmentTime.EndTime, out endCycle);
                         if (!hasNextCycle)
                         {
-                            hasNextCycle = _garrezoReview.GetPreviousCycle(kvp4.Key, segmentTime.EndTime, out minCycle);
+                            hasNextCycle = _garrezoReview.GetPreviousCycle(channelTimeRanges.Key, segmentTime.EndTime, out endCycle);
                         }
 
                         if (hasNextCycle)
                         {
-                            if (kvp4.Key != _primaryChanId)
+                            if (channelTimeRanges.Key != _primaryChanId)
                             {
-                                minCycle = _garrezoReview.GetMatchingCycle(kvp4.Key, minCycle, _primaryChanId);
+                                endCycle = _garrezoReview.GetMatchingCycle(channelTimeRanges.Key, endCycle, _primaryChanId);
                             }
 
-                            long num18 = minCycle;
+                            long maxCycle = endCycle;
                             if (searchState.MaxCycleRangeOffset.HasValue)
                             {
-                                num18 += (long)((long)searchState.MaxCycleRangeOffset.Value);
+                                maxCycle += (long)((long)searchState.MaxCycleRangeOffset.Value);
                             }
 
                             long cyclesCount = searchState.ChanCyclesCountDict[_primaryChanId];
-                            if (num18 >= cyclesCount)
+                            if (maxCycle >= cyclesCount)
                             {
-                                num18 = cyclesCount - 1L;
+                                maxCycle = cyclesCount - 1L;
                             }
 
-                            long logMarkTimeFromCycle4 = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, num18);
+                            long logMarkTimeFromCycle = _garrezoReview.GetLogMarkTimeFromCycle(_primaryChanId, maxCycle);
 
-                            if (!_garrezoReview.GetNextLogLine(_primaryChanSubjectId, logMarkTimeFromCycle4, out var num14))
+                            if (!_garrezoReview.GetNextLogLine(_primaryChanSubjectId, logMarkTimeFromCycle, out var nextLogLine))
                             {
-                                num14 = num;
+                                nextLogLine = numLogLines;
                             }
 
-                            if (num14 > maxLogLine3)
+                            if (nextLogLine > maxLogLine)
                             {
-                                maxLogLine3 = num14;
+                                maxLogLine = nextLogLine;
                             }
 
                         }
@@ -1364,40 +1352,38 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                     }
 
                     // The margin and clamp mirror the cycle and log-time branches above.
-                    minLogLine3 -= 2L;
-                    if (minLogLine3 < 0L)
+                    minLogLine -= 2L;
+                    if (minLogLine < 0L)
                     {
-                        minLogLine3 = 0L;
+                        minLogLine = 0L;
                     }
 
-                    maxLogLine3 += 2L;
-                    if (maxLogLine3 >= num)
+                    maxLogLine += 2L;
+                    if (maxLogLine >= numLogLines)
                     {
-                        maxLogLine3 = num - 1L;
+                        maxLogLine = numLogLines - 1L;
                     }
-                    long num22 = minLogLine3;
+                    long lineNumber = minLogLine;
 
-                    _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, minLogLine3, out var num15, out var num16, out var _);
-                    long start5 = num16;
+                    _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, minLogLine, out var _, out var start, out var _);
 
-                    _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, maxLogLine3, out num15, out num16, out var num17);
-                    long num23 = num17;
+                    _garrezoReview.GetLogLineTimes(_primaryChanSubjectId, maxLogLine, out var _, out var _, out var end);
 
-                    _resultsRepository.DeleteResultsInRange(start5, num23);
-                    while (num22 <= maxLogLine3)
+                    _resultsRepository.DeleteResultsInRange(start, end);
+                    while (lineNumber <= maxLogLine)
                     {
                         if (_stop)
                         {
                             return;
                         }
 
-                        if (!ProcessLogLine(num22, searchState))
+                        if (!ProcessLogLine(lineNumber, searchState))
                         {
                             System.Threading.Thread.Sleep(1);
                             continue;
                         }
 
-                        num22 += 1L;
+                        lineNumber += 1L;
                     }
                 }
             }
@@ -1426,16 +1412,16 @@ namespace Garrezo.AdvancedSearch.Models.Engine
         /// </summary>
         private SearchInput GetSearchInputWithMinCycleRangeOffset(out int? minCycleRangeOffset)
         {
-            var num = int.MaxValue;
+            var minOffset = int.MaxValue;
             var searchInput = null as SearchInput;
 
             foreach (var kvp in _searchInputs)
             {
                 foreach (KeyValuePair<int, SearchInput> keyValuePair in kvp.Value)
                 {
-                    if (keyValuePair.Value.MinCycleRangeOffset < num)
+                    if (keyValuePair.Value.MinCycleRangeOffset < minOffset)
                     {
-                        num = keyValuePair.Value.MinCycleRangeOffset;
+                        minOffset = keyValuePair.Value.MinCycleRangeOffset;
                         searchInput = keyValuePair.Value;
                     }
                 }
@@ -1443,13 +1429,13 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 
             // int.MaxValue doubles as the "nothing found" marker, so an input whose offset really
             // is int.MaxValue also reads as null.
-            if (num == int.MaxValue)
+            if (minOffset == int.MaxValue)
             {
                 minCycleRangeOffset = null;
             }
             else
             {
-                minCycleRangeOffset = new int?(num);
+                minCycleRangeOffset = new int?(minOffset);
             }
 
             return searchInput;
@@ -1457,27 +1443,27 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 
         private SearchInput GetSearchInputWithMaxCycleRangeOffset(out int? maxCycleRangeOffset)
         {
-            var num = int.MinValue;
+            var maxOffset = int.MinValue;
             SearchInput searchInput = null;
             foreach (var kvp in _searchInputs)
             {
                 foreach (KeyValuePair<int, SearchInput> keyValuePair in kvp.Value)
                 {
-                    if (keyValuePair.Value.MaxCycleRangeOffset > num)
+                    if (keyValuePair.Value.MaxCycleRangeOffset > maxOffset)
                     {
-                        num = keyValuePair.Value.MaxCycleRangeOffset;
+                        maxOffset = keyValuePair.Value.MaxCycleRangeOffset;
                         searchInput = keyValuePair.Value;
                     }
                 }
             }
 
-            if (num == int.MinValue)
+            if (maxOffset == int.MinValue)
             {
                 maxCycleRangeOffset = null;
             }
             else
             {
-                maxCycleRangeOffset = new int?(num);
+                maxCycleRangeOffset = new int?(maxOffset);
             }
 
             return searchInput;
@@ -1488,46 +1474,46 @@ namespace Garrezo.AdvancedSearch.Models.Engine
         /// </summary>
         private int? GetSearchInputWithMinLogLineRangeOffset()
         {
-            var num = int.MaxValue;
+            var minOffset = int.MaxValue;
             foreach (var kvp in _searchInputs)
             {
                 foreach (KeyValuePair<int, SearchInput> keyValuePair in kvp.Value)
                 {
-                    if (keyValuePair.Value.MinLogLineRangeOffset < num)
+                    if (keyValuePair.Value.MinLogLineRangeOffset < minOffset)
                     {
-                        num = keyValuePair.Value.MinLogLineRangeOffset;
+                        minOffset = keyValuePair.Value.MinLogLineRangeOffset;
                     }
                 }
             }
 
-            if (num == int.MaxValue)
+            if (minOffset == int.MaxValue)
             {
                 return null;
             }
 
-            return new int?(num);
+            return new int?(minOffset);
         }
 
         private int? GetSearchInputWithMaxLogLineRangeOffset()
         {
-            var num = int.MinValue;
+            var maxOffset = int.MinValue;
             foreach (var kvp in _searchInputs)
             {
                 foreach (KeyValuePair<int, SearchInput> keyValuePair in kvp.Value)
                 {
-                    if (keyValuePair.Value.MaxLogLineRangeOffset > num)
+                    if (keyValuePair.Value.MaxLogLineRangeOffset > maxOffset)
                     {
-                        num = keyValuePair.Value.MaxLogLineRangeOffset;
+                        maxOffset = keyValuePair.Value.MaxLogLineRangeOffset;
                     }
                 }
             }
 
-            if (num == int.MinValue)
+            if (maxOffset == int.MinValue)
             {
                 return null;
             }
 
-            return new int?(num);
+            return new int?(maxOffset);
         }
 
         /// <summary>
@@ -1570,18 +1556,18 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                     // RequestStop.
                     while (!_stop && _baseSearchesDict != null)
                     {
-                        bool flag = true;
+                        bool allBaseSearchesCompleted = true;
                         foreach (KeyValuePair<Guid, Models.DomainModel.Search> keyValuePair in _baseSearchesDict)
                         {
                             GarrezoLogger.InfoFormat("Base search status - Id: {0}, Name: {1}, Status: {2}", keyValuePair.Value.Id, keyValuePair.Value.SearchDefinition.Name, keyValuePair.Value.Status);
                             if (keyValuePair.Value.Status != SearchStatus.Completed)
                             {
-                                flag = false;
+                                allBaseSearchesCompleted = false;
                                 break;
                             }
                         }
 
-                        if (flag)
+                        if (allBaseSearchesCompleted)
                         {
                             break;
                         }
@@ -1594,14 +1580,14 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                 // constant MaxResultsToRetreive is reused as the sleep time.
                 while (!_stop && _search.SearchDefinition.GetTemplateAgoIndexes().Count > 0)
                 {
-                    bool flag3 = true;
+                    bool calculationsFinished = true;
                     GarrezoLogger.Info("Template search - wait for Param calculations");
                     if (_garrezoReview.AreParameterCalculationsInProgress())
                     {
-                        flag3 = false;
+                        calculationsFinished = false;
                     }
 
-                    if (flag3)
+                    if (calculationsFinished)
                     {
                         break;
                     }
