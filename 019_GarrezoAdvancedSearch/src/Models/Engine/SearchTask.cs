@@ -137,7 +137,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                 // Fewer than 1000 accepted results are all loaded and the retrieved count equals
                 // the accepted count. Otherwise exactly 1000 are loaded, and the window is paged
                 // forward in ProcessCycle.
-                if (count < 1000L)
+                if (count < MaxResultsToRetreive)
                 {
                     searchState.SearchTypeBaseSearchDefResultsLogTimesDict[kvp.Key] = _baseSearchResultsRepositoriesDict[kvp.Key].GetMatchLogTimes(0, (int)count, MatchResultType.Accepted);
 
@@ -147,7 +147,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 
                 searchState.SearchTypeBaseSearchDefResultsLogTimesDict[kvp.Key] = _baseSearchResultsRepositoriesDict[kvp.Key].GetMatchLogTimes(0, MaxResultsToRetreive, MatchResultType.Accepted);
 
-                searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[kvp.Key] = 1000L;
+                searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[kvp.Key] = MaxResultsToRetreive;
             }
 
             searchState.SeriesRepCountDict = new Dictionary<Guid, IDictionary<int, IDictionary<EOperator, IDictionary<int, long>>>>();
@@ -157,7 +157,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
             {
                 searchState.SeriesRepCountDict[guid] = new Dictionary<int, IDictionary<EOperator, IDictionary<int, long>>>();
                 long count = _baseSearchResultsRepositoriesDict[guid].AcceptedResultsCount;
-                if (count < 1000L)
+                if (count < MaxResultsToRetreive)
                 {
                     searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[guid] = _baseSearchResultsRepositoriesDict[guid].GetMatchLogTimes(0, (int)count, MatchResultType.Accepted);
 
@@ -166,7 +166,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                 else
                 {
                     searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[guid] = _baseSearchResultsRepositoriesDict[guid].GetMatchLogTimes(0, MaxResultsToRetreive, MatchResultType.Accepted);
-                    searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[guid] = 1000L;
+                    searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[guid] = MaxResultsToRetreive;
                 }
 
                 foreach (int cycleInterval in _searchInputs[_primChanAlgoId][0].SeriesDataDict[guid].Keys)
@@ -306,7 +306,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             // in increasing time order.
                             while ((long)retreivedCount < acceptedResultsCount && logMarkTime > searchState.SearchTypeBaseSearchDefResultsLogTimesDict[searchId][searchState.SearchTypeBaseSearchDefResultsLogTimesDict[searchId].Count - 1])
                             {
-                                if (acceptedResultsCount < (long)(retreivedCount - 10 + 1000))
+                                if (acceptedResultsCount < (long)(retreivedCount - 10 + MaxResultsToRetreive))
                                 {
                                     searchState.SearchTypeBaseSearchDefResultsLogTimesDict[searchId] = _baseSearchResultsRepositoriesDict[searchId].GetMatchLogTimes(retreivedCount - 10, (int)acceptedResultsCount - retreivedCount + 10, MatchResultType.Accepted);
 
@@ -314,8 +314,8 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                                 }
                                 else
                                 {
-                                    searchState.SearchTypeBaseSearchDefResultsLogTimesDict[searchId] = _baseSearchResultsRepositoriesDict[searchId].GetMatchLogTimes(retreivedCount - 10, 1000, MatchResultType.Accepted);
-                                    searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[searchId] = retreivedCount - 10 + 1000;
+                                    searchState.SearchTypeBaseSearchDefResultsLogTimesDict[searchId] = _baseSearchResultsRepositoriesDict[searchId].GetMatchLogTimes(retreivedCount - 10, MaxResultsToRetreive, MatchResultType.Accepted);
+                                    searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[searchId] = retreivedCount - 10 + MaxResultsToRetreive;
                                 }
 
                                 retreivedCount = (int)searchState.SearchTypeBaseSearchDefRetreivedResultsCountDict[searchId];
@@ -379,7 +379,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                                             // log time or holds every accepted result.
                                             while ((long)actRetreivedCount < acceptedResultsCount && logMarkTimeFromCycle > searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[seriesId][searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[seriesId].Count - 1])
                                             {
-                                                if (acceptedResultsCount < (long)(actRetreivedCount - 10 + 1000))
+                                                if (acceptedResultsCount < (long)(actRetreivedCount - 10 + MaxResultsToRetreive))
                                                 {
                                                     searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[seriesId] = _baseSearchResultsRepositoriesDict[seriesId].GetMatchLogTimes(actRetreivedCount - 10, (int)acceptedResultsCount - actRetreivedCount + 10, MatchResultType.Accepted);
 
@@ -387,8 +387,8 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                                                 }
                                                 else
                                                 {
-                                                    searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[seriesId] = _baseSearchResultsRepositoriesDict[seriesId].GetMatchLogTimes(actRetreivedCount - 10, 1000, MatchResultType.Accepted);
-                                                    searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[seriesId] = actRetreivedCount - 10 + 1000;
+                                                    searchState.SeriesTypeBaseSearchDefResultsLogTimesDict[seriesId] = _baseSearchResultsRepositoriesDict[seriesId].GetMatchLogTimes(actRetreivedCount - 10, MaxResultsToRetreive, MatchResultType.Accepted);
+                                                    searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[seriesId] = actRetreivedCount - 10 + MaxResultsToRetreive;
                                                 }
 
                                                 actRetreivedCount = (int)searchState.SeriesTypeBaseSearchDefRetreivedResultsCountDict[seriesId];
@@ -962,7 +962,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 
                             if (searchState.MinLogLineRangeOffset.HasValue)
                             {
-                                minLogLine += (long)((long)searchState.MinLogLineRangeOffset.Value);
+                                minLogLine += searchState.MinLogLineRangeOffset.Value;
                             }
 
                             if (minLogLine < 0L)
@@ -975,7 +975,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             {
                                 if (searchState.MinCycleRangeOffset.HasValue)
                                 {
-                                    long minCycle = primaryCycle + (long)((long)searchState.MinCycleRangeOffset.Value);
+                                    long minCycle = primaryCycle + searchState.MinCycleRangeOffset.Value;
                                     if (minCycle < 0L)
                                     {
                                         minCycle = 0L;
@@ -1006,7 +1006,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 
                             if (searchState.MaxLogLineRangeOffset.HasValue)
                             {
-                                maxLogLine += (long)((long)searchState.MaxLogLineRangeOffset.Value);
+                                maxLogLine += searchState.MaxLogLineRangeOffset.Value;
                             }
 
                             if (maxLogLine >= numLogLines)
@@ -1021,7 +1021,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             {
                                 if (searchState.MaxCycleRangeOffset.HasValue)
                                 {
-                                    long nextCycle = primaryCycle + (long)((long)searchState.MaxCycleRangeOffset.Value);
+                                    long nextCycle = primaryCycle + searchState.MaxCycleRangeOffset.Value;
                                     long cyclesCount = searchState.ChanCyclesCountDict[_primaryChanId];
                                     if (nextCycle >= cyclesCount)
                                     {
@@ -1109,7 +1109,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 
                             if (searchState.MinLogLineRangeOffset.HasValue)
                             {
-                                minLogLine += (long)((long)searchState.MinLogLineRangeOffset.Value);
+                                minLogLine += searchState.MinLogLineRangeOffset.Value;
                             }
 
                             if (minLogLine < 0L)
@@ -1122,7 +1122,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             {
                                 if (searchState.MinCycleRangeOffset.HasValue)
                                 {
-                                    long minCycle = primaryCycle + (long)((long)searchState.MinCycleRangeOffset.Value);
+                                    long minCycle = primaryCycle + searchState.MinCycleRangeOffset.Value;
                                     if (minCycle < 0L)
                                     {
                                         minCycle = 0L;
@@ -1153,7 +1153,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 
                             if (searchState.MaxLogLineRangeOffset.HasValue)
                             {
-                                maxLogLine += (long)((long)searchState.MaxLogLineRangeOffset.Value);
+                                maxLogLine += searchState.MaxLogLineRangeOffset.Value;
                             }
 
                             if (maxLogLine >= numLogLines)
@@ -1165,7 +1165,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             {
                                 if (searchState.MaxCycleRangeOffset.HasValue)
                                 {
-                                    long nextCycle = primaryCycle + (long)((long)searchState.MaxCycleRangeOffset.Value);
+                                    long nextCycle = primaryCycle + searchState.MaxCycleRangeOffset.Value;
                                     long cyclesCount = searchState.ChanCyclesCountDict[_primaryChanId];
                                     if (nextCycle >= cyclesCount)
                                     {
@@ -1241,7 +1241,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 
                     if (searchState.MinLogLineRangeOffset.HasValue)
                     {
-                        minLogLine += (long)((long)searchState.MinLogLineRangeOffset.Value);
+                        minLogLine += searchState.MinLogLineRangeOffset.Value;
                     }
 
                     if (minLogLine < 0L)
@@ -1268,7 +1268,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             long minCycle = previousCycle;
                             if (searchState.MinCycleRangeOffset.HasValue)
                             {
-                                minCycle += (long)((long)searchState.MinCycleRangeOffset.Value);
+                                minCycle += searchState.MinCycleRangeOffset.Value;
                             }
 
                             if (minCycle < 0L)
@@ -1299,7 +1299,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
 
                     if (searchState.MaxLogLineRangeOffset.HasValue)
                     {
-                        maxLogLine += (long)((long)searchState.MaxLogLineRangeOffset.Value);
+                        maxLogLine += searchState.MaxLogLineRangeOffset.Value;
                     }
 
                     if (maxLogLine >= numLogLines)
@@ -1326,7 +1326,7 @@ namespace Garrezo.AdvancedSearch.Models.Engine
                             long maxCycle = endCycle;
                             if (searchState.MaxCycleRangeOffset.HasValue)
                             {
-                                maxCycle += (long)((long)searchState.MaxCycleRangeOffset.Value);
+                                maxCycle += searchState.MaxCycleRangeOffset.Value;
                             }
 
                             long cyclesCount = searchState.ChanCyclesCountDict[_primaryChanId];
