@@ -398,9 +398,9 @@ namespace Garrezo.AdvancedSearch.ViewModels
 
             var entries = GetEntriesWithMatchingChan(cleVm.Channel.Id);
 
-            foreach (var cleVm1 in entries)
+            foreach (var matchingEntry in entries)
             {
-                if (cleVm1.SearchDefinition != null && cleVm1.SearchDefinition.Id == dragItem.SearchDefinition.Id)
+                if (matchingEntry.SearchDefinition != null && matchingEntry.SearchDefinition.Id == dragItem.SearchDefinition.Id)
                 {
                     GarrezoLogger.Debug("IsDropPermitted: Search present");
                     return false;
@@ -740,36 +740,36 @@ namespace Garrezo.AdvancedSearch.ViewModels
                         {
                             if (searchClause.ClauseLhs.Function == EFunction.ESearch)
                             {
-                                var index1 = sourceList.FindIndex(x => x.Channel.Id == channelListEntry.Channel.Id &&
+                                var dependentIndex = sourceList.FindIndex(x => x.Channel.Id == channelListEntry.Channel.Id &&
                                                                    x.SearchDefinition != null && x.SearchDefinition.Id == channelListEntry.SearchDefinition.Id);
 
-                                var index2 = sourceList.FindIndex(x => x.Channel.Id == channelListEntry.Channel.Id &&
+                                var baseIndex = sourceList.FindIndex(x => x.Channel.Id == channelListEntry.Channel.Id &&
                                                                    x.SearchDefinition != null && x.SearchDefinition.Id == searchClause.ClauseLhs.SearchDefinitionId);
 
                                 // With isBaseSearchFirst true, a base found after its dependent is
                                 // moved to the dependent's index. With false, the reverse happens.
-                                if (index2 >= 0 && ((index1 < index2) == isBaseSearchFirst))
+                                if (baseIndex >= 0 && ((dependentIndex < baseIndex) == isBaseSearchFirst))
                                 {
-                                    var tmp = sourceList[index2];
-                                    sourceList.RemoveAt(index2);
-                                    sourceList.Insert(index1, tmp);
+                                    var baseEntry = sourceList[baseIndex];
+                                    sourceList.RemoveAt(baseIndex);
+                                    sourceList.Insert(dependentIndex, baseEntry);
                                     continueOrganise = true;
                                     break;
                                 }
                             }
                             else if (searchClause.ClauseLhs.Function == EFunction.ESeries)
                             {
-                                var index1 = sourceList.FindIndex(x => x.Channel.Id == channelListEntry.Channel.Id &&
+                                var dependentIndex = sourceList.FindIndex(x => x.Channel.Id == channelListEntry.Channel.Id &&
                                                                    x.SearchDefinition != null && x.SearchDefinition.Id == channelListEntry.SearchDefinition.Id);
 
-                                var index2 = sourceList.FindIndex(x => x.Channel.Id == channelListEntry.Channel.Id &&
+                                var baseIndex = sourceList.FindIndex(x => x.Channel.Id == channelListEntry.Channel.Id &&
                                                                    x.SearchDefinition != null && x.SearchDefinition.Id == searchClause.ClauseLhs.SearchDefinitionId);
 
-                                if (index2 >= 0 && ((index1 < index2) == isBaseSearchFirst))
+                                if (baseIndex >= 0 && ((dependentIndex < baseIndex) == isBaseSearchFirst))
                                 {
-                                    var tmp = sourceList[index2];
-                                    sourceList.RemoveAt(index2);
-                                    sourceList.Insert(index1, tmp);
+                                    var baseEntry = sourceList[baseIndex];
+                                    sourceList.RemoveAt(baseIndex);
+                                    sourceList.Insert(dependentIndex, baseEntry);
                                     continueOrganise = true;
                                     break;
                                 }

@@ -395,8 +395,8 @@ namespace Garrezo.AdvancedSearch.ViewModels
                     // a subject with two channels of one type adds the pairs (type, 0) and (type,
                     // 1). That gives one list entry per instance, which AlgoIndex then
                     // distinguishes.
-                    var num = algoListByIndex.FindAll(x => x == chan.AlgorithmId).Count;  // Find how many times this type has occurred
-                    var tup = Tuple.Create((int)chan.AlgorithmId, num);
+                    var instanceIndex = algoListByIndex.FindAll(x => x == chan.AlgorithmId).Count;  // Find how many times this type has occurred
+                    var tup = Tuple.Create((int)chan.AlgorithmId, instanceIndex);
                     // Pairs are merged across subjects, so the list holds each type as many times
                     // as the largest count on any one subject. Algos and _algoList are filled
                     // together from these pairs, so their positions line up.

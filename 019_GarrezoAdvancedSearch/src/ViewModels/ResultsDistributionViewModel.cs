@@ -172,8 +172,8 @@ namespace Garrezo.AdvancedSearch.ViewModels
                 {
                     // This version shows elapsed time split into whole and fractional parts,
                     // joined with a dot.
-                    _garrezoReview.GetElapsedTimeString(time / 1e9, out var value1, out var value2, 3);
-                    trackerEventArgs.HitResult.Text = string.Format("count: {0}\nstart: {1}", count, value1 + "." + value2);
+                    _garrezoReview.GetElapsedTimeString(time / 1e9, out var elapsedTime, out var elapsedMSec, 3);
+                    trackerEventArgs.HitResult.Text = string.Format("count: {0}\nstart: {1}", count, elapsedTime + "." + elapsedMSec);
                 }
             }
         }

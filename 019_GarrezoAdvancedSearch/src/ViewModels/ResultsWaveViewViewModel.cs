@@ -340,34 +340,33 @@ namespace Garrezo.AdvancedSearch.ViewModels
                                     IList<MatchResult> matchResults = null;
 
                                     // Indices come from the service's ordering of results. They
-                                    // are swapped so that tmp1 <= tmp2, which makes the count tmp2
-                                    // - tmp1 + 1 positive.
+                                    // are swapped so that firstIndex <= lastIndex, which makes the count lastIndex
+                                    // - firstIndex + 1 positive.
                                     if (matchResultIndex1 >= 0 && matchResultIndex2 >= 0)
                                     {
-                                        long tmp1 = matchResultIndex1;
-                                        long tmp2 = matchResultIndex2;
+                                        long firstIndex = matchResultIndex1;
+                                        long lastIndex = matchResultIndex2;
                                         if (matchResultIndex2 < matchResultIndex1)
                                         {
-                                            tmp1 = matchResultIndex2;
-                                            tmp2 = matchResultIndex1;
+                                            firstIndex = matchResultIndex2;
+                                            lastIndex = matchResultIndex1;
                                         }
                                         // A range larger than 5000 results is refused. break
                                         // leaves the switch with the selection already cleared.
-                                        if (tmp2 - tmp1 + 1 > 5000)
+                                        if (lastIndex - firstIndex + 1 > MaxSelectionLimit)
                                         {
                                              MessageBox.Show("Can not select more than 5000 results");
                                             break;
                                         }
                                         long totalSamples;
-                                        matchResults = _searchService.GetMatchResults(CurrentSearch, tmp1, tmp2 - tmp1 + 1, _resultsType, out totalSamples);
+                                        matchResults = _searchService.GetMatchResults(CurrentSearch, firstIndex, lastIndex - firstIndex + 1, _resultsType, out totalSamples);
                                     }
                                     if (matchResults != null)
                                     {
                                         foreach (var res in matchResults)
                                         {
-                                            var res1 = res;
                                             // Duplicates by LogTime are skipped.
-                                            if (!_selectedMatchResults.Exists(x => x.MatchSegment.LogTime == res1.MatchSegment.LogTime))
+                                            if (!_selectedMatchResults.Exists(x => x.MatchSegment.LogTime == res.MatchSegment.LogTime))
                                             {
                                                 _selectedMatchResults.Add(res);
                                             }

@@ -406,10 +406,10 @@ namespace Garrezo.AdvancedSearch.Models.Configuration
 						throw new InvalidDataException(string.Format("Attribute={0}", error));
 					}
 					//compose clauselhs
-					var lhs1 = new ClauseLhs(function, algorithmOne, algorithmTwo, searchId, templateId, cycleInterval, searchOffset);
+					var searchLhs = new ClauseLhs(function, algorithmOne, algorithmTwo, searchId, templateId, cycleInterval, searchOffset);
 					//compose searchclause
-					var sc1 = new SearchClause(nestedLevel, booleanAction, lhs1, op, true);
-					return sc1;
+					var searchClause = new SearchClause(nestedLevel, booleanAction, searchLhs, op, true);
+					return searchClause;
 
 				case EFunction.ETemplate:
 					//parse template name
@@ -425,21 +425,21 @@ namespace Garrezo.AdvancedSearch.Models.Configuration
 						throw new InvalidDataException(string.Format("Attribute={0}", error));
 					}
 					//compose clauselhs
-					var lhs3 = new ClauseLhs(function, algorithmOne, algorithmTwo, searchId, templateId, cycleInterval, searchOffset);
+					var templateLhs = new ClauseLhs(function, algorithmOne, algorithmTwo, searchId, templateId, cycleInterval, searchOffset);
 					//compose searchclause
-					var sc3 = new SearchClause(nestedLevel, booleanAction, lhs3, op, true);
-					return sc3;
+					var templateClause = new SearchClause(nestedLevel, booleanAction, templateLhs, op, true);
+					return templateClause;
 
 				// A series clause needs a value, the name of an earlier search and a cycle
 				// interval; the offset stays 0.
 				case EFunction.ESeries:
 					//parse value
-					float value1;
+					float seriesValue;
 					if (clause.Attribute(error = sAttrib = "Value") == null)
 					{
 						throw new InvalidDataException(string.Format("Attribute={0}", error));
 					}
-					if (!float.TryParse(clause.Attribute(sAttrib).Value, out value1))
+					if (!float.TryParse(clause.Attribute(sAttrib).Value, out seriesValue))
 					{
 						throw new InvalidDataException(string.Format("Attribute={0}", error));
 					}
@@ -464,10 +464,10 @@ namespace Garrezo.AdvancedSearch.Models.Configuration
 						throw new InvalidDataException(string.Format("Attribute={0}", error));
 					}
 					//compose clauselhs
-					var lhs2 = new ClauseLhs(function, algorithmOne, algorithmTwo, searchId, templateId, cycleInterval, searchOffset);
+					var seriesLhs = new ClauseLhs(function, algorithmOne, algorithmTwo, searchId, templateId, cycleInterval, searchOffset);
 					//compose searchclause
-					var sc2 = new SearchClause(nestedLevel, booleanAction, lhs2, op, value1);
-					return sc2;
+					var seriesClause = new SearchClause(nestedLevel, booleanAction, seriesLhs, op, seriesValue);
+					return seriesClause;
 
 
 				default:
