@@ -566,7 +566,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static bool NeedsNativeInitialization()
     {
-        if ((!ks() || fl) && (!kt() || fr || (int)__scrt_current_native_startup_state != 0))
+        if ((!ks() || s_nativePerProcessInitialized) && (!kt() || s_nativeInitialized || (int)__scrt_current_native_startup_state != 0))
         {
             return false;
         }
@@ -576,7 +576,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsEntered()
     {
-        return fj;
+        return s_entered;
     }
 
     internal static void ResetInitialized()
@@ -645,14 +645,14 @@ internal partial class Module1
         // down only if it was started, and the startup state is reset so a later load can start it
         // again.
         _exit_callback();
-        fl = false;
-        if (fo)
+        s_nativePerProcessInitialized = false;
+        if (s_nativeStartedHere)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-            fo = false;
+            s_nativeStartedHere = false;
         }
-        fr = false;
+        s_nativeInitialized = false;
         return 0;
     }
 
@@ -669,7 +669,7 @@ internal partial class Module1
             // The decrement and the zero test happen together so that exactly one domain sees
             // itself as the last one and runs the process-wide teardown after its own domain
             // cleanup.
-            bool lastDomain = Interlocked.Decrement(ref fm) == 0;
+            bool lastDomain = Interlocked.Decrement(ref s_appDomainCount) == 0;
             UninitializeAppDomain();
             if (lastDomain)
             {
@@ -687,7 +687,7 @@ internal partial class Module1
         {
             // Undoes the domain count added in Initialize, so a domain that failed to load does
             // not keep the count above zero and block the final process-wide teardown.
-            bool lastDomain = Interlocked.Decrement(ref fm) == 0;
+            bool lastDomain = Interlocked.Decrement(ref s_appDomainCount) == 0;
             UninitializeAppDomain();
             if (lastDomain)
             {
@@ -741,7 +741,7 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref fm);
+                Interlocked.Increment(ref s_appDomainCount);
                 flag = true;
             }
             lk(t);

@@ -186,11 +186,11 @@ namespace b
 internal partial class Module1
 {
     // Start-up state of this module.
-    internal static bool fj;                            // entered
-    internal static bool fl;                            // per-process initialisation done
-    internal static bool fo;                            // native start-up run from here
-    internal static bool fr;                            // native initialisation done
-    internal static int fm;                             // application domains using the module
+    internal static bool s_entered;                             // entered
+    internal static bool s_nativePerProcessInitialized;         // per-process initialisation done
+    internal static bool s_nativeStartedHere;                   // native start-up run from here
+    internal static bool s_nativeInitialized;                   // native initialisation done
+    internal static int s_appDomainCount;                       // application domains using the module
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
     internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
 
