@@ -822,7 +822,7 @@ internal partial class Module1
     {
         // The old handle value is cleared before the new lock object is stored.
         s_lockHandle = null;
-        lz(value);
+        SetLockObject(value);
     }
 
     [DebuggerStepThrough]
@@ -830,7 +830,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static bool IsLockInitialized()
     {
-        if (ma() == null)
+        if (GetLockObject() == null)
         {
             return false;
         }
@@ -860,7 +860,7 @@ internal partial class Module1
         s_lockRefCount--;
         if (s_lockRefCount == 0)
         {
-            mb();
+            FreeLockHandle();
         }
     }
 
@@ -868,14 +868,14 @@ internal partial class Module1
     [SecurityCritical]
     internal static void EnterLock()
     {
-        Monitor.Enter(ma());
+        Monitor.Enter(GetLockObject());
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static void ExitLock()
     {
-        Monitor.Exit(ma());
+        Monitor.Exit(GetLockObject());
     }
 
     [DebuggerStepThrough]
@@ -933,9 +933,9 @@ internal partial class Module1
             // stored below. The begin pointer is encoded, and the end pointer starts equal to it,
             // meaning the list is empty.
             IntPtr intPtr = Marshal.AllocHGlobal(256);
-            gd = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-            gh = gd;
-            ge = 32uL;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32uL;
             result = 1;
         }
         return result;

@@ -195,20 +195,20 @@ internal partial class Module1
     internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
 
     // The process exit list set up by _initatexit_m: encoded begin and end, and its size in entries.
-    internal unsafe static delegate*<void>* gd;
-    internal unsafe static delegate*<void>* gh;
-    internal static ulong ge;
+    internal unsafe static delegate*<void>* __onexitbegin_m;
+    internal unsafe static delegate*<void>* __onexitend_m;
+    internal static ulong __exit_list_size;
 
     /// <summary>Stores the lock object behind a new GCHandle in s_lockHandle.</summary>
     [SecurityCritical]
-    internal unsafe static void lz(object value)
+    internal unsafe static void SetLockObject(object value)
     {
         s_lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
     /// <summary>The lock object, or null while none exists.</summary>
     [SecurityCritical]
-    internal static object ma()
+    internal static object GetLockObject()
     {
         ValueType handle = GetLockHandle();
         return handle == null ? null : ((GCHandle)handle).Target;
@@ -216,7 +216,7 @@ internal partial class Module1
 
     /// <summary>Frees the lock's handle.</summary>
     [SecurityCritical]
-    internal unsafe static void mb()
+    internal unsafe static void FreeLockHandle()
     {
         ValueType handle = GetLockHandle();
         if (handle != null)
