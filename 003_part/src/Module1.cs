@@ -233,7 +233,7 @@ internal partial class Module1
     {
         // The start time is returned as raw .NET ticks of 100 ns each, so a caller comparing it
         // with nanosecond sample periods must scale by 100.
-        return GetReaderTarget((au*)t).TimeZero.Ticks;
+        return GetReaderTarget((ReaderHandleSlot*)t).TimeZero.Ticks;
     }
 
     internal unsafe static void Release(CWaveformDataLoader* t)
@@ -246,7 +246,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static object GetObjectTarget(ao* t)
+    internal unsafe static object GetObjectTarget(ObjectHandleSlot* t)
     {
         // The pointed-to slot holds a GCHandle stored as a 64-bit integer; it must have been set
         // by the matching Alloc method and not freed, or converting it back to a handle is
@@ -258,7 +258,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static ao* SetObjectTarget(ao* t, object value)
+    internal unsafe static ObjectHandleSlot* SetObjectTarget(ObjectHandleSlot* t, object value)
     {
         IntPtr value2 = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)value2;
@@ -270,7 +270,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void FreeObjectHandle(ao* t)
+    internal unsafe static void FreeObjectHandle(ObjectHandleSlot* t)
     {
         IntPtr value = new IntPtr(*(long*)t);
         ((GCHandle)value).Free();
@@ -279,7 +279,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static ao* AllocObjectHandle(ao* t)
+    internal unsafe static ObjectHandleSlot* AllocObjectHandle(ObjectHandleSlot* t)
     {
         // The handle starts with a null target and is filled later by the Set method; the handle
         // itself stays the same, so native code may keep the slot address for the object's whole
@@ -290,7 +290,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<long, ChannelDataSegments> GetSegmentsTarget(ap* t)
+    internal unsafe static Dictionary<long, ChannelDataSegments> GetSegmentsTarget(SegmentsHandleSlot* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -298,7 +298,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<long, ChannelDataSegments> GetSegments(ap* t)
+    internal unsafe static Dictionary<long, ChannelDataSegments> GetSegments(SegmentsHandleSlot* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -307,7 +307,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static ap* SetSegments(ap* t, Dictionary<long, ChannelDataSegments> value)
+    internal unsafe static SegmentsHandleSlot* SetSegments(SegmentsHandleSlot* t, Dictionary<long, ChannelDataSegments> value)
     {
         IntPtr value2 = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)value2;
@@ -317,7 +317,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeSegmentsHandle(ap* t)
+    internal unsafe static void FreeSegmentsHandle(SegmentsHandleSlot* t)
     {
         IntPtr value = new IntPtr(*(long*)t);
         ((GCHandle)value).Free();
@@ -326,7 +326,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static ap* AllocSegmentsHandle(ap* t)
+    internal unsafe static SegmentsHandleSlot* AllocSegmentsHandle(SegmentsHandleSlot* t)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)t = (long)(ulong)intPtr;
@@ -334,7 +334,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, int> GetIntMapTarget(aq* t)
+    internal unsafe static Dictionary<int, int> GetIntMapTarget(IntMapHandleSlot* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -342,7 +342,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, int> GetIntMap(aq* t)
+    internal unsafe static Dictionary<int, int> GetIntMap(IntMapHandleSlot* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -351,7 +351,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static aq* SetIntMap(aq* t, Dictionary<int, int> value)
+    internal unsafe static IntMapHandleSlot* SetIntMap(IntMapHandleSlot* t, Dictionary<int, int> value)
     {
         IntPtr value2 = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)value2;
@@ -361,7 +361,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeIntMapHandle(aq* t)
+    internal unsafe static void FreeIntMapHandle(IntMapHandleSlot* t)
     {
         IntPtr value = new IntPtr(*(long*)t);
         ((GCHandle)value).Free();
@@ -370,7 +370,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static aq* AllocIntMapHandle(aq* t)
+    internal unsafe static IntMapHandleSlot* AllocIntMapHandle(IntMapHandleSlot* t)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)t = (long)(ulong)intPtr;
@@ -378,7 +378,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, IntPtr> GetPointerMapTarget(ar* t)
+    internal unsafe static Dictionary<int, IntPtr> GetPointerMapTarget(PointerMapHandleSlot* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -386,7 +386,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, IntPtr> GetPointerMap(ar* t)
+    internal unsafe static Dictionary<int, IntPtr> GetPointerMap(PointerMapHandleSlot* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -395,7 +395,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static ar* SetPointerMap(ar* t, Dictionary<int, IntPtr> value)
+    internal unsafe static PointerMapHandleSlot* SetPointerMap(PointerMapHandleSlot* t, Dictionary<int, IntPtr> value)
     {
         IntPtr value2 = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)value2;
@@ -405,7 +405,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreePointerMapHandle(ar* t)
+    internal unsafe static void FreePointerMapHandle(PointerMapHandleSlot* t)
     {
         IntPtr value = new IntPtr(*(long*)t);
         ((GCHandle)value).Free();
@@ -414,7 +414,7 @@ internal partial class Module1
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static ar* AllocPointerMapHandle(ar* t)
+    internal unsafe static PointerMapHandleSlot* AllocPointerMapHandle(PointerMapHandleSlot* t)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)t = (long)(ulong)intPtr;
@@ -422,7 +422,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, long> GetLongMapTarget(at* t)
+    internal unsafe static Dictionary<int, long> GetLongMapTarget(LongMapHandleSlot* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -430,7 +430,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, long> GetLongMap(at* t)
+    internal unsafe static Dictionary<int, long> GetLongMap(LongMapHandleSlot* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -439,7 +439,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static at* SetLongMap(at* t, Dictionary<int, long> value)
+    internal unsafe static LongMapHandleSlot* SetLongMap(LongMapHandleSlot* t, Dictionary<int, long> value)
     {
         IntPtr value2 = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)value2;
@@ -449,7 +449,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void FreeLongMapHandle(at* t)
+    internal unsafe static void FreeLongMapHandle(LongMapHandleSlot* t)
     {
         IntPtr value = new IntPtr(*(long*)t);
         ((GCHandle)value).Free();
@@ -458,7 +458,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static at* AllocLongMapHandle(at* t)
+    internal unsafe static LongMapHandleSlot* AllocLongMapHandle(LongMapHandleSlot* t)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)t = (long)(ulong)intPtr;
@@ -466,7 +466,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static WaveformDatasetReader GetReaderTarget(au* t)
+    internal unsafe static WaveformDatasetReader GetReaderTarget(ReaderHandleSlot* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -474,7 +474,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static WaveformDatasetReader GetReader(au* t)
+    internal unsafe static WaveformDatasetReader GetReader(ReaderHandleSlot* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -483,7 +483,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static au* SetReader(au* t, WaveformDatasetReader value)
+    internal unsafe static ReaderHandleSlot* SetReader(ReaderHandleSlot* t, WaveformDatasetReader value)
     {
         IntPtr value2 = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)value2;
@@ -493,7 +493,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeReaderHandle(au* t)
+    internal unsafe static void FreeReaderHandle(ReaderHandleSlot* t)
     {
         IntPtr value = new IntPtr(*(long*)t);
         ((GCHandle)value).Free();
@@ -502,7 +502,7 @@ internal partial class Module1
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static au* AllocReaderHandle(au* t)
+    internal unsafe static ReaderHandleSlot* AllocReaderHandle(ReaderHandleSlot* t)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)t = (long)(ulong)intPtr;
@@ -619,7 +619,7 @@ internal partial class Module1
     {
         // The message is set before the default domain is initialized, so a failure here names
         // that step.
-        SetErrorMessage((av*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetErrorMessage((ErrorMessageHandleSlot*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         kw();
     }
 
@@ -628,7 +628,7 @@ internal partial class Module1
     internal unsafe static void InitializeUninitializer(b.LanguageSupport* t)
     {
         // The message is set before registration, so a failure here reports the unload-event step.
-        SetErrorMessage((av*)t, "The C++ module failed to load during registration for the unload events.\n");
+        SetErrorMessage((ErrorMessageHandleSlot*)t, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
     }
 
@@ -709,14 +709,14 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* t)
     {
-        AllocErrorMessageHandle((av*)t);
+        AllocErrorMessageHandle((ErrorMessageHandleSlot*)t);
         return t;
     }
 
     [SecurityCritical]
     internal unsafe static void DestructLanguageSupport(b.LanguageSupport* t)
     {
-        FreeErrorMessageHandle((av*)t);
+        FreeErrorMessageHandle((ErrorMessageHandleSlot*)t);
     }
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -732,7 +732,7 @@ internal partial class Module1
         {
             // The message is set before any step that can fail, so the load exception carries at
             // least this text; later steps overwrite it with a more specific one.
-            SetErrorMessage((av*)t, "The C++ module failed to load.\n");
+            SetErrorMessage((ErrorMessageHandleSlot*)t, "The C++ module failed to load.\n");
             // The empty try with a finally makes the increment and the flag update run as one step
             // that a thread abort cannot split, which keeps the count and the flag in agreement.
             RuntimeHelpers.PrepareConstrainedRegions();
@@ -754,7 +754,7 @@ internal partial class Module1
             }
             // The load exception always takes the most recent message stored in the handle,
             // describing the last step that was started.
-            ThrowModuleLoadException(GetErrorMessage((av*)t), ex);
+            ThrowModuleLoadException(GetErrorMessage((ErrorMessageHandleSlot*)t), ex);
         }
         catch
         {
@@ -762,12 +762,12 @@ internal partial class Module1
             {
                 Cleanup(t, null);
             }
-            ThrowModuleLoadException(GetErrorMessage((av*)t), null);
+            ThrowModuleLoadException(GetErrorMessage((ErrorMessageHandleSlot*)t), null);
         }
     }
 
     [SecuritySafeCritical]
-    internal unsafe static string GetErrorMessage(av* t)
+    internal unsafe static string GetErrorMessage(ErrorMessageHandleSlot* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
@@ -776,7 +776,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static av* SetErrorMessage(av* t, string value)
+    internal unsafe static ErrorMessageHandleSlot* SetErrorMessage(ErrorMessageHandleSlot* t, string value)
     {
         IntPtr value2 = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)value2;
@@ -786,7 +786,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void FreeErrorMessageHandle(av* t)
+    internal unsafe static void FreeErrorMessageHandle(ErrorMessageHandleSlot* t)
     {
         IntPtr value = new IntPtr(*(long*)t);
         ((GCHandle)value).Free();
@@ -795,7 +795,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static av* AllocErrorMessageHandle(av* t)
+    internal unsafe static ErrorMessageHandleSlot* AllocErrorMessageHandle(ErrorMessageHandleSlot* t)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)t = (long)(ulong)intPtr;

@@ -10,33 +10,33 @@ using System.Security;
 
 /// <summary>One 8-byte slot holding a GCHandle (the code reads *(long*)t).</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ao { }
+internal struct ObjectHandleSlot { }
 
 /// <summary>GCHandle slot of a Dictionary&lt;long, ChannelDataSegments&gt;.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ap { }
+internal struct SegmentsHandleSlot { }
 
 /// <summary>GCHandle slot of a Dictionary&lt;int, int&gt;.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct aq { }
+internal struct IntMapHandleSlot { }
 
 /// <summary>GCHandle slot of a Dictionary&lt;int, IntPtr&gt;.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ar { }
+internal struct PointerMapHandleSlot { }
 
 /// <summary>GCHandle slot of a Dictionary&lt;int, long&gt;.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct at { }
+internal struct LongMapHandleSlot { }
 
 /// <summary>GCHandle slot of a WaveformDatasetReader.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct au { }
+internal struct ReaderHandleSlot { }
 
 /// <summary>GCHandle slot of the load error message string.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct av { }
+internal struct ErrorMessageHandleSlot { }
 
-/// <summary>The native waveform loader; it starts with its reader's GCHandle slot (cast to au*).</summary>
+/// <summary>The native waveform loader; it starts with its reader's GCHandle slot (cast to ReaderHandleSlot*).</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 internal struct CWaveformDataLoader { }
 
@@ -121,7 +121,7 @@ namespace b
         Finished
     }
 
-    /// <summary>Holds the GCHandle slot of the load error message (cast to av*).</summary>
+    /// <summary>Holds the GCHandle slot of the load error message (cast to ErrorMessageHandleSlot*).</summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     internal struct LanguageSupport { }
 
