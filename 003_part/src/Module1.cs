@@ -566,7 +566,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static bool NeedsNativeInitialization()
     {
-        if ((!ks() || s_nativePerProcessInitialized) && (!kt() || s_nativeInitialized || (int)__scrt_current_native_startup_state != 0))
+        if ((!ks() || s_nativePerProcessInitialized) && (!kt() || s_nativeInitialized || __scrt_current_native_startup_state != __scrt_native_startup_state.uninitialized))
         {
             return false;
         }
@@ -596,22 +596,22 @@ internal partial class Module1
 
     internal static void ResetInitializedPerProcess()
     {
-        s_initializedPerProcess = (b.Progress)0;
+        s_initializedPerProcess = b.Progress.NotStarted;
     }
 
     internal static void ResetInitializedVtables()
     {
-        s_initializedVtables = (b.Progress)0;
+        s_initializedVtables = b.Progress.NotStarted;
     }
 
     internal static void ResetInitializedPerAppDomain()
     {
-        s_initializedPerAppDomain = (b.Progress)0;
+        s_initializedPerAppDomain = b.Progress.NotStarted;
     }
 
     internal static void ResetInitializedNative()
     {
-        s_initializedNative = (b.Progress)0;
+        s_initializedNative = b.Progress.NotStarted;
     }
 
     [SecuritySafeCritical]
