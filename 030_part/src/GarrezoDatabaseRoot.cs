@@ -3,5 +3,5 @@
 /// </summary>
 unsafe struct GarrezoDatabaseRoot
 {
-	public long pmmdb;
+	public long handle;
 }

@@ -4,7 +4,7 @@
 /// </summary>
 unsafe struct BufferedWriterRoot
 {
-	public long pin;
+	public long handle;
 }
 
 unsafe struct MarksEnumeratorRoot
@@ -30,7 +30,7 @@ unsafe struct MarksDatabaseRoot
 
 unsafe struct CStringA
 {
-	public long pin;
+	public long m_pszData;
 }
 
 unsafe struct CSimpleStringA
