@@ -11,7 +11,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
-	internal struct vl
+	internal struct FileInfoIterator
 	{
 		private long m_data;
 	}
@@ -21,7 +21,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
-	internal struct vo
+	internal struct FileInfoConstIterator
 	{
 		private long m_data;
 	}
@@ -31,7 +31,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
-	internal struct uw
+	internal struct WmvInfoPtrIterator
 	{
 		private long m_data;
 	}
@@ -41,7 +41,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
-	internal struct va
+	internal struct WmvInfoPtrConstIterator
 	{
 		private long m_data;
 	}
@@ -51,7 +51,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
-	internal struct vm
+	internal struct StringIterator
 	{
 		private long m_data;
 	}
@@ -61,7 +61,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct vh
+	internal struct WmvInfoPtrVector
 	{
 		private long m_data;
 	}
@@ -71,7 +71,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct vi
+	internal struct WmvInfoVector
 	{
 		private long m_data;
 	}
@@ -81,7 +81,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct vn
+	internal struct FileInfoVector
 	{
 		private long m_data;
 	}
@@ -91,7 +91,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct gc
+	internal struct StringVector
 	{
 		private long m_data;
 	}
@@ -101,7 +101,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct gb
+	internal struct EvralixAttrVector
 	{
 		private long m_data;
 	}
@@ -111,7 +111,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct vu
+	internal struct FileInfoVectorStorage
 	{
 		private long m_data;
 	}
@@ -121,7 +121,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct vv
+	internal struct FileInfoVectorValues
 	{
 		private long m_data;
 	}
@@ -131,7 +131,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct vw
+	internal struct WmvInfoVectorStorage
 	{
 		private long m_data;
 	}
@@ -141,7 +141,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct wi
+	internal struct WmvInfoVectorValues
 	{
 		private long m_data;
 	}
@@ -151,7 +151,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct vz
+	internal struct WmvInfoPtrVectorStorage
 	{
 		private long m_data;
 	}
@@ -161,7 +161,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct wa
+	internal struct WmvInfoPtrVectorValues
 	{
 		private long m_data;
 	}
@@ -171,7 +171,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct we
+	internal struct FileInfoAllocatorValuesPair
 	{
 		private long m_data;
 	}
@@ -181,7 +181,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct wh
+	internal struct WmvInfoAllocatorValuesPair
 	{
 		private long m_data;
 	}
@@ -191,7 +191,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct wj
+	internal struct WmvInfoPtrAllocatorValuesPair
 	{
 		private long m_data;
 	}
@@ -201,7 +201,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct jy
+	internal struct StringVectorValues
 	{
 		private long m_data;
 	}
@@ -211,7 +211,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct kb
+	internal struct EvralixAttrVectorStorage
 	{
 		private long m_data;
 	}
@@ -221,7 +221,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct ld
+	internal struct EvralixAttrAllocatorValuesPair
 	{
 		private long m_data;
 	}
@@ -231,7 +231,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
-	internal struct vs
+	internal struct WmvInfoPtrHolder
 	{
 		private long m_data;
 	}
@@ -241,7 +241,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
-	internal struct vt
+	internal struct WmvInfoHeldPointer
 	{
 		private long m_data;
 	}
@@ -251,7 +251,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
-	internal struct wd
+	internal struct WmvInfoDeleterPointerPair
 	{
 		private long m_data;
 	}
@@ -261,7 +261,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 32)]
 	[NativeCppClass]
-	internal struct ex
+	internal struct basic_string
 	{
 		private long m_data;
 	}
@@ -271,7 +271,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 104)]
 	[NativeCppClass]
-	internal struct fg
+	internal struct basic_ostream
 	{
 		private long m_data;
 	}
@@ -317,7 +317,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct dh
+	internal struct true_type
 	{
 	}
 
@@ -326,7 +326,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct di
+	internal struct false_type
 	{
 	}
 
@@ -335,7 +335,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct jn
+	internal struct ConvertingAllocator
 	{
 	}
 
@@ -344,7 +344,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct jz
+	internal struct StringAllocator
 	{
 	}
 
@@ -353,7 +353,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct kc
+	internal struct CharAllocator
 	{
 	}
 
@@ -362,7 +362,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct ll
+	internal struct ContainerProxyAllocator
 	{
 	}
 
@@ -371,7 +371,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct vx
+	internal struct WmvInfoAllocator
 	{
 	}
 
@@ -380,7 +380,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct wb
+	internal struct WmvInfoPtrAllocator
 	{
 	}
 
@@ -389,7 +389,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct wf
+	internal struct FileInfoAllocator
 	{
 	}
 
@@ -398,7 +398,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct wk
+	internal struct WmvInfoPtrReboundAllocator
 	{
 	}
 
@@ -407,7 +407,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct wl
+	internal struct FileInfoReboundAllocator
 	{
 	}
 
@@ -416,7 +416,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct wm
+	internal struct WmvInfoReboundAllocator
 	{
 	}
 
@@ -425,7 +425,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct xx
+	internal struct EvralixAttrAllocator
 	{
 	}
 
@@ -434,7 +434,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct xz
+	internal struct EvralixAttrReboundAllocator
 	{
 	}
 
@@ -443,7 +443,7 @@ namespace std
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 112)]
 	[NativeCppClass]
-	internal struct hl
+	internal struct basic_istream
 	{
 		private long m_data;
 

@@ -11,51 +11,51 @@ internal partial class Module1
 {
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void fed(std.vh* self);
+	internal static extern unsafe void fed(std.WmvInfoPtrVector* self);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void fel(std.vn* self);
+	internal static extern unsafe void fel(std.FileInfoVector* self);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void fem(std.vi* self);
+	internal static extern unsafe void fem(std.WmvInfoVector* self);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void feq(std.gc* self);
+	internal static extern unsafe void feq(std.StringVector* self);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void fpi(std.gb* self);
+	internal static extern unsafe void fpi(std.EvralixAttrVector* self);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe std.ex* evn(std.ex* self, ulong _Count, sbyte _Ch);
+	internal static extern unsafe std.basic_string* evn(std.basic_string* self, ulong _Count, sbyte _Ch);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe std.ex* efm(std.ex* self, sbyte* _Ptr, ulong _Count);
+	internal static extern unsafe std.basic_string* efm(std.basic_string* self, sbyte* _Ptr, ulong _Count);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe std.ex* fih(std.ex* self, ulong _Off, std.ex* _Right, ulong _Roff, ulong _Count);
+	internal static extern unsafe std.basic_string* fih(std.basic_string* self, ulong _Off, std.basic_string* _Right, ulong _Roff, ulong _Count);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int fcq(std.ex* _Left, sbyte* _Right);
+	internal static extern unsafe int fcq(std.basic_string* _Left, sbyte* _Right);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void eay(std.ex* _Left, std.ex* _Right);
+	internal static extern unsafe void eay(std.basic_string* _Left, std.basic_string* _Right);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe std.ex* fwi(std.ex* _First, ulong _Count, std.jz* _Al, std.di tag);
+	internal static extern unsafe std.basic_string* fwi(std.basic_string* _First, ulong _Count, std.StringAllocator* _Al, std.false_type tag);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe std.ex* fwm(std.ex* _First, std.ex* _Last, std.ex* _Dest, std.jz* _Al);
+	internal static extern unsafe std.basic_string* fwm(std.basic_string* _First, std.basic_string* _Last, std.basic_string* _Dest, std.StringAllocator* _Al);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
@@ -63,19 +63,19 @@ internal partial class Module1
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe EvralixVFile.WMVInfo* fiv(EvralixVFile.WMVInfo* _First, ulong _Count, std.vx* _Al, std.di tag);
+	internal static extern unsafe EvralixVFile.WMVInfo* fiv(EvralixVFile.WMVInfo* _First, ulong _Count, std.WmvInfoAllocator* _Al, std.false_type tag);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe EvralixVFile.WMVInfo* fjf(EvralixVFile.WMVInfo* _First, EvralixVFile.WMVInfo* _Last, EvralixVFile.WMVInfo* _Dest, std.vx* _Al);
+	internal static extern unsafe EvralixVFile.WMVInfo* fjf(EvralixVFile.WMVInfo* _First, EvralixVFile.WMVInfo* _Last, EvralixVFile.WMVInfo* _Dest, std.WmvInfoAllocator* _Al);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe std.hl* hmk(std.hl* _Istr, std.ex* _Str, sbyte _Delim);
+	internal static extern unsafe std.basic_istream* hmk(std.basic_istream* _Istr, std.basic_string* _Str, sbyte _Delim);
 
 	[DllImport("NativeCore", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void fjm(std.hl._Sentry_base* self);
+	internal static extern unsafe void fjm(std.basic_istream._Sentry_base* self);
 
 	/// <summary>
 	/// The block allocator (028 calls it AllocateBlock): _Count elements of _Size bytes.
