@@ -11,7 +11,7 @@ internal partial class Module1
 	/// consulted.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool FileInfoIteratorNotEquals(std.FileInfoIterator* self, std.FileInfoIterator* _Right) => ((sbyte) ((int) (*(long*) self == (long) *(long*) _Right ? 1 : 0) == 0 ? 1 : 0)) != (sbyte) 0;
+	internal static unsafe bool FileInfoIteratorNotEquals(std.FileInfoIterator* self, std.FileInfoIterator* _Right) => *(long*) self != *(long*) _Right;
 
 	/// <summary>
 	/// Steps to the next record by the 40-byte FileInfo size. For example, three increments from
@@ -26,7 +26,7 @@ internal partial class Module1
 	internal static unsafe EvralixVideoUtil.FileInfo* FileInfoIteratorDereference(std.FileInfoIterator* self) => (EvralixVideoUtil.FileInfo*) *(long*) self;
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool WmvInfoPtrIteratorNotEquals(std.WmvInfoPtrIterator* self, std.WmvInfoPtrIterator* _Right) => ((sbyte) ((int) (*(long*) self == (long) *(long*) _Right ? 1 : 0) == 0 ? 1 : 0)) != (sbyte) 0;
+	internal static unsafe bool WmvInfoPtrIteratorNotEquals(std.WmvInfoPtrIterator* self, std.WmvInfoPtrIterator* _Right) => *(long*) self != *(long*) _Right;
 
 	internal static unsafe EvralixVFile.WMVInfo** WmvInfoPtrConstIteratorDereference(std.WmvInfoPtrConstIterator* self) => (EvralixVFile.WMVInfo**) *(long*) self;
 
@@ -45,7 +45,7 @@ internal partial class Module1
 	internal static unsafe void WmvInfoPtrVectorDestroy(std.WmvInfoPtrVector* self) => fed(self);
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool StringIteratorNotEquals(std.StringIterator* self, std.StringIterator* _Right) => ((sbyte) ((int) (*(long*) self == (long) *(long*) _Right ? 1 : 0) == 0 ? 1 : 0)) != (sbyte) 0;
+	internal static unsafe bool StringIteratorNotEquals(std.StringIterator* self, std.StringIterator* _Right) => *(long*) self != *(long*) _Right;
 
 	/// <summary>
 	/// Each string element is 32 bytes, so the stored address moves by 32 per step.
@@ -99,7 +99,7 @@ internal partial class Module1
 	internal static unsafe std.WmvInfoHeldPointer* WmvInfoStorageValues(std.WmvInfoPtrHolder* self) => (std.WmvInfoHeldPointer*) self;
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool FileInfoIteratorEquals(std.FileInfoIterator* self, std.FileInfoIterator* _Right) => ((sbyte) ((int) (*(long*) self == (long) *(long*) _Right ? 1 : 0) != 0 ? 1 : 0)) != (sbyte) 0;
+	internal static unsafe bool FileInfoIteratorEquals(std.FileInfoIterator* self, std.FileInfoIterator* _Right) => *(long*) self == *(long*) _Right;
 
 	internal static unsafe EvralixVideoUtil.FileInfo* FileInfoIteratorArrow(std.FileInfoIterator* self) => (EvralixVideoUtil.FileInfo*) *(long*) self;
 
@@ -123,7 +123,7 @@ internal partial class Module1
 	internal static unsafe std.WmvInfoAllocator* WmvInfoAllocatorStorageAllocator(std.WmvInfoVectorStorage* self) => (std.WmvInfoAllocator*) self;
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool WmvInfoPtrIteratorEquals(std.WmvInfoPtrIterator* self, std.WmvInfoPtrIterator* _Right) => ((sbyte) ((int) (*(long*) self == (long) *(long*) _Right ? 1 : 0) != 0 ? 1 : 0)) != (sbyte) 0;
+	internal static unsafe bool WmvInfoPtrIteratorEquals(std.WmvInfoPtrIterator* self, std.WmvInfoPtrIterator* _Right) => *(long*) self == *(long*) _Right;
 
 	internal static unsafe EvralixVFile.WMVInfo** WmvInfoPtrIteratorDereference(std.WmvInfoPtrIterator* self) => (EvralixVFile.WMVInfo**) *(long*) self;
 
@@ -161,7 +161,7 @@ internal partial class Module1
 	internal static unsafe void WmvInfoPtrVectorOrphanRange(std.WmvInfoPtrVector* self, EvralixVFile.WMVInfo** _First, EvralixVFile.WMVInfo** _Last) {}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool StringIteratorEquals(std.StringIterator* self, std.StringIterator* _Right) => ((sbyte) ((int) (*(long*) self == (long) *(long*) _Right ? 1 : 0) != 0 ? 1 : 0)) != (sbyte) 0;
+	internal static unsafe bool StringIteratorEquals(std.StringIterator* self, std.StringIterator* _Right) => *(long*) self == *(long*) _Right;
 
 	internal static unsafe std.StringIterator* StringIteratorConstruct(std.StringIterator* self, std.basic_string* _Parg, std._Container_base0* _Pvector)
 	{
@@ -309,7 +309,7 @@ internal partial class Module1
 	internal static unsafe std.basic_istream* ReadLine(std.basic_istream* _Istr, std.basic_string* _Str, sbyte _Delim) => hmk(_Istr, _Str, _Delim);
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool StringEquals(std.basic_string* _Left, sbyte* _Right) => ((sbyte) ((int) fcq(_Left, _Right) == 0 ? 1 : 0)) != (sbyte) 0;
+	internal static unsafe bool StringEquals(std.basic_string* _Left, sbyte* _Right) => fcq(_Left, _Right) == 0;
 
 	internal static unsafe void SwapInfoBasePointers(EvralixVFile.VFInfoBASE** _Left, EvralixVFile.VFInfoBASE** _Right)
 	{
