@@ -189,10 +189,9 @@ namespace Garrezo.Log
         /// </summary>
         private DateTime GetDateTimeAtEndOfDay(DateTime dateTime)
         {
-            DateTime dateTimeAtBeginningOfDay = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 23, 59, 59, DateTimeKind.Local);
-            DateTime dateTimeInUtc = dateTimeAtBeginningOfDay.ToUniversalTime();
+            DateTime dateTimeAtEndOfDay = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 23, 59, 59, DateTimeKind.Local);
 
-            return dateTimeInUtc;
+            return dateTimeAtEndOfDay.ToUniversalTime();
         }
 
         /// <summary>
@@ -202,9 +201,8 @@ namespace Garrezo.Log
         private DateTime GetDateTimeAtBeginningOfDay(DateTime dateTime)
         {
             DateTime dateTimeAtBeginningOfDay = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 0, 0, 0, DateTimeKind.Local);
-            DateTime dateTimeInUtc = dateTimeAtBeginningOfDay.ToUniversalTime();
 
-            return dateTimeInUtc;
+            return dateTimeAtBeginningOfDay.ToUniversalTime();
         }
 
         public IList<ExperimentLogEntry> GetAll()
