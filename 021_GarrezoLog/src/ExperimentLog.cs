@@ -169,7 +169,7 @@ namespace Garrezo.Log
         /// The same 300 seconds as SQLITE_DEFAULT_TIMEOUT_SECONDS, expressed in milliseconds for
         /// Task.WaitAll.
         /// </summary>
-        private const int SQLITE_DEFAULT_TIMEOUT_MILLISECONDS = 300000;
+        private const int SQLITE_DEFAULT_TIMEOUT_MILLISECONDS = SQLITE_DEFAULT_TIMEOUT_SECONDS * 1000;
 
         private Task _currentWriteTask;
 
