@@ -251,20 +251,20 @@ internal partial class Module1
         // The pointed-to slot holds a GCHandle stored as a 64-bit integer; it must have been set
         // by the matching Alloc method and not freed, or converting it back to a handle is
         // invalid.
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return handle.Target;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
     internal unsafe static ObjectHandleSlot* SetObjectTarget(ObjectHandleSlot* t, object value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
         // Only the target of the existing handle changes, so no new handle is allocated and
         // nothing must be freed when the value is replaced.
-        gCHandle.Target = value;
+        handle.Target = value;
         return t;
     }
 
@@ -272,8 +272,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static void FreeObjectHandle(ObjectHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
@@ -284,34 +284,34 @@ internal partial class Module1
         // The handle starts with a null target and is filled later by the Set method; the handle
         // itself stays the same, so native code may keep the slot address for the object's whole
         // lifetime.
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
     [SecuritySafeCritical]
     internal unsafe static Dictionary<long, ChannelDataSegments> GetSegmentsTarget(SegmentsHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<long, ChannelDataSegments>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<long, ChannelDataSegments>)handle.Target;
     }
 
     [SecuritySafeCritical]
     internal unsafe static Dictionary<long, ChannelDataSegments> GetSegments(SegmentsHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<long, ChannelDataSegments>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<long, ChannelDataSegments>)handle.Target;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
     internal unsafe static SegmentsHandleSlot* SetSegments(SegmentsHandleSlot* t, Dictionary<long, ChannelDataSegments> value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
@@ -319,8 +319,8 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void FreeSegmentsHandle(SegmentsHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
@@ -328,34 +328,34 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static SegmentsHandleSlot* AllocSegmentsHandle(SegmentsHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
     [SecuritySafeCritical]
     internal unsafe static Dictionary<int, int> GetIntMapTarget(IntMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, int>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, int>)handle.Target;
     }
 
     [SecuritySafeCritical]
     internal unsafe static Dictionary<int, int> GetIntMap(IntMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, int>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, int>)handle.Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal unsafe static IntMapHandleSlot* SetIntMap(IntMapHandleSlot* t, Dictionary<int, int> value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
@@ -363,8 +363,8 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void FreeIntMapHandle(IntMapHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
@@ -372,34 +372,34 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static IntMapHandleSlot* AllocIntMapHandle(IntMapHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
     [SecuritySafeCritical]
     internal unsafe static Dictionary<int, IntPtr> GetPointerMapTarget(PointerMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, IntPtr>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, IntPtr>)handle.Target;
     }
 
     [SecuritySafeCritical]
     internal unsafe static Dictionary<int, IntPtr> GetPointerMap(PointerMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, IntPtr>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, IntPtr>)handle.Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal unsafe static PointerMapHandleSlot* SetPointerMap(PointerMapHandleSlot* t, Dictionary<int, IntPtr> value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
@@ -407,8 +407,8 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void FreePointerMapHandle(PointerMapHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
@@ -416,34 +416,34 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static PointerMapHandleSlot* AllocPointerMapHandle(PointerMapHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
     [SecuritySafeCritical]
     internal unsafe static Dictionary<int, long> GetLongMapTarget(LongMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, long>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, long>)handle.Target;
     }
 
     [SecuritySafeCritical]
     internal unsafe static Dictionary<int, long> GetLongMap(LongMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, long>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, long>)handle.Target;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
     internal unsafe static LongMapHandleSlot* SetLongMap(LongMapHandleSlot* t, Dictionary<int, long> value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
@@ -451,8 +451,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static void FreeLongMapHandle(LongMapHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
@@ -460,34 +460,34 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static LongMapHandleSlot* AllocLongMapHandle(LongMapHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
     [SecuritySafeCritical]
     internal unsafe static WaveformDatasetReader GetReaderTarget(ReaderHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (WaveformDatasetReader)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (WaveformDatasetReader)handle.Target;
     }
 
     [SecuritySafeCritical]
     internal unsafe static WaveformDatasetReader GetReader(ReaderHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (WaveformDatasetReader)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (WaveformDatasetReader)handle.Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal unsafe static ReaderHandleSlot* SetReader(ReaderHandleSlot* t, WaveformDatasetReader value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
@@ -495,8 +495,8 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void FreeReaderHandle(ReaderHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
@@ -504,8 +504,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static ReaderHandleSlot* AllocReaderHandle(ReaderHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
@@ -769,18 +769,18 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static string GetErrorMessage(ErrorMessageHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (string)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (string)handle.Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal unsafe static ErrorMessageHandleSlot* SetErrorMessage(ErrorMessageHandleSlot* t, string value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
@@ -788,8 +788,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static void FreeErrorMessageHandle(ErrorMessageHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
@@ -797,8 +797,8 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static ErrorMessageHandleSlot* AllocErrorMessageHandle(ErrorMessageHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
