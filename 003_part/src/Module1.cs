@@ -659,7 +659,7 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [PrePrepareMethod]
     [SecurityCritical]
-    internal static void DomainUnload(object A_0, EventArgs A_1)
+    internal static void DomainUnload(object source, EventArgs arguments)
     {
         // Only the first unload for an initialized module gets past this test; the exchange sets
         // the flag to 1 and returns the old value, so a repeated unload event does no second
@@ -726,15 +726,15 @@ internal partial class Module1
     {
         // Records whether the domain count was raised, so the catch blocks run Cleanup only when
         // there is an increment to undo.
-        bool flag = default(bool);
+        bool countRaised = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
             // The message is set before any step that can fail, so the load exception carries at
             // least this text; later steps overwrite it with a more specific one.
             SetErrorMessage((ErrorMessageHandleSlot*)t, "The C++ module failed to load.\n");
-            // The empty try with a finally makes the increment and the flag update run as one step
-            // that a thread abort cannot split, which keeps the count and the flag in agreement.
+            // The empty try with a finally makes the increment and the countRaised update run as one step
+            // that a thread abort cannot split, which keeps the count and countRaised in agreement.
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -742,13 +742,13 @@ internal partial class Module1
             finally
             {
                 Interlocked.Increment(ref s_appDomainCount);
-                flag = true;
+                countRaised = true;
             }
             lk(t);
         }
         catch (Exception ex)
         {
-            if (flag)
+            if (countRaised)
             {
                 Cleanup(t, ex);
             }
@@ -758,7 +758,7 @@ internal partial class Module1
         }
         catch
         {
-            if (flag)
+            if (countRaised)
             {
                 Cleanup(t, null);
             }
