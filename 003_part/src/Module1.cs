@@ -233,7 +233,7 @@ internal partial class Module1
     {
         // The start time is returned as raw .NET ticks of 100 ns each, so a caller comparing it
         // with nanosecond sample periods must scale by 100.
-        return GetReaderTarget((au*)t).TimeZero.Ticks;
+        return GetReaderTarget((ReaderHandleSlot*)t).TimeZero.Ticks;
     }
 
     internal unsafe static void Release(CWaveformDataLoader* t)
@@ -246,266 +246,266 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal unsafe static object GetObjectTarget(ao* t)
+    internal unsafe static object GetObjectTarget(ObjectHandleSlot* t)
     {
         // The pointed-to slot holds a GCHandle stored as a 64-bit integer; it must have been set
         // by the matching Alloc method and not freed, or converting it back to a handle is
         // invalid.
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return handle.Target;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static ao* SetObjectTarget(ao* t, object value)
+    internal unsafe static ObjectHandleSlot* SetObjectTarget(ObjectHandleSlot* t, object value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
         // Only the target of the existing handle changes, so no new handle is allocated and
         // nothing must be freed when the value is replaced.
-        gCHandle.Target = value;
+        handle.Target = value;
         return t;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void FreeObjectHandle(ao* t)
+    internal unsafe static void FreeObjectHandle(ObjectHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static ao* AllocObjectHandle(ao* t)
+    internal unsafe static ObjectHandleSlot* AllocObjectHandle(ObjectHandleSlot* t)
     {
         // The handle starts with a null target and is filled later by the Set method; the handle
         // itself stays the same, so native code may keep the slot address for the object's whole
         // lifetime.
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<long, ChannelDataSegments> GetSegmentsTarget(ap* t)
+    internal unsafe static Dictionary<long, ChannelDataSegments> GetSegmentsTarget(SegmentsHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<long, ChannelDataSegments>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<long, ChannelDataSegments>)handle.Target;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<long, ChannelDataSegments> GetSegments(ap* t)
+    internal unsafe static Dictionary<long, ChannelDataSegments> GetSegments(SegmentsHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<long, ChannelDataSegments>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<long, ChannelDataSegments>)handle.Target;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static ap* SetSegments(ap* t, Dictionary<long, ChannelDataSegments> value)
+    internal unsafe static SegmentsHandleSlot* SetSegments(SegmentsHandleSlot* t, Dictionary<long, ChannelDataSegments> value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeSegmentsHandle(ap* t)
+    internal unsafe static void FreeSegmentsHandle(SegmentsHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static ap* AllocSegmentsHandle(ap* t)
+    internal unsafe static SegmentsHandleSlot* AllocSegmentsHandle(SegmentsHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, int> GetIntMapTarget(aq* t)
+    internal unsafe static Dictionary<int, int> GetIntMapTarget(IntMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, int>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, int>)handle.Target;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, int> GetIntMap(aq* t)
+    internal unsafe static Dictionary<int, int> GetIntMap(IntMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, int>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, int>)handle.Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static aq* SetIntMap(aq* t, Dictionary<int, int> value)
+    internal unsafe static IntMapHandleSlot* SetIntMap(IntMapHandleSlot* t, Dictionary<int, int> value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeIntMapHandle(aq* t)
+    internal unsafe static void FreeIntMapHandle(IntMapHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static aq* AllocIntMapHandle(aq* t)
+    internal unsafe static IntMapHandleSlot* AllocIntMapHandle(IntMapHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, IntPtr> GetPointerMapTarget(ar* t)
+    internal unsafe static Dictionary<int, IntPtr> GetPointerMapTarget(PointerMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, IntPtr>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, IntPtr>)handle.Target;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, IntPtr> GetPointerMap(ar* t)
+    internal unsafe static Dictionary<int, IntPtr> GetPointerMap(PointerMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, IntPtr>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, IntPtr>)handle.Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static ar* SetPointerMap(ar* t, Dictionary<int, IntPtr> value)
+    internal unsafe static PointerMapHandleSlot* SetPointerMap(PointerMapHandleSlot* t, Dictionary<int, IntPtr> value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreePointerMapHandle(ar* t)
+    internal unsafe static void FreePointerMapHandle(PointerMapHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static ar* AllocPointerMapHandle(ar* t)
+    internal unsafe static PointerMapHandleSlot* AllocPointerMapHandle(PointerMapHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, long> GetLongMapTarget(at* t)
+    internal unsafe static Dictionary<int, long> GetLongMapTarget(LongMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, long>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, long>)handle.Target;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static Dictionary<int, long> GetLongMap(at* t)
+    internal unsafe static Dictionary<int, long> GetLongMap(LongMapHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (Dictionary<int, long>)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (Dictionary<int, long>)handle.Target;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static at* SetLongMap(at* t, Dictionary<int, long> value)
+    internal unsafe static LongMapHandleSlot* SetLongMap(LongMapHandleSlot* t, Dictionary<int, long> value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void FreeLongMapHandle(at* t)
+    internal unsafe static void FreeLongMapHandle(LongMapHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static at* AllocLongMapHandle(at* t)
+    internal unsafe static LongMapHandleSlot* AllocLongMapHandle(LongMapHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static WaveformDatasetReader GetReaderTarget(au* t)
+    internal unsafe static WaveformDatasetReader GetReaderTarget(ReaderHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (WaveformDatasetReader)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (WaveformDatasetReader)handle.Target;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static WaveformDatasetReader GetReader(au* t)
+    internal unsafe static WaveformDatasetReader GetReader(ReaderHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (WaveformDatasetReader)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (WaveformDatasetReader)handle.Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static au* SetReader(au* t, WaveformDatasetReader value)
+    internal unsafe static ReaderHandleSlot* SetReader(ReaderHandleSlot* t, WaveformDatasetReader value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeReaderHandle(au* t)
+    internal unsafe static void FreeReaderHandle(ReaderHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static au* AllocReaderHandle(au* t)
+    internal unsafe static ReaderHandleSlot* AllocReaderHandle(ReaderHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
@@ -566,7 +566,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static bool NeedsNativeInitialization()
     {
-        if ((!ks() || fl) && (!kt() || fr || (int)__scrt_current_native_startup_state != 0))
+        if ((!ks() || s_nativePerProcessInitialized) && (!kt() || s_nativeInitialized || __scrt_current_native_startup_state != __scrt_native_startup_state.uninitialized))
         {
             return false;
         }
@@ -576,7 +576,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsEntered()
     {
-        return fj;
+        return s_entered;
     }
 
     internal static void ResetInitialized()
@@ -596,22 +596,22 @@ internal partial class Module1
 
     internal static void ResetInitializedPerProcess()
     {
-        s_initializedPerProcess = (b.Progress)0;
+        s_initializedPerProcess = b.Progress.NotStarted;
     }
 
     internal static void ResetInitializedVtables()
     {
-        s_initializedVtables = (b.Progress)0;
+        s_initializedVtables = b.Progress.NotStarted;
     }
 
     internal static void ResetInitializedPerAppDomain()
     {
-        s_initializedPerAppDomain = (b.Progress)0;
+        s_initializedPerAppDomain = b.Progress.NotStarted;
     }
 
     internal static void ResetInitializedNative()
     {
-        s_initializedNative = (b.Progress)0;
+        s_initializedNative = b.Progress.NotStarted;
     }
 
     [SecuritySafeCritical]
@@ -619,7 +619,7 @@ internal partial class Module1
     {
         // The message is set before the default domain is initialized, so a failure here names
         // that step.
-        SetErrorMessage((av*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetErrorMessage((ErrorMessageHandleSlot*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         kw();
     }
 
@@ -628,7 +628,7 @@ internal partial class Module1
     internal unsafe static void InitializeUninitializer(b.LanguageSupport* t)
     {
         // The message is set before registration, so a failure here reports the unload-event step.
-        SetErrorMessage((av*)t, "The C++ module failed to load during registration for the unload events.\n");
+        SetErrorMessage((ErrorMessageHandleSlot*)t, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
     }
 
@@ -645,21 +645,21 @@ internal partial class Module1
         // down only if it was started, and the startup state is reset so a later load can start it
         // again.
         _exit_callback();
-        fl = false;
-        if (fo)
+        s_nativePerProcessInitialized = false;
+        if (s_nativeStartedHere)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-            fo = false;
+            s_nativeStartedHere = false;
         }
-        fr = false;
+        s_nativeInitialized = false;
         return 0;
     }
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [PrePrepareMethod]
     [SecurityCritical]
-    internal static void DomainUnload(object A_0, EventArgs A_1)
+    internal static void DomainUnload(object source, EventArgs arguments)
     {
         // Only the first unload for an initialized module gets past this test; the exchange sets
         // the flag to 1 and returns the old value, so a repeated unload event does no second
@@ -669,7 +669,7 @@ internal partial class Module1
             // The decrement and the zero test happen together so that exactly one domain sees
             // itself as the last one and runs the process-wide teardown after its own domain
             // cleanup.
-            bool lastDomain = Interlocked.Decrement(ref fm) == 0;
+            bool lastDomain = Interlocked.Decrement(ref s_appDomainCount) == 0;
             UninitializeAppDomain();
             if (lastDomain)
             {
@@ -687,7 +687,7 @@ internal partial class Module1
         {
             // Undoes the domain count added in Initialize, so a domain that failed to load does
             // not keep the count above zero and block the final process-wide teardown.
-            bool lastDomain = Interlocked.Decrement(ref fm) == 0;
+            bool lastDomain = Interlocked.Decrement(ref s_appDomainCount) == 0;
             UninitializeAppDomain();
             if (lastDomain)
             {
@@ -709,14 +709,14 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* t)
     {
-        AllocErrorMessageHandle((av*)t);
+        AllocErrorMessageHandle((ErrorMessageHandleSlot*)t);
         return t;
     }
 
     [SecurityCritical]
     internal unsafe static void DestructLanguageSupport(b.LanguageSupport* t)
     {
-        FreeErrorMessageHandle((av*)t);
+        FreeErrorMessageHandle((ErrorMessageHandleSlot*)t);
     }
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -726,79 +726,79 @@ internal partial class Module1
     {
         // Records whether the domain count was raised, so the catch blocks run Cleanup only when
         // there is an increment to undo.
-        bool flag = default(bool);
+        bool countRaised = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
             // The message is set before any step that can fail, so the load exception carries at
             // least this text; later steps overwrite it with a more specific one.
-            SetErrorMessage((av*)t, "The C++ module failed to load.\n");
-            // The empty try with a finally makes the increment and the flag update run as one step
-            // that a thread abort cannot split, which keeps the count and the flag in agreement.
+            SetErrorMessage((ErrorMessageHandleSlot*)t, "The C++ module failed to load.\n");
+            // The empty try with a finally makes the increment and the countRaised update run as one step
+            // that a thread abort cannot split, which keeps the count and countRaised in agreement.
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
             }
             finally
             {
-                Interlocked.Increment(ref fm);
-                flag = true;
+                Interlocked.Increment(ref s_appDomainCount);
+                countRaised = true;
             }
             lk(t);
         }
         catch (Exception ex)
         {
-            if (flag)
+            if (countRaised)
             {
                 Cleanup(t, ex);
             }
             // The load exception always takes the most recent message stored in the handle,
             // describing the last step that was started.
-            ThrowModuleLoadException(GetErrorMessage((av*)t), ex);
+            ThrowModuleLoadException(GetErrorMessage((ErrorMessageHandleSlot*)t), ex);
         }
         catch
         {
-            if (flag)
+            if (countRaised)
             {
                 Cleanup(t, null);
             }
-            ThrowModuleLoadException(GetErrorMessage((av*)t), null);
+            ThrowModuleLoadException(GetErrorMessage((ErrorMessageHandleSlot*)t), null);
         }
     }
 
     [SecuritySafeCritical]
-    internal unsafe static string GetErrorMessage(av* t)
+    internal unsafe static string GetErrorMessage(ErrorMessageHandleSlot* t)
     {
-        IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (string)gCHandle.Target;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        return (string)handle.Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static av* SetErrorMessage(av* t, string value)
+    internal unsafe static ErrorMessageHandleSlot* SetErrorMessage(ErrorMessageHandleSlot* t, string value)
     {
-        IntPtr value2 = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)value2;
-        gCHandle.Target = value;
+        IntPtr pointer = new IntPtr(*(long*)t);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = value;
         return t;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void FreeErrorMessageHandle(av* t)
+    internal unsafe static void FreeErrorMessageHandle(ErrorMessageHandleSlot* t)
     {
-        IntPtr value = new IntPtr(*(long*)t);
-        ((GCHandle)value).Free();
+        IntPtr pointer = new IntPtr(*(long*)t);
+        ((GCHandle)pointer).Free();
         *(long*)t = 0L;
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static av* AllocErrorMessageHandle(av* t)
+    internal unsafe static ErrorMessageHandleSlot* AllocErrorMessageHandle(ErrorMessageHandleSlot* t)
     {
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)t = (long)(ulong)intPtr;
+        IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+        *(long*)t = (long)pointer;
         return t;
     }
 
@@ -822,7 +822,7 @@ internal partial class Module1
     {
         // The old handle value is cleared before the new lock object is stored.
         s_lockHandle = null;
-        lz(value);
+        SetLockObject(value);
     }
 
     [DebuggerStepThrough]
@@ -830,7 +830,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static bool IsLockInitialized()
     {
-        if (ma() == null)
+        if (GetLockObject() == null)
         {
             return false;
         }
@@ -860,7 +860,7 @@ internal partial class Module1
         s_lockRefCount--;
         if (s_lockRefCount == 0)
         {
-            mb();
+            FreeLockHandle();
         }
     }
 
@@ -868,14 +868,14 @@ internal partial class Module1
     [SecurityCritical]
     internal static void EnterLock()
     {
-        Monitor.Enter(ma());
+        Monitor.Enter(GetLockObject());
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static void ExitLock()
     {
-        Monitor.Exit(ma());
+        Monitor.Exit(GetLockObject());
     }
 
     [DebuggerStepThrough]
@@ -933,9 +933,9 @@ internal partial class Module1
             // stored below. The begin pointer is encoded, and the end pointer starts equal to it,
             // meaning the list is empty.
             IntPtr intPtr = Marshal.AllocHGlobal(256);
-            gd = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-            gh = gd;
-            ge = 32uL;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32uL;
             result = 1;
         }
         return result;

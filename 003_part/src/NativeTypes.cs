@@ -10,33 +10,33 @@ using System.Security;
 
 /// <summary>One 8-byte slot holding a GCHandle (the code reads *(long*)t).</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ao { }
+internal struct ObjectHandleSlot { }
 
 /// <summary>GCHandle slot of a Dictionary&lt;long, ChannelDataSegments&gt;.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ap { }
+internal struct SegmentsHandleSlot { }
 
 /// <summary>GCHandle slot of a Dictionary&lt;int, int&gt;.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct aq { }
+internal struct IntMapHandleSlot { }
 
 /// <summary>GCHandle slot of a Dictionary&lt;int, IntPtr&gt;.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ar { }
+internal struct PointerMapHandleSlot { }
 
 /// <summary>GCHandle slot of a Dictionary&lt;int, long&gt;.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct at { }
+internal struct LongMapHandleSlot { }
 
 /// <summary>GCHandle slot of a WaveformDatasetReader.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct au { }
+internal struct ReaderHandleSlot { }
 
 /// <summary>GCHandle slot of the load error message string.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct av { }
+internal struct ErrorMessageHandleSlot { }
 
-/// <summary>The native waveform loader; it starts with its reader's GCHandle slot (cast to au*).</summary>
+/// <summary>The native waveform loader; it starts with its reader's GCHandle slot (cast to ReaderHandleSlot*).</summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 internal struct CWaveformDataLoader { }
 
@@ -121,7 +121,7 @@ namespace b
         Finished
     }
 
-    /// <summary>Holds the GCHandle slot of the load error message (cast to av*).</summary>
+    /// <summary>Holds the GCHandle slot of the load error message (cast to ErrorMessageHandleSlot*).</summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     internal struct LanguageSupport { }
 
@@ -186,29 +186,29 @@ namespace b
 internal partial class Module1
 {
     // Start-up state of this module.
-    internal static bool fj;                            // entered
-    internal static bool fl;                            // per-process initialisation done
-    internal static bool fo;                            // native start-up run from here
-    internal static bool fr;                            // native initialisation done
-    internal static int fm;                             // application domains using the module
+    internal static bool s_entered;                             // entered
+    internal static bool s_nativePerProcessInitialized;         // per-process initialisation done
+    internal static bool s_nativeStartedHere;                   // native start-up run from here
+    internal static bool s_nativeInitialized;                   // native initialisation done
+    internal static int s_appDomainCount;                       // application domains using the module
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
     internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
 
     // The process exit list set up by _initatexit_m: encoded begin and end, and its size in entries.
-    internal unsafe static delegate*<void>* gd;
-    internal unsafe static delegate*<void>* gh;
-    internal static ulong ge;
+    internal unsafe static delegate*<void>* __onexitbegin_m;
+    internal unsafe static delegate*<void>* __onexitend_m;
+    internal static ulong __exit_list_size;
 
     /// <summary>Stores the lock object behind a new GCHandle in s_lockHandle.</summary>
     [SecurityCritical]
-    internal unsafe static void lz(object value)
+    internal unsafe static void SetLockObject(object value)
     {
         s_lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
     /// <summary>The lock object, or null while none exists.</summary>
     [SecurityCritical]
-    internal static object ma()
+    internal static object GetLockObject()
     {
         ValueType handle = GetLockHandle();
         return handle == null ? null : ((GCHandle)handle).Target;
@@ -216,7 +216,7 @@ internal partial class Module1
 
     /// <summary>Frees the lock's handle.</summary>
     [SecurityCritical]
-    internal unsafe static void mb()
+    internal unsafe static void FreeLockHandle()
     {
         ValueType handle = GetLockHandle();
         if (handle != null)
