@@ -133,7 +133,7 @@ namespace Discovery
 			{
 				// Any failure closes and clears link, so later sends hit a null socket and are
 				// reported as failed.
-				if (result != 0)
+				if (result != AserrType.AserrNoError)
 				{
 					link.Close();
 					link = null;
@@ -144,44 +144,44 @@ namespace Discovery
 
 		public EVRALIX.ZALSAVIO.EApr.AmbientDevice ReadDeviceInfo(IPAddress address)
 		{
-			uint num;
+			uint typeReply;
 
 			// Get device type code
-			if (SendCommand("?01D=") != AserrType.AserrNoError) return null;
+			if (SendCommand(CmdReadD) != AserrType.AserrNoError) return null;
 			// Any failed send or missing reply stops the read with null, so a partly filled device
 			// is never returned.
-			if (!WaitForResponse("*00P4", out num)) return null;
+			if (!WaitForResponse("*00P4", out typeReply)) return null;
 
-			uint num2;
+			uint serialReply;
 
 			// Get device manufacture date
-			if (SendCommand("?01C=") != AserrType.AserrNoError) return null;
-			if (!WaitForResponse("*00P=", out num2)) return null;
+			if (SendCommand(CmdReadC) != AserrType.AserrNoError) return null;
+			if (!WaitForResponse("*00P=", out serialReply)) return null;
 
-			uint num3;
-			if (SendCommand("?01B=") != AserrType.AserrNoError) return null;
-			if (!WaitForResponse("*00A=", out num3)) return null;
+			uint calibrationReply;
+			if (SendCommand(CmdReadB) != AserrType.AserrNoError) return null;
+			if (!WaitForResponse("*00A=", out calibrationReply)) return null;
 
-			uint num4;
-			ushort num5;
+			uint serialNumber;
+			ushort manufactureCode;
 
 			// The upper 16 bits of the first reply pick the layout. 0x8001 splits the second reply
 			// into a 16-bit serial and a manufacture date. 0x8002 uses the whole second reply as
 			// the serial and takes the date from the first reply's low half. Any other type gives
 			// null.
-			var typeCode = (ushort)((num & 0xFFFF0000) >> 16);
+			var typeCode = (ushort)((typeReply & 0xFFFF0000) >> 16);
 			switch (typeCode)
 			{
 				case 0x8001:
 				{
-					num4 = (ushort)((num2 & 0xFFFF0000) >> 16);
-					num5 = (ushort)(num2 & 0x0000FFFF);
+					serialNumber = (ushort)((serialReply & 0xFFFF0000) >> 16);
+					manufactureCode = (ushort)(serialReply & 0x0000FFFF);
 					break;
 				}
 				case 0x8002:
 				{
-					num5 = (ushort)(num & 0x0000FFFF);
-					num4 = num2;
+					manufactureCode = (ushort)(typeReply & 0x0000FFFF);
+					serialNumber = serialReply;
 					break;
 				}
 				default:
@@ -190,12 +190,12 @@ namespace Discovery
 				}
 			}
 			// The calibration date is only the low 16 bits of the third reply.
-			var ushort2 = (ushort)(num3 & 0x0000FFFF); //this is the calibration date
+			var calibrationCode = (ushort)(calibrationReply & 0x0000FFFF); //this is the calibration date
 
-			return new EVRALIX.ZALSAVIO.EApr.AmbientDevice(typeCode, num4, address)
+			return new EVRALIX.ZALSAVIO.EApr.AmbientDevice(typeCode, serialNumber, address)
 			{
-				ManufactureDate = DecodeDate(num5),
-				CalibrationDate = DecodeDate(ushort2)
+				ManufactureDate = DecodeDate(manufactureCode),
+				CalibrationDate = DecodeDate(calibrationCode)
 			};
 		}
 
@@ -209,7 +209,7 @@ namespace Discovery
 				if (command.Length > 0)
 				{
 					byte[] bytes = System.Text.Encoding.ASCII.GetBytes(command);
-					var num = link.Send(bytes);
+					link.Send(bytes);
 				}
 			}
 			catch (Exception ex)
@@ -223,44 +223,43 @@ namespace Discovery
 		public bool WaitForResponse(string expected, out uint value)
 		{
 			value = 0u;
-			var dateTime = DateTime.UtcNow.Add(DiscoveryConfig.OneSecondInterval);
-			var num = 0;
+			var deadline = DateTime.UtcNow.Add(DiscoveryConfig.OneSecondInterval);
+			var received = 0;
 
 			try
 			{
-				var array = new byte[ResponseBufferSize];
-				var flag = false;
+				var buffer = new byte[ResponseBufferSize];
+				var found = false;
 				do
 				{
-					// Each read asks for at most 14 more bytes at offset num; a reply longer than
+					// Each read asks for at most 14 more bytes at offset received; a reply longer than
 					// the 100-byte buffer makes Receive throw, which is caught below and reported
 					// as failure.
-					num += link.Receive(array, num, ResponseHeaderLength, SocketFlags.None);
-					if (num >= ResponseHeaderLength)
+					received += link.Receive(buffer, received, ResponseHeaderLength, SocketFlags.None);
+					if (received >= ResponseHeaderLength)
 					{
-						var @string = System.Text.Encoding.ASCII.GetString(array);
-						var flag2 = @string.Contains(expected);
-						var num3 = @string.IndexOf(expected, StringComparison.Ordinal);
+						var reply = System.Text.Encoding.ASCII.GetString(buffer);
+						var containsExpected = reply.Contains(expected);
+						var matchIndex = reply.IndexOf(expected, StringComparison.Ordinal);
 						// A match needs the full 14-byte reply received after the expected text
 						// starts, ending in carriage return (13). Example: text found at index 0
-						// needs num >= 14 and byte 13 equal to 13.
-						if (flag2 && num3 + ResponseHeaderLength <= num && array[num3 + ResponseHeaderLength - 1] == TerminatorByte)
+						// needs received >= 14 and byte 13 equal to 13.
+						if (containsExpected && matchIndex + ResponseHeaderLength <= received && buffer[matchIndex + ResponseHeaderLength - 1] == TerminatorByte)
 						{
-							flag = true;
+							found = true;
 						}
 					}
-				} while (DateTime.UtcNow < dateTime && !flag);
-				if (flag)
+				} while (DateTime.UtcNow < deadline && !found);
+				if (found)
 				{
 					value = 0u;
-					var string2 = System.Text.Encoding.ASCII.GetString(array);
-					// The 8 hex digits start 5 characters past the matched text, the same offset
-					// as CommandValueOffset.
-					var text = string2.Substring(string2.IndexOf(expected, StringComparison.Ordinal) + 5, 8);
-					value = ParseHexValue(text);
+					var reply = System.Text.Encoding.ASCII.GetString(buffer);
+					// The 8 hex digits start CommandValueOffset characters past the matched text.
+					var hexDigits = reply.Substring(reply.IndexOf(expected, StringComparison.Ordinal) + CommandValueOffset, 8);
+					value = ParseHexValue(hexDigits);
 					return true;
 				}
-				SystemLogger.Instance.LogWarning("WriteToEApr timeout: Timeout waiting for {0} {1} {2}", expected, num, System.Text.Encoding.ASCII.GetString(array));
+				SystemLogger.Instance.LogWarning("WriteToEApr timeout: Timeout waiting for {0} {1} {2}", expected, received, System.Text.Encoding.ASCII.GetString(buffer));
 				return false;
 			}
 			catch (SocketException ex)
@@ -268,9 +267,9 @@ namespace Discovery
 				SystemLogger.Instance.LogInfo("ReadFromEApr: Socket exception: " + ex);
 				return false;
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				SystemLogger.Instance.LogInfo("ReadFromEApr exception: Unexpected exception: " + ex2.GetType());
+				SystemLogger.Instance.LogInfo("ReadFromEApr exception: Unexpected exception: " + ex.GetType());
 				return false;
 			}
 		}
@@ -296,24 +295,24 @@ namespace Discovery
 				// When the top bit is clear the code holds four decimal digits: year tens, year
 				// units, then a two-digit week count. Example: 0x2315 gives 2023, week 15, and 15
 				// * 7 = 105 days after 1 Jan, which is 16 Apr 2023.
-				var num = (code & 0xF000) >> 12;
-				var num2 = (code & 0x0F00) >> 8;
-				var num3 = (code & 0x00F0) >> 4;
-				var num4 = code & 0x000F;
+				var yearTens = (code & 0xF000) >> 12;
+				var yearUnits = (code & 0x0F00) >> 8;
+				var weekTens = (code & 0x00F0) >> 4;
+				var weekUnits = code & 0x000F;
 				// A tens digit below 9 means 2000-2089, and 9 means 1990-1999. Nibbles above 9
 				// still make dates, such as 0xA000 giving 2000.
-				var year = num < 9 ? 2000 + num * 10 + num2 : 1900 + num * 10 + num2;
-				var num5 = num3 * 10 + num4;
-				var timeSpan = new TimeSpan(num5 * 7, 0, 0, 0);
+				var year = yearTens < 9 ? 2000 + yearTens * 10 + yearUnits : 1900 + yearTens * 10 + yearUnits;
+				var weeks = weekTens * 10 + weekUnits;
+				var timeSpan = new TimeSpan(weeks * 7, 0, 0, 0);
 				result = new DateTime(year, 1, 1) + timeSpan;
 			}
 			else
 			{
 				// When the top bit is set the low 15 bits count days from 1 Jan 1980. Example:
 				// 0x8000 | 366 gives 1 Jan 1981.
-				var num6 = code & 0x7FFF;
+				var days = code & 0x7FFF;
 				result = new DateTime(1980, 1, 1);
-				result += TimeSpan.FromDays(num6);
+				result += TimeSpan.FromDays(days);
 			}
 			return result;
 		}
