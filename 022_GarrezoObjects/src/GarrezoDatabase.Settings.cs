@@ -16,7 +16,7 @@ namespace Garrezo.Objects
 
         /// <summary>
         /// Seeds default settings. Checks against 0 add a value only when the setting is absent, so
-        /// a user's value survives. Checks against 4 or 8 also rewrite the setting whenever its
+        /// a user's value survives. Checks against DBVT_LONG or DBVT_STRING also rewrite the setting whenever its
         /// stored type differs, replacing any existing value with the default.
         /// </summary>
         protected static void AddNewSettings()
@@ -37,14 +37,14 @@ namespace Garrezo.Objects
             {
                 AddSetting(CED7CB5A2194.CC06336DD, 1);
             }
-            // Any type other than 4 triggers this, including a present setting of another type.
+            // Any type other than DBVT_LONG triggers this, including a present setting of another type.
             // AddSetting(int) writes DBVT_LONG, so the stored type becomes whatever that enum
             // value is.
-            if (GetSettingType(CED7CB5A2194.CAB2EDA19) != 4)
+            if (GetSettingType(CED7CB5A2194.CAB2EDA19) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.CAB2EDA19, 6000);
             }
-            if (GetSettingType(CED7CB5A2194.CB5E8ACF7) != 4)
+            if (GetSettingType(CED7CB5A2194.CB5E8ACF7) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.CB5E8ACF7, 100);
             }
@@ -68,105 +68,105 @@ namespace Garrezo.Objects
             {
                 AddSetting(CED7CB5A2194.C69FBE571, 1);
             }
-            if (GetSettingType(CED7CB5A2194.C6B519337) != 4)
+            if (GetSettingType(CED7CB5A2194.C6B519337) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C6B519337, 0);
             }
-            // Type 8 is tested here and the string overload of AddSetting is used, so a mismatched
+            // DBVT_STRING is tested here and the string overload of AddSetting is used, so a mismatched
             // stored type is replaced by the string default.
-            if (GetSettingType(CED7CB5A2194.C28097247) != 8)
+            if (GetSettingType(CED7CB5A2194.C28097247) != (int)DBVT_TYPE.DBVT_STRING)
             {
                 AddSetting(CED7CB5A2194.C28097247, CED7CB5A2194.C78178F31);
             }
-            if (GetSettingType(CED7CB5A2194.C84C83FF7) != 4)
+            if (GetSettingType(CED7CB5A2194.C84C83FF7) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C84C83FF7, 1);
             }
-            if (GetSettingType(CED7CB5A2194.C275CE44E) != 4)
+            if (GetSettingType(CED7CB5A2194.C275CE44E) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C275CE44E, 760);
             }
-            if (GetSettingType(CED7CB5A2194.C8AD6FCE9) != 4)
+            if (GetSettingType(CED7CB5A2194.C8AD6FCE9) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C8AD6FCE9, 0);
             }
-            if (GetSettingType(CED7CB5A2194.C92F3E559) != 8)
+            if (GetSettingType(CED7CB5A2194.C92F3E559) != (int)DBVT_TYPE.DBVT_STRING)
             {
                 AddSetting(CED7CB5A2194.C92F3E559, CED7CB5A2194.C629D914D);
             }
-            if (GetSettingType(CED7CB5A2194.CB1194D81) != 8)
+            if (GetSettingType(CED7CB5A2194.CB1194D81) != (int)DBVT_TYPE.DBVT_STRING)
             {
                 AddSetting(CED7CB5A2194.CB1194D81, CED7CB5A2194.C71D18635);
             }
-            if (GetSettingType(CED7CB5A2194.C8704EC9E) != 8)
+            if (GetSettingType(CED7CB5A2194.C8704EC9E) != (int)DBVT_TYPE.DBVT_STRING)
             {
                 AddSetting(CED7CB5A2194.C8704EC9E, CED7CB5A2194.C958A32EB);
             }
-            if (GetSettingType(CED7CB5A2194.CD25BFE3E) != 8)
+            if (GetSettingType(CED7CB5A2194.CD25BFE3E) != (int)DBVT_TYPE.DBVT_STRING)
             {
                 AddSetting(CED7CB5A2194.CD25BFE3E, CED7CB5A2194.CCBCBAB30);
             }
-            if (GetSettingType(CED7CB5A2194.C9C309B64) != 8)
+            if (GetSettingType(CED7CB5A2194.C9C309B64) != (int)DBVT_TYPE.DBVT_STRING)
             {
                 AddSetting(CED7CB5A2194.C9C309B64, CED7CB5A2194.CB7DD0624);
             }
-            if (GetSettingType(CED7CB5A2194.C9A6D6029) != 8)
+            if (GetSettingType(CED7CB5A2194.C9A6D6029) != (int)DBVT_TYPE.DBVT_STRING)
             {
                 AddSetting(CED7CB5A2194.C9A6D6029, CED7CB5A2194.C6EBC8A24);
             }
-            if (GetSettingType(CED7CB5A2194.C73FC35C7) != 8)
+            if (GetSettingType(CED7CB5A2194.C73FC35C7) != (int)DBVT_TYPE.DBVT_STRING)
             {
                 AddSetting(CED7CB5A2194.C73FC35C7, CED7CB5A2194.C43E8C19A);
             }
-            if (GetSettingType(CED7CB5A2194.CB327367E) != 8)
+            if (GetSettingType(CED7CB5A2194.CB327367E) != (int)DBVT_TYPE.DBVT_STRING)
             {
                 AddSetting(CED7CB5A2194.CB327367E, CED7CB5A2194.CBA97A1CF);
             }
-            if (GetSettingType(CED7CB5A2194.C3392E785) != 8)
+            if (GetSettingType(CED7CB5A2194.C3392E785) != (int)DBVT_TYPE.DBVT_STRING)
             {
                 AddSetting(CED7CB5A2194.C3392E785, CED7CB5A2194.C1A1E98A2);
             }
-            if (GetSettingType(CED7CB5A2194.C76E61307) != 4)
+            if (GetSettingType(CED7CB5A2194.C76E61307) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C76E61307, 15);
             }
-            if (GetSettingType(CED7CB5A2194.C4D381C55) != 4)
+            if (GetSettingType(CED7CB5A2194.C4D381C55) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C4D381C55, 1);
             }
-            if (GetSettingType(CED7CB5A2194.C6132EFD1) != 4)
+            if (GetSettingType(CED7CB5A2194.C6132EFD1) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C6132EFD1, 5);
             }
-            if (GetSettingType(CED7CB5A2194.C4FDA857B) != 4)
+            if (GetSettingType(CED7CB5A2194.C4FDA857B) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C4FDA857B, 30);
             }
-            if (GetSettingType(CED7CB5A2194.C953DB1ED) != 4)
+            if (GetSettingType(CED7CB5A2194.C953DB1ED) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C953DB1ED, 60);
             }
-            if (GetSettingType(CED7CB5A2194.C7067044B) != 4)
+            if (GetSettingType(CED7CB5A2194.C7067044B) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C7067044B, 100);
             }
-            if (GetSettingType(CED7CB5A2194.C2E9C1D1F) != 4)
+            if (GetSettingType(CED7CB5A2194.C2E9C1D1F) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C2E9C1D1F, 24);
             }
-            if (GetSettingType(CED7CB5A2194.C0EBC6409) != 4)
+            if (GetSettingType(CED7CB5A2194.C0EBC6409) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C0EBC6409, 500);
             }
-            if (GetSettingType(CED7CB5A2194.C1DB845AE) != 4)
+            if (GetSettingType(CED7CB5A2194.C1DB845AE) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C1DB845AE, 0);
             }
-            if (GetSettingType(CED7CB5A2194.C7BCC3E3D) != 4)
+            if (GetSettingType(CED7CB5A2194.C7BCC3E3D) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C7BCC3E3D, 3072);
             }
-            if (GetSettingType(CED7CB5A2194.C9F61B9EE) != 4)
+            if (GetSettingType(CED7CB5A2194.C9F61B9EE) != (int)DBVT_TYPE.DBVT_LONG)
             {
                 AddSetting(CED7CB5A2194.C9F61B9EE, 5);
             }
@@ -207,22 +207,22 @@ namespace Garrezo.Objects
             // reader applies the same substitution to the name, so lookups match what was stored.
             settingName = settingName.Replace(CED7CB5A2194.CED22D656, CED7CB5A2194.C0D184045);
             settingValue = settingValue.Replace(CED7CB5A2194.CED22D656, CED7CB5A2194.C0D184045);
-            string t;
-            object obj1 = SqliteDatabase.ExecuteScalar(string.Format(CED7CB5A2194.C87CB5903, settingName));
+            string query;
+            object count = SqliteDatabase.ExecuteScalar(string.Format(CED7CB5A2194.C87CB5903, settingName));
             // A null or zero count means the name is not stored yet.
-            if (obj1 != null && Convert.ToInt64(obj1) > 0L)
+            if (count != null && Convert.ToInt64(count) > 0L)
             {
-                t = string.Format(CED7CB5A2194.C8E57C2C3, settingValue, settingName);
+                query = string.Format(CED7CB5A2194.C8E57C2C3, settingValue, settingName);
             }
             else
             {
-                t = string.Format(CED7CB5A2194.C00E28494, settingName, (int)(dataType), settingValue);
+                query = string.Format(CED7CB5A2194.C00E28494, settingName, (int)dataType, settingValue);
             }
-            SqliteDatabase.ExecuteNonQuery(t);
+            SqliteDatabase.ExecuteNonQuery(query);
         }
 
         /// <summary>
-        /// Blob settings are written in two steps. A row with type 9 is created first if none
+        /// Blob settings are written in two steps. A row with type DBVT_BINARY is created first if none
         /// exists, then the bytes are always written through a binary parameter, since raw bytes
         /// cannot be formatted into the SQL text.
         /// </summary>
@@ -231,13 +231,13 @@ namespace Garrezo.Objects
             settingName = settingName.Replace(CED7CB5A2194.CED22D656, CED7CB5A2194.C0D184045);
 
             // If setting does not exist, add it!.
-            object obj1 = SqliteDatabase.ExecuteScalar(string.Format(CED7CB5A2194.C694FBDC2, settingName));
+            object count = SqliteDatabase.ExecuteScalar(string.Format(CED7CB5A2194.C694FBDC2, settingName));
             // Only the name and type are inserted here; the value comes from the update below, so
             // the order of the two steps matters.
-            if (obj1 == null || Convert.ToInt64(obj1) == 0L)
+            if (count == null || Convert.ToInt64(count) == 0L)
             {
-                string text1 = string.Format(CED7CB5A2194.C1EA00C69, settingName, 9);
-                SqliteDatabase.ExecuteNonQuery(text1);
+                string query = string.Format(CED7CB5A2194.C1EA00C69, settingName, (int)DBVT_TYPE.DBVT_BINARY);
+                SqliteDatabase.ExecuteNonQuery(query);
             }
 
             // Update setting.
@@ -262,13 +262,13 @@ namespace Garrezo.Objects
         {
             var settingsNameParam = SqliteDatabase.CreateParameter(CED7CB5A2194.C02BA4669, settingName);
 
-            object obj = SqliteDatabase.ExecuteScalar(CommandType.Text, CED7CB5A2194.C82A94324, settingsNameParam);
+            object count = SqliteDatabase.ExecuteScalar(CommandType.Text, CED7CB5A2194.C82A94324, settingsNameParam);
 
-            if (obj != null)
+            if (count != null)
             {
-                if (Convert.ToInt64(obj) == 1L)
+                if (Convert.ToInt64(count) == 1L)
                 {
-                    int ai = SqliteDatabase.ExecuteNonQuery(CommandType.Text, CED7CB5A2194.CD1A5BCCC, settingsNameParam);
+                    SqliteDatabase.ExecuteNonQuery(CommandType.Text, CED7CB5A2194.CD1A5BCCC, settingsNameParam);
                 }
             }
         }
@@ -287,14 +287,14 @@ namespace Garrezo.Objects
             settingName = settingName.Replace(CED7CB5A2194.CED22D656, CED7CB5A2194.C0D184045);
 
             string query = string.Format(CED7CB5A2194.C8F95EC94, settingName);
-            DataSet set1 = SqliteDatabase.ExecuteDataset(query);
-            if (set1 != null)
+            DataSet dataSet = SqliteDatabase.ExecuteDataset(query);
+            if (dataSet != null)
             {
-                if (set1.Tables.Count > 0)
+                if (dataSet.Tables.Count > 0)
                 {
-                    if (set1.Tables[0].Rows.Count > 0)
+                    if (dataSet.Tables[0].Rows.Count > 0)
                     {
-                        return Convert.ToString(set1.Tables[0].Rows[0][0]);
+                        return Convert.ToString(dataSet.Tables[0].Rows[0][0]);
                     }
                 }
             }
@@ -315,14 +315,14 @@ namespace Garrezo.Objects
             settingName = settingName.Replace(CED7CB5A2194.CED22D656, CED7CB5A2194.C0D184045);
 
             string query = string.Format(CED7CB5A2194.CDF781A0C, settingName);
-            DataSet set1 = SqliteDatabase.ExecuteDataset(query);
-            if (set1 != null)
+            DataSet dataSet = SqliteDatabase.ExecuteDataset(query);
+            if (dataSet != null)
             {
-                if (set1.Tables.Count > 0)
+                if (dataSet.Tables.Count > 0)
                 {
-                    if (set1.Tables[0].Rows.Count > 0)
+                    if (dataSet.Tables[0].Rows.Count > 0)
                     {
-                        return Convert.ToInt32(set1.Tables[0].Rows[0][0]);
+                        return Convert.ToInt32(dataSet.Tables[0].Rows[0][0]);
                     }
                 }
             }
@@ -335,7 +335,7 @@ namespace Garrezo.Objects
         /// </summary>
         public static byte[] GetSettingBlob(string settingName)
         {
-            byte[] buffer1 = null;
+            byte[] blob = null;
             settingName = settingName.Replace(CED7CB5A2194.CED22D656, CED7CB5A2194.C0D184045);
 
             using (SQLiteCommand cmd = SqliteDatabase.CreateCommand())
@@ -344,15 +344,15 @@ namespace Garrezo.Objects
                 var reader = cmd.ExecuteReader();
                 if (reader.Read())
                 {
-                    buffer1 = new byte[reader.GetBytes(0, 0, null, 0, 0)];
-                    reader.GetBytes(0, 0L, buffer1, 0, buffer1.Length);
+                    blob = new byte[reader.GetBytes(0, 0, null, 0, 0)];
+                    reader.GetBytes(0, 0L, blob, 0, blob.Length);
                 }
 
                 // The reader is closed explicitly because it is not in a using block.
                 reader.Close();
             }
 
-            return buffer1;
+            return blob;
         }
 
         /// <summary>
@@ -361,17 +361,17 @@ namespace Garrezo.Objects
         public static string[] GetSettingsList()
         {
             string query = CED7CB5A2194.C596D6603;
-            DataSet set1 = SqliteDatabase.ExecuteDataset(query);
-            if (set1 != null)
+            DataSet dataSet = SqliteDatabase.ExecuteDataset(query);
+            if (dataSet != null)
             {
-                if (set1.Tables.Count > 0)
+                if (dataSet.Tables.Count > 0)
                 {
-                    List<string> list1 = new List<string>();
-                    foreach (DataRow row1 in set1.Tables[0].Rows)
+                    List<string> names = new List<string>();
+                    foreach (DataRow row in dataSet.Tables[0].Rows)
                     {
-                        list1.Add(row1[0].ToString());
+                        names.Add(row[0].ToString());
                     }
-                    return list1.ToArray();
+                    return names.ToArray();
                 }
             }
             return new string[0];
@@ -382,13 +382,13 @@ namespace Garrezo.Objects
             settingName = settingName.Replace(CED7CB5A2194.CED22D656, CED7CB5A2194.C0D184045);
 
             string query = string.Format(CED7CB5A2194.CB66F9C27, settingName);
-            object obj1 = SqliteDatabase.ExecuteScalar(query);
-            if (obj1 != null)
+            object settingType = SqliteDatabase.ExecuteScalar(query);
+            if (settingType != null)
             {
                 // The scalar is unboxed straight to int, so the query result must already be a
                 // boxed Int32; a boxed Int64 or other type throws InvalidCastException here rather
                 // than converting.
-                return (int)(obj1);
+                return (int)settingType;
             }
             // A missing setting reads as type 0, which is how AddNewSettings tells "absent" from
             // "present".
@@ -506,9 +506,9 @@ namespace Garrezo.Objects
         {
             DataTable table;
             string query = string.Format(CED7CB5A2194.CA40AD7DD);
-            using (DataSet set1 = SqliteDatabase.ExecuteDataset(query))
+            using (DataSet dataSet = SqliteDatabase.ExecuteDataset(query))
             {
-                table = set1.Tables[0];
+                table = dataSet.Tables[0];
             }
 
             foreach (DataRow row in table.Rows)

@@ -75,7 +75,7 @@ namespace Garrezo.Objects
             OpenXmlExtensions.WriteTextCell(writer, "Data source", 5);
             OpenXmlExtensions.WriteTextCell(writer, "Units", 5);
             OpenXmlExtensions.WriteTextCell(writer, "Parameter name", 5);
-            int startCol2 = 7;
+            int startColParameter = 7;
             // This maps each label to its sheet column so WriteRows can place a value. Add throws
             // if the same label is enumerated twice.
             var labelToColMap = new Dictionary<ChannelParameterLabel, int>();
@@ -85,8 +85,8 @@ namespace Garrezo.Objects
                     foreach (ChannelParameterLabel channelParameterLabel in ChannelParameterLabels(channel))
                     {
                         OpenXmlExtensions.WriteTextCell(writer, GetParameterName(channelParameterLabel), 5);
-                        labelToColMap.Add(channelParameterLabel, startCol2);
-                        startCol2++;
+                        labelToColMap.Add(channelParameterLabel, startColParameter);
+                        startColParameter++;
                     }
                 }
 
@@ -242,7 +242,7 @@ namespace Garrezo.Objects
 
             for (var row = 0; row < MaxExcelRows; row++) // column = letter, row = number
             {
-                var percentComplete = (int)(100.0 * row / 1048576);
+                var percentComplete = (int)(100.0 * row / MaxExcelRows);
 
                 if (percentComplete != progress)
                 {
