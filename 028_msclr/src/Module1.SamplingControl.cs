@@ -780,8 +780,7 @@ internal partial class Module1
         {
             // The view model is asked to close with a true result; the window reference is dropped
             // afterwards whether or not a view model existed.
-            System.Nullable<bool> dialogResult = new System.Nullable<bool>(true);
-            SamplingControlManagedGlobals.viewModel.DoRequestClose(dialogResult);
+            SamplingControlManagedGlobals.viewModel.DoRequestClose(true);
         }
 
         SamplingControlManagedGlobals.modelessWindow = null;
