@@ -202,9 +202,9 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                 // Returns null when there are no errors, otherwise one event per error.
                 return this.ValidateCurrentConfig();
             }
-            catch (DacssExceptionUpgradeError dslde)
+            catch (DacssExceptionUpgradeError upgradeError)
             {
-                ZalsavioException zalsavioException = new ZalsavioException("Config file upgrade error: " + dslde.Message, dslde);
+                ZalsavioException zalsavioException = new ZalsavioException("Config file upgrade error: " + upgradeError.Message, upgradeError);
                 SystemLogger.Instance.LogError(zalsavioException);
                 throw zalsavioException;
             }
@@ -233,13 +233,13 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     case ReportType.ConfigReport:
                         // The string names an embedded transform resource and must match it
                         // exactly.
-                        ResourceXslTransformer grpt = new ResourceXslTransformer("EDem Configuration Report");
-                        grpt.TransformXml(configStream, report);
+                        ResourceXslTransformer configReport = new ResourceXslTransformer("EDem Configuration Report");
+                        configReport.TransformXml(configStream, report);
                         break;
 
                     case ReportType.DetailedHealthCheckReport:
-                        ResourceXslTransformer hrpt = new ResourceXslTransformer("EDem Implant Health Check Report");
-                        hrpt.TransformXml(configStream, report);
+                        ResourceXslTransformer healthCheckReport = new ResourceXslTransformer("EDem Implant Health Check Report");
+                        healthCheckReport.TransformXml(configStream, report);
                         break;
 
                     default:
@@ -283,12 +283,12 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 
             // A copy taken before editing lets the method report whether the editor changed
             // anything.
-            var matchFactory = this.CurrentConfig.CloneMe();
+            var configBeforeEdit = this.CurrentConfig.CloneMe();
 
             // The editor receives the field by reference and may replace the configuration object.
             EdemConfigEditor.EdemConfigEditor.Edit(ref this.currentConfig, browseOnly);
 
-            bool matchesBeforeEdit = this.CurrentConfig.IsIdentical(matchFactory);
+            bool matchesBeforeEdit = this.CurrentConfig.IsIdentical(configBeforeEdit);
 
             // True means the configuration changed during editing.
             return !matchesBeforeEdit;
@@ -379,8 +379,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                             continue;
                         }
 
-                        EDemChannelInfo chi = info.Channels.FirstOrDefault(c => c.ChannelIndex == channel.ChannelIndex);
-                        if (chi == null)
+                        EDemChannelInfo channelInfo = info.Channels.FirstOrDefault(c => c.ChannelIndex == channel.ChannelIndex);
+                        if (channelInfo == null)
                         {
                             throw new DacssException($"Edem firmware does not include configured channel {channel.ChannelIndex} {impl.Serial}");
                         }
@@ -392,21 +392,21 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                             throw new DacssException($"Edem firmware does not support channel signal type {channel.SigTypeId} {impl.Serial}");
                         }
 
-                        IZalsavioSignalType fsigType = this.ZalsavioSignalTypesById[signalTypeIdInfo.SignalTypeId];
-                        ZalsavioChannel chan = new ZalsavioChannel
+                        IZalsavioSignalType signalType = this.ZalsavioSignalTypesById[signalTypeIdInfo.SignalTypeId];
+                        ZalsavioChannel zalsavioChannel = new ZalsavioChannel
                             {
                                 Enabled = channel.EnableChannel,
-                                Label = fsigType.Description,
-                                Units = fsigType.Units,
+                                Label = signalType.Description,
+                                Units = signalType.Units,
                                 ChannelNumber = (int)channel.ChannelIndex,
-                                TicksPerSample = (channel.SampRateUser > 0) ? ((long)TimeSpan.TicksPerSecond / channel.SampRateUser) : 0,
+                                TicksPerSample = (channel.SampRateUser > 0) ? (TimeSpan.TicksPerSecond / channel.SampRateUser) : 0,
                                 LowerLimit = signalTypeIdInfo.LowerLimit,
                                 UpperLimit = signalTypeIdInfo.UpperLimit,
                                 PowerMode = PowerMode.Mode2,
-                                SignalTypeId = fsigType.SignalTypeId,
+                                SignalTypeId = signalType.SignalTypeId,
                                 FilterCutoff = channel.FilterCutoff
                             };
-                        ds.Channels.Add(chan);
+                        ds.Channels.Add(zalsavioChannel);
                     }
 
                     zalsavioDataSourceList.Add(ds);
@@ -531,9 +531,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
             // source id cast to ulong keeps its bit pattern, so the split still works.
             var typeId = (uint)(sourceId >> 32);
             var serial = (uint)(sourceId & 0xFFFFFFFF);
-            ConfigImplant impl = this.CurrentConfig.FindImplant(typeId, serial);
-
-            return impl;
+            return this.CurrentConfig.FindImplant(typeId, serial);
         }
 
         public void SetChannelSettings(long dataSourceId, IForcibleChannelSettings channelSettings)
@@ -559,7 +557,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     // Converts the host's sample period back to a rate: 10,000,000 ticks per
                     // second divided by 100,000 ticks per sample gives 10. The result is cast to
                     // short, so a period shorter than one tick-per-second ratio above 32767 wraps.
-                    c.SampRateUser = (short)((long)TimeSpan.TicksPerSecond / channelSettings.TicksPerSample);
+                    c.SampRateUser = (short)(TimeSpan.TicksPerSecond / channelSettings.TicksPerSample);
 
                     // don't modify channel filter cutoff here, that value comes from PDF, anything else would be a surprise to users
                     break;
@@ -572,7 +570,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
         {
             // The result of Validate is not used; the errors it records are read by
             // ValidateCurrentConfig.
-            var isValid = this.CurrentConfig.Validate();
+            this.CurrentConfig.Validate();
             return this.ValidateCurrentConfig();
         }
 

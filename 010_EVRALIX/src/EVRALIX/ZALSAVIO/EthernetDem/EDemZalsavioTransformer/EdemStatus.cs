@@ -163,7 +163,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
             OnPropertyChanged("DacssVersion");
         }
         public MxRspGetDacssVersion DacssVersion{
-            get { return dacssVersion != null ? dacssVersion : null; }
+            get { return dacssVersion; }
         }
 
         public MatrixSynchronizationStatus SynchronizationStatus
@@ -281,7 +281,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
             {
                 // The state is captured before the change so that IsConnected is raised only when
                 // connecting or disconnecting, not when one non-zero ID replaces another.
-                bool check = IsConnected;
+                bool wasConnected = IsConnected;
                 SetNotifiableField(ref connectionId, value, "ConnectionId");
 
                 SystemLogger.Instance.LogVerbose("ConnectionId Set For EDem {0} to {1}", Edem.Name, connectionId);
@@ -299,7 +299,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
                     ConnectAttemptCount = 0;
                 }
 
-                if (check != IsConnected)
+                if (wasConnected != IsConnected)
                     OnPropertyChanged(PropNameIsConnected);
             }
         }

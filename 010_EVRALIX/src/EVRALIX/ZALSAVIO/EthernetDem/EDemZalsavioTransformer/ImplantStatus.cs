@@ -294,12 +294,12 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemZalsavioTransformer
 				// is alive.
 				StopSignalProcessor();
 				signalProcessor = new SignalProcessor();
-				uint num = signalProcessor.Init(implant, zalsavioDataQueue, isDiscovery: false, expectedStartTime, ipEeprom, ipId, ipError);
+				uint initResult = signalProcessor.Init(implant, zalsavioDataQueue, isDiscovery: false, expectedStartTime, ipEeprom, ipId, ipError);
 				// A non-zero result from Init is returned to the caller, but the new processor
 				// stays assigned.
-				if (num != 0)
+				if (initResult != 0)
 				{
-					return num;
+					return initResult;
 				}
 			}
 			return 0u;
