@@ -208,7 +208,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
             {
                 // Captured before the write so that a change in connected state can be reported
                 // once, after the dependent fields are updated.
-                bool prev = IsConnected;
+                bool wasConnected = IsConnected;
 
                 SetNotifiableField(ref _ConnectionId, value, "ConnectionId");
                 // Reads Clc.Name, so Clc must be set before any connection id is assigned.
@@ -224,7 +224,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                 if (IsConnected)
                     this.ConnectAttemptCount = 0;
 
-                if (prev != IsConnected)
+                if (wasConnected != IsConnected)
                     OnPropertyChanged(PropNameIsConnected);
             }
         }

@@ -206,7 +206,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
 
             try
             {
-                ConfigBag cb;
+                ConfigBag config;
                 uint version = ConfigBag.GetVersion(configuration);
 
                 // upgrade the configuration if the version does not match current version
@@ -215,13 +215,13 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                     Stream upgradedConfiguration = ConfigBag.UpgradeConfigBagVersion(configuration, version);
                     string info = string.Format(ResourceStrings.SetConfiguration_ConfigUpgrade, version, 6u);
                     SystemLogger.Instance.LogWarning(info);
-                    cb = ConfigBag.Load(upgradedConfiguration);
+                    config = ConfigBag.Load(upgradedConfiguration);
                 }
                 else
                 {
-                    cb = ConfigBag.Load(configuration);
+                    config = ConfigBag.Load(configuration);
                 }
-                this.CurrentConfig = cb;
+                this.CurrentConfig = config;
                 
                 if (CurrentConfig.HasWarnings)
                 {
@@ -233,15 +233,15 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
             }
             catch (DacssExceptionUpgradeError ex)
             {
-                ZalsavioException fex = new ZalsavioException("Error when setting configuration. " + ex.Message, ex);
-                SystemLogger.Instance.LogError(fex);
-                throw fex;
+                ZalsavioException zalsavioException = new ZalsavioException("Error when setting configuration. " + ex.Message, ex);
+                SystemLogger.Instance.LogError(zalsavioException);
+                throw zalsavioException;
             }
             catch (Exception ex)
             {
-                ZalsavioException fex = new ZalsavioException("Error when setting configuration. " + ex.Message, ex);
-                SystemLogger.Instance.LogError(fex);
-                throw fex;
+                ZalsavioException zalsavioException = new ZalsavioException("Error when setting configuration. " + ex.Message, ex);
+                SystemLogger.Instance.LogError(zalsavioException);
+                throw zalsavioException;
             }
         }
 
@@ -411,10 +411,10 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
         /// <returns></returns>
         public IList<ZalsavioDataSource> EnumerateDataSources(ChannelsToBeReturnedType channelsToBeReturned)
         {
-            IList<ZalsavioDataSource> l = new List<ZalsavioDataSource>();
+            IList<ZalsavioDataSource> dataSources = new List<ZalsavioDataSource>();
             // With no configuration loaded this returns an empty list, never null.
             if (this.CurrentConfig == null)
-                return l;
+                return dataSources;
 
             // Get the TruSense icon.
             System.Drawing.Icon zalsavioIcon = System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
@@ -422,10 +422,10 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
             foreach (ConfigClc configClc in this.CurrentConfig.Clcs)
             {
                 // Find the current clc info, if it fails, assume a default time of 15 seconds
-                ClcInfo ci = productDefinition.FindClc(configClc.Model);                        
+                ClcInfo clcInfo = productDefinition.FindClc(configClc.Model);                        
                 // A model missing from the product definition falls back to 15 seconds, but that
                 // value is only used on P3P systems.
-                uint configTime = ci != null ? ci.ConfigurationTimeSeconds : 15;                
+                uint configTime = clcInfo != null ? clcInfo.ConfigurationTimeSeconds : 15;                
 
                 // If is not P3P, we don't want to use configuration time as a pre sample time.
                 if (!SystemIntraClassMessaging.Instance.IsP3PSystem)
@@ -439,8 +439,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                     if (configImplant.IsIgnored)
                         continue;
 
-                    ImplantInfo ii = productDefinition.FindImplantInfo(configImplant.Model);
-                    if (ii == null)
+                    ImplantInfo implantInfo = productDefinition.FindImplantInfo(configImplant.Model);
+                    if (implantInfo == null)
                     {
                         // An implant model that is missing from the product definition aborts the
                         // whole enumeration, even if other devices are valid. A missing soft
@@ -450,20 +450,20 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                     }
 
                     // Copy over the relevant information
-                    ZalsavioDataSource fds = new ZalsavioDataSource((int)configImplant.Serial);
+                    ZalsavioDataSource dataSource = new ZalsavioDataSource((int)configImplant.Serial);
 
-                    fds.Label = configImplant.Name;
-                    fds.Description = string.Format("{0} {1}", configImplant.Model, configImplant.Serial);
-                    fds.Location = string.Format("{0}", configImplant.Clc.DefaultName());
-                    fds.SourceType = EVRALIX.Common.Zalsavio.ZalsavioDataSourceType.Device;
-                    fds.BatteryTrigger = ii.BattTriggerMv;
-                    fds.BatteryWarrantyDays = ii.BattBurnDays;
+                    dataSource.Label = configImplant.Name;
+                    dataSource.Description = string.Format("{0} {1}", configImplant.Model, configImplant.Serial);
+                    dataSource.Location = string.Format("{0}", configImplant.Clc.DefaultName());
+                    dataSource.SourceType = EVRALIX.Common.Zalsavio.ZalsavioDataSourceType.Device;
+                    dataSource.BatteryTrigger = implantInfo.BattTriggerMv;
+                    dataSource.BatteryWarrantyDays = implantInfo.BattBurnDays;
                     // The pre-sample time is the implant's own pre-sample time plus the receiver
                     // configuration time. On non-P3P systems configTime has already been set to
                     // zero, so only the implant value counts.
-                    fds.PreSampleSeconds = (int)(ii.PreSampleTime + configTime);
-                    fds.PostSampleSeconds = (int)ii.PostSampleTime;                   
-                    fds.Image = zalsavioIcon;
+                    dataSource.PreSampleSeconds = (int)(implantInfo.PreSampleTime + configTime);
+                    dataSource.PostSampleSeconds = (int)implantInfo.PostSampleTime;                   
+                    dataSource.Image = zalsavioIcon;
 
                     // Add the channels for this implant.
                     foreach (ConfigChannel channel in configImplant.Channels)                     
@@ -471,23 +471,22 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                         // return requested channels 
                         if(IsIncluded(channel.EnableChannel, channelsToBeReturned))
                         {
-                            var st = SignalTypeDefinitionResource.Resource.FindOrDefault(channel.SignalTypeId);
-                            var channelCopy = channel;
-                            ZalsavioChannel fch = new ZalsavioChannel()
+                            var signalType = SignalTypeDefinitionResource.Resource.FindOrDefault(channel.SignalTypeId);
+                            ZalsavioChannel zalsavioChannel = new ZalsavioChannel()
                             {
                                 Enabled = channel.EnableChannel,
-                                Label = channelCopy.Description,
-                                Units = st != null ? st.Units : "",
-                                ChannelNumber = (int)channelCopy.ChannelId,
-                                TicksPerSample = (10000000L/(long)channelCopy.SampRateUser),
-                                LowerLimit = channelCopy.RangeLower,
-                                UpperLimit = channelCopy.RangeUpper,
+                                Label = channel.Description,
+                                Units = signalType != null ? signalType.Units : "",
+                                ChannelNumber = (int)channel.ChannelId,
+                                TicksPerSample = (TimeSpan.TicksPerSecond / channel.SampRateUser),
+                                LowerLimit = channel.RangeLower,
+                                UpperLimit = channel.RangeUpper,
                                 PowerMode = EVRALIX.Common.Zalsavio.PowerMode.Active,
-                                SignalTypeId = channelCopy.SignalTypeId,
+                                SignalTypeId = channel.SignalTypeId,
                                 FilterCutoff = (float)channel.Filter                               
                             };
 
-                            fds.Channels.Add(fch);
+                            dataSource.Channels.Add(zalsavioChannel);
                         }
                     }
 
@@ -497,44 +496,44 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                         // return requested channels 
                         if (IsIncluded(softChannel.EnableChannel, channelsToBeReturned))
                         {
-                            SoftChannelSources scs = softChannel.SoftChannelSource;
-                            ConfigSoftChannel templateEntry = ProductDefinition.FindSoftChannelTemplate(scs);
+                            SoftChannelSources source = softChannel.SoftChannelSource;
+                            ConfigSoftChannel templateEntry = ProductDefinition.FindSoftChannelTemplate(source);
                             if (templateEntry == null)
                             {
-                                SystemLogger.Instance.LogWarning("Cannot find the common soft channel information for soft channel source: {0}", scs);
+                                SystemLogger.Instance.LogWarning("Cannot find the common soft channel information for soft channel source: {0}", source);
                                 continue;
                             }
 
-                            var st = SignalTypeDefinitionResource.Resource.FindOrDefault(softChannel.SignalTypeId);
-                            ZalsavioChannel fch = new ZalsavioChannel()
+                            var signalType = SignalTypeDefinitionResource.Resource.FindOrDefault(softChannel.SignalTypeId);
+                            ZalsavioChannel zalsavioChannel = new ZalsavioChannel()
                             {
                                 Enabled = softChannel.EnableChannel,
                                 Label = softChannel.Description,
-                                Units = st != null ? st.Units : "",
+                                Units = signalType != null ? signalType.Units : "",
                                 ChannelNumber = (int)softChannel.SoftChannelSource,
                                 PowerMode = EVRALIX.Common.Zalsavio.PowerMode.Active,
-                                TicksPerSample = (10000000L / (long)templateEntry.SampRateUser),
+                                TicksPerSample = (TimeSpan.TicksPerSecond / templateEntry.SampRateUser),
                                 LowerLimit = templateEntry.RangeLower,
                                 UpperLimit = templateEntry.RangeUpper,
                                 SignalTypeId = templateEntry.SignalTypeId,                                                        
                             };
 
-                            fds.Channels.Add(fch);
+                            dataSource.Channels.Add(zalsavioChannel);
                         }
                     }
 
 
-                    l.Add(fds);
+                    dataSources.Add(dataSource);
 
                     if (SystemLogger.Instance.IsLoggingVerbose)
                     {
-                        string logInfo = ReflectionUtil.ToStringDisplayProperties(fds);
+                        string logInfo = ReflectionUtil.ToStringDisplayProperties(dataSource);
                         SystemLogger.Instance.LogVerbose("Data source created:{0}",logInfo);
                     }
                 }
             }
 
-            return l;                
+            return dataSources;                
         }
 
         //
@@ -545,26 +544,26 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
         //
         private static bool IsIncluded(bool enableChannel, ChannelsToBeReturnedType reqIncl)
         {
-            var rtn = false;
+            var included = false;
 
             switch (reqIncl)
             {
                 case ChannelsToBeReturnedType.EnabledNonSuspended:
                     if (enableChannel)
-                        rtn = true;
+                        included = true;
                     break;
                 case ChannelsToBeReturnedType.DisabledSuspended:
                     if (!enableChannel)
-                        rtn = true;
+                        included = true;
                     break;
                 // Every value not named in this switch returns false, so those requests get no
                 // channels at all.
                 case ChannelsToBeReturnedType.AllNonSuspended:
-                    rtn = true;
+                    included = true;
                     break;
 
             }
-            return rtn;
+            return included;
         }
 
 
@@ -588,17 +587,17 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
         {            
             // The id arrives as a long and is cast to uint. Values outside the uint range wrap
             // around, and the cast does not check them.
-            ConfigImplant ci = GetSource((uint)dataSourceId);
+            ConfigImplant implant = GetSource((uint)dataSourceId);
 
             // An unknown data source id is ignored without any log entry, so the caller gets no
             // sign that nothing was applied.
-            if (ci == null)
+            if (implant == null)
             {
 
                 return;
             }
 
-            foreach (ConfigChannel cfgChannel in ci.Channels)
+            foreach (ConfigChannel cfgChannel in implant.Channels)
             {
                 // Hardware channels are checked before soft channels. A match with TicksPerSample
                 // of zero falls through and leaves that channel unchanged, so the settings can
@@ -620,7 +619,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                 }
             }
 
-            foreach (ConfigSoftChannel softChannel in ci.SoftChannels)
+            foreach (ConfigSoftChannel softChannel in implant.SoftChannels)
             {
                 // Unlike the hardware loop, this loop does not stop at the first match, so every
                 // soft channel with this source number gets the enabled flag. The sample rate of a

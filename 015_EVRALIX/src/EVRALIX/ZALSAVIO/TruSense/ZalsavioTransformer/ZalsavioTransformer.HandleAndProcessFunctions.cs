@@ -405,13 +405,13 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                 throw new DacssExceptionNullValue( ResourceStrings.CreateSoftChannelChannelPacket_NullInfo );
             }
 
-            int axis1 = implantStatus.AccelerometerXIndex;
-            int axis2 = implantStatus.AccelerometerYIndex;
-            int axis3 = implantStatus.AccelerometerZIndex;
+            int xAxis = implantStatus.AccelerometerXIndex;
+            int yAxis = implantStatus.AccelerometerYIndex;
+            int zAxis = implantStatus.AccelerometerZIndex;
             // Assumes all three axes have the same array length; only the item counts are
             // compared.
-            int arrayLength = implantStatus.FloatArray[axis1].Length;
-            int numberOfItems = dataMsg.ChannelItemCounts[axis1];
+            int arrayLength = implantStatus.FloatArray[xAxis].Length;
+            int numberOfItems = dataMsg.ChannelItemCounts[xAxis];
 
             // With no samples on the X axis there is no value; NaN is returned without touching
             // the activity history.
@@ -421,8 +421,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
             }
 
             // Sanity checks on the indicies
-            if ( dataMsg.ChannelItemCounts[axis2] != numberOfItems ) { return float.NaN; }
-            if ( dataMsg.ChannelItemCounts[axis3] != numberOfItems ) { return float.NaN; }
+            if ( dataMsg.ChannelItemCounts[yAxis] != numberOfItems ) { return float.NaN; }
+            if ( dataMsg.ChannelItemCounts[zAxis] != numberOfItems ) { return float.NaN; }
 
             // The previous packet's last sample is only usable if this packet directly follows it.
             bool discontinuousTime = !( implantStatus.LastActivityPacketTimestamp + 1u == dataMsg.Time );
@@ -440,9 +440,9 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
             {
                 // Only the first numberOfItems entries are real; the rest were set to NaN during
                 // conversion.
-                float x = implantStatus.FloatArray[axis1][i];
-                float y = implantStatus.FloatArray[axis2][i];
-                float z = implantStatus.FloatArray[axis3][i];
+                float x = implantStatus.FloatArray[xAxis][i];
+                float y = implantStatus.FloatArray[yAxis][i];
+                float z = implantStatus.FloatArray[zAxis][i];
 
                 // float.NaN!
                 if ( float.IsNaN( x ) ||
