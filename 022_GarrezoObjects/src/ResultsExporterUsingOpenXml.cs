@@ -201,7 +201,7 @@ namespace Garrezo.Objects
                 // Sheet numbering restarts on each export call, so a second call on the same
                 // instance numbers its sheets from 1 again.
                 this._sheetIndex = 1;
-                ResultsExporterUsingOpenXml.ReportProgress(progress, string.Format(EncodedStrings.Get(54690), (object)this._filename), 3);
+                ResultsExporterUsingOpenXml.ReportProgress(progress, string.Format(EncodedStrings.Get(54690), this._filename), 3);
                 // Cancellation throws OperationCanceledException, which the catch below handles
                 // like any other failure: it sets ErrorMessage, shows a message box and reports
                 // 100.
@@ -245,20 +245,20 @@ namespace Garrezo.Objects
                 if ((exportOptionsRetriever.AggregateExport || isPivotCompatibleAndWarningCheckRequired))
                 {
                     ResultsExporterUsingOpenXml.ReportProgress(progress, EncodedStrings.Get(55109), 7);
-                    this.ReportScaledProgress(progress, null, 0.0, new double?(10.0), new double?(30.0));
+                    this.ReportScaledProgress(progress, null, 0.0, 10.0, 30.0);
 
                     this.WriteSubjects(subjects, EncodedStrings.Get(55168));//send all subject to write to excel 
 
                     ResultsExporterUsingOpenXml.ReportProgress(progress, EncodedStrings.Get(55199), 30);
                     ResultsExporterUsingOpenXml.ThrowIfCancelled(cancellationToken);
 
-                    this.ReportScaledProgress(progress, null, 0.0, new double?(30.0), new double?(60.0));
+                    this.ReportScaledProgress(progress, null, 0.0, 30.0, 60.0);
                     this.ExportReductionData(subjects, exportOptionsRetriever, progress, cancellationToken, isPivotCompatibleAndWarningCheckRequired);
 
                     ResultsExporterUsingOpenXml.ReportProgress(progress, EncodedStrings.Get(55272), 60);
                     ResultsExporterUsingOpenXml.ThrowIfCancelled(cancellationToken);
 
-                    this.ReportScaledProgress(progress, null, 0.0, new double?(60.0), new double?(90.0));
+                    this.ReportScaledProgress(progress, null, 0.0, 60.0, 90.0);
                     this.ExportAverageData(subjects, exportOptionsRetriever, progress, cancellationToken, isPivotCompatibleAndWarningCheckRequired);
 
                     ResultsExporterUsingOpenXml.ReportProgress(progress, EncodedStrings.Get(55357), 90);
@@ -270,7 +270,7 @@ namespace Garrezo.Objects
                     // half between reduction and average data. With 4 subjects the step is 25, so
                     // subject 2 (index 1) reports reduction progress in 25..37.5 and average
                     // progress in 37.5..50.
-                    double step = 100.0 / (double)subjectCount;
+                    double step = 100.0 / subjectCount;
 
                     for (int index = 0; index < subjectCount; ++index)
                     {
@@ -280,14 +280,14 @@ namespace Garrezo.Objects
                         ResultsExporterUsingOpenXml.ThrowIfCancelled(cancellationToken);
                         // The band fields are set directly here, so the null start and end passed
                         // on the following call leave them as set.
-                        this._progressStart = step * (double)index;
+                        this._progressStart = step * index;
                         this._progressEnd = this._progressStart + halfStep;
-                        this.ReportScaledProgress(progress, string.Format(EncodedStrings.Get(55432), (object)subject.Name), 0.0, new double?(), new double?());
+                        this.ReportScaledProgress(progress, string.Format(EncodedStrings.Get(55432), subject.Name), 0.0, null, null);
                         this.ExportReductionData(subject, exportOptionsRetriever, progress, cancellationToken, isPivotCompatibleAndWarningCheckRequired);
                         ResultsExporterUsingOpenXml.ThrowIfCancelled(cancellationToken);
-                        this._progressStart = step * (double)index + halfStep;
+                        this._progressStart = step * index + halfStep;
                         this._progressEnd = this._progressStart + halfStep;
-                        this.ReportScaledProgress(progress, string.Format(EncodedStrings.Get(55432), (object)subject.Name), 0.0, new double?(), new double?());
+                        this.ReportScaledProgress(progress, string.Format(EncodedStrings.Get(55432), subject.Name), 0.0, null, null);
                         this.ExportAverageData(subject, exportOptionsRetriever, progress, cancellationToken, isPivotCompatibleAndWarningCheckRequired);
                         ResultsExporterUsingOpenXml.ThrowIfCancelled(cancellationToken);
                     }
@@ -379,7 +379,7 @@ namespace Garrezo.Objects
             // written.
             if (pivotCompatible)
             {
-                GetAverageDataForExport(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), (object)subject.Name), progress, cancellationToken);
+                GetAverageDataForExport(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), subject.Name), progress, cancellationToken);
                 return;
             }
 
@@ -388,7 +388,7 @@ namespace Garrezo.Objects
                 return;
             }
 
-            this.GetAverageDataForExport(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), (object)subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
+            this.GetAverageDataForExport(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
 
         }
 
@@ -423,17 +423,17 @@ namespace Garrezo.Objects
                 return;
             if (pivotCompatible)
             {
-                WriteReductionDataPivotOnly(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), (object)subject.Name), progress, cancellationToken);
+                WriteReductionDataPivotOnly(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), subject.Name), progress, cancellationToken);
             }
             else
             {
-                WriteReductionDataSheet(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), (object)subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
+                WriteReductionDataSheet(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
             }
         }
 
         private void WriteSubjectInfo(Subject subject)
         {
-            this.WriteSubjects(ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56042), (object)subject.Name));
+            this.WriteSubjects(ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56042), subject.Name));
         }
 
         #endregion Private Methods
