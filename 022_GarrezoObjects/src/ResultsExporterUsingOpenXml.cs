@@ -295,19 +295,19 @@ namespace Garrezo.Objects
 
                 // Only sheets whose row count is strictly above the limit are listed; a sheet
                 // holding exactly MaxExcelRows rows fits and gives no warning.
-                var exceddedList = _sheetStatistics.Where(x => x.Value.RowCount > ResultsExporterUsingOpenXml.MaxExcelRows).ToList();
+                var exceededSheets = _sheetStatistics.Where(x => x.Value.RowCount > ResultsExporterUsingOpenXml.MaxExcelRows).ToList();
                 var warning = false;
-                var stringBuilder = string.Empty;
+                var exceededDetails = string.Empty;
 
-                foreach (var kvPair in exceddedList)
+                foreach (var kvPair in exceededSheets)
                 {
                     warning = true;
-                    stringBuilder += $"\n Subject Name : {kvPair.Key} Number of Rows : {kvPair.Value.RowCount}";
+                    exceededDetails += $"\n Subject Name : {kvPair.Key} Number of Rows : {kvPair.Value.RowCount}";
                 }
 
                 if (warning)
                 {
-                    ErrorMessage = EncodedStrings.Get(55526) + stringBuilder;
+                    ErrorMessage = EncodedStrings.Get(55526) + exceededDetails;
                 }
 
                 ResultsExporterUsingOpenXml.ReportProgress(progress, EncodedStrings.Get(55619), 100);
@@ -349,27 +349,27 @@ namespace Garrezo.Objects
 
         private void ExportAverageData(Subject subject, IExportOptionsRetriever exportOptionsRetriever, IProgress<ExportStatus> progress, CancellationToken cancellationToken, bool pivotCompatible)
         {
-            IEnumerable<AverageData> enumerable;
-            bool readerOpened;
+            IEnumerable<AverageData> averageData;
+            bool averageDataExists;
             var approximateRollCount = 0;
             if (exportOptionsRetriever.ExportDateTimeFilter)
             {
-                readerOpened = this._database.GetAverageDataExists(subject, exportOptionsRetriever.StartDateTime, exportOptionsRetriever.EndDateTime);
-                if (readerOpened)
+                averageDataExists = this._database.GetAverageDataExists(subject, exportOptionsRetriever.StartDateTime, exportOptionsRetriever.EndDateTime);
+                if (averageDataExists)
                     approximateRollCount = this._database.GetAverageDataIntervalCount(subject, exportOptionsRetriever.StartDateTime, exportOptionsRetriever.EndDateTime);
-                enumerable = this._database.ReadEnumerableAverageData(subject, exportOptionsRetriever.StartDateTime, exportOptionsRetriever.EndDateTime);
+                averageData = this._database.ReadEnumerableAverageData(subject, exportOptionsRetriever.StartDateTime, exportOptionsRetriever.EndDateTime);
             }
             else
             {
-                readerOpened = this._database.GetAverageDataExists(subject);
-                if (readerOpened)
+                averageDataExists = this._database.GetAverageDataExists(subject);
+                if (averageDataExists)
                     approximateRollCount = this._database.GetAverageDataIntervalCount(subject);
-                enumerable = this._database.ReadEnumerableAverageData(subject);
+                averageData = this._database.ReadEnumerableAverageData(subject);
             }
 
             // The existence check decides the early return, so an empty result creates no sheet.
             // The row count is only an approximation used alongside the data enumeration.
-            if (!readerOpened)
+            if (!averageDataExists)
             {
                 return;
             }
@@ -379,7 +379,7 @@ namespace Garrezo.Objects
             // written.
             if (pivotCompatible)
             {
-                GetAverageDataForExport(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), subject.Name), progress, cancellationToken);
+                GetAverageDataForExport(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(averageData), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), subject.Name), progress, cancellationToken);
                 return;
             }
 
@@ -388,7 +388,7 @@ namespace Garrezo.Objects
                 return;
             }
 
-            this.GetAverageDataForExport(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
+            this.GetAverageDataForExport(ResultsExporterUsingOpenXml.Yield<IEnumerable<AverageData>>(averageData), ResultsExporterUsingOpenXml.Yield<int>(approximateRollCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56000), subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
 
         }
 
@@ -402,32 +402,32 @@ namespace Garrezo.Objects
 
         private void ExportReductionData(Subject subject, IExportOptionsRetriever exportOptionsRetriever, IProgress<ExportStatus> progress, CancellationToken cancellationToken, bool pivotCompatible)
         {
-            IEnumerable<ReductionData> enumerable;
-            bool flag;
+            IEnumerable<ReductionData> reductionData;
+            bool reductionDataExists;
             var approximateDataCount = 0;
             if (!exportOptionsRetriever.ExportDateTimeFilter)
             {
-                flag = this._database.GetReductionDataExists(subject);
-                if (flag)
+                reductionDataExists = this._database.GetReductionDataExists(subject);
+                if (reductionDataExists)
                     approximateDataCount = this._database.GetReductionDataIntervalCount(subject);
-                enumerable = this._database.ReadEnumerableReductionData(subject);
+                reductionData = this._database.ReadEnumerableReductionData(subject);
             }
             else
             {
-                flag = this._database.GetReductionDataExists(subject, exportOptionsRetriever.StartDateTime, exportOptionsRetriever.EndDateTime);
-                if (flag)
+                reductionDataExists = this._database.GetReductionDataExists(subject, exportOptionsRetriever.StartDateTime, exportOptionsRetriever.EndDateTime);
+                if (reductionDataExists)
                     approximateDataCount = this._database.GetReductionDataIntervalCount(subject, exportOptionsRetriever.StartDateTime, exportOptionsRetriever.EndDateTime);
-                enumerable = this._database.ReadEnumerableReductionData(subject, exportOptionsRetriever.StartDateTime, exportOptionsRetriever.EndDateTime);
+                reductionData = this._database.ReadEnumerableReductionData(subject, exportOptionsRetriever.StartDateTime, exportOptionsRetriever.EndDateTime);
             }
-            if (!flag)
+            if (!reductionDataExists)
                 return;
             if (pivotCompatible)
             {
-                WriteReductionDataPivotOnly(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), subject.Name), progress, cancellationToken);
+                WriteReductionDataPivotOnly(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(reductionData), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), subject.Name), progress, cancellationToken);
             }
             else
             {
-                WriteReductionDataSheet(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(enumerable), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
+                WriteReductionDataSheet(ResultsExporterUsingOpenXml.Yield<IEnumerable<ReductionData>>(reductionData), ResultsExporterUsingOpenXml.Yield<int>(approximateDataCount), ResultsExporterUsingOpenXml.Yield<Subject>(subject), string.Format(EncodedStrings.Get(56029), subject.Name), progress, cancellationToken, exportOptionsRetriever.PivotCompatibleSheets);
             }
         }
 
