@@ -102,7 +102,7 @@ namespace Garrezo.Objects
         /// </summary>
         public void ClearAlgorithmDependentData(ref CancellationToken cancellationToken, IProgress<ProgressStatus> progress, object data)
         {
-            int num = 0;
+            int percentage = 0;
             using (MarksDatabase marksDatabase = new MarksDatabase(Experiment.CurrExperiment, null))
             {
                 using (ResultsDatabase resultsDatabase = new ResultsDatabase(Experiment.CurrExperiment, "", null))
@@ -126,7 +126,7 @@ namespace Garrezo.Objects
                             }
                             progress.Report(new ProgressStatus
                             {
-                                Percentage = new int?(num),
+                                Percentage = new int?(percentage),
                                 StatusText = string.Format(c602a2f547e7f1128d43dfa8045bffb19.c3cd3e3fe5c40cc577233490f2d76ac76(237), subjectChannel.Label, subject.Name)
                             });
                             marksDatabase.DeleteCycles(new List<long>
@@ -136,27 +136,27 @@ namespace Garrezo.Objects
                             // Three steps per channel share 100 percent with integer division;
                             // with 4 channels each step adds 100/12 = 8, ending at 96, so the
                             // final report sets 100 explicitly.
-                            num += 100 / (this.subjectChannelIdsWithAlgoChange.Count * 3);
+                            percentage += 100 / (this.subjectChannelIdsWithAlgoChange.Count * 3);
                             progress.Report(new ProgressStatus
                             {
-                                Percentage = new int?(num),
+                                Percentage = new int?(percentage),
                                 StatusText = string.Format(c602a2f547e7f1128d43dfa8045bffb19.c3cd3e3fe5c40cc577233490f2d76ac76(346), subjectChannel.Label, subject.Name)
                             });
                             marksDatabase.DeleteBadDataMarks(new List<long>
 							{
 								subjectChannelId
 							});
-                            num += 100 / (this.subjectChannelIdsWithAlgoChange.Count * 3);
+                            percentage += 100 / (this.subjectChannelIdsWithAlgoChange.Count * 3);
                             progress.Report(new ProgressStatus
                             {
-                                Percentage = new int?(num),
+                                Percentage = new int?(percentage),
                                 StatusText = string.Format(c602a2f547e7f1128d43dfa8045bffb19.c3cd3e3fe5c40cc577233490f2d76ac76(461), subjectChannel.Label, subject.Name)
                             });
                             resultsDatabase.ClearAlgorithmDependentData(new List<long>
 							{
 								subjectChannelId
 							});
-                            num += 100 / (this.subjectChannelIdsWithAlgoChange.Count * 3);
+                            percentage += 100 / (this.subjectChannelIdsWithAlgoChange.Count * 3);
                         }
                     }
                 }
