@@ -1230,7 +1230,7 @@ SELECT * FROM bdm
         /// </summary>
         public bool IsAnyPartialBadMarks(long subjectChannelId, DateTime startTime, DateTime endTime)
         {
-            var flag = false;
+            var anyPartialBadMarks = false;
 
             using (var cmd = _conn.CreateCommand())
             {
@@ -1242,13 +1242,13 @@ SELECT * FROM bdm
                 var reader = cmd.ExecuteReader();
                 if (reader.Read())
                 {
-                    flag = Convert.ToInt32(reader[Resources.Mscf_Count]) > 0;
+                    anyPartialBadMarks = Convert.ToInt32(reader[Resources.Mscf_Count]) > 0;
                 }
 
                 reader.Close();
             }
 
-            return flag;
+            return anyPartialBadMarks;
         }
 
         #endregion Match Segment Methods
