@@ -126,7 +126,7 @@ namespace Garrezo.Objects
                             }
                             progress.Report(new ProgressStatus
                             {
-                                Percentage = new int?(percentage),
+                                Percentage = percentage,
                                 StatusText = string.Format(c602a2f547e7f1128d43dfa8045bffb19.c3cd3e3fe5c40cc577233490f2d76ac76(237), subjectChannel.Label, subject.Name)
                             });
                             marksDatabase.DeleteCycles(new List<long>
@@ -139,7 +139,7 @@ namespace Garrezo.Objects
                             percentage += 100 / (this.subjectChannelIdsWithAlgoChange.Count * 3);
                             progress.Report(new ProgressStatus
                             {
-                                Percentage = new int?(percentage),
+                                Percentage = percentage,
                                 StatusText = string.Format(c602a2f547e7f1128d43dfa8045bffb19.c3cd3e3fe5c40cc577233490f2d76ac76(346), subjectChannel.Label, subject.Name)
                             });
                             marksDatabase.DeleteBadDataMarks(new List<long>
@@ -149,7 +149,7 @@ namespace Garrezo.Objects
                             percentage += 100 / (this.subjectChannelIdsWithAlgoChange.Count * 3);
                             progress.Report(new ProgressStatus
                             {
-                                Percentage = new int?(percentage),
+                                Percentage = percentage,
                                 StatusText = string.Format(c602a2f547e7f1128d43dfa8045bffb19.c3cd3e3fe5c40cc577233490f2d76ac76(461), subjectChannel.Label, subject.Name)
                             });
                             resultsDatabase.ClearAlgorithmDependentData(new List<long>
@@ -165,9 +165,9 @@ namespace Garrezo.Objects
             this.shouldSaveExperiment = true;
             progress.Report(new ProgressStatus
             {
-                Percentage = new int?(100),
+                Percentage = 100,
                 StatusText = c602a2f547e7f1128d43dfa8045bffb19.c3cd3e3fe5c40cc577233490f2d76ac76(562),
-                Result = new int?(1)
+                Result = 1
             });
         }
     }
