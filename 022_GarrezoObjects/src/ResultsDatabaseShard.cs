@@ -814,12 +814,12 @@ namespace Garrezo.Objects
         /// listed twice keeps its last lookup.
         /// </summary>
         private Dictionary<long, int?> GetAllChannelContexts(Subject subject) {
-            var dictionary = new Dictionary<long, int?>();
+            var channelContexts = new Dictionary<long, int?>();
             foreach (var channel in subject.Channels)
             {
-                dictionary[channel.SubjectChannelId] = GetConfigurationChannelId(channel.SubjectChannelId, channel.AlgorithmInfo.AlgorithmId);
+                channelContexts[channel.SubjectChannelId] = GetConfigurationChannelId(channel.SubjectChannelId, channel.AlgorithmInfo.AlgorithmId);
             }
-            return dictionary;
+            return channelContexts;
         }
 
         /// <summary>
@@ -1440,11 +1440,10 @@ namespace Garrezo.Objects
             }
             else if (value is string s)
             {
-                var str = s;
-                if (str.Length == 0)
+                if (s.Length == 0)
                     return new SQLiteParameter(parameterString, DBNull.Value);
 
-                return new SQLiteParameter(parameterString, str);
+                return new SQLiteParameter(parameterString, s);
             }
             else if (value is byte[])
             {
