@@ -16,8 +16,8 @@ namespace Garrezo.UI.DataSelectionControl
             // Finds the power of 1024 to scale by. For example, 1536 gives place 1 and 1536/1024 =
             // 1.5, shown as "1.5 KB".
             var place = Convert.ToInt32(Math.Floor(Math.Log(byteCount, 1024)));
-            var num = Math.Round(byteCount / Math.Pow(1024, place), 2);
-            return (Math.Sign(byteCount) * num).ToString(CultureInfo.InvariantCulture) + " " + suffix[place];
+            var scaledCount = Math.Round(byteCount / Math.Pow(1024, place), 2);
+            return (Math.Sign(byteCount) * scaledCount).ToString(CultureInfo.InvariantCulture) + " " + suffix[place];
         }
     }
 }
