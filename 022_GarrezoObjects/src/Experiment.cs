@@ -1125,9 +1125,9 @@ namespace Garrezo.Objects
         /// </summary>
         public static void UnRegisterConfigSection(Func<IExperimentConfigSection> sectionFactory)
         {
-            var flag = _configSectionFactories.Remove(sectionFactory);
+            _configSectionFactories.Remove(sectionFactory);
             if (CurrExperiment != null)
-                flag &= CurrExperiment._configSections.Remove(sectionFactory());
+                CurrExperiment._configSections.Remove(sectionFactory());
         }
 
         public void StoreReviewSegmentConfig(List<ChannelSegment> reviewSegments)
