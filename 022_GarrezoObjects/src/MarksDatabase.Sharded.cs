@@ -211,12 +211,12 @@ namespace Garrezo.Objects
 
                             insertCycleCmd.Parameters.Clear();
 
-                            var paramSubjId = insertCycleCmd.Parameters.AddWithValue("@subjectId", subj.SubjectId);
-                            var paramCycleInd = insertCycleCmd.Parameters.AddWithValue("@tag", subjectId);
-                            var paramStartTime = insertCycleCmd.Parameters.AddWithValue("@tag", tag);
-                            var paramStartTimeTicks = insertCycleCmd.Parameters.AddWithValue("@startTime", startTime.Ticks);
+                            insertCycleCmd.Parameters.AddWithValue("@subjectId", subj.SubjectId);
+                            insertCycleCmd.Parameters.AddWithValue("@tag", subjectId);
+                            insertCycleCmd.Parameters.AddWithValue("@tag", tag);
+                            insertCycleCmd.Parameters.AddWithValue("@startTime", startTime.Ticks);
 
-                            var result = insertCycleCmd.ExecuteNonQuery();
+                            insertCycleCmd.ExecuteNonQuery();
                         }
 
                         cycleReader.Close();
@@ -236,7 +236,7 @@ namespace Garrezo.Objects
                         selectMarks.CommandText = @"SELECT * FROM `mark` WHERE `subject_channel_id`=@subjectChannelId";
 
                         selectMarks.Parameters.Clear();
-                        var paramSubChanId = selectMarks.Parameters.AddWithValue("@subjectChannelId", Convert.ToInt32(chan.SubjectChannelId));
+                        selectMarks.Parameters.AddWithValue("@subjectChannelId", Convert.ToInt32(chan.SubjectChannelId));
 
                         var markReader = selectMarks.ExecuteReader();
 
@@ -251,14 +251,14 @@ namespace Garrezo.Objects
                             
                             insertMarkCmd.Parameters.Clear();
 
-                            var paramBeginTime = insertMarkCmd.Parameters.AddWithValue("@beginTime", beginTime);
-                            var paramEndTime = insertMarkCmd.Parameters.AddWithValue("@endTime", endTime);
-                            var paramMarkOffset = insertMarkCmd.Parameters.AddWithValue("@offset", markOffset);
+                            insertMarkCmd.Parameters.AddWithValue("@beginTime", beginTime);
+                            insertMarkCmd.Parameters.AddWithValue("@endTime", endTime);
+                            insertMarkCmd.Parameters.AddWithValue("@offset", markOffset);
 
-                            var paramStartIndex = insertMarkCmd.Parameters.AddWithValue("@startIndex", startIndex);
-                            var paramEndIndex = insertMarkCmd.Parameters.AddWithValue("@endIndex", endIndex);
+                            insertMarkCmd.Parameters.AddWithValue("@startIndex", startIndex);
+                            insertMarkCmd.Parameters.AddWithValue("@endIndex", endIndex);
 
-                            var result = insertMarkCmd.ExecuteNonQuery();
+                            insertMarkCmd.ExecuteNonQuery();
 
                             long newCycleId;
 
@@ -280,7 +280,7 @@ namespace Garrezo.Objects
                         selectBadDataMarks.CommandText = @"SELECT * FROM `bad_data_mark` WHERE `subject_channel_id`=@subjectChannelId";
 
                         selectBadDataMarks.Parameters.Clear();
-                        var paramSubChanId = selectBadDataMarks.Parameters.AddWithValue("@subjectChannelId", Convert.ToInt32(chan.SubjectChannelId));
+                        selectBadDataMarks.Parameters.AddWithValue("@subjectChannelId", Convert.ToInt32(chan.SubjectChannelId));
 
                         var bdmReader = selectBadDataMarks.ExecuteReader();
 
@@ -295,12 +295,12 @@ namespace Garrezo.Objects
 
                             insertMarkBadDataCmd.Parameters.Clear();
                             insertMarkBadDataCmd.Parameters.AddWithValue("@subjectChannelId", chan.SubjectChannelId);
-                            var paramBeginTime = insertMarkBadDataCmd.Parameters.AddWithValue("@beginTime", beginTime);
+                            insertMarkBadDataCmd.Parameters.AddWithValue("@beginTime", beginTime);
                             insertMarkBadDataCmd.Parameters.AddWithValue("@fullCoverage", fullCoverage);
-                            var paramStartInclusive = insertMarkBadDataCmd.Parameters.AddWithValue("@startInclusive", startInclusive);
-                            var paramEndTime = insertMarkBadDataCmd.Parameters.AddWithValue("@endTime", endTime);
-                            var paramBad = insertMarkBadDataCmd.Parameters.AddWithValue("@bad", annotation);
-                            var paramFullBad = insertMarkBadDataCmd.Parameters.AddWithValue("@fullBad", fullAnnotation);
+                            insertMarkBadDataCmd.Parameters.AddWithValue("@startInclusive", startInclusive);
+                            insertMarkBadDataCmd.Parameters.AddWithValue("@endTime", endTime);
+                            insertMarkBadDataCmd.Parameters.AddWithValue("@bad", annotation);
+                            insertMarkBadDataCmd.Parameters.AddWithValue("@fullBad", fullAnnotation);
 
                             insertMarkBadDataCmd.ExecuteNonQuery();
                         }
@@ -344,7 +344,7 @@ namespace Garrezo.Objects
                         selectMarks.CommandText = @"SELECT * FROM `wave` WHERE `subject_channel_id`=@subjectChannelId";
 
                         selectMarks.Parameters.Clear();
-                        var paramSubChanId = selectMarks.Parameters.AddWithValue("@subjectChannelId", Convert.ToInt32(chan.SubjectChannelId));
+                        selectMarks.Parameters.AddWithValue("@subjectChannelId", Convert.ToInt32(chan.SubjectChannelId));
 
                         var markReader = selectMarks.ExecuteReader();
 
@@ -356,10 +356,10 @@ namespace Garrezo.Objects
                             insertWaveCmd.Parameters.Clear();
 
                             insertWaveCmd.Parameters.AddWithValue("@subjectChannelId", chan.SubjectChannelId);
-                            var paramBeginTime = insertWaveCmd.Parameters.AddWithValue("@startTime", beginT);
-                            var paramEndTime = insertWaveCmd.Parameters.AddWithValue("@endTime", endT);
+                            insertWaveCmd.Parameters.AddWithValue("@startTime", beginT);
+                            insertWaveCmd.Parameters.AddWithValue("@endTime", endT);
 
-                            var result = insertWaveCmd.ExecuteNonQuery();
+                            insertWaveCmd.ExecuteNonQuery();
 
                             numObjects++;
 
@@ -404,7 +404,7 @@ namespace Garrezo.Objects
                         {
                             selectOldMarkMetadata.CommandText = @"SELECT * FROM `mark_metadata` WHERE `mark_id`=@markId";
                             selectOldMarkMetadata.Parameters.Clear();
-                            var paramMarkId = selectOldMarkMetadata.Parameters.AddWithValue("@markId", mk);
+                            selectOldMarkMetadata.Parameters.AddWithValue("@markId", mk);
                             var reader = selectOldMarkMetadata.ExecuteReader();
 
                             while (reader.Read())
@@ -416,11 +416,11 @@ namespace Garrezo.Objects
                                 reader.GetBytes(1, 0, metaDataDataType, 0, metaDataDataType.Length);
 
                                 insertMarkMetadataCmd.Parameters.Clear();
-                                var paramMarkId1 = insertMarkMetadataCmd.Parameters.AddWithValue("@markId", cycleIdToNewCycleId[subj.SubjectId][mk]);
-                                var paramAlgoId = insertMarkMetadataCmd.Parameters.AddWithValue("@algoId", oldMarkId);
+                                insertMarkMetadataCmd.Parameters.AddWithValue("@markId", cycleIdToNewCycleId[subj.SubjectId][mk]);
+                                insertMarkMetadataCmd.Parameters.AddWithValue("@algoId", oldMarkId);
                                 insertMarkMetadataCmd.Parameters.Add("@data", System.Data.DbType.Binary, metaDataDataType.Length).Value = metaDataDataType;
 
-                                var result = insertMarkMetadataCmd.ExecuteNonQuery();
+                                insertMarkMetadataCmd.ExecuteNonQuery();
 
                                 numObjects++;
 

@@ -497,7 +497,7 @@ namespace Garrezo.Objects
             {
                 cmd.CommandText = Resources.Mscf_SelectNumOfMatchCycles_sql;
                 cmd.Parameters.Clear();
-                var ctxid = cmd.Parameters.AddWithValue("@contextId", searchContextId);
+                cmd.Parameters.AddWithValue("@contextId", searchContextId);
 
                 var reader = cmd.ExecuteReader();
                 if (reader.Read())
@@ -524,10 +524,10 @@ namespace Garrezo.Objects
             }
 
             _deleteMatchesCommand.Parameters.Clear();
-            var scontextid = _deleteMatchesCommand.Parameters.AddWithValue("@contextId", searchContextId);
-            var sbegin = _deleteMatchesCommand.Parameters.AddWithValue("@begin", startTime);
-            var send = _deleteMatchesCommand.Parameters.AddWithValue("@end", endTime);
-            var n = _deleteMatchesCommand.ExecuteNonQuery();
+            _deleteMatchesCommand.Parameters.AddWithValue("@contextId", searchContextId);
+            _deleteMatchesCommand.Parameters.AddWithValue("@begin", startTime);
+            _deleteMatchesCommand.Parameters.AddWithValue("@end", endTime);
+            _deleteMatchesCommand.ExecuteNonQuery();
         }
 
         public void AddMatchSegment(long searchcontextId, long logOffset,
@@ -538,11 +538,11 @@ namespace Garrezo.Objects
                 cmd.CommandText = Resources.Mscf_InsertCycle_sql;
 
                 cmd.Parameters.Clear();
-                var scontextid = cmd.Parameters.AddWithValue("@subjectChannelId", searchcontextId);
-                var slogOffset = cmd.Parameters.AddWithValue("@logOffset", logOffset);
-                var sstart = cmd.Parameters.AddWithValue("@begin", startOffset);
-                var send = cmd.Parameters.AddWithValue("@end", endOffset);
-                var n = cmd.ExecuteNonQuery();
+                cmd.Parameters.AddWithValue("@subjectChannelId", searchcontextId);
+                cmd.Parameters.AddWithValue("@logOffset", logOffset);
+                cmd.Parameters.AddWithValue("@begin", startOffset);
+                cmd.Parameters.AddWithValue("@end", endOffset);
+                cmd.ExecuteNonQuery();
             }
         }
 
@@ -582,17 +582,17 @@ namespace Garrezo.Objects
             var tps = _channelContexts[_subjectChannelToContextId[subjectChannelId]].TicksPerSample;
             
             _insertCycleCommand.Parameters.Clear();
-            var scontextId = _insertCycleCommand.Parameters.AddWithValue("@subjectChannelId", contextId);
+            _insertCycleCommand.Parameters.AddWithValue("@subjectChannelId", contextId);
             // Converts the anchor mark from samples to ticks. With tps = 10000 and
             // marks[cycleMarkIndex] = 150, tickMark = 1,500,000. The read path divides by tps
             // again to get back 150.
-            var stickMark = _insertCycleCommand.Parameters.AddWithValue("@tickMark", marks[cycleMarkIndex] * tps);
+            _insertCycleCommand.Parameters.AddWithValue("@tickMark", marks[cycleMarkIndex] * tps);
 
             // Binding the blob explicitly as Binary with its length stores the bytes as a BLOB.
             var param = (SQLiteParameter)_insertCycleCommand.Parameters.Add("@markData", DbType.Binary, blob.Length);
             param.Value = blob;
 
-            var n = _insertCycleCommand.ExecuteNonQuery();
+            _insertCycleCommand.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -618,7 +618,7 @@ namespace Garrezo.Objects
             _deleteCyclesCommand.Parameters.AddWithValue("@begin", startTime.Ticks);
             _deleteCyclesCommand.Parameters.AddWithValue("@end", endTime.Ticks);
 
-            var n = _deleteCyclesCommand.ExecuteNonQuery();
+            _deleteCyclesCommand.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -632,7 +632,7 @@ namespace Garrezo.Objects
                 cmd.CommandText = subjectChannelIds == null ? Resources.Mscf_DeleteCyclesAllChannels_sql : string.Format(
                     Resources.Mscf_DeleteCyclesInChannels_sql, string.Join(",", subjectChannelIds));
 
-                var rows = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
         public void DeleteCycles()
@@ -641,7 +641,7 @@ namespace Garrezo.Objects
             {
                 cmd.CommandText = Resources.Mscf_DeleteCyclesAllChannels_sql;
 
-                var rows = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
 
@@ -695,9 +695,9 @@ namespace Garrezo.Objects
                 cmd.CommandText = Resources.MarksDatabase_SelectMarks_sql;
 
                 // Cycles are stored under the channel's context id, as AddCycle writes them.
-                var scid = cmd.Parameters.AddWithValue("@subjectChannelId", _subjectChannelToContextId[subjectChannelId]);
-                var sbegin = cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
-                var send = cmd.Parameters.AddWithValue("@end", endTime.Ticks);
+                cmd.Parameters.AddWithValue("@subjectChannelId", _subjectChannelToContextId[subjectChannelId]);
+                cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
+                cmd.Parameters.AddWithValue("@end", endTime.Ticks);
 
                 using (var reader = cmd.ExecuteReader())
                 {
@@ -798,9 +798,9 @@ namespace Garrezo.Objects
             {
                 cmd.CommandText = Resources.MarksDatabase_SelectMarks_sql;
 
-                var scid = cmd.Parameters.AddWithValue("@subjectChannelId", contextId);
-                var sbegin = cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
-                var send = cmd.Parameters.AddWithValue("@end", DateTime.MaxValue.Ticks);
+                cmd.Parameters.AddWithValue("@subjectChannelId", contextId);
+                cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
+                cmd.Parameters.AddWithValue("@end", DateTime.MaxValue.Ticks);
                 
                 using (var reader = cmd.ExecuteReader())
                 {
@@ -848,8 +848,8 @@ namespace Garrezo.Objects
             {
                 cmd.CommandText = Resources.MarksDatabase_SelectMarksReverse_sql;
 
-                var scid = cmd.Parameters.AddWithValue("@subjectChannelId", contextId);
-                var sbegin = cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
+                cmd.Parameters.AddWithValue("@subjectChannelId", contextId);
+                cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
 
                 using (var reader = cmd.ExecuteReader())
                 {
@@ -1018,11 +1018,11 @@ namespace Garrezo.Objects
             }
 
             _insertBadDataMarkCommand.Parameters.Clear();
-            var scid = _insertBadDataMarkCommand.Parameters.AddWithValue("@subjectChannelId", subjectChannelId);
-            var sstart = _insertBadDataMarkCommand.Parameters.AddWithValue("@startTick", start.Ticks);
-            var send = _insertBadDataMarkCommand.Parameters.AddWithValue("@endTick", end.Ticks);
+            _insertBadDataMarkCommand.Parameters.AddWithValue("@subjectChannelId", subjectChannelId);
+            _insertBadDataMarkCommand.Parameters.AddWithValue("@startTick", start.Ticks);
+            _insertBadDataMarkCommand.Parameters.AddWithValue("@endTick", end.Ticks);
 
-            var n = _insertBadDataMarkCommand.ExecuteNonQuery();
+            _insertBadDataMarkCommand.ExecuteNonQuery();
 
         }
 
@@ -1035,11 +1035,11 @@ namespace Garrezo.Objects
             }
 
             _deleteBadDataMarksCommand.Parameters.Clear();
-            var scid = _deleteBadDataMarksCommand.Parameters.AddWithValue("@subjectChannelId", subjectChannelId);
-            var sbegin = _deleteBadDataMarksCommand.Parameters.AddWithValue("@begin", startTime.Ticks);
-            var send = _deleteBadDataMarksCommand.Parameters.AddWithValue("@end", endTime.Ticks);
+            _deleteBadDataMarksCommand.Parameters.AddWithValue("@subjectChannelId", subjectChannelId);
+            _deleteBadDataMarksCommand.Parameters.AddWithValue("@begin", startTime.Ticks);
+            _deleteBadDataMarksCommand.Parameters.AddWithValue("@end", endTime.Ticks);
 
-            var n = _deleteBadDataMarksCommand.ExecuteNonQuery();
+            _deleteBadDataMarksCommand.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -1053,7 +1053,7 @@ namespace Garrezo.Objects
                 cmd.CommandText = subjectChannelIds == null ? Resources.Mscf_DeleteBadDataMarksAllChannels_sql : string.Format(
                     Resources.Mscf_DeleteBadDataMarksInChannels_sql, string.Join(",", subjectChannelIds));
 
-                var rows = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
         public void DeleteBadDataMarks()
@@ -1062,7 +1062,7 @@ namespace Garrezo.Objects
             {
                 cmd.CommandText = string.Format(Resources.Mscf_DeleteBadDataMarksAllChannels_sql);
 
-                var rows = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
 
@@ -1235,9 +1235,9 @@ SELECT * FROM bdm
             using (var cmd = _conn.CreateCommand())
             {
                 cmd.CommandText = Resources.MarksDatabase_IsAnyPartialBadMarks_sql;
-                var scid = cmd.Parameters.AddWithValue("@subjectChannelId", subjectChannelId);
-                var sbegin = cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
-                var send = cmd.Parameters.AddWithValue("@end", endTime.Ticks);
+                cmd.Parameters.AddWithValue("@subjectChannelId", subjectChannelId);
+                cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
+                cmd.Parameters.AddWithValue("@end", endTime.Ticks);
 
                 var reader = cmd.ExecuteReader();
                 if (reader.Read())
@@ -1278,12 +1278,12 @@ SELECT * FROM bdm
             }
 
             _addEventCommand.Parameters.Clear();
-            var sid = _addEventCommand.Parameters.AddWithValue("@subjectId", _subject.SubjectId);
-            var sindex = _addEventCommand.Parameters.AddWithValue("@eventIndex", eventIndex);
-            var sname = _addEventCommand.Parameters.AddWithValue("@eventName", eventName);
-            var stick = _addEventCommand.Parameters.AddWithValue("@Tick", time.Ticks);
+            _addEventCommand.Parameters.AddWithValue("@subjectId", _subject.SubjectId);
+            _addEventCommand.Parameters.AddWithValue("@eventIndex", eventIndex);
+            _addEventCommand.Parameters.AddWithValue("@eventName", eventName);
+            _addEventCommand.Parameters.AddWithValue("@Tick", time.Ticks);
 
-            var n = _addEventCommand.ExecuteNonQuery();
+            _addEventCommand.ExecuteNonQuery();
         }
 
         public void DeleteEvents()
@@ -1301,11 +1301,11 @@ SELECT * FROM bdm
             }
 
             _deleteEventsCommand.Parameters.Clear();
-            var sid = _deleteEventsCommand.Parameters.AddWithValue("@subjectId", _subject.SubjectId);
-            var sbegin = _deleteEventsCommand.Parameters.AddWithValue("@begin", startTime.Ticks);
-            var send = _deleteEventsCommand.Parameters.AddWithValue("@end", endTime.Ticks);
+            _deleteEventsCommand.Parameters.AddWithValue("@subjectId", _subject.SubjectId);
+            _deleteEventsCommand.Parameters.AddWithValue("@begin", startTime.Ticks);
+            _deleteEventsCommand.Parameters.AddWithValue("@end", endTime.Ticks);
 
-            var n = _deleteEventsCommand.ExecuteNonQuery();
+            _deleteEventsCommand.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -1325,8 +1325,8 @@ SELECT * FROM bdm
 
                 // Events are database-wide and not subject-specific, so return all events 
                 // for all subjects in this database.
-                var sbegin = cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
-                var send = cmd.Parameters.AddWithValue("@end", endTime.Ticks);
+                cmd.Parameters.AddWithValue("@begin", startTime.Ticks);
+                cmd.Parameters.AddWithValue("@end", endTime.Ticks);
 
                 using (var reader = cmd.ExecuteReader())
                 {
@@ -1366,15 +1366,15 @@ SELECT * FROM bdm
             }
 
             _addNoteCommand.Parameters.Clear();
-            var scid = _addNoteCommand.Parameters.AddWithValue("@subjectChannelId", subjectChannelId);
-            var stick = _addNoteCommand.Parameters.AddWithValue("@tick", time.Ticks);
-            var snew = _addNoteCommand.Parameters.AddWithValue("@new", newNote);
-            var schange = _addNoteCommand.Parameters.AddWithValue("@changed", changeNote);
-            var stext = _addNoteCommand.Parameters.AddWithValue("@text", text);
-            var susername = _addNoteCommand.Parameters.AddWithValue("@userName", userName);
-            var screatedTime = _addNoteCommand.Parameters.AddWithValue("@createdTime", createdTime);
+            _addNoteCommand.Parameters.AddWithValue("@subjectChannelId", subjectChannelId);
+            _addNoteCommand.Parameters.AddWithValue("@tick", time.Ticks);
+            _addNoteCommand.Parameters.AddWithValue("@new", newNote);
+            _addNoteCommand.Parameters.AddWithValue("@changed", changeNote);
+            _addNoteCommand.Parameters.AddWithValue("@text", text);
+            _addNoteCommand.Parameters.AddWithValue("@userName", userName);
+            _addNoteCommand.Parameters.AddWithValue("@createdTime", createdTime);
 
-            var n = _addNoteCommand.ExecuteNonQuery();
+            _addNoteCommand.ExecuteNonQuery();
         }
 
         public void DeleteNotes(long subjectChannelId, DateTime startTime, DateTime endTime)
@@ -1386,11 +1386,11 @@ SELECT * FROM bdm
             }
 
             _deleteNoteCommand.Parameters.Clear();
-            var scid = _deleteNoteCommand.Parameters.AddWithValue("@subjectChannelId", subjectChannelId);
-            var sbegin = _deleteNoteCommand.Parameters.AddWithValue("@begin", startTime.Ticks);
-            var send = _deleteNoteCommand.Parameters.AddWithValue("@end", endTime.Ticks);
+            _deleteNoteCommand.Parameters.AddWithValue("@subjectChannelId", subjectChannelId);
+            _deleteNoteCommand.Parameters.AddWithValue("@begin", startTime.Ticks);
+            _deleteNoteCommand.Parameters.AddWithValue("@end", endTime.Ticks);
 
-            var n = _deleteNoteCommand.ExecuteNonQuery();
+            _deleteNoteCommand.ExecuteNonQuery();
         }
 
         public void DeleteNotes()
@@ -1400,7 +1400,7 @@ SELECT * FROM bdm
                 var cmdstr = Resources.MarksDatabase_DeleteAllNotes_sql;
                 cmd.CommandText = cmdstr;
 
-                var n = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
 
@@ -1534,7 +1534,7 @@ SELECT * FROM note
                 cmd.CommandText = Resources.MarksDatabase_UpdateDatabaseVersion_sql;
                 cmd.Parameters.AddWithValue("@mainVersion", version);
 
-                var n = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
 
@@ -1549,7 +1549,7 @@ SELECT * FROM note
                 cmd.Parameters.AddWithValue("@mainVersion", SchemaVersion);
                 cmd.Parameters.AddWithValue("@lastUpdate", DateTime.UtcNow.Ticks);
 
-                var n = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
 
@@ -1582,7 +1582,7 @@ SELECT * FROM note
         {
             using (var cmd = new SQLiteCommand(Resources.Mscf_AttachMainDbGetMode_sql + mode, _conn))
             {
-                var n = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
 
@@ -1590,7 +1590,7 @@ SELECT * FROM note
         {
             using (var cmd = new SQLiteCommand(Resources.Mscf_DetachMainDb_sql + mode, _conn))
             {
-                var n = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
 
