@@ -142,17 +142,17 @@ namespace Garrezo.Objects
             using (SQLiteCommand countCycles = conn.CreateCommand())
             {
                 countCycles.CommandText = "SELECT COUNT(*) FROM `cycle`";
-                var tmp = (long)countCycles.ExecuteScalar();
-                GarrezoLogger.DebugFormat("Found {0} cycles", tmp);
-                totalObjects += tmp;
+                var cycleCount = (long)countCycles.ExecuteScalar();
+                GarrezoLogger.DebugFormat("Found {0} cycles", cycleCount);
+                totalObjects += cycleCount;
             }
 
             using (SQLiteCommand countMarks = conn.CreateCommand())
             {
                 countMarks.CommandText = "SELECT COUNT(*) FROM `mark`";
-                var tmp = (long)countMarks.ExecuteScalar();
-                GarrezoLogger.DebugFormat("Found {0} marks", tmp);
-                totalObjects += tmp;
+                var markCount = (long)countMarks.ExecuteScalar();
+                GarrezoLogger.DebugFormat("Found {0} marks", markCount);
+                totalObjects += markCount;
             }
 
             // Constructing and disposing a MarksDatabase runs OpenShard once for every subject
