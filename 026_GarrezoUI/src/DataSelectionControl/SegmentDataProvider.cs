@@ -183,14 +183,14 @@ namespace Garrezo.UI.DataSelectionControl
             foreach (Tuple<string, DateTime> item in allTimesOfSampleRateChanges)
             {
                 //Convert TIme To Experiment's Time Zone
-                DateTime tConvertedTime = item.Item2;
+                DateTime convertedTime = item.Item2;
                 if (experiment.GlobalSettings.ExperimentTimeZoneID != "")
                 {
-                    var cstRegionTimezone = TimeZoneInfo.FindSystemTimeZoneById(experiment.GlobalSettings.ExperimentTimeZoneID);
-                    tConvertedTime = TimeZoneInfo.ConvertTimeFromUtc(item.Item2, cstRegionTimezone);
+                    var experimentTimeZone = TimeZoneInfo.FindSystemTimeZoneById(experiment.GlobalSettings.ExperimentTimeZoneID);
+                    convertedTime = TimeZoneInfo.ConvertTimeFromUtc(item.Item2, experimentTimeZone);
                 }
 
-                builder.Append($"{item.Item1} at time {tConvertedTime}\n");
+                builder.Append($"{item.Item1} at time {convertedTime}\n");
                 retVal = false;
             }
             return retVal;
@@ -204,14 +204,14 @@ namespace Garrezo.UI.DataSelectionControl
             foreach (Tuple<string, DateTime> item in allTimesOfSampleRateChanges)
             {
                 //Convert TIme To Experiment's Time Zone
-                DateTime tConvertedTime = item.Item2;
+                DateTime convertedTime = item.Item2;
                 if (experiment.GlobalSettings.ExperimentTimeZoneID != "")
                 {
-                    var cstRegionTimezone = TimeZoneInfo.FindSystemTimeZoneById(experiment.GlobalSettings.ExperimentTimeZoneID);
-                    tConvertedTime = TimeZoneInfo.ConvertTimeFromUtc(item.Item2, cstRegionTimezone);
+                    var experimentTimeZone = TimeZoneInfo.FindSystemTimeZoneById(experiment.GlobalSettings.ExperimentTimeZoneID);
+                    convertedTime = TimeZoneInfo.ConvertTimeFromUtc(item.Item2, experimentTimeZone);
                 }
 
-                builder.Append($"{item.Item1} at time {tConvertedTime}\n");
+                builder.Append($"{item.Item1} at time {convertedTime}\n");
                 retVal = false;
             }
             return retVal;
