@@ -197,7 +197,7 @@ namespace Garrezo.Objects
 					{
 						// The percentage is the share of intervals seen so far. For example, 250
 						// intervals out of a total count of 1000 gives 25.
-						int percent = (int)((double)intervalCount / (double)totalCount * 100d);
+						int percent = (int)((double)intervalCount / totalCount * 100d);
 						ReportScaledProgress(progress, string.Format("{0}: {1} ({2}%)", sheetName, rowCount, percent), percent, null, null);
 					}
 				} while (rowData.Count > 0);

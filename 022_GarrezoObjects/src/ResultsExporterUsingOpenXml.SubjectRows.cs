@@ -318,7 +318,7 @@ namespace Garrezo.Objects
                     // 1000 rows gives 25 percent.
                     if (dataRowsProcessed % 100L == 0L)
                     {
-                        var percentage = numDataRows > 0 ? (int)(((double)dataRowsProcessed / (double)numDataRows) * 100.0d) : 0;
+                        var percentage = numDataRows > 0 ? (int)(((double)dataRowsProcessed / numDataRows) * 100.0d) : 0;
                         ReportScaledProgress(progress, string.Format(Resources.AVERAGE_FILE_COUNT_EXPORTED, fileName, dataRowsProcessed, percentage), percentage, null, null);
                     }
 
