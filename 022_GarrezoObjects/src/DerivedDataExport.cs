@@ -199,13 +199,13 @@ namespace Garrezo.Objects
             {
                 result = new Cell {DataType = CellValues.Number, StyleIndex = DateTimeCellStyleIndex};
                 var date = (DateTime)ddt.DateTimeValue;
-                result.CellValue = new CellValue(((double)date.ToOADate()).ToString(CultureInfo.InvariantCulture));
+                result.CellValue = new CellValue(date.ToOADate().ToString(CultureInfo.InvariantCulture));
             }
             else
             {
                 result = new Cell {DataType = CellValues.Number, StyleIndex = DateCellStyleformat};
                 var date = (DateTime)ddt.DateTimeValue;
-                result.CellValue = new CellValue(((double)date.ToOADate()).ToString(CultureInfo.InvariantCulture));
+                result.CellValue = new CellValue(date.ToOADate().ToString(CultureInfo.InvariantCulture));
             }
 
             return result;
