@@ -305,7 +305,7 @@ namespace Garrezo.WaveformFile
             BinaryReader wfRdr = new BinaryReader(_waveFile);
 
             // Magic number check. Any other first 4 bytes mean the stream is not a waveform file.
-            if (wfRdr.ReadUInt32() != 0xAA5555AF)
+            if (wfRdr.ReadUInt32() != FileFormatConstants.MagicNumber)
             {
                 throw new Exception("EVRALIX_WaveformFileError_InvalidHeader");
             }

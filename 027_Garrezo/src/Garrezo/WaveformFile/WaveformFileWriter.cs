@@ -95,9 +95,9 @@ namespace Garrezo.WaveformFile
                 {
                     throw new FileNotFoundException("Cannot open requested waveform file!");
                 }
-                if (reader.FileVersion != 2)
+                if (reader.FileVersion != FileFormatConstants.FormatVersion)
                 {
-                    throw new Exception(String.Format("Not the expected file version {0}, expected {1}", reader.FileVersion, 2));
+                    throw new Exception(String.Format("Not the expected file version {0}, expected {1}", reader.FileVersion, FileFormatConstants.FormatVersion));
                 }
 
                 mFilePath = filePath;
@@ -623,7 +623,7 @@ namespace Garrezo.WaveformFile
 
             // The file starts with this 4-byte marker before any tag; Fix reads it back to reject
             // files that are not in this format.
-            mStream.Write(0xAA5555AFu);
+            mStream.Write(FileFormatConstants.MagicNumber);
 
             DoSignalHeaderBegin();
             // The header Begin tag just wrote a 2-byte tag, a 4-byte length and an 8-byte
@@ -778,7 +778,7 @@ namespace Garrezo.WaveformFile
             else
             {
                 mStream.BaseStream.Position = 0;
-                if (new BinaryReader(mStream.BaseStream).ReadUInt32() != 0xAA5555AFu)
+                if (new BinaryReader(mStream.BaseStream).ReadUInt32() != FileFormatConstants.MagicNumber)
                 {
                     throw new Exception("File does not contain waveform format!");
                 }
@@ -915,7 +915,7 @@ namespace Garrezo.WaveformFile
             // The post-increment compares the count from before this list. A super index is
             // therefore forced on the 502nd list since the last one, or when there are more than
             // 500 segments.
-            if ( (mBlockListsSinceLastSuperIndex++ > MAX_BLOCKS_BETWEEN_SUPERINDEXES) || (mSuperSegmentList.Count > 500) )
+            if ( (mBlockListsSinceLastSuperIndex++ > MAX_BLOCKS_BETWEEN_SUPERINDEXES) || (mSuperSegmentList.Count > MAX_SUPER_SEGMENTS) )
             {
                 DoSignalSuperIndex();
             }
@@ -1004,7 +1004,7 @@ namespace Garrezo.WaveformFile
         void DoSignalBlockListEnd() { DoWriteTag(WaveformFileTag.BlockListEnd); }
         void DoSignalBlocKEntryBegin() { DoWriteTag(WaveformFileTag.BlockEntryBegin, 0L); }
         void DoSignalBlocKEntryEnd() { DoWriteTag(WaveformFileTag.BlockEntryEnd); }
-        void DoSignalFileVersion() { DoWriteTag(WaveformFileTag.FileVersion, 2); }
+        void DoSignalFileVersion() { DoWriteTag(WaveformFileTag.FileVersion, FileFormatConstants.FormatVersion); }
         void DoSignalSubjectInformation()
         {
             DoWriteTag(WaveformFileTag.SubjectId, SubjectId);
