@@ -53,7 +53,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
         private byte[] data = new byte[0];
 
         public NgDtaImplantSensorData()
-            : base(33556993)
+            : base(COMMAND_CODE)
         {
         }
 

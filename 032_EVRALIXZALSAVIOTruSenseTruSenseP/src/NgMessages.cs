@@ -441,7 +441,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 		private UInt32 m_retriesBad;
 
 		public NgDtaDspImplantStats() : 
-			base(0x03000A03){}
+			base(COMMAND_CODE){}
 
 		public NgDtaDspImplantStats( UInt32 time, UInt32 implantId, UInt32 sensorHeaderGood, UInt32 sensorHeaderBad,
 		                             UInt32 totalSlotCount, UInt32 totalNonSlotCount, UInt32 netSlotCountGood, UInt32 netSlotCountBad,
@@ -551,7 +551,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
     private String m_message = String.Empty;
 
     public NgEvtMatrixGeneralMessage():
-      base(0x03000A12){}
+      base(COMMAND_CODE){}
 
     public NgEvtMatrixGeneralMessage(UInt32 time, UInt16 messageCode, UInt32 deviceId, String message):
       this()

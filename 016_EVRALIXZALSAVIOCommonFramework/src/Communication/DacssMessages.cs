@@ -286,7 +286,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication {
         /// <summary>
         ///     Constructor
         /// </summary>
-        public DacssEvtGeneralMessage() : base(268438793) {
+        public DacssEvtGeneralMessage() : base(COMMAND_CODE) {
         }
 
         /// <summary>
