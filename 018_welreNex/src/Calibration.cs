@@ -20,7 +20,7 @@ namespace welreNex
         /// </summary>
         private DateTime _date = DateTime.Now;
         private bool _isInLoadedRange = true;
-        private bool _isValidnA;
+        private bool _isValidNa;
         private bool _isInPresentation;
         private double _slope;
         private double _offset;
@@ -118,10 +118,10 @@ namespace welreNex
 
         public bool IsValidNa
         {
-            get => _isValidnA;
+            get => _isValidNa;
             set
             {
-                _isValidnA = value;
+                _isValidNa = value;
                 OnPropertyChanged();
             }
         }
