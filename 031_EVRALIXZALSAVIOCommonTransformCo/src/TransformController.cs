@@ -627,7 +627,7 @@ public void TransformerIncomingBroadcast(System.Type transformerType, MxMessage 
     }
 }
 
-private void DequeueOutgoinMessageByType(EVRALIX.ZALSAVIO.Common.Framework.Communication.MxMessage eventMsg, ByteVector datagram)
+private void DequeueOutgoingMessageByType(EVRALIX.ZALSAVIO.Common.Framework.Communication.MxMessage eventMsg, ByteVector datagram)
 {
     DateTime t = DateTime.UtcNow;
 
@@ -988,7 +988,7 @@ public IAsyncResult BeginSend(MxMessage message, AsyncCallback callback = null, 
         // datagram itself was produced before this assignment.
         message.Header.Len = (UInt32)datagram.Length;
 
-        DequeueOutgoinMessageByType(message, datagram);
+        DequeueOutgoingMessageByType(message, datagram);
 
         // This is checked only after the echo to transformers, so a short datagram is still echoed
         // before the request fails.
