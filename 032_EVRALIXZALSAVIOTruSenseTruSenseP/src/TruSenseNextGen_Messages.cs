@@ -286,24 +286,24 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 
             // The name is read as a fixed 51-byte field, matching the SizeConst on matrixName;
             // both numbers must change together.
-            int a = bv.Read( ref matrixName, 51 );
-            int b = bv.Read( ref reserved1 );
-            int c = bv.Read( ref rfMode );
-            int a2 = bv.Read( ref rfFrequency );
-            int d = bv.Read( ref rfPowerLevel );
-            int e = bv.Read( ref postStatus );
-            int f = bv.Read( ref errorStatus );
+            bv.Read( ref matrixName, 51 );
+            bv.Read( ref reserved1 );
+            bv.Read( ref rfMode );
+            bv.Read( ref rfFrequency );
+            bv.Read( ref rfPowerLevel );
+            bv.Read( ref postStatus );
+            bv.Read( ref errorStatus );
             // Reads as many entries as the trxs array holds, eight by default. Assigning a
             // different-length array through Trxs before decoding changes how many bytes are
             // consumed here.
-            int g = bv.Read( ref trxs );
-            int h = bv.Read( ref implantCount );
+            bv.Read( ref trxs );
+            bv.Read( ref implantCount );
 
             // The implant array is sized from the count just read, which is why the count must be
             // read first. A count of zero yields an empty array, and any stale array from the
             // constructor is replaced.
             this.implants = new UInt32[ implantCount ];
-            int i = bv.Read( ref implants );
+            bv.Read( ref implants );
 
             startIndex = bv.Cursor;
         }
@@ -391,13 +391,13 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 
             this.ReadHeader(bv, ref startIndex);
 
-            int a = bv.Read(ref implantCount);
+            bv.Read(ref implantCount);
 
             // A count of zero leaves an empty array. Each record's size comes from the packed
             // NgImplantStatus layout.
             this.implantStatusInfo = new NgImplantStatus[implantCount];
 
-            int b = bv.Read(ref implantStatusInfo);
+            bv.Read(ref implantStatusInfo);
 
             startIndex = bv.Cursor;
         }
