@@ -286,7 +286,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
       public ByteVector ToByteVector()
       {
          ByteVector bv = PoolableObject<ByteVector>.Factory();
-         int rs = ToByteVector(bv);
+         ToByteVector(bv);
          return bv;
       }
 
@@ -299,7 +299,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
                throw new DacssExceptionNullValue("data");
             }
 
-            int rs = bv.Cursor;
+            int startCursor = bv.Cursor;
             bv.Replace(this);
 
             // An empty result means nothing could be serialized for this type.
@@ -310,12 +310,12 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
 
             // Byte count of this message alone, measured from the cursor at entry; this is what
             // callers receive, not the buffer length.
-            int reqLength = bv.Cursor - rs;
+            int reqLength = bv.Cursor - startCursor;
             // The length word is written last because its value is the full buffer length, known
             // only after the whole message is serialized; it overwrites the placeholder at the
             // message start, then the cursor returns to the message end.
-            bv.Replace((uint) bv.Length, rs); // save cursor before calling this
-            bv.Cursor = rs + reqLength; // restore cursor after calling this
+            bv.Replace((uint) bv.Length, startCursor); // save cursor before calling this
+            bv.Cursor = startCursor + reqLength; // restore cursor after calling this
             return reqLength;
 
          }
