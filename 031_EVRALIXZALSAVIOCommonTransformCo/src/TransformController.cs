@@ -577,15 +577,15 @@ protected virtual void TransformerIncomingBroadcast(DateTime timestamp, object c
             catch (Exception ex)
             {
                 _log.LogError(ex);
-                string h = data.ToHexString();
-                string mmd = mxMsg.DumpFields();
-                ByteVector mhd = PoolableObject<ByteVector>.Factory();
-                int bytesWritten = mxMsg.ToByteVector(mhd);
-                string debugViewOfParse = mhd.ToHexString();
-                PoolableObject<ByteVector>.Recycle(ref mhd);
+                string datagramHex = data.ToHexString();
+                string fieldDump = mxMsg.DumpFields();
+                ByteVector reserialized = PoolableObject<ByteVector>.Factory();
+                mxMsg.ToByteVector(reserialized);
+                string debugViewOfParse = reserialized.ToHexString();
+                PoolableObject<ByteVector>.Recycle(ref reserialized);
 
                 _log.LogError("UpConnection to transformer failed. Datagram Length={0}, Cursor (length used)={1}, datagram=\"{2}\" parsedDisplay=\"{3}\" debyugView=\"{4}\"",
-                    data.Length, data.Cursor, h, mmd, debugViewOfParse);
+                    data.Length, data.Cursor, datagramHex, fieldDump, debugViewOfParse);
                 _log.LogError("Bytes parsed but were lost in up-connection to transformer layer. 3351145874");
             }
         }
