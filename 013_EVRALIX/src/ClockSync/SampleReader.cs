@@ -118,26 +118,26 @@ namespace ClockSync
                     }
                     for (; Qty != 0; ++SamplesInBuffer, --Qty)
                     {
-                        float a = ReadSample();
+                        float sample = ReadSample();
                         // A fault caused by a bad NaN fills the rest of the packet with one filler
                         // value, so it still completes.
                         if (faulted)
                         { // Fill the rest of the packet with a filler value
-                            float CacheTheValueForNowWillPutItIntoBufferLaterOn = a;
+                            float filler = sample;
                             // Any non-NaN value is replaced by the -898 NaN; an existing NaN is
                             // kept as the filler.
-                            if (!float.IsNaN(CacheTheValueForNowWillPutItIntoBufferLaterOn))
+                            if (!float.IsNaN(filler))
                             {
-                                CacheTheValueForNowWillPutItIntoBufferLaterOn = NaN.NaNFromRC(-898);
-                                SystemLogger.Instance.LogError(@"Stray NaN: {0}", a);
+                                filler = NaN.NaNFromRC(-898);
+                                SystemLogger.Instance.LogError(@"Stray NaN: {0}", sample);
                             }
                             for (; SamplesInBuffer < ChannelSize; ++SamplesInBuffer)
                             {
-                                currentPacket.ChannelData[SamplesInBuffer] = CacheTheValueForNowWillPutItIntoBufferLaterOn;
+                                currentPacket.ChannelData[SamplesInBuffer] = filler;
                             }
                             break;
                         }
-                        currentPacket.ChannelData[SamplesInBuffer] = a;
+                        currentPacket.ChannelData[SamplesInBuffer] = sample;
                     }
                 }
                 // True only when the packet is completely full; a partial fill keeps its position
@@ -178,7 +178,7 @@ namespace ClockSync
             // so this loop never ends normally.
             while (!IsFaulted())
             {
-                float a = ReadSample();
+                ReadSample();
             }
         }
 
