@@ -230,7 +230,7 @@ namespace EVRALIX.ZALSAVIO.Common.DiagnosticTransformer
             if (mMessageTimer != null)
             {
                 // stop polling timer and dispose it
-                var stopped = mMessageTimer.Change(-1, -1);
+                mMessageTimer.Change(-1, -1);
                 mMessageTimer.Dispose();
                 mMessageTimer = null;
             }

@@ -150,7 +150,7 @@ namespace EVRALIX.ZALSAVIO.Common.DiagnosticTransformer
             {
                // Invoke runs the close on the UI thread and waits for it, because this
                // notification can arrive on another thread.
-               object o = this.Invoke(new CloseRequestHandler(this.HandleCloseButtonClick));
+               this.Invoke(new CloseRequestHandler(this.HandleCloseButtonClick));
             }
          }
       }
@@ -268,7 +268,7 @@ namespace EVRALIX.ZALSAVIO.Common.DiagnosticTransformer
       private void OnAboutMenuClick(object sender, EventArgs e)
       {
          var aboutDialog = new AboutDialog(Assembly.GetExecutingAssembly());
-         DialogResult    aboutDialogResult = aboutDialog.ShowDialog();
+         aboutDialog.ShowDialog();
          aboutDialog.Dispose();
       }
 
@@ -393,7 +393,7 @@ namespace EVRALIX.ZALSAVIO.Common.DiagnosticTransformer
                DeviceDescription oldDevDescription    = EnumerableUtil.Find<DeviceDescription>(cDevComboBox.Items, desc => desc.SerialNumber == copyOfDevDescription.SerialNumber);
                if (oldDevDescription == null)
                {
-                  int index =  cDevComboBox.Items.Add(copyOfDevDescription);
+                  cDevComboBox.Items.Add(copyOfDevDescription);
 
                }
                else
@@ -455,7 +455,7 @@ namespace EVRALIX.ZALSAVIO.Common.DiagnosticTransformer
          var string1 = deviceList.Select(deviceDescription => deviceDescription.ToString()).ToList();
          // Each entry is followed by ", ", so two devices read "A, B, ".
          var shortList = string1.Aggregate(string.Empty, (current, next) => current + next + ", ");
-         DialogResult diag = System.Windows.Forms.MessageBox.Show(shortList);
+         System.Windows.Forms.MessageBox.Show(shortList);
 
       }
       #endregion
