@@ -86,7 +86,7 @@ namespace Acquisition
 		public void Stop()
 		{
 			log.Debug("Sending stop request.");
-			var bResult = stopEvent.Set();
+			stopEvent.Set();
 
 			// Waits for the worker to leave its loop; the loop wakes at least every 100 ms, so one
 			// second is normally ample.
@@ -108,8 +108,8 @@ namespace Acquisition
 		{
 			IsSampling = true;
 
-			var bResult1 = startedEvent.Set();// Inform calling thread that we have started successfully.
-			var bResult2 = stoppedEvent.Reset();
+			startedEvent.Set();// Inform calling thread that we have started successfully.
+			stoppedEvent.Reset();
 			packetQueue.Clear();
 
 			ZalsavioUnitRegistry.Instance.DrainAllQueues();
