@@ -350,7 +350,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
                     loadTransform.Load(loadTransformResource);
                     using (XmlWriter outputWriter = XmlWriter.Create(upgradedOutputStream))
                     {
-                        long newpos = lockedNonSeekIn.Seek(0, SeekOrigin.Begin);
+                        lockedNonSeekIn.Seek(0, SeekOrigin.Begin);
                         var tr = new XmlTextReader(lockedNonSeekIn);
                         tr.XmlResolver = null;
                         loadTransform.Transform(tr, outputWriter);
