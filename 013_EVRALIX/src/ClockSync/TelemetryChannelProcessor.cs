@@ -434,7 +434,7 @@ namespace ClockSync
                 SystemLogger.Instance.LogInfo(SignalProcessorLogMessages.ProcessThreadExiting, mId);
                 // Stop, WaitDone and Dispose all wait on this event, so it is set on every exit
                 // path.
-                bool t = mArgs.DoneEventWaitHandle.Set();
+                mArgs.DoneEventWaitHandle.Set();
             }
         }
 
@@ -537,7 +537,7 @@ namespace ClockSync
                     else
                     {
                         // normal gap notification
-                        PhysioTelError g = mSep.HandleGap(mGapSec);
+                        mSep.HandleGap(mGapSec);
                         mGapNotify = true;
                         mGapSec = 0;
                     }
@@ -852,7 +852,7 @@ namespace ClockSync
             if (!mArgs.DoneEventWaitHandle.WaitOne(aTimeout))
             {
                 bool b = ewhEvralix.Set();
-                bool p = mArgs.PanicEventWaitHandle.Set();
+                mArgs.PanicEventWaitHandle.Set();
                 SystemLogger.Instance.LogError(StringDecoder.GetString(20449), mId);
             }
             Thread.Sleep(0);

@@ -131,7 +131,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                     fieldIsFinished[channel] = false;
                     fieldIsPanic[channel] = false;
                     // The returned error code is not checked. Only a null handle stops setup.
-                    PhysioTelError err = pipeArgs.ChanArgs[channel].CircWave.QueryWaitSem(out ManualResetEvent chanSignalWaitHandle);
+                    pipeArgs.ChanArgs[channel].CircWave.QueryWaitSem(out ManualResetEvent chanSignalWaitHandle);
                     // chanWaitHandles keeps the channel's real handle so it can be put back into
                     // the trigger array whenever a new packet starts.
                     chanWaitHandles[channel] = triggerWaitHandles[channelWaitHandleIndex] = chanSignalWaitHandle;

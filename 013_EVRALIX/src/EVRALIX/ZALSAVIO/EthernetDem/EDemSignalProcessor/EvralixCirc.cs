@@ -415,7 +415,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             if (!b)
                 return PhysioTelError.ERR_NO_SIGNAL;
 
-            bool resetResult = cAbortDataWaitEvent.Reset();
+            cAbortDataWaitEvent.Reset();
             cQueryWaitEvent.Reset();
             // drain the datasem
             while (b)

@@ -52,7 +52,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             {
                 _vals.RemoveAt(0);
             }
-            int iRes = _vals.Add(x);
+            _vals.Add(x);
         }
 
         /// <summary>

@@ -830,7 +830,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 						}
 
 						// The ASIC SM always needs to track even if the value is thrown away
-						var statusFlag = asicStateMachine.ProcessInput(pulse);
+						asicStateMachine.ProcessInput(pulse);
 					}
 					else
 					{

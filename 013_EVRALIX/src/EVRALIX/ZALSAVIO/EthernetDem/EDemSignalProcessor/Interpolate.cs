@@ -454,7 +454,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 			}
 			finally
 			{
-				bool bSuccess = this.ThreadDone.Set(); //event based thread completion
+				this.ThreadDone.Set(); //event based thread completion
 			}
 		}
 

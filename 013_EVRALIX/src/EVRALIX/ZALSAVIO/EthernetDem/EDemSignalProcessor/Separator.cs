@@ -518,7 +518,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
         {
             // The event is set before the channels are disposed so the interpolators can stop
             // waiting. With no channels, the handle is left undisposed.
-            bool ended = _abort.Set();
+            _abort.Set();
             if (_separatorChannels == null)
                 return;
             foreach (var ch in _separatorChannels.Where(c => c != null)) // Multi does not have any separator channels.
