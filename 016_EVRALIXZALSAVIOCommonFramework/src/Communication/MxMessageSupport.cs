@@ -163,15 +163,15 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
             try {
                 if (bv == null) { throw new DacssExceptionNullValue("bv");  }
                 int startPos = bv.Cursor;
-                ByteVector bvLen = bv.Replace(_len);
-                ByteVector bvCmd= bv.Replace(_cmd);
-                ByteVector bvSeq = bv.Replace(_seq);
+                bv.Replace(_len);
+                bv.Replace(_cmd);
+                bv.Replace(_seq);
                 // count is the size of the three uint fields, measured from the cursor rather than
                 // assumed.
                 int count = bv.Cursor - startPos;
                 // The count of bytes just written is taken before the length field is overwritten,
                 // so the cursor can be restored to the end of the header afterwards.
-                ByteVector bvCount = bv.Replace((uint)bv.Length, startPos);
+                bv.Replace((uint)bv.Length, startPos);
                 // Replace at an explicit position moves the cursor; it is put back to the end of
                 // the three header fields so later writes follow the header.
                 bv.Cursor = startPos + count;
@@ -419,7 +419,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
                         }
                     case SeriesEntryTypes.BeginControl:
                     case SeriesEntryTypes.EndControl: {
-                            int cLen = AsMxMessageControlBase(item).ToByteVector(bv);
+                            AsMxMessageControlBase(item).ToByteVector(bv);
                             break;
                         }
                     default: {
@@ -670,7 +670,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
             // overwriting each other's bytes.
             lock (this._bv) {
                 ByteVector bv = this._bv.Clear();
-                ByteVector ignore = bv.Append(message);
+                bv.Append(message);
                 MxMessage mxMsg = MxMessage.Factory(this._bv);
                 mxMsg.ConnectionId = connectionId;
                 mxMsg.Timestamp = timestamp;

@@ -18,7 +18,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Configuration
             }
             else
             {
-                var result = ctrl.Dispatcher.Invoke(DispatcherPriority.Normal, action);
+                ctrl.Dispatcher.Invoke(DispatcherPriority.Normal, action);
             }
         }
     }

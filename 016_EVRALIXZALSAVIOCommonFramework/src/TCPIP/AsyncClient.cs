@@ -118,7 +118,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
                     // Blocks until the connect attempt completes or fails; OnConnected has already
                     // run its completion work by the time the handle is signalled or shortly
                     // after, so the result is not inspected here.
-                    var success = result.AsyncWaitHandle.WaitOne();
+                    result.AsyncWaitHandle.WaitOne();
                     result.AsyncWaitHandle.Close();
                 }
 

@@ -74,7 +74,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.UPnP
             if (rootDevice == null) return;
             if (_mSsdpDiscovery.SsdpDevices.Contains(rootDevice))
             {
-                var removed = _mSsdpDiscovery.SsdpDevices.Remove(rootDevice);
+                _mSsdpDiscovery.SsdpDevices.Remove(rootDevice);
             }
         }
         /// <summary>

@@ -70,7 +70,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.UPnP
             {
                 var td = new TermDeviceDescription(device);
                 var item = new ListViewItem(td.ToString()) {Tag = td};
-                var lvi = lvDevices.Items.Add(item);
+                lvDevices.Items.Add(item);
             }
         }
 
