@@ -791,7 +791,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
 
         public void Save(Stream stream)
         {
-            var doesConfigAgreeWithFactoryWorksetMusiic = Validate();
+            Validate();
             ObjectXmlSerializer<ConfigBag>.Save(this, stream, SerializedFormat.XmlFormat);
         }
 
