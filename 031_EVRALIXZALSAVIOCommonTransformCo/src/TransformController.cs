@@ -897,7 +897,7 @@ public void RescanUpnp()
     foreach (DacssEvtGeneralMessage eventMessage in foundEvents)
     {
         MxMessageAction action = broadcastEvent;
-        var asyncResult = action.BeginInvoke(eventMessage, broadcastEventCompleted, action);
+        action.BeginInvoke(eventMessage, broadcastEventCompleted, action);
     }
 
     //
