@@ -146,7 +146,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
                         _threeByteData.Clear();
                         // The bytes are copied from data offset 0 up to the end of this channel,
                         // so itemIndex, the offset of this channel, is applied within the copy.
-                        var v = _threeByteData.ReplaceBytes(msg.DataAsBytes(0, count), 0, count);
+                        _threeByteData.ReplaceBytes(msg.DataAsBytes(0, count), 0, count);
                         for (int i = 0; i < itemCount; i++)
                         {
                             int iVal = _threeByteData[itemIndex];

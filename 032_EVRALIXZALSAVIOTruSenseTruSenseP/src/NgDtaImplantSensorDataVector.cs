@@ -93,7 +93,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
             if (m_Trx == null)
             {
                 m_Trx = new NgDtaTrxData[3];
-                object val = m_Data.PeekObject(OffsetTrxData, m_Trx.GetType(), m_Trx);
+                m_Data.PeekObject(OffsetTrxData, m_Trx.GetType(), m_Trx);
             }
 
             return m_Trx[index];

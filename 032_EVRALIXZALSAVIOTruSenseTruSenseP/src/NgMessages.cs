@@ -81,12 +81,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 			// Positions the buffer at the message start before reading the header.
 			bv.Cursor = startIndex;
 			ReadHeader(bv,ref startIndex);
-			int i=bv.Read(ref m_implantId);
-			int j=bv.Read(ref m_status);
-			int k=bv.Read(ref m_calibrationVersion);
+			bv.Read(ref m_implantId);
+			bv.Read(ref m_status);
+			bv.Read(ref m_calibrationVersion);
 			// The size must be read before the array is allocated, because it sets how many data
 			// bytes follow.
-			int l=bv.Read(ref m_dataSize);
+			bv.Read(ref m_dataSize);
 			// A DataSize of zero gives an empty array, so no data bytes are read.
 			m_calibrationData=new byte[m_dataSize];
 			bv.Read(ref m_calibrationData);
