@@ -226,11 +226,11 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             // 0, a change encodes 1.
             if (Currentbit == LastBit)
             {
-                StateSync = (byte)0;
+                StateSync = 0;
             }
             else
             {
-                StateSync = (byte)1;
+                StateSync = 1;
             }
             MState = State.Capturing;
         }

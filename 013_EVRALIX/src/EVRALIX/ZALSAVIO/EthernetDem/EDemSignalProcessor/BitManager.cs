@@ -66,10 +66,10 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             if (Dump != null) Dump.WriteLine(@"AddBit {0}", bit);
 
             // move bits left
-            uint oneByte = (uint)bit;
+            uint oneByte = bit;
             // OR only sets bits, so a 0 bit relies on the word having been cleared by Reset; bit
             // must be 0 or 1 or it spills into neighbouring positions.
-            Packet.Data[listIndex] |= (uint)(oneByte << (int)bitPosition);
+            Packet.Data[listIndex] |= oneByte << (int)bitPosition;
 
             // increment the bit count
             ++Packet.BitCount;

@@ -807,7 +807,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                     }
                     // With no publish yet, backfilling starts from the whole second of the
                     // expected packet timestamp.
-                    lastPublishTime = DateTimeUtil.ToDateTime((double)(_nextTimestamp >> 32));
+                    lastPublishTime = DateTimeUtil.ToDateTime(_nextTimestamp >> 32);
                     SystemLogger.Instance.LogInfo(SystemLogStrings.USER_0198_PublishedMissing0EstimatedFromTimestamp, lastPublishTime); // Very unlikely
                 }
                 else

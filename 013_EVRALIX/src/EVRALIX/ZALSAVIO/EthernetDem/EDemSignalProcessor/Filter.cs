@@ -205,7 +205,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             // calculate filter coefficients w/ Blackman window
             if (chanArgs.FilterOrder > 0)
             {
-                ComputeCoeffs(chanArgs.SamplingRate, chanArgs.FilterCutoff, chanArgs.FilterShift, (int)chanArgs.FilterOrder);
+                ComputeCoeffs(chanArgs.SamplingRate, chanArgs.FilterCutoff, chanArgs.FilterShift, chanArgs.FilterOrder);
             }
             else    // filter order should be 0
             {

@@ -84,7 +84,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             _blockMillis = PipeArgs.NumOfMulti * PipeArgs.MaxPulseSec * PipeConstants.MaxLatencyMult;
             if (PipeArgs.MaxLatencyMsec != 0)
                 _blockMillis = Math.Min(_blockMillis, (0.25f*(PipeArgs.MaxLatencyMsec) / 1000f));
-            _blockMillis = Math.Min((float)PipeArgs.SegmentLength, _blockMillis);
+            _blockMillis = Math.Min(PipeArgs.SegmentLength, _blockMillis);
             // Detectors have null ChanArgs, so the limit is lifted entirely; accumulated time then
             // never triggers the no-signal notice or lost-time forwarding.
             if (IsDetectorInstance(PipeArgs))

@@ -135,7 +135,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 
                         // Ignored channels are checked after validation, so an ignored channel
                         // with a bad configuration still fails Init.
-                        if ((int)DispositionEnum.Ignore == (int)prodDef.MeanDisposition)
+                        if ((int)DispositionEnum.Ignore == prodDef.MeanDisposition)
                         {
                             SystemLogger.Instance.LogError("Skip ignored channel {0}", prodDef.Description);
                             continue;
@@ -174,7 +174,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 _pipeArgs.MaxLatencyMsec = 375;                             // Maximum wait in milliseconds for an implant packet or seppuku
                 _pipeArgs.NomLatencyMsec = 100;                             // Nominal latency for seppuku polling
 
-                _pipeArgs.MeanSec = (float)imptInfo.MeanTimeSeconds;        // DF#12 in Sps??
+                _pipeArgs.MeanSec = imptInfo.MeanTimeSeconds;        // DF#12 in Sps??
                 _pipeArgs.PeriodBased = imptInfo.PeriodBase;                // DF#12
                 _pipeArgs.PrependSync = SyncDecodeEnum.Implant == imptInfo.SyncDecode;  // DF#12 True to have the SPP generate codes from sync
                 // MaxSync is in microseconds; 2000 becomes 0.002 seconds.
@@ -214,7 +214,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                     // otherwise EEPROM is not set here.
                     _pipeArgs.EEPROM = new HotRodEEPROM
                     {
-                        ModelNumber = (uint)implant.Model,
+                        ModelNumber = implant.Model,
                         SerialNumber = implant.Serial,
                     };
 
