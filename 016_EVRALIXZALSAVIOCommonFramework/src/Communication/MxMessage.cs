@@ -443,7 +443,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
          // seconds, and then reused for every message type.
          if (_timeoutExtensionSeconds == -1)
          {
-            _timeoutExtensionSeconds = ((SettingsBase)SettingsUtil.Factory()).Get("MxMessage.TimeoutExtensionSeconds", 5);
+            _timeoutExtensionSeconds = SettingsUtil.Factory().Get("MxMessage.TimeoutExtensionSeconds", 5);
          }
          // Timeout is the attribute seconds plus the extension, in milliseconds; a 10 second
          // attribute with the default extension gives 15000.

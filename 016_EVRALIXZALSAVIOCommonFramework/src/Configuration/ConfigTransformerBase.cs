@@ -263,7 +263,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Configuration
                                     // between records, never before the first one. For example,
                                     // three devices give A,12,B,12,C.
                                     if (responseMessageBytes.Length > 0)
-                                        responseMessageBytes.WriteByte((byte)12);
+                                        responseMessageBytes.WriteByte(12);
                                     device.Save(responseMessageBytes);
                                 }
 

@@ -102,7 +102,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
             {
                 // Returns null when no connection is currently connected.
                 var connectionInfo = Connections.FirstOrDefault(c => c.IsConnected);
-                return connectionInfo != null ? (uint?)connectionInfo.ConnectionId : null;
+                return connectionInfo != null ? connectionInfo.ConnectionId : null;
             }
         }
 
