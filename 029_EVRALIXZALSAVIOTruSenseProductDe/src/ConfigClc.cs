@@ -240,7 +240,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                     {
                         // Each incoming transceiver is stored as a clone, so later changes to the
                         // caller's objects do not reach this configuration.
-                        _trxs.Add((ConfigTrx)trx.CloneMe());
+                        _trxs.Add(trx.CloneMe());
                     }
                 }
                 OnPropertyChanged("Trxs");
@@ -262,7 +262,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                 {
                     foreach (var val in incoming)
                     {
-                        _implants.Add((ConfigImplant)val.CloneMe());
+                        _implants.Add(val.CloneMe());
                     }
                 }
                 OnPropertyChanged("Implants");

@@ -322,7 +322,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
 				{
 					foreach (ConfigChannel ci in incoming)
 					{
-						_channels.Add((ConfigChannel)ci.CloneMe());
+						_channels.Add(ci.CloneMe());
 					}
 				}
 
@@ -446,7 +446,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
 				{
 					foreach (ConfigSoftChannel ci in incoming)
 					{
-						_softChannels.Add((ConfigSoftChannel)ci.CloneMe());
+						_softChannels.Add(ci.CloneMe());
 					}
 				}
 
