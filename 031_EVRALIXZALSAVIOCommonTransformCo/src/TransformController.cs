@@ -1134,7 +1134,7 @@ public IAsyncResult BeginSend(MxMessage message, AsyncCallback callback = null, 
                                 {
                                     if (ms.Length > 0)
                                     {
-                                        ms.WriteByte((byte)0x0C);
+                                        ms.WriteByte(0x0C);
                                     }
                                     device.Save(ms);
                                 }

@@ -13,7 +13,7 @@ namespace EVRALIX.ZALSAVIO.Common.TransformController {
         private readonly List< TransformerConfig > _transformers = new List< TransformerConfig >();
 
         public TransformerConfiguration()
-            : base( (string) null ) { }
+            : base( null ) { }
 
         public List< TransformerConfig > Transformers {
             get { return _transformers; }
