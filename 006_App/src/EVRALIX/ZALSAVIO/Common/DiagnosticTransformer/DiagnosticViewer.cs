@@ -117,7 +117,7 @@ namespace EVRALIX.ZALSAVIO.Common.DiagnosticTransformer
          }
          else
          {
-            System.Windows.MessageBoxResult result = System.Windows.MessageBox.Show(Res.InvalidUriErrorMsg, Res.ErrorMsgTitle, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            System.Windows.MessageBox.Show(Res.InvalidUriErrorMsg, Res.ErrorMsgTitle, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
          }
       }
       #endregion
@@ -220,7 +220,7 @@ namespace EVRALIX.ZALSAVIO.Common.DiagnosticTransformer
          }
          catch (Exception ex)
          {
-            System.Windows.MessageBoxResult result = System.Windows.MessageBox.Show(ex.ToString(), Res.ErrorMsgTitle, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            System.Windows.MessageBox.Show(ex.ToString(), Res.ErrorMsgTitle, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
          }
       }
 
@@ -746,7 +746,7 @@ namespace EVRALIX.ZALSAVIO.Common.DiagnosticTransformer
             else
             {
                device.CopySmall(oldDevDescription);
-               bool removed = Remove( oldDevDescription );
+               Remove( oldDevDescription );
                Add( oldDevDescription );
             }
 
