@@ -129,14 +129,14 @@ namespace Acquisition
         {
             if (!Directory.Exists(_reportFolder))
             {
-                DirectoryInfo info = Directory.CreateDirectory(_reportFolder);
+                Directory.CreateDirectory(_reportFolder);
             }
             // DateTime.Now is formatted with the current culture, which can include characters
             // that are invalid in a folder name.
             string subFolder = string.Format("{0}\\{1}_{2}", _reportFolder, DateTime.Now, AppSetting.REPORT_ROOT_FOLDER);
             if (!Directory.Exists(subFolder))
             {
-                DirectoryInfo info = Directory.CreateDirectory(subFolder);
+                Directory.CreateDirectory(subFolder);
             }
             // Each Start nests a new subfolder under the previous one, since _reportFolder is
             // overwritten.

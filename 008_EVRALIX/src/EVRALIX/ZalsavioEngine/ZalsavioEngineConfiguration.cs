@@ -371,7 +371,7 @@ namespace EVRALIX.ZalsavioEngine
             }
 
             report.Position = 0;
-            var position = report.Seek(0, SeekOrigin.Begin);
+            report.Seek(0, SeekOrigin.Begin);
         }
 
         /// <summary>

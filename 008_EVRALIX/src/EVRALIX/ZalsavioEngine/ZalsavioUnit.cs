@@ -83,7 +83,7 @@ namespace EVRALIX.ZalsavioEngine
                 _zalsavioAcq.Application = ZalsavioEngine.FusionInstance;
 
                 // Now attach the data event and initialize the acq driver.
-                var result = _zalsavioAcq.Init(_dataEvent, OnZalsavioEvent);
+                _zalsavioAcq.Init(_dataEvent, OnZalsavioEvent);
 
                 // The configuration driver is initialized after the acquisition driver; the source
                 // map stays empty until a configuration is read or applied.
