@@ -538,7 +538,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
 
             EdemConfigBag mBag = ObjectXmlSerializer<EdemConfigBag>.Load(configuration, SerializedFormat.Document);
 
-            bool valid = mBag.Validate();
+            mBag.Validate();
 
             return mBag;
         }
@@ -555,14 +555,14 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
         }
         public void Save(string filespec)
         {
-            bool valid = this.Validate();
+            this.Validate();
 
             ObjectXmlSerializer<EdemConfigBag>.Save(this, filespec, SerializedFormat.Document);
         }
 
         public void Save(Stream stream)
         {
-            bool valid = this.Validate();
+            this.Validate();
 
             ObjectXmlSerializer<EdemConfigBag>.Save(this, stream, SerializedFormat.Document);
         }

@@ -444,7 +444,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
 
             // Result is not checked; callers read HasErrors or Errors, and an invalid file still
             // loads.
-            bool valid = cfg.Validate();
+            cfg.Validate();
 
             return cfg;
         }
@@ -479,7 +479,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
         public void Save(String filespec, bool saveCleanedClone = true)
         {
             // Validation fills the error lists but never stops the save.
-            bool valid = Validate();
+            Validate();
             InventoryBag bag = this;
             if (saveCleanedClone)
             {
@@ -497,7 +497,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
         /// <param name="stream"></param>
         public void Save(System.IO.Stream stream, bool saveCleanedClone = true)
         {
-            bool valid = Validate();
+            Validate();
             InventoryBag bag = this;
             if (saveCleanedClone)
             {
