@@ -129,7 +129,7 @@ namespace ClockSync
 
             // The event is reset before the worker starts, so WaitReady blocks until RunWorker
             // sets it and marks the processor running.
-            bool reset = mebSetupDone.Reset(); //wait for a new event
+            mebSetupDone.Reset(); //wait for a new event
             processThread = new Thread(new ParameterizedThreadStart(RunWorker));
             processThread.Name = string.Format("ProcessThread_{0}", mId);
             processThread.Start();
@@ -329,7 +329,7 @@ namespace ClockSync
             mIsRunning = true;
             // This releases WaitReady. mIsRunning is set before it, so ProcessPacket accepts
             // packets once the caller sees ready.
-            bool reset = mebSetupDone.Set(); //set the flag indicating this thread is running
+            mebSetupDone.Set(); //set the flag indicating this thread is running
 
             try
             {
@@ -406,7 +406,7 @@ namespace ClockSync
                 while (ret == PhysioTelError.None);
                 if (ret != PhysioTelError.None)
                 {
-                    bool b = FlushAuxChannels(ret);
+                    FlushAuxChannels(ret);
                 }
 
             }
@@ -851,7 +851,7 @@ namespace ClockSync
             // set so the worker wakes and leaves its loop.
             if (!mArgs.DoneEventWaitHandle.WaitOne(aTimeout))
             {
-                bool b = ewhEvralix.Set();
+                ewhEvralix.Set();
                 mArgs.PanicEventWaitHandle.Set();
                 SystemLogger.Instance.LogError(StringDecoder.GetString(20449), mId);
             }
@@ -962,7 +962,7 @@ namespace ClockSync
         {
             // This wakes a worker blocked on the buffer. If it has not signalled done within 250
             // ms, it is aborted and joined before the objects it uses are disposed.
-            bool b = ewhEvralix.Set();
+            ewhEvralix.Set();
             if (!mArgs.DoneEventWaitHandle.WaitOne(250))
             {
                 SystemLogger.Instance.LogFatal(SignalProcessorLogMessages.ImplantAbortFailed, mId);

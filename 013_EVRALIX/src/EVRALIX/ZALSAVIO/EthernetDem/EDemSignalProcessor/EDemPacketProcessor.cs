@@ -129,7 +129,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 
             // The stop event is also set directly, so a loop that is blocked in WaitAny or between
             // rebuilds ends even if the sentinel write fails.
-            bool success = _threadStopRequested.Set();
+            _threadStopRequested.Set();
         }
         /// <summary>
         /// Add packet.  From incoming source.  
@@ -381,7 +381,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 // The expected timestamp advances even when the stage rejects the packet, so a bad
                 // packet is not retried.
                 _nextTimestamp = CalcNextTimestamp(temp.Time, temp.TimeSubSec);
-                bool success1 = _bufferedPackets.Remove(temp);
+                _bufferedPackets.Remove(temp);
 
                 // An early timestamp is treated as success. Other errors stop the drain and reach
                 // the caller, which ends the receive loop.
@@ -407,8 +407,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             // panic and done handles are cleared for the new run.
             StopThreads();
 
-            bool success1 = _pipeArgs.PanicEventWaitHandle.Reset();
-            bool success2 = _pipeArgs.DoneEventWaitHandle.Reset();
+            _pipeArgs.PanicEventWaitHandle.Reset();
+            _pipeArgs.DoneEventWaitHandle.Reset();
 
             // Create/reset circular buffer waves for all channel args
             for (int i = 0; i < _pipeArgs.NumChanArgs; i++)
@@ -529,14 +529,14 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                                     SystemLogger.Instance.LogInfo(SystemLogStrings.LOG_0051_StopEventReceived, _owningThreadId);
                                     // Merely break => more data may be collated for calc out.
                                     bStopRequested = true; // Done processing this packet.
-                                    bool success = _threadStopRequested.Set();
+                                    _threadStopRequested.Set();
                                     continue; // Break if no more packets
                                 }
                                 break;
                             case 1:
                                 SystemLogger.Instance.LogInfo(SystemLogStrings.LOG_0052_StopEventReceived, _owningThreadId);
                                 bStopRequested = true; // Done processing this packet.
-                                bool success2 = _threadStopRequested.Set();
+                                _threadStopRequested.Set();
                                 continue;
                             case WaitHandle.WaitTimeout:
                                 // Until the first packet arrives, timeouts are not counted. The
@@ -549,7 +549,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                                     {
                                         SystemLogger.Instance.LogInfo(SystemLogStrings.LOG_0054_OneTimeStartTimestampWaiting, _owningThreadId, _pipeArgs.StopTime, now);
                                         bStopRequested = true;
-                                        bool success = _threadStopRequested.Set();
+                                        _threadStopRequested.Set();
                                     }
                                     continue;
                                 }
@@ -616,7 +616,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                         if (PhysioTelError.None != retVal)
                         {
                             // If get errors that are not going to be resolved and will cause memory exhaustion and crash - shut down this way - This is a non-terminal request
-                            bool success = _pipeArgs.PanicEventWaitHandle.Set();
+                            _pipeArgs.PanicEventWaitHandle.Set();
                             break; // Bad situation that we don't know how to recover
                         }
 
@@ -641,14 +641,14 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 _pipeArgs.OnErrorEvent(eventArgs);
 
                 // If get errors that are not going to be resolved and will cause memory exhaustion and crash - shut down this way - This is a non-terminal request
-                bool success = _pipeArgs.PanicEventWaitHandle.Set();
+                _pipeArgs.PanicEventWaitHandle.Set();
             }
             catch (Exception unknownEx)
             {
                 SystemLogger.Instance.LogFatal(SystemLogStrings.LOG_0058_OOM, _owningThreadId, unknownEx);
 
                 // If get errors that are not going to be resolved and will cause memory exhaustion and crash - shut down this way - This is a non-terminal request
-                bool success = _pipeArgs.PanicEventWaitHandle.Set();
+                _pipeArgs.PanicEventWaitHandle.Set();
             }
             finally
             {
@@ -716,7 +716,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 }
                 else
                 {
-                    bool success = _threadStopRequested.Set();
+                    _threadStopRequested.Set();
                 }
             }
         }
@@ -832,7 +832,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                     }
                     else
                     {
-                        bool success = _threadStopRequested.Set();
+                        _threadStopRequested.Set();
                         break;
                     }
                     lastPublishTime = lastPublishTime.AddMilliseconds(_dataPacketPeriodms);
@@ -916,7 +916,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             {
                 // Signalling this event releases waits in the input queue that were created with
                 // it, before the queue is disposed.
-                bool success1 = _packetProcessStopEvent.Set();
+                _packetProcessStopEvent.Set();
                 _packetIn.Dispose();
                 _packetIn = null;
 
@@ -925,7 +925,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 SystemLogger.Instance.LogInfo(SystemLogStrings.LOG_0025_EdemPacketProcessorTaskLoopCompletion, _owningThreadId);
                 // Set last, so Done and Dispose only see completion after the stages have been
                 // stopped.
-                bool success2 = _processTaskLoopDone.Set();
+                _processTaskLoopDone.Set();
             }
         }
 

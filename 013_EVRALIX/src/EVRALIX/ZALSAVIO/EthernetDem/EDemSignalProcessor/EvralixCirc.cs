@@ -278,7 +278,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                     { // there are unused items in the current chunk, so give us one to flush out the last of these
                         // This one extra data count lets a reader take the partial chunk.
                         // DrainQuerySem then trims the count down to the items actually written.
-                        int prevCount = cDataSemaphore.Release();
+                        cDataSemaphore.Release();
                     }
                     catch (SemaphoreFullException e)
                     {
@@ -338,7 +338,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                     bool b = cDataSemaphore.WaitOne(0);
                     if (b)
                     {
-                        int prevCount = cDataSemaphore.Release();
+                        cDataSemaphore.Release();
                     }
                     else
                     {

@@ -900,14 +900,14 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 			if (detTimeSec > 0)
 			{
 				// Estimate where we lost the last pulse and add that time back on accumulated time
-				var retval = UpdateAccumTime(detTimeSec, true);
+				UpdateAccumTime(detTimeSec, true);
 				detTimeSec = 0;
 			}
 
 			// Estimate where we lost the last pulse and add that time back on accumulated time
 			if (deltaT > 0)
 			{
-				var retval = UpdateAccumTime(deltaT, true);
+				UpdateAccumTime(deltaT, true);
 				deltaT = 0;
 			}
 

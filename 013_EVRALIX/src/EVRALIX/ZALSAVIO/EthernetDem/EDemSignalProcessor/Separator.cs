@@ -314,7 +314,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 // ERR_NO_SIGNAL always flushes but is never raised as an error event.
                 if (!Sending || PhysioTelError.ERR_NO_SIGNAL == rc)
                 {
-                    bool flushed = Flush(rc);
+                    Flush(rc);
                 }
                 if (PhysioTelError.ERR_NO_SIGNAL != rc)
                 {
