@@ -309,7 +309,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
         {
             if (bv == null) { throw new DacssExceptionNullValue("bv"); }
             int startPos = bv.Cursor;
-            ByteVector bv2 = bv.Replace(this);
+            bv.Replace(this);
             // Length is checked after Replace so an object that wrote nothing is reported instead
             // of being saved as an empty entry.
             if (bv.Length <= 0)
@@ -414,7 +414,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
                 SeriesEntryTypes sType = GetEntryType(item);
                 switch (sType) {
                     case SeriesEntryTypes.Message: {
-                            int len = AsMxMessage(item).ToByteVector(bv);
+                            AsMxMessage(item).ToByteVector(bv);
                             break;
                         }
                     case SeriesEntryTypes.BeginControl:
@@ -431,7 +431,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
                 // The entry type is prefixed as an Int32 at position 0 after the body is written,
                 // so each saved string starts with four bytes that PostLoad reads back before
                 // choosing a factory.
-                ByteVector bv2 = bv.Insert((int)sType, 0);
+                bv.Insert((int)sType, 0);
                 this.SeriesStrings.Add(bv.ToHexString());
                 PoolableObject<ByteVector>.Recycle(ref bv);
             }
@@ -457,7 +457,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
                 // before the factory call so the remaining bytes start with the message or control
                 // body.
                 SeriesEntryTypes sType = (SeriesEntryTypes)bv.PeekInt32(0);
-                ByteVector bv2 = bv.Remove(0, 4);
+                bv.Remove(0, 4);
                 switch (sType) {
                     case SeriesEntryTypes.Message: {
                             MxMessage mxMsg = MxMessage.Factory(bv);
@@ -686,7 +686,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
                 // The vector is cleared again so the response is not written after the request
                 // bytes.
                 bv = this._bv.Clear();
-                int count = mxMsgResponse.ToByteVector(this._bv);
+                mxMsgResponse.ToByteVector(this._bv);
                 // The bytes are copied out while still under the lock, before another call can
                 // reuse the vector.
                 byte[] resultMessage = this._bv.PeekBytes();
@@ -754,7 +754,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
             // The base header is read first; the error code follows it directly in the byte
             // layout.
             base.ReadHeader(bv, ref startIndex);
-            int nextValPos = bv.Read(ref _errorCode);
+            bv.Read(ref _errorCode);
             startIndex = bv.Cursor;
         }
 
@@ -764,7 +764,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Communication
             bv.Cursor = startIndex;
             // The write order must match ReadHeader: base header, then the error code.
             base.WriteHeader(bv, startIndex);
-            ByteVector bv2 = bv.Replace(_errorCode);
+            bv.Replace(_errorCode);
             // The returned size covers both the base header and the two-byte error code.
             return bv.Cursor - startIndex;
         }
