@@ -102,7 +102,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                     return SetItemError(propertyName, value, "Name cannot exceed {0} characters", ProductDefinitionResource.Resource.ClcNameMaxLength);
                 }
                 bool replacementMade;
-                var val = ReplaceInvalidCharacters(valAsString, out replacementMade);
+                ReplaceInvalidCharacters(valAsString, out replacementMade);
                 if (replacementMade)
                 {
                     return SetItemError(propertyName, value, "Name cannot contain certain special characters");
