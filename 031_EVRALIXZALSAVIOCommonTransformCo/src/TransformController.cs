@@ -719,7 +719,7 @@ public void UnRegisterTransformer(EVRALIX.ZALSAVIO.Common.Framework.Interfaces.I
     lock (_transformers.SyncRoot)
     {
         _transformers.Remove(transformer);
-        bool removed = _appRegisteredTransformers.Remove(transformer);
+        _appRegisteredTransformers.Remove(transformer);
 
         // Once the last app-registered transformer is removed, the controller stops and the
         // singleton is cleared. The next Factory call then builds a new one.
@@ -746,7 +746,7 @@ private void asyncAdd(IAsyncResponseMonitor arm)
 private void asyncRemove(IAsyncResponseMonitor arm)
 {
     if (arm == null) return;
-    bool removed = _asyncResponseList.Remove(arm);
+    _asyncResponseList.Remove(arm);
 }
 
 /// <summary>
@@ -1364,14 +1364,14 @@ public void TransformerShow()
                 }
                 else
                 {
-                    DialogResult result = MessageBox.Show("Please select one or more transformers to view. The previously used transformers remain loaded in the system and can be re-opened via the message 'show transformer tree' or the adapter's task panel UI button for by this same name.");
+                    MessageBox.Show("Please select one or more transformers to view. The previously used transformers remain loaded in the system and can be re-opened via the message 'show transformer tree' or the adapter's task panel UI button for by this same name.");
                 }
             }
         }
     }
     catch(Exception ex)
     {
-        DialogResult result = MessageBox.Show(String.Format("Failed to create transformer selection dialog. Are all the transformer dlls still in the distributions directory. Exceptin message from Winforms was:\"{0}\". If so, unexpected condition occurred.", ex.Message), "Product defect");
+        MessageBox.Show(String.Format("Failed to create transformer selection dialog. Are all the transformer dlls still in the distributions directory. Exceptin message from Winforms was:\"{0}\". If so, unexpected condition occurred.", ex.Message), "Product defect");
     }
 
 }
