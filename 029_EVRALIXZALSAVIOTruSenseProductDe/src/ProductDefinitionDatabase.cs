@@ -19,7 +19,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
         /// and the file name, so renaming it changes which embedded resource is found.
         /// </summary>
         private const string DatabaseName = "ProductDefinition";
-        private const string P3PPrefix = "P3P";
+        private const string P3PSuffix = "P3P";
 
         #endregion
 
@@ -59,7 +59,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                 // rather than the value at first use.
                 suffix =
                     EVRALIX.Common.SystemIntraClassMessaging.Instance.IsP3PSystem
-                        ? "P3P" : string.Empty;
+                        ? P3PSuffix : string.Empty;
 
                 return string.Format(
                     format,
