@@ -102,7 +102,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                     return SetItemError(propertyName, value, "Name cannot exceed {0} characters", ProductDefinitionResource.Resource.ClcNameMaxLength);
                 }
                 bool replacementMade;
-                var val = ReplaceInvalidCharacters(valAsString, out replacementMade);
+                ReplaceInvalidCharacters(valAsString, out replacementMade);
                 if (replacementMade)
                 {
                     return SetItemError(propertyName, value, "Name cannot contain certain special characters");
@@ -240,7 +240,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                     {
                         // Each incoming transceiver is stored as a clone, so later changes to the
                         // caller's objects do not reach this configuration.
-                        _trxs.Add((ConfigTrx)trx.CloneMe());
+                        _trxs.Add(trx.CloneMe());
                     }
                 }
                 OnPropertyChanged("Trxs");
@@ -262,7 +262,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                 {
                     foreach (var val in incoming)
                     {
-                        _implants.Add((ConfigImplant)val.CloneMe());
+                        _implants.Add(val.CloneMe());
                     }
                 }
                 OnPropertyChanged("Implants");

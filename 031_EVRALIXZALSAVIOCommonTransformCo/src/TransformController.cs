@@ -577,15 +577,15 @@ protected virtual void TransformerIncomingBroadcast(DateTime timestamp, object c
             catch (Exception ex)
             {
                 _log.LogError(ex);
-                string h = data.ToHexString();
-                string mmd = mxMsg.DumpFields();
-                ByteVector mhd = PoolableObject<ByteVector>.Factory();
-                int bytesWritten = mxMsg.ToByteVector(mhd);
-                string debugViewOfParse = mhd.ToHexString();
-                PoolableObject<ByteVector>.Recycle(ref mhd);
+                string datagramHex = data.ToHexString();
+                string fieldDump = mxMsg.DumpFields();
+                ByteVector reserialized = PoolableObject<ByteVector>.Factory();
+                mxMsg.ToByteVector(reserialized);
+                string debugViewOfParse = reserialized.ToHexString();
+                PoolableObject<ByteVector>.Recycle(ref reserialized);
 
                 _log.LogError("UpConnection to transformer failed. Datagram Length={0}, Cursor (length used)={1}, datagram=\"{2}\" parsedDisplay=\"{3}\" debyugView=\"{4}\"",
-                    data.Length, data.Cursor, h, mmd, debugViewOfParse);
+                    data.Length, data.Cursor, datagramHex, fieldDump, debugViewOfParse);
                 _log.LogError("Bytes parsed but were lost in up-connection to transformer layer. 3351145874");
             }
         }
@@ -627,7 +627,7 @@ public void TransformerIncomingBroadcast(System.Type transformerType, MxMessage 
     }
 }
 
-private void DequeueOutgoinMessageByType(EVRALIX.ZALSAVIO.Common.Framework.Communication.MxMessage eventMsg, ByteVector datagram)
+private void DequeueOutgoingMessageByType(EVRALIX.ZALSAVIO.Common.Framework.Communication.MxMessage eventMsg, ByteVector datagram)
 {
     DateTime t = DateTime.UtcNow;
 
@@ -719,7 +719,7 @@ public void UnRegisterTransformer(EVRALIX.ZALSAVIO.Common.Framework.Interfaces.I
     lock (_transformers.SyncRoot)
     {
         _transformers.Remove(transformer);
-        bool removed = _appRegisteredTransformers.Remove(transformer);
+        _appRegisteredTransformers.Remove(transformer);
 
         // Once the last app-registered transformer is removed, the controller stops and the
         // singleton is cleared. The next Factory call then builds a new one.
@@ -746,7 +746,7 @@ private void asyncAdd(IAsyncResponseMonitor arm)
 private void asyncRemove(IAsyncResponseMonitor arm)
 {
     if (arm == null) return;
-    bool removed = _asyncResponseList.Remove(arm);
+    _asyncResponseList.Remove(arm);
 }
 
 /// <summary>
@@ -897,7 +897,7 @@ public void RescanUpnp()
     foreach (DacssEvtGeneralMessage eventMessage in foundEvents)
     {
         MxMessageAction action = broadcastEvent;
-        var asyncResult = action.BeginInvoke(eventMessage, broadcastEventCompleted, action);
+        action.BeginInvoke(eventMessage, broadcastEventCompleted, action);
     }
 
     //
@@ -988,7 +988,7 @@ public IAsyncResult BeginSend(MxMessage message, AsyncCallback callback = null, 
         // datagram itself was produced before this assignment.
         message.Header.Len = (UInt32)datagram.Length;
 
-        DequeueOutgoinMessageByType(message, datagram);
+        DequeueOutgoingMessageByType(message, datagram);
 
         // This is checked only after the echo to transformers, so a short datagram is still echoed
         // before the request fails.
@@ -1134,7 +1134,7 @@ public IAsyncResult BeginSend(MxMessage message, AsyncCallback callback = null, 
                                 {
                                     if (ms.Length > 0)
                                     {
-                                        ms.WriteByte((byte)0x0C);
+                                        ms.WriteByte(0x0C);
                                     }
                                     device.Save(ms);
                                 }
@@ -1364,14 +1364,14 @@ public void TransformerShow()
                 }
                 else
                 {
-                    DialogResult result = MessageBox.Show("Please select one or more transformers to view. The previously used transformers remain loaded in the system and can be re-opened via the message 'show transformer tree' or the adapter's task panel UI button for by this same name.");
+                    MessageBox.Show("Please select one or more transformers to view. The previously used transformers remain loaded in the system and can be re-opened via the message 'show transformer tree' or the adapter's task panel UI button for by this same name.");
                 }
             }
         }
     }
     catch(Exception ex)
     {
-        DialogResult result = MessageBox.Show(String.Format("Failed to create transformer selection dialog. Are all the transformer dlls still in the distributions directory. Exceptin message from Winforms was:\"{0}\". If so, unexpected condition occurred.", ex.Message), "Product defect");
+        MessageBox.Show(String.Format("Failed to create transformer selection dialog. Are all the transformer dlls still in the distributions directory. Exceptin message from Winforms was:\"{0}\". If so, unexpected condition occurred.", ex.Message), "Product defect");
     }
 
 }

@@ -81,12 +81,12 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 			// Positions the buffer at the message start before reading the header.
 			bv.Cursor = startIndex;
 			ReadHeader(bv,ref startIndex);
-			int i=bv.Read(ref m_implantId);
-			int j=bv.Read(ref m_status);
-			int k=bv.Read(ref m_calibrationVersion);
+			bv.Read(ref m_implantId);
+			bv.Read(ref m_status);
+			bv.Read(ref m_calibrationVersion);
 			// The size must be read before the array is allocated, because it sets how many data
 			// bytes follow.
-			int l=bv.Read(ref m_dataSize);
+			bv.Read(ref m_dataSize);
 			// A DataSize of zero gives an empty array, so no data bytes are read.
 			m_calibrationData=new byte[m_dataSize];
 			bv.Read(ref m_calibrationData);
@@ -441,7 +441,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
 		private UInt32 m_retriesBad;
 
 		public NgDtaDspImplantStats() : 
-			base(0x03000A03){}
+			base(COMMAND_CODE){}
 
 		public NgDtaDspImplantStats( UInt32 time, UInt32 implantId, UInt32 sensorHeaderGood, UInt32 sensorHeaderBad,
 		                             UInt32 totalSlotCount, UInt32 totalNonSlotCount, UInt32 netSlotCountGood, UInt32 netSlotCountBad,
@@ -551,7 +551,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.TruSenseProtocol
     private String m_message = String.Empty;
 
     public NgEvtMatrixGeneralMessage():
-      base(0x03000A12){}
+      base(COMMAND_CODE){}
 
     public NgEvtMatrixGeneralMessage(UInt32 time, UInt16 messageCode, UInt32 deviceId, String message):
       this()

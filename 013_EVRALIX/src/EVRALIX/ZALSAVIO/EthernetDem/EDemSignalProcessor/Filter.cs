@@ -52,7 +52,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             {
                 _vals.RemoveAt(0);
             }
-            int iRes = _vals.Add(x);
+            _vals.Add(x);
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             // calculate filter coefficients w/ Blackman window
             if (chanArgs.FilterOrder > 0)
             {
-                ComputeCoeffs(chanArgs.SamplingRate, chanArgs.FilterCutoff, chanArgs.FilterShift, (int)chanArgs.FilterOrder);
+                ComputeCoeffs(chanArgs.SamplingRate, chanArgs.FilterCutoff, chanArgs.FilterShift, chanArgs.FilterOrder);
             }
             else    // filter order should be 0
             {

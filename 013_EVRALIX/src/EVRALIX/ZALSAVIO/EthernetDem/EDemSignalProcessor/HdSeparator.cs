@@ -830,7 +830,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 						}
 
 						// The ASIC SM always needs to track even if the value is thrown away
-						var statusFlag = asicStateMachine.ProcessInput(pulse);
+						asicStateMachine.ProcessInput(pulse);
 					}
 					else
 					{
@@ -900,14 +900,14 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 			if (detTimeSec > 0)
 			{
 				// Estimate where we lost the last pulse and add that time back on accumulated time
-				var retval = UpdateAccumTime(detTimeSec, true);
+				UpdateAccumTime(detTimeSec, true);
 				detTimeSec = 0;
 			}
 
 			// Estimate where we lost the last pulse and add that time back on accumulated time
 			if (deltaT > 0)
 			{
-				var retval = UpdateAccumTime(deltaT, true);
+				UpdateAccumTime(deltaT, true);
 				deltaT = 0;
 			}
 

@@ -84,7 +84,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             _blockMillis = PipeArgs.NumOfMulti * PipeArgs.MaxPulseSec * PipeConstants.MaxLatencyMult;
             if (PipeArgs.MaxLatencyMsec != 0)
                 _blockMillis = Math.Min(_blockMillis, (0.25f*(PipeArgs.MaxLatencyMsec) / 1000f));
-            _blockMillis = Math.Min((float)PipeArgs.SegmentLength, _blockMillis);
+            _blockMillis = Math.Min(PipeArgs.SegmentLength, _blockMillis);
             // Detectors have null ChanArgs, so the limit is lifted entirely; accumulated time then
             // never triggers the no-signal notice or lost-time forwarding.
             if (IsDetectorInstance(PipeArgs))
@@ -314,7 +314,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 // ERR_NO_SIGNAL always flushes but is never raised as an error event.
                 if (!Sending || PhysioTelError.ERR_NO_SIGNAL == rc)
                 {
-                    bool flushed = Flush(rc);
+                    Flush(rc);
                 }
                 if (PhysioTelError.ERR_NO_SIGNAL != rc)
                 {
@@ -518,7 +518,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
         {
             // The event is set before the channels are disposed so the interpolators can stop
             // waiting. With no channels, the handle is left undisposed.
-            bool ended = _abort.Set();
+            _abort.Set();
             if (_separatorChannels == null)
                 return;
             foreach (var ch in _separatorChannels.Where(c => c != null)) // Multi does not have any separator channels.
