@@ -979,7 +979,7 @@ namespace Garrezo.Objects
             UnloadExperiment();
             ExperimentFilePath = Path.Combine(saveAsPath, di.Name + ExperimentDatabaseExtension);
 
-            #region TFS 3379 - remove experiment timezone
+            #region Remove experiment timezone
             if (!reviewMode)
             {
                 GlobalSettings.ExperimentTimeZoneID = "";

@@ -92,7 +92,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                     _pipeArgs.NumChanArgs = 0;
                     // NominalPulse from the product definition is in microseconds; for example 500
                     // becomes 0.0005 seconds.
-                    _pipeArgs.NominalPulseSec = imptInfo.NominalPulse * 1e-6f;      // DF#27  Temporary
+                    _pipeArgs.NominalPulseSec = imptInfo.NominalPulse * 1e-6f;      // Temporary
                     // Sized for every configured channel, but only NumChanArgs entries are filled,
                     // because disabled and ignored channels are skipped; trailing entries stay
                     // null.
@@ -144,7 +144,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                         // PipeGauge params
                         _pipeArgs.ChanArgs[_pipeArgs.NumChanArgs] = new ChanArgs
                         {
-                            SamplingRate = (UInt16)captChan.SampRateUser // DF#12 in Sps??
+                            SamplingRate = (UInt16)captChan.SampRateUser // in Sps??
                         };
                         // The calibration values are copied into the channel's own array, so later
                         // edits to the config channel do not reach the pipeline.
@@ -159,8 +159,8 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                             _pipeArgs.ChanArgs[_pipeArgs.NumChanArgs].FilterCutoff = prodDef.FilterCutoff;
                             _pipeArgs.ChanArgs[_pipeArgs.NumChanArgs].FilterOrder = FilterOrder;
                         }
-                        _pipeArgs.ChanArgs[_pipeArgs.NumChanArgs].MeanDisposition = prodDef.MeanDisposition;   // DF#12
-                        _pipeArgs.ChanArgs[_pipeArgs.NumChanArgs].FilterShift = prodDef.FilterShift;           // DF#12
+                        _pipeArgs.ChanArgs[_pipeArgs.NumChanArgs].MeanDisposition = prodDef.MeanDisposition;
+                        _pipeArgs.ChanArgs[_pipeArgs.NumChanArgs].FilterShift = prodDef.FilterShift;
                         _pipeArgs.ChanArgs[_pipeArgs.NumChanArgs].Differential = false;
                         _pipeArgs.ChanArgs[_pipeArgs.NumChanArgs].DataIndex = _pipeArgs.GetDataIndex(prodDef.ChannelType, imptInfo.DataPulses);
                         _pipeArgs.NumChanArgs++;
@@ -174,24 +174,24 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 _pipeArgs.MaxLatencyMsec = 375;                             // Maximum wait in milliseconds for an implant packet or seppuku
                 _pipeArgs.NomLatencyMsec = 100;                             // Nominal latency for seppuku polling
 
-                _pipeArgs.MeanSec = imptInfo.MeanTimeSeconds;        // DF#12 in Sps??
-                _pipeArgs.PeriodBased = imptInfo.PeriodBase;                // DF#12
-                _pipeArgs.PrependSync = SyncDecodeEnum.Implant == imptInfo.SyncDecode;  // DF#12 True to have the SPP generate codes from sync
+                _pipeArgs.MeanSec = imptInfo.MeanTimeSeconds;        // in Sps??
+                _pipeArgs.PeriodBased = imptInfo.PeriodBase;
+                _pipeArgs.PrependSync = SyncDecodeEnum.Implant == imptInfo.SyncDecode;  // True to have the SPP generate codes from sync
                 // MaxSync is in microseconds; 2000 becomes 0.002 seconds.
-                _pipeArgs.MaxSync = imptInfo.MaxSync / 1.0e6f;              // DF#12 convert to sec
+                _pipeArgs.MaxSync = imptInfo.MaxSync / 1.0e6f;              // convert to sec
                 // MaxPulse is divided by 1000, so 50 becomes 0.05.
-                _pipeArgs.MaxPulseSec = imptInfo.MaxPulse / 1000.0f;        // DF#12 in msec??
-                _pipeArgs.NumOfMulti = (byte)imptInfo.DataPulses;           // DF#12 always 4??
-                _pipeArgs.LongSync = imptInfo.LongSync;                     // Is a long sync sequence first? // DF#46, DF#27  Temporary
+                _pipeArgs.MaxPulseSec = imptInfo.MaxPulse / 1000.0f;        // in msec??
+                _pipeArgs.NumOfMulti = (byte)imptInfo.DataPulses;           // always 4??
+                _pipeArgs.LongSync = imptInfo.LongSync;                     // Is a long sync sequence first? // Temporary
                 _pipeArgs.ShortSync = imptInfo.ShortSync;                   // Is a short sync sequence second?
 
                 _pipeArgs.SegmentLength = 1;                                // Temporary
 
-                _pipeArgs.MaxPulseWidthPeriodSec = 0.0625f; // DF#5 ONLY BAL3880 SUPPORTS THIS
+                _pipeArgs.MaxPulseWidthPeriodSec = 0.0625f; // ONLY BAL3880 SUPPORTS THIS
                 _pipeArgs.MinBatteryVolts = imptInfo.MinBatteryVoltage;
-                _pipeArgs.IncludePulseTime = !(imptInfo.MagnitudePrevious); // i.e. DF#12, BAL4674, BAL6998
+                _pipeArgs.IncludePulseTime = !(imptInfo.MagnitudePrevious); // i.e. BAL4674, BAL6998
                 _pipeArgs.OnTimeAlarmDays = imptInfo.BatteryWarrantyDays;   // how many days of warranty expiration battery alert
-                _pipeArgs.DumpID = implant.Serial;                          // DF#12
+                _pipeArgs.DumpID = implant.Serial;
                 
                 // A positive short sync enables EEPROM and ID decoding and, outside discovery,
                 // replaces the encoded id with the implant serial.
@@ -247,7 +247,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                     return iRes;
 
                 // StartPipeline
-                impId = implant.AggregateImplantId;                                     // DF#19
+                impId = implant.AggregateImplantId;
 
                 if (0 != (_pipeArgs.DumpFlags & 1))
                     _pipeArgs.DumpSettings();
