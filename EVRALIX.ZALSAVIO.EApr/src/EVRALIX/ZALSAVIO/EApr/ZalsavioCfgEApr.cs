@@ -256,7 +256,7 @@ namespace EVRALIX.ZALSAVIO.EApr
                 return false;
             }
 
-            var acquired = GlobalMutexLock.ReleaseLock(mutex);
+            GlobalMutexLock.ReleaseLock(mutex);
 
             var window = new EAprConfiguration(ref this._sourcesManager);
 
