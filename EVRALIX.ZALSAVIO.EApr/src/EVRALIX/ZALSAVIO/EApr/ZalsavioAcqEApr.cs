@@ -287,6 +287,7 @@ namespace EVRALIX.ZALSAVIO.EApr
                     return;
                 }
 
+                // The callback lock is taken before the sources, in the order TimerCallbackMain takes them.
                 lock (_callbackLock)
                 lock (_sources)
                 {
@@ -298,11 +299,8 @@ namespace EVRALIX.ZALSAVIO.EApr
                         return;
                     }
 
-                    lock (_callbackLock)
-                    {
-                        _sources.AddModeChange(dataSourceId, powerMode, startTime, stopTime);
-                        _timerStartTime = DateTime.MinValue;
-                    }
+                    _sources.AddModeChange(dataSourceId, powerMode, startTime, stopTime);
+                    _timerStartTime = DateTime.MinValue;
 
                     TimerCallbackMain(null);
                 }
