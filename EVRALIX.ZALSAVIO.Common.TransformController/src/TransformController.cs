@@ -1118,8 +1118,10 @@ public IAsyncResult BeginSend(MxMessage message, AsyncCallback callback = null, 
 
                     switch (cmdMsg.UserCode)
                     {
-                        // UserCode 0 does nothing but answer with an empty response.
+                        // UserCode 0, like any code not listed here, does nothing but answer with an
+                        // empty response.
                         case 0:
+                        default:
                             ar.MessageIn(rspMsg, null);
                             break;
                         case 1:
@@ -1157,8 +1159,7 @@ public IAsyncResult BeginSend(MxMessage message, AsyncCallback callback = null, 
                             }
                             ar.MessageIn(rspMsg, null);    // No error. Status bar will indicate error.
                             break;
-                        // UserCode 6 and any code not listed here also answer with an empty
-                        // response.
+                        // UserCode 6 also answers with an empty response.
                         case 6:
                             {
                                 EVRALIX.ZALSAVIO.Common.Framework.Interfaces.ITransformer top = _transformers.FirstOrDefault((item) => { return EVRALIX.ZALSAVIO.Common.TransformController.TransformController.IsWpfTransformer(item.GetType()); });
@@ -1171,9 +1172,6 @@ public IAsyncResult BeginSend(MxMessage message, AsyncCallback callback = null, 
                                 ar.MessageIn(rspMsg, null);
                                 break;
                             }
-                        default:
-                            ar.MessageIn(rspMsg, null);
-                            break;
                     }
                     break;
                 }
