@@ -325,36 +325,34 @@ namespace Garrezo.AdvancedSearch.ViewModels
                 resultsType = _resultsType;
             }
             var bins = new List<HistogramBin>();
+            if (null != search && null != _searchConfig.GetSearch(search.Id))
             {
-                if (null != search && null != _searchConfig.GetSearch(search.Id))
+                for (int bin = 0; bin < binCount; bin++)
                 {
-                    for (int bin = 0; bin < binCount; bin++)
+                    // Polled once per bin, so a newer DisplayBins can abort this loop between
+                    // range queries.
+                    if (StopCalcThread.WaitOne(0) || run != Volatile.Read(ref _calcRun))
                     {
-                        // Polled once per bin, so a newer DisplayBins can abort this loop between
-                        // range queries.
-                        if (StopCalcThread.WaitOne(0) || run != Volatile.Read(ref _calcRun))
-                        {
-                            break;
-                        }
-
-                        // Bins are appended in order, so bins[bin] is the element just added. A
-                        // stop or failure leaves the list short.
-                        bins.Add(new HistogramBin());
-                        long startTime = calcStartTime + binDurationNs * bin;
-                        long endTime = startTime + binDurationNs;
-
-                        long count = _searchService.GetResultsCountInRangeUsingLogTime(search, startTime, endTime, resultsType);
-                        // A count of -1 means the query failed, and the remaining bins are left
-                        // out.
-                        if (count == -1)
-                        {
-                            break;
-                        }
-
-                        bins[bin].Value = count;
-                        bins[bin].Label = bins[bin].Value.ToString(CultureInfo.InvariantCulture);
-                        GarrezoLogger.InfoFormat("ResultsDistribution : DisplayBins()  bin start time = {0}, count = {1} ", startTime, bins[bin].Value);
+                        break;
                     }
+
+                    // Bins are appended in order, so bins[bin] is the element just added. A
+                    // stop or failure leaves the list short.
+                    bins.Add(new HistogramBin());
+                    long startTime = calcStartTime + binDurationNs * bin;
+                    long endTime = startTime + binDurationNs;
+
+                    long count = _searchService.GetResultsCountInRangeUsingLogTime(search, startTime, endTime, resultsType);
+                    // A count of -1 means the query failed, and the remaining bins are left
+                    // out.
+                    if (count == -1)
+                    {
+                        break;
+                    }
+
+                    bins[bin].Value = count;
+                    bins[bin].Label = bins[bin].Value.ToString(CultureInfo.InvariantCulture);
+                    GarrezoLogger.InfoFormat("ResultsDistribution : DisplayBins()  bin start time = {0}, count = {1} ", startTime, bins[bin].Value);
                 }
             }
             // Results are posted to the UI thread only if no newer run has signalled a stop.
