@@ -135,7 +135,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
 
                         // Ignored channels are checked after validation, so an ignored channel
                         // with a bad configuration still fails Init.
-                        if ((int)DispositionEnum.Ignore == prodDef.MeanDisposition)
+                        if ((int)DispositionEnum.Ignore == (int)prodDef.MeanDisposition)
                         {
                             SystemLogger.Instance.LogError("Skip ignored channel {0}", prodDef.Description);
                             continue;
