@@ -210,10 +210,10 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                 uint version = ConfigBag.GetVersion(configuration);
 
                 // upgrade the configuration if the version does not match current version
-                if (version != 6u)
+                if (version != ConfigBag.ConfigBagCodeVersion)
                 {
                     Stream upgradedConfiguration = ConfigBag.UpgradeConfigBagVersion(configuration, version);
-                    string info = string.Format(ResourceStrings.SetConfiguration_ConfigUpgrade, version, 6u);
+                    string info = string.Format(ResourceStrings.SetConfiguration_ConfigUpgrade, version, ConfigBag.ConfigBagCodeVersion);
                     SystemLogger.Instance.LogWarning(info);
                     config = ConfigBag.Load(upgradedConfiguration);
                 }

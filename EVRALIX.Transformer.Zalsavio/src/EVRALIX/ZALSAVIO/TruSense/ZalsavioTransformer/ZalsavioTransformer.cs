@@ -919,13 +919,13 @@ namespace EVRALIX.ZALSAVIO.TruSense.ZalsavioTransformer
                 var version = ConfigBag.GetVersion( testStream );
                 // Only version 6 bags are accepted; any other version raises an event and leaves
                 // the current configuration unchanged.
-                if ( version != 6u )
+                if ( version != ConfigBag.ConfigBagCodeVersion )
                 {
                     var errMessage = 
                         String.Format( 
                             ResourceStrings.SetConfiguration_NeedConfigUpgrade, 
                             version, 
-                            6u );
+                            ConfigBag.ConfigBagCodeVersion );
                     SystemLogger.Instance.LogError( errMessage );
                     HandleErrorEvent
                         (
