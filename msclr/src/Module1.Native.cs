@@ -471,9 +471,9 @@ internal partial class Module1
     internal static bool moduleStaticsReleased;
     internal static int eht;
     internal unsafe static void* ehs;
-    internal unsafe static delegate*<void>* ehq;
-    internal unsafe static delegate*<void>* ehu;
-    internal static ulong ehr;
+    internal unsafe static delegate*<void>* __onexitbegin_m;
+    internal unsafe static delegate*<void>* __onexitend_m;
+    internal static ulong __exit_list_size;
     internal unsafe static delegate*<void>* __onexitbegin_app_domain;
     internal unsafe static delegate*<void>* __onexitend_app_domain;
     internal static ulong __exit_list_size_app_domain;

@@ -561,10 +561,10 @@ internal partial class Module1
 		{
 			// 256 bytes hold 32 eight-byte entries, which matches the size of 32 set below.
 			IntPtr buffer = Marshal.AllocHGlobal(256);
-			ehq = (delegate*<void>*)EncodePointer(buffer.ToPointer());
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(buffer.ToPointer());
 			// The end pointer starts equal to the begin pointer, meaning the list is empty.
-			ehu = ehq;
-			ehr = 32ul;
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32ul;
 			result = 1;
 		}
 		return result;
