@@ -22,9 +22,11 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.Configuration {
         }
 
         /// <summary>
-        /// Returns the parameter's enum value for any input, checked or not.
+        /// Returns the parameter's enum value when the button is checked; an unchecked button leaves
+        /// the source as it is.
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) {
+            if (!true.Equals(value)) return Binding.DoNothing;
             string enumParam = parameter as string;
             return enumParam == null ? DependencyProperty.UnsetValue : Enum.Parse(targetType, enumParam);
         }

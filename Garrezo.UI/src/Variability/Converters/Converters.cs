@@ -24,10 +24,13 @@ namespace Garrezo.UI.Variability.Converters
       }
 
       /// <summary>
-      /// The incoming value is ignored. The bound property always receives the parameter's Boolean.
+      /// A checked button gives the bound property the parameter's Boolean; an unchecked one leaves
+      /// it as it is.
       /// </summary>
       public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
       {
+         if (!true.Equals(value))
+            return Binding.DoNothing;
          return bool.Parse((string)parameter);
       }
    }
