@@ -94,6 +94,8 @@ namespace Garrezo.UI.ApplicationLog
             if (dlg.ShowDialog() == true)
             {
                 var filename = dlg.Filename;
+                DateTime start = dlg.dtpStart.Value;
+                DateTime end = dlg.dtpEnd.Value;
                 using (var waitCursor = new WaitCursor())
                 {
                     // Writing runs off the UI thread; because the await sits inside the using, the
@@ -105,8 +107,8 @@ namespace Garrezo.UI.ApplicationLog
                         // InvariantCulture gives the #date# literals the month-first form the
                         // filter parser reads; both ends are inclusive.
                         var rows = dsAppLog.Tables[0].Select(string.Format(CultureInfo.InvariantCulture, "RealTime >= #{0}# AND RealTime <= #{1}#",
-                            min,
-                            max));
+                            start,
+                            end));
 
                         using (var package = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Create(filename, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
                         {
