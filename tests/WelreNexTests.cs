@@ -152,11 +152,13 @@ namespace Garrezo.Tests
             using (var writer = new CsvWriter(stream))
             {
                 writer.WriteRecord("a,b", "say \"hi\"", null, "plain");
+                writer.WriteRecord("\"", "x");
                 writer.Flush();
                 stream.Position = 0;
                 using (var reader = new CsvReader(stream))
                 {
                     Assert.Equal(new[] { "a,b", "say \"hi\"", "", "plain" }, reader.ReadRecord());
+                    Assert.Equal(new[] { "\"", "x" }, reader.ReadRecord());
                     Assert.Empty(reader.ReadRecord());
                 }
             }
