@@ -32,6 +32,19 @@ namespace Garrezo.Tests
             Assert.NotNull(SignalTypeDefinitionResource.Resource.FindOrDefault(new Guid(SignalTypeGuids.EcgSignalType)));
         }
 
+        [Fact]
+        public void SignalTypeDefinitionsWrittenOnFirstStart()
+        {
+            string file = SignalTypeDefinitions.DefaultLoadFilespec();
+            File.Delete(file);
+
+            SignalTypeDefinitionResource.ReloadInstance();
+            Assert.True(File.Exists(file));
+            SignalTypeDefinitions written = SignalTypeDefinitions.Load(file);
+            Assert.Equal(SignalTypeDefinitionResource.Resource.Version, written.Version);
+            Assert.NotNull(written.FindOrDefault(new Guid(SignalTypeGuids.EcgSignalType)));
+        }
+
         private static ConfigBag BagWithOneImplant()
         {
             var bag = new ConfigBag();

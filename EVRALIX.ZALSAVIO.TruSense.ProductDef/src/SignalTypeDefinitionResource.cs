@@ -78,6 +78,8 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
             // Stamped with the assembly version so the next start's comparison at InitInstance can
             // match.
             signalTypeDefinitions.Version = ClassAssemblyInformation.Version(null).ToString();
+
+            signalTypeDefinitions.Save();
         }
 
         public static SignalTypeDefinitions Resource
