@@ -86,6 +86,17 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void RfPowerLevelAboveTheMaximumIsSetToTheMaximum()
+        {
+            var bag = new ConfigBag();
+            var clc = new ConfigClc { Model = 1, Serial = 5, Name = "Bench", Frequency = ProductDefinitionResource.Resource.FreqToObj("01"), RfPowerLevel = 70 };
+            bag.Clcs.Add(clc);
+            bag.Validate();
+            Assert.Contains("CLC \"5\" has an RF power level greater than 63. The maximum value was set.", bag.Warnings());
+            Assert.Equal(63, clc.RfPowerLevel);
+        }
+
+        [Fact]
         public void OlderConfigBagIsUpgradedBeforeLoading()
         {
             string xml;

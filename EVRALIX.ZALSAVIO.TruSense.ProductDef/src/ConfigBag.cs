@@ -217,7 +217,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
                 {
                     _warnings.Add(String.Format("CLC \"{0}\" has an RF power level greater than {1}. The maximum value was set.",
                         serial, MaxRfPowerLevel));
-                    clc.RfPowerLevel = 0;
+                    clc.RfPowerLevel = (byte)MaxRfPowerLevel;
                 }
 
                 TrxsValidate(clc);
