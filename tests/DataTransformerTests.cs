@@ -30,8 +30,8 @@ namespace Garrezo.Tests
                 counts[1] = 2;
                 byte[] data = new[] { 1.5f, 2.5f }.SelectMany(BitConverter.GetBytes).ToArray();
                 var trx = new[] { new NgDtaTrxData(1, 2), new NgDtaTrxData(3, 4), new NgDtaTrxData(5, 6) };
-                var msg = new NgDtaImplantSensorData(7, 1500000000, 9, 200, trx, 0, 0, 0, 0, 0, (byte)OutputDataFormats.Floats, 0, counts, data);
-                transformer.IncomingMessage(DateTime.Now, null, msg, msg.ToByteVector());
+                var msg = new NgDtaImplantSensorData(7, 1500043200, 9, 200, trx, 0, 0, 0, 0, 0, (byte)OutputDataFormats.Floats, 0, counts, data);
+                transformer.IncomingMessage(new DateTime(2024, 3, 5, 15, 4, 5), null, msg, msg.ToByteVector());
 
                 string csv = Path.Combine(folder, "ddsb-7-part-1.csv");
                 string summary = Path.Combine(folder, "DataSummaries_7.txt");
@@ -44,7 +44,9 @@ namespace Garrezo.Tests
                 string[] lines = File.ReadAllLines(summary);
                 Assert.Equal(2, lines.Length);
                 string[] fields = lines[1].Split('\t');
+                Assert.Equal("2024-03-05 15:04:05.0000", fields[0]);
                 Assert.Equal("7", fields[1]);
+                Assert.Equal("2017-07-14 14:40:00.0000", fields[2]);
                 Assert.Equal("9", fields[3]);
                 Assert.Equal("2", fields[18]);   // channel 1's average
             }

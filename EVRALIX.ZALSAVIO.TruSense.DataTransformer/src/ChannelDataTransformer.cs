@@ -158,10 +158,10 @@ namespace EVRALIX.ZALSAVIO.TruSense.DataTransformer
                             // message fields followed by the 12 channel averages.
                             sw.WriteLine(
                                 "{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}\t{8}\t{9}\t{10}\t{11}\t" + "{12}\t{13}\t{14}\t{15}\t" + "{16}\t" + "{17}\t{18}\t{19}\t{20}\t{21}\t{22}\t{23}\t{24}\t{25}\t{26}\t{27}\t{28}",
-                                pair.First.ToString( "yyyy-MM-dd hh:mm:ss.ffff" ),
+                                pair.First.ToString( "yyyy-MM-dd HH:mm:ss.ffff" ),
 
                                 ism.ImplantId,
-                                ism.Time.ToDateTime().ToString( "yyyy-MM-dd hh:mm:ss.ffff" ),
+                                ism.Time.ToDateTime().ToString( "yyyy-MM-dd HH:mm:ss.ffff" ),
                                 ism.TrxBeaconId,
                                 ism.ImplantRssi,
                                 ism.Trx( 0 ).TrxData,
