@@ -32,6 +32,19 @@ namespace Garrezo.Tests
             Assert.NotNull(SignalTypeDefinitionResource.Resource.FindOrDefault(new Guid(SignalTypeGuids.EcgSignalType)));
         }
 
+        [Fact]
+        public void SignalTypeDefinitionsWrittenOnFirstStart()
+        {
+            string file = SignalTypeDefinitions.DefaultLoadFilespec();
+            File.Delete(file);
+
+            SignalTypeDefinitionResource.ReloadInstance();
+            Assert.True(File.Exists(file));
+            SignalTypeDefinitions written = SignalTypeDefinitions.Load(file);
+            Assert.Equal(SignalTypeDefinitionResource.Resource.Version, written.Version);
+            Assert.NotNull(written.FindOrDefault(new Guid(SignalTypeGuids.EcgSignalType)));
+        }
+
         private static ConfigBag BagWithOneImplant()
         {
             var bag = new ConfigBag();
@@ -70,6 +83,17 @@ namespace Garrezo.Tests
             second.Frequency = definition.FreqToObj("01");
             Assert.False(bag.Validate());
             Assert.Contains("\"Rack\" has a duplicate channel pair \"01\".", bag.Errors());
+        }
+
+        [Fact]
+        public void RfPowerLevelAboveTheMaximumIsSetToTheMaximum()
+        {
+            var bag = new ConfigBag();
+            var clc = new ConfigClc { Model = 1, Serial = 5, Name = "Bench", Frequency = ProductDefinitionResource.Resource.FreqToObj("01"), RfPowerLevel = 70 };
+            bag.Clcs.Add(clc);
+            bag.Validate();
+            Assert.Contains("CLC \"5\" has an RF power level greater than 63. The maximum value was set.", bag.Warnings());
+            Assert.Equal(63, clc.RfPowerLevel);
         }
 
         [Fact]
