@@ -237,6 +237,19 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void CycleAnchoredOnItsLastMarkIsReadBackWithTheAnchor()
+        {
+            var experiment = CreateExperimentWithOneSubject("Exp8");
+            var channelId = experiment.Subjects[0].Channels.Single().SubjectChannelId;
+            using (var marks = new MarksDatabase(experiment, null))
+            {
+                marks.ConfigureChannel(channelId, 10000, 1, 2, 0);
+                marks.AddCycle(channelId, new long[] { 100, 150, 220 });
+                Assert.Equal(new long[] { 1000000, 1500000, 2200000 }, Assert.Single(marks.ReadMarks(channelId, DateTime.MinValue, DateTime.MaxValue)));
+            }
+        }
+
+        [Fact]
         public void CsvReaderSplitsQuotedAndEmptyQuotedFieldsAndEndsWithNull()
         {
             var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("a,\"\",\"b,c\"\r\n\"say \"\"hi\"\"\",x\r\n"));

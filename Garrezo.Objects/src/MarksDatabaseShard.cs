@@ -967,9 +967,9 @@ namespace Garrezo.Objects
 
             Buffer.BlockCopy(diffValues, 0, intArr, 0, diffValues.Length);
 
-            // The array has room for the anchor only when markIndex falls before the last offset,
-            // because that is the only case in which the loop inserts it.
-            var retVal = new long[(markIndex < intArr.Length ? intArr.Length + 1 : intArr.Length)];
+            // The array has room for the anchor when markIndex falls within the cycle: the loop
+            // inserts it before an offset, or after the last one when it is the cycle's last mark.
+            var retVal = new long[(markIndex <= intArr.Length ? intArr.Length + 1 : intArr.Length)];
             var j = 0;
             for (var i = 0; i < intArr.Length; i++)
             {
@@ -986,6 +986,11 @@ namespace Garrezo.Objects
                 {
                     retVal[j++] = markVal + intArr[i];
                 }
+            }
+
+            if (markIndex == intArr.Length)
+            {
+                retVal[j++] = markVal;
             }
 
             return retVal;
