@@ -250,6 +250,33 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void MarksFileReplacedForAnUnreadableSearchContextKeepsCyclesOfTheChannelConfiguredAgain()
+        {
+            var experiment = CreateExperimentWithOneSubject("Exp9");
+            var subject = experiment.Subjects[0];
+            var channelId = subject.Channels.Single().SubjectChannelId;
+            using (var marks = new MarksDatabase(experiment, null))
+                marks.ConfigureChannel(channelId, 10000, 1, 1, 0);
+            // a search context row naming a channel context the file does not hold fails the open's check
+            var file = MarksDatabase.DatabaseFilePath(MarksDatabase.GetMarksBaseString(experiment), subject);
+            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + file))
+            using (var cmd = conn.CreateCommand())
+            {
+                conn.Open();
+                cmd.CommandText = "INSERT INTO searchContext (channelContextId, searchDefId, dataInsightVersion) VALUES (99, @searchDefId, 1)";
+                cmd.Parameters.AddWithValue("@searchDefId", Guid.NewGuid());
+                cmd.ExecuteNonQuery();
+            }
+
+            using (var marks = new MarksDatabase(experiment, null))
+            {
+                marks.ConfigureChannel(channelId, 10000, 1, 1, 0);
+                marks.AddCycle(channelId, new long[] { 100, 150, 220 });
+                Assert.Equal(new long[] { 1000000, 1500000, 2200000 }, Assert.Single(marks.ReadMarks(channelId, DateTime.MinValue, DateTime.MaxValue)));
+            }
+        }
+
+        [Fact]
         public void CsvReaderSplitsQuotedAndEmptyQuotedFieldsAndEndsWithNull()
         {
             var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("a,\"\",\"b,c\"\r\n\"say \"\"hi\"\"\",x\r\n"));

@@ -310,6 +310,11 @@ namespace Garrezo.Objects
                         File.Delete(filePath);
                     }
 
+                    // The failed check may have cached contexts of the old file, which the new
+                    // one does not hold.
+                    _channelContexts.Clear();
+                    _subjectChannelToContextId.Clear();
+                    _searchContexts.Clear();
                     this.CreateDatabase(marksBaseString, subject, connectionConfiguration);
                 }
 
