@@ -26,7 +26,7 @@ namespace Garrezo.Objects.Variability
 
         public static readonly string[] FeqComponentNames =
         {
-            "ULF", "VLF", "LF", "MF", "HF"
+            "ULF", "VLF", "LF", "HF", "MF"
         };
 
         public const int NameLength = 20;
@@ -34,7 +34,8 @@ namespace Garrezo.Objects.Variability
 
         /// <summary>
         /// Returns the enum value whose number equals the name's index in FeqComponentNames, so
-        /// that array's order must match EFreqComponent. For example, "lf" gives (EFreqComponent)2.
+        /// that array's order must match EFreqComponent. For example, "lf" gives (EFreqComponent)2,
+        /// and "MF", which has no member of its own, stands at Unspecified's number and gives it.
         /// The match ignores case, and no match, including null, gives Unspecified.
         /// </summary>
         public static EFreqComponent GetDefaultFreqComponent(string binName)
