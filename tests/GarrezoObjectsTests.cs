@@ -66,6 +66,27 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void SecondReviewInstanceWithoutTheReviewLockChecksInUseAndKeepsTheLockFile()
+        {
+            var created = CreateExperimentWithOneSubject("ExpReview");
+            string file = created.ExperimentFilePath;
+            created.UnloadExperiment();
+            var first = new Experiment();
+            Experiment.CurrExperiment = first;
+            Assert.True(first.LoadExperiment(file, true, true, () => true));
+
+            // the first review instance holds the review lock file, so this one opens without it
+            var second = new Experiment();
+            Experiment.CurrExperiment = second;
+            Assert.True(second.LoadExperiment(file, true, true, () => true));
+            // Windows keeps the held file and reports it in use; Mono deletes it and the check reopens it
+            second.IsExperimentInUseByAnyGarrezoInstance();
+            Assert.True(File.Exists(Path.Combine(_root, "ExpReview", "~TempRvwLockFile.tmp")));
+            second.UnloadExperiment();
+            first.UnloadExperiment();
+        }
+
+        [Fact]
         public void ExperimentSavedAsIsLoadedFromTheNewPlace()
         {
             var created = CreateExperimentWithOneSubject("Exp6");

@@ -571,12 +571,20 @@ namespace Garrezo.Objects
                 otherInstanceFile = Path.Combine(ExperimentFolder, ReviewLockFileName);
                 // The review lock file is closed first so that the delete below fails only if some
                 // other review instance holds it open.
-                _experimentStream.Close();
-                _experimentStream.Dispose();									//Close the review lock file
+                _experimentStream?.Close();
+                _experimentStream?.Dispose();									//Close the review lock file
                 var experimentIdFileExisted = (File.Exists(otherInstanceFile) && (!TryDeleteFile(otherInstanceFile)));
                 // The review lock is reopened at once so that this instance keeps announcing
-                // itself to others.
-                _experimentStream = new FileStream(otherInstanceFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);  //Restore the review lock file
+                // itself to others. While another review instance holds the file open this open
+                // fails, as it did at load, and the stream stays null.
+                try
+                {
+                    _experimentStream = new FileStream(otherInstanceFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);  //Restore the review lock file
+                }
+                catch (Exception)
+                {
+                    _experimentStream = null;
+                }
                 return experimentIdFileExisted;
             }
 
