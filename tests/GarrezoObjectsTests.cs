@@ -222,6 +222,19 @@ namespace Garrezo.Tests
                 Assert.Equal(channel.SubjectChannelId, average.SubjectChannelID);
             }
         }
+        [Fact]
+        public void SearchContextsEqualButForTheirVersionAreOneSetEntry()
+        {
+            var channel = new ChannelContextInfo(7, 10000, 1, 1, 0);
+            var searchId = Guid.NewGuid();
+            var set = new System.Collections.Generic.HashSet<SearchDefinitionContextInfo>
+            {
+                new SearchDefinitionContextInfo(searchId, channel, 1),
+                new SearchDefinitionContextInfo(searchId, channel, 2)
+            };
+            Assert.Single(set);
+        }
+
             [Fact]
         public async System.Threading.Tasks.Task MarksWrittenThroughTheBufferedWriterAndTheDatabaseAreReadBack()
         {

@@ -44,8 +44,8 @@ namespace Garrezo.Objects
         }
 
         /// <summary>
-        /// This mixes in DataInsightsVersion, which Equals ignores, so equal objects with different
-        /// versions can give different hashes in dictionaries and sets.
+        /// Leaves out DataInsightsVersion, which Equals ignores, so equal objects with different
+        /// versions give the same hash in dictionaries and sets.
         /// </summary>
         public override int GetHashCode()
         {
@@ -55,7 +55,6 @@ namespace Garrezo.Objects
                 // This throws if ChannelContext was built as null.
                 hashCode = (hashCode * 397) ^ ChannelContext.GetHashCode();
                 hashCode = (hashCode * 397) ^ SearchDefId.GetHashCode();
-                hashCode = (hashCode * 397) ^ DataInsightsVersion;
                 return hashCode;
             }
         }
