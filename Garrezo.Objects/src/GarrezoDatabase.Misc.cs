@@ -83,30 +83,35 @@ namespace Garrezo.Objects
 
         /// <summary>
         /// Replaces the whole user list: all rows are deleted first, so an empty list clears Users,
-        /// and a failure partway through leaves only the users inserted so far.
+        /// and a failure partway through rolls back to the old list.
         /// </summary>
         public void UpdateUserList(List<Tuple<int, string, int, string, string>> users)
         {
-            // delete all
-            string QUERY = "delete from Users";
-            Int32 rowsAffected = SqliteDatabase.ExecuteNonQuery(QUERY);
-
-            // Each user is a separate insert with no enclosing transaction; the order of the list
-            // is not kept, since readers sort on their own.
-            foreach (var item in users)
+            using (var transaction = SqliteDatabase.BeginTransaction())
             {
-                // Tuple order is LevelValue, UserName, LevelID, AddedBy, DateAdded, which differs
-                // from the tuple order GetUserList returns.
-                QUERY = "insert into Users (LevelValue, UserName, LevelID, AddedBy, DateAdded) values(@LevelValue, @UserName, @LevelID, @AddedBy, @DateAdded)";
-                DbParameter[] parameters = {
-                    SqliteDatabase.CreateParameter("@LevelValue", item.Item1),
-                    SqliteDatabase.CreateParameter("@UserName", item.Item2),
-                    SqliteDatabase.CreateParameter("@LevelID", item.Item3),
-                    SqliteDatabase.CreateParameter("@AddedBy", item.Item4),
-                    SqliteDatabase.CreateParameter("@DateAdded", item.Item5)
-                };
+                // delete all
+                string QUERY = "delete from Users";
+                Int32 rowsAffected = SqliteDatabase.ExecuteNonQuery(QUERY);
 
-                int iRow = SqliteDatabase.ExecuteNonQuery(CommandType.Text, QUERY, parameters);
+                // Each user is a separate insert inside the one transaction; the order of the list
+                // is not kept, since readers sort on their own.
+                foreach (var item in users)
+                {
+                    // Tuple order is LevelValue, UserName, LevelID, AddedBy, DateAdded, which differs
+                    // from the tuple order GetUserList returns.
+                    QUERY = "insert into Users (LevelValue, UserName, LevelID, AddedBy, DateAdded) values(@LevelValue, @UserName, @LevelID, @AddedBy, @DateAdded)";
+                    DbParameter[] parameters = {
+                        SqliteDatabase.CreateParameter("@LevelValue", item.Item1),
+                        SqliteDatabase.CreateParameter("@UserName", item.Item2),
+                        SqliteDatabase.CreateParameter("@LevelID", item.Item3),
+                        SqliteDatabase.CreateParameter("@AddedBy", item.Item4),
+                        SqliteDatabase.CreateParameter("@DateAdded", item.Item5)
+                    };
+
+                    int iRow = SqliteDatabase.ExecuteNonQuery(CommandType.Text, QUERY, parameters);
+                }
+
+                transaction.Commit();
             }
         }
 
