@@ -26,9 +26,8 @@ namespace Garrezo.Objects
 				SqliteDatabase = new SQLiteConnection($"Data Source={dbName}; Version=3;DateTimeKind=Local;DateTimeFormat=ISO8601");
 				SqliteDatabase.Open();
 				
-				// A transaction is begun here but no commit appears in this method, so everything
-				// after this runs inside it and its fate depends on what the caller does with the
-				// open connection.
+				// A transaction is begun here and committed at the end of this method, so the
+				// connection the caller opens next sees the new tables.
 				number = SqliteDatabase.ExecuteNonQuery("BEGIN TRANSACTION; PRAGMA foreign_keys = 'false';");
 				
 				var parameters = new DbParameter[]
@@ -147,6 +146,8 @@ namespace Garrezo.Objects
 						number = SqliteDatabase.ExecuteNonQuery(string.Format(layoutSql, layoutNames[group], layoutOrder[column], layoutWidths[group][column], layoutColumns[column]));
 					}
 				}
+				
+				number = SqliteDatabase.ExecuteNonQuery("COMMIT TRANSACTION;");
 			}
 			catch (Exception ex)
 			{
