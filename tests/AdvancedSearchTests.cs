@@ -9,6 +9,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using Garrezo.AdvancedSearch;
 using Garrezo.AdvancedSearch.Interfaces;
 using Garrezo.AdvancedSearch.Models.Configuration;
+using Garrezo.AdvancedSearch.Models.DataAccess;
 using Garrezo.AdvancedSearch.Models.DomainModel;
 using Garrezo.AdvancedSearch.Models.Engine;
 using Xunit;
@@ -152,6 +153,33 @@ namespace Garrezo.Tests
             });
             Assert.True(evaluation.Wait(TimeSpan.FromSeconds(10)), "evaluation did not finish");
             Assert.Equal(new[] { true, false, true, false }, matches);
+        }
+
+        private static SearchDefinition HighHrDefinition()
+        {
+            var hr = new ClauseLhsInput(EcgAlgorithm, 0, 0, ERange.ECycle, 0);
+            return new SearchDefinition("High HR", new List<SearchClause>
+            {
+                new SearchClause(0, EBoolAction.ESearchNa, new ClauseLhs(EFunction.EValue, hr, hr), EOperator.EGreaterThan, 400f)
+            }, ESpecies.Rat);
+        }
+
+        private static MatchResult Match(long logTime, long startTime, params float[] values)
+        {
+            return new MatchResult(new MatchResultSegment(logTime, startTime, startTime + 1, MatchResultMode.System, MatchResultType.Accepted), values.ToList());
+        }
+
+        [Fact]
+        public void ResultsStoreRebuiltForAnAddedClauseKeepsBothClauseValues()
+        {
+            var definition = HighHrDefinition();
+            using (var store = new SearchResultsDatabase(definition, Path.GetTempPath()))
+            {
+                definition.SearchClauses.Add(new SearchClause(0, EBoolAction.ESearchAnd, definition.SearchClauses[0].ClauseLhs, EOperator.ELessThan, 460f));
+                store.InvalidateMatchResults();
+                Assert.True(store.InsertResult(Match(100, 100, 450f, 455f)));
+                Assert.Equal(new[] { 450f, 455f }, store.GetMatchResults(MatchResultType.Accepted).Single().Values);
+            }
         }
 
         /// <summary>

@@ -192,8 +192,8 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
             }
             insertResultStr = insertResultStr + ")";
 
-            // Built once and reused for every insert. It lists the columns as they were at
-            // construction.
+            // Built with the table and again each time InvalidateMatchResults rebuilds it, so it
+            // lists the current columns. It is reused for every insert in between.
             _insertResultCommand = new SQLiteCommand(insertResultStr, _sqliteDatabase);
         }
 
@@ -358,6 +358,8 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
         {
             DropMatchResultsTable();
             CreateMatchResultsTable(); 
+            _insertResultCommand.Dispose();
+            CreateCommands();
         }
   
         public long GetAcceptedResultsCount()
