@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -179,6 +180,21 @@ namespace Garrezo.Tests
                 store.InvalidateMatchResults();
                 Assert.True(store.InsertResult(Match(100, 100, 450f, 455f)));
                 Assert.Equal(new[] { 450f, 455f }, store.GetMatchResults(MatchResultType.Accepted).Single().Values);
+            }
+        }
+
+        [Fact]
+        public void NextMatchInStartTimeOrderBreaksTiesByLogTime()
+        {
+            using (var store = new SearchResultsDatabase(HighHrDefinition(), Path.GetTempPath()))
+            {
+                store.InsertResult(Match(100, 30, 450f));
+                store.InsertResult(Match(200, 10, 450f));
+                store.InsertResult(Match(300, 20, 450f));
+                // The reference is no longer stored, as after it was rejected.
+                var reference = Match(250, 20, 450f);
+                Assert.Equal(300, store.GetNextMatchResult(MatchResultType.Accepted, "StartTime", ListSortDirection.Ascending, reference).MatchSegment.LogTime);
+                Assert.Equal(200, store.GetNextMatchResult(MatchResultType.Accepted, "StartTime", ListSortDirection.Descending, reference).MatchSegment.LogTime);
             }
         }
 

@@ -867,7 +867,7 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
             using (var cmd = _sqliteDatabase.CreateCommand())
             {
                 int columnId = -1;
-                if (!string.IsNullOrEmpty(columnName) && columnName != "LogTime" && columnName != "Duration")
+                if (!string.IsNullOrEmpty(columnName) && columnName.StartsWith("Clause", StringComparison.Ordinal))
                 {
                     // A clause column name like "Clause3" gives 3, the position in
                     // refResult.Values.
@@ -892,6 +892,16 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
                                                     " ORDER BY (EndTime - StartTime) {1}, LogTime {1}",
                         compStr, ascDesc);
                     cmd.Parameters.AddWithValue("$value", refResult.MatchSegment.EndTime - refResult.MatchSegment.StartTime);
+                }
+                else if (columnId < 0 && columnName != "LogTime")
+                {
+                    // StartTime, EndTime, Mode or Type. These are never NULL, so no NULL fallback
+                    // is needed.
+                    cmd.CommandText = string.Format("SELECT * FROM MatchResults " +
+                                                    " WHERE Type = $type AND {0} {1} $value" +
+                                                    " ORDER BY {0} {2}, LogTime {2}",
+                        columnName, compStr, ascDesc);
+                    cmd.Parameters.AddWithValue("$value", GetSegmentColumnValue(refResult.MatchSegment, columnName));
                 }
                 else if (columnName != "LogTime")
                 {
@@ -1041,6 +1051,19 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
                                 break;
                             }
                         }
+                        else if (columnId < 0)
+                        {
+                            // The SQL kept only rows at or beyond the reference value, so only an
+                            // equal value needs LogTime to decide.
+                            if (GetSegmentColumnValue(current.MatchSegment, columnName) == GetSegmentColumnValue(refResult.MatchSegment, columnName)
+                                && (directionType == ListSortDirection.Ascending
+                                    ? current.MatchSegment.LogTime < refResult.MatchSegment.LogTime
+                                    : current.MatchSegment.LogTime > refResult.MatchSegment.LogTime))
+                                continue;
+                            resultResult = current;
+                            resultFound = true;
+                            break;
+                        }
                         else
                         {
                             //go up
@@ -1086,7 +1109,7 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
                     }
                 }
                 // Only clause columns can hold NULL, so the NULL fallback below never applies to
-                // the unsorted, LogTime or Duration orders.
+                // the unsorted, LogTime, Duration, StartTime, EndTime, Mode or Type orders.
                 if (resultFound||columnId<0)
                     return resultResult;
                 //non found until now, 
@@ -1159,6 +1182,20 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
                 }
                 return resultResult;
             }
+        }
+
+        /// <summary>
+        /// The value a match holds in the StartTime, EndTime, Mode or Type column.
+        /// </summary>
+        private static long GetSegmentColumnValue(MatchResultSegment segment, string columnName)
+        {
+            if (columnName == "StartTime")
+                return segment.StartTime;
+            if (columnName == "EndTime")
+                return segment.EndTime;
+            if (columnName == "Mode")
+                return (int)segment.Mode;
+            return (int)segment.Type;
         }
 
         /// <summary>
