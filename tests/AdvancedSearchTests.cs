@@ -198,6 +198,21 @@ namespace Garrezo.Tests
             }
         }
 
+        [Fact]
+        public void NextMatchFromANegativeClauseValueKeepsItsTies()
+        {
+            using (var store = new SearchResultsDatabase(HighHrDefinition(), Path.GetTempPath()))
+            {
+                store.InsertResult(Match(100, 100, -10f));
+                store.InsertResult(Match(200, 200, -10f));
+                store.InsertResult(Match(300, 300, -5f));
+                store.InsertResult(Match(400, 400, -20f));
+                var reference = Match(150, 150, -10f);
+                Assert.Equal(200, store.GetNextMatchResult(MatchResultType.Accepted, "Clause0", ListSortDirection.Ascending, reference).MatchSegment.LogTime);
+                Assert.Equal(100, store.GetNextMatchResult(MatchResultType.Accepted, "Clause0", ListSortDirection.Descending, reference).MatchSegment.LogTime);
+            }
+        }
+
         /// <summary>
         /// The host's review: one rat with one ECG channel of ten one-second cycles, each with its heart rate.
         /// </summary>

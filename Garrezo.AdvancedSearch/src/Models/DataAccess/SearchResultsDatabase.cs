@@ -938,12 +938,12 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
                         {
                             if (directionType == ListSortDirection.Ascending)
                             {
-                                value -= value / 10;
+                                value += value / 10;
                             }
                                 //go down
                             else
                             {
-                                value += value / 10;
+                                value -= value / 10;
                             }
                         }
                         cmd.Parameters.AddWithValue("$value", value);
