@@ -213,6 +213,20 @@ namespace Garrezo.Tests
             }
         }
 
+        [Fact]
+        public void ClosingAnAlgoIndexGapShiftsTheSecondInputWhenTheFirstIsBelowIt()
+        {
+            // Fields 0 and 2 of one algorithm: the editor closes the gap above index 1 by one.
+            var lhs = new ClauseLhs(EFunction.EChange, new ClauseLhsInput(EcgAlgorithm, 0), new ClauseLhsInput(EcgAlgorithm, 2));
+            var definition = new SearchDefinition("HR change", new List<SearchClause>
+            {
+                new SearchClause(0, EBoolAction.ESearchNa, lhs, EOperator.EGreaterThan, 10f)
+            }, ESpecies.Rat);
+            definition.AdjustAlgoIndices(EcgAlgorithm, 1, 1);
+            Assert.Equal(0, lhs.Input1.AlgoIndex);
+            Assert.Equal(1, lhs.Input2.AlgoIndex);
+        }
+
         /// <summary>
         /// The host's review: one rat with one ECG channel of ten one-second cycles, each with its heart rate.
         /// </summary>

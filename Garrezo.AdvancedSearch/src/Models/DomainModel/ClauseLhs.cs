@@ -132,18 +132,18 @@ namespace Garrezo.AdvancedSearch.Models.DomainModel
         /// <param name="correction"></param>
         public void AdjustAlgoIndices(int algoId, int adjustedAlgoIndex, int correction)
         {
-            // Input2 is shifted only when Input1 also matched and was shifted, so an Input2 on its
-            // own is left as it is.
+            // Each input is checked on its own, so an Input2 above the gap moves even when
+            // Input1 uses another algo or a lower index.
             if (Input1 != null && Input1.AlgoId == algoId && Input1.AlgoIndex > adjustedAlgoIndex)
             {
                 // With adjustedAlgoIndex 1 and correction 1, index 3 becomes 2 while indexes 0 and
                 // 1 stay.
                 Input1.AlgoIndex -= correction;
+            }
 
-                if (Input2 != null && Input2.AlgoId == algoId && Input2.AlgoIndex > adjustedAlgoIndex)
-                {
-                    Input2.AlgoIndex -= correction;
-                }
+            if (Input2 != null && Input2.AlgoId == algoId && Input2.AlgoIndex > adjustedAlgoIndex)
+            {
+                Input2.AlgoIndex -= correction;
             }
         }
 
