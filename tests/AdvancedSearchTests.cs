@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -9,6 +10,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using Garrezo.AdvancedSearch;
 using Garrezo.AdvancedSearch.Interfaces;
 using Garrezo.AdvancedSearch.Models.Configuration;
+using Garrezo.AdvancedSearch.Models.DataAccess;
 using Garrezo.AdvancedSearch.Models.DomainModel;
 using Garrezo.AdvancedSearch.Models.Engine;
 using Xunit;
@@ -152,6 +154,77 @@ namespace Garrezo.Tests
             });
             Assert.True(evaluation.Wait(TimeSpan.FromSeconds(10)), "evaluation did not finish");
             Assert.Equal(new[] { true, false, true, false }, matches);
+        }
+
+        private static SearchDefinition HighHrDefinition()
+        {
+            var hr = new ClauseLhsInput(EcgAlgorithm, 0, 0, ERange.ECycle, 0);
+            return new SearchDefinition("High HR", new List<SearchClause>
+            {
+                new SearchClause(0, EBoolAction.ESearchNa, new ClauseLhs(EFunction.EValue, hr, hr), EOperator.EGreaterThan, 400f)
+            }, ESpecies.Rat);
+        }
+
+        private static MatchResult Match(long logTime, long startTime, params float[] values)
+        {
+            return new MatchResult(new MatchResultSegment(logTime, startTime, startTime + 1, MatchResultMode.System, MatchResultType.Accepted), values.ToList());
+        }
+
+        [Fact]
+        public void ResultsStoreRebuiltForAnAddedClauseKeepsBothClauseValues()
+        {
+            var definition = HighHrDefinition();
+            using (var store = new SearchResultsDatabase(definition, Path.GetTempPath()))
+            {
+                definition.SearchClauses.Add(new SearchClause(0, EBoolAction.ESearchAnd, definition.SearchClauses[0].ClauseLhs, EOperator.ELessThan, 460f));
+                store.InvalidateMatchResults();
+                Assert.True(store.InsertResult(Match(100, 100, 450f, 455f)));
+                Assert.Equal(new[] { 450f, 455f }, store.GetMatchResults(MatchResultType.Accepted).Single().Values);
+            }
+        }
+
+        [Fact]
+        public void NextMatchInStartTimeOrderBreaksTiesByLogTime()
+        {
+            using (var store = new SearchResultsDatabase(HighHrDefinition(), Path.GetTempPath()))
+            {
+                store.InsertResult(Match(100, 30, 450f));
+                store.InsertResult(Match(200, 10, 450f));
+                store.InsertResult(Match(300, 20, 450f));
+                // The reference is no longer stored, as after it was rejected.
+                var reference = Match(250, 20, 450f);
+                Assert.Equal(300, store.GetNextMatchResult(MatchResultType.Accepted, "StartTime", ListSortDirection.Ascending, reference).MatchSegment.LogTime);
+                Assert.Equal(200, store.GetNextMatchResult(MatchResultType.Accepted, "StartTime", ListSortDirection.Descending, reference).MatchSegment.LogTime);
+            }
+        }
+
+        [Fact]
+        public void NextMatchFromANegativeClauseValueKeepsItsTies()
+        {
+            using (var store = new SearchResultsDatabase(HighHrDefinition(), Path.GetTempPath()))
+            {
+                store.InsertResult(Match(100, 100, -10f));
+                store.InsertResult(Match(200, 200, -10f));
+                store.InsertResult(Match(300, 300, -5f));
+                store.InsertResult(Match(400, 400, -20f));
+                var reference = Match(150, 150, -10f);
+                Assert.Equal(200, store.GetNextMatchResult(MatchResultType.Accepted, "Clause0", ListSortDirection.Ascending, reference).MatchSegment.LogTime);
+                Assert.Equal(100, store.GetNextMatchResult(MatchResultType.Accepted, "Clause0", ListSortDirection.Descending, reference).MatchSegment.LogTime);
+            }
+        }
+
+        [Fact]
+        public void ClosingAnAlgoIndexGapShiftsTheSecondInputWhenTheFirstIsBelowIt()
+        {
+            // Fields 0 and 2 of one algorithm: the editor closes the gap above index 1 by one.
+            var lhs = new ClauseLhs(EFunction.EChange, new ClauseLhsInput(EcgAlgorithm, 0), new ClauseLhsInput(EcgAlgorithm, 2));
+            var definition = new SearchDefinition("HR change", new List<SearchClause>
+            {
+                new SearchClause(0, EBoolAction.ESearchNa, lhs, EOperator.EGreaterThan, 10f)
+            }, ESpecies.Rat);
+            definition.AdjustAlgoIndices(EcgAlgorithm, 1, 1);
+            Assert.Equal(0, lhs.Input1.AlgoIndex);
+            Assert.Equal(1, lhs.Input2.AlgoIndex);
         }
 
         /// <summary>
