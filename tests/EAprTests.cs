@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
 using Discovery;
@@ -81,6 +82,18 @@ namespace Garrezo.Tests
                     Assert.Equal(SourceId(4711), packet.DataSourceId);
                     Assert.Equal(0, packet.Timestamp.Millisecond);
                 }
+            }
+        }
+
+        [Fact]
+        public void AMalformedConfigurationIsReportedAsAnError()
+        {
+            using (var acq = new ZalsavioAcqEApr())
+            {
+                var events = acq.SetConfiguration(new MemoryStream(Encoding.UTF8.GetBytes("<SourcesManager><Sources>")));
+
+                Assert.NotNull(events);
+                Assert.Equal(DiscoveryConfig.ServiceId, Assert.Single(events).ZalsavioId);
             }
         }
     }

@@ -264,6 +264,7 @@ namespace EVRALIX.ZALSAVIO.EApr
             {
                 SystemLogger.Instance.LogInfo("EApr - SetConfiguration() for plugin: [{0}]: Exception:[{1}]",
                                             ZalsavioName, ex.GetType());
+                retVal.Add(new ZalsavioEvent(ZalsavioId, ZalsavioName, ex.Message));
             }
 
             return (retVal.Count == 0) ? null : retVal;
