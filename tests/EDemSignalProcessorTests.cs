@@ -99,5 +99,27 @@ namespace Garrezo.Tests
             Assert.Equal(temperature, sample.ChannelPackets.Single(c => c.ChannelId == 2).ChannelData.Single(), 2);
             Assert.All(packets[22].ChannelPackets.SelectMany(c => c.ChannelData), v => Assert.True(float.IsNaN(v)));
         }
+
+        [Fact]
+        public void ACircleFilledBeforeAnyReadCountsAllItsItems()
+        {
+            using (var circ = new EvralixCirc<int>(2, 4))
+            {
+                for (int i = 0; i < 4; i++)
+                    Assert.Equal(PhysioTelError.None, circ.Write(i));
+
+                Assert.False(circ.IsEmpty);
+                Assert.Equal(4u, circ.Count);
+
+                for (int i = 0; i < 4; i++)
+                {
+                    int item;
+                    Assert.Equal(PhysioTelError.None, circ.Read(out item));
+                    Assert.Equal(i, item);
+                }
+                Assert.True(circ.IsEmpty);
+                Assert.Equal(0u, circ.Count);
+            }
+        }
     }
 }

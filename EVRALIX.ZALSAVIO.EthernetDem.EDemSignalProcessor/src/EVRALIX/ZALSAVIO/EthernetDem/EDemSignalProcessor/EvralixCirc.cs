@@ -138,7 +138,10 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
                 {
                     // This is the item distance from the read index to the write index, modulo the
                     // buffer size. For example, with a buffer of 1000, a write index of 50 and a
-                    // read index of 950, the count is 100.
+                    // read index of 950, the count is 100. Equal indices are an empty or a full
+                    // buffer, which IsEmpty tells apart.
+                    if (cWriteIndex == cReadIndex && !IsEmpty)
+                        return cBufferSize;
                     return (cBufferSize + cWriteIndex - cReadIndex) % cBufferSize;
                 }
             }
@@ -153,7 +156,15 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EDemSignalProcessor
             {
                 lock (SemLocker)
                 {
-                    return cWriteIndex == cReadIndex;
+                    // The write index also comes round to the read index when the writer fills
+                    // every chunk; those chunks are then claimed by the reader or still counted
+                    // by the data semaphore, which is taken and given back to look.
+                    if (cWriteIndex != cReadIndex || cReadCount != 0)
+                        return false;
+                    bool b = cDataSemaphore.WaitOne(0);
+                    if (b)
+                        cDataSemaphore.Release();
+                    return !b;
                 }
             }
         }
