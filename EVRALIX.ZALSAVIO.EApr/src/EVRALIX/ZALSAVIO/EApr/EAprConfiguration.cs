@@ -159,19 +159,19 @@ namespace EVRALIX.ZALSAVIO.EApr
         {
             try
             {
+                // Both lists stay as they are if discovery does not finish within the interval.
+                if (!DeviceRegistry.SearchComplete.WaitOne(DiscoveryConfig.TenSecondInterval))
+                {
+                    SystemLogger.Instance.LogInfo("EAprConfiguration Timed out waiting for the terminate lock of EVRALIXControl");
+                    return;
+                }
+
                 // The serial numbers of the current system devices are kept so the same devices
                 // land on the system side after the lists are rebuilt.
                 var currentDevices = OnSystemCollection.ToArray();
 
                 OnSystemCollection.Clear();
                 OnNetworkCollection.Clear();
-
-                // Both lists stay empty if discovery does not finish within the interval.
-                if (!DeviceRegistry.SearchComplete.WaitOne(DiscoveryConfig.TenSecondInterval))
-                {
-                    SystemLogger.Instance.LogInfo("EAprConfiguration Timed out waiting for the terminate lock of EVRALIXControl");
-                    return;
-                }
 
                 var ambientDevices = DeviceRegistry.GetDevices();
 
