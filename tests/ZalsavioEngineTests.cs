@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Discovery;
 using EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef;
@@ -68,6 +71,32 @@ namespace Garrezo.Tests
                 Assert.Equal(new[] { source }, unit.ActiveDataSources(start.AddSeconds(2)));
                 Assert.Empty(unit.ActiveDataSources(now.AddSeconds(2)));
             }
+        }
+
+        [Fact]
+        public void DropOutReportFolderOfAStartIsOneFolderNamedByTheDate()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "dropout-tests-" + Guid.NewGuid().ToString("N"));
+            var type = typeof(ZalsavioEngine).Assembly.GetType("Acquisition.DropOutReportWriter", true);
+            var writer = Activator.CreateInstance(type);
+            type.GetField("enabled", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(writer, true);
+            type.GetField("_reportFolder", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(writer, folder);
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                type.GetMethod("Start").Invoke(writer, new object[] { DateTime.UtcNow });
+                type.GetMethod("Stop").Invoke(writer, null);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            var made = Assert.Single(Directory.GetDirectories(folder));
+            Assert.EndsWith("_DropOutReports", Path.GetFileName(made));
+            Assert.Empty(Directory.GetDirectories(made));
+            Directory.Delete(folder, true);
         }
 
         private static float Value(IAcqApplicationPacket batch)

@@ -131,9 +131,9 @@ namespace Acquisition
             {
                 Directory.CreateDirectory(_reportFolder);
             }
-            // DateTime.Now is formatted with the current culture, which can include characters
-            // that are invalid in a folder name.
-            string subFolder = string.Format("{0}\\{1}_{2}", _reportFolder, DateTime.Now, AppSetting.REPORT_ROOT_FOLDER);
+            // DateTime.Now is written with a fixed pattern of digits, dashes and an underscore, so
+            // the folder name holds no separators or characters that are invalid in a path.
+            string subFolder = string.Format(CultureInfo.InvariantCulture, "{0}\\{1:yyyy-MM-dd_HH-mm-ss}_{2}", _reportFolder, DateTime.Now, AppSetting.REPORT_ROOT_FOLDER);
             if (!Directory.Exists(subFolder))
             {
                 Directory.CreateDirectory(subFolder);
