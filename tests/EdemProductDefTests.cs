@@ -148,6 +148,21 @@ namespace Garrezo.Tests
         }
 
         [Fact]
+        public void ConfigBagLoadsFromAFileThatAnotherReaderSharesOnlyForReading()
+        {
+            var folder = EdemDataFolder.Use();
+            var bag = new EdemConfigBag();
+            bag.Edems.Add(new ConfigEdem { Name = "Rack 4", Model = 2, Serial = 4321 });
+            var file = Path.Combine(folder, "shared-bag.xml");
+            bag.Save(file);
+
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.Equal(4321u, EdemConfigBag.Load(file).Edems.Single().Serial);
+            }
+        }
+
+        [Fact]
         public void ConfigBagValidationAcceptsAnOrdinaryTwoPointCalibration()
         {
             var implant = EdemDataFolder.Implant(8);

@@ -55,7 +55,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
                 Version tFileVersion = null;
                 // The file's Version element may be missing; that is treated as older and forces a
                 // replace.
-                using (var tStream = new FileStream(EDemProductDefinition.DefaultLoadFilespec(), FileMode.Open))
+                using (var tStream = new FileStream(EDemProductDefinition.DefaultLoadFilespec(), FileMode.Open, FileAccess.Read))
                 {
                     var tDocument = new XmlDocument();
                     tDocument.Load(tStream);

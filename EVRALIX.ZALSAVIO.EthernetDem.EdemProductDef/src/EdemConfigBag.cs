@@ -516,7 +516,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
         {
             EdemConfigBag result;
 
-            using (FileStream fs = new FileStream(filespec, FileMode.Open))
+            using (FileStream fs = new FileStream(filespec, FileMode.Open, FileAccess.Read))
             {
                 result = Load(fs);
             }

@@ -406,7 +406,7 @@ namespace EVRALIX.ZALSAVIO.EthernetDem.EdemProductDef
         public static InventoryBag Load(string filespec)
         {
             InventoryBag cfg;
-            using (FileStream file = new FileStream(filespec, FileMode.Open))
+            using (FileStream file = new FileStream(filespec, FileMode.Open, FileAccess.Read))
             {
                 cfg = Load(file);
             }

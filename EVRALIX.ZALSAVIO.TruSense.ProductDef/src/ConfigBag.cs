@@ -732,7 +732,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
         public static ConfigBag Load(string filespec)
         {
             ConfigBag result;
-            using (var fs = new FileStream(filespec, FileMode.Open))
+            using (var fs = new FileStream(filespec, FileMode.Open, FileAccess.Read))
             {
                 result = Load(fs);
             }

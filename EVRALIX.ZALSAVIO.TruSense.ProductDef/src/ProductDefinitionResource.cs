@@ -57,7 +57,7 @@ namespace EVRALIX.ZALSAVIO.TruSense.ProductDef
             // FileMode.Open throws if the file vanished after the exists check; nothing here
             // catches it, so the exception leaves initialisation.
             using (FileStream fileStream = new FileStream(
-                ProductDefinition.DefaultLoadFilespec(), FileMode.Open))
+                ProductDefinition.DefaultLoadFilespec(), FileMode.Open, FileAccess.Read))
             {
                 XmlDocument document = new XmlDocument();
 
