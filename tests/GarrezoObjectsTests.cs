@@ -222,6 +222,7 @@ namespace Garrezo.Tests
                 Assert.Equal(channel.SubjectChannelId, average.SubjectChannelID);
             }
         }
+
         [Fact]
         public void SearchContextsEqualButForTheirVersionAreOneSetEntry()
         {
