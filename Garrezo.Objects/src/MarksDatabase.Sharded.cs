@@ -207,7 +207,7 @@ namespace Garrezo.Objects
                             var subjectId = Convert.ToInt32(cycleReader["subject_id"]);
                             var tag = (string)cycleReader["tag"];
                             // The old file stores start time as ticks, and they are read as UTC.
-                            var startTime = new DateTime(Convert.ToInt64(cycleReader["startTime"]), DateTimeKind.Utc);
+                            var startTime = new DateTime(Convert.ToInt64(cycleReader["start_time"]), DateTimeKind.Utc);
 
                             insertCycleCmd.Parameters.Clear();
 
