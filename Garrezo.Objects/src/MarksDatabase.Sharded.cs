@@ -268,7 +268,7 @@ namespace Garrezo.Objects
                                 newCycleId = (long)selectCycleForMark.ExecuteScalar();
                             }
 
-                            cycleIdToNewCycleId[subj.SubjectId].Add(cycleId, Convert.ToInt32(newCycleId));
+                            cycleIdToNewCycleId[subj.SubjectId][cycleId] = Convert.ToInt32(newCycleId);
                         }
 
                         markReader.Close();
