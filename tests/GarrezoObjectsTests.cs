@@ -453,5 +453,33 @@ namespace Garrezo.Tests
                 Assert.Equal(new[] { "Systolic" + Environment.NewLine + "BP", "Rate" + Environment.NewLine + "HR" }, headers);
             }
         }
+
+        [Fact]
+        public void ChannelAndSubjectAddedAfterTheMarksDatabaseOpenedWriteToTheirSubjectsOneShard()
+        {
+            var experiment = CreateExperimentWithOneSubject("Exp10");
+            var subject = experiment.Subjects[0];
+            using (var marks = new MarksDatabase(experiment, null))
+            {
+                var added = new SubjectChannel { IsEnabled = true, Label = "HR", SourceDescription = "HR", SignalFamily = KnownZalsavioSignalFamily.Pressure };
+                subject.Channels.Add(added);
+                experiment.SaveExperiment(false);
+                marks.ConfigureChannel(added.SubjectChannelId, 10000, 1, 1, 0);
+                marks.AddCycle(added.SubjectChannelId, new long[] { 100, 150, 220 });
+                // the subject's file is counted once, through its one shard
+                Assert.Equal(1, marks.ReadNumOfCycles());
+
+                var second = new Subject { Name = "RatB", Species = "Rat" };
+                var other = new SubjectChannel { IsEnabled = true, Label = "BP", SignalFamily = KnownZalsavioSignalFamily.Pressure };
+                second.Channels.Add(other);
+                experiment.Subjects.Add(second);
+                experiment.SaveExperiment(false);
+                marks.ConfigureChannel(other.SubjectChannelId, 10000, 1, 1, 0);
+                marks.AddCycle(other.SubjectChannelId, new long[] { 300, 350 });
+                Assert.Equal(new[] { subject.SubjectId, second.SubjectId }, marks.GetAllShards().Keys.OrderBy(k => k).ToArray());
+                Assert.Equal(new long[] { 3000000, 3500000 }, Assert.Single(marks.ReadMarks(other.SubjectChannelId, DateTime.MinValue, DateTime.MaxValue)));
+                Assert.Equal(1, marks.ReadNumOfCycles(second.SubjectId));
+            }
+        }
     }
 }

@@ -699,11 +699,16 @@ namespace Garrezo.Objects
 
                 GarrezoLogger.InfoFormat("No shard found for {0}, something changed. Opening a new shard", subjectChannelId);
 
-                var db = new MarksDatabaseShard();
+                // Shards are keyed by subject id, and a subject that already has its shard keeps
+                // it, so only a subject added after construction gets a shard opened here.
+                if (!Shards.ContainsKey(subj.SubjectId))
+                {
+                    var db = new MarksDatabaseShard();
 
-                db.OpenShard(BaseString, subj, false, null);
+                    db.OpenShard(BaseString, subj, false, null);
 
-                Shards.Add(subjectChannelId, db);
+                    Shards.Add(subj.SubjectId, db);
+                }
                 SubjectChannelToSubjectMap.Add(subjectChannelId, subj.SubjectId);
 
                 subjId = subj.SubjectId;
