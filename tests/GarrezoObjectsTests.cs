@@ -481,5 +481,24 @@ namespace Garrezo.Tests
                 Assert.Equal(1, marks.ReadNumOfCycles(second.SubjectId));
             }
         }
+
+        [Fact]
+        public void ChannelWithoutASearchYetHasSearchVersionZeroAndNoMatchesForAnUnsearchedDefinition()
+        {
+            var experiment = CreateExperimentWithOneSubject("Exp11");
+            var channelId = experiment.Subjects[0].Channels.Single().SubjectChannelId;
+            using (var marks = new MarksDatabase(experiment, null))
+            {
+                marks.ConfigureChannel(channelId, 10000, 1, 1, 0);
+                Assert.Equal(0, marks.GetSearchVersion(channelId));
+
+                var searched = Guid.NewGuid();
+                marks.AddMatchSegment(channelId, marks.ConfigureSearch(channelId, searched, 3), 90, 100, 200);
+                Assert.Equal(3, marks.GetSearchVersion(channelId));
+                var match = Assert.Single(marks.ReadMatchSegments(channelId, searched, 0, 1000));
+                Assert.Equal(new long[] { 90, 100, 200 }, new[] { match.LogTime, match.StartTime, match.EndTime });
+                Assert.Empty(marks.ReadMatchSegments(channelId, Guid.NewGuid(), 0, 1000));
+            }
+        }
     }
 }

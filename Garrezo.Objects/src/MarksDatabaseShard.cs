@@ -1161,9 +1161,8 @@ SELECT * FROM bdm
         #region Match Segment Methods
 
         /// <summary>
-        /// Runs lazily. It needs the channel to be configured and exactly one search context for
-        /// the channel and definition. More than one throws, and none makes ElementAt throw, both
-        /// at the first MoveNext.
+        /// Runs lazily. It needs the channel to be configured. More than one search context for
+        /// the channel and definition throws at the first MoveNext, and none yields nothing.
         /// </summary>
         public IEnumerable<MatchSegment> ReadMatchSegments(long subjectChannelId, Guid searchDefId, long startTime, long endTime)
         {
@@ -1182,6 +1181,10 @@ SELECT * FROM bdm
             {
                 var message = "Too many contexts for subjectChannelId: " + subjectChannelId + "; Aborting";
                 throw new Exception(message);
+            }
+            if (!contexts.Any())
+            {
+                yield break;
             }
             var context = contexts.ElementAt(0);
             var contextId = context.Key;
@@ -1231,7 +1234,8 @@ SELECT * FROM bdm
         {
             var contextId = _subjectChannelToContextId[subjectChannelId];
             var context = _channelContexts[contextId];
-            return _searchContexts.FirstOrDefault(kvp => kvp.Value.ChannelContext == context).Value.DataInsightsVersion;
+            // A channel with no search context yet has version 0.
+            return _searchContexts.FirstOrDefault(kvp => kvp.Value.ChannelContext == context).Value?.DataInsightsVersion ?? 0;
         }
 
         /// <summary>
