@@ -103,5 +103,45 @@ namespace Garrezo.Tests
         {
             return batch.Sources.Single().Channels.Single().ChannelData[0];
         }
+
+        [Fact]
+        public void DropOutThatCannotBeWrittenLeavesTheLaterDropOutsWritten()
+        {
+            var start = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Local);
+            var lines = WriteDropOutReport(start,
+                DropOut(0, 999, 0, start.AddSeconds(1), "no rate"),
+                DropOut(0, 999, 1000, start.AddMilliseconds(2500), "gap"));
+
+            Assert.Equal(new[] { "00:00:02:500\t2024-01-02 03:04:07:500\t1000\t0\tgap" }, lines);
+        }
+
+        private static object DropOut(int startIndex, int endIndex, uint sampleRate, DateTime timeStamp, string reason)
+        {
+            var info = Activator.CreateInstance(typeof(ZalsavioEngine).Assembly.GetType("EVRALIX.ZalsavioEngine.DropOutInfo", true));
+            info.GetType().GetProperty("StartIndex").SetValue(info, startIndex);
+            info.GetType().GetProperty("EndIndex").SetValue(info, endIndex);
+            info.GetType().GetProperty("SampleRate").SetValue(info, sampleRate);
+            info.GetType().GetProperty("TimeStamp").SetValue(info, timeStamp);
+            info.GetType().GetProperty("Reason").SetValue(info, reason);
+            return info;
+        }
+
+        // Runs a dropout report writer from start over the dropouts and returns the lines it wrote.
+        private static string[] WriteDropOutReport(DateTime start, params object[] dropOuts)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "dropout-tests-" + Guid.NewGuid().ToString("N"));
+            var type = typeof(ZalsavioEngine).Assembly.GetType("Acquisition.DropOutReportWriter", true);
+            var writer = Activator.CreateInstance(type);
+            type.GetField("enabled", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(writer, true);
+            type.GetField("_reportFolder", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(writer, folder);
+            type.GetMethod("Start").Invoke(writer, new object[] { start });
+            foreach (var dropOut in dropOuts)
+                type.GetMethod("QueueDropOut").Invoke(writer, new[] { dropOut });
+            type.GetMethod("Stop").Invoke(writer, null);
+
+            var lines = Directory.GetFiles(Assert.Single(Directory.GetDirectories(folder))).SelectMany(File.ReadAllLines).ToArray();
+            Directory.Delete(folder, true);
+            return lines;
+        }
     }
 }

@@ -111,7 +111,16 @@ namespace Acquisition
                         return;
                     }
 
-                    saveDropOutInfoToFile(dropOutInfo);
+                    // A dropout that cannot be written is logged and skipped; the thread goes on
+                    // with the later ones.
+                    try
+                    {
+                        saveDropOutInfoToFile(dropOutInfo);
+                    }
+                    catch (Exception exc)
+                    {
+                        _logger.ErrorFormat(CultureInfo.InvariantCulture, @"DropOutReportGenerator:saveDropOutInfoToFile exception:{0}", exc);
+                    }
                     dropOutInfo.Dispose(); //free resource...
                 } //while(true)
             }
