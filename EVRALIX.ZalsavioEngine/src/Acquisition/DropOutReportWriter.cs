@@ -171,6 +171,7 @@ namespace Acquisition
             _logger.Error("DropOutReportGenerator::ensureGenerateThreadStop_enqueued Join Failed");
             //Wait until DropOutReportGenerator is finished.
             _generatorThread.Join(); //要等待直到出错异常处理完完成.
+            _generatorThread = null;
         }
 
         private void saveDropOutInfoToFile(DropOutInfo dropOutInfo)
