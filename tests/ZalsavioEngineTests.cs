@@ -110,9 +110,11 @@ namespace Garrezo.Tests
             var start = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Local);
             var lines = WriteDropOutReport(start,
                 DropOut(0, 999, 0, start.AddSeconds(1), "no rate"),
-                DropOut(0, 999, 1000, start.AddMilliseconds(2500), "gap"));
+                DropOut(0, 999, 1000, start.AddMilliseconds(2500), "gap"),
+                DropOut(0, 2999999, 1000, start.AddMinutes(10), "long gap"));
 
-            Assert.Equal(new[] { "00:00:02:500\t2024-01-02 03:04:07:500\t1000\t0\tgap" }, lines);
+            Assert.Equal(new[] { "00:00:02:500\t2024-01-02 03:04:07:500\t1000\t0\tgap",
+                "00:10:00:000\t2024-01-02 03:14:05:000\t3000000\t0\tlong gap" }, lines);
         }
 
         private static object DropOut(int startIndex, int endIndex, uint sampleRate, DateTime timeStamp, string reason)

@@ -178,9 +178,9 @@ namespace Acquisition
         {
             string fileName = string.Format("{0}\\{1}_{2}_{3}_droopOutReport.txt", _reportFolder, dropOutInfo.ZalsavioId, AppSetting.REPORT_ROOT_FOLDER, dropOutInfo.DataSourceIndex);
             // Duration in milliseconds of the inclusive sample range, e.g. samples 0 to 999 at
-            // 1000 Hz give 1000 ms; computed in int before widening, so large spans can overflow,
-            // and a zero SampleRate throws.
-            long length = (1 + dropOutInfo.EndIndex - dropOutInfo.StartIndex) * 1000 / dropOutInfo.SampleRate; //如果会很大就不行了
+            // 1000 Hz give 1000 ms; computed in long, so large spans do not overflow; a zero
+            // SampleRate throws.
+            long length = (1L + dropOutInfo.EndIndex - dropOutInfo.StartIndex) * 1000 / dropOutInfo.SampleRate;
 
             if (_lastReceivedTime == DateTime.MinValue)
             {
