@@ -111,7 +111,16 @@ namespace Acquisition
                         return;
                     }
 
-                    saveDropOutInfoToFile(dropOutInfo);
+                    // A dropout that cannot be written is logged and skipped; the thread goes on
+                    // with the later ones.
+                    try
+                    {
+                        saveDropOutInfoToFile(dropOutInfo);
+                    }
+                    catch (Exception exc)
+                    {
+                        _logger.ErrorFormat(CultureInfo.InvariantCulture, @"DropOutReportGenerator:saveDropOutInfoToFile exception:{0}", exc);
+                    }
                     dropOutInfo.Dispose(); //free resource...
                 } //while(true)
             }
@@ -162,15 +171,16 @@ namespace Acquisition
             _logger.Error("DropOutReportGenerator::ensureGenerateThreadStop_enqueued Join Failed");
             //Wait until DropOutReportGenerator is finished.
             _generatorThread.Join(); //要等待直到出错异常处理完完成.
+            _generatorThread = null;
         }
 
         private void saveDropOutInfoToFile(DropOutInfo dropOutInfo)
         {
             string fileName = string.Format("{0}\\{1}_{2}_{3}_droopOutReport.txt", _reportFolder, dropOutInfo.ZalsavioId, AppSetting.REPORT_ROOT_FOLDER, dropOutInfo.DataSourceIndex);
             // Duration in milliseconds of the inclusive sample range, e.g. samples 0 to 999 at
-            // 1000 Hz give 1000 ms; computed in int before widening, so large spans can overflow,
-            // and a zero SampleRate throws.
-            long length = (1 + dropOutInfo.EndIndex - dropOutInfo.StartIndex) * 1000 / dropOutInfo.SampleRate; //如果会很大就不行了
+            // 1000 Hz give 1000 ms; computed in long, so large spans do not overflow; a zero
+            // SampleRate throws.
+            long length = (1L + dropOutInfo.EndIndex - dropOutInfo.StartIndex) * 1000 / dropOutInfo.SampleRate;
 
             if (_lastReceivedTime == DateTime.MinValue)
             {
