@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using EVRALIX.Common;
 using EVRALIX.ZALSAVIO.Common.Framework.Communication;
@@ -159,6 +160,34 @@ namespace Garrezo.Tests
             Assert.Equal(64000u, notYetPolled.EstimatedMillisecToNextSync);
 
             Assert.False(new NtpqStatus("     remote           refid      st t when poll reach   delay   offset  jitter").IsValid);
+        }
+
+        [Fact]
+        public void RefusedConnectIsReportedUnderItsRequestId()
+        {
+            // a loopback port that was just free has no listener
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            var client = new AsyncClient(null);
+            var reported = new ManualResetEvent(false);
+            bool connected = false;
+            uint connection = 99, request = 0;
+            object reportedContext = null;
+            client.Connected += (connectionId, requestId, context) => { connected = true; reported.Set(); };
+            client.Disconnected += (connectionId, requestId, context) =>
+            {
+                connection = connectionId; request = requestId; reportedContext = context; reported.Set();
+            };
+
+            client.BeginConnect(null, IPAddress.Loopback, port, 7, "hub");
+            Assert.True(reported.WaitOne(5000));
+            Assert.False(connected);
+            Assert.Equal(0u, connection);
+            Assert.Equal(7u, request);
+            Assert.Equal("hub", reportedContext);
+            Assert.Empty(client.ConnectionStatuses());
         }
     }
 }

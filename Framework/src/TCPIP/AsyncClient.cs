@@ -129,6 +129,7 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
             catch (SocketException x)
             {
                 SystemLogger.Instance.LogError(x);
+                OnDisconnected(0, st.RequestId, st.Context);
             }
             catch (ObjectDisposedException x)
             {
@@ -160,7 +161,8 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
                 var st = pair.Second as ConnectToArgs;
 
                 // Throws if the remote endpoint refused or was unreachable; in that case no
-                // connection is created and no Connected event is raised.
+                // connection is created and no Connected event is raised; the caller is told by a
+                // Disconnected event for connection 0 with the request id.
                 soc.EndConnect(r);
 
                 // Creating the connection also adds it to the tracked inventory before its thread
@@ -181,6 +183,8 @@ namespace EVRALIX.ZALSAVIO.Common.Framework.TCPIP
                 SystemLogger.Instance.LogError(x);
                 var failedSoc = ((Pair<Socket, object>) r.AsyncState).First;
                 if (failedSoc != null && !failedSoc.Connected) failedSoc.Close();
+                var failedSt = ((Pair<Socket, object>) r.AsyncState).Second as ConnectToArgs;
+                OnDisconnected(0, failedSt?.RequestId ?? 0, failedSt?.Context);
             }
             catch (ObjectDisposedException x)
             {
