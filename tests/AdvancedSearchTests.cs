@@ -227,6 +227,15 @@ namespace Garrezo.Tests
             Assert.Equal(1, lhs.Input2.AlgoIndex);
         }
 
+        [Fact]
+        public void ResultsStoreInAMissingFolderThrowsInsteadOfRetryingForever()
+        {
+            var missingFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var construction = Task.Run(() => new SearchResultsDatabase(HighHrDefinition(), missingFolder));
+            var error = Assert.Throws<AggregateException>(() => construction.Wait(10000));
+            Assert.IsType<DirectoryNotFoundException>(error.InnerException);
+        }
+
         /// <summary>
         /// The host's review: one rat with one ECG channel of ten one-second cycles, each with its heart rate.
         /// </summary>

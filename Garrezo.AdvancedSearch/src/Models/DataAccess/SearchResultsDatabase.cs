@@ -35,7 +35,8 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
 
             var created = false;
 
-            // Tries new random file names until one is created. Each failure is only logged.
+            // Tries new random file names while the one drawn is taken by a file that cannot be
+            // replaced. Any other failure, such as a missing folder or a full disk, goes to the caller.
             while (created == false)
             {
                 try
@@ -46,7 +47,7 @@ namespace Garrezo.AdvancedSearch.Models.DataAccess
                     SQLiteConnection.CreateFile(_filePath);
                     created = true;
                 }
-                catch (Exception)
+                catch (Exception) when (File.Exists(_filePath))
                 {
                     GarrezoLogger.DebugFormat("Error on creating database file {0}", _filePath);
                 }
