@@ -98,5 +98,32 @@ namespace Garrezo.Tests
                 TimeZoneInfo.ClearCachedData();
             }
         }
+
+        [Fact]
+        public void DayFilterKeepsItsDayWhenTheEndIsPickedAsThatDaysDate()
+        {
+            var log = new ExperimentLog();
+            try
+            {
+                log.Open(Path.Combine(_root, "Range.log"));
+                foreach (var time in new[] { new DateTime(2024, 3, 10, 12, 0, 0), new DateTime(2024, 3, 11, 10, 0, 0),
+                                             new DateTime(2024, 3, 12, 12, 0, 0) })
+                {
+                    log.WriteEntry(new ExperimentLogEntry(time, "UI", "tech", "PC1", time.ToString("MM-dd HH:mm"), "", ""));
+                }
+
+                // The start keeps a time of day; a date picker sets the end to midnight of the same day.
+                var query = log.CreateExperimentLogQueryProvider();
+                query.FilterToDateRange = true;
+                query.QueryStartTime = new DateTime(2024, 3, 11, 15, 0, 0);
+                query.QueryEndTime = new DateTime(2024, 3, 11);
+                Assert.Equal(1, query.FetchCount());
+                Assert.Equal(new[] { "03-11 10:00" }, query.GetAll().Select(e => e.Description).ToArray());
+            }
+            finally
+            {
+                log.Close();
+            }
+        }
     }
 }

@@ -87,8 +87,8 @@ namespace Garrezo.Log
         }
 
         /// <summary>
-        /// The day range applies only when FilterToDateRange is set and the end is not before the
-        /// start. Otherwise the count covers all entries, optionally hardware-only.
+        /// The day range applies only when FilterToDateRange is set and the end day is not before
+        /// the start day. Otherwise the count covers all entries, optionally hardware-only.
         /// </summary>
         private string GenerateCountQuery()
         {
@@ -283,13 +283,14 @@ namespace Garrezo.Log
         public bool FilterToDateRange { get; set; }
 
         /// <summary>
-        /// An inverted range disables date filtering entirely instead of returning no rows.
+        /// Compares whole days, as the queries do. An inverted range disables date filtering
+        /// entirely instead of returning no rows.
         /// </summary>
         public bool IsQueryTimeRangeValid
         {
             get
             {
-                return QueryEndTime >= QueryStartTime;
+                return QueryEndTime.Date >= QueryStartTime.Date;
             }
         }
 
